@@ -1,0 +1,211 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LibVLCSharp.Shared;
+using BriroRa.Avalonia;
+using BriroRa.Catalog;
+using BriroRa.Core;
+using CatalogEntity = BriroRa.Core.CatalogItem;
+using AvaloniaApp = Avalonia.Application;
+
+namespace BriroRa.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Builds one three-hour guide page; shiftMinutes moves the page, navigate(null) returns to the
+    /// current time and navigate(±180) pages by a whole window.
+    /// </summary>
+    private Control LiveGuide(
+        IReadOnlyList<CatalogEntity> channels,
+        int shiftMinutes,
+        Action<int?> navigate,
+        Func<CatalogEntity, EpgEntry, Task> open)
+    {
+        var now = DateTimeOffset.Now;
+        var windowStart = GuideWindowStart(now, shiftMinutes);
+        var windowEnd = windowStart.AddMinutes(180);
+        // Share of the window already elapsed, used to place the now-marker; e.g. 45 minutes into
+        // the window gives 45 / 180 = 0.25.
+        double nowFraction = (now - windowStart).TotalMinutes / 180;
+
+        var detail = new ContentControl { Name = "LiveGuideDetail" };
+
+        // Shows the detail panel for a row and starts a preview only for rows with a positive
+        // StreamId; the preview task is not awaited.
+        void SelectRow(CatalogEntity row, EpgEntry? entry)
+        {
+            detail.Content = LiveGuideDetail(row, entry);
+            if (row.StreamId > 0)
+            {
+                _ = PreviewLiveAsync(row.StreamId);
+            }
+        }
+
+        var layout = new Grid();
+        // Six 30-minute header columns add up to the 180-minute window, so the column count and
+        // the window length must change together.
+        for (int i = 0; i < 6; i++)
+        {
+            layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            var clock = Ui.Text(windowStart.AddMinutes(i * 30).ToLocalTime().ToString("HH:mm"), 12, Ui.TextSecondary, FontWeight.SemiBold);
+            clock.Margin = new Thickness(8, 0, 0, 0);
+            Grid.SetColumn(clock, i);
+            layout.Children.Add(clock);
+        }
+
+        var headerGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions(GuideChannelColumn),
+            Height = ModalShadow
+        };
+        var headerCell = Ui.Text(L.T("SENDER", "CHANNELS"), 11, Ui.TextSecondary, FontWeight.Bold);
+        headerCell.LetterSpacing = 1;
+        headerCell.Margin = new Thickness(12, 0, 0, 0);
+        headerGrid.Children.Add(headerCell);
+        Grid.SetColumn(layout, 1);
+        headerGrid.Children.Add(layout);
+
+        var rows = new ListBox
+        {
+            Name = "LiveGuideRows",
+            ItemsSource = channels,
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            ItemTemplate = new FuncDataTemplate<CatalogEntity>((c, _) => LiveGuideRow(
+                c,
+                windowStart,
+                windowEnd,
+                nowFraction,
+                (row, entry) => SelectRow(row, entry),
+                async (row, entry) => await open(row, entry)), false)
+        };
+        rows.Classes.Add("guide-rows");
+
+        var channelColumn = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,*")
+        };
+        channelColumn.Children.Add(new Border
+        {
+            Child = headerGrid,
+            BorderBrush = Ui.Hairline,
+            BorderThickness = new Thickness(0, 0, 0, 1)
+        });
+        Grid.SetRow(rows, 1);
+        channelColumn.Children.Add(rows);
+
+        var earlier = Ui.Button(L.T("Früher", "Earlier"), "back", "glass", () => navigate(-180));
+        earlier.Name = "GuideEarlier";
+        var reset = Ui.Button(L.T("Jetzt", "Now"), null, shiftMinutes == 0 ? "primary" : "glass", () => navigate(null));
+        reset.Name = "GuideNow";
+        var later = Ui.Button(L.T("Später", "Later"), "chevron-right", "glass", () => navigate(180));
+        later.Name = "GuideLater";
+        // Paging stops at the range GuideShiftRange derives from the channels, so each button
+        // disables itself at the matching bound.
+        var (minShift, maxShift) = GuideShiftRange(channels);
+        earlier.IsEnabled = shiftMinutes > minShift;
+        later.IsEnabled = shiftMinutes < maxShift;
+
+        var rangeLabel = Ui.Text(
+            $"{windowStart.ToLocalTime().ToString(L.T("dddd, d. MMMM · HH:mm", "dddd, MMMM d · HH:mm"), L.Culture)}" +
+            $" – {windowEnd.ToLocalTime():HH:mm}",
+            13,
+            Ui.TextSecondary,
+            FontWeight.SemiBold);
+        rangeLabel.VerticalAlignment = VerticalAlignment.Center;
+        var rangeBar = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto")
+        };
+        rangeBar.Children.Add(rangeLabel);
+        var pager = Ui.Row(8, earlier, reset, later);
+        Grid.SetColumn(pager, 1);
+        rangeBar.Children.Add(pager);
+
+        var timeline = new Grid
+        {
+            Name = "LiveTimeline",
+            RowDefinitions = new RowDefinitions("Auto,Auto,*"),
+            RowSpacing = 14
+        };
+        timeline.Children.Add(detail);
+        Grid.SetRow(rangeBar, 1);
+        timeline.Children.Add(rangeBar);
+        Grid.SetRow(channelColumn, 2);
+        timeline.Children.Add(channelColumn);
+
+        // With no channels the detail area shows a hint instead, and no preview is started.
+        if (channels.Count == 0)
+        {
+            detail.Content = Ui.Text(L.T(
+                "Keine Sender für die aktuelle Auswahl. Ändere Filter oder Suche in der Liste.",
+                "No channels match the current selection. Change the filter or search in the list."), 14, Ui.TextSecondary);
+        }
+        else
+        {
+            // Prefers the first row the model accepts as a preview row and falls back to the first
+            // channel; this cannot throw because the list is non-empty here.
+            var previewRow = channels.FirstOrDefault(c => LiveGuideModel.IsPreviewRow(GuideEntries(c))) ?? channels[0];
+            // A fresh clock is read so the on-air match uses the time of selection, not the
+            // earlier window calculation.
+            var previewClock = DateTimeOffset.Now;
+            SelectRow(previewRow, GuideEntries(previewRow).FirstOrDefault(e => e.IsOnAir(previewClock)));
+        }
+
+        // Moves the now-marker once a minute without rebuilding the rows.
+        var minute = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        minute.Tick += (_, _) =>
+        {
+            var clock = DateTimeOffset.Now;
+            // Updates the captured value, so row templates built after this tick also receive the
+            // new fraction.
+            nowFraction = (clock - windowStart).TotalMinutes / 180;
+            // Copied to a list so the visual tree can change while margins are being set.
+            foreach (var child in rows.GetVisualDescendants().ToList())
+            {
+                if (child is Grid row && row.Children.Count > 0 && row.Children[0] is Border cell && cell.Child is Panel panel)
+                {
+                    // The marker is found by its width, so no other border in a row's first cell
+                    // may have MarkerWidth.
+                    var marker = panel.Children.OfType<Border>()
+                        .FirstOrDefault(b => b.Width == LiveGuideModel.MarkerWidth);
+                    if (marker is not null)
+                    {
+                        var usable = GuideListTotalWidth - LiveGuideModel.ListPadding;
+                        // Centres the marker on the current time and clamps it at the left edge;
+                        // e.g. 0.25 of a 1000-wide usable track with a width of 2 gives a margin
+                        // of 249.
+                        marker.Margin = new Thickness(
+                            Math.Max(0, nowFraction * usable - marker.Width / 2),
+                            LiveGuideModel.ListPadding / 2,
+                            0,
+                            LiveGuideModel.ListPadding / 2);
+                    }
+                }
+            }
+        };
+        // The timer runs only while the timeline is on screen, so a detached guide stops ticking.
+        timeline.AttachedToVisualTree += (_, _) => minute.Start();
+        timeline.DetachedFromVisualTree += (_, _) => minute.Stop();
+        return timeline;
+    }
+
+    private async Task ShowLiveChannelAsync(CatalogEntity item)
+    {
+        // NextPage supplies the token for this page load, so the loading state and the live page
+        // both belong to this navigation.
+        var ct = NextPage();
+        _route = "Live TV";
+        UpdateNavigation();
+        Loading(L.T("Live TV wird geladen …", "Loading live TV …"), SkeletonLayout.Live);
+        await ShowLiveAsync(ct, item.Id);
+    }
+}

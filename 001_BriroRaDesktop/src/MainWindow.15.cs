@@ -1,0 +1,382 @@
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using BriroRa.Core;
+
+namespace BriroRa.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    void ShowLogin(string? failure = null)
+    {
+        // A remembered session is being restored, so the login page is skipped unless a failure
+        // has to be shown; a failure message always gets through.
+        if (_restoringRememberedSession && failure is null) return;
+        ClearHomeCache();
+        // Cancels the previous page's token before building this one; every async step below
+        // captures this token so it stops once the user leaves the page.
+        var ct = NextPage();
+        var root = new Grid { Name = "LoginPage", ClipToBounds = true, Background = Ui.Canvas };
+        // Only the classic design gets the showcase. It is added first, so it lies behind the form
+        // grid.
+        if (!NavigationPreferences.NewDesign)
+            root.Children.Add(new LoginShowcase(_tmdb));
+        var grid = new Grid { ColumnDefinitions = new("Auto,*") };
+        var bar = new Grid { RowDefinitions = new("Auto,*,Auto"), Margin = new(60, HeaderSolidOffset, 12, 32) };
+        var brand = Ui.Brand(34);
+        brand.HorizontalAlignment = HorizontalAlignment.Left;
+        bar.Children.Add(brand);
+
+        var user = new TextBox { Watermark = L.T("Dein Benutzername", "Your username"), Name = "Username" };
+        user.MinHeight = 54;
+        user.FontSize = 15; user.Padding = new(8, 0, 14, 0);
+        user.InnerLeftContent = FieldIcon("user");
+        var pw = new TextBox { Watermark = L.T("Dein Passwort", "Your password"), PasswordChar = '●', Name = "Password" };
+        pw.MinHeight = 54;
+        // The 52 px right padding keeps typed text clear of the reveal button that sits on top of
+        // the field.
+        pw.FontSize = 15; pw.Padding = new(8, 0, 52, 0);
+        pw.InnerLeftContent = FieldIcon("lock");
+        Avalonia.Automation.AutomationProperties.SetName(user, L.T("Benutzername", "Username"));
+        Avalonia.Automation.AutomationProperties.SetName(pw, L.T("Passwort", "Password"));
+        var reveal = Ui.IconButton("eye", L.T("Passwort anzeigen", "Show password"), () => { });
+        reveal.Name = "RevealPassword";
+        reveal.HorizontalAlignment = HorizontalAlignment.Right;
+        reveal.VerticalAlignment = VerticalAlignment.Center;
+        reveal.Margin = new(3);
+        // '\0' turns masking off, so each click toggles between plain text and '●'. The icon and
+        // accessible name follow the new state.
+        reveal.Click += (_, _) => { pw.PasswordChar = pw.PasswordChar == '\0' ? '●' : '\0';
+                                   reveal.Content = Ui.Icon(pw.PasswordChar == '\0' ? "eye-off" : "eye", size: 17);
+                                   Avalonia.Automation.AutomationProperties.SetName(reveal,
+                                       L.T(pw.PasswordChar == '\0' ? "Passwort verbergen" : "Passwort anzeigen",
+                                           pw.PasswordChar == '\0' ? "Hide password" : "Show password")); };
+
+        static TextBlock Label(string text) => Ui.Text(text, 13, Ui.TextSecondary, FontWeight.SemiBold);
+        Control FieldIcon(string name)
+        {
+            var icon = Ui.Icon(name, Ui.TextSecondary, 18);
+            icon.Margin = new(16, 0, 2, 0);
+            return icon;
+        }
+        // Both children share one cell, so the reveal button is drawn over the right end of the
+        // password box.
+        var passwordWithReveal = new Grid();
+        passwordWithReveal.Children.Add(pw);
+        passwordWithReveal.Children.Add(reveal);
+
+        var error = Ui.Text(failure ?? "", 13, Quiet.Error);
+        error.Name = "LoginError";
+        // Hidden when there is no failure. The live setting means screen readers announce the text
+        // when it changes.
+        error.IsVisible = failure is not null;
+        Avalonia.Automation.AutomationProperties.SetLiveSetting(error, Avalonia.Automation.AutomationLiveSetting.Polite);
+        var signIn = Ui.Button(L.T("Anmelden", "Sign in"), style: "primary");
+        signIn.Name = "SignIn";
+        signIn.Content = Ui.Row(10, Ui.Text(L.T("Anmelden", "Sign in"), 15, Ui.OnAction, FontWeight.SemiBold),
+                                         Ui.Icon("chevron-right", Ui.OnAction, 16));
+        signIn.HorizontalAlignment = HorizontalAlignment.Stretch;
+        signIn.HorizontalContentAlignment = HorizontalAlignment.Center;
+        signIn.MinHeight = 54;
+        var connection = BuildLoginConnection(error);
+        signIn.Click += (_, _) => Run(async () =>
+        {
+            await SignInAsync(user.Text ?? "", pw.Text ?? "", ct);
+            // The page changed while sign-in was running, so the shell must not replace whatever
+            // page is now showing.
+            if (ct.IsCancellationRequested) return;
+            // A settings view still in the player host refreshes its problem list before the shell
+            // takes over.
+            if (PlayerHost.Content is SettingsView problem) problem.LoadProblems();
+            ShowShell();
+            await LoadAccountAsync(ct);
+        });
+        // Enter raises the button's own Click event, so keyboard and mouse sign-in run the same
+        // handler and use the same token.
+        user.KeyDown += (_, e) => { if (e.Key == Key.Enter) signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); };
+        pw.KeyDown += (_, e) => { if (e.Key == Key.Enter) signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); };
+
+        if (NavigationPreferences.NewDesign)
+        {
+            // The new design builds its own stage from the shared controls and returns here. The
+            // headline, card and saved profiles below are built only for the classic design.
+            ShowLoginStage(root, user, passwordWithReveal, error, signIn, connection.View, failure, ct);
+            return;
+        }
+        var eyebrow = Ui.Text(L.T("LIVE-TV · FILME · SERIEN", "LIVE TV · MOVIES · SERIES"), 12, Ui.TextSecondary, FontWeight.Bold);
+        eyebrow.LetterSpacing = 1.8;
+        var heading = Ui.Text(L.T("Willkommen\nzurück.", "Welcome\nback."), 46, Ui.TextPrimary, FontWeight.Bold);
+        heading.LineHeight = 52;
+        var sub = Ui.Text(L.T("Dein nächster Lieblingsmoment wartet.\nMelde dich mit deinem Zugang an.",
+                              "Your next favourite moment awaits.\nSign in with your account."), 15, Ui.TextSecondary);
+        sub.LineHeight = WallGap;
+        var text = Ui.Stack(14, eyebrow, heading, sub);
+
+        var form = Ui.Stack(18,
+            Ui.Stack(8, Label(L.T("Benutzername", "Username")), user),
+            Ui.Stack(8, Label(L.T("Passwort", "Password")), passwordWithReveal));
+        var stack = Ui.Stack(20, form, error, signIn, connection.View);
+        // Show the most recently used first and cap the list so a long
+        // history doesn't bury the form.
+        if (_lines.All.Count > 0)
+        {
+            var list = Ui.Stack(2);
+            var savedIndex = 0;
+            // Shows at most four saved profiles, newest LastUsed first.
+            foreach (var line in _lines.All.OrderByDescending(l => l.LastUsed).Take(4))
+            {
+                var mark = LineMark(ModalShadow, 11, 13);
+                PaintMark(mark, line.Name, line.Hue);
+                var name = Ui.Text(line.Name, 14, Ui.TextPrimary, FontWeight.SemiBold);
+                var host = new TextBlock
+                    { Text = LineHostLabel(line) + " · " + line.Username, FontFamily = Ui.Mono,
+                      FontSize = 11.5, Foreground = Ui.TextTertiary };
+                foreach (var label in new[] { name, host })
+                {
+                    label.TextWrapping = TextWrapping.NoWrap;
+                    label.TextTrimming = TextTrimming.CharacterEllipsis;
+                }
+                var details = Ui.Stack(1, name, host); details.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(details, 1);
+                var arrow = Ui.Icon("chevron-right", Ui.TextSecondary, 13);
+                arrow.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(arrow, 2);
+                var row = new Button
+                {
+                    Name = $"SavedProfile-{savedIndex++}",
+                    Padding = new(10, 8),
+                    CornerRadius = new(12),
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                    Content = new Grid
+                    {
+                        ColumnDefinitions = new("Auto,*,Auto"),
+                        ColumnSpacing = 12,
+                        Children = { mark, details, arrow }
+                    }
+                };
+                row.Classes.Add("saved-line");
+                Avalonia.Automation.AutomationProperties.SetName(row, L.T("Als " + line.Name + " anmelden", "Sign in as " + line.Name));
+                // Picking a profile fills in only the username and clears the password. Focus is
+                // posted so it moves to the password box after the click has been handled.
+                row.Click += (_, _) => { user.Text = line.Username; pw.Text = ""; Avalonia.Threading.Dispatcher.UIThread.Post(() => pw.Focus()); };
+                list.Children.Add(row);
+            }
+            var savedLabel = Ui.Text(L.T("GESPEICHERTE PROFILE", "SAVED PROFILES"), 12,
+                                              Ui.TextSecondary, FontWeight.SemiBold);
+            savedLabel.LetterSpacing = 1.2;
+            var newLabel = Ui.Text(L.T("ODER NEUER ZUGANG", "OR A NEW LOGIN"), 11, Ui.TextTertiary, FontWeight.SemiBold);
+            newLabel.LetterSpacing = 1.5;
+            Grid.SetColumn(newLabel, 1);
+            var rightRule = new Border { Height = 1, Background = Ui.Hairline, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(rightRule, 2);
+            var dividerRow = new Grid
+            {
+                ColumnDefinitions = new("*,Auto,*"),
+                ColumnSpacing = 12,
+                Children =
+                {
+                    new Border { Height = 1, Background = Ui.Hairline, VerticalAlignment = VerticalAlignment.Center },
+                    newLabel, rightRule
+                }
+            };
+            var savedBlock = Ui.Stack(10, savedLabel, list, dividerRow);
+            savedBlock.Name = "SavedProfiles";
+            // Inserted at index 0 so the saved profiles appear above the form.
+            stack.Children.Insert(0, savedBlock);
+        }
+        var card = new Border
+        {
+            Name = "LoginCard",
+            Background = Ui.Surface, CornerRadius = new(20),
+            Padding = new(ModalRadius, WallTilt), Child = stack
+        };
+        Quiet.Inputs(card, Ui.SurfaceRaised);
+        Quiet.Look(card, s => s.OfType<Button>().Class("saved-line"), Quiet.Rest, Quiet.Hover);
+
+        var formCol = Ui.Stack(WallGap, text, card);
+        formCol.Width = 424;
+        formCol.HorizontalAlignment = HorizontalAlignment.Left;
+        formCol.VerticalAlignment = VerticalAlignment.Center;
+        // When motion is disabled, nothing is hidden or offset, so the form appears at once.
+        if (Motion.Enabled)
+        {
+            var cascade = new Control[] { text, card };
+            for (var i = 0; i < cascade.Length; i++)
+            {
+                var piece = cascade[i];
+                piece.Opacity = 0;
+                // Each piece starts transparent and 18 px lower, and the transitions below carry
+                // it to its resting place.
+                piece.RenderTransform = Avalonia.Media.Transformation.TransformOperations.Parse("translateY(18px)");
+                // Staggered start: the text block waits 90 ms and the card waits 180 ms, so they
+                // enter one after the other.
+                var delay = TimeSpan.FromMilliseconds(90 + i * 90);
+                piece.Transitions = new Transitions
+                {
+                    new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(520),
+                        Delay = delay, Easing = new SplineEasing(0.23, 1, 0.32, 1) },
+                    new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(620),
+                        Delay = delay, Easing = new SplineEasing(0.23, 1, 0.32, 1) }
+                };
+            }
+            // The collapsed start above is style-induced, not a styling diff, so
+            // it triggers no transitions on its own; arm them from a no-op frame.
+            root.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
+            {
+                foreach (var piece in cascade)
+                {
+                    piece.Opacity = 1;
+                    piece.RenderTransform = Avalonia.Media.Transformation.TransformOperations.Parse("none");
+                }
+            }, DispatcherPriority.Render);
+        }
+        formCol.Margin = new(0, 0, 18, 0);
+        var scroll = Ui.Scroll(formCol);
+        scroll.VerticalAlignment = VerticalAlignment.Stretch;
+        scroll.Margin = new(0, 16, 0, 12);
+        Grid.SetRow(scroll, 1);
+        bar.Children.Add(scroll);
+
+        var service = Ui.Button("portal.example", "chevron-right", "nav",
+            () => OpenUrl("https://portal.example"));
+        service.Padding = new(0, 8);
+        service.HorizontalAlignment = HorizontalAlignment.Left;
+        var hint = Ui.Text(L.T("Deine Zugangsdaten findest du im Kundenportal. Melde dich mit den Login-Daten deiner Line an.",
+                               "You can find your credentials in the customer portal. Sign in with your Line login details."), 12,
+                           Ui.TextSecondary);
+        hint.MaxWidth = 424;
+        var footer = Ui.Stack(4, hint, service);
+        Grid.SetRow(footer, 2);
+        bar.Children.Add(footer);
+
+        grid.Children.Add(bar);
+        root.Children.Add(grid);
+        Content = root;
+    }
+
+    internal PlayerView? ActivePlayer => _player;
+    public MainWindow() : this(AppConfig.Load(AppContext.BaseDirectory)) { }
+#pragma warning restore CS8618
+
+    /// <summary>
+    /// Fire-and-forget is fine here because SafeAsync catches every exception, so none is left
+    /// unobserved.
+    /// </summary>
+    void Run(Func<Task> action) => _ = SafeAsync(action);
+
+    async Task SafeAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (ServiceException ex)
+        {
+            // Service errors carry a message meant for the user, so it is shown as is.
+            Notify(ex.Message);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            Notify(L.T("Lokale Daten konnten nicht gespeichert oder gelesen werden. Bitte Zugriffsrechte und freien Speicher prüfen.",
+                       "Local data could not be saved or read. Please check permissions and available storage."));
+        }
+        catch (Exception ex)
+        {
+            // Unexpected errors are recorded for diagnostics, and the user only sees a generic
+            // retry notice.
+            Diagnostics.Record("ui-action", ex);
+            Notify(L.T("Diese Aktion konnte nicht abgeschlossen werden. Bitte erneut versuchen.",
+                       "This action could not be completed. Please try again."));
+        }
+    }
+
+    Button ActionButton(string text, string icon, string style, Func<Task> action)
+    {
+        var button = Ui.Button(text, icon, style, null);
+        button.Click += (_, _) => Run(action);
+        return button;
+    }
+
+    void Notify(string message)
+    {
+        // No notices once shutdown has begun, because the toast controls may already be going
+        // away.
+        if (_shuttingDown) return;
+        // Drops any pending undo so a plain notice can never trigger the undo of an earlier one.
+        _undoNotice = null;
+        _undoNoticeButton.IsVisible = false;
+        _notice.Text = message;
+        _noticeBox.IsVisible = true;
+        ShowNoticeToast(TimeSpan.FromSeconds(6));
+    }
+
+    void NotifyUndo(string message, Func<Task> undo, string? actionLabel = null)
+    {
+        Notify(message);
+        _undoNotice = undo;
+        _undoNoticeButton.Content = actionLabel ?? L.T("Rückgängig", "Undo");
+        _undoNoticeButton.IsVisible = true;
+        _undoNoticeButton.IsEnabled = true;
+        // Only the new design hides the undo toast on a 10-second timer. Otherwise the 6-second
+        // toast from Notify applies.
+        if (NavigationPreferences.NewDesign)
+            HideNoticeAfter(TimeSpan.FromSeconds(10));
+    }
+
+    async Task UndoNoticeAsync()
+    {
+        var undo = _undoNotice;
+        // A disabled button means an undo is already running, so a second click or key press can't
+        // start it twice.
+        if (undo is null || !_undoNoticeButton.IsEnabled) return;
+        // Stays disabled for the whole await and is re-enabled in finally, even when the undo
+        // throws; the exception still reaches the caller.
+        _undoNoticeButton.IsEnabled = false;
+        try
+        {
+            await undo();
+            // A new notice may have replaced the undo while it ran. Only the notice that belongs
+            // to this undo is cleared, so a newer one stays visible.
+            if (ReferenceEquals(_undoNotice, undo))
+            {
+                _undoNotice = null;
+                _noticeBox.IsVisible = false;
+            }
+        }
+        finally
+        {
+            _undoNoticeButton.IsEnabled = true;
+        }
+    }
+
+    CancellationToken NextPage()
+    {
+        _pageCts.Cancel();
+        // The old source is disposed after it is cancelled. Its token stays cancelled for any work
+        // still holding it.
+        _pageCts.Dispose();
+        _pageCts = new CancellationTokenSource();
+        // Leaving a page that hosts live playback closes that playback, unless the player is in
+        // picture-in-picture, which keeps running across pages.
+        if (_livePlayerHost is not null)
+        {
+            _livePlayerHost = null;
+            var player = _player;
+            if (player is not null && !player.IsPictureInPicture)
+                Run(player.ClosePlaybackAsync);
+        }
+        return _pageCts.Token;
+    }
+}

@@ -1,0 +1,559 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BriroRa.Core;
+
+namespace BriroRa.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    private sealed partial class hr
+    {
+        internal void RefreshChannels(bool resetScroll = true)
+        {
+            string category = state.Category;
+            string term = search.Text ?? "";
+            state.Search = term;
+            // A list id that no longer resolves in the profile falls back to favorites so later
+            // lookups always have a valid list.
+            if (state.List != "favorites" && profile.ChannelList(state.List) == null)
+            {
+                state.List = "favorites";
+            }
+
+            bool b = state.Filter == "favorites";
+            IReadOnlyList<CatalogItem> a;
+            IEnumerable<CatalogItem> d;
+            CatalogItem[] e;
+            Vector f;
+            int g;
+            string h;
+            IReadOnlyList<CatalogItem> t;
+            if (!b)
+            {
+                IReadOnlyList<CatalogItem> i = Array.Empty<CatalogItem>();
+                t = i;
+            }
+            else
+            {
+                t = profile.ChannelsOf(state.List);
+            }
+
+            a = t;
+            // First position wins for duplicate keys, so the recent order follows the earliest
+            // occurrence in RecentLiveChannelKeys; Distinct runs first because ToDictionary throws
+            // on a repeated key.
+            Dictionary<string, int> recent = profile.Data.RecentLiveChannelKeys.Distinct(StringComparer.Ordinal).Select<string, (string, int)>((string key, int index) => (key, index)).ToDictionary(((string Key, int Index) x) => x.Key, ((string Key, int Index) x) => x.Index);
+            // The search term is trimmed for matching but stored untrimmed in state.Search; an
+            // empty category matches every category, and an empty trimmed term matches every name.
+            d = channels.Where((CatalogItem c) => (category.Length == 0 || c.CategoryId == category) && c.Name.Contains(term.Trim(), StringComparison.CurrentCultureIgnoreCase));
+            if (b)
+            {
+                // Maps each key to its position in the saved list so the filtered channels keep
+                // the user's own order. A key repeated in the saved list would make ToDictionary
+                // throw.
+                Dictionary<string, int> order = a.Select<CatalogItem, (string, int)>((CatalogItem c, int index) => (c.Key, index)).ToDictionary(((string Key, int Index) x) => x.Key, ((string Key, int Index) x) => x.Index, StringComparer.Ordinal);
+                d = from c in d
+                    where order.ContainsKey(c.Key)
+                    orderby order[c.Key]
+                    select c;
+            }
+
+            if (state.Filter == "recent")
+            {
+                d = from c in d
+                    where recent.ContainsKey(c.Key)
+                    orderby recent[c.Key]
+                    select c;
+            }
+
+            e = d.ToArray();
+            Vector vector2;
+            // When the scroll position is kept, the live viewer offset is preferred; the stored
+            // offset covers the time before the ScrollViewer is found.
+            if (!resetScroll)
+            {
+                ScrollViewer scrollViewer = channelScroll;
+                if ((object)scrollViewer == null)
+                {
+                    vector2 = state.Offset;
+                }
+                else
+                {
+                    vector2 = scrollViewer.Offset;
+                }
+            }
+            else
+            {
+                Vector vector = default(Vector);
+                vector2 = vector;
+            }
+
+            f = vector2;
+            // Selection events raised while the source and selection are replaced must not open a
+            // channel; the finally block clears the flag even if assignment throws.
+            suppressSelection = true;
+            try
+            {
+                // Reassigning ItemsSource only when the sequence differs keeps the list's
+                // containers and scroll position when a refresh yields the same channels.
+                if (((ItemsControl)list).ItemsSource is not IEnumerable<CatalogItem> source || !source.SequenceEqual(e))
+                {
+                    ((ItemsControl)list).ItemsSource = e;
+                }
+
+                ((SelectingItemsControl)list).SelectedItem = e.FirstOrDefault((CatalogItem c) => c.Key == state.Selection);
+            }
+            finally
+            {
+                suppressSelection = false;
+            }
+
+            // Reordering is offered only on an unfiltered custom or favorites list with at least
+            // two entries, because moves are applied against the full saved order and a filtered
+            // view would hide neighbours.
+            canReorder = b && category.Length == 0 && term.Trim().Length == 0 && e.Length > 1;
+            ((StyledElement)list).Classes.Set("reorderable", canReorder);
+            ((Visual)listRail).IsVisible = b;
+            if (b)
+            {
+                VisibleLiveKeysChanged();
+            }
+
+            // Counts saved entries whose key is absent from the current catalog. It stays zero
+            // while the catalog is empty so an unloaded catalog does not report every channel as
+            // missing.
+            g = b && channels.Length != 0 ? a.Count((CatalogItem c) => !channelKeys.Contains(c.Key)) : 0;
+            ((Visual)missingBar).IsVisible = g > 0;
+            missingText.Text = g == 1 ? L.T("1 Sender ist nicht mehr verfügbar", "1 channel is no longer available") : L.T($"{g} Sender sind nicht mehr verfügbar", $"{g} channels are no longer available");
+            AutomationProperties.SetName((StyledElement)missingBar, missingText.Text + ". " + L.T("Prüfen", "Review"));
+            ((Visual)sortHint).IsVisible = b && !canReorder && e.Length > 1;
+            ((Visual)noChannels).IsVisible = e.Length == 0;
+            ((Visual)recentBar).IsVisible = state.Filter == "recent" && profile.Data.RecentLiveChannelKeys.Count > 0;
+            h = ChannelListTitle(profile, state.List);
+            // Empty-list wording depends on why the list is empty: an empty saved list, the recent
+            // view with no filters, or filters that match nothing.
+            noChannels.Text = ((!b || a.Count != 0) ? ((state.Filter == "recent" && category.Length == 0 && term.Length == 0) ? L.T("Hier erscheinen Sender, die du live angesehen hast.", "Channels you have watched live appear here.") : L.T("Keine Sender gefunden. Ändere die Suche, Kategorie oder Ansicht.", "No channels found. Try another search, category or view.")) : ((state.List == "favorites") ? L.T("Noch keine Favoriten. Markiere Sender mit dem Stern.", "No favorites yet. Use a channel’s star to save it.") : L.T("„" + h + "“ ist noch leer. Füge Sender per Rechtsklick hinzu: „Zu Senderliste hinzufügen“.", "“" + h + "” is empty. Add channels with a right-click: “Add to channel list”.")));
+            for (int p = 0; p < filters.Length; p++)
+            {
+                filters[p].IsChecked = state.Filter == filterKeys[p];
+            }
+
+            categories.Refresh();
+            // The offset is stored even without a viewer so RestoreScroll can apply it once the
+            // template exists.
+            state.Offset = f;
+            if ((object)channelScroll != null)
+            {
+                channelScroll.Offset = f;
+            }
+        }
+
+        internal bool IsSelection(CatalogItem c)
+        {
+            return c.Key == state.Selection;
+        }
+
+        internal bool IsMissing(CatalogItem c)
+        {
+            return !channelKeys.Contains(c.Key);
+        }
+
+        internal CatalogItem[] ShownChannels()
+        {
+            IEnumerable<CatalogItem> source = ((ItemsControl)list).ItemsSource as IEnumerable<CatalogItem>;
+            CatalogItem[] obj;
+            if (source == null)
+            {
+                obj = null;
+            }
+            else
+            {
+                obj = source.ToArray();
+            }
+
+            return obj ?? Array.Empty<CatalogItem>();
+        }
+
+        internal async Task MoveAsync(CatalogItem channel, CatalogItem? before)
+        {
+            string listId = state.List;
+            // The refresh is skipped when the active profile changed during the await, so a stale
+            // profile's result never redraws the current view.
+            if (await profile.MoveChannelAsync(listId, channel.Key, before?.Key) && profile == ccy._profile)
+            {
+                RefreshChannels(resetScroll: false);
+                ccy.ScheduleJumpListRefresh();
+            }
+        }
+
+        internal bool IsReorderable()
+        {
+            return canReorder;
+        }
+
+        internal void OnMissingClick(object a, RoutedEventArgs b)
+        {
+            ccy.Run(cdb ?? (cdb = () => ShowMissingChannelsAsync()));
+        }
+
+        internal Task ShowMissingChannelsAsync()
+        {
+            return ccy.MissingChannelsDialogAsync(profile, state.List, channelKeys);
+        }
+
+        internal IReadOnlyList<MenuItem> ChannelMenu(CatalogItem channel)
+        {
+            it a = new it();
+            a.cih = this;
+            a.channel = channel;
+            List<MenuItem> list2 = new List<MenuItem>();
+            if (state.Filter != "favorites")
+            {
+                return list2;
+            }
+
+            a.shown = this.ShownChannels();
+            // Returns no items when the channel is not in the shown list, since move targets are
+            // computed from its index there.
+            a.index = Array.FindIndex(a.shown, new Predicate<CatalogItem>(a.cii));
+            if (a.index < 0)
+            {
+                return list2;
+            }
+
+            if (canReorder)
+            {
+                // Top and up need a predecessor, down and bottom a successor, so the first and
+                // last entries each get only two moves.
+                if (a.index > 0)
+                {
+                    list2.Add(ccy.MenuAction(L.T("An den Anfang", "Move to top"), () => a.cij(), "to-top", false));
+                    list2.Add(ccy.MenuAction(L.T("Nach oben", "Move up"), () => a.cik(), "arrow-up", false));
+                }
+
+                if (a.index < a.shown.Length - 1)
+                {
+                    list2.Add(ccy.MenuAction(L.T("Nach unten", "Move down"), () => a.cil(), "arrow-down", false));
+                    list2.Add(ccy.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.cim(), "to-bottom", false));
+                }
+            }
+
+            a.listId = state.List;
+            // Favorites are removed with the star, so only custom lists get a remove entry.
+            if (a.listId != "favorites")
+            {
+                iu c = new iu();
+                c.cin = a;
+                c.name = MainWindow.ChannelListTitle(profile, c.cin.listId);
+                MenuItem item3 = ccy.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.cio(), "remove", true);
+                list2.Add(item3);
+            }
+
+            return list2;
+        }
+
+        internal void RefreshInPlace()
+        {
+            RefreshChannels(false);
+        }
+
+        internal void RefreshFromTop()
+        {
+            RefreshChannels(true);
+        }
+
+        internal void RefreshReset()
+        {
+            RefreshChannels(true);
+        }
+
+        internal void OnClearRecentClick(object a, RoutedEventArgs b)
+        {
+            ccy.Run(cdc ?? (cdc = () => ClearRecentAsync()));
+        }
+
+        internal async Task ClearRecentAsync()
+        {
+            ((InputElement)clearRecent).IsEnabled = false;
+            try
+            {
+                ib undo = new ib();
+                undo.cgl = this;
+                // The removed keys are captured before the refresh so the undo action can restore
+                // them.
+                undo.removed = await profile.ClearRecentLiveChannelsAsync();
+                if (profile == ccy._profile)
+                {
+                    RefreshChannels();
+                    ccy.NotifyUndo(L.T("Zuletzt gesehene Sender geleert.", "Recently watched channels cleared."), () => undo.cgm(), null);
+                }
+            }
+            finally
+            {
+                ((InputElement)clearRecent).IsEnabled = true;
+            }
+        }
+
+        internal void SetLiveFormat(LiveStreamFormat format)
+        {
+            CatalogItem channel;
+            // Playback restarts only when the format actually changes and a channel is active; the
+            // restart reuses the channel's token or falls back to the window token.
+            bool flag = ccy._liveFormat != format;
+            ccy._liveFormat = format;
+            mpegTs.IsChecked = format == LiveStreamFormat.MpegTs;
+            hls.IsChecked = format == LiveStreamFormat.Hls;
+            if (flag && activeChannel != null)
+            {
+                channel = activeChannel;
+                ccy.Run(() => StartPlaybackAsync(channel, channelCts?.Token ?? ct, null));
+            }
+        }
+
+        internal void OnMpegTsClick(object a, RoutedEventArgs b)
+        {
+            SetLiveFormat(LiveStreamFormat.MpegTs);
+        }
+
+        internal void OnHlsClick(object a, RoutedEventArgs b)
+        {
+            SetLiveFormat(LiveStreamFormat.Hls);
+        }
+
+        internal void OnSelectionChanged(object a, SelectionChangedEventArgs b)
+        {
+            CatalogItem channel;
+            if (!suppressSelection)
+            {
+                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
+                channel = selectedItem as CatalogItem;
+                if (channel != null)
+                {
+                    ccy.Run(() => OpenChannelAsync(channel, true));
+                }
+            }
+        }
+
+        internal void OnPointerPressed(object a, PointerPressedEventArgs b)
+        {
+            pressedSelection = ((SelectingItemsControl)list).SelectedItem as CatalogItem;
+        }
+
+        internal void OnPointerReleased(object? a, PointerReleasedEventArgs e)
+        {
+            CatalogItem channel;
+            // A click opens the channel only when the selection did not change between press and
+            // release, since a changed selection already opened it through OnSelectionChanged.
+            if (e.InitialPressMouseButton == MouseButton.Left && (object)pressedSelection == ((SelectingItemsControl)list).SelectedItem)
+            {
+                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
+                channel = selectedItem as CatalogItem;
+                // Clicks on buttons, on a live-grip drag handle, outside a list item, or on the
+                // channel already playing do not start playback.
+                if (channel != null && (ccy._player == null || ccy._player.PlaybackTitle != channel.DisplayName) && ((RoutedEventArgs)e).Source is Visual visual && visual is not Button && !visual.GetVisualAncestors().OfType<Button>().Any()
+                    && !visual.GetSelfAndVisualAncestors().OfType<Border>().Any((Border b) => ((AvaloniaList<string>)((StyledElement)b).Classes).Contains("live-grip")) && (visual is ListBoxItem || visual.GetVisualAncestors().OfType<ListBoxItem>().Any()))
+                {
+                    ccy.Run(() => OpenChannelAsync(channel, true));
+                }
+            }
+        }
+
+        internal void OnKeyDown(object a, KeyEventArgs e)
+        {
+            CatalogItem channel;
+            // Return on a button is left to the button so its own action runs instead of opening
+            // the channel.
+            if (e.Key == Key.Return && !(((RoutedEventArgs)e).Source is Button))
+            {
+                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
+                channel = selectedItem as CatalogItem;
+                if (channel != null)
+                {
+                    ((RoutedEventArgs)e).Handled = true;
+                    ccy.Run(() => OpenChannelAsync(channel, true));
+                }
+            }
+        }
+
+        internal void RenderGuide()
+        {
+            if (!state.Guide)
+            {
+                return;
+            }
+
+            IEnumerable<CatalogItem> last = ((ItemsControl)list).ItemsSource as IEnumerable<CatalogItem>;
+            CatalogItem[] obj;
+            if (last == null)
+            {
+                obj = null;
+            }
+            else
+            {
+                obj = last.ToArray();
+            }
+
+            CatalogItem[] channels = obj ?? Array.Empty<CatalogItem>();
+            timelineHost.Content = ccy.LiveGuide(channels, state.GuideShiftMinutes, ShiftGuide, (CatalogItem channel, EpgEntry? entry) => OpenFromGuideAsync(channel, entry));
+        }
+
+        internal void ShiftGuide(int? delta)
+        {
+            int? num = delta;
+            int num2 = 0;
+            // A delta of zero resets the shift to now; null only redraws; any other delta is added
+            // and clamped to the range the shown channels' guide data allows.
+            if (num.GetValueOrDefault() == num2 & num.HasValue)
+            {
+                state.GuideShiftMinutes = 0;
+            }
+            else if (delta.HasValue)
+            {
+                int deltaValue = delta.GetValueOrDefault();
+                (int minimum, int maximum) tuple = ccy.GuideShiftRange(((ItemsControl)list).ItemsSource as IEnumerable<CatalogItem> ?? Array.Empty<CatalogItem>());
+                int item = tuple.minimum;
+                int item2 = tuple.maximum;
+                state.GuideShiftMinutes = Math.Clamp(state.GuideShiftMinutes + deltaValue, item, item2);
+            }
+
+            RenderGuide();
+        }
+
+        internal async Task OpenFromGuideAsync(CatalogItem channel, EpgEntry? entry)
+        {
+            state.Guide = false;
+            state.Selection = channel.Key;
+            ApplyViewMode();
+            RefreshChannels(resetScroll: false);
+            CatalogItem selected = ((SelectingItemsControl)list).SelectedItem as CatalogItem;
+            // If the channel is hidden by the current filter, search or category, the view is
+            // reset to all channels so it can be selected and scrolled into view.
+            if (selected == null || selected.Key != channel.Key)
+            {
+                state.Filter = "all";
+                search.Text = "";
+                state.Category = "";
+                RefreshChannels();
+            }
+
+            ((ItemsControl)list).ScrollIntoView(channel);
+            if (entry != null)
+            {
+                // A guide entry means catch-up: the channel is opened without live playback and
+                // then played from the catch-up source built for that entry and the current UTC
+                // time.
+                await OpenChannelAsync(channel, play: false);
+                await StartPlaybackAsync(channel, channelCts?.Token ?? ct, ccy._xc.Catchup(channel, entry, DateTimeOffset.UtcNow));
+            }
+            else
+            {
+                await OpenChannelAsync(channel, play: true);
+            }
+        }
+
+        internal void ApplyViewMode()
+        {
+            viewList.IsChecked = !state.Guide;
+            viewGuide.IsChecked = state.Guide;
+            ((Visual)columns).IsVisible = !state.Guide;
+            ((Visual)timelineHost).IsVisible = state.Guide;
+            if (state.Guide)
+            {
+                RenderGuide();
+                return;
+            }
+
+            timelineHost.Content = null;
+        }
+
+        internal void OnListViewClick(object a, RoutedEventArgs b)
+        {
+            state.Guide = false;
+            ApplyViewMode();
+        }
+
+        internal void OnGuideViewClick(object a, RoutedEventArgs b)
+        {
+            ccy.Run(cdd ?? (cdd = () => ShowGuideAsync()));
+        }
+
+        internal async Task ShowGuideAsync()
+        {
+            PlayerView? player = ccy._player;
+            // Playback shown inline is closed before switching to the guide, which takes its
+            // place; picture-in-picture keeps playing.
+            if (player != null && !player.IsPictureInPicture && (object?)playerHost.Content == player)
+            {
+                await player.ClosePlaybackAsync();
+            }
+
+            state.Guide = true;
+            ApplyViewMode();
+        }
+
+        internal void RefreshAll()
+        {
+            RefreshChannels(false);
+            RenderGuide();
+        }
+
+        internal void RestoreScroll()
+        {
+            // The window may already be closing, in which case the visual tree is not touched.
+            if (!ct.IsCancellationRequested)
+            {
+                channelScroll = list.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
+                if ((object)channelScroll != null)
+                {
+                    channelScroll.Offset = state.Offset;
+                }
+
+                // Scrolls the checked category shortcut into view so the active category is
+                // visible after restore.
+                ToggleButton toggleButton = categories.Shortcuts.GetLogicalDescendants().OfType<ToggleButton>()
+                    .FirstOrDefault((ToggleButton c) => c.IsChecked == true);
+                if (toggleButton != null)
+                {
+                    toggleButton.BringIntoView();
+                }
+            }
+        }
+
+        internal bool MatchesSelectId(CatalogItem c)
+        {
+            return c.Id == selectId;
+        }
+
+        internal bool MatchesSelection(CatalogItem c)
+        {
+            return c.Key == state.Selection;
+        }
+
+        internal async Task ChooseChannelListAsync()
+        {
+            ChannelList? channelList = await ccy.ChannelListDialogAsync(null, null);
+            if (channelList != null && profile == ccy._profile)
+            {
+                // The profile check prevents switching lists on a profile that was replaced while
+                // the dialog was open.
+                state.List = channelList.Id;
+                RefreshChannels();
+            }
+        }
+    }
+}

@@ -1,0 +1,523 @@
+using System.Net.Http;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using Avalonia.Automation;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Media.Transformation;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using LibVLCSharp.Avalonia;
+using LibVLCSharp.Shared;
+
+using BriroRa.Core;
+using Path = Avalonia.Controls.Shapes.Path;
+
+namespace BriroRa.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    // Blurred backdrop behind the settings sheet: the frozen window frame when there is one,
+    // otherwise a poster wall of the newest films and series, under an accent tint.
+    private Control SettingsBackdrop()
+    {
+        Control backdrop;
+        if (_settingsBackdropFrame is { } frame)
+        {
+            // The frame is drawn at its own pixel size from the top-left, so it lines up with the
+            // window it was captured from.
+            var mapped = new Image
+            {
+                Source = frame,
+                Stretch = Stretch.Fill,
+                Width = frame.Size.Width,
+                Height = frame.Size.Height,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top,
+                Effect = new BlurEffect { Radius = 30 },
+            };
+            backdrop = mapped;
+        }
+        else
+        {
+            var items = new[] { MediaKind.Movie, MediaKind.Series }
+                .SelectMany(kind => _catalog.GetValueOrDefault(kind) ?? Array.Empty<CatalogItem>())
+                .Where(item => item.Poster.Length > 0 && !IsAdultContent(item))
+                .OrderByDescending(item => item.Added)
+                .Take(18).ToArray();
+            // Eighteen posters fill a 6×3 grid. The negative margin pushes the grid past the
+            // edges, so the blur's soft border falls outside the clipped panel.
+            var wall = new UniformGrid { Columns = 6, Rows = 3, Margin = new Thickness(-40) };
+            foreach (var item in items)
+            {
+                var cell = new Border
+                {
+                    Margin = new Thickness(10),
+                    CornerRadius = new CornerRadius(14),
+                    ClipToBounds = true,
+                    Child = new RemoteImage(item.Poster, 220),
+                };
+                wall.Children.Add(cell);
+            }
+
+            var layered = new Panel { Children = { wall } };
+            layered.Effect = new BlurEffect { Radius = ModalRadius };
+            backdrop = layered;
+        }
+
+        // Slight transparency lets the canvas colour and the veil's tint show through.
+        backdrop.Opacity = 0.9;
+        var veil = new Border
+        {
+            Background = Accent.Radial(Accent.Main, 0.18, 1, 1, 0.8, 0.7),
+        };
+        // The backdrop ignores hit testing, so pointer input reaches the settings sheet above it.
+        var panel = new Panel { Name = "SettingsBackdrop", IsHitTestVisible = false, Background = Ui.Canvas, ClipToBounds = true };
+        panel.Children.Add(backdrop);
+        panel.Children.Add(veil);
+        return panel;
+    }
+
+    // Slides: trending titles with a backdrop (a film leads), topped up with the first
+    // films and series when there are fewer than three, at most six in all.
+    private BillboardSlide[] BillboardSlides(
+        CatalogItem[] trending, CatalogItem[] movies, CatalogItem[] series)
+    {
+        var trend = L.T("Diese Woche im Trend", "Trending this week");
+        var added = L.T("Neu hinzugefügt", "Recently added");
+        var pool = trending.Where(i => !IsAdultContent(i) && i.Backdrop.Length > 0).ToList();
+        // A trending film, if there is one, is moved to the front so the hero opens on a film.
+        var lead = pool.FirstOrDefault(i => i.Kind == MediaKind.Movie);
+        if (lead is not null)
+        {
+            pool.Remove(lead);
+            pool.Insert(0, lead);
+        }
+
+        var slides = pool.Select(i => new BillboardSlide(i, trend)).Take(6).ToList();
+        if (slides.Count < 3)
+        {
+            // The fallback interleaves the first three films with the first three series (film,
+            // series, film, ...). It then adds films 4–6 and series 4–6, skips keys already shown,
+            // and fills up to six. One trending slide therefore gets five added.
+            var backup = movies.Take(3).Zip(series.Take(3), (m, s) => new[] { m, s })
+                .SelectMany(p => p).Concat(movies.Skip(3).Take(3))
+                .Concat(series.Skip(3).Take(3))
+                .Where(i => !IsAdultContent(i) && slides.All(s => s.Item.Key != i.Key));
+            slides.AddRange(backup.Take(6 - slides.Count)
+                .Select(i => new BillboardSlide(i, added)));
+        }
+
+        // The last resort takes the first film or series, without the backdrop or adult check and
+        // with an empty kicker. It ensures a non-empty catalog always yields a slide.
+        if (slides.Count == 0)
+        {
+            var anyPoster = (movies.FirstOrDefault() ?? series.FirstOrDefault());
+            if (anyPoster is not null)
+            {
+                slides.Add(new BillboardSlide(anyPoster, ""));
+            }
+        }
+
+        return slides.ToArray();
+    }
+
+    // Rotating hero shared by the browse pages: one slide at a time over the hero backdrop,
+    // with a progress pill per slide at the bottom right.
+    private Control Billboard(
+        BillboardSlide[] slides, Ambience ambience,
+        Func<bool> isCurrent, Func<double> below,
+        out Action refresh, out Action refit)
+    {
+        var copyHost = new ContentControl();
+        var scaledCopy = Scaled(copyHost, false);
+        scaledCopy.Margin = new Thickness(48, 8, 48, 52);
+        scaledCopy.VerticalAlignment = VerticalAlignment.Bottom;
+
+        var art = new HeroBackdrop("", ambience);
+        var hero = HeroFrame(art, ambience, out var fit, below);
+        hero.Name = "HomeBillboard";
+        refit = fit;
+        hero.Children.Add(scaledCopy);
+
+        var dots = Ui.Row(0, []);
+        dots.Name = "BillboardDots";
+        dots.HorizontalAlignment = HorizontalAlignment.Right;
+        dots.VerticalAlignment = VerticalAlignment.Bottom;
+
+        void SizePosition()
+        {
+            // Copy and dots take 42% of the hero width, minus their margins. At 1600 wide the copy
+            // is 624 and the dots are 576. Bottom spacing is 8% of the height, but at least 70; at
+            // 900 tall that gives 72.
+            scaledCopy.Width = Math.Max(1, hero.Bounds.Width * 0.42 - 48);
+            dots.Width = Math.Max(1, hero.Bounds.Width * 0.42 - 96);
+            dots.Margin = new Thickness(
+                0,
+                0,
+                48,
+                Math.Max(70, hero.Bounds.Height * 0.08));
+        }
+
+        SizePosition();
+        hero.SizeChanged += (_, _) => SizePosition();
+        // A single slide has nothing to rotate to, so its dots are hidden.
+        dots.IsVisible = slides.Length > 1;
+        hero.Children.Add(dots);
+
+        var index = 0;
+        var attached = false;
+        var busy = false;
+        string? rendered = null;
+        var renderedLogo = "";
+        var timer = new DispatcherTimer { Interval = BillboardTick };
+        var elapsed = TimeSpan.Zero;
+        var lifetime = new CancellationTokenSource();
+        lifetime.Cancel(); // until the home scene mounts, a leftover timer ignores its own ticks
+
+        // One progress pill per slide: a clipped track whose inner bar fills while that slide is shown.
+        var fills = new List<Border>();
+        for (var position = 0; position < slides.Length; position++)
+        {
+            var bar = new Border
+            {
+                Height = 3, Width = 0, CornerRadius = new CornerRadius(1.5),
+                Background = Ui.Action,
+                HorizontalAlignment = HorizontalAlignment.Left,
+            };
+            if (Motion.Enabled)
+            {
+                bar.Transitions =
+                [
+                    new DoubleTransition { Property = Layoutable.WidthProperty, Duration = BillboardTick },
+                ];
+            }
+
+            fills.Add(bar);
+
+            var track = new Border
+            {
+                Height = 3,
+                Width = WallGap,
+                CornerRadius = new CornerRadius(1.5),
+                ClipToBounds = true,
+                Child = bar,
+            };
+            if (Motion.Enabled)
+            {
+                track.Transitions =
+                [
+                    new DoubleTransition
+                    {
+                        Property = Layoutable.WidthProperty,
+                        Duration = TimeSpan.FromMilliseconds(260),
+                        Easing = new SplineEasing(0.23, 1, 0.32, 1)
+                    },
+                ];
+            }
+
+            var button = new Button { Content = track, Classes = { "billboard-dot" } };
+            AutomationProperties.SetName(button, L.T($"Vorschlag {position + 1} von {slides.Length}: ", $"Highlight {position + 1} of {slides.Length}: ")
+                + slides[position].Item.DisplayName);
+            var slide = position;
+            button.PointerEntered += (_, _) => SetProgress(slide, true);
+            button.PointerExited += (_, _) => SetProgress(slide, false);
+            // Choosing a dot also restarts the countdown, so the picked slide gets a full turn.
+            button.Click += (_, _) => { if (busy) { return; } Index(slide, null); Pause(); };
+            dots.Children.Add(button);
+        }
+
+        void SetProgress(int fill, bool filling)
+        {
+            // The bar grows to 22 inside a track WallGap wide that clips it. With motion on, the
+            // width change animates over one tick.
+            fills[fill].Width = filling ? 22 : 0;
+            foreach (var button in dots.Children.OfType<Button>())
+            {
+                // The active dot is found by matching the button whose content is the track
+                // holding this fill.
+                button.Classes.Set("active", button.Content == fills[fill].Parent);
+            }
+        }
+
+        void Render(int next, bool animate)
+        {
+            var backdrop = slides[next].Item.Backdrop;
+            var logo = slides[next].Item.Logo;
+            art.Art = backdrop;
+            art.Logo = logo;
+
+            SyncSlide(slides[next].Item);
+            rendered = backdrop;
+            renderedLogo = logo;
+
+            Task.Run(() =>
+            {
+                var pixels = Visuals.Ambience(slides[next].Item);
+                Dispatcher.UIThread.Post(() =>
+                {
+                    // A partial ambience result is dropped rather than shown, so the previous wash
+                    // stays in place.
+                    if (!pixels.IsComplete)
+                    {
+                        return;
+                    }
+
+                    // The ambience is computed on the thread pool, so by the time it arrives the
+                    // user may have moved on. The wash is animated in only if this slide is still
+                    // the current index and the art still shows the same backdrop; otherwise it is
+                    // applied without that check passing.
+                    art.SetWash(pixels, next == index && Equals(art.Art, backdrop), animate);
+                });
+            });
+
+            copyHost.Content = HeroCopy(slides[next].Item, slides[next].Kicker, isCurrent);
+        }
+
+        void Index(int next, Direction? direction)
+        {
+            if (next < 0 || busy)
+            {
+                return;
+            }
+
+            var reset = next == index;
+            if (reset)
+            {
+                elapsed = TimeSpan.Zero;
+                Dispatcher.UIThread.Post(() => SetProgress(index, true));
+            }
+            else
+            {
+                // The outgoing pill is emptied before index moves, so only the new slide's pill
+                // shows progress.
+                fills[index].Width = 0;
+                // Negative targets are rejected above, so the modulo only wraps values past the
+                // end. With six slides, 6 becomes 0.
+                index = (next + slides.Length) % slides.Length;
+                Busy(index).ConfigureAwait(false);
+                SetProgress(index, true);
+            }
+
+            // The crossfade path renders inside Busy after the fade. Only a reset, or a change
+            // with motion off, renders here directly. A reset renders without animation.
+            if (reset || !Motion.Enabled)
+            {
+                Render(index, !reset && Motion.Enabled);
+                if (!reset)
+                {
+                    InvalidateArrange();
+                }
+            }
+
+            return;
+
+            async Task Busy(int to)
+            {
+                // While busy, dot clicks, timer ticks and further Index calls are all ignored.
+                // This keeps the fade from being interrupted halfway.
+                busy = true;
+                await Crossfade(copyHost, to != index, direction ?? (to > index
+                    ? Direction.Left : Direction.Right));
+
+                Render(to, true);
+                InvalidateArrange();
+                // The short delay keeps busy set briefly after the render, so a queued click or
+                // tick does not start another change in the same frame.
+                await Task.Delay(20);
+                busy = false;
+            }
+        }
+
+        timer.Tick += (_, _) =>
+        {
+            if (busy)
+            {
+                return;
+            }
+
+            // Each tick adds one BillboardTick. The slide advances once the total reaches
+            // BillboardTimer. Pause and reset set the total back to zero.
+            elapsed += BillboardTick;
+            Dispatcher.UIThread.Post(() => SetProgress(index, true));
+
+            if (elapsed >= BillboardTimer)
+            {
+                Index((index + 1) % slides.Length, null);
+            }
+        };
+
+        hero.LostFocus += (_, _) => Pause();
+
+        void Pause()
+        {
+            elapsed = TimeSpan.Zero;
+            Dispatcher.UIThread.Post(() => SetProgress(index, true));
+        }
+
+        hero.AttachedToVisualTree += (_, _) =>
+        {
+            // Guards against repeated attach or detach events, so the timer is started and stopped
+            // once per mount.
+            if (attached)
+            {
+                return;
+            }
+
+            attached = true;
+            // The source starts out cancelled, so the first attach does not start the timer. Each
+            // detach swaps in a fresh uncancelled source, so a later attach does start it.
+            if (lifetime is { IsCancellationRequested: false })
+            {
+                timer.Start();
+            }
+        };
+
+        hero.DetachedFromVisualTree += (_, _) =>
+        {
+            if (!attached)
+            {
+                return;
+            }
+
+            attached = false;
+            // Cancel before replacing the source, so anything still holding the old token sees it
+            // as cancelled.
+            lifetime.Cancel();
+            timer.Stop();
+            lifetime = new CancellationTokenSource();
+        };
+
+        Render(0, false);
+        SetProgress(0, true);
+        refresh = () => Render(index, false);
+        return hero;
+    }
+
+    // A titled horizontal row: a heading with an optional "see all" link, arrow buttons
+    // that fade in on hover, and a scroller the mouse wheel moves sideways.
+    private Control ContentRow(
+        string title,
+        IEnumerable<Control> items,
+        Func<Task>? seeAll = null)
+    {
+        var strip = Ui.Row(0, items.ToArray());
+        var scroll = new ScrollViewer
+        {
+            Content = strip,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Padding = new Thickness(0, 0, HeaderSolidOffset, 0),
+        };
+        var heading = Ui.Row(
+            14,
+            [Ui.Text(title, 20, Ui.TextPrimary, FontWeight.SemiBold)]);
+        if (seeAll is not null)
+        {
+            heading.Children.Add(SeeAllLink(title, seeAll));
+        }
+
+        var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        // The right margin lines the arrows up with the row's inner content edge.
+        header.Margin = new Thickness(8, 0, 48, 0);
+        header.MinHeight = 38;
+        header.Children.Add(heading);
+        double? glide = null;
+        double glideTarget = 0;
+        scroll.AddHandler(InputElement.PointerWheelChangedEvent, (_, e) =>
+        {
+            // An in-flight glide continues from its current position. Repeated wheel notches
+            // therefore add up instead of restarting from the rendered offset.
+            var current = glide ?? scroll.Offset.X;
+            current = Math.Clamp(current, 0, scroll.Extent.Width);
+            // Each notch moves three steps of a quarter of the viewport, and a step is at least
+            // 80. At 1200 wide, one notch is 900. The result is clamped to the extent.
+            var target = Math.Clamp(
+                current + 3.0 * e.Delta.Y * Math.Max(80, scroll.Bounds.Width * 0.25),
+                0,
+                scroll.Extent.Width);
+            if (Motion.Enabled)
+            {
+                glide = current; glideTarget = target;
+                Glide();
+            }
+            else
+            {
+                scroll.Offset = new Vector(target, scroll.Offset.Y);
+                Sync();
+            }
+
+            // Handled even at the row ends so the page underneath does not scroll.
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel);
+
+        // Arrow buttons that slide the row; they fade in while the row is hovered.
+        var previous = Ui.IconButton("back", L.T("Vorherige Titel", "Previous titles"), () =>
+        {
+            Slide(-1);
+            Sync();
+        });
+        var next = Ui.IconButton("chevron-right", L.T("Weitere Titel", "More titles"), () =>
+        {
+            Slide(1);
+            Sync();
+        });
+
+        scroll.ScrollChanged += (_, _) => Sync();
+        scroll.SizeChanged += (_, _) => Sync();
+        var arrows = Ui.Row(2, [previous, next]);
+        // The arrows start hidden and are revealed through Sync while the row or the arrows are
+        // hovered.
+        arrows.Opacity = 0;
+        Grid.SetColumn(arrows, 1);
+        header.Children.Add(arrows);
+        if (Motion.Enabled)
+        {
+            arrows.Transitions = [
+                new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(160) },
+            ];
+        }
+
+        var row = Ui.Stack(6, header, scroll);
+        row.PropertyChanged += (_, e) => { if (e.Property == Visual.IsPointerOverProperty) { Sync(); } };
+        arrows.PropertyChanged += (_, e) => { if (e.Property == Visual.IsPointerOverProperty) { Sync(); } };
+        return Scaled(row, true);
+    }
+
+    private Button SeeAllLink(string title, Func<Task> open)
+    {
+        var label = Ui.Text(L.T("Alle anzeigen", "See all"), 13, Ui.TextSecondary, FontWeight.Medium);
+        var chevron = (Path)Ui.Icon("chevron-right", Ui.TextSecondary, size: 10);
+        var link = new Button
+        {
+            Content = Ui.Row(5, label, chevron),
+            Padding = new Thickness(6, 4),
+            MinHeight = 0,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        link.Classes.Add("nav");
+        link.PointerEntered += (_, _) => { label.Foreground = Ui.TextPrimary; chevron.Fill = Ui.TextPrimary; };
+        link.PointerExited += (_, _) => { label.Foreground = Ui.TextSecondary; chevron.Fill = Ui.TextSecondary; };
+        AutomationProperties.SetName(link, L.T("Alle anzeigen: ", "See all: ") + title);
+        // Async event handler: exceptions from open surface on the UI dispatcher.
+        link.Click += async (_, _) => await open();
+        return link;
+    }
+
+    private Control ContinueWatchingRow(IEnumerable<WatchProgress> entries) =>
+        ContentRow(L.T("Weiterschauen", "Continue watching"),
+            entries.Select(ContinueCard),
+            () => NavigateAsync("Verlauf"));
+}

@@ -1,0 +1,434 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using BriroRa.Core;
+using CatalogRow = System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.IReadOnlyList<BriroRa.Core.CatalogItem>>;
+using Path = System.IO.Path;
+
+namespace BriroRa.Desktop {
+public sealed partial class MainWindow : Window {
+    private Control ContinueCard(WatchProgress entry) {
+        var item = entry.Item;
+        // Details may not be loaded yet. In that case details stays null and PreviewArtwork works
+        // from the item alone.
+        _details.TryGetValue(item.Key, out var details);
+        // Episodes carry their own still; movies fall back to the catalogue's backdrop/poster.
+        string preview = entry.Episode?.Image is {Length: > 0} still ? still : PreviewArtwork(item, details);
+        var card = new Grid {Width = WideCardWidth, Height = WideCardHeight, ClipToBounds = true, Background = Ui.Surface};
+        var fallback = Ui.Text(item.DisplayName, 16, Ui.TextSecondary, FontWeight.SemiBold);
+        fallback.Margin = new(16);
+        card.Children.Add(fallback);
+        card.Children.Add(MediaPreview(item, preview, 600, Stretch.UniformToFill, false));
+        // Scrim for the play glyph and progress rail only (the duration line is its own caption),
+        // covering the whole text area so the play glyph lands at the rail's horizontal center.
+        // Fades toward the top; non-interactive, so the raised glyph still receives its click.
+        card.Children.Add(new Border {
+            Height = 60, VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false,
+            Background = CardStyle.Scrim(Ui.Canvas, (0, 0), (166, 1))
+        });
+        // The play glyph marks what will play rather than advertising that anything can: shown on
+        // hover alone, so resting cards carry no tinted ring.
+        var glyph = new Border {
+            Width = 48, Height = 48, CornerRadius = new(WallTilt),
+            Background = new SolidColorBrush(CardStyle.ColorOf(Ui.Canvas), 0.6), Opacity = 0, IsHitTestVisible = false,
+            Child = Ui.Icon("play", Ui.TextPrimary, 18),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+        };
+        if (Motion.Enabled)
+            glyph.Transitions = [new DoubleTransition {Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(160)}];
+        card.Children.Add(glyph);
+        var rail = CardStyle.ProgressRail(entry.Fraction);
+        rail.Margin = new(12, 0, 12, 10);
+        rail.VerticalAlignment = VerticalAlignment.Bottom;
+        card.Children.Add(rail);
+        // On a Continue Watching card the caption names what will actually resume: the series and
+        // episode when there is one, and either way how long is left — the thin rail alone was too
+        // subtle to read.
+        var title = Ui.Text(item.DisplayName, 15, Ui.TextPrimary, FontWeight.SemiBold);
+        title.MaxWidth = WideCardWidth;
+        // The remaining minutes go into both language variants, so MinutesLeft runs twice.
+        string left = L.T($"Noch {MinutesLeft(entry)} Min.", $"{MinutesLeft(entry)} min left");
+        var caption = Ui.Text(entry.Episode is {} episode ? $"{SeasonEpisodeLabel(episode)} · {left}" : left,
+            13, Ui.TextSecondary);
+        var clip = Ui.Poster(card);
+        var button = new Button {
+            Content = Ui.Stack(10, clip, Ui.Stack(3, title, caption)),
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        button.Classes.Add("card");
+        AutomationProperties.SetName(button, item.DisplayName + L.T(" – Weiterschauen", " – Continue watching"));
+        button.PointerEntered += delegate { glyph.Opacity = 1; };
+        button.PointerExited += delegate { glyph.Opacity = 0; };
+        // Clicking plays the title and leaves resume handling to PlayItemAsync. The card passes
+        // only the item, not the episode.
+        button.Click += delegate { Run(() => PlayItemAsync(item)); };
+        AttachMediaMenu(button, item, history: false);
+        return button;
+    }
+
+    private HomeIdentity HomeState() => new(
+        _profile,
+        L.Culture.Name,
+        _catalogGeneration,
+        _metadataGeneration,
+        _profile.AdultContentAccessible,
+        _catalog.GetValueOrDefault(MediaKind.Movie),
+        _catalog.GetValueOrDefault(MediaKind.Series),
+        _catalog.GetValueOrDefault(MediaKind.LiveTelevision),
+        _trends,
+        _categories.GetValueOrDefault(MediaKind.Movie),
+        _categories.GetValueOrDefault(MediaKind.Series),
+        _categories.GetValueOrDefault(MediaKind.LiveTelevision));
+
+    /// <summary>
+    /// Dropping the cached control, its identity and the hero hook together forces the next
+    /// ShowHomeAsync to build from the top.
+    /// </summary>
+    private void ClearHomeCache() {
+        _cachedHome = null;
+        _cachedHomeIdentity = null;
+        _refreshCachedHome = null;
+        _homeOffset = default;
+    }
+
+    private Task ShowHomeAsync(CancellationToken ct) {
+        ct.ThrowIfCancellationRequested();
+        var identity = HomeState();
+        // Reuse the built Home only while every input captured by HomeState compares equal. A new
+        // profile, culture, catalogue or metadata generation, adult access flag, catalogue list,
+        // trend list or category list all force a full rebuild.
+        if (_cachedHome is {} cached && _cachedHomeIdentity == identity) {
+            // Controls can have only one parent, so the cached ScrollViewer is re-parented wholesale
+            // (scroll position, header fade and every loaded poster come back as they were).
+            _body.Content = cached;
+            // A cache hit still reloads the spotlight through the hook saved at build time, then
+            // refreshes the watch-dependent rows.
+            _refreshCachedHome?.Invoke( );
+            RefreshWatchState();
+            return Task.CompletedTask;
+        }
+        var profile = _profile;
+        // A different profile has its own watch history, so its Home starts at the top.
+        if (!ReferenceEquals(_cachedHomeIdentity?.Profile, profile))
+            _homeOffset = default;
+        // The offset is read before building and written back at the end, because the build
+        // replaces _homeOffset's owner state. ClearHomeCache is the only other place that zeroes
+        // it.
+        var offset = _homeOffset;
+        var root = Ui.Stack(0);
+        var scroll = Ui.Scroll(root);
+        scroll.Name = "HomeScroll";
+        scroll.Classes.Add("under-header");
+        scroll.Background = Ui.Canvas;
+        bool attached = false;
+        CatalogItem[] recentFilms = [.. (_catalog.GetValueOrDefault(MediaKind.Movie) ?? [])
+            .Where(IsVisibleContent)
+            .OrderByDescending(x => x.AddedSort)];
+        CatalogItem[] recentSeries = [.. (_catalog.GetValueOrDefault(MediaKind.Series) ?? [])
+            .Where(IsVisibleContent)
+            .OrderByDescending(x => x.AddedSort)];
+        // Films come first, then series, each newest first. That is why the Take(24) filters below
+        // give the 24 most recently added of each kind.
+        CatalogItem[] all = [.. recentFilms.Concat(recentSeries)];
+        // Map each trending title onto its playable catalogue item.
+        CatalogItem[] trendItems = [.. _trends
+            .Select(t => (Title: t, Item: all.FirstOrDefault(x => NormalizeTitle(x.DisplayName) == NormalizeTitle(t.Title))))
+            .Where(x => x.Item is not null)
+            .Select(x => x.Item!)
+            .DistinctBy(x => x.Key)];
+        BillboardSlide[] spotlight = BillboardSlides(trendItems, recentFilms, recentSeries);
+        Action refitHero = () => {};
+        Action reloadHero = () => {};
+        var continued = new ContentControl();
+        if (spotlight.Length > 0) {
+            var ambience = new Ambience();
+            // The spotlight sizes to the viewport but never below HeaderInset, so a
+            // not-yet-measured viewport of 0 still gets a usable height. It only refits while
+            // attached.
+            root.Children.Add(Billboard(spotlight, ambience, () => attached, () => Math.Max(HeaderInset, scroll.Viewport.Height), out reloadHero, out refitHero));
+            root.Children.Add(AmbientSpill(ambience));
+        } else {
+            root.Children.Add(new Border {
+                Margin = new(48, HeaderInset + HeaderSolidOffset, 48, ModalShadow),
+                Child = Ui.Stack(18,
+                    Ui.Text(L.T("Aktuell sind keine Filme oder Serien verfügbar.", "No movies or series are currently available."), ModalRadius, Ui.TextPrimary),
+                    ActionButton("Live TV", "play", "primary", async () => ShowCatalog(MediaKind.LiveTelevision)))
+            });
+        }
+        var rows = Ui.Stack(HeaderSolidOffset);
+        rows.Margin = new(HeaderSolidOffset, 8, 0, 64);
+        WatchProgress[] previousProgress = null;
+        // Tag holds a refresh closure that is invoked once now to fill the row and can be called
+        // again later. previousProgress starts null, so the first call always builds.
+        continued.Tag = new Action(() => {
+            // Equal snapshots mean the Home rebuild was unrelated to playback progress.
+            if (previousProgress is not null && previousProgress.SequenceEqual(_continue, ProgressComparer.Instance)) return;
+            previousProgress = _continue;
+            continued.Content = _continue.Length > 0
+                ? Ui.Stack(12,
+                    SectionTitle(L.T("Weiterschauen", "Continue watching"), null, _history.Count > _continue.Length ? new[] {
+                        ActionButton(L.T("Verlauf", "History"), "History", "secondary", async () => ShowList(new MediaList("", L.T("Verlauf", "History"), Array.Empty<CatalogItem>(), ListKind.History)))
+                    } : Array.Empty<Control>()),
+                    MediaRow(_continue.Select(ContinueCard).ToArray()))
+                : new();
+        });
+        ((Action)continued.Tag).Invoke( );
+        rows.Children.Add(continued);
+        rows.Children.Add(NewEpisodesRow(profile, () => attached));
+        rows.Children.Add(LiveNowRow(profile));
+        rows.Children.Add(BecauseYouWatchedRows(profile, () => attached));
+        if (trendItems.Length > 0)
+            rows.Children.Add(MediaRow(L.T("Diese Woche im Trend", "Trending this week"),
+                trendItems.Take(18), null));
+        CatalogItem[] newMovies = [.. all.Where(x => x.Kind == MediaKind.Movie).Take(24)];
+        CatalogItem[] newSeries = [.. all.Where(x => x.Kind == MediaKind.Series).Take(24)];
+        if (newMovies.Length > 0)
+            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Filme", "Recently added movies"), newMovies, async () => ShowCatalog(MediaKind.Movie)));
+        if (newSeries.Length > 0)
+            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Serien", "Recently added series"), newSeries, async () => ShowCatalog(MediaKind.Series)));
+        var favorites = new ContentControl();
+        IReadOnlyList<CatalogItem> previousFavorites = null;
+        favorites.Tag = new Action(() => {
+            // Favourites are compared by Key in order. Reordering therefore rebuilds the row,
+            // while an equal list in a new collection does not.
+            if (previousFavorites is not null && previousFavorites.SequenceEqual(_favorites, CompareBy(x => x.Key)))
+                return;
+            previousFavorites = _favorites;
+            favorites.Content = _favorites.Count > 0
+                ? Ui.Stack(12,
+                    SectionTitle(L.T("Deine Favoriten", "Your favourites"), null, _favorites.Count > 24 ? new[] {
+                        ActionButton(L.T("Alle ansehen", "View all"), "Bookmark", "secondary", async () => ShowList(new MediaList("favorites", L.T("Deine Favoriten", "Your favourites"), _favorites)))
+                    } : Array.Empty<Control>()),
+                    MediaRow(_favorites.Take(24).ToArray()))
+                : new();
+        });
+        ((Action)favorites.Tag).Invoke( );
+        rows.Children.Add(favorites);
+        root.Children.Add(rows);
+        scroll.ScrollChanged += delegate {
+            // Scroll events raised while the cached scroller is detached, for example during
+            // re-parenting, must not refit the hero.
+            if (!attached) return;
+            refitHero();
+        };
+        // This flag is shared with the hero and the row builders through the lambdas above, so
+        // they can tell whether the Home is on screen.
+        scroll.AttachedToVisualTree += delegate { attached = true; };
+        scroll.DetachedFromVisualTree += delegate { attached = false; };
+        _cachedHome = scroll;
+        _cachedHomeIdentity = identity;
+        _refreshCachedHome = reloadHero;
+        _homeOffset = offset;
+        _body.Content = scroll;
+        return Task.CompletedTask;
+    }
+    private bool IsVisibleContent(CatalogItem item) => true;
+
+    private static IEnumerable<Category> VisibleCategories(IEnumerable<Category> categories) => categories;
+    private static string ListName(MediaList list) => list.Name == "Später ansehen" ? L.T("Später ansehen", "Watch later") : list.Name;
+
+    internal void OpenMediaMenu(Control target) {
+        if (target.ContextMenu is not {} menu) return;
+        if (_menuBuilders.TryGetValue(menu, out var build)) build();
+        menu.Open(target);
+    }
+
+    private MenuItem MenuAction(string label, Func<Task> action, string icon = "plus", bool danger = false) {
+        var item = new MenuItem {Header = label, Icon = Ui.Icon(icon, danger ? Quiet.Error : Ui.TextSecondary, 17)};
+        if (danger) item.Classes.Add("danger");
+        // Marking the click handled stops it from bubbling to the tile button underneath, which
+        // would otherwise also play the title.
+        item.Click += (_, e) => { e.Handled = true; Run(action); };
+        return item;
+    }
+
+    /// <summary>
+    /// The right-click / long-press menu for a title tile. Vocabulary and behaviour match the mockup:
+    /// Play · Favourite · Watch later · Add to list… (on/off check menu with "New list…"), plus
+    /// "Remove from history" on history tiles. New-list action errors surface in the menu's own status
+    /// line, since Run()'s banner lives behind the modal backdrop here.
+    /// </summary>
+    private void AttachMediaMenu(Control target, CatalogItem item, bool history = false, string listId = null, Func<IReadOnlyList<MenuItem>> extra = null) {
+        var menu = new ContextMenu();
+        target.ContextMenu = menu;
+        menu.Items.Add(new MenuItem {Header = item.DisplayName, IsEnabled = false});
+        menu.Opening += (_, _ ) => {
+            while (menu.Items.Count > 1) menu.Items.RemoveAt(1);
+            if (history) {
+                // Resume and completion watched it just now but never bumped it in the store;
+                // a menu that still offers Play must not rank it below titles not touched since.
+                if (_profile.IsContinueWatching(item)) _profile.RecordPlayed(item);
+                else menu.Items.Add(MenuAction(L.T("Wiedergeben", "Play"), () => PlayItemAsync(item), "play"));
+            }
+            else {
+                menu.Items.Add(MenuAction(L.T("Wiedergeben", "Play"), () => PlayItemAsync(item), "play"));
+                menu.Items.Add(MenuAction(_profile.IsFavorite(item) ? L.T("Favorit entfernen …", "Remove favourite …") : L.T("Favorit hinzufügen", "Add to favourites"),
+                    () => ToggleFavoriteWithUndoAsync(item), _profile.IsFavorite(item) ? "Bookmark.Fill" : "Bookmark", _profile.IsFavorite(item)));
+                var watched = _profile.IsWatchLater(item);
+                menu.Items.Add(MenuAction(watched ? L.T("Nicht mehr merken …", "Stop remembering …") : L.T("Später ansehen", "Watch later"), async () => {
+                    await _profile.ToggleListAsync(WatchLater, item);
+                    RefreshWatchState(); if (ShowingDetails) ReloadDetails();
+                }, watched ? "Bookmark.Fill" : "Bookmark", watched));
+            }
+            if (extra?.Invoke() is {Count: > 0} extras) foreach (var entry in extras) menu.Items.Add(entry);
+            if (history)
+                menu.Items.Add(MenuAction(L.T("Wiedergabe zurücksetzen …", "Reset playback …"), () => RemoveHistoryAsync(item), "Trash", true));
+            else if (_profile.ListsContaining(item) is var lists) {
+                var add = new MenuItem {Header = L.T("In Liste aufnehmen", "Add to list")};
+                foreach (var list in VisibleLists()) {
+                    // The list being viewed shows as checked even if the profile's membership
+                    // query does not report it.
+                    bool on = list.Id == listId || lists.Contains(list);
+                    var toggle = new MenuItem {
+                        Header = ListName(list), Icon = Ui.Icon(on ? "Checkmark" : "Bookmark", on ? Ui.TextPrimary : Ui.TextSecondary, 17),
+                        StaysOpenOnClick = true
+                    };
+                    // StaysOpenOnClick keeps the menu up until the toggle is saved. The menu is
+                    // closed only after ToggleListAsync succeeds, so a failure leaves it open.
+                    toggle.Click += (_, e) => {
+                        e.Handled = true;
+                        Run(async () => {
+                            await _profile.ToggleListAsync(list, item);
+                            menu.Close();
+                            RefreshWatchState(); if (ShowingLists) ShowLists(); if (ShowingFavorites) ShowFavorites(); if (ShowingDetails) ReloadDetails();
+                        });
+                    };
+                    add.Items.Add(toggle);
+                }
+                menu.Items.Add(add);
+                var newList = new MenuItem {
+                    Header = L.T("Neue Liste …", "New list …"), Icon = Ui.Icon("plus", Ui.TextSecondary, 17), StaysOpenOnClick = true
+                };
+                // Errors (including ProfileStore's cap) surface in the menu's status line; Run()'s
+                // banner would sit behind the modal backdrop here.
+                newList.Click += (_, e) => {
+                    e.Handled = true;
+                    Run(async () => {
+                        // A cancelled prompt returns null, and a name that is only whitespace
+                        // trims to empty. Both create nothing.
+                        var name = (await TextPromptAsync(L.T("Neue Liste", "New list"), L.T("Wähle einen Namen.", "Choose a name."), "", L.T("Anlegen", "Create")))?.Trim();
+                        if (name is {Length: > 0}) {
+                            var created = _profile.CreateList(name);
+                            try {
+                                await _profile.ToggleListAsync(created, item);
+                                menu.Close();
+                                RefreshWatchState(); if (ShowingDetails) ReloadDetails();
+                            } catch (Exception ex) when (MenuFailure(menu, ex)) { }
+                        }
+                    });
+                };
+                menu.Items.Add(newList);
+            }
+        };
+        // OpenMediaMenu looks up this builder, so a menu opened directly starts with only its
+        // header row before the Opening handler runs.
+        _menuBuilders.AddOrUpdate(menu, () => {
+            // Opening refreshes the variable rows even when a direct caller reuses the menu.
+            while (menu.Items.Count > 1) menu.Items.RemoveAt(1);
+        });
+        // Keyboard users open the same menu from the focused tile with the menu key. Marking the
+        // key handled keeps it from reaching parent controls.
+        target.KeyDown += (_, e) => {
+            if (!Motion.IsMenuKey(e.Key)) return;
+            e.Handled = true;
+            menu.Open(target);
+        };
+    }
+
+    /// <summary>Bold title with a small kind/year caption (the details head without image/description).</summary>
+    private Control MenuHeader(CatalogItem item) {
+        // Channels keep their square logo (a 2:3 crop of a wide logo would be nonsense); titles wear
+        // their poster, the native proportion this surface everywhere else uses.
+        Control art = item.Kind == MediaKind.LiveTelevision
+            ? ChannelLogo(item, 56, HeaderSolidOffset, 6)
+            : MediaPreview(item, item.Poster, 120, Stretch.UniformToFill, true);
+        // Channels get a 56-wide logo box, while titles get a 60-high poster box. Both boxes use
+        // WallPosterSlots for the other dimension.
+        var thumb = new Border {
+            Width = item.Kind == MediaKind.LiveTelevision ? 56 : WallPosterSlots, Height = item.Kind == MediaKind.LiveTelevision ? WallPosterSlots : 60,
+            CornerRadius = new(6), ClipToBounds = true, Background = Ui.SurfaceRaised, Child = art,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        var title = Ui.Text(item.DisplayName, 14, Ui.TextPrimary, FontWeight.SemiBold);
+        title.MaxWidth = 210;
+        var meta = Ui.Row(8, Ui.Text(item.Kind == MediaKind.LiveTelevision ? "Live TV" : item.KindLabel, 12, Ui.TextSecondary));
+        // The year from loaded details wins when it is non-empty; otherwise the catalogue year is
+        // used. If no details are loaded, metaDetails is null and the short-circuit skips it.
+        string metaYear = _details.TryGetValue(item.Key, out var metaDetails) && metaDetails.Year.Length > 0 ? metaDetails.Year : item.Year;
+        // Year and the quality rating share the metadata line, so favourite/watch-later entries
+        // carry the same at-a-glance context the detail page shows.
+        if (metaYear.Length > 0 && item.Kind != MediaKind.LiveTelevision)
+            meta.Children.Add(Ui.Text(metaYear, 12, Ui.TextSecondary));
+        // The details rating is used only when it normalises to something non-empty. Otherwise the
+        // catalogue rating is normalised instead, and an empty result hides the score.
+        string metaRating = Ratings.Normalize(metaDetails is not null && Ratings.Normalize(metaDetails.Rating, "").Length > 0
+            ? metaDetails.Rating : item.Rating, "");
+        if (metaRating.Length > 0 && item.Kind != MediaKind.LiveTelevision)
+            meta.Children.Add(Ui.RatingScore(metaRating, showPercentSign: true));
+        var info = Ui.Stack(5, title, meta);
+        info.VerticalAlignment = VerticalAlignment.Center;
+        var head = new Grid {ColumnDefinitions = new("Auto,*"), ColumnSpacing = 12};
+        head.Children.Add(thumb);
+        Grid.SetColumn(info, 1);
+        head.Children.Add(info);
+        return head;
+    }
+
+    private async Task ToggleFavoriteWithUndoAsync(CatalogItem item) {
+        var profile = _profile;
+        // Adding a favourite needs no undo. Only removal goes through RemoveFavoriteAsync, which
+        // returns the entry to restore.
+        if (!profile.IsFavorite(item)) {
+            await profile.ToggleFavoriteAsync(item);
+            RefreshWatchState();
+            return;
+        }
+        var removed = await profile.RemoveFavoriteAsync(item);
+        // The profile may have changed while the removal was awaited. In that case this page no
+        // longer shows that profile, so neither refresh nor undo applies.
+        if (!ReferenceEquals(profile, _profile)) return;
+        RefreshWatchState();
+        // A null result means there was nothing to remove, so no undo is offered.
+        if (removed is null) return;
+        NotifyUndo(L.T($"„{item.DisplayName}“ aus den Favoriten entfernt.", $"“{item.DisplayName}” removed from favorites."), async () => {
+            // Undo restores into the profile captured at removal and only while it is still
+            // active. An undo from another profile's session does nothing.
+            if (!ReferenceEquals(profile, _profile)) return;
+            await profile.RestoreEntryAsync(removed);
+            RefreshWatchState();
+        });
+    }
+
+    private async Task RemoveHistoryAsync(CatalogItem item) {
+        var profile = _profile;
+        // Removal returns the data needed to restore both history and progress. That data is kept
+        // in the undo closure, not in the store.
+        var removed = await profile.RemoveHistoryWithUndoAsync(item);
+        // Same guard as for favourites: a profile switch during the await drops the refresh and
+        // the undo offer.
+        if (!ReferenceEquals(profile, _profile)) return;
+        RefreshWatchState();
+        NotifyUndo(L.T($"Verlauf und Fortschritt von „{item.DisplayName}“ gelöscht.", $"History and progress for “{item.DisplayName}” deleted."), async () => {
+            if (!ReferenceEquals(profile, _profile)) return;
+            await profile.RestoreHistoryAsync(removed);
+            RefreshWatchState();
+        });
+    }
+}
+}
