@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace BriroRa.Core;
 
+/// <summary>Stored as its number in the downloads file; new entries are Queued (0).</summary>
+public enum DownloadStatus { Queued, Downloading, Paused, Completed, Failed }
+
 /// <summary>
 /// Pending downloads persist as JSON. Episodes travel with the entry (they can't
 /// be re-fetched while offline).

@@ -14,6 +14,8 @@ public sealed record ListRemoval(string Id, string Name, IReadOnlyList<CatalogIt
 
 public sealed record LoginRoute(string Server, bool Downgraded, int Attempts);
 
+public enum EndpointIssue { None, Unresolvable, Blocked, Intercepted, Interrupted }
+
 public sealed record EndpointProbe(string Server, EndpointIssue Issue, TimeSpan Latency)
 {
     /// <summary>

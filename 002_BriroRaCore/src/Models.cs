@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 
 namespace BriroRa.Core;
 
+public enum MediaKind { Live, Movie, Series }
+
 public sealed record Category(string Id, string Name, bool IsAdult = false)
 {
     public override string ToString() => Name;

@@ -674,6 +674,15 @@ public sealed class ProfileStore
     private readonly object _adultAccessLock = new();
     private long _adultAccessGeneration;
     private readonly string _hash;
+
+    /// <summary>One profile file per provider and username in the directory, beside its companion files.</summary>
+    public ProfileStore(string directory, string server, string username)
+    {
+        Directory.CreateDirectory(directory);
+        _hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(server.TrimEnd('/') + "\n" + username)))[..24];
+        _path = Path.Combine(directory, $"profile-{_hash}.json");
+    }
     public string CompanionPath(string prefix) =>
         Path.Combine(Path.GetDirectoryName(_path)!, $"{prefix}-{_hash}.json");
 

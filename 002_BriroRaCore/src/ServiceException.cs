@@ -1,5 +1,7 @@
 namespace BriroRa.Core;
 
+public enum ServiceFailure { Other, Unauthorized, CouldNotConnect, TimedOut, InvalidResponse }
+
 /// <summary>
 /// Failure defaults to Other; StatusCode and Action stay null unless set at construction.
 /// </summary>

@@ -43,6 +43,13 @@ internal static class AdultPin
             System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
         return new AdultPinCredential(Convert.ToBase64String(salt), Convert.ToBase64String(hash), 210_000);
     }
+
+    public static bool Verify(string pin, AdultPinCredential credential)
+    {
+        var hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(pin, Convert.FromBase64String(credential.Salt),
+            credential.Iterations, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
+        return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(credential.Hash));
+    }
 }
 
 public sealed class AppConfig

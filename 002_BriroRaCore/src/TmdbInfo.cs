@@ -1,5 +1,9 @@
 namespace BriroRa.Core;
 
+/// <summary>One TMDB title of a trending, recommendation or similar list.</summary>
+public sealed record TmdbTitle(string Id, MediaKind Kind, string Name, string OriginalName, string Backdrop,
+    string Poster, string Overview, string Year, string Rating);
+
 /// <summary>One title's TMDB metadata, resolved on demand.</summary>
 public sealed record TmdbInfo(
     string Id,
