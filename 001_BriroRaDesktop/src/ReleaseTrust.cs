@@ -23,7 +23,9 @@ internal static class ReleaseTrust
         // fields are assigned only after all checks pass.
         AppConfig? trusted = JsonSerializer.Deserialize<AppConfig>(resource)
             ?? throw new InvalidDataException("Invalid compiled release trust.");
-        if (string.IsNullOrWhiteSpace(trusted.UpdatePublicKey) || !ReleaseVersions.IsHttps(trusted.PanelUrl))
+        // A blank compiled key (a source checkout) is copied too, so a key from the user's
+        // settings never stands in for it and the callers leave the panel off.
+        if (trusted.UpdatePublicKey is null || !ReleaseVersions.IsHttps(trusted.PanelUrl))
             throw new InvalidDataException("Invalid compiled update service.");
 
         config.UpdatePublicKey = trusted.UpdatePublicKey;
