@@ -39,7 +39,7 @@ public sealed record CatchupSource(Uri BaseUrl, DateTimeOffset Start, DateTimeOf
         // earlier than Start.
         if (minuteStart < Start)
         {
-            minuteStart = Start;
+            minuteStart = Start.ToOffset(ServerOffset);
         }
         // Offset is where the requested position lies inside the rebuilt stream's timeline, not
         // the asked position.
