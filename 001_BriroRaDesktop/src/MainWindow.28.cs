@@ -29,7 +29,7 @@ public sealed partial class MainWindow
         ShowStartup(L.T("Sender werden geladen …", "Loading channels …"), 5);
         var warm = PlaybackRuntime.WarmAsync(100);
         var trendsLoad = Task.Run(
-            async () => _xc.Account is null ? Array.Empty<TmdbTitle>() : await _xc.TrendsAsync(ct),
+            async () => _xc.Account is null ? Array.Empty<TmdbTitle>() : await _tmdb.TrendsAsync(ct),
             ct);
         // Trends and the movie and series loads are awaited later; observing them keeps an early
         // fault from going unobserved.

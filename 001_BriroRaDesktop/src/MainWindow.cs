@@ -227,8 +227,8 @@ public sealed partial class MainWindow : Window
         // Clearing the previous failure up front lets a retry that fails again skip the second
         // CatalogChanged notification.
         var failedBefore = _catalogFailures.Remove(kind);
-        var itemsTask = Task.Run(() => _xc.GetPhysicalItemsAsync(kind, ct), ct);
-        var categoriesTask = Task.Run(() => _xc.GetCategoriesAsync(kind, ct), ct);
+        var itemsTask = Task.Run(() => _xc.CatalogAsync(kind, ct), ct);
+        var categoriesTask = Task.Run(() => _xc.CategoriesAsync(kind, ct), ct);
         try
         {
             await Task.WhenAll(itemsTask, categoriesTask);
