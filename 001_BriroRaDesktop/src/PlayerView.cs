@@ -17,6 +17,45 @@ namespace BriroRa.Desktop;
 
 public sealed partial class PlayerView : UserControl
 {
+    private const double VolumeRiseThumb = 14;
+    private static readonly TimeSpan ZapDelay = TimeSpan.FromMilliseconds(700);
+    private static readonly TimeSpan BannerTime = TimeSpan.FromSeconds(4);
+    private static readonly TimeSpan ControlsTimeout = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan DockIdle = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan LiveResumeReconnect = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan UpNextLead = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan UpNextCountdown = TimeSpan.FromSeconds(10);
+
+    private readonly Button _closeButton;
+    private readonly Control _messagePanel;
+    private readonly SemaphoreSlim _playerStop = new(1, 1);
+    private LibVLCSharp.Shared.Media? _media;
+    private Task? _closeTask;
+    private int _switchGate;
+    private bool _switching, _switchRestartNeeded, _buffering, _ended, _reconnecting, _resumingLive, _changingSubtitle, _cinematic, _panelPlaced;
+    private long _lastDuration, _resumePending, _upNextTick;
+    private DateTimeOffset? _pausedAt;
+    private DateTimeOffset _liveActionChecked, _dockInput;
+    private (long Generation, int Track)? _subtitleRestore;
+    private CancellationTokenSource? _trackPreferenceCts;
+    private string? _upNextDismissed;
+    private TimeSpan _upNextElapsed;
+    private WindowState _previousState = WindowState.Normal;
+    private PlayerPanel _panel = PlayerPanel.None;
+    private Grid? _panelColumns;
+    private Point? _panelDragStart;
+    private Vector _panelDragOrigin;
+    private Control? _drawerReturnFocus;
+    private Window? _pictureWindow;
+    private Control? _pictureReturnParent;
+    private int _pictureReturnIndex;
+    private PointerPressedEventArgs? _pictureDragPress;
+    private Point _pictureDragOrigin;
+    private Border? _dock, _zapBanner, _keyNotice, _serviceNotice;
+    private ListBox? _dockList;
+    private DispatcherTimer? _dockTimer, _zapTimer, _bannerTimer, _keyNoticeTimer;
+    private CatalogItem? _zapTarget, _previousChannel;
+
     string SeekLabel(int direction)
     {
         // Catch-up seeks in 60 s steps and live seeks in 10 s steps; a step of 60 s or more shows
