@@ -62,6 +62,9 @@ public sealed class AppConfig
     [System.Text.Json.Serialization.JsonIgnore]
     public string? SecureServer => ResolveSecure(Server, HttpsServer, "https://stream-provider.example:443");
     public string TmdbToken { get; set; } = "";
+    /// <summary>Another address for TMDB's API and images; unset keeps the ones TmdbClient names.</summary>
+    public string? TmdbApiUrl { get; set; }
+    public string? TmdbImageUrl { get; set; }
     public List<ServerMirror>? Mirrors { get; set; }
     public const string WebsiteUrl = "https://tv-portal.example";
     public const string RenewUrl = "https://tv-portal.example/dashboard";

@@ -10,6 +10,7 @@ public sealed class TmdbClient : IDisposable
 {
     private readonly HttpClient _http;
     private readonly bool _ownsHttp;
+    private readonly string _apiUrl;
     private DateTimeOffset _loginTrendsAt;
 
     public bool Enabled { get; }
@@ -18,8 +19,13 @@ public sealed class TmdbClient : IDisposable
 
     private string _loginLanguage = "";
 
-    public TmdbClient(string token, HttpClient? http = null)
+    /// <summary>Where images are fetched from; a configured TmdbImageUrl replaces it.</summary>
+    public static string ImageUrl { get; private set; } = "https://image.tmdb.org/t/p/";
+
+    public TmdbClient(string token, HttpClient? http = null, string? apiUrl = null, string? imageUrl = null)
     {
+        _apiUrl = string.IsNullOrWhiteSpace(apiUrl) ? "https://api.themoviedb.org/3/" : apiUrl.TrimEnd('/') + "/";
+        if (!string.IsNullOrWhiteSpace(imageUrl)) ImageUrl = imageUrl.TrimEnd('/') + "/";
         // The client disposes only an HttpClient it created itself. An injected one stays owned by
         // the caller, as Dispose reflects.
         _ownsHttp = http is null;
@@ -42,7 +48,7 @@ public sealed class TmdbClient : IDisposable
     /// "w500" becomes ".../t/p/w500/abc.jpg". Anything else, including "", gives "".
     /// </summary>
     public static string Image(string path, string size = "w1280") =>
-        path.StartsWith('/') ? $"https://image.tmdb.org/t/p/{size}{path}" : "";
+        path.StartsWith('/') ? $"{ImageUrl}{size}{path}" : "";
 
     public static string YouTubeUrl(string key)
     {
@@ -336,7 +342,7 @@ public sealed class TmdbClient : IDisposable
             // hold a query (search, include_image_language), so the parameter is joined with "&"
             // when a "?" is present and "?" otherwise.
             using var response = await _http.GetAsync(
-                $"https://api.themoviedb.org/3/{path}{(path.Contains('?') ? "&" : "?")}language={L.Culture.Name}", ct);
+                $"{_apiUrl}{path}{(path.Contains('?') ? "&" : "?")}language={L.Culture.Name}", ct);
             if (!response.IsSuccessStatusCode)
                 throw new ServiceException(L.T("TMDB ist momentan nicht verfügbar. Die Inhalte deines Anbieters bleiben nutzbar.", "TMDB is currently unavailable. Your provider content is still available."), ServiceFailure.Other);
             // The body is read fully as a string before parsing. A malformed body surfaces as the
