@@ -101,9 +101,9 @@ public sealed partial class MainWindow : Window
         splitter.PointerExited += (_, _) => { if (!splitter.IsFocused) grip.Background = GripIdle; };
         splitter.GotFocus += (_, _) => grip.Background = GripHover;
         splitter.LostFocus += (_, _) => grip.Background = GripIdle;
-        splitter.DragCompleted += (_, _) => profile.Save();
+        splitter.DragCompleted += (_, _) => Run(() => profile.SetLiveSidebarWidthAsync(columns.ColumnDefinitions[0].ActualWidth));
         // Double-click resets the column to the default width and saves the profile.
-        splitter.DoubleTapped += (_, _) => { columns.ColumnDefinitions[0].Width = new(LiveSidebarDefault); profile.Save(); };
+        splitter.DoubleTapped += (_, _) => { columns.ColumnDefinitions[0].Width = new(LiveSidebarDefault); Run(() => profile.SetLiveSidebarWidthAsync(LiveSidebarDefault)); };
         splitter.KeyUp += (_, args) =>
         {
             if (args.Key is not (Key.Left or Key.Right or Key.Up or Key.Down)) return;
@@ -141,8 +141,8 @@ public sealed partial class MainWindow : Window
         var channels = new List<CatalogItem>();
         // A missing live catalogue is treated as empty, so the result is an empty list rather than
         // null.
-        channels.AddRange((_catalog.GetValueOrDefault(MediaKind.LiveTv) ?? Array.Empty<CatalogItem>()).Where(IsVisibleContent));
-        return new FrozenList<CatalogItem>(channels);
+        channels.AddRange((_catalog.GetValueOrDefault(MediaKind.Live) ?? Array.Empty<CatalogItem>()).Where(IsVisibleContent));
+        return channels.AsReadOnly();
     }
 
     /// <summary>

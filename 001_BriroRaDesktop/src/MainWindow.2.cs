@@ -44,22 +44,20 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(16, 0, 16, 8)
         });
 
+        // The card's actions: play, save as a favourite, and the details.
+        var card = new CardActions { owner = this, item = item, art = art, preview = preview };
         var play = CardStyle.RoundAction("play",
             item.Kind == MediaKind.Series ? L.T("Ansehen", "Watch") : L.T("Abspielen", "Play"),
-            primary: true, solidFrom: HeaderSolidOffset,
-            onClick: () => _ = PlayAsync(item));
+            true, 38, card.Play);
 
-        Button save = CardStyle.RoundAction("plus", "", primary: false, solidFrom: HeaderSolidOffset,
-            onClick: () => _ = ToggleWatchlistAsync(item));
-        void refreshSave() => CardStyle.SetRoundAction(save,
-            _profile?.Data.Watchlist.Contains(item.Key) == true ? "check" : "plus");
+        Button save = card.save = CardStyle.RoundAction("plus", "", false, 32, card.ToggleFavorite);
+        void refreshSave() => card.UpdateSaveButton();
         refreshSave();
         // The refresh delegate rides on Tag so code elsewhere can re-run it after the watchlist
         // changes, without rebuilding the card.
         save.Tag = (Action)refreshSave;
 
-        var info = CardStyle.RoundAction("info", L.T("Mehr Infos", "More info"),
-            primary: false, solidFrom: HeaderSolidOffset, onClick: () => Open(item));
+        var info = CardStyle.RoundAction("info", L.T("Mehr Infos", "More info"), false, 32, card.OpenDetails);
 
         var actions = new Grid
         {
@@ -98,7 +96,7 @@ public sealed partial class MainWindow : Window
             for (var v = e.Source as Visual; v is not null; v = v.GetVisualParent())
                 if (ReferenceEquals(v, art))
                 {
-                    _ = PlayAsync(item);
+                    card.Play();
                     return;
                 }
         };
@@ -388,7 +386,7 @@ public sealed partial class MainWindow : Window
             var saved = ResumeProgress(item);
             resume.Content = saved is null ? null : new Border
             {
-                Background = CardStyle.Frost(220),
+                Background = new SolidColorBrush(CardStyle.ColorOf(Ui.Canvas), 220 / 255d),
                 BorderBrush = Ui.Hairline,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
@@ -402,7 +400,7 @@ public sealed partial class MainWindow : Window
         Refit();
         copy.Children.Add(resume);
         var play = ActionButton(ResumeLabel(item), "play", "primary",
-            () => PlayAsync(item));
+            () => PlayItemAsync(item));
         // Prefetch is given a hover check, so it can tell whether the play button is under the
         // pointer.
         PrefetchResume(item, () => play.IsPointerOver);
@@ -411,7 +409,7 @@ public sealed partial class MainWindow : Window
         actions.Margin = new Thickness(0, 6, 0, 0);
         if (!detail)
             actions.Children.Add(ActionButton(L.T("Mehr Infos", "More info"), "info", "glass",
-                () => { Open(item); return Task.CompletedTask; }));
+                () => ShowDetailsAsync(item, null)));
         if (detail && DownloadAction(item, details) is { } download)
             actions.Children.Add(download);
         // The trailer only shows on the detail hero, and never for adult titles.
@@ -450,8 +448,8 @@ public sealed partial class MainWindow : Window
         // Reuse the shown backdrop so the new hero's crossfade stays calm.
         var shown = previous is not null
             ? previous.GetVisualDescendants().OfType<HeroBackdrop>().FirstOrDefault() : null;
-        var art = MediaPreview(item, artwork, size: 1600,
-            factory: () =>
+        var art = MediaPreview(item, artwork, decodeWidth: 1600,
+            reveal: () =>
             {
                 var backdrop = new HeroBackdrop(artwork!, ambience);
                 // The new backdrop adopts the previous hero's backdrop, found among that hero's
@@ -488,6 +486,30 @@ public sealed partial class MainWindow : Window
     }
 
     private double ResumeFor(CatalogItem item) => ResumeProgress(item)?.PositionMs ?? 0;
+
+    private string ResumeLabel(CatalogItem item) =>
+        ResumeFor(item) > 0 ? L.T("Weiterschauen", "Continue watching")
+            : item.Kind == MediaKind.Series ? L.T("Ansehen", "Watch") : L.T("Abspielen", "Play");
+
+    /// Warms the details Play loads first, so a resume starts at once; a pointer already on Play
+    /// skips the hold.
+    private void PrefetchResume(CatalogItem item, Func<bool> hovered)
+    {
+        if (ResumeFor(item) <= 0) return;
+        var ct = _pageCts!.Token;
+        RunQuietly("prefetch", async () =>
+        {
+            if (!hovered()) await Task.Delay(DetailHoldMs, ct);
+            await DetailsAsync(item, ct);
+        });
+    }
+
+    /// The trailer (a YouTube address) opens in the browser.
+    private Task PlayTrailerAsync(string url)
+    {
+        OpenUrl(url);
+        return Task.CompletedTask;
+    }
 
     /// A titled row of media cards.
     private Control MediaRow(string title, IEnumerable<CatalogItem> items, Func<Task>? seeAll = null) =>

@@ -63,6 +63,8 @@ public sealed partial class MainWindow : Window
                 },
             },
         };
+        // The sidebar's own state and handlers; the narrow layout reads the parts set below.
+        var side = new mw { dbh = this, bar = bar, labels = [], tips = [] };
 
         var logo = Ui.Brand(WallGap);
         var markImage = Ui.Brand(26);
@@ -86,7 +88,8 @@ public sealed partial class MainWindow : Window
         brand.Classes.Add("brand");
         AutomationProperties.SetName(brand, L.T("RALDEZA Play – Zur Startseite", "RALDEZA Play – Go to home"));
         ToolTip.SetTip(brand, L.T("Zur Startseite", "Go to home"));
-        brand.Click += OnSidebarBrandClick;
+        brand.Click += side.dbm;
+        (side.logo, side.mark, side.brand) = ((Image)logo, mark, brand);
         var head = new Border
         {
             Height = 76,
@@ -98,10 +101,11 @@ public sealed partial class MainWindow : Window
 
         // The dock gets its search placement from here, so it must be set before the sidebar is
         // shown.
-        _dockSearch = DockSidebarSearch;
+        _dockSearch = side.dbq;
         var tools = Ui.Stack(2,
-            SideItem("SidebarSearch", "search", L.T("Suchen", "Search"), OpenSidebarSearch, "Suche", null),
-            SideItem("RefreshChannels", "refresh", L.T("Aktualisieren", "Refresh"), RefreshChannelsFromSidebar, null, null));
+            side.dbl("SidebarSearch", "search", L.T("Suchen", "Search"), side.dbo, "Suche", null),
+            side.dbl("RefreshChannels", "refresh", L.T("Aktualisieren", "Refresh"), side.dbr, null, null));
+        side.tools = tools;
         var caption = new TextBlock
         {
             Text = L.T("MENÜ", "MENU"),
@@ -118,6 +122,7 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(14, 16, 14, 10),
             IsVisible = false,
         };
+        (side.caption, side.captionRule) = (caption, captionRule);
 
         var nav = new StackPanel { Name = "MainNavigation", Spacing = 2 };
         (string route, string icon)[] routes =
@@ -126,7 +131,7 @@ public sealed partial class MainWindow : Window
             ("Serien", "series"), ("Meine Listen", "list"), ("Verlauf", "clock"),
         };
         foreach (var (route, icon) in routes)
-            nav.Children.Add(SideItem("Side-" + route.Replace(' ', '-'), icon, Label(route), () => OnSidebarRoute(route), route, null));
+            nav.Children.Add(side.dbl("Side-" + route.Replace(' ', '-'), icon, Label(route), new RouteAction { route = route, sidebar = side }.Open, route, null));
 
         var transfer = new TextBlock
         {
@@ -136,7 +141,7 @@ public sealed partial class MainWindow : Window
             IsVisible = false,
         };
         transfer.Classes.Add("side-badge");
-        var downloads = SideItem("SidebarDownloads", "download", L.T("Downloads", "Downloads"), OpenDownloads, "Downloads", transfer);
+        var downloads = side.dbl("SidebarDownloads", "download", L.T("Downloads", "Downloads"), side.dbs, "Downloads", transfer);
         var dot = new Avalonia.Controls.Shapes.Ellipse
         {
             Width = 8,
@@ -147,9 +152,10 @@ public sealed partial class MainWindow : Window
             IsVisible = false,
         };
         ((Avalonia.Controls.Panel)((Grid)downloads.Content!).Children[0]).Children.Add(dot);
+        (side.transfer, side.dot) = (transfer, dot);
         // The badge text and the dot are updated from here. Both start hidden until TrackDownloads
         // reports something.
-        TrackDownloads(downloads, UpdateDownloadBadge);
+        TrackDownloads(downloads, side.dbu);
         nav.Children.Add(downloads);
 
         var scroll = new ScrollViewer
@@ -159,7 +165,7 @@ public sealed partial class MainWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
         };
 
-        var settings = SideItem("SidebarSettings", "settings", L.T("Einstellungen", "Settings"), OpenSettings, "Einstellungen", null);
+        var settings = side.dbl("SidebarSettings", "settings", L.T("Einstellungen", "Settings"), side.dbv, "Einstellungen", null);
         var profile = LinePill(false);
         // Only when the pill sits directly inside a Border is the card restyled. Otherwise the
         // pill keeps its original look, but the chevron and menu placement below still apply.
@@ -188,7 +194,8 @@ public sealed partial class MainWindow : Window
             _lineMenu.HorizontalOffset = -6;
             _lineMenu.VerticalOffset = 58;
         }
-        var toggle = SideItem("SidebarToggle", "sidebar", L.T("Seitenleiste einklappen", "Collapse sidebar"), ToggleSidebar, null, null);
+        var toggle = side.dbl("SidebarToggle", "sidebar", L.T("Seitenleiste einklappen", "Collapse sidebar"), side.dbw, null, null);
+        (side.toggle, side.toggleLabel) = (toggle, (TextBlock)((Grid)toggle.Content!).Children[1]);
 
         var footerStack = Ui.Stack(2, settings, profile, toggle);
         footerStack.Margin = new Thickness(0, 10, 0, 12);
@@ -231,9 +238,9 @@ public sealed partial class MainWindow : Window
         Accent.Skin(bar, active, ":pointerover", Accent.Fill(), null, Accent.LitGlow(0.7, WallGap));
         Accent.Skin(bar, active, ":pressed", Accent.Fill(0.85), null, Accent.LitGlow(0.35, 12));
         Quiet.Look(bar, s => s.OfType<Button>().Class("profile-pill"), Brushes.Transparent, Quiet.Rest);
-        StyleSideLabels(s => s.OfType<Button>().Class("side-item"), Ui.TextSecondary, FontWeight.Medium);
-        StyleSideLabels(s => s.OfType<Button>().Class("side-item").Class(":pointerover"), Ui.TextPrimary, FontWeight.Medium);
-        StyleSideLabels(s => s.OfType<Button>().Class("side-item").Class("active"), Brushes.White, FontWeight.SemiBold);
+        side.dby(s => s.OfType<Button>().Class("side-item"), Ui.TextSecondary, FontWeight.Medium);
+        side.dby(s => s.OfType<Button>().Class("side-item").Class(":pointerover"), Ui.TextPrimary, FontWeight.Medium);
+        side.dby(s => s.OfType<Button>().Class("side-item").Class("active"), Brushes.White, FontWeight.SemiBold);
         bar.Styles.Add(new Style(s => s.OfType<Button>().Class("side-item").Class(":focus-visible").Template().OfType<ContentPresenter>())
         {
             Setters =
@@ -245,10 +252,10 @@ public sealed partial class MainWindow : Window
 
         // The layout is applied immediately, so the first frame already has the right width. The
         // attach and detach handlers keep it current afterwards.
-        _applySidebar = ApplySidebarLayout;
-        bar.AttachedToVisualTree += OnSidebarAttached;
-        bar.DetachedFromVisualTree += OnSidebarDetached;
-        ApplySidebarLayout();
+        _applySidebar = side.Apply;
+        bar.AttachedToVisualTree += side.OnAttached;
+        bar.DetachedFromVisualTree += side.OnDetached;
+        side.Apply();
         return bar;
     }
 
@@ -299,6 +306,8 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
+        var avatarInitials = new LinePillAvatar { initials = initials, owner = this, ring = ring };
+        void RefreshInitials() => avatarInitials.Refresh();
         RefreshInitials();
         // These handlers are attached once per call and never removed. Calling this twice on the
         // same pill would insert a second avatar and refresh the initials twice per change.

@@ -31,4 +31,12 @@ public sealed partial class MainWindow : Window
             return "";
         }
     }
+
+    private sealed partial class BillboardScope
+    {
+        // A slide's wide artwork and title logo, through the window's lookups.
+        internal Task<string> LoadArtworkAsync(BillboardSlide slide) => window.HeroWideArtwork(slide);
+
+        internal Task<string> LoadLogoAsync(BillboardSlide slide) => window.HeroLogo(slide, lifetime.Token);
+    }
 }

@@ -301,19 +301,9 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            // Results found are mapped through the catalog index; an empty, non-failed answer
-            // falls through to the local title match below.
-            TmdbRecommendations recommended = await _tmdb.RecommendationsAsync(item, details, L.Language, ct);
-            if (recommended.Items.Count > 0)
-            {
-                // The index is built off the UI thread, once per catalog.
-                TmdbCatalogIndex index = await TmdbIndex(_catalog[item.Kind]);
-                return recommended.Browse(index);
-            }
-            // TMDB's verdict of nothing gets a title-match fallback; a transport failure surfaces
-            // instead — the row asks to retry.
-            if (recommended.Failed)
-                throw recommended.Error!;
+            // TMDB's recommendations that the catalog holds, mapped through the catalog index; a
+            // transport failure surfaces instead — the row asks to retry.
+            return await BuildRecommendationsAsync(item, details, ct);
         }
         catch (OperationCanceledException)
         {
@@ -327,11 +317,8 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            throw new ServiceException(L.T("TMDB-Empfehlungen konnten nicht geladen werden.", "TMDB recommendations could not be loaded."), ex);
+            throw new ServiceException(L.T("TMDB-Empfehlungen konnten nicht geladen werden.", "TMDB recommendations could not be loaded."), ServiceFailure.Other, ex);
         }
-        // Reached only when TMDB returned nothing without failing; the local fallback is capped at
-        // 12 like the TMDB rows.
-        return Recommendations.Unrated(_catalog[item.Kind], item, RecommendationsExtra(details), StillPlanned).Take(12).ToArray();
     }
 
     // "Because you watched …" rows for up to two of the four most recent viewings, backed by
@@ -375,7 +362,7 @@ public sealed partial class MainWindow : Window
                 if (!current() || !ReferenceEquals(profile, _profile)) return;
                 // Fewer than four picks is too thin for a row, so the next source is tried.
                 if (picks.Count < 4) continue;
-                string? picksTitle = source.DisplayName.CleanTitle();
+                string? picksTitle = source.CleanName;
                 // An empty cleaned title falls back to the raw display name.
                 string name = picksTitle is { Length: > 0 } ? picksTitle : source.DisplayName;
                 rows.Children.Add(MediaRow(
@@ -398,18 +385,7 @@ public sealed partial class MainWindow : Window
             return;
         // Unawaited: the per-item token keeps a superseded title's work from publishing into the
         // current panel.
-        RunQuietly("discovery", async () =>
-        {
-            TmdbRecommendations similar = await _tmdb.SimilarAsync(item, details, L.Language, ct);
-            if (similar.Items.Count == 0)
-                return;
-            TmdbCatalogIndex index = await TmdbIndex(_catalog[item.Kind]);
-            CatalogItem[] picks = similar.Browse(index).Take(12).ToArray();
-            // A cleared selection or a newer item owns the shelf now: publish nothing.
-            if (ct.IsCancellationRequested || picks.Length == 0 || shelf.Content is not StackPanel host)
-                return;
-            host.Children.Add(MediaRow(L.T("Ähnliche Titel", "Similar titles"), picks, null));
-        });
+        RunQuietly("discovery", () => LoadSimilarTitlesAsync(item, details, shelf, sameCategory, ct));
     }
 
     // New upstream episodes of the series this profile has watched, on its own row.
@@ -420,56 +396,11 @@ public sealed partial class MainWindow : Window
         var candidates = EpisodeNews.Candidates(profile.Data.Progress.Values, series, IsVisibleContent, 12);
         if (candidates.Count == 0)
             return host;
-        var loaded = new List<(TitleDetails Details, DateTimeOffset MarkedAt)>();
-        Control? shown = null;
-        host.Tag = new Action(() =>
-        {
-            // Tag holds a check that forgets the shown row once the page is no longer current, the
-            // profile changed, or the row has left the visual tree.
-            if (shown is not null && !(current() && ReferenceEquals(profile, _profile) && shown.GetVisualParent() is not null))
-                shown = null;
-        });
-        CancellationToken ct = _catalogSessionCts.Token;
-        RunQuietly("discovery", async () =>
-        {
-            try
-            {
-                for (int i = 0; i < candidates.Count && !ct.IsCancellationRequested; i++)
-                {
-                    CatalogItem show = candidates[i];
-                    TitleDetails verified;
-                    // Episodes are fetched one title at a time, in candidate order, stopping early
-                    // on cancellation.
-                    try { verified = await _xtream.SeriesEpisodesAsync(show, ct); }
-                    catch (OperationCanceledException) { throw; }
-                    // An upstream failure for one title degrades to a skip.
-                    catch { continue; }
-                    if (ct.IsCancellationRequested || !current() || !ReferenceEquals(profile, _profile))
-                        return;
-                    // A title with no seasons cannot show new episodes and is skipped; a missing
-                    // MarkedAt becomes the default timestamp.
-                    if (verified.Seasons.Count > 0)
-                        loaded.Add((verified, show.MarkedAt ?? default));
-                }
-                if (ct.IsCancellationRequested || !current() || !ReferenceEquals(profile, _profile))
-                    return;
-                // Only an explicit true counts; a null answer from NewEpisodes leaves the title
-                // out.
-                List<CatalogItem> items = loaded.Where(k => k.Details.NewEpisodes(k.MarkedAt, profile) is true)
-                    .Select(k => k.Details.Info).Take(12).ToList();
-                if (items.Count == 0)
-                    return;
-                shown = MediaRow(L.T("Neue Episoden", "New episodes"), items, null);
-                host.Content = shown;
-                host.IsVisible = true;
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException and not ServiceException and not HttpRequestException)
-            {
-                // Unexpected errors hide the row; cancellation and service or HTTP errors instead
-                // reach RunQuietly.
-                host.IsVisible = false;
-            }
-        });
+        // The feed loads each candidate's episodes and shows those added since the last watch;
+        // Tag holds its refresh, so watch state changes update the row.
+        var feed = new NewEpisodesFeed(this, profile, current, host, candidates, _catalogSessionCts.Token);
+        host.Tag = new Action(feed.Apply);
+        RunQuietly("discovery", feed.LoadAsync);
         return host;
     }
 }

@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         var subline = Ui.Text(line, 13, Ui.TextSecondary);
         var button = new Button
         {
-            Content = Ui.Stack(10, Ui.Poster(card), Ui.Stack(3, caption, subline)),
+            Content = Ui.Stack(10, Ui.Poster(card, CardStyle.WideRadius), Ui.Stack(3, caption, subline)),
             VerticalAlignment = VerticalAlignment.Top
         };
         button.Classes.Add("card");
@@ -182,9 +182,13 @@ public sealed partial class MainWindow : Window
         body.Children.Add(searchLayer);
         // Local flag kept for the header's lifetime; the lambdas below close over it.
         var searching = false;
+        // The capsule glides only once placed; the search helpers below use the layer switch and button.
+        var placed = false;
+        Action<bool> showSearch = null!;
+        Button searchButton = null!;
 
-        var searchButton = HeaderIconButton("DockSearch", "search", L.T("Suchen · Strg+F", "Search · Ctrl+F"), () => ToggleDockSearch());
-        var refreshButton = HeaderIconButton("RefreshChannels", "refresh", L.T("Senderliste aktualisieren", "Refresh channel list"), () => Run(ReloadCurrentAsync));
+        searchButton = HeaderIconButton("DockSearch", "search", L.T("Suchen · Strg+F", "Search · Ctrl+F"), () => ToggleDockSearch());
+        var refreshButton = HeaderIconButton("RefreshChannels", "refresh", L.T("Senderliste aktualisieren", "Refresh channel list"), () => Run(RefreshCatalogAsync));
         var downloadsButton = HeaderDownloadsButton();
         // The downloads control is restyled only when it is a Button, so it matches the 38-pixel
         // round icons beside it; any other control is added as it comes.
@@ -258,7 +262,6 @@ public sealed partial class MainWindow : Window
             new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(220) }
         };
 
-        var placed = false;
         items.SizeChanged += (_, _) => PlaceDockIndicator();   // also repositions the capsule when the navigation panel's own layout finishes
         // Stored so code outside the header can move the capsule on a route change with the glide
         // animation, while size changes reposition it through the other calls.
@@ -274,15 +277,77 @@ public sealed partial class MainWindow : Window
         // layer from 104% down to 100%, so the two appear to trade places in depth. Only the
         // search layer's hit testing is toggled; the navigation stays clickable underneath, but
         // the search layer sits above it in the same grid and catches the pointer while open.
-        _dockSearch = open => { navLayer.Opacity = open ? 0 : 1; navLayer.RenderTransform = TransformOperations.Parse(open ? "scale(0.96)" : "scale(1)"); searchLayer.Opacity = open ? 1 : 0; searchLayer.RenderTransform = TransformOperations.Parse(open ? "scale(1)" : "scale(1.04)"); searchLayer.IsHitTestVisible = open; };
+        showSearch = open => { navLayer.Opacity = open ? 0 : 1; navLayer.RenderTransform = TransformOperations.Parse(open ? "scale(0.96)" : "scale(1)"); searchLayer.Opacity = open ? 1 : 0; searchLayer.RenderTransform = TransformOperations.Parse(open ? "scale(1)" : "scale(1.04)"); searchLayer.IsHitTestVisible = open; };
+        // The shell opens the dock's search (Ctrl+F, "/") the same way as its button does.
+        _dockSearch = open => { if (open) OpenDockSearch(); else CloseDockSearch(false); };
         // Escape is handled on the tunnel route so the text box sees it before anything else can
         // consume it; marking it handled keeps it from reaching other Escape handlers.
         _headerSearch.AddHandler<KeyEventArgs>(InputElement.KeyDownEvent, (_, key) => { if (key.Key == Key.Escape) { CloseDockSearch(true); key.Handled = true; } }, RoutingStrategies.Tunnel);
         // Leaving the field closes search only when it is empty or whitespace, so a typed query
         // stays visible after focus moves elsewhere.
         _headerSearch.LostFocus += (_, _) => { if (string.IsNullOrWhiteSpace(_headerSearch.Text)) CloseDockSearch(false); };
+        _headerSearch.KeyDown += (_, key) => { if (key.Key == Key.Enter) { key.Handled = true; Run(() => SearchAsync(_headerSearch.Text ?? "")); } };
         return header;
+
+        // A round tool on the dock, sized like the downloads button beside it.
+        Button HeaderIconButton(string name, string icon, string label, Action action)
+        {
+            var button = Ui.IconButton(icon, label, action);
+            button.Name = name;
+            button.Classes.Remove("icon");
+            button.Classes.Add("dock-icon");
+            button.Width = button.MinWidth = button.Height = button.MinHeight = 38;
+            button.CornerRadius = new CornerRadius(19);
+            return button;
+        }
+
+        // Puts the capsule behind the active route's button; only a capsule already placed glides.
+        void PlaceDockIndicator(bool animate = false)
+        {
+            var active = items.Children.OfType<Button>().FirstOrDefault(b => b.Classes.Contains("active"));
+            if (active is null || active.Bounds.Width <= 0) { indicator.Opacity = 0; return; }
+            var transitions = indicator.Transitions;
+            if (!animate || !placed) indicator.Transitions = null;
+            indicator.Width = active.Bounds.Width;
+            indicator.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translateX({active.Bounds.X}px)"));
+            indicator.Opacity = 1;
+            indicator.Transitions = transitions;
+            placed = true;
+        }
+
+        void StyleDockLabels(Func<Selector?, Selector> selector, IBrush color, FontWeight weight) =>
+            dock.Styles.Add(new Style(s => selector(s).Descendant().OfType<TextBlock>())
+            {
+                Setters = { new Setter(TextBlock.ForegroundProperty, color), new Setter(TextBlock.FontWeightProperty, weight) }
+            });
+
+        void ToggleDockSearch()
+        {
+            if (searching) CloseDockSearch(true);
+            else OpenDockSearch();
+        }
+
+        void OpenDockSearch()
+        {
+            searching = true;
+            showSearch(true);
+            searchButton.Classes.Set("active", true);
+            _headerSearch!.Focus();
+            _headerSearch.SelectAll();
+        }
+
+        // Esc also empties the field; leaving an empty field just closes it.
+        void CloseDockSearch(bool clear)
+        {
+            if (!searching) return;
+            searching = false;
+            if (clear) _headerSearch!.Text = "";
+            showSearch(false);
+            searchButton.Classes.Set("active", false);
+        }
     }
+
+    private void Go(string route) => Run(() => NavigateAsync(route));
 
     private DownloadPreferences DownloadSettings => _downloadPreferences
         ??= new DownloadPreferences(Path.Combine(_profileDirectory, "downloads.json"));

@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Rotating hero shared by the browse pages: one slide at a time over the hero backdrop,
-    // with a progress pill per slide at the bottom right.
+    // with a progress pill per slide at the bottom right. BillboardScope holds its state.
     private Control Billboard(
         BillboardSlide[] slides, Ambience ambience,
         Func<bool> isCurrent, Func<double> below,
@@ -146,49 +146,25 @@ public sealed partial class MainWindow : Window
         scaledCopy.Margin = new Thickness(48, 8, 48, 52);
         scaledCopy.VerticalAlignment = VerticalAlignment.Bottom;
 
-        var art = new HeroBackdrop("", ambience);
-        var hero = HeroFrame(art, ambience, out var fit, below);
-        hero.Name = "HomeBillboard";
-        refit = fit;
-        hero.Children.Add(scaledCopy);
-
         var dots = Ui.Row(0, []);
         dots.Name = "BillboardDots";
         dots.HorizontalAlignment = HorizontalAlignment.Right;
         dots.VerticalAlignment = VerticalAlignment.Bottom;
-
-        void SizePosition()
+        var billboard = new BillboardScope
         {
-            // Copy and dots take 42% of the hero width, minus their margins. At 1600 wide the copy
-            // is 624 and the dots are 576. Bottom spacing is 8% of the height, but at least 70; at
-            // 900 tall that gives 72.
-            scaledCopy.Width = Math.Max(1, hero.Bounds.Width * 0.42 - 48);
-            dots.Width = Math.Max(1, hero.Bounds.Width * 0.42 - 96);
-            dots.Margin = new Thickness(
-                0,
-                0,
-                48,
-                Math.Max(70, hero.Bounds.Height * 0.08));
-        }
-
-        SizePosition();
-        hero.SizeChanged += (_, _) => SizePosition();
+            window = this, copyHost = copyHost, scaledCopy = scaledCopy, below = below, dots = dots,
+            slides = slides, isCurrent = isCurrent, art = new HeroBackdrop("", ambience), fills = [],
+            lifetime = new CancellationTokenSource(), timer = new DispatcherTimer { Interval = BillboardTick },
+        };
+        var hero = HeroFrame(billboard.art, ambience, out var fit, billboard.HeroHeight);
+        hero.Name = "HomeBillboard";
+        (billboard.hero, billboard.fit) = (hero, fit);
+        hero.Children.Add(scaledCopy);
         // A single slide has nothing to rotate to, so its dots are hidden.
         dots.IsVisible = slides.Length > 1;
         hero.Children.Add(dots);
 
-        var index = 0;
-        var attached = false;
-        var busy = false;
-        string? rendered = null;
-        var renderedLogo = "";
-        var timer = new DispatcherTimer { Interval = BillboardTick };
-        var elapsed = TimeSpan.Zero;
-        var lifetime = new CancellationTokenSource();
-        lifetime.Cancel(); // until the home scene mounts, a leftover timer ignores its own ticks
-
         // One progress pill per slide: a clipped track whose inner bar fills while that slide is shown.
-        var fills = new List<Border>();
         for (var position = 0; position < slides.Length; position++)
         {
             var bar = new Border
@@ -198,211 +174,29 @@ public sealed partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
             if (Motion.Enabled)
-            {
-                bar.Transitions =
-                [
-                    new DoubleTransition { Property = Layoutable.WidthProperty, Duration = BillboardTick },
-                ];
-            }
-
-            fills.Add(bar);
-
-            var track = new Border
-            {
-                Height = 3,
-                Width = WallGap,
-                CornerRadius = new CornerRadius(1.5),
-                ClipToBounds = true,
-                Child = bar,
-            };
+                bar.Transitions = [new DoubleTransition { Property = Layoutable.WidthProperty, Duration = BillboardTick }];
+            billboard.fills.Add(bar);
+            var track = new Border { Height = 3, Width = WallGap, CornerRadius = new CornerRadius(1.5), ClipToBounds = true, Child = bar };
             if (Motion.Enabled)
-            {
-                track.Transitions =
-                [
-                    new DoubleTransition
-                    {
-                        Property = Layoutable.WidthProperty,
-                        Duration = TimeSpan.FromMilliseconds(260),
-                        Easing = new SplineEasing(0.23, 1, 0.32, 1)
-                    },
-                ];
-            }
-
+                track.Transitions = [new DoubleTransition { Property = Layoutable.WidthProperty, Duration = TimeSpan.FromMilliseconds(260), Easing = new SplineEasing(0.23, 1, 0.32, 1) }];
             var button = new Button { Content = track, Classes = { "billboard-dot" } };
             AutomationProperties.SetName(button, L.T($"Vorschlag {position + 1} von {slides.Length}: ", $"Highlight {position + 1} of {slides.Length}: ")
                 + slides[position].Item.DisplayName);
-            var slide = position;
-            button.PointerEntered += (_, _) => SetProgress(slide, true);
-            button.PointerExited += (_, _) => SetProgress(slide, false);
-            // Choosing a dot also restarts the countdown, so the picked slide gets a full turn.
-            button.Click += (_, _) => { if (busy) { return; } Index(slide, null); Pause(); };
+            WirePagerBar(button, track, position, billboard.DotBrush, slide => _ = billboard.AdvanceToAsync(slide));
             dots.Children.Add(button);
         }
 
-        void SetProgress(int fill, bool filling)
-        {
-            // The bar grows to 22 inside a track WallGap wide that clips it. With motion on, the
-            // width change animates over one tick.
-            fills[fill].Width = filling ? 22 : 0;
-            foreach (var button in dots.Children.OfType<Button>())
-            {
-                // The active dot is found by matching the button whose content is the track
-                // holding this fill.
-                button.Classes.Set("active", button.Content == fills[fill].Parent);
-            }
-        }
-
-        void Render(int next, bool animate)
-        {
-            var backdrop = slides[next].Item.Backdrop;
-            var logo = slides[next].Item.Logo;
-            art.Art = backdrop;
-            art.Logo = logo;
-
-            SyncSlide(slides[next].Item);
-            rendered = backdrop;
-            renderedLogo = logo;
-
-            Task.Run(() =>
-            {
-                var pixels = Visuals.Ambience(slides[next].Item);
-                Dispatcher.UIThread.Post(() =>
-                {
-                    // A partial ambience result is dropped rather than shown, so the previous wash
-                    // stays in place.
-                    if (!pixels.IsComplete)
-                    {
-                        return;
-                    }
-
-                    // The ambience is computed on the thread pool, so by the time it arrives the
-                    // user may have moved on. The wash is animated in only if this slide is still
-                    // the current index and the art still shows the same backdrop; otherwise it is
-                    // applied without that check passing.
-                    art.SetWash(pixels, next == index && Equals(art.Art, backdrop), animate);
-                });
-            });
-
-            copyHost.Content = HeroCopy(slides[next].Item, slides[next].Kicker, isCurrent);
-        }
-
-        void Index(int next, Direction? direction)
-        {
-            if (next < 0 || busy)
-            {
-                return;
-            }
-
-            var reset = next == index;
-            if (reset)
-            {
-                elapsed = TimeSpan.Zero;
-                Dispatcher.UIThread.Post(() => SetProgress(index, true));
-            }
-            else
-            {
-                // The outgoing pill is emptied before index moves, so only the new slide's pill
-                // shows progress.
-                fills[index].Width = 0;
-                // Negative targets are rejected above, so the modulo only wraps values past the
-                // end. With six slides, 6 becomes 0.
-                index = (next + slides.Length) % slides.Length;
-                Busy(index).ConfigureAwait(false);
-                SetProgress(index, true);
-            }
-
-            // The crossfade path renders inside Busy after the fade. Only a reset, or a change
-            // with motion off, renders here directly. A reset renders without animation.
-            if (reset || !Motion.Enabled)
-            {
-                Render(index, !reset && Motion.Enabled);
-                if (!reset)
-                {
-                    InvalidateArrange();
-                }
-            }
-
-            return;
-
-            async Task Busy(int to)
-            {
-                // While busy, dot clicks, timer ticks and further Index calls are all ignored.
-                // This keeps the fade from being interrupted halfway.
-                busy = true;
-                await Crossfade(copyHost, to != index, direction ?? (to > index
-                    ? Direction.Left : Direction.Right));
-
-                Render(to, true);
-                InvalidateArrange();
-                // The short delay keeps busy set briefly after the render, so a queued click or
-                // tick does not start another change in the same frame.
-                await Task.Delay(20);
-                busy = false;
-            }
-        }
-
-        timer.Tick += (_, _) =>
-        {
-            if (busy)
-            {
-                return;
-            }
-
-            // Each tick adds one BillboardTick. The slide advances once the total reaches
-            // BillboardTimer. Pause and reset set the total back to zero.
-            elapsed += BillboardTick;
-            Dispatcher.UIThread.Post(() => SetProgress(index, true));
-
-            if (elapsed >= BillboardTimer)
-            {
-                Index((index + 1) % slides.Length, null);
-            }
-        };
-
-        hero.LostFocus += (_, _) => Pause();
-
-        void Pause()
-        {
-            elapsed = TimeSpan.Zero;
-            Dispatcher.UIThread.Post(() => SetProgress(index, true));
-        }
-
-        hero.AttachedToVisualTree += (_, _) =>
-        {
-            // Guards against repeated attach or detach events, so the timer is started and stopped
-            // once per mount.
-            if (attached)
-            {
-                return;
-            }
-
-            attached = true;
-            // The source starts out cancelled, so the first attach does not start the timer. Each
-            // detach swaps in a fresh uncancelled source, so a later attach does start it.
-            if (lifetime is { IsCancellationRequested: false })
-            {
-                timer.Start();
-            }
-        };
-
-        hero.DetachedFromVisualTree += (_, _) =>
-        {
-            if (!attached)
-            {
-                return;
-            }
-
-            attached = false;
-            // Cancel before replacing the source, so anything still holding the old token sees it
-            // as cancelled.
-            lifetime.Cancel();
-            timer.Stop();
-            lifetime = new CancellationTokenSource();
-        };
-
-        Render(0, false);
-        SetProgress(0, true);
-        refresh = () => Render(index, false);
+        hero.SizeChanged += billboard.OnSizeChanged;
+        billboard.timer.Tick += billboard.OnTick;
+        hero.GotFocus += billboard.OnFocusChanged;
+        hero.LostFocus += billboard.OnFocusChanged;
+        hero.AttachedToVisualTree += billboard.OnAttached;
+        hero.DetachedFromVisualTree += billboard.OnDetached;
+        billboard.PlaceDots();
+        billboard.RenderCopy(false);
+        billboard.UpdateDots();
+        refresh = billboard.RefreshCopy;
+        refit = fit;
         return hero;
     }
 
@@ -434,52 +228,12 @@ public sealed partial class MainWindow : Window
         header.Margin = new Thickness(8, 0, 48, 0);
         header.MinHeight = 38;
         header.Children.Add(heading);
-        double? glide = null;
-        double glideTarget = 0;
-        scroll.AddHandler(InputElement.PointerWheelChangedEvent, (_, e) =>
-        {
-            // An in-flight glide continues from its current position. Repeated wheel notches
-            // therefore add up instead of restarting from the rendered offset.
-            var current = glide ?? scroll.Offset.X;
-            current = Math.Clamp(current, 0, scroll.Extent.Width);
-            // Each notch moves three steps of a quarter of the viewport, and a step is at least
-            // 80. At 1200 wide, one notch is 900. The result is clamped to the extent.
-            var target = Math.Clamp(
-                current + 3.0 * e.Delta.Y * Math.Max(80, scroll.Bounds.Width * 0.25),
-                0,
-                scroll.Extent.Width);
-            if (Motion.Enabled)
-            {
-                glide = current; glideTarget = target;
-                Glide();
-            }
-            else
-            {
-                scroll.Offset = new Vector(target, scroll.Offset.Y);
-                Sync();
-            }
-
-            // Handled even at the row ends so the page underneath does not scroll.
-            e.Handled = true;
-        }, RoutingStrategies.Tunnel);
-
-        // Arrow buttons that slide the row; they fade in while the row is hovered.
-        var previous = Ui.IconButton("back", L.T("Vorherige Titel", "Previous titles"), () =>
-        {
-            Slide(-1);
-            Sync();
-        });
-        var next = Ui.IconButton("chevron-right", L.T("Weitere Titel", "More titles"), () =>
-        {
-            Slide(1);
-            Sync();
-        });
-
-        scroll.ScrollChanged += (_, _) => Sync();
-        scroll.SizeChanged += (_, _) => Sync();
+        // Arrow buttons that slide the row; they fade in while the row is hovered. WireScrollRow
+        // gives them, and the wheel, their glide.
+        var previous = Ui.IconButton("back", L.T("Vorherige Titel", "Previous titles"), () => { });
+        var next = Ui.IconButton("chevron-right", L.T("Weitere Titel", "More titles"), () => { });
         var arrows = Ui.Row(2, [previous, next]);
-        // The arrows start hidden and are revealed through Sync while the row or the arrows are
-        // hovered.
+        // The arrows start hidden and are revealed while the row is hovered or they hold focus.
         arrows.Opacity = 0;
         Grid.SetColumn(arrows, 1);
         header.Children.Add(arrows);
@@ -491,8 +245,7 @@ public sealed partial class MainWindow : Window
         }
 
         var row = Ui.Stack(6, header, scroll);
-        row.PropertyChanged += (_, e) => { if (e.Property == Visual.IsPointerOverProperty) { Sync(); } };
-        arrows.PropertyChanged += (_, e) => { if (e.Property == Visual.IsPointerOverProperty) { Sync(); } };
+        WireScrollRow(row, scroll, arrows, previous, next);
         return Scaled(row, true);
     }
 

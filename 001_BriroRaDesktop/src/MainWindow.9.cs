@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window {
         string left = L.T($"Noch {MinutesLeft(entry)} Min.", $"{MinutesLeft(entry)} min left");
         var caption = Ui.Text(entry.Episode is {} episode ? $"{SeasonEpisodeLabel(episode)} · {left}" : left,
             13, Ui.TextSecondary);
-        var clip = Ui.Poster(card);
+        var clip = Ui.Poster(card, CardStyle.WideRadius);
         var button = new Button {
             Content = Ui.Stack(10, clip, Ui.Stack(3, title, caption)),
             VerticalAlignment = VerticalAlignment.Top
@@ -90,11 +90,11 @@ public sealed partial class MainWindow : Window {
         _profile.AdultContentAccessible,
         _catalog.GetValueOrDefault(MediaKind.Movie),
         _catalog.GetValueOrDefault(MediaKind.Series),
-        _catalog.GetValueOrDefault(MediaKind.LiveTelevision),
+        _catalog.GetValueOrDefault(MediaKind.Live),
         _trends,
         _categories.GetValueOrDefault(MediaKind.Movie),
         _categories.GetValueOrDefault(MediaKind.Series),
-        _categories.GetValueOrDefault(MediaKind.LiveTelevision));
+        _categories.GetValueOrDefault(MediaKind.Live));
 
     /// <summary>
     /// Dropping the cached control, its identity and the hero hook together forces the next
@@ -139,16 +139,16 @@ public sealed partial class MainWindow : Window {
         bool attached = false;
         CatalogItem[] recentFilms = [.. (_catalog.GetValueOrDefault(MediaKind.Movie) ?? [])
             .Where(IsVisibleContent)
-            .OrderByDescending(x => x.AddedSort)];
+            .OrderByDescending(x => x.Added)];
         CatalogItem[] recentSeries = [.. (_catalog.GetValueOrDefault(MediaKind.Series) ?? [])
             .Where(IsVisibleContent)
-            .OrderByDescending(x => x.AddedSort)];
+            .OrderByDescending(x => x.Added)];
         // Films come first, then series, each newest first. That is why the Take(24) filters below
         // give the 24 most recently added of each kind.
         CatalogItem[] all = [.. recentFilms.Concat(recentSeries)];
         // Map each trending title onto its playable catalogue item.
         CatalogItem[] trendItems = [.. _trends
-            .Select(t => (Title: t, Item: all.FirstOrDefault(x => NormalizeTitle(x.DisplayName) == NormalizeTitle(t.Title))))
+            .Select(t => (Title: t, Item: TmdbClient.MatchAvailable(t, all)))
             .Where(x => x.Item is not null)
             .Select(x => x.Item!)
             .DistinctBy(x => x.Key)];
@@ -158,37 +158,26 @@ public sealed partial class MainWindow : Window {
         var continued = new ContentControl();
         if (spotlight.Length > 0) {
             var ambience = new Ambience();
-            // The spotlight sizes to the viewport but never below HeaderInset, so a
-            // not-yet-measured viewport of 0 still gets a usable height. It only refits while
-            // attached.
-            root.Children.Add(Billboard(spotlight, ambience, () => attached, () => Math.Max(HeaderInset, scroll.Viewport.Height), out reloadHero, out refitHero));
+            // The spotlight leaves room below it for the Continue watching row (BillboardHeight),
+            // and only rotates while attached.
+            root.Children.Add(Billboard(spotlight, ambience, () => attached, () => continued.Bounds.Height, out reloadHero, out refitHero));
             root.Children.Add(AmbientSpill(ambience));
         } else {
             root.Children.Add(new Border {
                 Margin = new(48, HeaderInset + HeaderSolidOffset, 48, ModalShadow),
                 Child = Ui.Stack(18,
                     Ui.Text(L.T("Aktuell sind keine Filme oder Serien verfügbar.", "No movies or series are currently available."), ModalRadius, Ui.TextPrimary),
-                    ActionButton("Live TV", "play", "primary", async () => ShowCatalog(MediaKind.LiveTelevision)))
+                    ActionButton("Live TV", "play", "primary", () => NavigateAsync("Live TV")))
             });
         }
         var rows = Ui.Stack(HeaderSolidOffset);
         rows.Margin = new(HeaderSolidOffset, 8, 0, 64);
-        WatchProgress[] previousProgress = null;
+        var favorites = new ContentControl();
+        var (refreshContinue, refreshFavorites) = WireHome(scroll, profile, identity, continued, favorites, () => refitHero());
         // Tag holds a refresh closure that is invoked once now to fill the row and can be called
-        // again later. previousProgress starts null, so the first call always builds.
-        continued.Tag = new Action(() => {
-            // Equal snapshots mean the Home rebuild was unrelated to playback progress.
-            if (previousProgress is not null && previousProgress.SequenceEqual(_continue, ProgressComparer.Instance)) return;
-            previousProgress = _continue;
-            continued.Content = _continue.Length > 0
-                ? Ui.Stack(12,
-                    SectionTitle(L.T("Weiterschauen", "Continue watching"), null, _history.Count > _continue.Length ? new[] {
-                        ActionButton(L.T("Verlauf", "History"), "History", "secondary", async () => ShowList(new MediaList("", L.T("Verlauf", "History"), Array.Empty<CatalogItem>(), ListKind.History)))
-                    } : Array.Empty<Control>()),
-                    MediaRow(_continue.Select(ContinueCard).ToArray()))
-                : new();
-        });
-        ((Action)continued.Tag).Invoke( );
+        // again later.
+        continued.Tag = refreshContinue;
+        refreshContinue();
         rows.Children.Add(continued);
         rows.Children.Add(NewEpisodesRow(profile, () => attached));
         rows.Children.Add(LiveNowRow(profile));
@@ -199,26 +188,11 @@ public sealed partial class MainWindow : Window {
         CatalogItem[] newMovies = [.. all.Where(x => x.Kind == MediaKind.Movie).Take(24)];
         CatalogItem[] newSeries = [.. all.Where(x => x.Kind == MediaKind.Series).Take(24)];
         if (newMovies.Length > 0)
-            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Filme", "Recently added movies"), newMovies, async () => ShowCatalog(MediaKind.Movie)));
+            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Filme", "Recently added movies"), newMovies, () => NavigateAsync("Filme")));
         if (newSeries.Length > 0)
-            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Serien", "Recently added series"), newSeries, async () => ShowCatalog(MediaKind.Series)));
-        var favorites = new ContentControl();
-        IReadOnlyList<CatalogItem> previousFavorites = null;
-        favorites.Tag = new Action(() => {
-            // Favourites are compared by Key in order. Reordering therefore rebuilds the row,
-            // while an equal list in a new collection does not.
-            if (previousFavorites is not null && previousFavorites.SequenceEqual(_favorites, CompareBy(x => x.Key)))
-                return;
-            previousFavorites = _favorites;
-            favorites.Content = _favorites.Count > 0
-                ? Ui.Stack(12,
-                    SectionTitle(L.T("Deine Favoriten", "Your favourites"), null, _favorites.Count > 24 ? new[] {
-                        ActionButton(L.T("Alle ansehen", "View all"), "Bookmark", "secondary", async () => ShowList(new MediaList("favorites", L.T("Deine Favoriten", "Your favourites"), _favorites)))
-                    } : Array.Empty<Control>()),
-                    MediaRow(_favorites.Take(24).ToArray()))
-                : new();
-        });
-        ((Action)favorites.Tag).Invoke( );
+            rows.Children.Add(MediaRow(L.T("Neu hinzugefügte Serien", "Recently added series"), newSeries, () => NavigateAsync("Serien")));
+        favorites.Tag = refreshFavorites;
+        refreshFavorites();
         rows.Children.Add(favorites);
         root.Children.Add(rows);
         scroll.ScrollChanged += delegate {
@@ -239,6 +213,14 @@ public sealed partial class MainWindow : Window {
         return Task.CompletedTask;
     }
     private bool IsVisibleContent(CatalogItem item) => true;
+
+    // The profile's recently watched channels that the live catalogue still holds, on their own row.
+    private Control LiveNowRow(ProfileStore profile) {
+        var live = _catalog.GetValueOrDefault(MediaKind.Live) ?? [];
+        CatalogItem[] channels = [.. profile.Data.RecentLiveChannelKeys
+            .Select(key => live.FirstOrDefault(c => c.Key == key)).OfType<CatalogItem>().Where(IsVisibleContent)];
+        return channels.Length > 0 ? MediaRow(L.T("Jetzt live", "Live now"), channels, () => NavigateAsync("Live TV")) : new ContentControl();
+    }
 
     private static IEnumerable<Category> VisibleCategories(IEnumerable<Category> categories) => categories;
     private static string ListName(MediaList list) => list.Name == "Später ansehen" ? L.T("Später ansehen", "Watch later") : list.Name;
@@ -355,32 +337,32 @@ public sealed partial class MainWindow : Window {
     private Control MenuHeader(CatalogItem item) {
         // Channels keep their square logo (a 2:3 crop of a wide logo would be nonsense); titles wear
         // their poster, the native proportion this surface everywhere else uses.
-        Control art = item.Kind == MediaKind.LiveTelevision
+        Control art = item.Kind == MediaKind.Live
             ? ChannelLogo(item, 56, HeaderSolidOffset, 6)
             : MediaPreview(item, item.Poster, 120, Stretch.UniformToFill, true);
         // Channels get a 56-wide logo box, while titles get a 60-high poster box. Both boxes use
         // WallPosterSlots for the other dimension.
         var thumb = new Border {
-            Width = item.Kind == MediaKind.LiveTelevision ? 56 : WallPosterSlots, Height = item.Kind == MediaKind.LiveTelevision ? WallPosterSlots : 60,
+            Width = item.Kind == MediaKind.Live ? 56 : WallPosterSlots, Height = item.Kind == MediaKind.Live ? WallPosterSlots : 60,
             CornerRadius = new(6), ClipToBounds = true, Background = Ui.SurfaceRaised, Child = art,
             VerticalAlignment = VerticalAlignment.Center
         };
         var title = Ui.Text(item.DisplayName, 14, Ui.TextPrimary, FontWeight.SemiBold);
         title.MaxWidth = 210;
-        var meta = Ui.Row(8, Ui.Text(item.Kind == MediaKind.LiveTelevision ? "Live TV" : item.KindLabel, 12, Ui.TextSecondary));
+        var meta = Ui.Row(8, Ui.Text(item.Kind == MediaKind.Live ? "Live TV" : item.KindLabel, 12, Ui.TextSecondary));
         // The year from loaded details wins when it is non-empty; otherwise the catalogue year is
         // used. If no details are loaded, metaDetails is null and the short-circuit skips it.
         string metaYear = _details.TryGetValue(item.Key, out var metaDetails) && metaDetails.Year.Length > 0 ? metaDetails.Year : item.Year;
         // Year and the quality rating share the metadata line, so favourite/watch-later entries
         // carry the same at-a-glance context the detail page shows.
-        if (metaYear.Length > 0 && item.Kind != MediaKind.LiveTelevision)
+        if (metaYear.Length > 0 && item.Kind != MediaKind.Live)
             meta.Children.Add(Ui.Text(metaYear, 12, Ui.TextSecondary));
         // The details rating is used only when it normalises to something non-empty. Otherwise the
         // catalogue rating is normalised instead, and an empty result hides the score.
         string metaRating = Ratings.Normalize(metaDetails is not null && Ratings.Normalize(metaDetails.Rating, "").Length > 0
             ? metaDetails.Rating : item.Rating, "");
-        if (metaRating.Length > 0 && item.Kind != MediaKind.LiveTelevision)
-            meta.Children.Add(Ui.RatingScore(metaRating, showPercentSign: true));
+        if (metaRating.Length > 0 && item.Kind != MediaKind.Live)
+            meta.Children.Add(Ui.RatingScore(metaRating, compact: true));
         var info = Ui.Stack(5, title, meta);
         info.VerticalAlignment = VerticalAlignment.Center;
         var head = new Grid {ColumnDefinitions = new("Auto,*"), ColumnSpacing = 12};

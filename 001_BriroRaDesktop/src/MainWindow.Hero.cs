@@ -37,8 +37,4 @@ public sealed partial class MainWindow
         button.PointerExited += (_, _) => bar.Background = paint(position, false);
         button.Click += (_, _) => select(position);
     }
-
-    /// <summary>Fades a piece of hero copy in once the layout has settled.</summary>
-    private static void Reveal(Control copy) =>
-        Dispatcher.UIThread.Post(() => copy.Opacity = 1, DispatcherPriority.Background);
 }
