@@ -222,6 +222,23 @@ public sealed partial class MainWindow : Window {
         return channels.Length > 0 ? MediaRow(L.T("Jetzt live", "Live now"), channels, () => NavigateAsync("Live TV")) : new ContentControl();
     }
 
+    // "Meine Listen": a tile per list over a row per list (favourites, watch later, the own lists),
+    // kept current by StartShelves while the page is shown.
+    private void ShowLists() {
+        var shelves = new StartShelves {
+            cuz = this, profile = _profile!, shelves = new(), generation = _catalogGeneration,
+            rows = Ui.Stack(36), overview = new WrapPanel()
+        };
+        var header = Ui.Stack(10, Ui.Text(L.T("Meine Listen", "My lists"), 36, Ui.TextPrimary, FontWeight.Bold),
+            Ui.Text(L.T("Favoriten, Später ansehen und deine eigenen Listen.", "Favourites, watch later and your own lists."), 15, Ui.TextSecondary));
+        var page = Ui.Stack(24, header, shelves.overview, shelves.rows);
+        page.Margin = new(48, 28, 48, 50);
+        page.AttachedToVisualTree += shelves.OnAttached;
+        page.DetachedFromVisualTree += shelves.OnDetached;
+        shelves.Render();
+        _body.Content = Ui.Scroll(page);
+    }
+
     private static IEnumerable<Category> VisibleCategories(IEnumerable<Category> categories) => categories;
     private static string ListName(MediaList list) => list.Name == "Später ansehen" ? L.T("Später ansehen", "Watch later") : list.Name;
 
