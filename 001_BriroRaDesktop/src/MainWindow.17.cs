@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window {
 	/// </summary>
 	void UpdateNavigation() { foreach (var pair in _navigation) pair.Value.Classes.Set("active", pair.Key == (_settingsOverlay is not null ? "Einstellungen" : _route)); _dockIndicator?.Invoke(); }
 	static internal string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "0.1.10";
-	string ManagementPreferencesPath => Path.Combine(_profileDirectory, "management.json");
+	string ManagementPreferencesPath => System.IO.Path.Combine(_profileDirectory, "management.json");
 	void InitializeManagement() {
 		// Trust settings are applied to the config before it is read below, so the public key
 		// check sees the applied values.
@@ -56,10 +56,25 @@ public sealed partial class MainWindow : Window {
 		// later finds no panel and never starts.
 		if (!string.IsNullOrWhiteSpace(_config.UpdatePublicKey)) {
 			// Signed per-platform feeds on Windows and macOS; other platforms use the website updater.
-			_updates = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? new SignedUpdateService(_config.PanelUrl, _config.UpdatePublicKey, AppVersion, Path.Combine(_profileDirectory, "release-feed.json"), null, ReleaseVersions.Platform) : new WebsiteUpdateService(AppVersion);
+			_updates = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? new SignedUpdateService(_config.PanelUrl, _config.UpdatePublicKey, AppVersion, System.IO.Path.Combine(_profileDirectory, "release-feed.json")) : new WebsiteUpdateService(AppVersion);
 			_panel = new PanelClient(_config.PanelUrl);
 		}
 		_managementTimer.Tick += (_, _) => Run(ManagementTickAsync);
+	}
+	/// <summary>
+	/// Writes the privacy choices off the UI thread; a failed write is only recorded, and the
+	/// choice in memory stays for this session.
+	/// </summary>
+	async Task SaveManagementPreferencesAsync() {
+		try { await Task.Run(() => _managementPrefs.Save(ManagementPreferencesPath)); }
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Diagnostics.Record("crash-reports-save", ex); }
+	}
+	/// <summary>
+	/// The crash sender reads the saved choice when it runs; once reports are allowed again, the
+	/// ones still waiting are sent now instead of at the next start.
+	/// </summary>
+	void Reconfigure() {
+		if (_managementPrefs.SendCrashReports) ObserveBackground(CrashReports.SendPending());
 	}
 
 	async Task StartManagementAsync() {
@@ -68,7 +83,7 @@ public sealed partial class MainWindow : Window {
 		if (_managementStarted) return;
 		_managementStarted = true;
 		if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()) {
-			var updates = Path.Combine(_profileDirectory, "updates");
+			var updates = System.IO.Path.Combine(_profileDirectory, "updates");
 			// Stale installer cleanup runs off the UI thread and only on the platforms that
 			// download installers.
 			ObserveBackground(Task.Run(() => UpdateDownload.RemoveStaleInstallers(updates, AppVersion)));

@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
                 });
                 // An injected UpdateDownloader replaces the real download. Either path is expected
                 // to return the location of a verified file.
-                var downloader = UpdateDownloader ?? ((selected, report, token) => UpdateInstaller.DownloadAsync(selected, report, cancellationToken: token));
+                var downloader = UpdateDownloader ?? ((selected, report, token) => UpdateDownload.DownloadAsync(selected, Path.Combine(_profileDirectory, "updates"), report, token));
                 var path = await downloader(release, progress, stop.Token);
                 if (!install)
                 {
@@ -264,6 +264,12 @@ public sealed partial class MainWindow : Window
             stop.Dispose();
         }
     }
+
+    /// <summary>Replaces the verified download of an update; it returns the path of the installer.</summary>
+    internal Func<BriroRa.Core.AppRelease, IProgress<double>, CancellationToken, Task<string>>? UpdateDownloader { get; set; }
+
+    /// <summary>Replaces starting the installer; it returns whether the installer started.</summary>
+    internal Func<string, bool>? InstallerLauncher { get; set; }
 
     private async Task LaunchInstallerAsync(string path, string version)
     {
@@ -423,7 +429,7 @@ public sealed partial class MainWindow : Window
                     // surfaced, and the stored session is kept so the user can retry.
                     if (forget)
                     {
-                        throw new ServiceException(L.T("Statusdienst nicht erreichbar. Bitte erneut versuchen, um die Registrierung zu löschen.", "Status service unavailable. Please try again to delete the registration."), ServiceFailure.Unavailable);
+                        throw new ServiceException(L.T("Statusdienst nicht erreichbar. Bitte erneut versuchen, um die Registrierung zu löschen.", "Status service unavailable. Please try again to delete the registration."), ServiceFailure.CouldNotConnect);
                     }
                 }
             }

@@ -61,6 +61,12 @@ public sealed partial class MainWindow : Window
         // Only the new design fills this list. In the classic path it stays empty unless
         // SettingsGroup adds to it, and it is appended to the stack at the end.
         var sections = new List<(string Tag, Control Card)>();
+        // The page's rows and sections are built by its helper, which also holds the page's
+        // actions (PIN, website, renewal).
+        var settings = new mf { window = this, newDesign = newDesign, sections = sections, profile = profile! };
+        Control Settings(string title, string description, Control action, Control? below, string? icon) =>
+            settings.SettingRow(title, description, action, below, icon);
+        void SettingsGroup(string tab, string title, params Control[] rows) => settings.AddSection(tab, title, rows);
         var stack = Ui.Stack(34);
         stack.Name = "SettingsPage";
         stack.MaxWidth = 980;
@@ -115,7 +121,7 @@ public sealed partial class MainWindow : Window
         if (Renewable(now))
         {
             var renew = Ui.Button(L.T("Jetzt verlängern", "Renew now"), "chevron-right", "primary",
-                new Action(OpenRenewalPage));
+                new Action(settings.OpenDashboard));
             renew.Name = "SettingsRenewAccess";
             accountActions = Ui.Row(8, renew, signOut);
         }
@@ -168,23 +174,19 @@ public sealed partial class MainWindow : Window
                 // case of a revert, but leave the files in place for a fast switch
                 // back rather than forcing another 100-000 row catalogue download.
                 await _xc.DisposeRequestCacheAsync();
-                // Cached pages and sidebar data hold text in the old language. They are cleared so
-                // MainMenu rebuilds them with the new strings.
-                SidebarRecentChannels = null;
-                _home = null;
-                _catalog = null;
+                // Cached pages and catalogues hold text in the old language. They are cleared so
+                // the shell and this page are rebuilt with the new strings.
+                ClearHomeCache();
+                BeginCatalogSession();
                 RelocalizeNavigation();
-                if (_shell is not null)
-                    _shell.Content = MainMenu();
-                Ellipsize(QueueVerwalten());
+                ShowSettings();
             }
             catch (Exception ex)
             {
                 // On failure the stored preference is rolled back to the previous value. The combo
                 // box itself keeps showing the new selection.
                 await LanguagePreferences.SetAsync(previous);
-                Ellipsize(await WindowTask.ShowMessageAsync(L.T("Sprache", "Language"),
-                    L.T("Die Sprache konnte nicht gespeichert werden: ", "The language could not be saved: ") + ex.Message));
+                Notify(L.T("Die Sprache konnte nicht gespeichert werden: ", "The language could not be saved: ") + ex.Message);
             }
         };
 
@@ -218,7 +220,7 @@ public sealed partial class MainWindow : Window
                 // Rolls back the stored style if saving or the shell restart throws, so the stored
                 // preference keeps the style the app was last restarted with.
                 await NavigationPreferences.SetAsync(old);
-                Ellipsize(await WindowTask.ShowMessageAsync(L.T("Navigation", "Navigation"), L.T("Die Darstellung konnte nicht gespeichert werden: ", "The navigation style could not be saved: ") + ex.Message));
+                Notify(L.T("Die Darstellung konnte nicht gespeichert werden: ", "The navigation style could not be saved: ") + ex.Message);
             }
         };
 
@@ -238,42 +240,21 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     await NavigationPreferences.SetNewDesignAsync(next);
-                    // The previous layout's artwork cache is no longer reachable
-                    // once the view is rebuilt; drop it and let the portraits
-                    // re-render at the current scale.
-                    _pageArtworkRoute = null;
-                    _pageArtwork = null;
+                    // The previous layout's cached home page is no longer reachable once the view
+                    // is rebuilt; drop it so it renders again in the new layout.
+                    ClearHomeCache();
                     // Turning the new design off closes the overlay this page may be shown in.
-                    // Turning it on prepares the top bar, accent and home rail that the new layout
-                    // expects.
                     if (!next)
                         CloseSettingsOverlay();
-                    else
-                    {
-                        CloseMediaContextMenu();
-                        UpdateNewDesignTopbar();
-                        InitializeNewDesignAccent();
-                        // These routes are pages of their own, so the home rail is not pushed over
-                        // them.
-                        if (_route is not ("Einstellungen" or "Newsletter" or "ABO Preise"))
-                            ShowNewDesignHomeRail();
-                    }
-                    // Once the shell restarts, this method's controls are gone. The callback
+                    // Once the shell restarts, this method's controls are gone; the restart
                     // reopens settings in the new layout, so the user ends up where they flipped
                     // the switch.
-                    if (_shell is not null)
-                        _app.DesignSwitchedAsync = () =>
-                        {
-                            ShowSettings();
-                            return Task.CompletedTask;
-                        };
                     await RestartShellForDockAsync(next);
                 }
                 catch (Exception ex)
                 {
                     await NavigationPreferences.SetNewDesignAsync(previous);
-                    Ellipsize(await WindowTask.ShowMessageAsync(L.T("Neues Design", "New design"),
-                        L.T("Die Darstellung konnte nicht gespeichert werden: ", "The new design could not be saved: ") + ex.Message));
+                    Notify(L.T("Die Darstellung konnte nicht gespeichert werden: ", "The new design could not be saved: ") + ex.Message);
                 }
             });
         var newDesignSetting = Settings(L.T("Neues Design", "New design"),
@@ -338,14 +319,8 @@ public sealed partial class MainWindow : Window
                 // saving fails, the catch restores both the data and the control.
                 profile.Data.LargeProgramText = requested;
                 await profile.SaveAsync();
+                // The channel list and guide read the size when they are next built.
                 textPreview.FontSize = requested ? 18 : 14;
-                // The menu is rebuilt into whichever host is active, so the channel list and guide
-                // pick up the new font size.
-                if (_shell is not null)
-                    _shell.Content = MainMenu();
-                else
-                    _body.Content = MainMenu();
-                Ellipsize(QueueVerwalten());
             }
             catch (Exception ex)
             {
@@ -356,7 +331,7 @@ public sealed partial class MainWindow : Window
                 // 18 and 14 must stay in step with the preview's initial size and the success path
                 // above.
                 textPreview.FontSize = previous ? 18 : 14;
-                Ellipsize(await WindowTask.ShowMessageAsync(L.T("Einstellungen", "Settings"), L.T("Die Schriftgröße konnte nicht gespeichert werden: ", "The text size could not be saved: ") + ex.Message));
+                Notify(L.T("Die Schriftgröße konnte nicht gespeichert werden: ", "The text size could not be saved: ") + ex.Message);
             }
         };
 
@@ -384,7 +359,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                Ellipsize(await WindowTask.ShowMessageAsync(L.T("Speicherort", "Location"), ex.Message));
+                Notify(ex.Message);
             }
         });
         var changeFolder = ActionButton(L.T("Ändern …", "Change …"), null, "glass", ChangeDownloadFolderAsync);
@@ -395,7 +370,7 @@ public sealed partial class MainWindow : Window
                 NextPage();
                 _route = "Downloads";
                 UpdateNavigation();
-                await ShowDownloadsAsync();
+                ShowDownloads();
             });
         openDownloads.MinWidth = 252;
         openDownloads.Name = "SettingsOpenDownloads";
@@ -426,7 +401,7 @@ public sealed partial class MainWindow : Window
         // offered instead, and each needs the existing PIN.
         if (!hasPin)
         {
-            var createPin = ActionButton(L.T("Adult-PIN festlegen", "Set adult PIN"), "lock", "primary", ShowCreateAdultPinAsync);
+            var createPin = ActionButton(L.T("Adult-PIN festlegen", "Set adult PIN"), "lock", "primary", settings.czc);
             createPin.Name = "SetAdultPin";
             createPin.MinWidth = 252;
             protectionChildren.Add(Settings(L.T("Optionale Adult-PIN", "Optional adult PIN"), L.T("Lege eine PIN mit 4 bis 8 Ziffern fest, um 18+-Inhalte vor anderen Personen an diesem PC zu schützen.", "Set a PIN with 4 to 8 digits to protect 18+ content from other people using this PC."), createPin, null, "lock"));
@@ -434,13 +409,13 @@ public sealed partial class MainWindow : Window
         else
         {
             var toggle = unlocked
-                ? ActionButton(L.T("Jetzt sperren", "Lock now"), "lock", "glass", LockAdultAccessAsync)
-                : ActionButton(L.T("Mit PIN freigeben", "Unlock with PIN"), "lock", "primary", UnlockAdultAccessAsync);
+                ? ActionButton(L.T("Jetzt sperren", "Lock now"), "lock", "glass", settings.czd)
+                : ActionButton(L.T("Mit PIN freigeben", "Unlock with PIN"), "lock", "primary", settings.cze);
             toggle.Name = "ToggleAdultAccess";
             toggle.MinWidth = 252;
             protectionChildren.Add(Settings(L.T("Freigabe verwalten", "Manage access"), L.T("Beim Abmelden oder Beenden der App werden die Inhalte wieder gesperrt.", "Content locks again when you sign out or close the app."), toggle, null, unlocked ? "unlock" : "lock"));
-            var change = ActionButton(L.T("PIN ändern", "Change PIN"), null, "glass", ChangeAdultPinAsync);
-            var remove = ActionButton(L.T("PIN entfernen", "Remove PIN"), null, "nav", RemoveAdultPinAsync);
+            var change = ActionButton(L.T("PIN ändern", "Change PIN"), null, "glass", settings.czf);
+            var remove = ActionButton(L.T("PIN entfernen", "Remove PIN"), null, "nav", settings.czg);
             protectionChildren.Add(Settings(L.T("Deine PIN", "Your PIN"), L.T("Zum Ändern oder Entfernen wird die aktuelle PIN benötigt.", "Your current PIN is required to change or remove it."), Ui.Row(6, remove, change), null, "edit"));
         }
         var detectionNote = Ui.Text(L.T("Die Erkennung basiert auf Alterskennzeichnungen und Kategorien deines Anbieters.", "Detection uses the age labels and categories supplied by your provider."), 12, Ui.TextSecondary);
@@ -449,7 +424,7 @@ public sealed partial class MainWindow : Window
         protectionChildren.Add(detectionNote);
         SettingsGroup("protection", L.T("Jugendschutz", "Parental controls"), protectionChildren.ToArray());
 
-        var siteButton = Ui.Button(L.T("Webseite öffnen", "Open website"), null, "glass", OpenWebsite);
+        var siteButton = Ui.Button(L.T("Webseite öffnen", "Open website"), null, "glass", settings.czh);
         siteButton.MinWidth = 252;
         var updateSettings = UpdateSettings();
         updateSettings.Margin = new Thickness(WallTilt, 18);
@@ -498,7 +473,7 @@ public sealed partial class MainWindow : Window
             Ui.TmdbLogo(),
             Ui.Text("This product uses the TMDB API but is not endorsed or certified by TMDB.", 12, Ui.TextSecondary),
             Ui.Button(L.T("The Movie Database öffnen", "Open The Movie Database"), null, "nav",
-                new Action(OpenTmdb)));
+                new Action(settings.czj)));
         {
             // Clears the expander's themed backgrounds and borders so it blends into the
             // surrounding card. Only pointer-over gets a visible hover tint.
@@ -526,5 +501,28 @@ public sealed partial class MainWindow : Window
         foreach (var (_, card) in sections)
             stack.Children.Add(card);
         _body.Content = Ui.Scroll(stack);
+    }
+
+    /// <summary>
+    /// Rebuilds the shell for the stored navigation style and design, then reopens settings. The
+    /// new design shows settings as an overlay, so a settings page underneath moves to the start
+    /// route first.
+    /// </summary>
+    private async Task RestartShellForDockAsync(bool next)
+    {
+        ShowShell();
+        if (NavigationPreferences.NewDesign && _route == "Einstellungen")
+            await NavigateAsync("Start");
+        ShowSettings();
+    }
+
+    /// <summary>
+    /// Rebuilds the navigation in the current language and refetches the trends, whose titles
+    /// come in that language, in the background.
+    /// </summary>
+    private void RelocalizeNavigation()
+    {
+        ObserveBackground(EnsureTrendsAsync());
+        ShowShell();
     }
 }

@@ -421,12 +421,12 @@ public sealed partial class MainWindow : Window
 
         internal void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            window.Run(cyu);
+            window.Run(ApplyLanguageAsync);
         }
 
         internal void OnOtherSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            window.Run(cyw);
+            window.Run(ApplyNavigationAsync);
         }
     }
 }

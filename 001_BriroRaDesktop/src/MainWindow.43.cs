@@ -23,6 +23,8 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class mf
     {
+        private MainWindow cyn => window;
+
         internal async Task ApplyLanguageAsync()
         {
             Category selected = language.SelectedItem as Category;

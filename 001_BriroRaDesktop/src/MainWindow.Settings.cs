@@ -12,7 +12,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Styling;
-using CoreUi = BriroRa.Core.L;
+using Avalonia.Input;
+using CoreUi = BriroRa.Core.Localization;
 
 namespace BriroRa.Desktop;
 
@@ -51,6 +52,7 @@ public sealed partial class MainWindow
 
         // Section spacing reuses ModalRadius, so it changes together with that value.
         var content = new StackPanel { Name = "SettingsTabContent", Spacing = ModalRadius };
+        _settingsSections = sections;
         foreach (var (title, body) in sections)
         {
             content.Children.Add(body);
@@ -212,6 +214,40 @@ public sealed partial class MainWindow
         // Called after every tab button exists, so the saved tab can be marked on the first paint.
         SelectSettingsTab(_settingsTab);
         return _settingsRoot;
+    }
+
+    private IReadOnlyList<(string Title, Control Body)> _settingsSections = [];
+
+    /// <summary>
+    /// Marks the tab's button and shows only the sections that belong to that tab.
+    /// </summary>
+    private void SelectSettingsTab(string id)
+    {
+        foreach (var (tab, button) in _settingsButtons)
+        {
+            button.Classes.Set("selected", tab == id);
+        }
+        foreach (var (tab, body) in _settingsSections)
+        {
+            body.IsVisible = tab == id;
+        }
+    }
+
+    private void SettingsShadePressed(object? sender, PointerPressedEventArgs e)
+    {
+        e.Handled = true;
+        CloseSettingsOverlay();
+    }
+
+    /// <summary>
+    /// The shadow edge takes the panel's width, so its shadow falls just past the panel's right side.
+    /// </summary>
+    private void LayoutEdge(object? sender, SizeChangedEventArgs e)
+    {
+        if (_settingsPanel is { } page)
+        {
+            _settingsEdge.Width = page.Bounds.Width;
+        }
     }
 
     private static Control GlassSection(string title, Control body)
