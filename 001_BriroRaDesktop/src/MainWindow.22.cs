@@ -45,40 +45,28 @@ public sealed partial class MainWindow : Window
         {
             // All kinds are loaded before indexing, so a search always covers the whole catalog
             // and not just the sections opened so far.
-            await Task.WhenAll(Enum.GetValues<MediaKind>().SelectMany(k => LoadCatalog(k, true)));
+            var scope = new CatalogScope { owner = this, ct = ct, state = state, term = term, restore = restore };
+            await Task.WhenAll(Enum.GetValues<MediaKind>().SelectMany(scope.LoadKind));
             // A newer navigation cancels this token. Stopping here keeps a stale search page from
             // replacing the newer one.
             ct.ThrowIfCancellationRequested();
-            var profile = _profile;
-            var searchable = _catalog.Values.SelectMany(items => items).Where(IsVisibleContent).ToArray();
-            var labels = _categories.SelectMany(pair => pair.Value
+            var view = new SearchView { scope = scope, profile = _profile! };
+            view.searchable = _catalog.Values.SelectMany(items => items).Where(IsVisibleContent).ToArray();
+            view.labels = _categories.SelectMany(pair => pair.Value
                 .DistinctBy(c => c.Id)
-                .Select(c => (pair.Key, c, Name: TextTools.FullSearchKey(c.Name)))).ToArray();
+                .Select(c => (pair.Key, c, TextTools.FullSearchKey(c.Name)))).ToArray();
             // ToDictionary throws on duplicate keys. The DistinctBy on Id per kind above keeps
             // each (kind, id) pair unique.
-            var categoryNames = labels.ToDictionary(l => (l.Key, l.c.Id), l => l.c.Name);
+            view.categoryNames = view.labels.ToDictionary(l => (l.Item1, l.Item2.Id), l => l.Item2.Name);
             // The search keys are built off the UI thread because every visible item is indexed on
             // each search.
-            var index = await Task.Run(() => searchable.Select(item =>
-            {
-                var last = profile?.LastPositions.GetValueOrDefault(item.Source.Key);
-                // Resume applies only when the saved position belongs to the same media kind, is
-                // past zero and is under 95 percent of the duration. For example, 569 of 600 s
-                // gives 94 and counts, while 570 gives 95 and does not. Max(1, …) keeps a zero
-                // duration from dividing by zero.
-                var playback = last is { Seconds: > 0 } && last.Kind == (int)item.Kind && 100L * last.Seconds / Math.Max(1, last.Duration) < 95;
-                var adult = ContentBlock.IsAdult(item);
-                return new SearchEntry(item, TextTools.FullSearchKey(
-                    item.Title, item.KindLabel, item.CategoryName, item.Country, item.Language, item.Container, item.LargeImage,
-                    item.Rating, item.Quality, item.Director, item.Cast, item.ReleaseDateText, item.Kind == MediaKind.Live ? "live" : null,
-                    item.Favorite ? "favorit" : null, adult ? "18+" : null, playback ? "fortsetzen" : null), playback);
-            }).ToArray(), ct);
+            view.index = await Task.Run(view.BuildIndex, ct);
             // Checked again after the background indexing, which can outlast a route change.
             ct.ThrowIfCancellationRequested();
-            var labelCounts = index.GroupBy(i => (i.Item.Kind, i.Item.CategoryId))
+            view.labelCounts = view.index.GroupBy(i => (i.Item.Kind, i.Item.CategoryId))
                 .ToDictionary(g => g.Key, g => g.Count());
 
-            var search = new TextBox
+            var search = view.search = new TextBox
             {
                 Name = "GlobalSearch",
                 Watermark = L.T("Titel, Label, Kategorie oder Sender suchen …", "Search titles, labels, categories or channels …"),
@@ -86,13 +74,13 @@ public sealed partial class MainWindow : Window
                 FontSize = 17,
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            var searchField = Ui.SearchField(search, double.NaN);
+            var searchField = (Border)Ui.SearchField(search, double.NaN);
             searchField.MinHeight = 56;
             searchField.CornerRadius = new CornerRadius(14);
             searchField.HorizontalAlignment = HorizontalAlignment.Stretch;
             searchField.Classes.Add("search-hero");
             searchField.Background = Ui.Surface;
-            var sort = new ComboBox
+            var sort = view.sort = new ComboBox
             {
                 Name = "GlobalSearchSort",
                 Width = 190,
@@ -111,12 +99,13 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(sort, 1);
             searchRow.Children.Add(sort);
 
-            var kindLabels = new[] { L.T("Alle", "All"), L.T("Filme", "Movies"), L.T("Serien", "Series"), "Live TV" };
-            var kinds = new[] { "SearchKindAll", "SearchKindMovies", "SearchKindSeries", "SearchKindLive" }
-                .Select((key, i) => Ui.Chip(key, kindLabels[i], i == state.TypeFilter))
+            // The toggles follow the kind values (Live, Movie, Series) after "All".
+            view.kindLabels = new[] { L.T("Alle", "All"), "Live TV", L.T("Filme", "Movies"), L.T("Serien", "Series") };
+            var kinds = view.kinds = new[] { "SearchKindAll", "SearchKindLive", "SearchKindMovies", "SearchKindSeries" }
+                .Select(view.KindButton)
                 .ToArray();
-            var languageChips = new StackPanel { Name = "SearchLanguages", Orientation = Orientation.Horizontal, Spacing = 8 };
-            var divider = new Border
+            var languageChips = view.languageChips = new StackPanel { Name = "SearchLanguages", Orientation = Orientation.Horizontal, Spacing = 8 };
+            var divider = view.divider = new Border
             {
                 Width = 1,
                 Height = 22,
@@ -133,18 +122,18 @@ public sealed partial class MainWindow : Window
             kindPanel.Children.Add(divider);
             kindPanel.Children.Add(languageChips);
             var chips = new ScrollViewer { Content = kindPanel, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
-            var labelChips = new WrapPanel { Name = "SearchLabels", Orientation = Orientation.Horizontal };
+            var labelChips = view.labelChips = new WrapPanel { Name = "SearchLabels", Orientation = Orientation.Horizontal };
             var labelsTitle = Ui.Text(L.T("Kategorien & Labels", "Categories & labels"), 12, Ui.TextSecondary, FontWeight.SemiBold);
             labelsTitle.Margin = new Thickness(0, 0, 12, 8);
             labelChips.Children.Add(labelsTitle);
-            var summary = Ui.Text("", 13, Ui.TextSecondary);
+            var summary = view.summary = Ui.Text("", 13, Ui.TextSecondary);
             var hint = Ui.Text(L.T("18+-Vorschaubilder sind zensiert, bis du deine PIN eingibst.", "18+ artwork is censored until you enter your PIN."), 12, Ui.TextSecondary);
             hint.IsVisible = !AdultArtworkVisible;
             var heading = Ui.Stack(14, searchRow, chips, labelChips, Ui.Row(14, summary, hint));
             heading.Margin = new Thickness(0, 0, 0, 18);
-            var cards = new CatalogCardGrid("Search", CatalogCard, state, 392,
+            var cards = view.cards = new CatalogCardGrid("Search", scope.Card, state, 392,
                 item => CardTitleExtra(item));
-            var overlay = new ContentControl { Name = "SearchState", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Top };
+            var overlay = view.overlay = new ContentControl { Name = "SearchState", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Top };
             var results = new Grid();
             results.Children.Add(cards);
             results.Children.Add(overlay);
@@ -152,48 +141,15 @@ public sealed partial class MainWindow : Window
             page.Children.Add(heading);
             Grid.SetRow(results, 1);
             page.Children.Add(results);
-            (string, int, string, int)? rendered = null;
             for (var i = 0; i < kinds.Length; i++)
-            {
-                // Copy of the loop index. Each handler would otherwise see the final value of i.
-                var selected = i;
-                kinds[i].Click += async (_, _) =>
-                {
-                    state.TypeFilter = selected;
-                    // Available languages depend on the type filter, so a type change clears both
-                    // the offered and the chosen languages.
-                    state.AvailableLanguages.Clear();
-                    state.Languages.Clear();
-                    rendered = null;
-                    await RenderSearchAsync();
-                };
-            }
-            sort.SelectionChanged += async (_, _) =>
-            {
-                state.Sort = sort.SelectedIndex;
-                rendered = null;
-                await RenderSearchAsync();
-            };
-            search.PropertyChanged += async (_, e) =>
-            {
-                if (e.Property != TextBox.TextProperty) return;
-                state.Term = search.Text?.Trim() ?? "";
-                rendered = null;
-                await RenderSearchAsync();
-            };
-            search.KeyDown += (_, e) =>
-            {
-                // Down hands focus to the first card. The key is marked handled only when no card
-                // could take focus.
-                if (e.Key != Key.Down || cards.FocusCard(0))
-                    return;
-                e.Handled = true;
-            };
-            // Typing re-renders through the debounce as well as the direct PropertyChanged handler
-            // above.
-            Ui.Debounce(search, page, () => _ = RenderSearchAsync());
-            // Not awaited. Rendering fills the overlay and cards after the page is shown.
-            _ = RenderSearchAsync(restore);
+                kinds[i].Click += new KindFilter { page = view, selected = i }.OnClick;
+            sort.SelectionChanged += view.OnSelectionChanged;
+            search.PropertyChanged += view.OnSearchPropertyChanged;
+            search.KeyDown += view.OnSearchKeyDown;
+            // Typing renders through the debounce.
+            Ui.Debounce(search, page, view.Refresh);
+            // Rendering fills the overlay and cards before the page is shown.
+            view.Render(restore);
             _body.Content = page;
             if (!restore)
             {

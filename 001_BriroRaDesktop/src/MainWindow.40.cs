@@ -17,12 +17,14 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
+    private sealed partial class LiveScope
+    {
     private async Task Select(CatalogItem channel, bool play)
     {
         // Selection state and header update first so the pick is visible before any async work.
         this.state.Selection = channel.Key;
-        this.stage.Content = this.ccy.LiveStage(channel, () => Select(channel, true));
-        this.ShowChannelAction();
+        this.stage.Content = this.owner.LiveStage(channel, () => Select(channel, true));
+        this.UpdatePlayerLayout();
         this.epgCts?.Cancel();
         this.epgCts?.Dispose();
         // Each selection replaces the previous guide load, so a slow response for an earlier
@@ -44,17 +46,17 @@ public sealed partial class MainWindow : Window
         this.guide.Content = Ui.Stack(10,
             Ui.Text(channel.DisplayName, WallGap, Ui.TextPrimary, FontWeight.SemiBold),
             Ui.Text(L.T("Programm wird geladen …", "Loading schedule …"), 14, Ui.TextSecondary));
-        if (play) this.ccy.Run(() => this.PlaySelected(channel, channelToken));
+        if (play) this.owner.Run(() => this.PlaySelected(channel, channelToken));
         try
         {
-            var entries = await Task.Run(() => this.ccy._xc.EpgAsync(channel, token), token);
+            var entries = await Task.Run(() => this.owner._xc.EpgAsync(channel, token), token);
             // Task.Run may complete after a newer selection cancelled the token, so the result is
             // dropped before it touches the cache or UI.
             token.ThrowIfCancellationRequested();
             // The cache is keyed by EpgId, falling back to Id when EpgId is empty.
             var epgId = channel.EpgId.Length > 0 ? channel.EpgId : channel.Id;
-            this.ccy._guide[epgId] = entries;
-            this.ccy.GuideChanged?.Invoke();
+            this.owner._guide[epgId] = entries;
+            this.owner.GuideChanged?.Invoke();
             if (entries.Count == 0)
             {
                 this.guide.Content = Ui.Stack(12,
@@ -62,12 +64,12 @@ public sealed partial class MainWindow : Window
                     Ui.Text(L.T("Für diesen Sender sind keine Programmdaten vorhanden. Du kannst ihn trotzdem live ansehen.",
                         "No schedule is available for this channel. You can still watch it live."),
                         15, Ui.TextSecondary),
-                    ccy.ActionButton(L.T("Live ansehen", "Watch live"), "play", "primary",
+                    owner.ActionButton(L.T("Live ansehen", "Watch live"), "play", "primary",
                         () => this.PlaySelected(channel, channelToken)));
             }
-            else this.guide.Content = this.ccy.LiveSchedule(
+            else this.guide.Content = this.owner.LiveSchedule(
                 channel, entries, this.largeText, request => PlaySelected(channel, channelToken, request),
-                () => ccy.Run(() => Select(channel, false)));
+                () => owner.Run(() => Select(channel, false)));
         }
         catch (OperationCanceledException) { }
         catch (ServiceException)
@@ -77,7 +79,7 @@ public sealed partial class MainWindow : Window
             if (!token.IsCancellationRequested) this.guide.Content = Ui.Stack(12,
                 Ui.Text(L.T("Das Programm ist gerade nicht erreichbar. Die Wiedergabe bleibt verfügbar.",
                     "The schedule is currently unavailable. You can still watch this channel."), 15, Ui.TextSecondary),
-                ccy.ActionButton(L.T("Erneut laden", "Reload"), null, "glass", () => Select(channel, false)));
+                owner.ActionButton(L.T("Erneut laden", "Reload"), null, "glass", () => Select(channel, false)));
         }
     }
 
@@ -95,17 +97,17 @@ public sealed partial class MainWindow : Window
         this.startCts = startCts;
         this.activeChannel = channel;
         this.starting = true;
-        this.ShowChannelAction();
+        this.UpdatePlayerLayout();
         try
         {
-            await this.ccy.PlayAsync(
+            await this.owner.PlayAsync(
                 channel, null, null,
                 // Live is the common path; an explicit request only comes from
                 // the schedule.
-                request ?? this.ccy._xc.Playback(channel, null, 0, this.ccy._liveFormat),
+                request ?? this.owner._xc.Playback(channel, null, 0, this.owner._liveFormat),
                 this.playerHost, startCts.Token,
-                videoReady: VideoReady,
-                programTransport: this.liveControls);
+                fullscreen: SetFullscreen,
+                live: this.liveControls);
         }
         finally
         {
@@ -115,8 +117,9 @@ public sealed partial class MainWindow : Window
                 // Only the start that still owns startCts clears the flag; a superseded start
                 // finishing later leaves the newer start's state alone.
                 this.starting = false;
-                this.ShowChannelAction();
+                this.UpdatePlayerLayout();
             }
         }
+    }
     }
 }

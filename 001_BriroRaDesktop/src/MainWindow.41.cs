@@ -22,6 +22,13 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private sealed partial class StartShelves
     {
+        public MainWindow cuz = null!;
+        public ProfileStore profile = null!;
+        public Dictionary<string, (string, CatalogItem[], Control)> shelves = new();
+        public int generation;
+        public StackPanel rows = null!;
+        public Panel overview = null!;
+
         internal void Render()
         {
             // The handler can fire after the profile it was produced for has closed.
@@ -131,6 +138,60 @@ public sealed partial class MainWindow : Window
         internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => cuz.CatalogChanged -= Render;
     }
 
+    /// <summary>The menu of one of the user's own list rows: delete the list, with undo.</summary>
+    private void AttachListMenu(Control view, ProfileStore profile, string listId, string title)
+    {
+        var menu = new ContextMenu();
+        menu.Items.Add(MenuAction(L.T("Liste löschen", "Delete list"), async () =>
+        {
+            if (await profile.RemoveListWithUndoAsync(listId) is not { } removed) return;
+            CatalogChanged?.Invoke();
+            NotifyUndo(L.T($"„{title}“ gelöscht.", $"“{title}” deleted."), async () =>
+            {
+                await profile.RestoreListAsync(removed);
+                CatalogChanged?.Invoke();
+            });
+        }, "remove", true));
+        view.ContextMenu = menu;
+    }
+
+    /// <summary>An overview tile per list: its glyph, name and size; a click brings its row into view.</summary>
+    private Control ListTile(string key, string? laterId, string title, CatalogItem[] items, Control row)
+    {
+        var tile = new Button
+        {
+            Content = Ui.Row(12, Quiet.Glyph(ListIcon(key, laterId), 40, Ui.SurfaceRaised),
+                Ui.Stack(2, Ui.Text(title, 14, Ui.TextPrimary, FontWeight.SemiBold),
+                    Ui.Text(items.Length.ToString("N0", L.Culture) + L.T(" Titel", " titles"), 12, Ui.TextSecondary))),
+            Margin = new Thickness(0, 0, 12, 12)
+        };
+        tile.Classes.Add("browse-tile");
+        tile.Click += (_, _) => row.BringIntoView();
+        return tile;
+    }
+
+    private Control NewListTile()
+    {
+        var tile = ActionButton(L.T("Neue Liste", "New list"), "plus", "glass", () => CreateListDialogAsync());
+        tile.Margin = new Thickness(0, 0, 12, 12);
+        return tile;
+    }
+
+    /// <summary>The glyph of a list row: the heart for favorites, the clock for watch later.</summary>
+    private static string ListIcon(string key, string? laterId) =>
+        key == "favorites" ? "heart" : key == laterId || key == "watch-later" ? "clock" : "list";
+
+    private static string KindFilterText(string label, int count) => label + "  " + count.ToString("N0", L.Culture);
+
+    /// <summary>The search keys in the order the search view builds them.</summary>
+    private readonly partial struct SearchEntry
+    {
+        public string Title => Name;
+        public string FullTitle => Category;
+        public string Label => SortName;
+        public string[] Languages => _words;
+    }
+
     private sealed class CatalogScope
     {
         public MainWindow owner = null!;
@@ -203,7 +264,7 @@ public sealed partial class MainWindow : Window
 
         internal void Render(bool keepPosition)
         {
-            var query = new SearchQuery();
+            var query = new SearchMatch();
             // Nothing is drawn once the search scope has been cancelled.
             if (scope.ct.IsCancellationRequested) return;
             var rendering = (search.Text ?? "", scope.owner._lastSearchKind, scope.owner._lastSearchLanguage, Math.Max(0, sort.SelectedIndex));
@@ -217,7 +278,7 @@ public sealed partial class MainWindow : Window
             query.whole = TextTools.SearchKey(scope.owner._lastSearchTerm);
             query.selectedKind = scope.owner._lastSearchKind switch
             {
-                1 => MediaKind.Stream, 2 => MediaKind.Vod, 3 => MediaKind.Series, _ => (MediaKind?)null
+                1 => MediaKind.Live, 2 => MediaKind.Movie, 3 => MediaKind.Series, _ => (MediaKind?)null
             };
             // Text first: most searches narrow by term, and the other filters and the ordering then
             // run over far fewer items.
@@ -241,17 +302,17 @@ public sealed partial class MainWindow : Window
             // order and then to an ordinal name order, which makes the result deterministic.
             // Higher indexes map to CatalogSort value index - 1.
             var results = scope.owner._lastSearchSort == 0
-                ? selected.OrderByDescending(query.Relevance)
+                ? selected.OrderByDescending(query.Rank)
                     .ThenBy(entry => entry.Item.Name, StringComparer.CurrentCultureIgnoreCase)
                     .ThenBy(entry => entry.Item.Name, StringComparer.Ordinal).Select(entry => entry.Item).ToArray()
                 : CatalogOrdering.Sort(selected.Select(entry => entry.Item), (CatalogSort)(scope.owner._lastSearchSort - 1));
-            RenderLabelChips(query.tokens, query.whole, query.selectedKind);
+            UpdateLabelChips(query.tokens, query.whole, query.selectedKind);
             summary.Text = query.tokens.Length == 0 ? L.T("Durchsuche dein komplettes Angebot.", "Search everything you can watch.")
                 : results.Length.ToString("N0", L.Culture) + (results.Length == 1 ? L.T(" Ergebnis für „", " result for “") : L.T(" Ergebnisse für „", " results for “")) + scope.owner._lastSearchTerm.Trim() + L.T("“", "”");
             cards.SetItems(results, "", keepPosition);
             cards.IsVisible = results.Length != 0;
-            overlay.Content = query.tokens.Length == 0 ? Prompt()
-                : results.Length == 0 ? Empty() : null;
+            overlay.Content = query.tokens.Length == 0 ? BuildStartPanel()
+                : results.Length == 0 ? NoResults() : null;
             overlay.IsVisible = overlay.Content != null;
         }
 
@@ -269,7 +330,7 @@ public sealed partial class MainWindow : Window
             divider.IsVisible = languages.Count > 0;
             foreach (var (code, count) in languages)
             {
-                var choice = new LanguageChoice { search = this, code = code };
+                var choice = new LanguageFilter { page = this, code = code };
                 var chip = new ToggleButton
                 {
                     Name = "SearchLanguage_" + code,
@@ -278,7 +339,7 @@ public sealed partial class MainWindow : Window
                     Classes = { "chip", "language-chip" }
                 };
                 AutomationProperties.SetName(chip, L.T("Sprache ", "Language ") + code);
-                chip.Click += choice.Toggle;
+                chip.Click += choice.OnClick;
                 languageChips.Children.Add(chip);
             }
         }

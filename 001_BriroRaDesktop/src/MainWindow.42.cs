@@ -17,7 +17,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class lp
+    private sealed partial class SearchView
     {
         internal void UpdateLabelChips(string[] tokens, string whole, MediaKind? selectedKind)
         {
@@ -65,11 +65,11 @@ public sealed partial class MainWindow : Window
                     AutomationProperties.SetName(chip, L.T("Kategorie öffnen: ", "Open category: ") + target.Item2.Name.Trim());
                     chip.Click += (_, _) =>
                     {
-                        // The query is passed to cwm before navigating away, so the search that
+                        // The query is passed to Remember before navigating away, so the search that
                         // led to this category is handled the same way as one confirmed with
                         // Enter.
-                        cwm(search.Text ?? "");
-                        cwg.cwa.Run(() => cwg.cwa.OpenCategoryAsync(target.Item1, target.Item2.Id));
+                        Remember(search.Text ?? "");
+                        scope.owner.Run(() => scope.owner.OpenCategoryAsync(target.Item1, target.Item2.Id));
                     };
                     labelChips.Children.Add(chip);
                 }
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
                 tile.Classes.Add("browse-tile");
                 // Page is the fixed navigation key, kept separate from the localized title so
                 // navigation works in either language.
-                tile.Click += (_, _) => cwg.cwa.Run(() => cwg.cwa.NavigateAsync(page));
+                tile.Click += (_, _) => scope.owner.Run(() => scope.owner.NavigateAsync(page));
                 tiles.Children.Add(tile);
             }
             panel.Children.Add(Ui.Stack(12, [Quiet.RowTitle(L.T("Stöbern", "Browse")), tiles]));
@@ -170,16 +170,16 @@ public sealed partial class MainWindow : Window
 
         internal void ClearRecentSearches()
         {
-            cwg.cwa.Run(ClearRecentSearchesAsync);
+            scope.owner.Run(ClearRecentSearchesAsync);
         }
 
         internal async Task ClearRecentSearchesAsync()
         {
             await profile.ClearRecentSearchesAsync(null);
-            // Clearing rendered makes the next cwn call build the view again, so the removed
+            // Clearing rendered makes the next Render call build the view again, so the removed
             // history chips disappear.
             rendered = null;
-            cwn(false);
+            Render(false);
         }
 
         internal Control NoResults()
@@ -187,22 +187,22 @@ public sealed partial class MainWindow : Window
             Button? reset = null;
             // The reset button is offered only when a kind or language filter is active; with no
             // filter there is nothing to reset.
-            if (cwg.cwa._lastSearchKind != 0 || cwg.cwa._lastSearchLanguage.Length > 0)
+            if (scope.owner._lastSearchKind != 0 || scope.owner._lastSearchLanguage.Length > 0)
             {
                 reset = Ui.Button(L.T("Filter zurücksetzen", "Reset filters"), "refresh", "primary", () =>
                 {
-                    cwg.cwa._lastSearchKind = 0;
-                    cwg.cwa._lastSearchLanguage = "";
+                    scope.owner._lastSearchKind = 0;
+                    scope.owner._lastSearchLanguage = "";
                     // Checking only kinds[0] matches kind value 0, so the toggles agree with
                     // _lastSearchKind after the reset.
                     foreach (var toggle in kinds)
                         toggle.IsChecked = toggle == kinds[0];
-                    cwn(false);
+                    Render(false);
                 });
                 reset.Name = "ResetSearchFilters";
             }
             var empty = Quiet.Empty("search",
-                L.T("Keine Treffer für „", "No results for “") + cwg.cwa._lastSearchTerm.Trim() + L.T("“", "”"),
+                L.T("Keine Treffer für „", "No results for “") + scope.owner._lastSearchTerm.Trim() + L.T("“", "”"),
                 L.T("Prüfe die Schreibweise, nutze weniger Wörter oder suche nach einer Kategorie bzw. einem Label.", "Check the spelling, use fewer words or search for a category or label."),
                 reset);
             empty.Margin = new Thickness(0, 30, 0, 0);
@@ -212,19 +212,19 @@ public sealed partial class MainWindow : Window
         internal void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             // A new selection starts the results at the first item again.
-            cwg.state.Offset = 0;
-            cwn(false);
+            scope.state.Offset = 0;
+            Render(false);
         }
 
         internal void OnSearchPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
         {
             // Changes arriving after cancellation are ignored. Here only state is updated, with no
             // redraw; the view is refreshed elsewhere.
-            if (e.Property == TextBox.TextProperty && !cwg.ct.IsCancellationRequested)
+            if (e.Property == TextBox.TextProperty && !scope.ct.IsCancellationRequested)
             {
-                cwg.cwa._lastSearchTerm = search.Text ?? "";
-                cwg.state.Offset = 0;
-                cwg.state.FocusKey = null;
+                scope.owner._lastSearchTerm = search.Text ?? "";
+                scope.state.Offset = 0;
+                scope.state.FocusKey = null;
             }
         }
 
@@ -234,17 +234,17 @@ public sealed partial class MainWindow : Window
             {
                 // Marked handled so Enter is not processed again by other handlers.
                 e.Handled = true;
-                cwm(search.Text ?? "");
-                // Clearing rendered makes cwn rebuild the view even when the query text is
+                Remember(search.Text ?? "");
+                // Clearing rendered makes Render rebuild the view even when the query text is
                 // unchanged.
                 rendered = null;
-                cwn(false);
+                Render(false);
             }
         }
 
         internal void Refresh()
         {
-            cwn(false);
+            Render(false);
         }
     }
 
@@ -255,23 +255,23 @@ public sealed partial class MainWindow : Window
         /// must match the kind values, with 0 meaning no kind filter.
         /// </summary>
         public int selected;
-        public lp page = null!;
+        public SearchView page = null!;
 
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
-            page.cwg.cwa._lastSearchKind = selected;
+            page.scope.owner._lastSearchKind = selected;
             foreach (var toggle in page.kinds)
                 toggle.IsChecked = toggle == page.kinds[selected];
-            page.cwg.state.Offset = 0;
-            page.cwg.state.FocusKey = null;
-            page.cwn(false);
+            page.scope.state.Offset = 0;
+            page.scope.state.FocusKey = null;
+            page.Render(false);
         }
     }
 
     private sealed class SearchRecording
     {
         public string text = "";
-        public lp page = null!;
+        public SearchView page = null!;
 
         internal Task RecordAsync() => page.profile.RecordSearchAsync(text);
     }
@@ -315,15 +315,15 @@ public sealed partial class MainWindow : Window
     private sealed class LanguageFilter
     {
         public string code = "";
-        public lp page = null!;
+        public SearchView page = null!;
 
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
             // Clicking the active language again clears the filter, so one button works as a
             // toggle.
-            page.cwg.cwa._lastSearchLanguage = page.cwg.cwa._lastSearchLanguage == code ? "" : code;
-            page.cwg.state.Offset = 0;
-            page.cwn(false);
+            page.scope.owner._lastSearchLanguage = page.scope.owner._lastSearchLanguage == code ? "" : code;
+            page.scope.state.Offset = 0;
+            page.Render(false);
         }
     }
 

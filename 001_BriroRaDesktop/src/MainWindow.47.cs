@@ -12,6 +12,8 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
@@ -31,7 +33,7 @@ public sealed partial class MainWindow : Window
         // Repeat the guards before any work: the page may have been replaced, the profile switched
         // or the item hidden since the call was scheduled.
         if (_pageCts.Token.IsCancellationRequested || !ReferenceEquals(_profile, profile) || !IsVisibleContent(item)) return;
-        if (_route is "Suche" && _lastSearchTerm.Trim().Length >= 2) Run(() => RememberSearchAsync(_lastSearchTerm));
+        if (_route is "Suche" && _lastSearchTerm.Trim().Length >= 2) Run(() => profile.RecordSearchAsync(_lastSearchTerm));
 
         // Record the return route and scroll offset only when this is not a continuation of the
         // current detail navigation, so opening a detail from another detail keeps the first
@@ -60,14 +62,14 @@ public sealed partial class MainWindow : Window
                 // The pressed tile stays scaled until the hero artwork is warm or the hold delay
                 // ends, whichever comes first. Cancellation ends the wait early and is handled
                 // just below.
-                try { await Task.WhenAny(HeroWarmAsync(HeroReadyAsync(() => _details[item.Key], full, tmdb), ct), Task.Delay(DetailHoldMs, ct)); }
+                try { await Task.WhenAny(HeroWarmAsync(HeroReadyAsync(() => KnownDetails(item, cached), full, tmdb), ct), Task.Delay(DetailHoldMs, ct)); }
                 catch (OperationCanceledException) { }
                 // Clear the transform only if it is still the one set here, so a transform applied
                 // meanwhile by something else is kept.
                 if (ReferenceEquals(origin.RenderTransform, press)) origin.ClearValue(Visual.RenderTransformProperty);
                 if (ct.IsCancellationRequested) return;
             }
-            var stub = _details[item.Key];
+            var stub = KnownDetails(item, cached);
             if (!ReferenceEquals(_profile, profile) || !IsVisibleContent(item) || !IsVisibleContent(stub.Item)) return;
             var ambience = new Ambience();
             var heroHost = new ContentControl { Content = Hero(stub.Item, stub, ambience) };
@@ -77,6 +79,7 @@ public sealed partial class MainWindow : Window
             var shownEpisodes = "";
             TitleDetails? deferredHero = null;
             var shownHero = "";
+#if OTHER_VERSION
             void loadFullDetails(TitleDetails base_)
             {
                 _ = Dispatcher.UIThread.InvokeAsync(async () =>
@@ -122,6 +125,47 @@ public sealed partial class MainWindow : Window
                 });
             }
             loadFullDetails(stub);
+#endif
+            string HeroSignature(TitleDetails details) => PreviewSignature(details.Item, details) + "\n" + details.Rating + "\n" + details.TrailerUrl;
+            void ShowHero(TitleDetails details)
+            {
+                heroHost.Content = Hero(details.Item, details, ambience, heroHost.Content as Control);
+                deferredHero = null; shownHero = HeroSignature(details);
+            }
+            void ShowEpisodes(TitleDetails details)
+            {
+                // An unchanged episode list keeps the section and its chosen season.
+                var signature = string.Join(",", details.Episodes.Select(e => e.Id));
+                if (signature == shownEpisodes || details.Episodes.Count == 0) return;
+                shownEpisodes = signature;
+                episodesHost.Content = EpisodeSection(details, chosenSeason, season => chosenSeason = season);
+            }
+            void ApplyDetails(TitleDetails details)
+            {
+                if (ct.IsCancellationRequested || heroHost.Parent is null || !IsVisibleContent(details.Item)) return;
+                _details[item.Key] = details;
+                // A changed hero waits while it holds keyboard focus, so rebuilding it never drops
+                // the focus from under the user.
+                if (HeroSignature(details) != shownHero)
+                {
+                    if (heroHost.IsKeyboardFocusWithin) deferredHero = details;
+                    else ShowHero(details);
+                }
+                metadataHost.Content = Metadata(details);
+                if (item.Kind == MediaKind.Series) ShowEpisodes(details);
+            }
+            void OnHeroLostFocus(object? sender, RoutedEventArgs e)
+            {
+                if (deferredHero is { } waiting && !heroHost.IsKeyboardFocusWithin) ShowHero(waiting);
+            }
+            // Late TMDB enrichment reaches the page only while it is shown.
+            void OnDetailsUpdated(TitleDetails updated) { if (updated.Item.Key == item.Key) ApplyDetails(updated); }
+            void OnDetailAttached(object? sender, VisualTreeAttachmentEventArgs e) => DetailsUpdated += OnDetailsUpdated;
+            void OnDetailDetached(object? sender, VisualTreeAttachmentEventArgs e) => DetailsUpdated -= OnDetailsUpdated;
+            // Keyboard users land on the primary action of the hero.
+            void DetailOpened() => Dispatcher.UIThread.Post(() =>
+                heroHost.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Classes.Contains("hero"))?.Focus(), DispatcherPriority.Loaded);
+            metadataHost.Content = Metadata(stub);
             var page = Ui.Stack(0, heroHost, AmbientSpill(ambience));
             var content = Ui.Stack(32, metadataHost);
             content.Margin = new Thickness(48, 8, 48, 56);
@@ -129,7 +173,7 @@ public sealed partial class MainWindow : Window
             {
                 // Episodes already present in the stub are shown at once; otherwise a skeleton
                 // holds their place until they load.
-                if (EpisodesOf(stub).Length > 0) ShowEpisodes(stub);
+                if (stub.Episodes.Count > 0) ShowEpisodes(stub);
                 else episodesHost.Content = EpisodeSkeleton();
                 content.Children.Add(episodesHost);
             }
@@ -140,9 +184,9 @@ public sealed partial class MainWindow : Window
             page.DetachedFromVisualTree += OnDetailDetached;
             // Similar titles are the 18 most recently added entries of the same media kind,
             // excluding this title.
-            CatalogItem[] similar = [.. (_catalog!.GetValueOrDefault(item.Kind) ?? []).Where(i => !SameTitle(i, item)).OrderByDescending(i => i.Added).Take(18)];
+            CatalogItem[] similar = [.. (_catalog!.GetValueOrDefault(item.Kind) ?? []).Where(i => i.Key != item.Key).OrderByDescending(i => i.Added).Take(18)];
             var similarHost = new ContentControl();
-            if (similar.Length > 0) { var row = MediaRow(L.T("Ähnliche Titel", "More like this"), similar, () => { _ = SearchMoreLikeThisAsync(item, similar.Length); return Task.CompletedTask; }); row.Name = "SimilarTitles"; row.Margin = new Thickness(-8, 0, -48, 0); similarHost.Content = row; }
+            if (similar.Length > 0) { var row = MediaRow(L.T("Ähnliche Titel", "More like this"), similar, () => ShowCategoryAsync(item)); row.Name = "SimilarTitles"; row.Margin = new Thickness(-8, 0, -48, 0); similarHost.Content = row; }
             content.Children.Add(similarHost);
             LoadSimilarTitles(item, stub, similarHost, similar, ct);
             var scroll = Ui.Scroll(page);
@@ -176,10 +220,25 @@ public sealed partial class MainWindow : Window
                 var message = ex is ServiceException service ? service.Message : L.T("Verbindung nicht möglich.", "Unable to connect.");
                 // Retry clears expired cache entries and the in-memory details so the reopen
                 // fetches again. The message replaces the episodes only when none are shown yet.
-                if (item.Kind == MediaKind.Series && shownEpisodes.Length == 0) episodesHost.Content = EpisodesUnavailable(message, () => { _detailsCache?.RemoveExpired(); _details.Remove(item.Key); return OpenDetailAsync(item, origin); });
+                if (item.Kind == MediaKind.Series && shownEpisodes.Length == 0) episodesHost.Content = EpisodesUnavailable(message, () => { _details.Remove(item.Key); return OpenDetailAsync(item, origin); });
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         finally { if (!opened) origin?.ClearValue(Visual.RenderTransformProperty); }
+    }
+
+    /// Director and cast under the detail hero, from the provider or TMDB.
+    private static Control Metadata(TitleDetails details)
+    {
+        var facts = Ui.Stack(8);
+        facts.Name = "DetailMetadata";
+        foreach (var (label, value) in new[] { (L.T("Regie", "Director"), details.Director), (L.T("Besetzung", "Cast"), details.Cast) })
+            if (value.Length > 0)
+            {
+                var text = Ui.Text(label + ": " + value, 14, Ui.TextSecondary);
+                text.TextWrapping = TextWrapping.Wrap;
+                facts.Children.Add(text);
+            }
+        return facts;
     }
 }

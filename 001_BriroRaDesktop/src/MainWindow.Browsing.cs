@@ -26,7 +26,7 @@ public sealed partial class MainWindow
 		if (item.Is4K) meta.Children.Add(CardStyle.Tag("4K", 10));
 		var languages = ItemLanguages(item);
 		foreach (var tag in languages.Take(2)) meta.Children.Add(Ui.LanguageBadge(tag));
-		if (languages.Length > 2) meta.Children.Add(Ui.Text("+" + (languages.Length - 2), 10, Ui.TextSecondary, FontWeight.W600));
+		if (languages.Length > 2) meta.Children.Add(Ui.Text("+" + (languages.Length - 2), 10, Ui.TextSecondary, FontWeight.SemiBold));
 		row.Children.Add(meta);
 		// A cached detail rating wins only when it normalizes to something non-empty; otherwise
 		// the catalogue item's own rating is used, so a blank detail never hides a known score.
@@ -40,7 +40,14 @@ public sealed partial class MainWindow
 		return row;
 	}
 
-	static TextBlock CardTitle(string text) => Ui.Text(text, 13, Ui.TextPrimary, FontWeight.W500);
+	// Language tags come from the title, or else from the category name.
+	string[] ItemLanguages(CatalogItem item) =>
+		TextTools.LanguageTags(item.Name) is { Length: > 0 } tags ? tags : TextTools.LanguageTags(CategoryName(item));
+
+	string CategoryName(CatalogItem item) => item.CategoryName.Length > 0 ? item.CategoryName
+		: _categories.GetValueOrDefault(item.Kind)?.FirstOrDefault(category => category.Id == item.CategoryId)?.Name ?? "";
+
+	static TextBlock CardTitle(string text) => Ui.Text(text, 13, Ui.TextPrimary, FontWeight.Medium);
 	double CardTitleExtra(CatalogItem item)
 	{
 		var name = item.DisplayName;
@@ -48,17 +55,17 @@ public sealed partial class MainWindow
 		// for them.
 		if (name.Length <= 16) return 0;
 		// Metrics are created on first use and then reused for every card.
-		_cardTitles ??= new CardTitleMetrics(FontFamily, 13, FontWeight.W500, CardTitleWidth, CardTitleLines);
+		_cardTitles ??= new CardTitleMetrics(FontFamily, 13, FontWeight.Medium, CardTitleWidth, CardTitleLines);
 		return _cardTitles.Extra(name);
 	}
 
 	Control MediaCard(CatalogItem item, bool history = false, string listId = null, bool showCategory = false)
 	{
 		var cover = new Grid { Height = 231, Width = CardTitleWidth, ClipToBounds = true, Background = Ui.Surface };
-		if (item.Kind == MediaKind.Live) cover.Children.Add(LiveCover(item, 122, true));
+		if (item.Kind == MediaKind.Live) cover.Children.Add(ChannelLogo(item, 122, 122, 12));
 		else
 		{
-			var placeholder = Ui.Text(item.DisplayName, 17, Ui.TextSecondary, FontWeight.W600);
+			var placeholder = Ui.Text(item.DisplayName, 17, Ui.TextSecondary, FontWeight.SemiBold);
 			placeholder.Margin = new(14);
 			placeholder.VerticalAlignment = VerticalAlignment.Center;
 			cover.Children.Add(placeholder);
@@ -84,7 +91,7 @@ public sealed partial class MainWindow
 		var facts = MediaFacts(item);
 		var titleText = CardTitle(item.DisplayName);
 		titleText.MinHeight = CardTitleLines;
-		var body = Ui.Stack(8, Ui.Poster(cover), facts, titleText);
+		var body = Ui.Stack(8, Ui.Poster(cover, 8), facts, titleText);
 		body.Width = CardTitleWidth;
 		if (showCategory)
 		{
@@ -108,13 +115,13 @@ public sealed partial class MainWindow
 		body.Children.Add(watched);
 		void Refresh()
 		{
-			var progress = Progress.For(item);
+			var progress = ResumeProgress(item);
 			// The rail width is the card width scaled by watch progress, rounded to whole pixels;
 			// a fraction of .5 on a 160 wide card gives 80.
-			rail.Width = Math.Round(CardTitleWidth * progress.Fraction);
+			rail.Width = Math.Round(CardTitleWidth * (progress?.Fraction ?? 0));
 			// Outside history the caption shows only while the text is visible, which keeps hidden
 			// cards from holding stale text.
-			watched.Text = history ? Progress.HistoryText(item, progress) : watched.IsVisible ? progress.Caption : "";
+			watched.Text = progress is not null && (history || watched.IsVisible) ? L.T($"Noch {MinutesLeft(progress)} Min.", $"{MinutesLeft(progress)} min left") : "";
 		}
 		Refresh();
 		// The Tag holds the refresh action so RefreshWatchState can update this card without
@@ -122,25 +129,16 @@ public sealed partial class MainWindow
 		var open = new Button { Content = body, VerticalAlignment = VerticalAlignment.Top, Tag = new System.Action(Refresh) };
 		open.Classes.Add("card");
 		AutomationProperties.SetName(open, item.DisplayName + L.T(" – Details anzeigen", " – View details"));
-		open.Click += async (_, _) =>
+		open.Click += (_, _) => Run(async () =>
 		{
-			try
+			// A movie already downloaded skips the detail page and plays at once.
+			if (item.Kind == MediaKind.Movie && _downloads?.LocalFile(item.Key) is not null)
 			{
-				// Xtream sources are cached per stream URL, other sources per source URL; a movie
-				// already cached with a container extension skips the detail sheet and plays at
-				// once.
-				var cloudCache = item.Source.Kind != SourceKind.Xtream ? item.Source.Url : item.StreamUrl;
-				if (item.Kind == MediaKind.Movie && !string.IsNullOrWhiteSpace(item.ContainerExtension) &&
-					_cache.MediaUri(cloudCache, _httpRequestHeaders, _httpFromWeb) is not null)
-				{
-					await OpenMediaAsync(item, Continuation.Preferred(item), _catalog);
-					return;
-				}
-				await ShowDetailsAsync(item, open);
+				await PlayItemAsync(item);
+				return;
 			}
-			catch (OperationCanceledException) { throw; }
-			catch (Exception error) { await ShowNoticeAsync(L.T("Fehler", "Error"), Diagnostics.UserMessage(error)); }
-		};
+			await ShowDetailsAsync(item, open);
+		});
 		var tile = new Grid { Classes = { "media-tile" } };
 		tile.Children.Add(open);
 		CardActionBuilders.Add(tile, () =>
@@ -160,8 +158,6 @@ public sealed partial class MainWindow
 				builder?.Invoke();
 			}
 		};
-		// Cached artwork is mounted on every attach, so recycled tiles pick up their image again.
-		tile.AttachedToVisualTree += (_, _) => MountCachedArtwork(cover, item);
 		AttachMediaMenu(tile, item, history, listId, null);
 		AttachCardPreview(tile, cover, item);
 		return tile;
@@ -171,18 +167,17 @@ public sealed partial class MainWindow
 	{
 		async Task OpenAsync()
 		{
-			if (item.Kind == MediaKind.Live) await OpenLiveAsync(item);
+			if (item.Kind == MediaKind.Live) await ShowLiveChannelAsync(item);
 			else await ShowDetailsAsync(item);
 		}
 		var play = CardStyle.RoundAction("play", item.Kind == MediaKind.Live ? L.T("Sender einschalten", "Watch channel") : L.T("Abspielen", "Play"), true, 38, () => _ = OpenAsync());
-		var add = CardStyle.RoundAction("plus", L.T("In einer Liste speichern", "Save to a list"), false, 32, () => _ = AddToListAsync(item));
-		var favorite = CardStyle.RoundAction("heart", "", false, 32, () => { _ = ToggleFavoriteAsync(item); _ = RefreshAsync(); });
+		var add = CardStyle.RoundAction("plus", L.T("In einer Liste speichern", "Save to a list"), false, 32, () => OpenMediaMenu(tile));
+		var favorite = CardStyle.RoundAction("heart", "", false, 32, () => Run(() => ToggleFavoriteWithUndoAsync(item)));
 		void SyncFavorite()
 		{
-			var profile = Profile();
-			var saved = profile is not null && _state.Lists.FirstOrDefault(list => list.Id == profile.FavoritesListId)?.Items.Any(value => value.Key == (SavedItem.KeyFor(item))) == true;
-			favorite.Content = Ui.Icon(saved ? "heartFill" : "heart", saved ? Ui.Favorite : Ui.TextPrimary, 13);
-			favorite.Foreground = saved ? Ui.Favorite : Ui.TextPrimary;
+			var saved = _profile?.IsFavorite(item) == true;
+			favorite.Content = Ui.Icon(saved ? "heartFill" : "heart", saved ? Ui.Live : Ui.TextPrimary, 13);
+			favorite.Foreground = saved ? Ui.Live : Ui.TextPrimary;
 		}
 		SyncFavorite();
 		favorite.Tag = new System.Action(SyncFavorite);
@@ -240,12 +235,12 @@ public sealed partial class MainWindow
 		button.Tag = new System.Action(Refresh);
 		Refresh();
 		AttachMediaMenu(button, item, false, null, null);
-		button.Click += async (_, _) => await ToggleFavoriteAsync(item, myList);
+		button.Click += (_, _) => Run(() => ToggleFavoriteWithUndoAsync(item));
 		return button;
 		void Refresh()
 		{
-			var favorite = IsFavorite(item);
-			button.Content = Ui.Icon(favorite ? "heartFill" : "heart", favorite ? Ui.Favorite : Ui.TextPrimary, 13);
+			var favorite = _profile?.IsFavorite(item) == true;
+			button.Content = Ui.Icon(favorite ? "heartFill" : "heart", favorite ? Ui.Live : Ui.TextPrimary, 13);
 			ToolTip.SetTip(button, favorite ? L.T("Aus Favoriten entfernen", "Remove from favourites") : L.T("Zu Favoriten hinzufügen", "Add to favourites"));
 			AutomationProperties.SetName(button, (favorite ? L.T("Aus Favoriten entfernen: ", "Remove from favourites: ") : L.T("Zu Favoriten hinzufügen: ", "Add to favourites: ")) + item.DisplayName);
 		}
@@ -266,12 +261,12 @@ public sealed partial class MainWindow
 		var catalog = itemsTask.Result;
 		var culture = CultureInfo.CurrentCulture;
 		// A ready index is reused; otherwise it is built off the UI thread.
-		var index = CatalogIndex.Ready(catalog, culture) ?? await Task.Run(() => new CatalogIndex(catalog, culture), ct);
+		var index = CatalogIndex.Ready(catalog, culture) ?? await Task.Run(() => CatalogIndex.For(catalog, culture), ct);
 		ct.ThrowIfCancellationRequested();
 		// The leading entry with an empty id stands for all categories and is the fallback
 		// selection when the saved category no longer exists.
 		var categories = new[] { new Category("", L.T("Alle Kategorien", "All categories"), false) }.Concat(VisibleCategories(catsTask.Result)).ToArray();
-		var category = new ComboBox { Name = "CatalogCategory", ItemsSource = categories, SelectedItem = categories.FirstOrDefault(item => item.Id == state.Category) ?? categories[0] };
+		var category = new ComboBox { Name = "CatalogCategory", ItemsSource = categories, SelectedItem = categories.FirstOrDefault(item => item.Id == state.CategoryId) ?? categories[0] };
 		category.Width = 240;
 		var search = new TextBox { Name = "CatalogSearch", Watermark = L.T("Titel oder Label suchen …", "Search titles or labels …"), Text = state.Search };
 		// Duplicate category ids keep the first name, so ToDictionary cannot throw on repeats.
@@ -317,13 +312,32 @@ public sealed partial class MainWindow
 			control.Margin = new(0, 0, 14, 10);
 			controls.Children.Add(control);
 		}
-		var header = Ui.Stack(14, Ui.Text(kind == MediaKind.Movie ? L.T("Filme", "Movies") : L.T("Serien", "Series"), 34, Ui.TextPrimary, FontWeight.W700), controls, count);
+		var header = Ui.Stack(14, Ui.Text(kind == MediaKind.Movie ? L.T("Filme", "Movies") : L.T("Serien", "Series"), 34, Ui.TextPrimary, FontWeight.Bold), controls, count);
 		header.Margin = new(8, 0, 8, 18);
 		var content = new Grid { RowDefinitions = new("Auto,*") };
 		content.Children.Add(header);
 		Grid.SetRow(cards, 1);
 		content.Children.Add(cards);
 		(string, string, int)? renderedFilter = null;
+		void ScheduleCatalogRender(CatalogCardGrid grid, bool force = false)
+		{
+			// An unchanged category, search and sort keeps the grid and its position as they are.
+			var categoryId = (category.SelectedItem as Category)?.Id ?? "";
+			var filter = (categoryId, TextTools.SearchKey(search.Text ?? ""), Math.Max(0, sort.SelectedIndex));
+			if (!force && renderedFilter == filter) return;
+			// Only the first render restores the saved scroll position.
+			var restore = renderedFilter is null;
+			renderedFilter = filter;
+			(state.CategoryId, state.Search, state.Sort) = (categoryId, search.Text ?? "", (CatalogSort)filter.Item3);
+			// Every word has to match the title, the category name or a language tag.
+			var tokens = TextTools.SearchTokens(state.Search);
+			var shown = entries.Where(entry => (categoryId.Length == 0 || entry.Item1.CategoryId == categoryId) &&
+				tokens.All(token => index.TitleKeys[entry.Item2].Contains(token, StringComparison.Ordinal) || entry.Item3.Contains(token, StringComparison.Ordinal)
+					|| entry.Item4.Contains(token.ToUpperInvariant()))).ToArray();
+			var items = index.Sort([.. shown.Select(entry => entry.Item1)], [.. shown.Select(entry => entry.Item2)], state.Sort);
+			count.Text = items.Length.ToString("N0", L.Culture) + L.T(" Titel", " titles");
+			grid.SetItems(items, L.T("Keine passenden Titel gefunden.", "No matching titles found."), restore);
+		}
 		category.SelectionChanged += (_, _) => ScheduleCatalogRender(cards);
 		sort.SelectionChanged += (_, _) => ScheduleCatalogRender(cards);
 		search.PropertyChanged += (_, change) =>
@@ -337,6 +351,11 @@ public sealed partial class MainWindow
 		_body.Content = new Border { Background = Ui.Canvas, Padding = new(HeaderSolidOffset, ModalRadius, HeaderSolidOffset, 0), Child = content };
 	}
 
+	// The title page is OpenDetailAsync (MainWindow.47.cs); the modal detail sheet below is another
+	// version's and stays out of the build.
+	public Task ShowDetailsAsync(CatalogItem item, Control origin = null) => OpenDetailAsync(item, origin);
+
+#if OTHER_VERSION
 	public async Task ShowDetailsAsync(CatalogItem item, Control origin = null)
 	{
 		ClampModal();
@@ -562,6 +581,7 @@ public sealed partial class MainWindow
 		});
 		modal.Open();
 	}
+#endif
 
 	async Task<TitleDetails> HeroReadyAsync(Func<TitleDetails> known, Task<TitleDetails> full, Task<TmdbInfo> tmdb)
 	{

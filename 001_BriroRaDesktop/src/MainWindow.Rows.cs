@@ -16,7 +16,7 @@ namespace BriroRa.Desktop;
 public sealed partial class MainWindow
 {
     private async Task<PaletteEntry[]> LiveTeaserSourceAsync() =>
-        commands.Concat(await bbs.PaletteIndex()).ToArray();
+        PaletteCommands().Concat(await PaletteIndex()).ToArray();
 
     /// <summary>Unreachable servers go last, the pinned endpoint first, then by health and original order.</summary>
     private IEnumerable<string> RankedAddresses(IReadOnlyList<ProviderEndpoint> endpoints, string? pinned,

@@ -118,9 +118,10 @@ public sealed partial class MainWindow
     /// favourites and history are current. The Menu key or Shift+F10 opens
     /// it from the keyboard.
     /// </summary>
-    private void AttachMediaMenu(Control target, CatalogItem item, string? listId = null, bool history = false, Func<IReadOnlyList<MenuItem>>? extra = null)
+    private void AttachMediaMenu(Control target, CatalogItem item, bool history = false, string? listId = null, Func<IReadOnlyList<MenuItem>>? extra = null)
     {
         var menu = new ContextMenu();
+        var context = new fd { brd = this, item = item, listId = listId };
 
         MenuItem Entry(string label, Func<Task> action, string icon = "plus", bool danger = false) =>
             MenuAction(label, action, icon, danger);
@@ -138,7 +139,7 @@ public sealed partial class MainWindow
             {
                 bool added = list.Items.Any(i => i.Key == item.Key);
                 MenuItem entry = Entry(ListName(list) + (added ? L.T(" · Bereits enthalten", " · Already added") : ""),
-                    () => AddToListAsync(list, item), added ? "check" : "plus");
+                    new MediaListEntry { list = list, context = context }.AddAsync, added ? "check" : "plus");
                 entry.IsEnabled = !added;
                 lists.Items.Add(entry);
             }
@@ -162,7 +163,7 @@ public sealed partial class MainWindow
                 menu.Items.Add(Entry(L.T("Details anzeigen", "View details"), () => ShowDetailsAsync(item, null), "info"));
             menu.Items.Add(new Separator());
             menu.Items.Add(lists);
-            menu.Items.Add(Entry(L.T("Zu „Später ansehen“ hinzufügen", "Add to Watch later"), () => AddToWatchLaterAsync(item), "clock"));
+            menu.Items.Add(Entry(L.T("Zu „Später ansehen“ hinzufügen", "Add to Watch later"), context.SaveForLaterAsync, "clock"));
             menu.Items.Add(Entry(
                 _profile.IsFavorite(item) ? L.T("Aus Favoriten entfernen", "Remove from favorites") : L.T("Zu Favoriten hinzufügen", "Add to favorites"),
                 () => ToggleFavoriteWithUndoAsync(item), "heart"));
@@ -178,7 +179,7 @@ public sealed partial class MainWindow
                 {
                     bool added = list.Channels.Any(c => c.Key == item.Key);
                     MenuItem entry = Entry(list.Name + (added ? L.T(" · Bereits enthalten", " · Already added") : ""),
-                        () => AddToChannelListAsync(list, item), added ? "check" : "plus");
+                        new ChannelListEntry { list = list, context = context }.AddAsync, added ? "check" : "plus");
                     entry.IsEnabled = !added;
                     channelLists.Items.Add(entry);
                 }
@@ -188,7 +189,7 @@ public sealed partial class MainWindow
             }
 
             if (listId != null)
-                menu.Items.Add(Entry(L.T("Aus dieser Liste entfernen", "Remove from this list"), () => RemoveFromListAsync(listId, item), "remove", true));
+                menu.Items.Add(Entry(L.T("Aus dieser Liste entfernen", "Remove from this list"), context.RemoveAsync, "remove", true));
 
             // History actions show when the caller marks a history context or when any saved
             // progress exists for this title.
@@ -198,7 +199,7 @@ public sealed partial class MainWindow
                 bool hidden = _profile.IsContinueWatchingHidden(item);
                 menu.Items.Add(Entry(
                     hidden ? L.T("In Weiterschauen einblenden", "Show in Continue watching") : L.T("Aus Weiterschauen ausblenden", "Hide from Continue watching"),
-                    () => SetContinueWatchingHiddenAsync(item, !hidden), "remove"));
+                    new ContinueVisibility { hidden = hidden, context = context }.ToggleAsync, "remove"));
                 menu.Items.Add(Entry(L.T("Verlauf und Fortschritt löschen", "Delete history and progress"), () => RemoveHistoryAsync(item), "remove", true));
             }
 

@@ -117,7 +117,7 @@ public sealed partial class MainWindow
         content.Children.Add(text);
         if (failed.Length > 0)
         {
-            var retry = Ui.Button(L.T("Erneut versuchen", "Try again"), onClick: StartBackgroundCatalogLoad);
+            var retry = Ui.Button(L.T("Erneut versuchen", "Try again"), action: StartBackgroundCatalogLoad);
             retry.Name = "RetryBackgroundCatalog"; Grid.SetColumn(retry, 1); content.Children.Add(retry);
         }
         _catalogStatus.Content = new Border { Padding = new(32, 8), Child = content };
@@ -374,18 +374,18 @@ public sealed partial class MainWindow
         _cardPreviewHooked = true;
 
         _body.AddHandler(ScrollViewer.ScrollChangedEvent,
-            (_, e) => { if (e.OffsetDelta != default) _cardPreview?.Close(immediate: true); },
+            (_, e) => { if (e.OffsetDelta != default) _cardPreview?.Close(false); },
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(KeyDownEvent,
-            (_, _) => _cardPreview?.Close(immediate: true), RoutingStrategies.Tunnel, true);
+            (_, _) => _cardPreview?.Close(false), RoutingStrategies.Tunnel, true);
         AddHandler(PointerMovedEvent, (_, e) =>
         {
             if (_shell is not null) _cardPreviewPointer = e.GetPosition(_shell);
             var preview = _cardPreview;
-            if (preview is not null && !preview.Contains(e)) preview.Close(immediate: true);
+            if (preview is not null && !preview.Contains(e)) preview.Close(false);
         }, RoutingStrategies.Tunnel, true);
-        PointerExited += (_, _) => _cardPreview?.Close(immediate: true);
-        Deactivated += (_, _) => _cardPreview?.Close(immediate: true);
+        PointerExited += (_, _) => _cardPreview?.Close(false);
+        Deactivated += (_, _) => _cardPreview?.Close(false);
     }
 
     private void OpenCardPreview(
@@ -398,25 +398,9 @@ public sealed partial class MainWindow
         var menuHeight = _chrome is { IsVisible: true } ? _chrome.Bounds.Height : 0;
         var area = new Rect(0, menuHeight, shellPanel.Bounds.Width,
             Math.Max(0, shellPanel.Bounds.Height - menuHeight));
-        // Starts as an empty signature so the first Update always calls ShowArtwork.
-        string? shown = "";
-        CardPreview? preview = null;
-        bool Update()
-        {
-            // Never let a detached tile reuse an artwork handle that now
-            // belongs to a different item.
-            if (!ReferenceEquals(artwork.GetVisualRoot(), this)) return false;
-            var art = AdultArtworkVisible || !IsAdultContent(item)
-                ? PreviewArtwork(item, _details.GetValueOrDefault(item.Key)) : "";
-            var logo = TitleLogo(item, _details.GetValueOrDefault(item.Key));
-            var signature = art + "\n" + logo;
-            if (signature == shown) return true;
-            if (!preview!.ShowArtwork(art, logo)) return false;
-            shown = signature;
-            return true;
-        }
-        preview = CardPreview.Open(
-            shellPanel, artwork, area, Update);
+        var scope = new CardPreviewScope { owner = this, item = item, ready = ready, lifetime = new CancellationTokenSource() };
+        var preview = scope.preview = CardPreview.Open(
+            shellPanel, artwork, area, scope.Content(_details.GetValueOrDefault(item.Key)));
         if (preview is null) return;
         // Only replace the current preview while the pointer is still over
         // the new one.
@@ -426,28 +410,9 @@ public sealed partial class MainWindow
             return;
         }
         _cardPreview = preview;
-
-        var lifetime = new CancellationTokenSource();
-        var version = 0;
-        void OnDetailsUpdated(TitleDetails updated)
-        {
-            Updates.TryEnqueue(() =>
-            {
-                if (!ReferenceEquals(_cardPreview, preview) || lifetime.IsCancellationRequested) return;
-                // After more than one reload attempt has been counted, later detail updates no
-                // longer change the artwork shown, so the preview stays stable once opened.
-                if (shown is not null && version <= 1) Update();
-            });
-        }
-        DetailsUpdated += OnDetailsUpdated;
-        preview.Closed += () =>
-        {
-            DetailsUpdated -= OnDetailsUpdated;
-            lifetime.Cancel();
-        };
-        // Missing details are reloaded while the preview is open; each attempt bumps version,
-        // which limits later updates.
-        if (!_details.ContainsKey(item.Key)) _ = ReloadCardPreviewDetailsAsync(
-            item, OnDetailsUpdated, lifetime.Token, () => ++version);
+        DetailsUpdated += scope.OnDetailsUpdated;
+        preview.Closed += scope.Close;
+        // Missing details are loaded while the preview is open.
+        if (!_details.ContainsKey(item.Key)) _ = scope.LoadDetailsAsync();
     }
 }
