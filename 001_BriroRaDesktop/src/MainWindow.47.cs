@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
-using Avalonia.VisualTree;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
@@ -135,15 +134,14 @@ public sealed partial class MainWindow : Window
             void ShowEpisodes(TitleDetails details)
             {
                 // An unchanged episode list keeps the section and its chosen season.
-                var signature = string.Join(",", details.Episodes.Select(e => e.Id));
-                if (signature == shownEpisodes || details.Episodes.Count == 0) return;
+                var signature = details.Episodes.Count + ":" + string.Join(",", details.Episodes.Select(e => e.Id));
+                if (signature == shownEpisodes) return;
                 shownEpisodes = signature;
                 episodesHost.Content = EpisodeSection(details, chosenSeason, season => chosenSeason = season);
             }
             void ApplyDetails(TitleDetails details)
             {
                 if (ct.IsCancellationRequested || heroHost.Parent is null || !IsVisibleContent(details.Item)) return;
-                _details[item.Key] = details;
                 // A changed hero waits while it holds keyboard focus, so rebuilding it never drops
                 // the focus from under the user.
                 if (HeroSignature(details) != shownHero)
@@ -162,9 +160,6 @@ public sealed partial class MainWindow : Window
             void OnDetailsUpdated(TitleDetails updated) { if (updated.Item.Key == item.Key) ApplyDetails(updated); }
             void OnDetailAttached(object? sender, VisualTreeAttachmentEventArgs e) => DetailsUpdated += OnDetailsUpdated;
             void OnDetailDetached(object? sender, VisualTreeAttachmentEventArgs e) => DetailsUpdated -= OnDetailsUpdated;
-            // Keyboard users land on the primary action of the hero.
-            void DetailOpened() => Dispatcher.UIThread.Post(() =>
-                heroHost.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Classes.Contains("hero"))?.Focus(), DispatcherPriority.Loaded);
             metadataHost.Content = Metadata(stub);
             var page = Ui.Stack(0, heroHost, AmbientSpill(ambience));
             var content = Ui.Stack(32, metadataHost);
@@ -197,7 +192,6 @@ public sealed partial class MainWindow : Window
             _body.Content = scroll;
             opened = true;
             DetailEnter(scroll);
-            DetailOpened();
             try
             {
                 var details = await full;
@@ -218,7 +212,7 @@ public sealed partial class MainWindow : Window
                 // is no longer shown.
                 if (ct.IsCancellationRequested) return;
                 var message = ex is ServiceException service ? service.Message : L.T("Verbindung nicht möglich.", "Unable to connect.");
-                // Retry clears expired cache entries and the in-memory details so the reopen
+                // Retry clears the in-memory details so the reopen
                 // fetches again. The message replaces the episodes only when none are shown yet.
                 if (item.Kind == MediaKind.Series && shownEpisodes.Length == 0) episodesHost.Content = EpisodesUnavailable(message, () => { _details.Remove(item.Key); return OpenDetailAsync(item, origin); });
             }
