@@ -4,6 +4,9 @@ using BriroRa.Core;
 
 namespace BriroRa.Desktop;
 
+/// The catalogue orders, in the order of the sort box's options: newest first, title, year, rating.
+internal enum CatalogSort { Added, Title, Year, Rating }
+
 internal sealed class CatalogBrowseState
 {
     public string CategoryId { get; set; } = "";

@@ -46,7 +46,7 @@ internal sealed class DetailsCache
     public async Task SaveAsync(TitleDetails details)
     {
         // Channels are never cached, so their details are never kept on disk.
-        if (details.Item.Kind == MediaKind.Channel) return;
+        if (details.Item.Kind == MediaKind.Live) return;
         // Writes are serialized so two saves of the same title never share the temporary file, and
         // trimming never races a write.
         await _writeLock.WaitAsync();

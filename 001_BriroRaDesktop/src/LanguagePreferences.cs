@@ -16,6 +16,7 @@ static class LanguagePreferences
     {
         StorageDirectory = directory is null ? DefaultDirectory : Path.GetFullPath(directory);
         PlaybackPreferences.Reset();
+        NavigationPreferences.Reset();
         var preference = "auto";
         try
         {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using BriroRa.Core;
-using BriroRa.Core.Telemetry;
 
 namespace BriroRa.Desktop;
 

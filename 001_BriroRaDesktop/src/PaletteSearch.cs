@@ -165,7 +165,7 @@ internal static class PaletteSearch
         // ToDictionary throw.
         var names = (categories ?? []).DistinctBy(c => c.Id)
             .ToDictionary(c => c.Id, c => c.Name.Trim());
-        var section = kind is MediaKind.Vod ? PaletteSection.Movies
+        var section = kind is MediaKind.Movie ? PaletteSection.Movies
             : kind is MediaKind.Live ? PaletteSection.Channels : PaletteSection.Series;
 
         foreach (var item in items)

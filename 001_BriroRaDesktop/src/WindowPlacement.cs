@@ -47,6 +47,35 @@ internal static class WindowPlacement
         return null;
     }
 
+    /// <summary>
+    /// The frame for a screen's working area (physical pixels at <paramref name="scaling"/>): the
+    /// saved size and position where they still fit, else the preferred size with some breathing
+    /// room, centred. The minimum shrinks on screens smaller than it.
+    /// </summary>
+    internal static Fit ForScreen(PixelRect workingArea, double scaling, Size chrome, Saved? saved)
+    {
+        var available = new Size(
+            Math.Max(1, workingArea.Width / scaling - chrome.Width),
+            Math.Max(1, workingArea.Height / scaling - chrome.Height));
+        var minimum = new Size(Math.Min(Minimum.Width, available.Width), Math.Min(Minimum.Height, available.Height));
+        var client = saved is null
+            ? new Size(
+                Math.Max(minimum.Width, Math.Min(Preferred.Width, available.Width * Breathing)),
+                Math.Max(minimum.Height, Math.Min(Preferred.Height, available.Height * Breathing)))
+            : new Size(
+                Math.Clamp(saved.Width, minimum.Width, available.Width),
+                Math.Clamp(saved.Height, minimum.Height, available.Height));
+        // The whole frame, chrome included, in pixels; it stays inside the working area.
+        var frameWidth = (int)Math.Ceiling((client.Width + chrome.Width) * scaling);
+        var frameHeight = (int)Math.Ceiling((client.Height + chrome.Height) * scaling);
+        var x = saved?.X ?? workingArea.X + (workingArea.Width - frameWidth) / 2;
+        var y = saved?.Y ?? workingArea.Y + (workingArea.Height - frameHeight) / 2;
+        var position = new PixelPoint(
+            Math.Clamp(x, workingArea.X, Math.Max(workingArea.X, workingArea.Right - frameWidth)),
+            Math.Clamp(y, workingArea.Y, Math.Max(workingArea.Y, workingArea.Bottom - frameHeight)));
+        return new Fit(client, minimum, position, saved?.Maximized == true);
+    }
+
     /// <summary>Applied before the handle exists.</summary>
     internal static void Apply(Window window, Fit fit)
     {
