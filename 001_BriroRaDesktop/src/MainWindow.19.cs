@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
         string url, int decodeWidth, Stretch stretch = Stretch.UniformToFill,
         bool compact = false, Func<Control>? reveal = null)
     {
-        Control Revealed() => RevealedPreview(url, decodeWidth, stretch, reveal: reveal);
+        Control Revealed() => new AdultArtwork { reveal = reveal!, url = url, decodeWidth = decodeWidth, stretch = stretch }.CreateArtwork();
         if (AdultArtworkVisible || !IsAdultContent(item))
             return Revealed();
         Control content = compact
@@ -254,9 +254,9 @@ public sealed partial class MainWindow : Window
             PinAction.Remove => L.T("Adult-PIN entfernen", "Remove adult PIN"),
             _ => L.T("18+-Inhalte freigeben", "Unlock 18+ content")
         }, 480);
-        var current = PinField(L.T("Aktuelle PIN", "Current PIN"), "CurrentAdultPin");
-        var next = PinField(L.T("Neue PIN · 4–8 Ziffern", "New PIN · 4–8 digits"), "NewAdultPin");
-        var confirm = PinField(L.T("PIN wiederholen", "Confirm PIN"), "ConfirmAdultPin");
+        var current = PinBox(L.T("Aktuelle PIN", "Current PIN"), "CurrentAdultPin");
+        var next = PinBox(L.T("Neue PIN · 4–8 Ziffern", "New PIN · 4–8 digits"), "NewAdultPin");
+        var confirm = PinBox(L.T("PIN wiederholen", "Confirm PIN"), "ConfirmAdultPin");
         var error = Ui.Text("", 13, Quiet.Error);
         var errorRow = new Border { Background = new SolidColorBrush(((ISolidColorBrush)Quiet.Bad).Color, 0.12),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 9), IsVisible = false,
@@ -284,25 +284,11 @@ public sealed partial class MainWindow : Window
         save.Name = "SubmitAdultPin";
         var cancel = ModalButton(L.T("Abbrechen", "Cancel"), null, "glass", () => dialog.Close(false));
         cancel.IsCancel = true;
-        var busy = false;
-        async void Save(object? s, RoutedEventArgs e)
-        {
-            // The busy flag and the disabled buttons stop a double submit through Enter and Click
-            // while a request is still running.
-            if (busy) return; busy = true; save.IsEnabled = cancel.IsEnabled = false;
-            var result = action switch
-            {
-                PinAction.Setup => await profile.SetAdultPinAsync(next.Text ?? "", confirm.Text ?? "", _pageCts!.Token),
-                PinAction.Change => await profile.ChangeAdultPinAsync(current.Text ?? "", next.Text ?? "", confirm.Text ?? "", _pageCts!.Token),
-                PinAction.Remove => await profile.RemoveAdultPinAsync(current.Text ?? "", _pageCts!.Token),
-                _ => await profile.UnlockAdultContentAsync(current.Text ?? "", _pageCts!.Token)
-            };
-            if (result.Success) { dialog.Close(true); ShowNotice(result.Message); }
-            else { error.Text = result.Message; busy = false; save.IsEnabled = cancel.IsEnabled = true; _ = Dispatcher.UIThread.InvokeAsync(() => (action == PinAction.Setup ? next : current).Focus(), DispatcherPriority.Input); }
-        }
-        save.Click += Save;
-        // Enter calls Save directly, so it goes through the same busy guard as the button.
-        dialog.KeyDown += (_, e) => { if (e.Key == Key.Escape) dialog.Close(false); else if (e.Key == Key.Enter) Save(null, new RoutedEventArgs()); };
+        // The save, its busy guard and the keys are PinDialog's.
+        var pin = new PinDialog { owner = this, profile = profile, dialog = dialog, action = action, current = current, next = next, confirm = confirm, error = error, errorRow = errorRow, save = save };
+        save.Click += pin.OnSaveClick;
+        dialog.KeyDown += (_, e) => { if (e.Key == Key.Escape) dialog.Close(false); else if (e.Key == Key.Enter) pin.OnKeyDown(dialog, e); };
+        dialog.Closing += pin.OnClosing;
         // Opened from the line-setup modal, focus returns to that modal.
         dialog.Closing += (_, e) => { if (e.Cancel) return; _ = Dispatcher.UIThread.InvokeAsync(() =>
         {
@@ -328,4 +314,6 @@ public sealed partial class MainWindow : Window
     }
 
     internal Window? LineForm { get; private set; }
+
+    private Task<T> ShowModalAsync<T>(Window dialog) => dialog.ShowDialog<T>(this);
 }

@@ -11,7 +11,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task ShowTitleDownloadDialogAsync(Item item, TitleDetails? details)
+    private async Task ShowTitleDownloadDialogAsync(CatalogItem item, TitleDetails? details)
     {
         if (_downloads is null) return;
         if (item.Kind == MediaKind.Series)
@@ -27,47 +27,9 @@ public sealed partial class MainWindow : Window
         // A title that is already queued, downloading, paused, or done with its file still on disk
         // opens the downloads page instead of starting a second download; failed entries and done
         // entries whose file is gone start again.
-        if (existing is not null && existing.Status != DownloadStatus.Failed && (existing.Status != DownloadStatus.Done || _downloads.LocalFile(item.Key) is not null)) { await NavigateAsync("Downloads"); return; }
+        if (existing is not null && existing.Status != DownloadStatus.Failed && (existing.Status != DownloadStatus.Completed || _downloads.LocalFile(item.Key) is not null)) { await NavigateAsync("Downloads"); return; }
         // The single null in the episode list stands for the whole title rather than one episode.
         await StartDownloadsAsync(details?.Item ?? item, [null], false);
-    }
-
-    private sealed class EpisodeDownloadButton
-    {
-        public MainWindow owner;
-        public Button button;
-        public TitleDetails details;
-        public Episode episode;
-        public string key;
-        internal void Refresh()
-        {
-            var existing = owner._downloads?.Find(key);
-            // Done alone is not enough to show the check mark; the local file must also still
-            // exist.
-            bool local = existing is not null && existing.Status == DownloadStatus.Done && owner._downloads!.LocalFile(key) is not null;
-            string tooltip = local ? L.T("Offline verfügbar", "Available offline") : existing?.Status switch
-            {
-                DownloadStatus.Downloading => L.T("Wird geladen ", "Downloading ") + Math.Round(existing!.Fraction * 100).ToString(L.Culture) + " %",
-                DownloadStatus.Queued => L.T("In Warteschlange", "Queued"),
-                DownloadStatus.Paused => L.T("Download pausiert", "Download paused"),
-                _ => L.T("Episode herunterladen", "Download episode")
-            };
-            // While downloading, the icon is replaced by a progress ring; otherwise the check,
-            // clock or download icon reflects the state.
-            button.Content = existing?.Status != DownloadStatus.Downloading ? Ui.Icon(local ? "check" : existing?.IsPending == true ? "clock" : "download", local ? DownloadDone : Ui.TextPrimary, 18) : ProgressRing(existing.Fraction, WallGap);
-            button.IsVisible = owner._downloads is not null;
-            AutomationProperties.SetName(button, tooltip);
-            ToolTip.SetTip(button, tooltip);
-        }
-        internal void OnClick(object? sender, RoutedEventArgs e) => owner.Run(ClickAsync);
-        internal async Task ClickAsync()
-        {
-            var existing = owner._downloads?.Find(key);
-            // Same restart rule as for whole titles: missing, failed, or done without a local file
-            // starts the episode, anything else opens the downloads page.
-            if (existing is null || existing.Status == DownloadStatus.Failed || (existing.Status == DownloadStatus.Done && owner._downloads!.LocalFile(key) is null)) await owner.StartDownloadsAsync(details.Item, [episode], false);
-            else await owner.NavigateAsync("Downloads");
-        }
     }
 
     private sealed class DownloadsIndicator
@@ -99,21 +61,21 @@ public sealed partial class MainWindow : Window
         internal Task OpenAsync() => owner.NavigateAsync("Downloads");
     }
 
-    private sealed partial class DownloadsView
+    private sealed partial class DownloadsScope
     {
-        public MainWindow owner;
+        public MainWindow bkr;
         public string folder;
         public string layout;
         public Dictionary<string, Action<DownloadEntry>> progress;
         public ContentControl body;
         internal Task RevealFolder()
         {
-            owner.RevealFile(folder);
+            bkr.RevealFile(folder);
             return Task.CompletedTask;
         }
         internal void Render()
         {
-            var entries = owner._downloads?.Entries ?? Array.Empty<DownloadEntry>();
+            var entries = bkr._downloads?.Entries ?? Array.Empty<DownloadEntry>();
             // The layout key joins each entry's id, status, suspended flag and, for failed entries
             // only, the error text; progress changes alone leave it unchanged, so a key match
             // means only fraction updates are needed.
@@ -130,10 +92,10 @@ public sealed partial class MainWindow : Window
             // the rows are rebuilt and register again.
             progress.Clear();
             var root = Ui.Stack(ModalRadius);
-            if (owner.ConnectionLimited)
+            if (bkr.ConnectionLimited)
             {
                 // The single-connection notice is shown only while some entry is not yet done.
-                if (entries.Any(e => e.Status != DownloadStatus.Done))
+                if (entries.Any(e => e.Status != DownloadStatus.Completed))
                     root.Children.Add(AmberNotice("DownloadConnectionNotice",
                         Ui.Text(L.T("Dein Zugang erlaubt eine Verbindung. Downloads pausieren automatisch, wenn du etwas streamst, und laufen danach weiter. Nutze deinen Zugang währenddessen nicht auf einem anderen Gerät.",
                                     "Your account allows one connection. Downloads pause automatically while you stream and continue afterwards. Don't use your account on another device meanwhile."), 13, Ui.TextPrimary),
@@ -141,9 +103,9 @@ public sealed partial class MainWindow : Window
             }
             // Active entries are ordered downloading, queued, paused, then anything else, with
             // ties broken by the time they were added.
-            var active = entries.Where(e => e.Status != DownloadStatus.Done).OrderBy(e => e.Status switch { DownloadStatus.Downloading => 0, DownloadStatus.Queued => 1, DownloadStatus.Paused => 2, _ => 3 }).ThenBy(e => e.Added).ToArray();
+            var active = entries.Where(e => e.Status != DownloadStatus.Completed).OrderBy(e => e.Status switch { DownloadStatus.Downloading => 0, DownloadStatus.Queued => 1, DownloadStatus.Paused => 2, _ => 3 }).ThenBy(e => e.Added).ToArray();
             // Finished entries show the most recently finished first.
-            var done = entries.Where(e => e.Status == DownloadStatus.Done).OrderByDescending(e => e.Finished).ToArray();
+            var done = entries.Where(e => e.Status == DownloadStatus.Completed).OrderByDescending(e => e.Finished).ToArray();
             if (entries.Count == 0)
             {
                 var icon = new Border { Width = 104, Height = 104, CornerRadius = new(52), Background = Ui.Surface, Child = Ui.Icon("download", Ui.TextSecondary, 42) };
@@ -158,13 +120,13 @@ public sealed partial class MainWindow : Window
                 // The toggle pauses everything if any active entry is still pending and otherwise
                 // resumes all; the choice is captured when the page is built.
                 bool anyPending = active.Any(e => e.IsPending);
-                var toggle = owner.ActionButton(anyPending ? L.T("Alle pausieren", "Pause all") : L.T("Alle fortsetzen", "Resume all"), anyPending ? "pause" : "play", null,
-                    () => { if (anyPending) owner._downloads?.PauseAll(); else return owner.ResumeDownloadsAsync(); return Task.CompletedTask; });
+                var toggle = bkr.ActionButton(anyPending ? L.T("Alle pausieren", "Pause all") : L.T("Alle fortsetzen", "Resume all"), anyPending ? "pause" : "play", null,
+                    new DownloadsToggleScope { anyPending = anyPending, downloads = this }.ToggleAllAsync);
                 toggle.Name = "ToggleAllDownloads";
-                root.Children.Add(aax(L.T("Wird geladen", "Downloading"), toggle, active.Select(bku)));
+                root.Children.Add(DownloadSection(L.T("Wird geladen", "Downloading"), toggle, active.Select(BuildRow)));
             }
             if (done.Length > 0)
-                root.Children.Add(aax(L.T("Offline verfügbar", "Available offline"), null, done.Select(bku)));
+                root.Children.Add(DownloadSection(L.T("Offline verfügbar", "Available offline"), null, done.Select(BuildRow)));
             body.Content = root;
         }
     }

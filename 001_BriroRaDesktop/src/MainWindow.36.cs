@@ -18,6 +18,7 @@ using System.Collections.Concurrent;
 using BriroRa.Core;
 using AvaControl = Avalonia.Controls.Control;
 using AvaBinding = Avalonia.Data.Binding;
+using MediaList = BriroRa.Core.MediaList;
 
 namespace BriroRa.Desktop
 {
@@ -25,6 +26,10 @@ namespace BriroRa.Desktop
     {
         sealed partial class fd
         {
+            internal MainWindow brd;
+            internal CatalogItem item;
+            internal string listId;
+
             // Ajoute un film ou une série à "Später ansehen" (À voir plus tard).
             internal async Task SaveForLaterAsync()
             {
@@ -370,7 +375,7 @@ namespace BriroRa.Desktop
             internal void SizeChanged(object? sender, SizeChangedEventArgs args) => UpdateButtons();
         }
 
-        private sealed partial class fy
+        private sealed partial class SelectCategoryDialog
         {
             public System.Collections.Generic.IReadOnlyList<BriroRa.Core.Category> categories;
             public Border? field;

@@ -48,17 +48,17 @@ public sealed partial class MainWindow : Window
                 AutomationProperties.SetName(pinButton, tip); ToolTip.SetTip(pinButton, tip);
                 // Handled stops the click from reaching the row. After toggling, both the list and
                 // the chips are rebuilt because pin state appears in both.
-                pinButton.Click += (_, e) => { e.Handled = true; bvd.Run(async () => { await profile.TogglePinnedLiveCategoryAsync(entry.Id); Populate(); RefreshSaved(); }); };
+                pinButton.Click += (_, e) => { e.Handled = true; owner.Run(async () => { await profile.TogglePinnedLiveCategoryAsync(entry.Id); RefreshEntries(); RefreshSaved(); }); };
                 Grid.SetColumn(pinButton, 3); grid.Children.Add(pinButton);
             }
             else { var spacer = new Border { Width = 30 }; Grid.SetColumn(spacer, 3); grid.Children.Add(spacer); }
-            AutomationProperties.SetName(grid, CategoryName(entry.Id) + ", " + Pluralized(entry.Count)); return grid;
+            AutomationProperties.SetName(grid, CategoryName(entry.Id) + ", " + ChannelCountLabel(entry.Count)); return grid;
         }
 
         public void Open()
         {
             returnFocus = TopLevel.GetTopLevel(selector)?.FocusManager?.GetFocusedElement() as Control ?? selector;
-            search.Text = ""; Populate();
+            search.Text = ""; RefreshEntries();
             browser.IsVisible = true; Motion.Enter(browser);
             // This is posted at Input priority so the list has realized its containers before it
             // scrolls to the current selection and focus moves into the search box.
@@ -82,15 +82,15 @@ public sealed partial class MainWindow : Window
             // recorded as a recent category.
             if (entry is null || entry.Row != LiveCategoryRow.Item) return;
             choose(entry.Id); returnFocus = selector; Close();
-            if (entry.Id.Length > 0) bvd.Run(() => profile.RecordLiveCategoryAsync(entry.Id));
+            if (entry.Id.Length > 0) owner.Run(() => profile.RecordLiveCategoryAsync(entry.Id));
         }
 
-        private void RefreshSaved()
+        internal void RefreshSaved()
         {
             var id = current(); selectorTitle.Text = CategoryName(id);
             // The empty id means all categories, so the total is shown instead of a per-category
             // count.
-            selectorCount.Text = Pluralized(id.Length == 0 ? total : counts.GetValueOrDefault(id));
+            selectorCount.Text = ChannelCountLabel(id.Length == 0 ? total : counts.GetValueOrDefault(id));
             AutomationProperties.SetName(selector, L.T("Kategorie wählen. Aktuell: ", "Choose category. Current: ") + selectorTitle.Text);
             // Pinned categories with no channels get no chip. The current category always gets
             // one, even when it is unpinned, so the active filter stays visible.
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
             {
                 // The entries are repopulated first so that Enter picks the first match for the
                 // text as typed, not a stale list.
-                Populate();
+                RefreshEntries();
                 Choose(entries.FirstOrDefault(i => i.Row == LiveCategoryRow.Item));
                 e.Handled = true;
                 return;
@@ -316,6 +316,29 @@ public sealed partial class MainWindow : Window
             await profile.RestoreEntriesAsync(removals);
             owner.RefreshWatchState();
         }
+    }
+
+    /// <summary>
+    /// Lists the saved channels the provider no longer offers; removals can be undone together.
+    /// </summary>
+    private async Task MissingChannelsDialogAsync(ProfileStore profile, string listId, IReadOnlySet<string> available)
+    {
+        Window dialog = ModalWindow(L.T("Nicht mehr verfügbar", "No longer available"), 520);
+        StackPanel rows = Ui.Stack(0);
+        List<ListEntryRemoval> removals = [];
+        Button removeAll = ModalButton(L.T("Alle entfernen", "Remove all"), "remove", "primary", () => { });
+        Button close = ModalButton(L.T("Schließen", "Close"), null, "glass", () => dialog.Close());
+        ChannelListContentDialog content = new(rows, profile, listId, available, this, removals, dialog, removeAll);
+        removeAll.Click += content.Remove;
+        dialog.KeyDown += content.KeyDown;
+        content.Render();
+        dialog.Content = ModalFrame(dialog, "info", Ui.TextPrimary, L.T("Nicht mehr verfügbare Sender", "Channels no longer available"),
+            L.T("Dein Anbieter führt diese Sender nicht mehr.", "Your provider no longer offers these channels."),
+            new ScrollViewer { Content = rows, MaxHeight = 360 }, [close, removeAll], content.CloseDialog);
+        await ShowModalAsync<object>(dialog);
+        if (removals.Count == 0 || !ReferenceEquals(profile, _profile)) return;
+        RefreshWatchState();
+        NotifyUndo(L.T("Sender entfernt.", "Channels removed."), content.Restore);
     }
 
     private sealed partial class ChannelReorder(

@@ -21,8 +21,11 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class hr
+    private sealed partial class LiveScope
     {
+        // Handlers made once per page and reused on every click.
+        public Func<Task>? cdb, cdc, cdd;
+
         internal void RefreshChannels(bool resetScroll = true)
         {
             string category = state.Category;
@@ -131,7 +134,7 @@ public sealed partial class MainWindow : Window
             ((Visual)listRail).IsVisible = b;
             if (b)
             {
-                VisibleLiveKeysChanged();
+                owner.ScheduleJumpListRefresh();
             }
 
             // Counts saved entries whose key is absent from the current catalog. It stays zero
@@ -194,10 +197,10 @@ public sealed partial class MainWindow : Window
             string listId = state.List;
             // The refresh is skipped when the active profile changed during the await, so a stale
             // profile's result never redraws the current view.
-            if (await profile.MoveChannelAsync(listId, channel.Key, before?.Key) && profile == ccy._profile)
+            if (await profile.MoveChannelAsync(listId, channel.Key, before?.Key) && profile == owner._profile)
             {
                 RefreshChannels(resetScroll: false);
-                ccy.ScheduleJumpListRefresh();
+                owner.ScheduleJumpListRefresh();
             }
         }
 
@@ -208,12 +211,12 @@ public sealed partial class MainWindow : Window
 
         internal void OnMissingClick(object a, RoutedEventArgs b)
         {
-            ccy.Run(cdb ?? (cdb = () => ShowMissingChannelsAsync()));
+            owner.Run(cdb ?? (cdb = () => ShowMissingChannelsAsync()));
         }
 
         internal Task ShowMissingChannelsAsync()
         {
-            return ccy.MissingChannelsDialogAsync(profile, state.List, channelKeys);
+            return owner.MissingChannelsDialogAsync(profile, state.List, channelKeys);
         }
 
         internal IReadOnlyList<MenuItem> ChannelMenu(CatalogItem channel)
@@ -242,14 +245,14 @@ public sealed partial class MainWindow : Window
                 // last entries each get only two moves.
                 if (a.index > 0)
                 {
-                    list2.Add(ccy.MenuAction(L.T("An den Anfang", "Move to top"), () => a.cij(), "to-top", false));
-                    list2.Add(ccy.MenuAction(L.T("Nach oben", "Move up"), () => a.cik(), "arrow-up", false));
+                    list2.Add(owner.MenuAction(L.T("An den Anfang", "Move to top"), () => a.cij(), "to-top", false));
+                    list2.Add(owner.MenuAction(L.T("Nach oben", "Move up"), () => a.cik(), "arrow-up", false));
                 }
 
                 if (a.index < a.shown.Length - 1)
                 {
-                    list2.Add(ccy.MenuAction(L.T("Nach unten", "Move down"), () => a.cil(), "arrow-down", false));
-                    list2.Add(ccy.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.cim(), "to-bottom", false));
+                    list2.Add(owner.MenuAction(L.T("Nach unten", "Move down"), () => a.cil(), "arrow-down", false));
+                    list2.Add(owner.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.cim(), "to-bottom", false));
                 }
             }
 
@@ -260,7 +263,7 @@ public sealed partial class MainWindow : Window
                 iu c = new iu();
                 c.cin = a;
                 c.name = MainWindow.ChannelListTitle(profile, c.cin.listId);
-                MenuItem item3 = ccy.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.cio(), "remove", true);
+                MenuItem item3 = owner.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.cio(), "remove", true);
                 list2.Add(item3);
             }
 
@@ -284,7 +287,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnClearRecentClick(object a, RoutedEventArgs b)
         {
-            ccy.Run(cdc ?? (cdc = () => ClearRecentAsync()));
+            owner.Run(cdc ?? (cdc = () => ClearRecentAsync()));
         }
 
         internal async Task ClearRecentAsync()
@@ -297,10 +300,10 @@ public sealed partial class MainWindow : Window
                 // The removed keys are captured before the refresh so the undo action can restore
                 // them.
                 undo.removed = await profile.ClearRecentLiveChannelsAsync();
-                if (profile == ccy._profile)
+                if (profile == owner._profile)
                 {
                     RefreshChannels();
-                    ccy.NotifyUndo(L.T("Zuletzt gesehene Sender geleert.", "Recently watched channels cleared."), () => undo.cgm(), null);
+                    owner.NotifyUndo(L.T("Zuletzt gesehene Sender geleert.", "Recently watched channels cleared."), () => undo.cgm(), null);
                 }
             }
             finally
@@ -314,14 +317,14 @@ public sealed partial class MainWindow : Window
             CatalogItem channel;
             // Playback restarts only when the format actually changes and a channel is active; the
             // restart reuses the channel's token or falls back to the window token.
-            bool flag = ccy._liveFormat != format;
-            ccy._liveFormat = format;
+            bool flag = owner._liveFormat != format;
+            owner._liveFormat = format;
             mpegTs.IsChecked = format == LiveStreamFormat.MpegTs;
             hls.IsChecked = format == LiveStreamFormat.Hls;
             if (flag && activeChannel != null)
             {
                 channel = activeChannel;
-                ccy.Run(() => StartPlaybackAsync(channel, channelCts?.Token ?? ct, null));
+                owner.Run(() => PlaySelected(channel, channelCts?.Token ?? ct));
             }
         }
 
@@ -344,7 +347,7 @@ public sealed partial class MainWindow : Window
                 channel = selectedItem as CatalogItem;
                 if (channel != null)
                 {
-                    ccy.Run(() => OpenChannelAsync(channel, true));
+                    owner.Run(() => Select(channel, true));
                 }
             }
         }
@@ -365,10 +368,10 @@ public sealed partial class MainWindow : Window
                 channel = selectedItem as CatalogItem;
                 // Clicks on buttons, on a live-grip drag handle, outside a list item, or on the
                 // channel already playing do not start playback.
-                if (channel != null && (ccy._player == null || ccy._player.PlaybackTitle != channel.DisplayName) && ((RoutedEventArgs)e).Source is Visual visual && visual is not Button && !visual.GetVisualAncestors().OfType<Button>().Any()
+                if (channel != null && (owner._player == null || owner._player.PlaybackTitle != channel.DisplayName) && ((RoutedEventArgs)e).Source is Visual visual && visual is not Button && !visual.GetVisualAncestors().OfType<Button>().Any()
                     && !visual.GetSelfAndVisualAncestors().OfType<Border>().Any((Border b) => ((AvaloniaList<string>)((StyledElement)b).Classes).Contains("live-grip")) && (visual is ListBoxItem || visual.GetVisualAncestors().OfType<ListBoxItem>().Any()))
                 {
-                    ccy.Run(() => OpenChannelAsync(channel, true));
+                    owner.Run(() => Select(channel, true));
                 }
             }
         }
@@ -385,7 +388,7 @@ public sealed partial class MainWindow : Window
                 if (channel != null)
                 {
                     ((RoutedEventArgs)e).Handled = true;
-                    ccy.Run(() => OpenChannelAsync(channel, true));
+                    owner.Run(() => Select(channel, true));
                 }
             }
         }
@@ -409,7 +412,7 @@ public sealed partial class MainWindow : Window
             }
 
             CatalogItem[] channels = obj ?? Array.Empty<CatalogItem>();
-            timelineHost.Content = ccy.LiveGuide(channels, state.GuideShiftMinutes, ShiftGuide, (CatalogItem channel, EpgEntry? entry) => OpenFromGuideAsync(channel, entry));
+            timelineHost.Content = owner.LiveGuide(channels, state.GuideShiftMinutes, ShiftGuide, (CatalogItem channel, EpgEntry? entry) => OpenFromGuideAsync(channel, entry));
         }
 
         internal void ShiftGuide(int? delta)
@@ -425,7 +428,7 @@ public sealed partial class MainWindow : Window
             else if (delta.HasValue)
             {
                 int deltaValue = delta.GetValueOrDefault();
-                (int minimum, int maximum) tuple = ccy.GuideShiftRange(((ItemsControl)list).ItemsSource as IEnumerable<CatalogItem> ?? Array.Empty<CatalogItem>());
+                (int minimum, int maximum) tuple = owner.GuideShiftRange(((ItemsControl)list).ItemsSource as IEnumerable<CatalogItem> ?? Array.Empty<CatalogItem>());
                 int item = tuple.minimum;
                 int item2 = tuple.maximum;
                 state.GuideShiftMinutes = Math.Clamp(state.GuideShiftMinutes + deltaValue, item, item2);
@@ -457,12 +460,12 @@ public sealed partial class MainWindow : Window
                 // A guide entry means catch-up: the channel is opened without live playback and
                 // then played from the catch-up source built for that entry and the current UTC
                 // time.
-                await OpenChannelAsync(channel, play: false);
-                await StartPlaybackAsync(channel, channelCts?.Token ?? ct, ccy._xc.Catchup(channel, entry, DateTimeOffset.UtcNow));
+                await Select(channel, false);
+                await PlaySelected(channel, channelCts?.Token ?? ct, owner._xc.Catchup(channel, entry, DateTimeOffset.UtcNow));
             }
             else
             {
-                await OpenChannelAsync(channel, play: true);
+                await Select(channel, true);
             }
         }
 
@@ -489,12 +492,12 @@ public sealed partial class MainWindow : Window
 
         internal void OnGuideViewClick(object a, RoutedEventArgs b)
         {
-            ccy.Run(cdd ?? (cdd = () => ShowGuideAsync()));
+            owner.Run(cdd ?? (cdd = () => ShowGuideAsync()));
         }
 
         internal async Task ShowGuideAsync()
         {
-            PlayerView? player = ccy._player;
+            PlayerView? player = owner._player;
             // Playback shown inline is closed before switching to the guide, which takes its
             // place; picture-in-picture keeps playing.
             if (player != null && !player.IsPictureInPicture && (object?)playerHost.Content == player)
@@ -546,14 +549,67 @@ public sealed partial class MainWindow : Window
 
         internal async Task ChooseChannelListAsync()
         {
-            ChannelList? channelList = await ccy.ChannelListDialogAsync(null, null);
-            if (channelList != null && profile == ccy._profile)
+            ChannelList? channelList = await owner.ChannelListDialogAsync(null, null);
+            if (channelList != null && profile == owner._profile)
             {
                 // The profile check prevents switching lists on a profile that was replaced while
                 // the dialog was open.
                 state.List = channelList.Id;
                 RefreshChannels();
             }
+        }
+    }
+
+    /// <summary>The moves and the removal offered by a saved channel's menu.</summary>
+    private sealed class it
+    {
+        public LiveScope cih;
+        public CatalogItem channel;
+        public CatalogItem[] shown;
+        public int index;
+        public string listId;
+
+        internal bool cii(CatalogItem c) => c.Key == channel.Key;
+
+        internal Task cij() => cih.MoveAsync(channel, shown[0]);
+
+        internal Task cik() => cih.MoveAsync(channel, shown[index - 1]);
+
+        // Moving down one place puts the channel before the entry two below it, or at the end.
+        internal Task cil() => cih.MoveAsync(channel, index + 2 < shown.Length ? shown[index + 2] : null);
+
+        internal Task cim() => cih.MoveAsync(channel, null);
+    }
+
+    private sealed class iu
+    {
+        public it cin;
+        public string name;
+
+        internal async Task cio()
+        {
+            LiveScope page = cin.cih;
+            ProfileStore profile = page.profile;
+            ListEntryRemoval? removal = await profile.RemoveFromChannelListAsync(cin.listId, cin.channel.Key);
+            if (removal is null || profile != page.owner._profile) return;
+            page.RefreshChannels(resetScroll: false);
+            page.owner.NotifyUndo(L.T($"Aus „{name}“ entfernt.", $"Removed from “{name}”."), async () =>
+            {
+                await profile.RestoreEntryAsync(removal);
+                if (profile == page.owner._profile) page.RefreshChannels(resetScroll: false);
+            });
+        }
+    }
+
+    private sealed class ib
+    {
+        public LiveScope cgl;
+        public IReadOnlyList<string> removed;
+
+        internal async Task cgm()
+        {
+            await cgl.profile.RestoreRecentLiveChannelsAsync(removed);
+            if (cgl.profile == cgl.owner._profile) cgl.RefreshChannels();
         }
     }
 }

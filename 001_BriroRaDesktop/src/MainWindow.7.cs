@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
     private static string EpisodeCode(Episode episode) =>
         L.T($"S{episode.Season:00} · F{episode.Number:00}", $"S{episode.Season:00} · E{episode.Number:00}");
 
-    private async Task StartDownloadsAsync(CatalogItem item, IReadOnlyList<Episode> episodes, bool confirmed = false)
+    private async Task StartDownloadsAsync(CatalogItem item, IReadOnlyList<Episode?> episodes, bool confirmed = false)
     {
         var manager = _downloads;
         if (manager is null) return;
@@ -191,15 +191,17 @@ public sealed partial class MainWindow : Window
             folder = DownloadSettings.Folder;
         }
 
-        // Entries are resolved and added in the order given. The episode dialog sorts by season
-        // then number, so downloads queue in viewing order.
-        foreach (var episode in episodes)
+        // Entries are added in the order given. The episode dialog sorts by season then number,
+        // so downloads queue in viewing order; each file is named as DownloadNaming says.
+        var entries = episodes.Select(episode => new DownloadEntry
         {
-            var request = _xc.Playback(item, episode, 0);
-            manager.Add(DownloadEntry.Create(await _xc.ResolveMediaAsync(request), folder));
-        }
+            Item = item, Episode = episode, Title = EntryTitle(item, episode),
+            FilePath = DownloadNaming.PathFor(folder, item, episode)
+        }).ToArray();
+        await manager.EnqueueAsync(entries);
         NotifyUndo(count == 1 ? L.T("Download in deiner Voucher-Library.", "Download in your voucher library.")
-                              : L.T($"{count} Downloads in deiner Voucher-Library.", $"{count} downloads in your voucher library."));
+                              : L.T($"{count} Downloads in deiner Voucher-Library.", $"{count} downloads in your voucher library."),
+            async () => { foreach (var entry in entries) await manager.RemoveAsync(entry.Id, true); });
     }
 
     private Control DownloadNotice(Window dialog, Action<string> chosen)
@@ -349,17 +351,6 @@ public sealed partial class MainWindow : Window
         var selected = new HashSet<string>();
         var season = seasons[0];
         var seasonChips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        foreach (var number in seasons)
-        {
-            var chip = new ToggleButton { Content = L.T("Staffel ", "Season ") + number.ToString(L.Culture), Tag = number, Name = "DownloadSeason_" + number };
-            chip.Classes.Add("chip");
-            chip.Click += (_, _) =>
-            {
-                season = number;
-                UpdateEpisodeDownload();
-            };
-            seasonChips.Children.Add(chip);
-        }
         var chipsPanel = new ScrollViewer
         {
             Content = seasonChips,
@@ -384,6 +375,18 @@ public sealed partial class MainWindow : Window
         error.IsVisible = false;
         var updating = false;
 
+        foreach (var number in seasons)
+        {
+            var chip = new ToggleButton { Content = L.T("Staffel ", "Season ") + number.ToString(L.Culture), Tag = number, Name = "DownloadSeason_" + number };
+            chip.Classes.Add("chip");
+            chip.Click += (_, _) =>
+            {
+                season = number;
+                UpdateEpisodeDownload();
+            };
+            seasonChips.Children.Add(chip);
+        }
+
         void UpdateEpisodeDownload()
         {
             // The updating flag keeps the "whole season" handler from treating the programmatic
@@ -400,8 +403,8 @@ public sealed partial class MainWindow : Window
                 var key = item.Key + ":" + episode.Id;
                 var check = new CheckBox { IsChecked = selected.Contains(key), MinWidth = 0 };
                 var text = Ui.Stack(1, Ui.Text(EpisodeCode(episode), 11, Ui.Action, FontWeight.SemiBold),
-                    Ui.Text(EpisodeTitle(episode), 13, null, FontWeight.SemiBold));
-                if (episode.Overview is { } overview && !string.IsNullOrWhiteSpace(overview))
+                    Ui.Text(episode.Title, 13, null, FontWeight.SemiBold));
+                if (episode.Plot is { } overview && !string.IsNullOrWhiteSpace(overview))
                 {
                     var synopsis = Ui.Text(overview, 12, Ui.TextSecondary);
                     synopsis.MaxLines = 2;
@@ -423,7 +426,7 @@ public sealed partial class MainWindow : Window
                     Padding = new Thickness(10),
                     CornerRadius = new CornerRadius(11),
                     Background = check.IsChecked == true ? Ui.Hairline : Brushes.Transparent,
-                    Cursor = Ui.HandCursor
+                    Cursor = new Cursor(StandardCursorType.Hand)
                 };
                 // Clicking anywhere on the row toggles its checkbox. That raises IsCheckedChanged,
                 // which updates the selection and rebuilds the list.
@@ -513,7 +516,7 @@ public sealed partial class MainWindow : Window
         {
             DownloadStatus.Completed => (L.T("Offline verfügbar", "Available offline"), (IBrush)DownloadDone),
             DownloadStatus.Downloading => ($"{Math.Round(entry.Fraction * 100).ToString(L.Culture)} %", Ui.TextPrimary),
-            DownloadStatus.Pending => (L.T("In Warteschlange", "Queued"), Ui.TextSecondary),
+            DownloadStatus.Queued => (L.T("In Warteschlange", "Queued"), Ui.TextSecondary),
             DownloadStatus.Paused => (L.T("Pausiert", "Paused"), DownloadPaused),
             _ => (L.T("Fehlgeschlagen", "Failed"), DownloadFailed)
         };
@@ -538,21 +541,16 @@ public sealed partial class MainWindow : Window
             if (_downloads is not { } manager) return;
             // A title-level entry has no episode. Episode entries of the same series do not affect
             // this button.
-            var entry = manager.Entries.Find(existing => existing.Item.Key == item.Key && existing.Episode is null);
-            if (entry?.Status == DownloadStatus.Completed)
+            var entry = manager.Find(item.Key);
+            // A completed download is removed, together with its file, after confirmation.
+            // Unfinished requests are dropped at once with an undo notice.
+            if (entry?.Status == DownloadStatus.Completed) await DeleteDownloadAsync(entry);
+            else if (entry?.Status is DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused)
             {
-                if (!await ConfirmDeleteAsync(L.T($"„{item.DisplayName}“ entfernen?", $"Remove “{item.DisplayName}”?")))
-                    return;
-                // A completed download is removed asynchronously, together with its file, after
-                // confirmation. Unfinished requests are dropped synchronously with an undo notice.
-                await manager.RemoveAsync(entry);
+                await manager.RemoveAsync(entry.Id, true);
+                NotifyUndo(L.T("Download-Anfrage entfernt.", "Download request removed."), () => manager.EnqueueAsync([entry]));
             }
-            else if (entry?.Status is DownloadStatus.Pending or DownloadStatus.Downloading or DownloadStatus.Paused)
-            {
-                manager.Remove(entry);
-                NotifyUndo(L.T("Download-Anfrage entfernt.", "Download request removed."));
-            }
-            else if (item.Kind == MediaKind.Movie) await StartDownloadsAsync(item, Array.Empty<Episode>());
+            else if (item.Kind == MediaKind.Movie) await ShowTitleDownloadDialogAsync(item, details);
             else if (details is not null) await ShowEpisodeDownloadDialogAsync(details);
         };
         TrackDownloads(button, SyncDownloadButton);
@@ -561,15 +559,15 @@ public sealed partial class MainWindow : Window
 
         void SyncDownloadButton()
         {
-            var entry = _downloads?.Entries.Find(existing => existing.Item.Key == item.Key && existing.Episode is null);
-            var busy = entry is { Status: DownloadStatus.Pending or DownloadStatus.Downloading or DownloadStatus.Paused };
+            var entry = _downloads?.Find(item.Key);
+            var busy = entry is { Status: DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused };
             var done = entry?.Status == DownloadStatus.Completed;
             button.Content = busy
-                ? Ui.ButtonLabel("download",
+                ? ButtonLabel("download",
                     $"{L.T("Download", "Download")} · {Math.Round(entry!.Fraction * 100).ToString(L.Culture)} %")
-                : done ? Ui.ButtonLabel("play",
-                        entry?.IsChapterized == true ? L.T("Folgen abspielen", "Play episodes") : L.T("Film abspielen", "Play movie"), ("delete", L.T("Download entfernen", "Remove download")))
-                    : Ui.ButtonLabel(item.Kind == MediaKind.Movie ? "download" : "add-to-list",
+                : done ? ButtonLabel("play",
+                        L.T("Film abspielen", "Play movie"), ("delete", L.T("Download entfernen", "Remove download")))
+                    : ButtonLabel(item.Kind == MediaKind.Movie ? "download" : "add-to-list",
                         item.Kind == MediaKind.Movie ? L.T("Film herunterladen", "Download movie")
                                                      : L.T("Episoden herunterladen", "Download episodes"));
             ToolTip.SetTip(button, done
@@ -588,18 +586,13 @@ public sealed partial class MainWindow : Window
         button.Click += async (_, _) =>
         {
             if (_downloads is not { } manager) return;
-            // The episode key is matched against Item.Key, so the entry's item key carries the
-            // "itemKey:episodeId" form here.
-            var entry = manager.Entries.Find(existing => existing.Item.Key == key);
-            if (entry?.Status == DownloadStatus.Completed)
+            // An episode entry's key has the "itemKey:episodeId" form.
+            var entry = manager.Find(key);
+            if (entry?.Status == DownloadStatus.Completed) await DeleteDownloadAsync(entry);
+            else if (entry?.Status is DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused)
             {
-                if (await ConfirmDeleteAsync(L.T($"„{episode.Title}“ entfernen?", $"Remove “{episode.Title}”?")))
-                    await manager.RemoveAsync(entry);
-            }
-            else if (entry?.Status is DownloadStatus.Pending or DownloadStatus.Downloading or DownloadStatus.Paused)
-            {
-                manager.Remove(entry);
-                NotifyUndo(L.T("Download-Anfrage entfernt.", "Download request removed."));
+                await manager.RemoveAsync(entry.Id, true);
+                NotifyUndo(L.T("Download-Anfrage entfernt.", "Download request removed."), () => manager.EnqueueAsync([entry]));
             }
             else await StartDownloadsAsync(details.Item, [episode]);
         };
@@ -609,16 +602,29 @@ public sealed partial class MainWindow : Window
 
         void SyncEpisodeDownload()
         {
-            var entry = _downloads?.Entries.Find(existing => existing.Item.Key == key);
+            var entry = _downloads?.Find(key);
             // A delete icon means saved, a download icon means no entry, and a close icon means
             // any other entry, including failed ones.
             var icon = entry?.Status == DownloadStatus.Completed ? "delete" : entry is null ? "download" : "close";
-            var busy = entry is { Status: DownloadStatus.Pending or DownloadStatus.Downloading or DownloadStatus.Paused };
+            var busy = entry is { Status: DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused };
             button.Content = Ui.Icon(icon);
             ToolTip.SetTip(button, entry?.Status == DownloadStatus.Completed
                 ? L.T("Aus dem Offline-Speicher entfernen (erneut per Klick)", "Remove from the offline storage (click again)")
                 : busy ? L.T("Download abbrechen & löschen", "Cancel & delete")
                        : L.T("Episode als Originaldatei speichern", "Save the episode as the original file"));
         }
+    }
+
+    /// <summary>A button's icon and label; an optional trailing glyph names a second action.</summary>
+    private static Control ButtonLabel(string icon, string text, (string Icon, string Label)? extra = null)
+    {
+        var label = Ui.Row(9, Ui.Icon(icon, size: 18), Ui.Text(text, 14, null, FontWeight.SemiBold));
+        if (extra is { } more)
+        {
+            var glyph = Ui.Icon(more.Icon, Ui.TextSecondary, 16);
+            Avalonia.Automation.AutomationProperties.SetName(glyph, more.Label);
+            label.Children.Add(glyph);
+        }
+        return label;
     }
 }

@@ -1,7 +1,12 @@
 namespace BriroRa.Desktop;
 
 using BriroRa.Core;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Media;
 
 public sealed partial class MainWindow
 {
@@ -71,23 +76,11 @@ public sealed partial class MainWindow
         TextBlock error = Ui.Text("", 13, Quiet.Error);
         error.IsVisible = false;
         Button save = ModalButton(item == null ? L.T("Liste erstellen", "Create list") : L.T("Erstellen & hinzufügen", "Create & add"), "plus", "primary", () => { });
-        save.Click += (_, _) =>
-        {
-            var name = input.Text?.Trim() ?? "";
-            // Duplicates are matched on the trimmed name, ignoring case under the current culture,
-            // so "Movie Night" and " movie night" count as one list.
-            if (profile.Lists.Any(candidate => string.Equals(candidate.Name, name, StringComparison.CurrentCultureIgnoreCase)))
-            { error.Text = L.T("Diese Liste ist schon vorhanden.", "This list already exists."); error.IsVisible = true; return; }
-            // After the duplicate check passes, the list is created from the untrimmed text, while
-            // the check itself used the trimmed name.
-            CatalogList list = profile.CreateList(input.Text ?? "");
-            if (item == null) { dialog.Close(); ShowLists(); window.Notify(L.T("„" + list.Name + "“ ist bereit. Füge Filme oder Serien per Rechtsklick hinzu.", "“" + list.Name + "” is ready. Add movies or series with a right-click.")); return; }
-            // When an item is given, closing the dialog and adding the item are handed to
-            // SaveInListAsync instead of closing here.
-            _ = SaveInListAsync(dialog, item, list.Id);
-        };
-        input.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Enter) save.Command?.Execute(save.CommandParameter); };
-        dialog.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Enter) save.Command?.Execute(save.CommandParameter); };
+        // Saving, Enter and Escape are ListCreation's.
+        ListCreation creation = new() { input = input, error = error, save = save, profile = profile, item = item!, dialog = dialog, owner = window };
+        save.Click += creation.SaveClicked;
+        input.KeyDown += creation.InputEnter;
+        dialog.KeyDown += creation.InputEscape;
         var purpose = item == null ? L.T("Sammle Filme, Serien und Sender für jeden Anlass.", "Collect movies, series and channels for any occasion.") : L.T("„" + item.DisplayName + "“ wird direkt hinzugefügt.", "“" + item.DisplayName + "” will be added right away.");
         Button cancel = ModalButton(L.T("Abbrechen", "Cancel"), null, "glass", () => dialog.Close());
         StackPanel field = Ui.Stack(8, Ui.Text("Name", 13, Ui.TextSecondary, FontWeight.SemiBold), input, error);
@@ -105,15 +98,16 @@ public sealed partial class MainWindow
             return;
         }
 
+        HistoryPage view = new() { owner = this };
         WrapPanel cards = new();
         TextBlock count = Ui.Text("", 13, Ui.TextSecondary);
         TextBlock loading = Ui.Text(L.T("Deine gespeicherten Inhalte werden mit dem Katalog abgeglichen …", "Checking your saved items against the catalog …"), 14, Ui.TextSecondary);
-        Grid empty = Quiet.Empty("clock",
+        StackPanel empty = Quiet.Empty("clock",
             L.T("Hier beginnt dein nächster Filmabend.", "Your next movie night starts here."),
             L.T("Angesehene Titel erscheinen hier. Über das Kontextmenü kannst du sie wieder entfernen.", "Titles you have watched appear here. Use the context menu to remove them."),
-            Ui.Button(L.T("Filme entdecken", "Discover movies"), null, "primary", () => ShowLibrary(MediaType.Movie)));
+            Ui.Button(L.T("Filme entdecken", "Discover movies"), null, "primary", view.ShowFilms));
         empty.Margin = new Thickness(0, 28);
-        Button clear = Ui.Button(L.T("Verlauf leeren", "Clear history"), "remove", "glass", () => { _ = ClearHistoryAsync(); });
+        Button clear = Ui.Button(L.T("Verlauf leeren", "Clear history"), "remove", "glass", view.ClearHistory);
         clear.Name = "ClearHistory";
         clear.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         clear.IsVisible = false;
@@ -121,63 +115,19 @@ public sealed partial class MainWindow
         header.Children.Add(Ui.Stack(10, Ui.Text(L.T("Zuletzt angesehen", "Recently watched"), 36, Ui.TextPrimary, FontWeight.Bold), Ui.Text(L.T("Dein Verlauf. Jederzeit fortsetzen oder aufräumen.", "Your viewing history. Continue watching or clear it anytime."), 15, Ui.TextSecondary)));
         Grid.SetColumn(clear, 1);
         header.Children.Add(clear);
-        StackPanel page = Ui.Stack(24, header);
-        page.Children.Add(loading); page.Children.Add(count); page.Children.Add(cards); page.Children.Add(empty);
-        // Guards against overlapping runs, since Refresh awaits the feed and can be triggered
-        // again from several places before the first run finishes.
-        bool updating = false;
-        Action? refreshAction = null;
-        async void Refresh()
-        {
-            if (updating) return;
-            updating = true;
-            try
-            {
-                // Reads the current _profile on every run rather than a captured one, so after a
-                // profile switch the page shows the new profile's history.
-                ContinueWatchingFeed feed = await _profile.ContinueWatchingFeedAsync();
-                IReadOnlyList<CatalogItem> items = feed.Items;
-                ReplaceChildren(cards, items.Select(Portrait));
-                // "Active" means titles with unfinished progress that are still visible in
-                // Continue watching. Hidden or completed titles count only toward the total.
-                int continueWatchingCount = items.Count(item => _profile.Progress(item) is { Completed: false } && _profile.IsContinueWatchingVisible(item));
-                // When some saved titles are missing from the loaded catalogs, the active count is
-                // left out and a still-loading hint is shown instead.
-                count.Text = feed.MissingInLoadedCatalogs == 0
-                    ? L.T(Ui.Counted(items.Count, "Titel gesamt", "Titel gesamt") + Ui.Counted(continueWatchingCount, " · ", "") + Ui.Counted(continueWatchingCount, "1 aktiv", "aktive"), Ui.Counted(items.Count, "title", "titles") + " total" + Ui.Counted(continueWatchingCount, " · ", "") + Ui.Counted(continueWatchingCount, "1 active", "active"))
-                    : L.T(Ui.Counted(items.Count, "Titel gesamt", "Titel gesamt") + " · Die Suche und „Fortsetzen“ laufen noch. Prüfe oder aktualisiere deine Inhalte.", Ui.Counted(items.Count, "title", "titles") + " total · Search and “Continue” are still running. Check or refresh your sources.");
-                // The clear button depends on the whole catalog total, not just the resolved
-                // items, so history can be cleared even when none of it is currently matched.
-                clear.IsVisible = feed.TotalCatalogItems > 0;
-                // The empty state is first hidden together with the loading text, then shown again
-                // only when the feed came back empty.
-                loading.IsVisible = empty.IsVisible = false;
-                cards.IsVisible = count.IsVisible = true;
-                empty.IsVisible = items.Count == 0;
-            }
-            finally { updating = false; }
-        }
-        refreshAction = Refresh;
+        // Refreshing, and holding a refresh back while focus is inside the page, are HistoryPage's.
+        view.page = Ui.Stack(24, header);
+        view.page.Children.Add(loading); view.page.Children.Add(count); view.page.Children.Add(cards); view.page.Children.Add(empty);
+        (view.loading, view.count, view.cards, view.empty, view.clear) = (loading, count, cards, empty, clear);
         // Publishes this page's refresh through _watchRefresh so later watch-state changes can
         // re-run it while the page is showing.
-        _watchRefresh = Refresh;
-        // Keeps the refresh delegate on the page itself through Tag.
-        page.Tag = refreshAction;
-        Refresh();
-        bool attached = false;
-        bool backgroundRefreshPending = false;
-        // Unregisters only if this page's refresh is still the published one, so a newer page's
-        // hook is not removed. The busy flag is reset so a later run is not blocked.
-        page.LostFocus += (sender, _) => { if (sender is Visual visual && !visual.IsKeyboardFocusWithin && _watchRefresh == refreshAction) { updating = false; _watchRefresh = null; } };
-        // A refresh that was postponed while the page was off screen runs as soon as it is
-        // attached again. Missing catalogs then load in the background. Their callback refreshes
-        // only while this page is still the body's child and still attached.
-        page.AttachedToVisualTree += (_, _) => { attached = true; if (backgroundRefreshPending) { updating = false; Refresh(); backgroundRefreshPending = false; } _ = LoadMissingHistoryCatalogsAsync(p => ReferenceEquals(page, _body.Presenter?.Child), () => { updating = false; Refresh(); backgroundRefreshPending = false; }, () => attached); };
-        // Clears the busy flag on detach so an interrupted run cannot leave the page unable to
-        // refresh.
-        page.DetachedFromVisualTree += (_, _) => { attached = false; updating = false; };
-        page.Margin = new Thickness(48, 28, 48, 50);
-        _body.Content = Ui.Scroll(page);
+        _watchRefresh = view.RefreshWhenIdle;
+        view.Refresh();
+        view.page.LostFocus += view.FocusLeft;
+        view.page.AttachedToVisualTree += view.Attached;
+        view.page.DetachedFromVisualTree += view.Detached;
+        view.page.Margin = new Thickness(48, 28, 48, 50);
+        _body.Content = Ui.Scroll(view.page);
     }
 
     private Control Shelf(string title, IEnumerable<Control> items)
@@ -187,15 +137,15 @@ public sealed partial class MainWindow
         var scroll = new ScrollViewer { Content = row, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Padding = new Thickness(0, 0, 48, 8) };
         Grid header = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 44, 0) };
         header.Children.Add(Quiet.RowTitle(title));
-        double? glide = null;
-        double glideTarget = 0;
-        // Tunnel routing records the offset before the ScrollViewer handles the wheel, so a button
-        // glide restarts from wherever the wheel left the row.
-        scroll.AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => { glide = glideTarget = scroll.Offset.X; }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        var previous = Ui.IconButton("back", L.T("Vorherige Titel", "Previous titles"), () => Go(-1));
-        var next = Ui.IconButton("chevron-right", L.T("Weitere Titel", "More titles"), () => Go(1));
-        scroll.ScrollChanged += (_, _) => Update();
-        scroll.SizeChanged += (_, _) => Update();
+        // Gliding, the wheel and the buttons' enabled state are RowScroller's.
+        RowScroller scroller = new() { scroll = scroll };
+        // Tunnel routing lets the row take a horizontal wheel before the ScrollViewer handles it.
+        scroll.AddHandler(InputElement.PointerWheelChangedEvent, scroller.Wheel, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        var previous = Ui.IconButton("back", L.T("Vorherige Titel", "Previous titles"), scroller.Previous);
+        var next = Ui.IconButton("chevron-right", L.T("Weitere Titel", "More titles"), scroller.Next);
+        (scroller.previous, scroller.next) = (previous, next);
+        scroll.ScrollChanged += scroller.ScrollChanged;
+        scroll.SizeChanged += scroller.SizeChanged;
         StackPanel navigation = Ui.Row(3, previous, next);
         Grid.SetColumn(navigation, 1);
         header.Children.Add(navigation);
@@ -225,7 +175,7 @@ public sealed partial class MainWindow
         };
         selector.Classes.Add("live-category-selector");
         StackPanel shortcutRow = Ui.Row(6);
-        HorizontalScrollViewer shortcuts = LiveKit.ChipRail(shortcutRow);
+        ScrollViewer shortcuts = LiveKit.ChipRail(shortcutRow);
         shortcuts.Name = "LiveCategoryShortcuts";
         AutomationProperties.SetName(shortcuts, L.T("Angeheftete Kategorien", "Pinned categories"));
         TextBox search = new() { Name = "LiveCategorySearch", Watermark = L.T("Kategorie suchen …", "Search categories …") };
@@ -253,14 +203,9 @@ public sealed partial class MainWindow
         Grid.SetRow(field, 1); browser.Children.Add(field);
         Grid.SetRow(list, 2); browser.Children.Add(list);
         Grid.SetRow(empty, 2); browser.Children.Add(empty);
-        LiveCategoryEntry[] entries = [];
-        list.ItemTemplate = new FuncDataTemplate<LiveCategoryEntry>((entry, _) =>
-        {
-            Grid row = LiveKit.CategoryRow(entry!, total);
-            var pin = NavigationPreferences.IsPinned("live", entry!.Value) ? Ui.Icon("pin-active", Ui.Accent) : null;
-            if (pin != null) { pin.Margin = new Thickness(0, 0, 10, 0); Grid.SetColumn(pin, 1); row.Children.Add(pin); }
-            return row;
-        });
+        // The browser's rows, keys, search and chips are SelectCategoryDialog's.
+        SelectCategoryDialog dialog = new() { owner = this, profile = profile, categories = categories, counts = counts, current = current, choose = choose, total = total, selector = selector, selectorTitle = selectorTitle, selectorCount = selectorCount, shortcutRow = shortcutRow, shortcuts = shortcuts, search = search, field = field as Border, list = list, empty = empty, browser = browser, entries = [] };
+        list.ItemTemplate = new FuncDataTemplate<LiveCategoryEntry>(dialog.Template);
         list.ContainerPrepared += (_, e) =>
         {
             // Header rows are disabled and not focusable, so they can be neither clicked nor
@@ -269,34 +214,22 @@ public sealed partial class MainWindow
             e.Container.IsEnabled = !header;
             e.Container.Focusable = !header;
         };
-        object? returnFocus = null;
         selector.Click += (_, _) => { if (browser.IsVisible) CloseBrowser(); else OpenBrowser(); };
         back.Click += (_, _) => CloseBrowser();
         Ui.Debounce(search, browser, RebuildEntries);
-        // Down from the search box moves focus into the list and selects the first selectable
-        // entry, so the keyboard never has to tab across.
-        search.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Down) { list.Focus(); Select(1); args.Handled = true; } };
-        list.KeyDown += (_, args) =>
-        {
-            // Enter with nothing selected activates the first non-header entry.
-            if (args.Key == Avalonia.Input.Key.Enter) Activate(list.SelectedItem ?? entries.FirstOrDefault(entry => !entry.IsHeader));
-            else if (args.Key is Avalonia.Input.Key.Down or Avalonia.Input.Key.Up) { Select(args.Key == Avalonia.Input.Key.Down ? 1 : -1); args.Handled = true; }
-        };
+        search.KeyDown += dialog.SearchKey;
+        list.KeyDown += dialog.ListKey;
         // Registered with handledEventsToo set to true, because the ListBoxItem already handles
         // pointer release. Otherwise clicks would not activate.
-        list.AddHandler(InputElement.PointerReleasedEvent, (_, args) =>
-        {
-            // A click on the bare presenter, outside any row, selects the next entry without
-            // activating it.
-            if (args.Source is ItemsPresenter) { Select(1, false); args.Handled = true; return; }
-            // Walks up from the clicked element to its ListBoxItem, because the click source is
-            // usually a child inside the row template.
-            for (Control? current = (Control?)args.Source; current != null; current = current.Parent as Control)
-                if (current is ListBoxItem { DataContext: LiveCategoryEntry entry } && !entry.IsHeader) { list.SelectedItem = entry; Activate(entry); break; }
-        }, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
-        browser.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Escape) { CloseBrowser(); args.Handled = true; } };
+        list.AddHandler(InputElement.PointerReleasedEvent, dialog.ListPointerReleased, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        browser.KeyDown += dialog.BrowserKey;
         Refresh();
         return new LiveCategoryPicker { Selector = selector, Shortcuts = shortcuts, Browser = browser, Refresh = Refresh, Open = OpenBrowser, Close = CloseBrowser };
+
+        void OpenBrowser() => dialog.Open();
+        void CloseBrowser() => dialog.Close();
+        void RebuildEntries() => dialog.RefreshEntries();
+        void Refresh() => dialog.RefreshSaved();
     }
     /// <summary>
     /// "favorites" is a fixed id with its own localized name. An unknown list id yields an empty
@@ -314,25 +247,11 @@ public sealed partial class MainWindow
         TextBlock error = Ui.Text("", 13, Quiet.Error); error.IsVisible = false;
         Button save = ModalButton(rename != null ? L.T("Speichern", "Save") : add == null ? L.T("Liste erstellen", "Create list") : L.T("Erstellen & hinzufügen", "Create & add"), rename == null ? "plus" : "check", "primary", () => { });
         save.Name = "ChannelListSave";
-        save.Click += (_, _) =>
-        {
-            string name = input.Text?.Trim() ?? "";
-            // When adding, only custom channel lists are checked for clashes. Otherwise all lists
-            // are checked, leaving out the list being renamed so it can keep its own name.
-            var duplicate = add != null
-                ? profile.CustomChannelLists().FirstOrDefault(list => string.Equals(list.Name, name, StringComparison.CurrentCultureIgnoreCase))
-                : profile.ChannelLists.FirstOrDefault(list => string.Equals(list.Name, name, StringComparison.CurrentCultureIgnoreCase) && !ReferenceEquals(list, rename));
-            if (duplicate != null) { error.Text = L.T("Diese Senderliste ist schon vorhanden.", "This channel list already exists."); error.IsVisible = true; return; }
-            // Creation and renaming both receive the untrimmed text, while the duplicate check
-            // used the trimmed name.
-            ChannelList saved = rename == null ? profile.CreateChannelList(input.Text ?? "") : profile.RenameChannelList(rename, input.Text ?? "");
-            // In the add path the dialog is handed to SaveAddedChannelListAsync and result stays
-            // unset here.
-            if (add != null) { _ = SaveAddedChannelListAsync(dialog, add, saved); return; }
-            result = saved; dialog.Close();
-        };
-        input.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Enter) save.Command?.Execute(save.CommandParameter); };
-        dialog.KeyDown += (_, args) => { if (args.Key == Avalonia.Input.Key.Enter) save.Command?.Execute(save.CommandParameter); };
+        // Saving, Enter and Escape are CreateChannelListDialog's.
+        CreateChannelListDialog form = new(input, error, save, rename, profile, add, dialog, this);
+        save.Click += form.Submit;
+        input.KeyDown += form.InputKey;
+        dialog.KeyDown += form.WindowKey;
         string purpose = rename != null
             ? L.T("Der neue Name erscheint sofort in Live TV.", "The new name shows up in Live TV right away.")
             : add == null
@@ -344,6 +263,7 @@ public sealed partial class MainWindow
         dialog.Content = ModalFrame(dialog, rename == null ? "list" : "edit", Ui.TextPrimary, title, purpose, field, [cancel, save], () => dialog.Close());
         dialog.Opened += (_, _) => input.Focus();
         await ShowModalAsync<object>(dialog);
+        result = form.Result;
         // The refresh and notice run only when a list was created or renamed and the same profile
         // is still active after the dialog closes.
         if (result != null && ReferenceEquals(profile, _profile))

@@ -46,7 +46,7 @@ public sealed partial class MainWindow
     {
         Button button = new() { Name = "HeaderDownloads" };
         button.Classes.Add("icon");
-        button.Click += async (_, _) => await ShowRouteForHeaderSwitchAsync("Downloads");
+        button.Click += async (_, _) => await NavigateAsync("Downloads");
         TrackDownloads(button, Refresh);
         Refresh();
         return button;
@@ -57,7 +57,7 @@ public sealed partial class MainWindow
             // Skips the update while the button is not attached to a window. This also covers the
             // case where no download manager exists yet.
             if (manager is null || button.GetVisualRoot() is null) return;
-            IReadOnlyList<DownloadEntry> all = manager.Snapshot();
+            IReadOnlyList<DownloadEntry> all = manager.Entries;
             bool running = all.Any(entry =>
                 entry.Status is DownloadStatus.Downloading or DownloadStatus.Queued);
             Control glyph;
@@ -76,12 +76,12 @@ public sealed partial class MainWindow
             {
                 // Das Glyph aus dem Icon-Bestand: die Darstellung einer Geste gehört
                 // auch hier in `Icons`, sonst driftet derselbe Pfeil über zwei Dateien.
-                glyph = Ui.Icon(Icons.Download, size: 15);
+                glyph = Ui.Icon("download", size: 15);
                 glyph.HorizontalAlignment = HorizontalAlignment.Center;
             }
             button.Content = glyph;
             button.Opacity = ShowingDownloads ? 1 : 0.85;
-            button.Background = ShowingDownloads ? Ui.SelectedFill : Brushes.Transparent;
+            button.Background = ShowingDownloads ? Ui.Hairline : Brushes.Transparent;
             AutomationProperties.SetName(button, running
                 ? L.T("Downloads", "Downloads") + " · " +
                   all.Count(entry => entry.Status is DownloadStatus.Downloading or DownloadStatus.Queued) + "×"
@@ -108,7 +108,7 @@ public sealed partial class MainWindow
                 TimeLeft((entry.Total - entry.Received) / entry.BytesPerSecond)),
         DownloadStatus.Downloading => L.T("Verbindung wird aufgebaut …", "Connecting …"),
         DownloadStatus.Queued => L.T("In Warteschlange", "Queued"),
-        DownloadStatus.Suspended => (entry.Suspended
+        DownloadStatus.Paused => (entry.Suspended
                 ? L.T("Pausiert während der Wiedergabe", "Paused during playback")
                 : L.T("Pausiert", "Paused")) +
             (entry.Total > 0 ? " · " + Size(entry.Received) + L.T(" von ", " of ") + Size(entry.Total) : ""),
@@ -224,6 +224,8 @@ public sealed partial class MainWindow
         }
     }
 
+    private bool ShowingDownloads => _route == "Downloads";
+
     private void ShowDownloads()
     {
         StackPanel stack = Ui.Stack(28);
@@ -264,7 +266,7 @@ public sealed partial class MainWindow
         // Both values are captured by Refresh. They survive every redraw, so FillDownloads can
         // reuse per-entry progress callbacks and the previous layout instead of rebuilding them.
         Dictionary<string, Action<DownloadEntry>> progress = [];
-        Control? layout = null;
+        string? layout = null;
         // The first column is capped at 1280 pixels. The near-zero star column takes up the
         // leftover width, so the content stays left-aligned on wide windows.
         Grid surface = new() { ColumnDefinitions = { new ColumnDefinition(1, GridUnitType.Star) { MaxWidth = 1280 },
@@ -278,6 +280,37 @@ public sealed partial class MainWindow
         _body.Content = scroll;
 
         void Refresh() => FillDownloads(body, progress, ref layout);
+    }
+
+    /// <summary>
+    /// Fills the page body; a redraw that changes no entry's state only updates the progress.
+    /// </summary>
+    private void FillDownloads(ContentControl body, Dictionary<string, Action<DownloadEntry>> progress, ref string? layout)
+    {
+        var view = new DownloadsScope { bkr = this, body = body, progress = progress, layout = layout!, folder = DownloadSettings.Folder };
+        view.Render();
+        layout = view.layout;
+    }
+
+    private static Control DownloadSection(string title, Button? action, IEnumerable<Control> rows)
+    {
+        var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        header.Children.Add(Quiet.RowTitle(title));
+        if (action is not null)
+        {
+            Grid.SetColumn(action, 1);
+            header.Children.Add(action);
+        }
+        var section = Ui.Stack(12, header);
+        foreach (var row in rows) section.Children.Add(row);
+        return section;
+    }
+
+    private static Button RowAction(string icon, string label, string? style, Action action, string name)
+    {
+        var button = style is null ? Ui.IconButton(icon, label, action) : Ui.Button(label, icon, style, action);
+        button.Name = name;
+        return button;
     }
 
     /// <summary>
@@ -299,7 +332,7 @@ public sealed partial class MainWindow
                                     L.T("Download löschen?", "Delete download?"),
                                     L.T($"„{label}“ wird von diesem PC gelöscht. Du kannst den Titel jederzeit erneut herunterladen.",
                                         $"“{label}” is deleted from this PC. You can download it again at any time."),
-                                    null, new ButtonGroup<Button>(keep, delete), () => dialog.Close(false), false);
+                                    null, [keep, delete], () => dialog.Close(false), false);
         // The download, including its file, is removed only when the dialog returns true and a
         // download manager exists.
         if (await this.ShowModalAsync<bool>(dialog) && _downloads is { } downloads)
