@@ -143,6 +143,14 @@ public sealed partial class MainWindow
                     ArgumentList = { File.Exists(path) ? "-R" : "--", path },
                 });
             }
+            else if (OperatingSystem.IsLinux() && (File.Exists(path) || Directory.Exists(path)))
+            {
+                // The desktop's file manager opens the folder; a file's own folder is shown.
+                Process.Start(new ProcessStartInfo("xdg-open")
+                {
+                    ArgumentList = { Directory.Exists(path) ? path : Path.GetDirectoryName(path)! },
+                });
+            }
             else if (File.Exists(path))
             {
                 // Explorer expects "/select," directly followed by the quoted path, with no space
