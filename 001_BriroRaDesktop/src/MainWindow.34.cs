@@ -561,8 +561,8 @@ public sealed partial class MainWindow : Window
             try
             {
                 MainWindow.BillboardSlide next = this.slides[(this.index + 1) % this.slides.Length];
-                string text = await this.window.HeroWideArtwork(next);
-                string text2 = await this.window.HeroLogo(next, this.lifetime.Token);
+                string text = await this.LoadArtworkAsync(next);
+                string text2 = await this.LoadLogoAsync(next);
                 foreach (string text3 in new string[] { text, text2 })
                 {
                     if (text3.Length != 0)
@@ -601,7 +601,7 @@ public sealed partial class MainWindow : Window
                     int candidate = (target + attempt) % this.slides.Length;
                     if (candidate != this.index)
                     {
-                        string url = await this.window.HeroWideArtwork(this.slides[candidate]);
+                        string url = await this.LoadArtworkAsync(this.slides[candidate]);
                         // Cancellation or the view no longer being current stops the walk at once,
                         // so a detached or hidden billboard never changes its index.
                         if (ct.IsCancellationRequested || !this.isCurrent.Invoke())
@@ -610,7 +610,7 @@ public sealed partial class MainWindow : Window
                         }
                         if (url.Length != 0)
                         {
-                            await this.window.HeroLogo(this.slides[candidate], this.lifetime.Token);
+                            await this.LoadLogoAsync(this.slides[candidate]);
                             if (ct.IsCancellationRequested || !this.isCurrent.Invoke())
                             {
                                 break;
@@ -654,7 +654,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                string artwork = await this.window.HeroWideArtwork(this.slides[this.index]);
+                string artwork = await this.LoadArtworkAsync(this.slides[this.index]);
                 // Artwork loading may outlast detach or a view switch. In that case nothing more
                 // is done.
                 if (!this.attached || !this.isCurrent.Invoke())
@@ -675,7 +675,7 @@ public sealed partial class MainWindow : Window
                 }
                 else
                 {
-                    await this.window.HeroLogo(this.slides[this.index], this.lifetime.Token);
+                    await this.LoadLogoAsync(this.slides[this.index]);
                     if (this.attached && this.isCurrent.Invoke())
                     {
                         this.RefreshCopy();
