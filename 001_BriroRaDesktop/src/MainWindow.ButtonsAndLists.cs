@@ -87,7 +87,10 @@ public sealed partial class MainWindow
         Quiet.Inputs(field, Ui.SurfaceRaised);
         dialog.Content = ModalFrame(dialog, "plus", Ui.TextPrimary, L.T("Neue Liste", "New list"), purpose, field, [cancel, save], () => dialog.Close());
         dialog.Opened += (_, _) => input.Focus();
+        int lists = profile.Data.Lists.Count;
         await ShowModalAsync<object>(dialog);
+        // A list made from the lists page shows there at once.
+        if (item == null && profile.Data.Lists.Count != lists) ShowLists();
     }
 
     private void ShowSaved(bool history)
@@ -122,6 +125,8 @@ public sealed partial class MainWindow
         // Publishes this page's refresh through _watchRefresh so later watch-state changes can
         // re-run it while the page is showing.
         _watchRefresh = view.RefreshWhenIdle;
+        // Keeps the refresh delegate on the page itself through Tag, where RefreshWatchState finds it.
+        view.page.Tag = new Action(view.RefreshWhenIdle);
         view.Refresh();
         view.page.LostFocus += view.FocusLeft;
         view.page.AttachedToVisualTree += view.Attached;
