@@ -9,8 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LibVLCSharp.Shared;
-using BriroRa.Avalonia;
-using BriroRa.Catalog;
 using BriroRa.Core;
 using CatalogEntity = BriroRa.Core.CatalogItem;
 using AvaloniaApp = Avalonia.Application;
@@ -27,7 +25,7 @@ public sealed partial class MainWindow : Window
         IReadOnlyList<CatalogEntity> channels,
         int shiftMinutes,
         Action<int?> navigate,
-        Func<CatalogEntity, EpgEntry, Task> open)
+        Func<CatalogEntity, EpgEntry?, Task> open)
     {
         var now = DateTimeOffset.Now;
         var windowStart = GuideWindowStart(now, shiftMinutes);
@@ -37,17 +35,12 @@ public sealed partial class MainWindow : Window
         double nowFraction = (now - windowStart).TotalMinutes / 180;
 
         var detail = new ContentControl { Name = "LiveGuideDetail" };
-
-        // Shows the detail panel for a row and starts a preview only for rows with a positive
-        // StreamId; the preview task is not awaited.
-        void SelectRow(CatalogEntity row, EpgEntry? entry)
+        var scope = new GuideScope
         {
-            detail.Content = LiveGuideDetail(row, entry);
-            if (row.StreamId > 0)
-            {
-                _ = PreviewLiveAsync(row.StreamId);
-            }
-        }
+            can = this, open = open, detail = detail, windowStart = windowStart, windowEnd = windowEnd,
+            nowFraction = nowFraction, navigate = navigate,
+            minute = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) }
+        };
 
         var layout = new Grid();
         // Six 30-minute header columns add up to the 180-minute window, so the column count and
@@ -79,13 +72,7 @@ public sealed partial class MainWindow : Window
             ItemsSource = channels,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            ItemTemplate = new FuncDataTemplate<CatalogEntity>((c, _) => LiveGuideRow(
-                c,
-                windowStart,
-                windowEnd,
-                nowFraction,
-                (row, entry) => SelectRow(row, entry),
-                async (row, entry) => await open(row, entry)), false)
+            ItemTemplate = new FuncDataTemplate<CatalogEntity>(scope.Channel, false)
         };
         rows.Classes.Add("guide-rows");
 
@@ -102,11 +89,11 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(rows, 1);
         channelColumn.Children.Add(rows);
 
-        var earlier = Ui.Button(L.T("Früher", "Earlier"), "back", "glass", () => navigate(-180));
+        var earlier = Ui.Button(L.T("Früher", "Earlier"), "back", "glass", scope.Earlier);
         earlier.Name = "GuideEarlier";
-        var reset = Ui.Button(L.T("Jetzt", "Now"), null, shiftMinutes == 0 ? "primary" : "glass", () => navigate(null));
+        var reset = Ui.Button(L.T("Jetzt", "Now"), null, shiftMinutes == 0 ? "primary" : "glass", scope.Now);
         reset.Name = "GuideNow";
-        var later = Ui.Button(L.T("Später", "Later"), "chevron-right", "glass", () => navigate(180));
+        var later = Ui.Button(L.T("Später", "Later"), "chevron-right", "glass", scope.Later);
         later.Name = "GuideLater";
         // Paging stops at the range GuideShiftRange derives from the channels, so each button
         // disables itself at the matching bound.
@@ -151,50 +138,20 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            // Prefers the first row the model accepts as a preview row and falls back to the first
+            // Prefers the channel whose guide was opened last and falls back to the first
             // channel; this cannot throw because the list is non-empty here.
-            var previewRow = channels.FirstOrDefault(c => LiveGuideModel.IsPreviewRow(GuideEntries(c))) ?? channels[0];
+            var previewRow = channels.FirstOrDefault(scope.IsChosen) ?? channels[0];
             // A fresh clock is read so the on-air match uses the time of selection, not the
             // earlier window calculation.
             var previewClock = DateTimeOffset.Now;
-            SelectRow(previewRow, GuideEntries(previewRow).FirstOrDefault(e => e.IsOnAir(previewClock)));
+            scope.Open(previewRow, GuideEntries(previewRow).FirstOrDefault(e => e.IsOnAir(previewClock)));
         }
 
-        // Moves the now-marker once a minute without rebuilding the rows.
-        var minute = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-        minute.Tick += (_, _) =>
-        {
-            var clock = DateTimeOffset.Now;
-            // Updates the captured value, so row templates built after this tick also receive the
-            // new fraction.
-            nowFraction = (clock - windowStart).TotalMinutes / 180;
-            // Copied to a list so the visual tree can change while margins are being set.
-            foreach (var child in rows.GetVisualDescendants().ToList())
-            {
-                if (child is Grid row && row.Children.Count > 0 && row.Children[0] is Border cell && cell.Child is Panel panel)
-                {
-                    // The marker is found by its width, so no other border in a row's first cell
-                    // may have MarkerWidth.
-                    var marker = panel.Children.OfType<Border>()
-                        .FirstOrDefault(b => b.Width == LiveGuideModel.MarkerWidth);
-                    if (marker is not null)
-                    {
-                        var usable = GuideListTotalWidth - LiveGuideModel.ListPadding;
-                        // Centres the marker on the current time and clamps it at the left edge;
-                        // e.g. 0.25 of a 1000-wide usable track with a width of 2 gives a margin
-                        // of 249.
-                        marker.Margin = new Thickness(
-                            Math.Max(0, nowFraction * usable - marker.Width / 2),
-                            LiveGuideModel.ListPadding / 2,
-                            0,
-                            LiveGuideModel.ListPadding / 2);
-                    }
-                }
-            }
-        };
+        // Once a minute the page is rebuilt in place, which moves the now-marker.
+        scope.minute.Tick += scope.OnMinute;
         // The timer runs only while the timeline is on screen, so a detached guide stops ticking.
-        timeline.AttachedToVisualTree += (_, _) => minute.Start();
-        timeline.DetachedFromVisualTree += (_, _) => minute.Stop();
+        timeline.AttachedToVisualTree += scope.OnAttached;
+        timeline.DetachedFromVisualTree += scope.OnDetached;
         return timeline;
     }
 

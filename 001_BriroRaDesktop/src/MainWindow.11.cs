@@ -38,6 +38,9 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>The live page shown now; its channel lists redraw after a rename or delete.</summary>
+    private LiveScope? _liveScope;
+
     private async Task ShowLiveAsync(CancellationToken ct, string? selectId = null)
     {
         int relinked = 0;
@@ -61,6 +64,10 @@ public sealed partial class MainWindow : Window
 
         var state = _liveBrowseState;
         var largeText = profile.Data.LargeProgramText;
+        // The page's state and handlers live in one scope object, so every control's handler
+        // refers to this page load.
+        var scope = new LiveScope { owner = this, state = state, profile = profile, largeText = largeText, ct = ct, selectId = selectId };
+        _liveScope = scope;
         // The key set is built from visible channels only, after content filtering, so hidden
         // channels never count as present.
         var channels = channelsTask.Result.Where(IsVisibleContent).ToArray();
@@ -94,17 +101,11 @@ public sealed partial class MainWindow : Window
             // it silently and show every channel, stating nothing.
             state.Category = "";
         }
-        // This starts as a no-op because the picker and row templates capture it before the real
-        // handler is assigned further down. Category changes made before that assignment only
-        // update state.
-        Action filterCategory = () => { };
+        // The category handler is assigned further down; a choice made before that only updates
+        // state.
+        scope.filterCategory = () => { };
         var categories = BuildLiveCategoryPicker(profile, categoriesList, categoryCounts,
-            () => state.Category,
-            id =>
-            {
-                state.Category = id;
-                filterCategory();
-            });
+            scope.SelectedCategory, scope.SelectCategory);
 
         var search = new TextBox
         {
@@ -149,44 +150,7 @@ public sealed partial class MainWindow : Window
         };
         list.Classes.Add("live-channels");
         AutomationProperties.SetName(list, L.T("Sender", "Channels"));
-        // This is a placeholder until LiveChannelMenu is assigned. Each "…" button reads the
-        // variable at click time, so rows built earlier still get the real menu. An empty menu
-        // opens nothing.
-        Func<CatalogItem, IReadOnlyList<MenuItem>> channelMenu = _ => Array.Empty<MenuItem>();
-        list.ItemTemplate = new FuncDataTemplate<CatalogItem>((c, _) =>
-        {
-            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"), ColumnSpacing = 8 };
-            var name = c.Number > 0 ? $"{c.Number}  {c.Name}" : c.Name;
-            var number = Ui.Logo(c, 36);
-            number.VerticalAlignment = VerticalAlignment.Center;
-            row.Children.Add(number);
-            row.Add(Ui.Text(name, 14, Ui.TextPrimary, FontWeight.Medium), 1);
-            row.Add(Ui.Text(LiveChannelGroupCatcher(c, profile, channels, categoryCounts, _ => filterCategory()), 12, Ui.TextSecondary), 2, HorizontalAlignment.Right);
-            var more = new Button
-            {
-                Content = Ui.Text("…", 14, Ui.TextSecondary),
-                Background = Brushes.Transparent,
-                BorderThickness = new Thickness(0),
-                Padding = new Thickness(6, 0),
-                CornerRadius = new CornerRadius(6),
-                Cursor = new Cursor(StandardCursorType.Hand),
-                VerticalAlignment = VerticalAlignment.Center,
-                IsVisible = false,
-                Tag = c
-            };
-            more.Click += (_, _) =>
-            {
-                var items = channelMenu(c);
-                if (items.Count > 0)
-                {
-                    var menu = new ContextMenu();
-                    foreach (var item in items) menu.Items.Add(item);
-                    menu.Open(more);
-                }
-            };
-            row.Add(more, 3);
-            return row;
-        });
+        list.ItemTemplate = new FuncDataTemplate<CatalogItem>(scope.ChannelItem);
 
         var noChannels = Ui.Text(L.T("Keine Sender gefunden. Ändere die Suche oder Kategorie.", "No channels found. Try another search or category."), 13, Ui.TextSecondary);
         noChannels.IsVisible = false;
@@ -290,11 +254,13 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(guide, 2);
         viewing.Children.Add(guide);
 
-        var starting = false;
-        var fullscreen = false;
+        playerHost.PropertyChanged += scope.OnPlayerHostChanged;
+        // The embedded player's fullscreen takes the page with it: sidebar, title and guide hide.
         playerHost.PropertyChanged += (_, change) =>
         {
-            if (change.Property == IsVisibleProperty) UpdateGuideLayout();
+            if (change.Property != ContentControl.ContentProperty) return;
+            if (change.NewValue is PlayerView player) player.FullscreenChanged += scope.SetFullscreen;
+            else if (scope.fullscreen) scope.SetFullscreen(false);
         };
         var sidebarWidth = LiveSidebarWidth(profile);
         var columns = new Grid
@@ -333,186 +299,86 @@ public sealed partial class MainWindow : Window
         page.Children.Add(timelineHost);
         _body.Content = page;
 
-        CancellationTokenSource? epgCts = null;
-        CancellationTokenSource? channelCts = null;
-        CancellationTokenSource? startCts = null;
-        CatalogItem? activeChannel = null;
-        ScrollViewer? channelScroll = null;
-        var suppressSelection = false;
-        var liveControls = LiveControlsFor(() => channels,
-            channel => Dispatcher.UIThread.Post(() => _ = ShowDetailAsync(channel)));
+        scope.categoryCounts = categoryCounts; scope.field = field!; scope.playerHost = playerHost;
+        scope.formats = formats; scope.stage = stage; scope.viewing = viewing; scope.mpegTs = mpegTs; scope.hls = hls;
+        scope.formatNote = formatNote; scope.title = title; scope.sidebar = sidebar; scope.guide = guide;
+        scope.columns = columns; scope.sidebarWidth = sidebarWidth; scope.splitter = splitter; scope.page = page;
+        scope.list = list; scope.channels = channels; scope.search = search; scope.listRow = listRow;
+        scope.listRail = listRail; scope.channelKeys = channelKeys; scope.missingBar = missingBar;
+        scope.missingText = missingText; scope.sortHint = sortHint; scope.noChannels = noChannels;
+        scope.recentBar = recentBar; scope.filters = filters; scope.filterKeys = filterKeys;
+        scope.categories = categories; scope.clearRecent = clearRecent; scope.timelineHost = timelineHost;
+        scope.viewList = viewList; scope.viewGuide = viewGuide; scope.channelMenu = scope.ChannelMenu;
+        scope.liveControls = LiveControlsFor(scope.VisibleChannels, scope.SelectChannel);
         // Leaving the page cancels guide, channel and start loads still running, so none of them
         // writes into a page that is no longer shown.
-        page.DetachedFromVisualTree += (_, _) =>
-        {
-            liveControls?.Hide();
-            epgCts?.Cancel();
-            channelCts?.Cancel();
-            startCts?.Cancel();
-        };
-        var canReorder = false;
-        string? listSignature = null;
-        AttachChannelReorder(list, dragLayer, () => canReorder, (dragged, over) => ReorderChannelAsync(dragged, over));
-        missingBar.Click += async (_, _) => await ShowMissingChannelsAsync();
-        channelMenu = LiveChannelMenu;
-        // This Tag is overwritten further down, so only the fullscreen-chrome action stays
-        // attached to the page.
-        page.Tag = (Action)(() => liveControls?.Hide());
+        page.DetachedFromVisualTree += scope.OnPageDetached;
+        AttachChannelReorder(list, dragLayer, scope.IsReorderable, scope.MoveAsync);
+        missingBar.Click += scope.OnMissingClick;
+        // Favourites changed elsewhere redraw the list (RefreshWatchState runs the Tag).
+        page.Tag = (Action)scope.RefreshAll;
         for (var i = 0; i < filters.Length; i++)
         {
             var key = filterKeys[i];
-            // Picking a filter clears search, category and selection. The new filter therefore
-            // starts from the full list instead of intersecting with old narrowing.
-            filters[i].Click += async (_, _) =>
+            // Picking a filter clears search and category. The new filter therefore starts from
+            // the full list instead of intersecting with old narrowing.
+            filters[i].Click += (_, _) =>
             {
                 state.Filter = key;
-                state.Selection = null;
                 search.Text = "";
                 state.Category = "";
-                RefreshStructure(false);
-                await Refresh();
+                scope.RenderLists();
+                scope.RefreshFromTop();
             };
         }
-        // A category change drops the selection, because the selected channel may not be in the
-        // new group.
-        filterCategory = async () => { state.Selection = null; RefreshStructure(false); await Refresh(); };
-        Ui.Debounce(search, page, () => _ = Refresh());
-        clearRecent.Click += async (_, _) =>
-        {
-            var entity = profile.Data;
-            await _store.ClearLiveHistoryAsync(entity);
-            // After clearing, the page shows the now empty recent filter. It is rebuilt with the
-            // same token, so the reload is still cancelled if the page goes away.
-            filters[2].IsChecked = true;
-            state.Filter = "recent";
-            state.Selection = null;
-            RefreshStructure(false);
-            _ = ShowLiveAsync(ct);
-        };
-        mpegTs.Click += async (_, _) =>
-        {
-            // Clicking the format that is already active does nothing, which avoids a needless
-            // stream restart.
-            if (_liveFormat == LiveStreamFormat.MpegTs) return;
-            SelectLiveFormat(LiveStreamFormat.MpegTs);
-            await RestartLiveAsync(ct, null);
-        };
-        hls.Click += async (_, _) =>
-        {
-            if (_liveFormat == LiveStreamFormat.Hls) return;
-            SelectLiveFormat(LiveStreamFormat.Hls);
-            await RestartLiveAsync(ct, null);
-        };
-        string? pressedSelection = null;
-        list.SelectionChanged += async (_, _) =>
-        {
-            if (suppressSelection) return;
-            // A pending press means a tunnelled pointer press landed just before this selection
-            // change. That change belongs to the press, which may start a drag, so it must not
-            // open a channel.
-            if (pressedSelection is not null)
-            {
-                var by = list.SelectedItem as CatalogItem;
-                var key = pressedSelection;
-                pressedSelection = null;
-                // A press on any other row is a click, not a drag. A phantom press on no
-                // item—e.g. the initial selection marker—must still leave reorder mode.
-                if (by?.Key != key) CancelChannelReorder();
-                return;
-            }
-            if (list.SelectedItem is not CatalogItem channel) return;
-            state.Selection = channel.Key;
-            await OpenLiveChannelAsync(channel);
-        };
-        // Pressing reports which row, so selection can ignore the press that
-        // will become a drag. Releases tell the two apart.
-        list.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent, (object? __, PointerPressedEventArgs e) =>
-        {
-            // Tunnel routing runs this before the ListBox changes the selection, so
-            // pressedSelection is set when SelectionChanged fires. A press outside any row stores
-            // null.
-            pressedSelection = e.Source is StyledElement { DataContext: CatalogItem c } ? c.Key : null;
-        }, RoutingStrategies.Tunnel);
-        list.AddHandler(Avalonia.Input.InputElement.PointerReleasedEvent, (object? __, PointerReleasedEventArgs e) =>
-        {
-            // A release on a row is left to the reorder logic. A release on the list's own
-            // scrollbar must not cancel a drag in progress. Any other release ends reorder mode.
-            // handledEventsToo is needed because the ListBox marks these releases handled.
-            var source = e.Source as StyledElement;
-            bool onRow = source is not null &&
-                          source.FindLogicalAncestorOfType<ListBoxItem>() is not null;
-            if (onRow) return;
-            if (IsOwnScrollbar(e.Source as Avalonia.Visual, list)) return;
-            CancelChannelReorder();
-        }, RoutingStrategies.Bubble, handledEventsToo: true);
-        list.KeyDown += (_, key) =>
-        {
-            if (key.Key != Key.Enter || list.SelectedItem is not CatalogItem channel) return;
-            key.Handled = true;
-            _ = OpenLiveChannelAsync(channel);
-        };
-        viewList.Click += (_, _) =>
-        {
-            // Clicking the active view again does nothing. Switching to the list clears the
-            // selection, while switching to the guide keeps it.
-            if (ReferenceEquals(_liveView, viewList)) return;
-            _liveView = viewList;
-            state.View = "list";
-            state.Selection = null;
-            ApplyLiveView();
-            Refresh();
-        };
-        viewGuide.Click += (_, _) =>
-        {
-            if (ReferenceEquals(_liveView, viewGuide)) return;
-            _liveView = viewGuide;
-            state.View = "guide";
-            ApplyLiveView();
-            LoadGuideAsync();
-        };
-        page.Tag = (Action)(() =>
-        {
-            if (page.IsVisible && Player.Media is not null && fullscreen)
-                StartFullscreenChrome();
-        });
+        scope.filterCategory = scope.RefreshFromTop;
+        Ui.Debounce(search, page, scope.RefreshFromTop);
+        clearRecent.Click += scope.OnClearRecentClick;
+        mpegTs.Click += scope.OnMpegTsClick;
+        hls.Click += scope.OnHlsClick;
+        list.SelectionChanged += scope.OnSelectionChanged;
+        // Tunnel routing runs the press before the ListBox changes the selection; the release is
+        // subscribed with handledEventsToo because the list marks releases as handled.
+        list.AddHandler(InputElement.PointerPressedEvent, scope.OnPointerPressed, RoutingStrategies.Tunnel);
+        list.AddHandler(InputElement.PointerReleasedEvent, scope.OnPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
+        list.KeyDown += scope.OnKeyDown;
+        viewList.Click += scope.OnListViewClick;
+        viewGuide.Click += scope.OnGuideViewClick;
 
-        RefreshStructure(false);
-        Refresh();
-        // Applying the view waits for Loaded priority, once layout exists, so measurements taken
-        // for the guide or list are real.
-        Dispatcher.UIThread.Post(() => _ = ApplyLiveViewAsync(), DispatcherPriority.Loaded);
+        scope.RenderLists();
+        scope.RefreshChannels(false);
+        scope.ApplyViewMode();
+        // Restoring waits for Loaded priority, once layout exists, so the list's scroll viewer is
+        // there.
+        Dispatcher.UIThread.Post(scope.RestoreScroll, DispatcherPriority.Loaded);
         if (channels.Length == 0)
         {
             guide.Content = Ui.Text(L.T("Keine Sender verfügbar. Prüfe deinen Zugang oder die Inhaltsfilter.", "No channels available. Check your account or content filters."), 16, Ui.TextSecondary);
         }
         else if (selectId is not null)
         {
-            // A deep link carries only the provider id, so the match is on the key suffix after
-            // the last "|" separator. If no channel matches, the first channel opens rather than
-            // nothing, and this path always autoplays.
-            var selected = channels.FirstOrDefault(c => c.Key.EndsWith("|" + selectId, StringComparison.Ordinal)) ?? channels.First();
+            // A deep link carries only the provider id. If no channel matches, the first channel
+            // opens rather than nothing, and this path always autoplays.
+            var selected = channels.FirstOrDefault(scope.MatchesSelectId) ?? channels.First();
             state.Filter = "all";
             state.Selection = selected.Key;
+            state.Guide = false;
             search.Text = "";
             state.Category = "";
-            RefreshStructure(true);
+            scope.ApplyViewMode();
+            scope.RefreshChannels();
             list.ScrollIntoView(selected);
-            await OpenLiveChannelAsync(selected, autoplay: true);
+            await scope.Select(selected, true);
         }
         else
         {
             // Without a deep link, the remembered selection is restored, or the first channel if
-            // that key is gone. The list selection is set with suppressSelection raised so
-            // SelectionChanged does not open the channel a second time. The channel then opens
-            // without autoplay.
-            var selected = channels.FirstOrDefault(c => c.Key == state.Selection) ?? channels.First();
-            suppressSelection = true;
-            // The item is looked up again in the list's current ItemsSource by key, because the
-            // source may have been replaced by filtering and may no longer contain this exact
-            // instance.
-            list.SelectedItem = (list.ItemsSource as IEnumerable<CatalogItem>)?.FirstOrDefault(c => c.Key == selected.Key);
-            suppressSelection = false;
-            await OpenLiveChannelAsync(selected, autoplay: false);
+            // that key is gone. RefreshChannels selects it with selection handling suppressed, so
+            // the channel then opens once, without autoplay.
+            var selected = channels.FirstOrDefault(scope.MatchesSelection) ?? channels.First();
+            state.Selection = selected.Key;
+            scope.RefreshChannels(false);
+            await scope.Select(selected, false);
         }
     }
 }

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -51,7 +52,7 @@ public sealed partial class MainWindow : Window
             if (past) block.Classes.Add("past");
             if (entry is null) block.Classes.Add("empty");
             AutomationProperties.SetName(block, $"{channel.DisplayName}: {label} {time}");
-            block.Click += (_, _) => OpenLiveGuideChannel(channel, entry);
+            block.Click += (_, _) => Open(channel, entry);
             return block;
         }
 
@@ -72,7 +73,7 @@ public sealed partial class MainWindow : Window
             name.LineHeight = 16;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             Grid.SetColumn(name, 1);
-            chips.Children.Add(ccd.ChannelLogo(channel, 64, HeaderSolidOffset, 8));
+            chips.Children.Add(can.ChannelLogo(channel, 64, HeaderSolidOffset, 8));
             chips.Children.Add(name);
             grid.Children.Add(chips);
 
@@ -94,7 +95,7 @@ public sealed partial class MainWindow : Window
             }
 
             var cursor = windowStart;
-            var programmes = ccd.GuideEntries(channel)
+            var programmes = can.GuideEntries(channel)
                 .Where(InGuide)
                 .ToArray();
             foreach (var entry in programmes)
@@ -174,7 +175,7 @@ public sealed partial class MainWindow : Window
 
         internal void Later() => navigate(60);
 
-        internal bool IsChosen(BriroRa.Core.CatalogItem c) => c.Key == ccd._liveGuideChosen;
+        internal bool IsChosen(BriroRa.Core.CatalogItem c) => c.Key == can._liveGuideChosen;
 
         /// <summary>
         /// A null offset asks navigate to rebuild at the current position without moving in time; 0
@@ -190,13 +191,13 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            ccd.GuideChanged += Refresh;
+            can.GuideChanged += Refresh;
             minute.Start();
         }
 
         internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            ccd.GuideChanged -= Refresh;
+            can.GuideChanged -= Refresh;
             minute.Stop();
         }
     }
@@ -415,7 +416,7 @@ public sealed partial class MainWindow : Window
             var selected = list.SelectedItem;
             if (selected is not null)
                 list.ScrollIntoView(selected);
-            owner.Run(() => PlayChannelAsync(channel, false));
+            owner.Run(() => Select(channel, false));
         }
 
         /// <summary>
@@ -502,5 +503,168 @@ public sealed partial class MainWindow : Window
         {
             owner.Run(CreateListAsync);
         }
+
+        internal async Task CreateListAsync()
+        {
+            await ChooseChannelListAsync();
+            RenderLists();
+        }
+    }
+
+    /// <summary>One channel row: its current programme, progress and favourite star.</summary>
+    private sealed class ChannelRowScope
+    {
+        public LiveScope owner;
+        public BriroRa.Core.CatalogItem? channel;
+        public TextBlock current;
+        public LiveProgress progress;
+        public Button favorite;
+
+        internal void UpdateProgramme()
+        {
+            var now = DateTimeOffset.UtcNow;
+            var programme = owner.owner.Programme(channel!).Current;
+            current.Text = programme?.Title ?? "";
+            current.IsVisible = progress.IsVisible = programme is not null;
+            if (programme is not null) progress.Fraction = LiveProgress.Of(programme, now);
+        }
+
+        internal void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
+        {
+            owner.owner.GuideChanged += UpdateProgramme;
+            UpdateProgramme();
+        }
+
+        internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => owner.owner.GuideChanged -= UpdateProgramme;
+
+        internal void UpdateFavorite()
+        {
+            var saved = owner.profile.IsFavorite(channel!);
+            favorite.Content = Ui.Icon("star", saved ? Ui.Live : Ui.TextTertiary, 16);
+            if (favorite.Content is Avalonia.Controls.Shapes.Path star && saved) star.Fill = star.Stroke;
+            AutomationProperties.SetName(favorite, saved
+                ? L.T("Aus Favoriten entfernen", "Remove from favorites")
+                : L.T("Zu Favoriten hinzufügen", "Add to favorites"));
+        }
+
+        internal void OnFavoriteClick(object? sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            owner.owner.Run(async () =>
+            {
+                await owner.owner.ToggleFavoriteWithUndoAsync(channel!);
+                if (owner.state.Filter == "favorites") owner.RefreshChannels(false);
+            });
+        }
+
+        internal IReadOnlyList<MenuItem> Menu() => owner.ChannelMenu(channel!);
+    }
+
+    /// <summary>One channel-list chip above the list.</summary>
+    private sealed class ListChipScope
+    {
+        public LiveScope owner;
+        public string id;
+        public ToggleButton chip;
+
+        internal void OnClick(object? sender, RoutedEventArgs e)
+        {
+            owner.state.List = id;
+            owner.RenderLists();
+            owner.RefreshChannels();
+        }
+    }
+
+    /// <summary>A channel's picon; the tint callback receives the logo's ambient colour once read.</summary>
+    private Control ChannelLogo(BriroRa.Core.CatalogItem channel, double width, double height, double radius, Action<Color>? tint = null)
+    {
+        var picon = new ChannelPicon(channel.Poster, channel.DisplayName, width, height, radius);
+        if (tint is not null) picon.Tinted += tint;
+        return picon;
+    }
+
+    /// <summary>The drag handle of a channel row.</summary>
+    private static Border LiveGrip()
+    {
+        var grip = new Border
+        {
+            Width = 14, Background = Brushes.Transparent, VerticalAlignment = VerticalAlignment.Center,
+            Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.SizeNorthSouth),
+            Child = Ui.Text("⋮", 16, Ui.TextTertiary)
+        };
+        grip.Classes.Add("live-grip");
+        return grip;
+    }
+
+    private static string ChannelListSignature(ChannelList list) => list.Id + "\t" + list.Name;
+
+    private static (string Id, string Label) ChannelListChip(ChannelList list) => (list.Id, list.Name);
+
+    /// <summary>Rename and delete (with undo) on a channel-list chip's context menu.</summary>
+    private void AttachChannelListMenu(Control chip, ProfileStore profile, ChannelList list, Action<string> deleted)
+    {
+        var menu = new ContextMenu();
+        menu.Items.Add(MenuAction(L.T("Umbenennen …", "Rename …"), async () =>
+        {
+            if (await ChannelListDialogAsync(list) is not null) RefreshLiveLists();
+        }, "edit"));
+        menu.Items.Add(MenuAction(L.T("Liste löschen", "Delete list"), async () =>
+        {
+            var removed = await profile.RemoveChannelListAsync(list.Id);
+            if (removed is null || !ReferenceEquals(profile, _profile)) return;
+            deleted(list.Id);
+            RefreshLiveLists();
+            NotifyUndo(L.T($"„{list.Name}“ gelöscht.", $"“{list.Name}” deleted."), async () =>
+            {
+                await profile.RestoreChannelListAsync(removed);
+                if (ReferenceEquals(profile, _profile)) RefreshLiveLists();
+            });
+        }, "remove", true));
+        chip.ContextMenu = menu;
+    }
+
+    /// <summary>
+    /// A channel dragged by its grip drops before the row under the pointer; a line on the overlay
+    /// marks the gap while dragging.
+    /// </summary>
+    private void AttachChannelReorder(ListBox list, Canvas layer, Func<bool> enabled, Func<BriroRa.Core.CatalogItem, BriroRa.Core.CatalogItem?, Task> move)
+    {
+        var reorder = new ChannelReorder(list, layer, this, enabled, move);
+        list.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+        {
+            if (!enabled() || !IsLaneHandle(e.Source) || (e.Source as StyledElement)?.DataContext is not BriroRa.Core.CatalogItem item) return;
+            var start = e.GetPosition(layer);
+            reorder.drag = new ChannelDrag { Item = item, Start = start, GrabOffset = 0, Left = 0, PointerY = start.Y };
+            e.Pointer.Capture(list);
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel);
+        list.AddHandler(InputElement.PointerMovedEvent, (_, e) =>
+        {
+            if (reorder.drag is not { } drag) return;
+            drag.PointerY = e.GetPosition(layer).Y;
+            (drag.Before, var y) = reorder.Insertion(drag.PointerY);
+            drag.Moves = drag.Active = reorder.Moves(drag.Item, drag.Before);
+            reorder.line ??= new Border { Height = 2, Background = Ui.Live, IsHitTestVisible = false };
+            if (reorder.line.Parent is null) layer.Children.Add(reorder.line);
+            reorder.line.Width = layer.Bounds.Width;
+            reorder.line.IsVisible = drag.Moves;
+            Canvas.SetTop(reorder.line, y);
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+        list.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
+        {
+            if (reorder.drag is not { } drag) return;
+            reorder.drag = null;
+            layer.Children.Clear();
+            e.Pointer.Capture(null);
+            if (drag.Moves) Run(() => move(drag.Item, drag.Before));
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+    }
+
+    /// <summary>Redraws the shown live page's list chips and channels.</summary>
+    private void RefreshLiveLists()
+    {
+        if (_liveScope is not { } scope) return;
+        scope.RenderLists();
+        scope.RefreshChannels(false);
     }
 }

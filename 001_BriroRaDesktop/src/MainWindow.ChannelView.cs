@@ -30,41 +30,36 @@ public sealed partial class MainWindow
         // first at index 0, which SelectedIndex selects.
         var days = entries.Where(e => e.End <= DateTimeOffset.Now).Select(e => e.Start.ToLocalTime().Date)
             .Distinct().OrderDescending().ToArray();
-        _picker = new ComboBox
+        var schedule = new GuideTabs { can = this, channel = channel, entries = entries, largeText = largeText, start = start };
+        schedule.picker = new ComboBox
         {
             ItemsSource = new[] { new Category("all", L.T("Alle Tage", "All days"), false) }
-                .Concat(days.Select(d => new Category(d.ToString("yyyy-MM-dd"), ScheduleDayLabel(d), false))).ToArray(),
+                .Concat(days.Select(d => new Category(d.ToString("yyyy-MM-dd"), DayLabel(d), false))).ToArray(),
             Width = 190,
             SelectedIndex = 0,
             IsVisible = false,
             MinHeight = 42
         };
-        AutomationProperties.SetName(_picker, L.T("Vergangenen Programmtag auswählen", "Select a previous schedule date"));
-        _history = false;
-        _shownRows = 20;
-        _previous = new ToggleButton { Name = "EpgPrevious", Content = L.T("Vorherige Sendungen", "Previous programmes") };
-        _currentTab = new ToggleButton { Name = "EpgCurrent", Content = L.T("Jetzt & gleich", "Now & next"), IsChecked = true };
-        AutomationProperties.SetName(_previous, L.T("Vorherige Sendungen", "Previous programmes"));
-        AutomationProperties.SetName(_currentTab, L.T("Jetzt & gleich", "Now & next"));
-        _older = Ui.Button(L.T("Weiter zurück", "Show earlier"), "back", "glass");
-        _older.HorizontalAlignment = HorizontalAlignment.Center;
-        _older.Margin = new Thickness(0, 18, 0, 4);
-        _rows = Ui.Stack(0);
-        _scroller = Ui.Scroll(_rows);
-        _ticking = new List<Action<DateTimeOffset>>();
-        _renderedAt = DateTimeOffset.Now;
-        _timeColumn = largeText ? 84 : 72;
-        // Switching into history resets the row count to 20; clicking the tab while already in
-        // history keeps the rows already expanded.
-        _previous.Click += (_, _) => { if (!_history) _shownRows = 20; _history = true; RenderSchedule(); };
-        _currentTab.Click += (_, _) => { _history = false; RenderSchedule(); };
-        _older.Click += (_, _) => { _shownRows += ShelfStyle.ScheduleRowStep; RenderSchedule(); };
-        _picker.SelectionChanged += (_, _) => RenderSchedule();
-        RenderSchedule(true);
+        AutomationProperties.SetName(schedule.picker, L.T("Vergangenen Programmtag auswählen", "Select a previous schedule date"));
+        schedule.previous = new ToggleButton { Name = "EpgPrevious", Content = L.T("Vorherige Sendungen", "Previous programmes") };
+        schedule.currentTab = new ToggleButton { Name = "EpgCurrent", Content = L.T("Jetzt & gleich", "Now & next"), IsChecked = true };
+        AutomationProperties.SetName(schedule.previous, L.T("Vorherige Sendungen", "Previous programmes"));
+        AutomationProperties.SetName(schedule.currentTab, L.T("Jetzt & gleich", "Now & next"));
+        schedule.older = Ui.Button(L.T("Weiter zurück", "Show earlier"), "back", "glass");
+        schedule.older.HorizontalAlignment = HorizontalAlignment.Center;
+        schedule.older.Margin = new Thickness(0, 18, 0, 4);
+        schedule.rows = Ui.Stack(0);
+        schedule.scroller = Ui.Scroll(schedule.rows);
+        schedule.timeColumn = largeText ? 84 : 72;
+        schedule.previous.Click += schedule.OnPreviousClick;
+        schedule.currentTab.Click += schedule.OnUpcomingClick;
+        schedule.older.Click += schedule.OnOlderClick;
+        schedule.picker.SelectionChanged += schedule.OnDayChanged;
+        schedule.Render();
 
         var title = Ui.Text(L.T("Programm", "Schedule"), 20, Ui.TextPrimary, FontWeight.Bold);
         var scope = Ui.Text(channel.DisplayName, 15, Ui.TextSecondary,
-            new FontWeight(500));
+            (FontWeight)500);
         scope.MaxLines = 1;
         scope.TextTrimming = TextTrimming.CharacterEllipsis;
         scope.Margin = new Thickness(0, 2, 0, 0);
@@ -81,7 +76,7 @@ public sealed partial class MainWindow
         header.Children.Add(refreshButton);
 
         var tabs = new WrapPanel { Orientation = Orientation.Horizontal };
-        foreach (var item in new Control[] { LiveKit.Segments(_currentTab, _previous), _picker })
+        foreach (var item in new Control[] { LiveKit.Segments(schedule.currentTab, schedule.previous), schedule.picker })
         {
             item.Margin = new Thickness(0, 0, 10, 6);
             item.VerticalAlignment = VerticalAlignment.Center;
@@ -92,16 +87,14 @@ public sealed partial class MainWindow
         weeklySchedule.Children.Add(header);
         Grid.SetRow(tabs, 1);
         weeklySchedule.Children.Add(tabs);
-        Grid.SetRow(_scroller, 2);
-        weeklySchedule.Children.Add(_scroller);
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-        // Iterates a snapshot so callbacks may change _ticking during the tick. _renderedAt is
-        // updated after they run.
-        timer.Tick += (_, _) => { foreach (var action in Snapshot(_ticking)) action(DateTimeOffset.Now); _renderedAt = DateTimeOffset.Now; };
+        Grid.SetRow(schedule.scroller, 2);
+        weeklySchedule.Children.Add(schedule.scroller);
+        schedule.timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        schedule.timer.Tick += schedule.OnTick;
         // The timer runs only while the schedule is in the visual tree, so a detached view stops
         // ticking.
-        weeklySchedule.AttachedToVisualTree += (_, _) => timer.Start();
-        weeklySchedule.DetachedFromVisualTree += (_, _) => timer.Stop();
+        weeklySchedule.AttachedToVisualTree += schedule.OnAttached;
+        weeklySchedule.DetachedFromVisualTree += schedule.OnDetached;
         return weeklySchedule;
     }
 
@@ -116,6 +109,7 @@ public sealed partial class MainWindow
     {
         var stage = new Grid { Name = "LiveStage", MinHeight = 232 };
         var atmosphere = new Ambience();
+        var p = new LiveNowPanel { can = this, channel = channel, ambience = atmosphere };
         var canvas = ((ISolidColorBrush)Ui.Surface).Color;
         // The neutral canvas tint yields a transparent layer, so no glow is drawn until a real
         // logo colour arrives.
@@ -132,13 +126,13 @@ public sealed partial class MainWindow
                     new GradientStop(Glow(tint, 0), 1)
                 }
             });
-        _backdrop = new HeroBackdrop("", atmosphere);
-        _art = new Grid { ColumnDefinitions = new ColumnDefinitions("40*,60*"),
+        p.backdrop = new HeroBackdrop("", atmosphere);
+        p.art = new Grid { ColumnDefinitions = new ColumnDefinitions("40*,60*"),
             IsHitTestVisible = false, Opacity = 0 };
         var artScrim = new Border();
         artScrim.Background = Ambience.Gradient(canvas, true,
             (byte.MaxValue, 0), (byte.MaxValue - 50, .3), (byte.MaxValue - 165, .65), (0, 1));
-        var artLayers = new Panel { Children = { _backdrop, artScrim } };
+        var artLayers = new Panel { Children = { p.backdrop, artScrim } };
         bool newDesign = NavigationPreferences.NewDesign;
         // The new design fades the art with an opacity mask instead of the scrim, so the scrim is
         // removed; the mask stops match the scrim's alpha steps mirrored.
@@ -151,13 +145,13 @@ public sealed partial class MainWindow
                 (Color.FromArgb(255, 0, 0, 0), 1));
         }
         Grid.SetColumn(artLayers, 1);
-        _art.Children.Add(artLayers);
+        p.art.Children.Add(artLayers);
         // Opacity starts at 0, so the art fades in over 500 ms only when motion is enabled and
         // appears at once otherwise.
-        if (Motion.Enabled) _art.Transitions = new Transitions { new DoubleTransition
+        if (Motion.Enabled) p.art.Transitions = new Transitions { new DoubleTransition
             { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(500) } };
         var visual = new Grid();
-        visual.Children.Add(_art);
+        visual.Children.Add(p.art);
         visual.Children.Add(backdropLayer);
 
         Control heroSurface = !newDesign
@@ -180,46 +174,46 @@ public sealed partial class MainWindow
             };
         stage.Children.Add(heroSurface);
 
-        var channelName = Ui.Text(channel.DisplayName.ToUpper(L.Culture), 12, Ui.TextSecondary, new FontWeight(600));
+        var channelName = Ui.Text(channel.DisplayName.ToUpper(L.Culture), 12, Ui.TextSecondary, (FontWeight)600);
         channelName.LetterSpacing = 0.6;
         channelName.MaxLines = 1;
         channelName.TextTrimming = TextTrimming.CharacterEllipsis;
         channelName.TextWrapping = TextWrapping.NoWrap;
-        _title = Ui.Text("", ModalRadius, Ui.TextPrimary, FontWeight.Bold);
-        _title.MaxLines = 2;
-        _title.TextTrimming = TextTrimming.CharacterEllipsis;
-        _title.LineHeight = 34;
-        _start = Ui.Text("", 13, Ui.TextPrimary, new FontWeight(600));
-        _end = Ui.Text("", 13, Ui.TextSecondary, new FontWeight(600));
-        _progress = new LiveProgress(220)
+        p.title = Ui.Text("", ModalRadius, Ui.TextPrimary, FontWeight.Bold);
+        p.title.MaxLines = 2;
+        p.title.TextTrimming = TextTrimming.CharacterEllipsis;
+        p.title.LineHeight = 34;
+        p.start = Ui.Text("", 13, Ui.TextPrimary, (FontWeight)600);
+        p.end = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        p.progress = new LiveProgress(220)
         {
             Height = 4,
             CornerRadius = new CornerRadius(2)
         };
-        _remaining = Ui.Text("", 13, Ui.TextSecondary, null);
+        p.remaining = Ui.Text("", 13, Ui.TextSecondary, null);
         var separator = Ui.Text("·", 13, Ui.TextTertiary, null);
-        _timing = Ui.Row(10, _start, _progress, _end, separator, _remaining);
-        _note = Ui.Text(L.T("Für diesen Sender liegen gerade keine Programmdaten vor.",
+        p.timing = Ui.Row(10, p.start, p.progress, p.end, separator, p.remaining);
+        p.note = Ui.Text(L.T("Für diesen Sender liegen gerade keine Programmdaten vor.",
             "No schedule is available for this channel right now."), 13,
             Ui.TextSecondary, null);
         var nextLabel = Ui.Text(L.T("DANACH", "UP NEXT"), 11, Ui.TextTertiary,
-            new FontWeight(700));
+            (FontWeight)700);
         nextLabel.LetterSpacing = 0.8;
-        _nextTime = Ui.Text("", 13, Ui.TextSecondary, new FontWeight(600));
-        _nextTitle = Ui.Text("", 13, Ui.TextSecondary, null);
-        _nextTitle.MaxLines = 1;
-        _nextTitle.TextTrimming = TextTrimming.CharacterEllipsis;
-        _nextTitle.TextWrapping = TextWrapping.NoWrap;
-        _next = new Grid
+        p.nextTime = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        p.nextTitle = Ui.Text("", 13, Ui.TextSecondary, null);
+        p.nextTitle.MaxLines = 1;
+        p.nextTitle.TextTrimming = TextTrimming.CharacterEllipsis;
+        p.nextTitle.TextWrapping = TextWrapping.NoWrap;
+        p.next = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"),
             ColumnSpacing = 8
         };
-        _next.Children.Add(nextLabel);
-        Grid.SetColumn(_nextTime, 1);
-        _next.Children.Add(_nextTime);
-        Grid.SetColumn(_nextTitle, 2);
-        _next.Children.Add(_nextTitle);
+        p.next.Children.Add(nextLabel);
+        Grid.SetColumn(p.nextTime, 1);
+        p.next.Children.Add(p.nextTime);
+        Grid.SetColumn(p.nextTitle, 2);
+        p.next.Children.Add(p.nextTitle);
 
         var watchButton = ActionButton(L.T("Ansehen", "Watch"), "play", "primary", watch);
         watchButton.Name = "LiveStageWatch";
@@ -236,39 +230,28 @@ public sealed partial class MainWindow
         liveBadge.Children.Add(LiveKit.Badge("LIVE"));
         Grid.SetColumn(channelName, 1);
         liveBadge.Children.Add(channelName);
-        var copy = Ui.Stack(0, liveBadge, _title, _timing, _note, _next, actions);
+        var copy = Ui.Stack(0, liveBadge, p.title, p.timing, p.note, p.next, actions);
         copy.VerticalAlignment = VerticalAlignment.Center;
-        _title.Margin = new Thickness(0, 10, 0, 12);
-        _next.Margin = new Thickness(0, 10, 0, 0);
+        p.title.Margin = new Thickness(0, 10, 0, 12);
+        p.next.Margin = new Thickness(0, 10, 0, 0);
         var meta = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             ColumnSpacing = ModalRadius,
             Margin = new Thickness(ModalRadius, WallTilt)
         };
-        _logoTint = AmbientColor.Canvas;
+        p.logoTint = AmbientColor.Canvas;
         meta.Children.Add(ChannelLogo(channel, 128, SidebarNarrow,
-            12, tint =>
-            {
-                _logoTint = tint;
-                // The logo colour can arrive later, so it is stored and only applied to the
-                // backdrop while the shown programme still belongs to this channel.
-                if (_shown?.CatalogId == channel.Id) _backdrop!.Tint = tint;
-            }));
+            // The logo colour can arrive later; it tints the ambience while no artwork shows.
+            12, p.SetTint));
         Grid.SetColumn(copy, 1);
         meta.Children.Add(copy);
         stage.Children.Add(meta);
-        // Clears the previous lookup and shown programme so RefreshLive treats this channel as new
-        // and refills the stage.
-        _lookup = null;
-        _shown = null;
-        RefreshLive();
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-        timer.Tick += delegate { RefreshLive(); if (_tvView is not null) RenderTvWindow(); };
-        // The 30-second refresh runs only while the stage is attached, and it also redraws the TV
-        // window when that view exists.
-        stage.AttachedToVisualTree += (_, _) => timer.Start();
-        stage.DetachedFromVisualTree += (_, _) => timer.Stop();
+        // The 30-second refresh runs only while the stage is attached; attaching fills it at once.
+        p.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        p.timer.Tick += p.OnTimerTick;
+        stage.AttachedToVisualTree += p.OnAttached;
+        stage.DetachedFromVisualTree += p.OnDetached;
         return stage;
     }
 

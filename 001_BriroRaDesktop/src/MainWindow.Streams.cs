@@ -273,12 +273,13 @@ public sealed partial class MainWindow : Window
         var key = details.Item.Key + ":" + episode.Id;
         void RefreshWatched()
         {
-            var tracked = State.Data.Progress.TryGetValue(key, out var p);
-            watched.IsVisible = tracked && p.Finished;
+            WatchProgress? p = null;
+            var tracked = _profile?.Data.Progress.TryGetValue(key, out p) == true;
+            watched.IsVisible = tracked && p!.Finished;
             // The rail shows only for partial progress strictly between 1% and 95%; a finished
             // episode shows the Watched label instead.
-            rail.IsVisible = tracked && !p.Finished && p.Fraction > 0.01 && p.Fraction < 0.95;
-            ((Df.Player.Rail)rail).Fraction = tracked ? p!.Fraction : 0;
+            rail.IsVisible = tracked && !p!.Finished && p.Fraction > 0.01 && p.Fraction < 0.95;
+            CardStyle.SetProgress(rail, tracked ? p!.Fraction : 0);
         }
         // The refresh callback is stored on the copy panel's Tag so later code can update watched
         // state without rebuilding the row.
@@ -366,165 +367,63 @@ public sealed partial class MainWindow : Window
     /// A <see cref="PlaybackRequest"/> is the downloaded-file path: the same
     /// engine, host, recovery and progress bookkeeping as streaming, but against
     /// the file's path instead of a freshly resolved URL.
-    internal async Task PlayAsync(CatalogItem item, TitleDetails? details, Episode? episode = null,
+    internal async Task PlayAsync(CatalogItem item, TitleDetails? details = null, Episode? episode = null,
         PlaybackRequest? request = null, Avalonia.Controls.ContentControl? embeddedHost = null,
-        CancellationToken playbackToken = default, Action<bool>? fullscreen = null, LiveControls? live = null)
+        CancellationToken playbackToken = default, Action? videoReady = null, LiveControls? programTransport = null)
     {
-        var owner = State.Data.Active;
+        var owner = _profile;
+        if (owner is null) return;
         // Every entry point — a running preview tile included — lands here,
         // so this is the one gate between an adult interest and a stream.
         // Downloaded files replay content already decided on stream out.
-        if (request is null && !await Access.PlaybackAllowedAsync(owner, item))
+        if (request is not { Url.IsFile: true } && (!await EnsureContentAccessAsync(item) || !IsPlaybackAuthorized(item)))
             return;
-        // Completion reflects the active profile at completion time; recovery
-        // must be scoped to the profile that admitted this launch.
-        var recoveryOwner = new LibraryRecoveryScope(owner);
-        // Launch may run again for error recovery, so every gate inside it is checked again on
-        // each attempt, not only on the first.
-        async Task<PlayerWindow?> Launch(StreamRequest s, bool recovered)
-        {
-            // A blocked child profile must not learn a stream URL from a
-            // MediaOpened/ticker race or an error-recovery retry; active-only
-            // recovery progress enters through the profile-checked exit path.
-            if (request is null && !Access.MayWatch(owner)) return null;
-            var p = new PlayerWindow(s, owner, id => recoveryOwner.Current,
-                EpisodeTephraPaths.For(item, episode, Sources, State.SourcePaths),
-                embeddedHost, item.NameKey, playbackToken);
-            // First data is confirmed; only now may playback enter the store-
-            // enforced open state. Reached only after every gate above passed.
-            if (request is null) Access.BeginWatching();
-            var closeToken = playbackToken;
-            void OnClosed(object? c, System.EventArgs a)
-            {
-                SaveProgressCore(recoveryOwner, item, episode, s,
-                    p.Position, p.Duration,
-                    recovered || p.RecoveryAttempts > 0 || p.BackendSwitch,
-                    p.IsClosingForBackendSwitch);
-                if (request is null) Access.EndWatching(closeToken);
-            }
-
-            p.Closed += OnClosed;
-            if (request is not null)
-                p.OpenLocal(request.Path, request.Title);
-            else
-            {
-                // Cancellation belongs to a concrete URL. Re-resolve after
-                // expiry and keep the player on that attempt's current URL.
-                StreamRequest OnRefresh()
-                {
-                    // Each refresh checks cancellation and the active profile both before and
-                    // after resolving, because the resolve can take a while and the profile may
-                    // change meanwhile.
-                    playbackToken.ThrowIfCancellationRequested();
-                    if (!ReferenceEquals(State.Data.Active, owner)) throw new OperationCanceledException(playbackToken);
-                    var replacement = Streams.Resolve(Sources, owner, item, episode);
-                    var active = State.Data.Active;
-                    if (!ReferenceEquals(active, owner)) throw new OperationCanceledException(playbackToken);
-                    // The password may have changed while this run queued or
-                    // waited. Never publish an obsolete replacement URL. Tokens
-                    // are provider-owned and permitted to differ.
-                    State.SourcePaths.TryGetValue(s.Path, out var current);
-                    current ??= Sources.FirstOrDefault(src => src.SourceKind == SourceKind.Local); // Xtream gets its own expiry/attempt retry.
-                    if (current is null
-                        || replacement.Path?.Length == 0
-                        || !Equals(request?.Path, StreamRequests.PathReference(replacement.Path))
-                        || !Ownership.ResolvedStreamMatches(
-                            s, replacement, current.XtreamToken, current.Endpoint.Key, context: "Resolver"))
-                        throw new OperationCanceledException(playbackToken);
-                    // The replacement path is mapped to the same source, so later lookups of the
-                    // new URL find the credentials that produced it.
-                    State.SourcePaths[replacement.Path] = current;
-                    return replacement;
-                }
-                var resume = SeriesResumeMilliseconds(item, episode);
-                // The resume value is in milliseconds and the player expects seconds; for example
-                // 90000 becomes 90.
-                var position = resume > 0 ? resume / 1000d : 0;
-                playbackToken.ThrowIfCancellationRequested();
-                p.OpenStreams([StreamRequests.WithAbsoluteStart(s, position)], position, OnRefresh);
-            }
-
-            try
-            {
-                p.Deactivated += (_, _) => { if (p.IsActive) Dispatcher.UIThread.Post(Activate); };
-                // Fullscreen stays the player's own action — a second entry
-                // point beside the overlay's bottom-right button — and acts on
-                // the player's window however it came to have one. The overlay
-                // keeps an explicit close, which this path does not.
-                p.BecameFullscreen += (_, _) => fullscreen?.Invoke(true);
-                void OnKey(object? _, KeyEventArgs e)
-                {
-                    if (e.Key == Key.F11) { fullscreen?.Invoke(true); e.Handled = true; }
-                }
-
-                p.KeyDown += OnKey;
-                // The preview session owns the player's lifetime and *pauses*
-                // on hide — session teardown belongs to the mode checkpoint
-                // alone, so a transient VLC fault must not kill the open
-                // preview, and a crashed player must not wedge future opens.
-                var session = embeddedHost is null ? null : live;
-                if (session is not null)
-                    p.Closed += (_, _) => Dispatcher.UIThread.Post(() =>
-                    {
-                        // In a preview session, OnClosed is detached after the close event, and
-                        // the session's player is cleared only when no preview instance remains.
-                        p.Closed -= OnClosed;
-                        if (PreviewInstance.Current is null)
-                        {
-                            session.Player = null;
-                            session.ResumeSource = null;
-                        }
-                    });
-                if (playbackToken != CancellationToken.None)
-                    await Dispatcher.UIThread.InvokeAsync(
-                        () => State.CurrentTask(p, SettingsTab.CurrentRevision()),
-                        DispatcherPriority.Background, playbackToken);
-                if (embeddedHost is not null) { p.Show(); return p; }
-                // The player is shown only if it is still the current task for this settings
-                // revision; a newer launch or a settings change closes it unshown.
-                if (!await Dispatcher.UIThread.InvokeAsync(() => State.IsCurrentTask(p, SettingsTab.CurrentRevision()),
-                        DispatcherPriority.Background, playbackToken))
-                {
-                    p.Close();
-                    return null;
-                }
-                playbackToken.ThrowIfCancellationRequested();
-                // The player shares the library's close path and app identity;
-                // a modal owned window must never have to promise parent Show.
-                p.Show();
-            }
-            catch (OperationCanceledException)
-            {
-                // A cancelled launch closes the half-built player before rethrowing, so no hidden
-                // window stays open.
-                p.Close();
-                throw;
-            }
-            return p;
-        }
-
         try
         {
-            if (request is not null)
+            // Episode progress keys take the form "itemKey:episodeId", as LocalPlayback and the
+            // provider client build them.
+            long Resume(Episode? e) => owner.Resume(e is null ? item.Key : item.Key + ":" + e.Id);
+            PlaybackRequest Request(Episode? e) =>
+                LocalPlayback(item, e, Resume(e)) ?? _xc.Playback(item, e, Resume(e), _liveFormat);
+            request ??= Request(episode);
+            // A stream needs the account's connection, which a running download may hold.
+            if (request.Url.IsFile is false && !await FreeConnectionForPlaybackAsync()) return;
+            playbackToken.ThrowIfCancellationRequested();
+            if (_player is { } previous) await previous.ClosePlaybackAsync();
+            var player = await PlayerView.CreateAsync(request, details?.Episodes ?? [], owner.Data.Volume, e => Request(e),
+                async (r, position, duration, volume) =>
+                {
+                    await owner.SaveProgressAsync(r, position, duration, volume);
+                    Dispatcher.UIThread.Post(RefreshWatchState);
+                });
+            // A launch superseded or a profile switched while the engine started closes the
+            // half-built player unshown.
+            if (playbackToken.IsCancellationRequested || !ReferenceEquals(_profile, owner))
             {
-                if (await Launch(new StreamRequest(request.Path), recovered: false) is null) return;
+                await player.ClosePlaybackAsync();
+                return;
             }
-            else
+            player.Live = programTransport;
+            player.PlaybackStarted += (_, started) =>
             {
-                var initial = Streams.Resolve(Sources, owner, item, episode);
-                var active = State.Data.Active;
-                // If the active profile changed during the resolve, the launch is dropped through
-                // cancellation, which the outer catch swallows.
-                if (!ReferenceEquals(active, owner)) throw new OperationCanceledException(playbackToken);
-                var currentSource = State.SourcePaths.TryGetValue(initial.Path, out var resolved)
-                    ? resolved
-                    : Sources.First(s => s.SourceKind == SourceKind.Local);
-                if (!Ownership.ResolvedStreamMatches(
-                        initial, initial, currentSource.XtreamToken, currentSource.Endpoint.Key, context: "Launch"))
-                    throw new OperationCanceledException(playbackToken);
-                var stream = initial;
-                await Launch(stream, recovered: false);
-            }
+                videoReady?.Invoke();
+                if (started.Item.Kind == MediaKind.Live && started.Archive is null)
+                    Run(() => owner.RecordLiveChannelAsync(started.Item));
+            };
+            player.PlaybackClosed += (_, _) =>
+            {
+                if (!ReferenceEquals(_player, player)) return;
+                _player = null;
+                if (embeddedHost is null) Content = _stage;
+                else if (ReferenceEquals(embeddedHost.Content, player)) embeddedHost.Content = null;
+                // Downloads held for a single-connection account continue once playback ends.
+                _downloads?.ResumeSuspended();
+            };
+            _player = player;
+            AttachMediaSession(player);
+            if (embeddedHost is not null) embeddedHost.Content = player;
+            else Content = player;
+            player.Focus();
         }
         catch (OperationCanceledException) { /* restored live stream superseded it */ }
         catch (Exception error)
@@ -545,40 +444,25 @@ public sealed partial class MainWindow : Window
         // switch or back navigation superseded during that hop.
         var generation = ++_warmupGeneration;
         var catalogs = new[] { MediaKind.Movie, MediaKind.Series }
-            .Select(State.Repository.Catalog)
+            .Select(_catalog.GetValueOrDefault)
             .OfType<IReadOnlyList<CatalogItem>>()
             .ToArray();
         // One shared enumerator spans all catalogs, so successive prefetch steps continue where
         // the last one stopped.
         var pending = catalogs.SelectMany(catalog => catalog).GetEnumerator();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
         foreach (var catalog in catalogs)
         {
-            _ = Task.Run(() => CatalogIndex.Extract(catalog));
+            _ = Task.Run(() => CatalogIndex.For(catalog, culture));
         }
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(async () =>
         {
-            // Guide work is always preferred over artwork, and artwork is prefetched one picture
-            // per pass; the loop ends when nothing is left or a newer warmup starts.
-            while (generation == _warmupGeneration)
+            // The guide has its own download (StartGuideLoad); artwork is prefetched one picture
+            // per pass, and the loop ends when nothing is left or a newer warmup starts.
+            while (generation == _warmupGeneration && pending.MoveNext())
             {
-                GuideRequest? request;
-                // The protected account answer is deliberately parked outside
-                // the ordinary queue. Foreground EPG work still runs first, so
-                // parental state cannot consume the guide window's reads.
-                if (guideQueue.TryPeek(out var active) && guideRequestActive == active
-                    && (request = active) is not null)
-                {
-                    Dispatcher.UIThread.Post(
-                        () => _ = RefreshGuideForProtectedStateAsync(request.Client, request.Account, _pageCts.Token),
-                        DispatcherPriority.Background);
-                }
-                else if (Catalogs.Dequeue() is { } next)
-                    Dispatcher.UIThread.Post(() => _ = GuideAsync(next.Client, next.Account), DispatcherPriority.Background);
-                else if (Rail.Generate(pending, culture) is { } url)
-                    RemoteImage.Prefetch(url);
-                else
-                    break;
+                if (pending.Current.Poster is { Length: > 0 } url)
+                    await RemoteImage.PrefetchAsync(url, CancellationToken.None);
             }
         }, DispatcherPriority.Background);
     }

@@ -24,6 +24,61 @@ public sealed partial class MainWindow : Window
     /// <summary>Previous- or upcoming-programmes list for one live channel.</summary>
     private sealed partial class GuideTabs
     {
+        public MainWindow can;
+        public CatalogItem channel;
+        public IReadOnlyList<EpgEntry> entries;
+        public bool largeText, history;
+        public Func<PlaybackRequest, Task> start;
+        public double timeColumn;
+        public int shown = 20;
+        public StackPanel rows;
+        public List<Action<DateTimeOffset>> ticking = [];
+        public ComboBox picker;
+        public DateTimeOffset renderedAt;
+        public ToggleButton previous, currentTab;
+        public Button older;
+        public ScrollViewer scroller;
+        public DispatcherTimer timer;
+
+        static TextBlock GuideText(string text, double size, IBrush color, FontWeight? weight = null)
+        {
+            var block = Ui.Text(text, size, color, weight);
+            block.TextWrapping = TextWrapping.Wrap;
+            return block;
+        }
+
+        static string DurationLabel(EpgEntry entry) => RuntimeLabel((int)Math.Round((entry.End - entry.Start).TotalMinutes));
+
+        static string Day(DateTime day) => DayLabel(day);
+
+        /// <summary>The programme on air: its card with a live badge, progress and time left.</summary>
+        Control NowCard(EpgEntry entry, DateTimeOffset now)
+        {
+            var progress = new LiveProgress { Height = 4, CornerRadius = new(2), Margin = new(18 + timeColumn, 0, 18, 0) };
+            var left = Ui.Text("", 12, Ui.TextSecondary);
+            void Update(DateTimeOffset at)
+            {
+                progress.Fraction = LiveProgress.Of(entry, at);
+                left.Text = Remaining(entry, at);
+            }
+            Update(now);
+            ticking.Add(Update);
+            var header = Ui.Row(10, LiveKit.Badge("LIVE"), left);
+            header.Margin = new(18, 14, 18, 0);
+            var card = Ui.Stack(0, header, Card(entry, now), progress);
+            // Start over replays the programme on air from its beginning out of the archive.
+            if (entry.CanStartOver(channel, now))
+            {
+                var over = can.ActionButton(L.T("Von vorne", "Start over"), "rewind", "glass",
+                    () => start(can._xc.StartOver(channel, entry, DateTimeOffset.UtcNow)));
+                over.Margin = new(18 + timeColumn, 10, 18, 0);
+                over.HorizontalAlignment = HorizontalAlignment.Left;
+                card.Children.Add(over);
+            }
+            return new Border { Classes = { "epg-group", "epg-now" }, Child = card, CornerRadius = new(14), ClipToBounds = true,
+                Padding = new(0, 0, 0, 14), Margin = new(0, 2, 0, 8) };
+        }
+
         internal Control Card(EpgEntry entry, DateTimeOffset now)
         {
             // An entry ending exactly now already counts as past.
@@ -50,7 +105,7 @@ public sealed partial class MainWindow : Window
             content.Children.Add(texts);
             if (entry.CanReplay(channel, now))
             {
-                var replay = can.LivePill(L.T("Nachholen", "Watch replay"), "rewind",
+                var replay = can.ActionButton(L.T("Nachholen", "Watch replay"), "rewind", "glass",
                     () => start(can._xc.Catchup(channel, entry, DateTimeOffset.UtcNow)));
                 replay.VerticalAlignment = VerticalAlignment.Center;
                 replay.Margin = new(14, 0, 0, 0);
@@ -212,6 +267,13 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>Time left of a programme on air, e.g. "noch 25 Min."; started minutes round up.</summary>
+    private static string Remaining(EpgEntry entry, DateTimeOffset now)
+    {
+        var minutes = Math.Max(1, (int)Math.Ceiling((entry.End - now).TotalMinutes));
+        return L.T($"noch {minutes} Min.", $"{minutes} min left");
+    }
+
     /// <summary>Current programme plus next-up entry beneath a channel's video.</summary>
     private sealed class LiveNowPanel
     {
@@ -343,7 +405,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Full-width live guide detail opened from a channel tile.</summary>
-    private sealed partial class LiveGuideDetail
+    private sealed partial class GuideScope
     {
         public MainWindow can;
         public Func<CatalogItem, EpgEntry?, Task> open;
