@@ -550,11 +550,8 @@ public sealed partial class MainWindow : Window
         internal void OnFavoriteClick(object? sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            owner.owner.Run(async () =>
-            {
-                await owner.owner.ToggleFavoriteWithUndoAsync(channel!);
-                if (owner.state.Filter == "favorites") owner.RefreshChannels(false);
-            });
+            // The toggle refreshes the watch state, which redraws the star and the page's list.
+            owner.owner.Run(() => owner.owner.ToggleFavoriteWithUndoAsync(channel!));
         }
 
         internal IReadOnlyList<MenuItem> Menu() => owner.ChannelMenu(channel!);
@@ -643,7 +640,7 @@ public sealed partial class MainWindow : Window
             if (reorder.drag is not { } drag) return;
             drag.PointerY = e.GetPosition(layer).Y;
             (drag.Before, var y) = reorder.Insertion(drag.PointerY);
-            drag.Moves = drag.Active = reorder.Moves(drag.Item, drag.Before);
+            drag.Moves = reorder.Moves(drag.Item, drag.Before);
             reorder.line ??= new Border { Height = 2, Background = Ui.Live, IsHitTestVisible = false };
             if (reorder.line.Parent is null) layer.Children.Add(reorder.line);
             reorder.line.Width = layer.Bounds.Width;

@@ -414,15 +414,17 @@ public sealed partial class MainWindow : Window
             {
                 if (!ReferenceEquals(_player, player)) return;
                 _player = null;
-                if (embeddedHost is null) Content = _stage;
+                if (embeddedHost is null) _stage.Children.Remove(player);
                 else if (ReferenceEquals(embeddedHost.Content, player)) embeddedHost.Content = null;
                 // Downloads held for a single-connection account continue once playback ends.
                 _downloads?.ResumeSuspended();
             };
             _player = player;
             AttachMediaSession(player);
+            // Without a host the player covers the whole stage; the page beneath stays as it was,
+            // and picture-in-picture can lift the player out of it.
             if (embeddedHost is not null) embeddedHost.Content = player;
-            else Content = player;
+            else _stage.Children.Add(player);
             player.Focus();
         }
         catch (OperationCanceledException) { /* restored live stream superseded it */ }
