@@ -18,8 +18,8 @@ namespace BriroRa.Desktop;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one three-hour guide page; shiftMinutes moves the page, navigate(null) returns to the
-    /// current time and navigate(±180) pages by a whole window.
+    /// Builds one three-hour guide page; shiftMinutes moves the page, navigate(0) returns to the
+    /// current time, navigate(±60) steps an hour and navigate(null) redraws in place.
     /// </summary>
     private Control LiveGuide(
         IReadOnlyList<CatalogEntity> channels,

@@ -19,10 +19,6 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow
 {
-    ToggleButton _previous = null!;
-    ToggleButton _currentTab = null!;
-    Button _older = null!;
-
     Control LiveSchedule(CatalogItem channel, IReadOnlyList<EpgEntry> entries,
         bool largeText, Func<PlaybackRequest, Task> start, Action refresh)
     {
