@@ -255,12 +255,11 @@ public sealed partial class MainWindow : Window
         viewing.Children.Add(guide);
 
         playerHost.PropertyChanged += scope.OnPlayerHostChanged;
-        // The embedded player's fullscreen takes the page with it: sidebar, title and guide hide.
+        // A player leaving the host while in fullscreen gives the page its layout back.
         playerHost.PropertyChanged += (_, change) =>
         {
-            if (change.Property != ContentControl.ContentProperty) return;
-            if (change.NewValue is PlayerView player) player.FullscreenChanged += scope.SetFullscreen;
-            else if (scope.fullscreen) scope.SetFullscreen(false);
+            if (change.Property == ContentControl.ContentProperty && change.NewValue is null && scope.fullscreen)
+                scope.SetFullscreen(false);
         };
         var sidebarWidth = LiveSidebarWidth(profile);
         var columns = new Grid

@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
     /// the file's path instead of a freshly resolved URL.
     internal async Task PlayAsync(CatalogItem item, TitleDetails? details = null, Episode? episode = null,
         PlaybackRequest? request = null, Avalonia.Controls.ContentControl? embeddedHost = null,
-        CancellationToken playbackToken = default, Action? videoReady = null, LiveControls? programTransport = null)
+        CancellationToken playbackToken = default, Action<bool>? fullscreen = null, LiveControls? live = null)
     {
         var owner = _profile;
         if (owner is null) return;
@@ -403,10 +403,11 @@ public sealed partial class MainWindow : Window
                 await player.ClosePlaybackAsync();
                 return;
             }
-            player.Live = programTransport;
+            player.Live = live;
+            // Fullscreen stays the player's own action; the page hosting it follows along.
+            if (fullscreen is not null) player.FullscreenChanged += fullscreen;
             player.PlaybackStarted += (_, started) =>
             {
-                videoReady?.Invoke();
                 if (started.Item.Kind == MediaKind.Live && started.Archive is null)
                     Run(() => owner.RecordLiveChannelAsync(started.Item));
             };
