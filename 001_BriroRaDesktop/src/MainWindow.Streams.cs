@@ -450,9 +450,9 @@ public sealed partial class MainWindow : Window
             .Select(_catalog.GetValueOrDefault)
             .OfType<IReadOnlyList<CatalogItem>>()
             .ToArray();
-        // One shared enumerator spans all catalogs, so successive prefetch steps continue where
-        // the last one stopped.
-        var pending = catalogs.SelectMany(catalog => catalog).GetEnumerator();
+        // One shared enumerator spans the home rails of all catalogs (the 24 newest of each), so
+        // successive prefetch steps continue where the last one stopped.
+        var pending = catalogs.SelectMany(catalog => catalog.Where(IsVisibleContent).OrderByDescending(item => item.Added).Take(24)).GetEnumerator();
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         foreach (var catalog in catalogs)
         {
