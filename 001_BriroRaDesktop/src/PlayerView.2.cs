@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
@@ -32,7 +33,7 @@ public sealed partial class PlayerView : UserControl
             // Avalonia can call the template with a null item; a null result then makes the row
             // render nothing.
             if (channel is null) return null!;
-            var programme = live.Programme(channel).Current;
+            var programme = live.Programme(channel).Now;
             var name = Ui.Text(channel.DisplayName, 14, Ui.TextPrimary, FontWeight.SemiBold);
             name.MaxLines = 1; name.TextTrimming = TextTrimming.CharacterEllipsis;
             var nowNext = Ui.Text(programme?.Title ?? L.T("Programm nicht verfügbar", "Schedule unavailable"), 12, Ui.TextSecondary);
@@ -189,6 +190,10 @@ public sealed partial class PlayerView : UserControl
         card.BoxShadow = BoxShadows.Parse("0 18 48 0 #A6000000");
         return card;
     }
+
+    // The drawer's choice rows and its episode rows.
+    private static Selector ChoiceSelector(Selector? s) => s.OfType<ToggleButton>().Class("panel-choice");
+    private static Selector ControlSelector(Selector? s) => s.OfType<Button>().Class("episode-item");
 
     private void InitializePanels(Grid overlay)
     {
@@ -354,3 +359,6 @@ public sealed partial class PlayerView : UserControl
         Reveal();
     }
 }
+
+/// <summary>The panel open in the player's drawer.</summary>
+internal enum PlayerPanel { None, Tracks, Settings, Episodes }

@@ -290,63 +290,9 @@ public sealed partial class PlayerView : UserControl
             list.Children.Clear();
             foreach (var episode in _episodes.Where(e => e.Season == season))
             {
-                var button = new Button
-                {
-                    Name = "Episode" + episode.Id,
-                    Content = $"{episode.Number.ToString("00", CultureInfo.InvariantCulture)}   {episode.DisplayTitle}",
-                    Tag = episode,
-                    HorizontalContentAlignment = HorizontalAlignment.Stretch
-                };
-                button.Classes.Add("panel-item");
-                if (episode.ArtworkUrl is not null) ApplyCardMark(button, Card.Movie);
-                // A resume mark is shown only for the episode now playing; other episodes get the
-                // default, which adds no mark.
-                var progress = _request.Episode?.Id == episode.Id ? E.Playback.GetPosition(episode.Id) : default;
-                if (progress != default)
-                {
-                    var mark = new Border
-                    {
-                        Classes = { "card-mark" }, Background = Ui.Player, Opacity = .92,
-                        CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4),
-                        HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
-                        Margin = new Thickness(0, 0, 7, 7), IsHitTestVisible = false,
-                        Child = Ui.Text(AppText.Resume(progress.Position), 11, Ui.TextPrimary, FontWeight.Medium)
-                    };
-                    button.Classes.Add("media-card"); ((Panel)button.Content).Children.Add(mark);
-                    // The progress bar needs a positive duration; the ratio is clamped to 0..1, so
-                    // a position past the end gives a full bar, for example 30 min of 20 min gives
-                    // 1.
-                    if (progress.Duration is { } du && du > TimeSpan.Zero)
-                    {
-                        var ratio = (double?)Math.Clamp(progress.Position.TotalSeconds / du.TotalSeconds, 0, 1);
-                        var band = new Border { Tag = nameof(ratio), Classes = { "card-mark" },
-                            HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Bottom,
-                            Height = 4, Background = Ui.Border, IsHitTestVisible = false,
-                            Child = new Border { Background = Ui.Action, HorizontalAlignment = HorizontalAlignment.Left,
-                                Width = 0, CornerRadius = new CornerRadius(2) } };
-                        ((Panel)button.Content).Children.Add(band);
-                        MediaCard.SizeProgress(band, ratio);
-                    }
-                }
-                const double width = 118, height = 182;
-                // If the artwork is missing or Ui.Image returns false, a placeholder tile with the
-                // episode number and a title line is used instead.
-                if (episode.ArtworkUrl is not null &&
-                    Ui.Image(episode.ArtworkUrl, button, episode.ArtworkUrl, width, height)) { }
-                else
-                    button.Content = Ui.Stack(6,
-                        new Border { Width = width, Height = height, CornerRadius = new CornerRadius(8),
-                            Background = Ui.Card, Child = new StackPanel {
-                                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-                                Margin = new Thickness(8), Spacing = 7, Children = { Ui.Icon(
-                                    episode.Number.ToString("00"), Ui.TextSecondary, 29, FontWeight.Medium), Ui.Icon("movies", Ui.TextTertiary, 24) }}},
-                        Ui.Text($"{episode.Number.ToString("00", CultureInfo.InvariantCulture)}   {episode.DisplayTitle}", 13,
-                            null));
-                // The playing episode has no tap handler, so it can't be restarted from here; it
-                // becomes the scroll and focus target instead.
-                if (!episode.Equals(_request.Episode))
-                    button.Tapped += (_, _) => { Store.Set(E.ActiveProfile.Id, PlayerEpisodeId, episode.Id); Play(episode); CloseDrawerForSelection(); };
-                else current = button;
+                var button = EpisodeCard(episode);
+                // The playing episode becomes the scroll and focus target.
+                if (episode.Id == _request.Episode?.Id) current = button;
                 list.Children.Add(button);
             }
         }
@@ -364,21 +310,56 @@ public sealed partial class PlayerView : UserControl
 
         void OnLoaded()
         {
-            scroll.AnimateScroll(v => (Func<Task>)(async () =>
+            if (current is not null)
             {
-                double destination = v ?? scroll.Offset.Y;
-                if (current is not null)
-                {
-                    var target = current.TranslatePoint(default, list)?.Y ?? 0;
-                    // Centres the playing episode in the viewport, never scrolling above the top;
-                    // for example target 600, viewport 400 and item 182 give 600 - 109 = 491.
-                    destination = Math.Max(0, target - (scroll.Viewport.Height - current.Bounds.Height) / 2);
-                }
-                await Task.WhenAll(CascadeCore.Reveal(list.Children),
-                    scroll.ScrollTo(destination, TimeSpan.FromMilliseconds(CascadeCore.Duration)));
-            }));
+                var target = current.TranslatePoint(default, list)?.Y ?? 0;
+                // Centres the playing episode in the viewport, never scrolling above the top;
+                // for example target 600, viewport 400 and item 182 give 600 - 109 = 491.
+                scroll.Offset = new Vector(scroll.Offset.X, Math.Max(0, target - (scroll.Viewport.Height - current.Bounds.Height) / 2));
+            }
             FocusPanel(content, focus);
         }
     }
 
+    void ShowPlaybackSettings()
+    {
+        if (_closing || _disposed) return;
+        RememberDrawerFocus(); Reveal(); _choices.Clear();
+        StackPanel Group(string name, IEnumerable<ToggleButton> choices)
+        {
+            var group = new StackPanel { Name = name, Spacing = 3 };
+            group.Children.AddRange(choices);
+            return group;
+        }
+        var speeds = Group("PlayerSpeeds", new[] { .5f, .75f, 1f, 1.25f, 1.5f, 2f }.Select(rate => Choice("Speed" + (int)(rate * 100),
+            rate == 1 ? L.T("Normal", "Normal") : rate.ToString("0.##", L.Culture) + " ×", () => _playbackRate == rate,
+            () => { _playbackRate = rate; _mp.SetRate(rate); })));
+        var formats = Group("PlayerFormats", new[] { ("original", L.T("Original", "Original")), ("fill", L.T("Bild füllen", "Fill the screen")),
+            ("16:9", "16:9"), ("4:3", "4:3") }.Select(format => Choice("Format" + format.Item1.Replace(":", ""), format.Item2,
+            () => _videoFormat == format.Item1, () => { _videoFormat = format.Item1; UpdateVideoFormat(); })));
+        var sizes = Group("PlayerSubtitleSizes", new[] { 75, 100, 125, 150 }.Select(scale => Choice("SubtitleSize" + scale,
+            scale + " %", () => _subtitleScale == scale, () => _ = ChangeSubtitleScaleAsync(scale))));
+        _panelColumns = new Grid { ColumnSpacing = 20, RowSpacing = 18 };
+        _panelColumns.Children.Add(Section(L.T("Geschwindigkeit", "Speed"), speeds));
+        _panelColumns.Children.Add(Section(L.T("Bildformat", "Picture format"), formats));
+        _panelColumns.Children.Add(Section(L.T("Untertitelgröße", "Subtitle size"), sizes));
+        var content = PanelFrame(PanelHeader(L.T("Wiedergabeeinstellungen", "Playback settings"),
+            L.T("Einstellungen schließen", "Close settings")), Ui.Scroll(_panelColumns));
+        OpenPanel(PlayerPanel.Settings, content); FocusPanel(content);
+    }
+
+    /// <summary>Subtitle size belongs to the engine, so the stream restarts where it is on an engine of that size.</summary>
+    async Task ChangeSubtitleScaleAsync(int scale)
+    {
+        if (scale == _subtitleScale || _changingSubtitle) return;
+        _changingSubtitle = true;
+        _subtitleScale = scale;
+        RefreshChoices();
+        try { await SwitchAsync(RequestAt(TimelinePosition)); }
+        finally { _changingSubtitle = false; RefreshChoices(); }
+    }
+
 }
+
+/// <summary>One audio or subtitle track as the drawer lists it: the player's id and its label.</summary>
+internal sealed record TrackChoice(int Id, string Label);

@@ -53,6 +53,31 @@ public sealed partial class PlayerView : UserControl
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>Injected by the window: the profile's remembered tracks and how to remember a choice; null = none.</summary>
+    internal Func<CatalogItem, TrackPreference>? PreferredTracks { get; set; }
+    internal Func<CatalogItem, string, string, Task>? RememberTracks { get; set; }
+
+    /// <summary>Puts the remembered audio and subtitle languages on the stream that just started.</summary>
+    void ApplyTrackPreferences()
+    {
+        if (PreferredTracks?.Invoke(_request.Item) is not { } preference || (preference.Audio.Length == 0 && preference.Subtitle.Length == 0)) return;
+        _trackPreferenceCts?.Cancel();
+        _trackPreferenceCts = new CancellationTokenSource();
+        _ = ApplyTrackPreferencesAsync(preference, _mp, _recovery.Generation, _trackPreferenceCts.Token);
+    }
+
+    /// <summary>The player's audio or subtitle tracks with the language their tag or name gives.</summary>
+    IReadOnlyList<TrackLanguage> TrackLanguagesOf(TrackType type)
+    {
+        var tracks = _media?.Tracks ?? [];
+        var descriptions = type == TrackType.Audio ? _mp.AudioTrackDescription : _mp.SpuDescription;
+        return descriptions.Where(d => d.Id != -1).Select(d =>
+        {
+            var track = tracks.FirstOrDefault(t => t.TrackType == type && t.Id == d.Id);
+            return new TrackLanguage(d.Id, TrackLanguages.Normalize(track.Language, d.Name), TrackLanguages.IsForced(d.Name ?? track.Description));
+        }).ToArray();
+    }
+
     void ChooseAudioTrack(int id)
     {
         // A manual choice cancels any pending automatic pass, so the preference logic cannot
@@ -291,7 +316,6 @@ public sealed partial class PlayerView : UserControl
 
     public string? PlaybackTitle => _request?.Title;
     internal bool IsStreaming => _request is { Url.IsFile: false };
-    internal Control? ControlsRoot { get; }
     internal LibVLCSharp.Shared.MediaPlayer? NativePlayer => _mp;
     internal bool IsActivelyPlaying => !_closing && !_disposed && _mp.IsPlaying;
 

@@ -10,13 +10,13 @@ namespace BriroRa.Desktop;
 
 public sealed partial class PlayerView : UserControl
 {
-    private readonly PlaybackRequest _request;
+    private PlaybackRequest _request;
     private readonly IReadOnlyList<Episode> _episodes;
     private readonly Func<Episode, PlaybackRequest> _episodeRequest;
     private readonly Func<PlaybackRequest, long, long, int, Task> _save;
     private readonly Func<Episode, Control?>? _episodePreview;
-    private readonly LibVLCSharp.Shared.LibVLC _vlc;
-    private readonly LibVLCSharp.Shared.MediaPlayer _mp;
+    private LibVLCSharp.Shared.LibVLC _vlc;
+    private LibVLCSharp.Shared.MediaPlayer _mp;
     private readonly LibVLCSharp.Avalonia.VideoView _video;
     private readonly Grid ControlsRoot;
     private readonly Border _top;
@@ -42,14 +42,14 @@ public sealed partial class PlayerView : UserControl
     private readonly TranslateTransform _panelRise = new();
     private readonly Button _pause;
     private readonly Button _next;
-    private readonly Control _skipControls;
+    private readonly StackPanel _skipControls;
     private readonly Control _liveBadge;
     private readonly Button _liveAction;
     private readonly Button _channelsButton;
     private readonly Button _mute;
     private readonly Button _retry;
     private readonly Button _cancelRecovery;
-    private readonly List<(ToggleButton Button, Func<bool> OpenedBy)> _choices = [];
+    private readonly List<(ToggleButton Button, Func<bool> Selected)> _choices = [];
     private readonly Button _pictureClose;
     private readonly Grid _timeline;
     private readonly Button _pictureButton;
@@ -65,7 +65,7 @@ public sealed partial class PlayerView : UserControl
     private readonly double _pictureAspect = 16d / 9d;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private readonly PlaybackRecoveryPolicy _recovery = new();
-    private readonly CancellationTokenSource _operationCts = new();
+    private CancellationTokenSource _operationCts = new();
     private readonly SemaphoreSlim _saveGate = new(1);
     private readonly SemaphoreSlim _changeGate = new(1);
     private readonly Border _upNext = Glass(new Border { Name = "PlayerUpNext", IsVisible = false, Width = 380,
@@ -165,7 +165,7 @@ public sealed partial class PlayerView : UserControl
         // a failed stream resumes where it stopped.
         _retry = Ui.Button(L.T("Erneut versuchen", "Try again"), "refresh", "primary",
             () => _ = SwitchAsync(RequestAt(_lastPosition), false)); _retry.IsVisible = false;
-        _cancelRecovery = Ui.Button(L.T("Abbrechen", "Cancel"), onClick: () => _ = CancelRecoveryAsync());
+        _cancelRecovery = Ui.Button(L.T("Abbrechen", "Cancel"), action: () => _ = CancelRecoveryAsync());
         _cancelRecovery.Name = "CancelPlaybackRecovery"; _cancelRecovery.IsVisible = false;
         _messagePanel = BuildFeedbackPanel();
         Grid.SetRow(_messagePanel, 1);
@@ -307,7 +307,7 @@ public sealed partial class PlayerView : UserControl
             // events again.
             if (_started) return;
             _started = true;
-            _host = GetTopLevel(this) as Window;
+            _host = TopLevel.GetTopLevel(this) as Window;
             if (_host is not null) { _host.Closed += OnPlaybackHostClosed; _host.PositionChanged += OnVideoHostPositionChanged; }
             await SwitchAsync(request, false);
             // Closing may have started while the first switch was awaited. In that case the timer

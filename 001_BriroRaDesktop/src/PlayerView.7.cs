@@ -59,9 +59,9 @@ public sealed partial class PlayerView : UserControl
     {
         _subtitle.Text = _request.Item.Kind switch
         {
-            MediaKind.Episode when _request.Episode is { } e => _request.Item.DisplayName +
+            MediaKind.Series when _request.Episode is { } e => _request.Item.DisplayName +
                 L.T($" · Staffel {e.Season}, Folge {e.Number}", $" · Season {e.Season}, episode {e.Number}"),
-            MediaKind.Live => (_request.Archive is null ? L.T("Live-TV", "Live TV") :
+            MediaKind.Live => (_request.Archive is null ? L.T("Live-TV · ", "Live TV · ") :
                 _request.Archive.IsRecording(DateTimeOffset.UtcNow) ? L.T("Von Anfang an · ", "Start over · ") : L.T("Sendung nachholen · ", "Catch-up · ")) + _request.Item.DisplayName,
             _ => ""
         };
@@ -89,6 +89,48 @@ public sealed partial class PlayerView : UserControl
         // windows.
         _messagePanel.MaxHeight = Math.Max(70, Bounds.Height - _top.Bounds.Height - _bottom.Bounds.Height - 12);
         _messagePanel.MaxWidth = Math.Max(100, Math.Min(600, Bounds.Width - 24));
+    }
+
+    /// <summary>
+    /// The message card in the middle of the picture: spinner, message, reconnect attempts and the
+    /// retry and cancel buttons; a failure adds a warning heading.
+    /// </summary>
+    private Control BuildFeedbackPanel()
+    {
+        _spinnerHost.Child = _spinner;
+        _spinnerHost.HorizontalAlignment = HorizontalAlignment.Center;
+        _feedbackIcon.Background = Ui.GlassFill;
+        _feedbackIcon.Child = Ui.Icon("warning", Ui.TextPrimary, 26);
+        _feedbackTitle.Text = L.T("Wiedergabe unterbrochen", "Playback interrupted");
+        _feedbackTitle.HorizontalAlignment = HorizontalAlignment.Center;
+        _message.TextWrapping = TextWrapping.Wrap;
+        _message.TextAlignment = TextAlignment.Center;
+        _message.HorizontalAlignment = HorizontalAlignment.Center;
+        var actions = Ui.Row(8, _retry, _cancelRecovery);
+        actions.HorizontalAlignment = HorizontalAlignment.Center;
+        _feedbackContent.Spacing = 12;
+        _feedbackContent.Children.AddRange([_spinnerHost, _feedbackIcon, _feedbackTitle, _message, _attempts, actions]);
+        // Every state change sets the message or shows the retry button, so both repaint the card.
+        _message.PropertyChanged += (_, e) => { if (e.Property == TextBlock.TextProperty) RefreshFeedback(); };
+        _retry.PropertyChanged += (_, e) => { if (e.Property == IsVisibleProperty) RefreshFeedback(); };
+        RefreshFeedback();
+        return new Border
+        {
+            Name = "PlayerMessage", Child = _feedbackContent, Padding = new Thickness(24, 20), CornerRadius = new CornerRadius(16),
+            Background = Brush.Parse("#B30B0B0F"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+        };
+    }
+
+    private void RefreshFeedback()
+    {
+        // The heading needs the room the spinner would take; one dot per reconnect attempt, lit up
+        // to the current one.
+        _feedbackIcon.IsVisible = _feedbackTitle.IsVisible = _retry.IsVisible && _spinnerHost.IsVisible;
+        _attempts.Children.Clear();
+        _attempts.IsVisible = _reconnecting;
+        if (_reconnecting)
+            for (var i = 1; i <= PlaybackRecoveryPolicy.MaxAttempts; i++)
+                _attempts.Children.Add(new Ellipse { Width = 6, Height = 6, Fill = i <= _recovery.Attempts ? Ui.Action : Ui.ProgressTrack });
     }
 
     private void BindPlayer(MediaPlayer player, long generation)
@@ -237,6 +279,36 @@ public sealed partial class PlayerView : UserControl
         if (!await Task.Run(() => replacement.Play(media)) && Current(generation)) Recover(generation);
     }
 
+    /// <summary>The speed chosen in the settings travels with each new media.</summary>
+    private void ConfigureMediaSettings(Media media)
+    {
+        if (_playbackRate != 1) media.AddOption(":rate=" + _playbackRate.ToString(CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>Once a stream plays: the picture format, and the subtitle a subtitle-size restart keeps.</summary>
+    private void ApplyPlaybackSettings()
+    {
+        UpdateVideoFormat();
+        if (_subtitleRestore is { } restore && restore.Generation == _recovery.Generation)
+        {
+            _subtitleRestore = null;
+            _mp.SetSpu(restore.Track);
+        }
+    }
+
+    /// <summary>A new subtitle size restarts the stream on another engine; the subtitle shown stays.</summary>
+    private void CaptureSubtitleRestore(long generation) =>
+        _subtitleRestore = _changingSubtitle && _mp.Spu != -1 ? (generation, _mp.Spu) : null;
+
+    /// <summary>"fill" crops the picture to the view's shape, "16:9" and "4:3" stretch it, "original" leaves it.</summary>
+    private void UpdateVideoFormat()
+    {
+        if (_disposed) return;
+        _mp.AspectRatio = _videoFormat is "16:9" or "4:3" ? _videoFormat : null;
+        _mp.CropGeometry = _videoFormat == "fill" && Bounds.Width >= 1 && Bounds.Height >= 1
+            ? $"{(int)Bounds.Width}:{(int)Bounds.Height}" : null;
+    }
+
     [SuppressMessage("Reliability", "CA2000:Dispose objects before losing scope", Justification = "The replacement is assigned to and disposed as the player field.")]
     private async Task SwitchAsync(PlaybackRequest request, bool automatic = false)
     {
@@ -311,7 +383,7 @@ public sealed partial class PlayerView : UserControl
         try
         {
             await Task.Delay(delay, token);
-            if (Current(generation) && _recovery.Begin(generation, out _)) await StartAsync(RecoveryPolicy.Request(_request, _lastPosition, true), generation, token);
+            if (Current(generation) && _recovery.Begin(generation, out _)) await StartAsync(PlaybackRecoveryPolicy.ResumeAt(_request, _lastPosition), generation, token);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
     }
@@ -556,6 +628,73 @@ public sealed partial class PlayerView : UserControl
         if (e.Key == Key.Tab && !_closing) Reveal();
     }
 
+    /// <summary>
+    /// Keys reach a window itself when nothing in it holds focus, for example after a click on the
+    /// native picture; each window showing the view or its controls hands those keys on.
+    /// </summary>
+    private void InitializeShortcuts()
+    {
+        void Track(Visual visual)
+        {
+            if (TopLevel.GetTopLevel(visual) is { } host && _keyHosts.Add(host)) host.KeyDown += OnHostKeyDown;
+        }
+        AttachedToVisualTree += (_, _) => Track(this);
+        ControlsRoot.AttachedToVisualTree += (_, _) => Track(ControlsRoot);
+    }
+
+    private void OnHostKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (ReferenceEquals(e.Source, sender) && !_disposed) HandleKeys(sender, e);
+    }
+
+    /// <summary>The player's keys as the help list names them; true when the key was used.</summary>
+    private bool Shortcut(Key key, KeyModifiers modifiers)
+    {
+        if (modifiers == KeyModifiers.Control && key == Key.P) { TogglePictureInPicture(); return true; }
+        // Shift stays allowed, since "+" needs it on many layouts.
+        if ((modifiers & ~KeyModifiers.Shift) != KeyModifiers.None) return false;
+        if (IsDockOpen && DockKey(key)) return true;
+        if (LiveKey(key)) return true;
+        var duration = _request.Archive?.DurationMs ?? _mp.Length;
+        switch (key)
+        {
+            case Key.Space when !IsLiveStream:
+                TogglePause();
+                return true;
+            case Key.Left or Key.Right when _request.Seekable:
+                var direction = key == Key.Left ? -1 : 1;
+                SeekBy(direction * 10_000);
+                KeyNotice(direction < 0 ? "rewind" : "forward", SeekLabel(direction));
+                return true;
+            case Key.Up or Key.Add or Key.OemPlus:
+                ChangeVolume(5);
+                return true;
+            case Key.Down or Key.Subtract or Key.OemMinus:
+                ChangeVolume(-5);
+                return true;
+            case Key.M:
+                ToggleMute();
+                KeyNotice(_muted ? "muted" : "volume", _muted ? L.T("Ton aus", "Muted") : VolumeLabel());
+                return true;
+            case Key.N when NextEpisode() is not null:
+                _ = NextAsync();
+                return true;
+            case >= Key.D0 and <= Key.D9 or >= Key.NumPad0 and <= Key.NumPad9 when _request.Seekable && duration > 0:
+                // 3 jumps to 30 % of the length.
+                var tenth = key >= Key.NumPad0 ? key - Key.NumPad0 : key - Key.D0;
+                SeekTo(duration * tenth / 10);
+                return true;
+            case Key.Home when _request.Seekable:
+                SeekTo(0);
+                return true;
+            case Key.F or Key.F11:
+                ToggleFullscreen();
+                return true;
+            default:
+                return false;
+        }
+    }
+
     private void ToggleMute()
     {
         _muted = !_muted;
@@ -592,5 +731,28 @@ public sealed partial class PlayerView : UserControl
         }
         finally { _playerStop.Release(); }
         Dispose();
+    }
+
+    /// <summary>Ends the view: timers and window hooks go, the player is released, and the window is told.</summary>
+    private void Dispose()
+    {
+        if (_disposed) return;
+        _disposed = true;
+        foreach (var timer in new[] { _timer, _upNextTimer, _volumePopTimer, _zapTimer, _bannerTimer, _keyNoticeTimer, _dockTimer }) timer?.Stop();
+        _trackPreferenceCts?.Cancel();
+        foreach (var host in _keyHosts) host.KeyDown -= OnHostKeyDown;
+        _keyHosts.Clear();
+        if (_host is not null) { _host.Closed -= OnPlaybackHostClosed; _host.PositionChanged -= OnVideoHostPositionChanged; }
+        if (_pictureWindow is { } picture)
+        {
+            _pictureWindow = null;
+            picture.Content = null;
+            picture.Close();
+            PictureInPictureChanged?.Invoke(false);
+        }
+        _video.MediaPlayer = null;
+        _mp.Dispose();
+        _media?.Dispose();
+        PlaybackClosed?.Invoke(this, EventArgs.Empty);
     }
 }

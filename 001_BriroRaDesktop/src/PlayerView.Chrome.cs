@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
@@ -9,6 +10,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
 
@@ -249,6 +251,121 @@ public sealed partial class PlayerView
     }
 
     private void OnPlaybackHostClosed(object? sender, EventArgs e) => ClosePlaybackAsync();
+
+    // ---- Video overlay ----
+    // VideoView shows its content (the controls) in a borderless window of its own over the
+    // native video; it follows only the window it was first shown in, so moves into and out of
+    // picture-in-picture and the floating window's own moves are followed here.
+    private Window? VideoOverlay => TopLevel.GetTopLevel(ControlsRoot) as Window;
+
+    private void SyncVideoOverlay()
+    {
+        if (_disposed || VideoOverlay is not { IsVisible: true } overlay || TopLevel.GetTopLevel(_video) is null
+            || _video.Bounds.Width <= 0 || _video.Bounds.Height <= 0) return;
+        overlay.Width = _video.Bounds.Width;
+        overlay.Height = _video.Bounds.Height;
+        overlay.Position = _video.PointToScreen(default);
+    }
+
+    private void OnVideoHostPositionChanged(object? sender, PixelPointEventArgs e) => SyncVideoOverlay();
+
+    /// <summary>Syncs once the moved view has been laid out.</summary>
+    private void QueueVideoOverlaySync() => Dispatcher.UIThread.Post(SyncVideoOverlay, DispatcherPriority.Loaded);
+
+    /// <summary>Syncs after layout and again once the window manager has placed a new window.</summary>
+    private void SettleVideoOverlay()
+    {
+        QueueVideoOverlaySync();
+        DispatcherTimer.RunOnce(SyncVideoOverlay, TimeSpan.FromMilliseconds(300));
+    }
+
+    /// <summary>The controls stay above the window showing the video, the topmost picture-in-picture window too.</summary>
+    private void TrackVideoOverlayHost()
+    {
+        if (VideoOverlay is { } overlay && TopLevel.GetTopLevel(this) is Window host) overlay.Topmost = host.Topmost;
+    }
+
+    /// <summary>Hidden while the view changes windows; VideoView shows it again over the new one.</summary>
+    private void HideVideoOverlayForMove() => VideoOverlay?.Hide();
+
+    // ---- Picture-in-picture window ----
+    private void LockPictureAspect(Window window) => window.Resized += KeepPictureAspect;
+
+    private void UnlockPictureAspect(Window window) => window.Resized -= KeepPictureAspect;
+
+    private void KeepPictureAspect(object? sender, WindowResizedEventArgs e)
+    {
+        // Whichever edge is dragged, the height follows the width, so the picture keeps 16:9.
+        var height = Math.Round(e.ClientSize.Width / _pictureAspect);
+        if (sender is Window window && Math.Abs(e.ClientSize.Height - height) > 1) window.Height = height;
+    }
+
+    /// <summary>The edge of the floating window a press within 8 pixels of its border resizes; null inside.</summary>
+    private static WindowEdge? PictureResizeEdge(Point point, Size size, double grip = 8)
+    {
+        bool left = point.X <= grip, right = point.X >= size.Width - grip, top = point.Y <= grip, bottom = point.Y >= size.Height - grip;
+        return (top, bottom, left, right) switch
+        {
+            (true, _, true, _) => WindowEdge.NorthWest,
+            (true, _, _, true) => WindowEdge.NorthEast,
+            (_, true, true, _) => WindowEdge.SouthWest,
+            (_, true, _, true) => WindowEdge.SouthEast,
+            (true, _, _, _) => WindowEdge.North,
+            (_, true, _, _) => WindowEdge.South,
+            (_, _, true, _) => WindowEdge.West,
+            (_, _, _, true) => WindowEdge.East,
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// True for a press on the picture or the bars' empty space, false on anything that takes
+    /// input itself or on an open panel; a resize edge counts even over a control.
+    /// </summary>
+    private bool IsPictureDragSurface(Visual? source, bool resizing = false) => resizing || source is null
+        || !source.GetSelfAndVisualAncestors().Any(v => v is Button or Slider or ComboBox or ListBox or TextBox or ScrollBar
+            || ReferenceEquals(v, _drawer) || ReferenceEquals(v, _dock) || ReferenceEquals(v, _volumePop));
+
+    // ---- Volume pop-up ----
+    /// <summary>
+    /// Where the window is too narrow for the volume slider, resting on the mute button raises a
+    /// vertical one above it; both sliders show the same volume.
+    /// </summary>
+    private void InitializeVolumePop(Grid overlay)
+    {
+        _volumeRise.Height = 110;
+        StyleSlider(_volumeRise, 3, VolumeRiseThumb);
+        AutomationProperties.SetName(_volumeRise, L.T("Lautstärke", "Volume"));
+        _volumeRiseLabel.HorizontalAlignment = HorizontalAlignment.Center;
+        _volumeRiseLabel.Text = ((int)_volume.Value).ToString();
+        _volumeRise.Value = _volume.Value;
+        _volumePop.Child = Ui.Stack(8, _volumeRiseLabel, _volumeRise);
+        Grid.SetRow(_volumePop, 1);
+        overlay.Children.Add(_volumePop);
+        _volume.PropertyChanged += (_, e) =>
+        {
+            if (e.Property != Slider.ValueProperty) return;
+            _volumeRise.Value = _volume.Value;
+            _volumeRiseLabel.Text = ((int)_volume.Value).ToString();
+        };
+        _volumeRise.PropertyChanged += (_, e) => { if (e.Property == Slider.ValueProperty) _volume.Value = _volumeRise.Value; };
+        _mute.PointerEntered += (_, _) =>
+        {
+            if (_volume.IsVisible || _closing || _mute.TranslatePoint(default, overlay) is not { } at) return;
+            _volumePop.Margin = new Thickness(at.X + (_mute.Bounds.Width - _volumePop.Width) / 2, 0, 0, 8);
+            _volumePop.IsVisible = true;
+            _volumePopTimer.Start();
+        };
+        // The pop-up closes shortly after the pointer has left both the button and the pop-up.
+        _volumePopTimer.Tick += (_, _) => { if (!_mute.IsPointerOver && !_volumePop.IsPointerOver) CloseVolumePop(); };
+    }
+
+    private void CloseVolumePop()
+    {
+        _volumePopTimer.Stop();
+        _volumePop.IsVisible = false;
+    }
+
 
     /// <summary>
     /// Builds the floating window's back, pause and forward buttons; hidden until
