@@ -327,6 +327,28 @@ public sealed partial class PlayerView : UserControl
         ? LiveStreamFormat.Hls : LiveStreamFormat.Direct;
     internal void RevealControls() => Reveal();
 
+    /// <summary>The system media controls show what plays and where, and their buttons act on this player.</summary>
+    internal void BindMediaSession(MediaSession session)
+    {
+        session.Attach(this, button => Dispatcher.UIThread.Post(() =>
+        {
+            if (_closing || _disposed) return;
+            switch (button)
+            {
+                case MediaButton.Play when !_mp.IsPlaying:
+                case MediaButton.Pause when _mp.IsPlaying:
+                case MediaButton.PlayPause: TogglePause(); break;
+                case MediaButton.Stop: _ = ClosePlaybackAsync(); break;
+                case MediaButton.Next or MediaButton.Previous when CanZap: ZapBy(button == MediaButton.Next ? 1 : -1); break;
+                case MediaButton.Next: _ = NextAsync(); break;
+            }
+        }), position => Dispatcher.UIThread.Post(() => SeekTo((long)position.TotalMilliseconds)));
+        PlaybackStarted += (_, request) => session.Show(this, MediaSession.Describe(request), request.Seekable, NextEpisode() is not null);
+        PlayStateChanged += playing => session.SetPlaying(this, playing);
+        _timer.Tick += (_, _) => session.SetTimeline(this, TimeSpan.FromMilliseconds(_lastPosition), TimeSpan.FromMilliseconds(Math.Max(0, _lastDuration)));
+        PlaybackClosed += (_, _) => session.Detach(this);
+    }
+
     internal void SetServiceNotice(string? title, Action? open = null)
     {
         if (ControlsRoot is not Grid overlay) return;
