@@ -53,6 +53,31 @@ public sealed partial class PlayerView : UserControl
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>Injected by the window: the profile's remembered tracks and how to remember a choice; null = none.</summary>
+    internal Func<CatalogItem, TrackPreference>? PreferredTracks { get; set; }
+    internal Func<CatalogItem, string, string, Task>? RememberTracks { get; set; }
+
+    /// <summary>Puts the remembered audio and subtitle languages on the stream that just started.</summary>
+    void ApplyTrackPreferences()
+    {
+        if (PreferredTracks?.Invoke(_request.Item) is not { } preference || (preference.Audio.Length == 0 && preference.Subtitle.Length == 0)) return;
+        _trackPreferenceCts?.Cancel();
+        _trackPreferenceCts = new CancellationTokenSource();
+        _ = ApplyTrackPreferencesAsync(preference, _mp, _recovery.Generation, _trackPreferenceCts.Token);
+    }
+
+    /// <summary>The player's audio or subtitle tracks with the language their tag or name gives.</summary>
+    IReadOnlyList<TrackLanguage> TrackLanguagesOf(TrackType type)
+    {
+        var tracks = _media?.Tracks ?? [];
+        var descriptions = type == TrackType.Audio ? _mp.AudioTrackDescription : _mp.SpuDescription;
+        return descriptions.Where(d => d.Id != -1).Select(d =>
+        {
+            var track = tracks.FirstOrDefault(t => t.TrackType == type && t.Id == d.Id);
+            return new TrackLanguage(d.Id, TrackLanguages.Normalize(track.Language, d.Name), TrackLanguages.IsForced(d.Name ?? track.Description));
+        }).ToArray();
+    }
+
     void ChooseAudioTrack(int id)
     {
         // A manual choice cancels any pending automatic pass, so the preference logic cannot
@@ -291,7 +316,6 @@ public sealed partial class PlayerView : UserControl
 
     public string? PlaybackTitle => _request?.Title;
     internal bool IsStreaming => _request is { Url.IsFile: false };
-    internal Control? ControlsRoot { get; }
     internal LibVLCSharp.Shared.MediaPlayer? NativePlayer => _mp;
     internal bool IsActivelyPlaying => !_closing && !_disposed && _mp.IsPlaying;
 
@@ -302,6 +326,28 @@ public sealed partial class PlayerView : UserControl
     internal LiveStreamFormat LiveFormat => _request?.Url.AbsolutePath.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) == true
         ? LiveStreamFormat.Hls : LiveStreamFormat.Direct;
     internal void RevealControls() => Reveal();
+
+    /// <summary>The system media controls show what plays and where, and their buttons act on this player.</summary>
+    internal void BindMediaSession(MediaSession session)
+    {
+        session.Attach(this, button => Dispatcher.UIThread.Post(() =>
+        {
+            if (_closing || _disposed) return;
+            switch (button)
+            {
+                case MediaButton.Play when !_mp.IsPlaying:
+                case MediaButton.Pause when _mp.IsPlaying:
+                case MediaButton.PlayPause: TogglePause(); break;
+                case MediaButton.Stop: _ = ClosePlaybackAsync(); break;
+                case MediaButton.Next or MediaButton.Previous when CanZap: ZapBy(button == MediaButton.Next ? 1 : -1); break;
+                case MediaButton.Next: _ = NextAsync(); break;
+            }
+        }), position => Dispatcher.UIThread.Post(() => SeekTo((long)position.TotalMilliseconds)));
+        PlaybackStarted += (_, request) => session.Show(this, MediaSession.Describe(request), request.Seekable, NextEpisode() is not null);
+        PlayStateChanged += playing => session.SetPlaying(this, playing);
+        _timer.Tick += (_, _) => session.SetTimeline(this, TimeSpan.FromMilliseconds(_lastPosition), TimeSpan.FromMilliseconds(Math.Max(0, _lastDuration)));
+        PlaybackClosed += (_, _) => session.Detach(this);
+    }
 
     internal void SetServiceNotice(string? title, Action? open = null)
     {
