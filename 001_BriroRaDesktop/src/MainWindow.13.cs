@@ -7,6 +7,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -34,6 +35,7 @@ public sealed partial class MainWindow : Window
         // Profiles are ordered by last use, newest first, and capped at four. A line never used
         // has the default LastUsed and sorts last. No lines at all means first start.
         var quickLines = _lines.All.OrderByDescending(l => l.LastUsed).Take(4).ToArray();
+        var scope = new jg { cla = this, root = root, user = user, signIn = signIn };
 
         // Caption above each form field.
         static TextBlock Label(string text) => Ui.Text(text, 13, Brush.Parse("#A9ADBA"), FontWeight.SemiBold);
@@ -81,7 +83,6 @@ public sealed partial class MainWindow : Window
         // The wall host does not hit-test, so pointer input passes through the artwork to the
         // controls above it.
         _wallHost = new Canvas { IsHitTestVisible = false, Children = { _plane } };
-        _wallHost.SizeChanged += OnWallSizeChanged;
         root.Background = Brush.Parse("#07080C");
         root.Children.Add(_wallHost);
         // The layers are drawn in the order added: the wall first, then an accent glow and a dark
@@ -110,12 +111,14 @@ public sealed partial class MainWindow : Window
         _started = Environment.TickCount64;
         // The timer ticks every 33 ms, about 30 times a second, at background priority. It is null
         // when motion is off, so the attach and detach handlers use ?. and do nothing.
-        _clock = Motion.Enabled ? new DispatcherTimer(TimeSpan.FromMilliseconds(33), DispatcherPriority.Background, (_, _) => Tick()) : null;
-        root.AttachedToVisualTree += (_, _) => _clock?.Start();
-        // On detach the clock stops and every bitmap collected in _bitmaps is disposed and the
-        // list emptied. A later attach starts from an empty list.
-        root.DetachedFromVisualTree += (_, _) =>
-        { _clock?.Stop(); foreach (var bitmap in _bitmaps) bitmap.Dispose(); _bitmaps.Clear(); };
+        var wall = new Wall { plane = _plane, drift = _drift, started = _started, arts = _arts, bitmaps = _bitmaps, owner = this, root = root };
+        _wallHost.SizeChanged += wall.CenterPlane;
+        _clock = Motion.Enabled ? new DispatcherTimer(TimeSpan.FromMilliseconds(33), DispatcherPriority.Background, wall.Drift) : null;
+        wall.clock = _clock!;
+        // Attaching starts the clock and loads the covers; on detach the clock stops and the
+        // covers are released two seconds later unless the page came back.
+        root.AttachedToVisualTree += wall.Attached;
+        root.DetachedFromVisualTree += wall.Detached;
 
         // Row of profile tiles shown on the artwork wall.
         var stage = new StackPanel { Orientation = Orientation.Horizontal, Spacing = HeaderSolidOffset, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 34, 0, 0) };
@@ -129,7 +132,7 @@ public sealed partial class MainWindow : Window
             // connected" text instead of its expiry status.
             if (line.LastUsed == default)
             {
-                var notConnected = BriroRa.Core.L.T("Noch nicht verbunden", "Not connected yet");
+                var notConnected = L.T("Noch nicht verbunden", "Not connected yet");
                 profile = (notConnected, Ui.TextTertiary);
             }
             else
@@ -149,20 +152,20 @@ public sealed partial class MainWindow : Window
             var dot = new Ellipse { Width = WallGap, Height = WallGap, Fill = accent, Stroke = Brush.Parse("#FF0B0C11"), StrokeThickness = 4, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 6, 6) };
             // Tile names are numbered 0 to 3 in the same order as quickLines.
             var tile = WhoTile($"LoginProfile-{profileTile++}", mark, dot, line.Name, status);
-            AutomationProperties.SetName(tile, BriroRa.Core.L.T($"Als {line.Name} anmelden", $"Sign in as {line.Name}"));
-            tile.Click += (_, _) => LoadLine(line, user, remember: true, _ct);
+            AutomationProperties.SetName(tile, L.T($"Als {line.Name} anmelden", $"Sign in as {line.Name}"));
+            tile.Click += new LineTile { tile = tile, choice = new LineChoice { line = line, scope = scope } }.OnClick;
             stage.Children.Add(tile);
         }
         var plus = new Path { Data = Geometry.Parse("M12 5 L12 19 M5 12 L19 12"), Stroke = Brush.Parse("#C9CCD6"), StrokeThickness = 1.6, StrokeLineCap = PenLineCap.Round, Width = HeaderSolidOffset, Height = HeaderSolidOffset, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        _addTile = WhoTile("LoginNewAccount", plus, null, BriroRa.Core.L.T("Neuer Zugang", "New login"),
-            BriroRa.Core.L.T("Mit Benutzername\nund Passwort", "With username\nand password"), isNew: true);
+        _addTile = WhoTile("LoginNewAccount", plus, null, L.T("Neuer Zugang", "New login"),
+            L.T("Mit Benutzername\nund Passwort", "With username\nand password"), dashed: true);
         stage.Children.Add(_addTile);
 
-        var heading = Ui.Text(BriroRa.Core.L.T("Wer schaut heute?", "Who's watching?"), 44, Ui.TextPrimary, FontWeight.Bold);
+        var heading = Ui.Text(L.T("Wer schaut heute?", "Who's watching?"), 44, Ui.TextPrimary, FontWeight.Bold);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         heading.LetterSpacing = -0.5;
         heading.Margin = new Thickness(0, WallGap, 0, 0);
-        var intro = Ui.Text(BriroRa.Core.L.T("Wähle dein Profil – ohne Passwort, mit einem Klick.", "Choose your profile – no password, just one click."),
+        var intro = Ui.Text(L.T("Wähle dein Profil – ohne Passwort, mit einem Klick.", "Choose your profile – no password, just one click."),
             16, Brush.Parse("#A3A8B6"));
         intro.HorizontalAlignment = HorizontalAlignment.Center;
         // The failure pill is added to the profile wall only when one is returned.
@@ -179,8 +182,8 @@ public sealed partial class MainWindow : Window
         // the profile wall, back button and footer are left out or hidden.
         var firstStart = _firstStart = quickLines.Length == 0;
         var accessHeading = Ui.Text(
-            firstStart ? BriroRa.Core.L.T("Anmelden", "Sign in")
-                : BriroRa.Core.L.T("Neuen Zugang anmelden", "Sign in with a new login"),
+            firstStart ? L.T("Anmelden", "Sign in")
+                : L.T("Neuen Zugang anmelden", "Sign in with a new login"),
             WallTilt, Ui.TextPrimary, FontWeight.Bold);
         var headingRow = new StackPanel { Spacing = 10 };
         Button? backButton = null;
@@ -189,18 +192,18 @@ public sealed partial class MainWindow : Window
             backButton = new Button
             {
                 Name = "LoginBackToProfiles",
-                Content = Ui.Row(6, Ui.Icon("back", Ui.TextSecondary, 13), Ui.Text(BriroRa.Core.L.T("Profile", "Profiles"), 13, Ui.TextSecondary, FontWeight.SemiBold)),
+                Content = Ui.Row(6, Ui.Icon("back", Ui.TextSecondary, 13), Ui.Text(L.T("Profile", "Profiles"), 13, Ui.TextSecondary, FontWeight.SemiBold)),
                 Padding = new Thickness(6, 4), MinHeight = 0, HorizontalAlignment = HorizontalAlignment.Left,
                 Background = Brushes.Transparent
             };
-            AutomationProperties.SetName(backButton, BriroRa.Core.L.T("Zurück zu den Profilen", "Back to profiles"));
+            AutomationProperties.SetName(backButton, L.T("Zurück zu den Profilen", "Back to profiles"));
             headingRow.Children.Add(backButton);
         }
         headingRow.Children.Add(accessHeading);
-        var lostPassword = new TextBlock { FontSize = 12.5, Foreground = Brush.Parse("#8D92A1"), TextWrapping = TextWrapping.Wrap, Inlines = new InlineCollection { new Run(BriroRa.Core.L.T("Deine Zugangsdaten findest du im Kundenportal. ", "You can find your credentials in the customer portal. ")) } };
+        var lostPassword = new TextBlock { FontSize = 12.5, Foreground = Brush.Parse("#8D92A1"), TextWrapping = TextWrapping.Wrap, Inlines = new InlineCollection { new Run(L.T("Deine Zugangsdaten findest du im Kundenportal. ", "You can find your credentials in the customer portal. ")) } };
         var website = new Button { Name = "LoginWebsite", Content = Ui.Text("customer-portal.example →", 12.5, Accent.LightBrush, FontWeight.SemiBold), Padding = new Thickness(0), MinHeight = 0, Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left };
-        website.Click += (_, _) => OnProviderWebsite();
-        var hint = Ui.Row(8, Ui.Icon("sparkle", Accent.LightBrush, 13), Ui.Text(BriroRa.Core.L.T("Nach der Anmeldung wird dein Zugang als Profil gespeichert – beim nächsten Mal genügt ein Klick.", "After signing in, your login is kept as a profile – next time one click is enough."), 12, Brush.Parse("#8D92A1")));
+        website.Click += wall.OpenSite;
+        var hint = Ui.Row(8, Ui.Icon("sparkle", Accent.LightBrush, 13), Ui.Text(L.T("Nach der Anmeldung wird dein Zugang als Profil gespeichert – beim nächsten Mal genügt ein Klick.", "After signing in, your login is kept as a profile – next time one click is enough."), 12, Brush.Parse("#8D92A1")));
         ((TextBlock)hint.Children[1]).TextWrapping = TextWrapping.Wrap;
         ((TextBlock)hint.Children[1]).MaxWidth = 360;
         ((Control)hint.Children[0]).VerticalAlignment = VerticalAlignment.Top;
@@ -211,8 +214,8 @@ public sealed partial class MainWindow : Window
         error.Margin = new Thickness(2, 0, 0, 0);
         var cardContent = new StackPanel { Spacing = 16 };
         cardContent.Children.Add(headingRow);
-        cardContent.Children.Add(Ui.Stack(8, Label(BriroRa.Core.L.T("Benutzername", "Username")), user));
-        cardContent.Children.Add(Ui.Stack(8, Label(BriroRa.Core.L.T("Passwort", "Password")), passwordField));
+        cardContent.Children.Add(Ui.Stack(8, Label(L.T("Benutzername", "Username")), user));
+        cardContent.Children.Add(Ui.Stack(8, Label(L.T("Passwort", "Password")), passwordField));
         cardContent.Children.Add(Ui.Stack(4, lostPassword, website));
         cardContent.Children.Add(error); cardContent.Children.Add(signIn); cardContent.Children.Add(connection); cardContent.Children.Add(hint);
         var card = new Border
@@ -239,11 +242,11 @@ public sealed partial class MainWindow : Window
         if (firstStart)
         {
             // First-start frame: a welcome line and subtitle above the card.
-            var welcome = Ui.Text(BriroRa.Core.L.T("Willkommen bei RALDEZA Play", "Welcome to RALDEZA Play"), HeaderSolidOffset, Ui.TextPrimary, FontWeight.Bold);
+            var welcome = Ui.Text(L.T("Willkommen bei RALDEZA Play", "Welcome to RALDEZA Play"), HeaderSolidOffset, Ui.TextPrimary, FontWeight.Bold);
             welcome.LetterSpacing = -0.5;
             welcome.HorizontalAlignment = HorizontalAlignment.Center;
             welcome.TextAlignment = TextAlignment.Center;
-            var subtitle = Ui.Text(BriroRa.Core.L.T("Live-TV, Filme und Serien – melde dich mit deinem Zugang an.", "Live TV, movies and series – sign in with your login."), 16, Brush.Parse("#A3A8B6"));
+            var subtitle = Ui.Text(L.T("Live-TV, Filme und Serien – melde dich mit deinem Zugang an.", "Live TV, movies and series – sign in with your login."), 16, Brush.Parse("#A3A8B6"));
             subtitle.HorizontalAlignment = HorizontalAlignment.Center;
             var logoMark = Ui.Brand(WallTilt); logoMark.HorizontalAlignment = HorizontalAlignment.Center;
             card.HorizontalAlignment = HorizontalAlignment.Center; card.Margin = new Thickness(0, 26, 0, 0);
@@ -259,14 +262,16 @@ public sealed partial class MainWindow : Window
         _formHost = new Viewbox { Name = "LoginFormView", Child = accessArea, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, IsVisible = firstStart };
         _whoHost = new Viewbox { Name = "LoginWhoView", Child = who, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, IsVisible = !firstStart };
         // The footer only accompanies the profile wall, so it is hidden on first start.
-        _footer = new TextBlock { FontSize = 12.5, Foreground = Brush.Parse("#8D92A1"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30), IsVisible = !firstStart, Text = BriroRa.Core.L.T("Deine Zugangsdaten findest du im Kundenportal · customer-portal.example", "You can find your credentials in the customer portal · customer-portal.example") };
+        _footer = new TextBlock { FontSize = 12.5, Foreground = Brush.Parse("#8D92A1"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30), IsVisible = !firstStart, Text = L.T("Deine Zugangsdaten findest du im Kundenportal · customer-portal.example", "You can find your credentials in the customer portal · customer-portal.example") };
         root.Children.Add(_whoHost); root.Children.Add(_formHost); root.Children.Add(_footer);
 
         // Choosing "New login" switches to the form and puts the cursor in the username field
         // right away.
-        _addTile.Click += (_, _) => { SwitchView(false); user.Focus(); };
-        // The back button exists only when saved profiles exist.
-        if (backButton is not null) backButton.Click += (_, _) => SwitchView(true);
+        (scope.wallHost, scope.formHost, scope.whoHost, scope.footer, scope.firstStart, scope.addTile) = (_wallHost, _formHost, _whoHost, _footer, firstStart, _addTile);
+        _addTile.Click += scope.OnAddProfile;
+        // The back button exists only when saved profiles exist; Back does the same from the form.
+        if (backButton is not null) backButton.Click += scope.OnShowProfiles;
+        root.KeyDown += scope.OnKeyDown;
 
         // Tab/Shift+Tab wrap inside the visible login stage so keyboard focus never lands behind it.
         root.AddHandler(KeyDownEvent, (_, ev) =>
@@ -337,5 +342,35 @@ public sealed partial class MainWindow : Window
             _wallHost.Opacity = 1;
             _view.Opacity = 1; _view.RenderTransform = TransformOperations.Identity;
         }
+    }
+}
+
+internal static class InteractionVisuals
+{
+    /// <summary>The visual's bounds in its window's coordinates; false while it is not shown.</summary>
+    public static bool TryGetVisibleBounds(Visual visual, out Rect bounds)
+    {
+        bounds = default;
+        if (!visual.IsEffectivelyVisible || TopLevel.GetTopLevel(visual) is not { } top || visual.TransformToVisual(top) is not { } transform)
+            return false;
+        bounds = new Rect(visual.Bounds.Size).TransformToAABB(transform);
+        return bounds.Width > 0 && bounds.Height > 0;
+    }
+}
+
+internal static class ActiveInteractionOwner
+{
+    /// <summary>The next stop from index at (-1: none yet) in the given direction, wrapping around
+    /// and skipping controls outside the visible area; null when none qualifies.</summary>
+    public static Control? NextTabStop(IReadOnlyList<Control> order, int at, bool forward, Rect visible)
+    {
+        var start = at >= 0 ? at : forward ? -1 : order.Count;
+        for (var step = 1; step <= order.Count; step++)
+        {
+            var candidate = order[((start + (forward ? step : -step)) % order.Count + order.Count) % order.Count];
+            if (InteractionVisuals.TryGetVisibleBounds(candidate, out var bounds) && bounds.Intersects(visible))
+                return candidate;
+        }
+        return null;
     }
 }

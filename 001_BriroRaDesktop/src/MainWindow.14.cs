@@ -112,6 +112,7 @@ public sealed partial class MainWindow : Window
             Stroke = Accent.Fill(), IsHitTestVisible = false,
         };
         circle.Children.Add(arc);
+        var spinner = new SpinnerArc { arc = arc };
         // With motion off, the arc stays as a still 110-degree segment starting at twelve o'clock.
         if (!Motion.Enabled)
             return;
@@ -119,10 +120,10 @@ public sealed partial class MainWindow : Window
         // tile is not attached yet, it waits for AttachedToVisualTree, so the animation never
         // starts on a detached control.
         if (arc.IsAttachedToVisualTree())
-            Dispatcher.UIThread.Post(() => SweepAsync(arc), DispatcherPriority.Render);
+            Dispatcher.UIThread.Post(() => spinner.StartSpin(), DispatcherPriority.Render);
         else
             arc.AttachedToVisualTree += (_, _) =>
-                Dispatcher.UIThread.Post(() => SweepAsync(arc), DispatcherPriority.Render);
+                Dispatcher.UIThread.Post(() => spinner.StartSpin(), DispatcherPriority.Render);
     }
 
     static Control? FailurePill(string? failure)
@@ -146,5 +147,21 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(0, 14, 0, 0),
             [AutomationProperties.LiveSettingProperty] = AutomationLiveSetting.Polite,
         };
+    }
+}
+
+/// <summary>Fluent helpers for controls built in object initializers.</summary>
+internal static class ControlMarks
+{
+    public static T Class<T>(this T control, string name) where T : StyledElement
+    {
+        control.Classes.Add(name);
+        return control;
+    }
+
+    public static TextBlock Muted(this TextBlock text)
+    {
+        text.Foreground = Ui.TextTertiary;
+        return text;
     }
 }

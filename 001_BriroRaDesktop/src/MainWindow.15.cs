@@ -90,22 +90,12 @@ public sealed partial class MainWindow : Window
         signIn.HorizontalContentAlignment = HorizontalAlignment.Center;
         signIn.MinHeight = 54;
         var connection = BuildLoginConnection(error);
-        signIn.Click += (_, _) => Run(async () =>
-        {
-            await SignInAsync(user.Text ?? "", pw.Text ?? "", ct);
-            // The page changed while sign-in was running, so the shell must not replace whatever
-            // page is now showing.
-            if (ct.IsCancellationRequested) return;
-            // A settings view still in the player host refreshes its problem list before the shell
-            // takes over.
-            if (PlayerHost.Content is SettingsView problem) problem.LoadProblems();
-            ShowShell();
-            await LoadAccountAsync(ct);
-        });
-        // Enter raises the button's own Click event, so keyboard and mouse sign-in run the same
-        // handler and use the same token.
-        user.KeyDown += (_, e) => { if (e.Key == Key.Enter) signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); };
-        pw.KeyDown += (_, e) => { if (e.Key == Key.Enter) signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); };
+        // The form checks its fields, applies the chosen connection, signs in and reports a
+        // failure beside itself; Enter in the username moves on, Enter in the password submits.
+        var signInForm = new SignInForm { user = user, password = pw, reveal = reveal, signIn = signIn, error = error, connection = connection, owner = this, ct = ct, root = root };
+        signIn.Click += signInForm.OnSignInClick;
+        user.KeyDown += signInForm.OnUserKeyDown;
+        pw.KeyDown += signInForm.OnPasswordKeyDown;
 
         if (NavigationPreferences.NewDesign)
         {
@@ -471,6 +461,72 @@ public sealed partial class MainWindow : Window
     private int _wallLit, _wallStepShown = -1;
     private long _wallStartedAt, _wallFinaleAt, _wallNextFlare, _wallCountFrom, _wallCountTarget;
     private bool _wallResting;
+
+    public MainWindow(AppConfig config)
+    {
+        // The panel and update key come from the build, never from user settings.
+        ReleaseTrust.Apply(config);
+        _config = config;
+        _profileDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALDEZA PLAY", "profiles-v1");
+        Directory.CreateDirectory(_profileDirectory);
+        _defaultServer = config.Server;
+        _defaultHttpsServer = config.HttpsServer;
+        _defaultEndpoints = config.Endpoints();
+        _providerPreferences = new ProviderPreferences(_profileDirectory);
+        // A provider chosen on this device replaces the bundled one; only the bundled one has an
+        // HTTPS address.
+        if (_providerPreferences.CustomServer is { } custom && !IsDefaultProvider(custom))
+        {
+            config.Server = custom;
+            config.HttpsServer = null;
+        }
+        _connectionPreferences = new ConnectionPreferences(Path.Combine(_profileDirectory, "connection"), config.Server);
+        _sessionStore = new SessionStore(Path.Combine(_profileDirectory, "session"), config.Server);
+        _xc = new XcClient(_connectionPreferences.UseHttps ? config.SecureServer ?? config.Server : config.Server);
+        _tmdb = new TmdbClient(config.TmdbToken);
+        _lines = new ProviderProfiles(_profileDirectory, true);
+        // Nothing is remembered where it could not be stored protected.
+        _rememberSession = SessionStore.Protected;
+        _guideTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _managementTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _accountTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+        _accountTimer.Tick += OnAccountTimerTick;
+
+        _notice = new TextBlock { Name = "NoticeText", FontSize = 13, Foreground = Ui.TextPrimary, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        // The close button is the grid's first button; ShowShell names it for screen readers.
+        var closeNotice = Ui.IconButton("close", L.T("Hinweis schließen", "Dismiss notification"), HideNotice);
+        Grid.SetColumn(closeNotice, 2);
+        _undoNoticeButton = Ui.Button(L.T("Rückgängig", "Undo"), null, "glass", UndoNotice);
+        _undoNoticeButton.Name = "NoticeUndo";
+        _undoNoticeButton.IsVisible = false;
+        Grid.SetColumn(_undoNoticeButton, 1);
+        _noticeBox = new Border
+        {
+            Name = "Notice", IsVisible = false, Background = Ui.SurfaceRaised, Padding = new Thickness(32, 8),
+            Child = new Grid { ColumnDefinitions = new("*,Auto,Auto"), ColumnSpacing = 8, Children = { _notice, closeNotice, _undoNoticeButton } }
+        };
+        Avalonia.Automation.AutomationProperties.SetLiveSetting(_notice, Avalonia.Automation.AutomationLiveSetting.Polite);
+
+        Title = "RALDEZA PLAY";
+        Width = WindowPlacement.Preferred.Width;
+        Height = WindowPlacement.Preferred.Height;
+        _body.PropertyChanged += OnBodyPropertyChanged;
+        _body.AddHandler(ScrollViewer.ScrollChangedEvent, OnBodyScrollChanged);
+        CatalogChanged += WarmCatalogIfReady;
+        Opened += OnWindowOpened;
+        Closed += OnWindowClosed;
+        KeyDown += OnWindowKeyDown;
+        Closing += OnCloseRequested;
+        InitializeCommandPalette();
+        InitializeLines();
+        InitializeManagement();
+        PlaceWindow(true);
+        // A remembered sign-in is restored from OnWindowOpened behind the startup scene; otherwise
+        // the sign-in screen shows at once.
+        _restoringRememberedSession = _rememberSession && _sessionStore.Exists;
+        if (_restoringRememberedSession) ShowStartup(L.T("Anmeldung wird geladen …", "Restoring your session …"), 0);
+        else ShowLogin();
+    }
 
     internal PlayerView? ActivePlayer => _player;
     public MainWindow() : this(AppConfig.Load(AppContext.BaseDirectory)) { }

@@ -33,6 +33,51 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
+    internal async Task SignInAsync(string username, string password, CancellationToken ct)
+    {
+        var entry = new EntryFlag();
+        try { await SignInCoreAsync(username, password, entry.MarkEntered, ct); }
+        catch when (!entry.entered && !_shuttingDown)
+        {
+            // A sign-in that never reached the shell leaves no half-open session behind, so the
+            // next attempt (or another provider) starts clean.
+            CancelCatalogLoading();
+            await StopDownloadSessionAsync();
+            _xc.Logout();
+            _profile = null;
+            _detailsCache = null;
+            throw;
+        }
+    }
+
+    /// <summary>Registers this device with the panel once per account and sends the heartbeat;
+    /// the panel's personal messages come back with it.</summary>
+    private async Task SendPresenceAsync()
+    {
+        if (_panel is not { } panel || _shuttingDown || !_managementPrefs.SharePresence || _xc.Account is not { } account) return;
+        await _presenceGate.WaitAsync();
+        try
+        {
+            if (_registration is null)
+            {
+                _panelSession = new(Path.Combine(_profileDirectory, "panel-sessions"),
+                    _config.PanelUrl + "|" + ManagementPreferences.AccountKey(_config.Server, account.Username));
+                if (await _panelSession.LoadAsync() is { } saved) _registration = new(saved.Username, saved.Password);
+                else
+                {
+                    _registration = await panel.RegisterAsync(account.Username, AppVersion, _managementCts.Token);
+                    await _panelSession.SaveAsync(_registration.Id, _registration.Token);
+                }
+            }
+            var messages = await panel.HeartbeatAsync(_registration.Token, AppVersion, _player is not null, _managementCts.Token);
+            _personalMessages.Clear();
+            _personalMessages.AddRange(messages.Messages);
+            RefreshAnnouncements();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException) { Diagnostics.Record("panel-presence", ex); }
+        finally { _presenceGate.Release(); }
+    }
+
     private async Task SignInCoreAsync(string username, string password, Action entered, CancellationToken ct)
     {
         _xc.UseEndpoints(ProviderEndpoints.SelectMany(e => e.Addresses));
@@ -125,6 +170,27 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>Keeps the startup screen over the shell being built: the live wall itself, or a
+    /// snapshot of the classic startup page; null when no startup screen is showing.</summary>
+    private Control? HoldStartupFrame()
+    {
+        if (Content is not Grid { Name: "StartupPage" } page) return null;
+        if (ReferenceEquals(page, _wall))
+        {
+            Content = null;
+            return _wallVeil = page;
+        }
+        var size = PixelSize.FromSize(page.Bounds.Size, RenderScaling);
+        if (size.Width < 1 || size.Height < 1) return null;
+        var frame = new RenderTargetBitmap(size, new Vector(96 * RenderScaling, 96 * RenderScaling));
+        frame.Render(page);
+        _startupVeilFrame = frame;
+        return _startupVeil = new Image { Source = frame, Stretch = Stretch.Fill, RenderTransformOrigin = RelativePoint.Center };
+    }
+
+    /// <summary>The header's search field narrows with the header, at the same steps as the line pill.</summary>
+    private static double SearchFieldWidth(double header) => header < 1240 ? 220 : header < 1500 ? 280 : 340;
+
     private void ShowShell()
     {
         Control? holdFrame = HoldStartupFrame();
@@ -176,7 +242,7 @@ public sealed partial class MainWindow : Window
                 overlay.Transitions = new Transitions {
                       new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(200), Easing = new CubicEaseOut() } };
                                     var headerLayer = new Grid { Name = "AppHeaderLayer" };
-        var scaledHeader = Scaled(header, centered: false);
+        var scaledHeader = Scaled(header, false);
         headerLayer.Children.Add(_headerScrim);
         headerLayer.Children.Add(_headerBackdrop);
         headerLayer.Children.Add(scaledHeader);

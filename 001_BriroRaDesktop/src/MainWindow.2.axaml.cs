@@ -16,6 +16,7 @@ using Avalonia.Animation.Easings;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -36,6 +37,16 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class jg
     {
+        public MainWindow cla;
+        public Grid root;
+        public Canvas wallHost;
+        public Viewbox formHost, whoHost;
+        public Control view;
+        public TextBlock footer;
+        public bool firstStart;
+        public TextBox user;
+        public Button signIn, addTile;
+
         internal void ShowPanel(bool showForm)
         {
             // Already showing the requested panel, so nothing is hidden or re-animated.
@@ -137,7 +148,7 @@ public sealed partial class MainWindow : Window
             choice.scope.cla.Run(choice.switchLine ??= choice.SwitchAsync);
         }
     }
-    private sealed class SpinnerArc
+    internal sealed class SpinnerArc
     {
         public Arc arc;
         internal void StartSpin()
@@ -265,7 +276,7 @@ public sealed partial class MainWindow : Window
                 // when that is what failed, expand the advanced option rather
                 // than reporting the fault without showing how to repair it.
                 if (exception is ServiceException provider &&
-                    provider.Failure is ServiceFailure.Unreachable or ServiceFailure.Unauthorized or ServiceFailure.InvalidResponse)
+                    provider.Failure is ServiceFailure.CouldNotConnect or ServiceFailure.Unauthorized or ServiceFailure.InvalidResponse)
                 {
                     connection.Expand();
                     // The advice in the message names the other candidates, so
@@ -399,7 +410,7 @@ public sealed partial class MainWindow : Window
         }
         internal Task<string> DownloadAsync(AppRelease r, IProgress<double> p, CancellationToken c)
         {
-            return UpdateDownload.DownloadAsync(r, Path.Combine(owner._profileDirectory, "updates"), p, c, null, OperatingSystem.IsMacOS() ? ".dmg" : ".exe");
+            return UpdateDownload.DownloadAsync(r, Path.Combine(owner._profileDirectory, "updates"), p, c);
         }
     }
     private sealed class AdultArtwork
@@ -464,7 +475,7 @@ public sealed partial class MainWindow : Window
             error.IsVisible = false;
             try
             {
-                if (action == MainWindow.PinAction.Set || action == MainWindow.PinAction.Change)
+                if (action == MainWindow.PinAction.Setup || action == MainWindow.PinAction.Change)
                 {
                     // Mismatch is raised as ArgumentException so the catch shows its message as
                     // the user-facing error.
@@ -500,7 +511,7 @@ public sealed partial class MainWindow : Window
                 // The current PIN is wiped after every failure so a wrong entry is not left in the
                 // box.
                 current.Text = "";
-                (action == MainWindow.PinAction.Set ? next : current).Focus();
+                (action == MainWindow.PinAction.Setup ? next : current).Focus();
             }
             finally
             {
@@ -539,7 +550,7 @@ public sealed partial class MainWindow : Window
         }
         internal void OnOpened(object a, EventArgs b)
         {
-            (action == MainWindow.PinAction.Set ? next : current).Focus();
+            (action == MainWindow.PinAction.Setup ? next : current).Focus();
         }
     }
     private sealed class CatalogSource
@@ -568,5 +579,21 @@ public sealed partial class MainWindow : Window
             // counts as a changed catalog.
             return known.SequenceEqual(items) && knownCategories.SequenceEqual(categories);
         }
+    }
+}
+
+/// <summary>The busy ring: an accent arc that turns once every 0.9 s while it is on screen.</summary>
+internal sealed class PlaybackSpinner : Panel
+{
+    public PlaybackSpinner()
+    {
+        Width = Height = 132;
+        var arc = new Arc
+        {
+            Width = 132, Height = 132, StartAngle = -90, SweepAngle = 110, StrokeThickness = 10,
+            StrokeLineCap = PenLineCap.Round, Stroke = Ui.Action, IsHitTestVisible = false,
+        };
+        arc.AttachedToVisualTree += new MainWindow.SpinnerArc { arc = arc }.OnArcAttached;
+        Children.Add(arc);
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
         profile.LockAdultContent();
         CloseLineMenu();
         if (_player is not null) await _player.ClosePlaybackAsync();
-        await EndPresenceAsync(announce: false);
+        await EndPresenceAsync(forget: false);
         CancelCatalogLoading();
         ResetLiveNavigation();
         await StopDownloadSessionAsync();

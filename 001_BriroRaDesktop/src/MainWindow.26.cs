@@ -11,14 +11,14 @@ using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using BriroRa.App;
+using Path = Avalonia.Controls.Shapes.Path;
 using BriroRa.Core;
 
 namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private void ShowStartup(string step, double progress)
+    private void ShowStartup(string step, double progress = 0)
     {
         if (NavigationPreferences.NewDesign) { ShowStartupWall(step, progress); return; }
 
@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Window
         return animation;
     }
 
-    private void StartupProgress(string step, double value)
+    private void StartupProgress(string step, double value = 0)
     {
         // The status text is rebuilt only when the step string changes, so repeated progress calls
         // for the same step do not reset it.

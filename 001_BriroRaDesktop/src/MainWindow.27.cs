@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Rendering.Composition;
+using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LibVLCSharp.Shared;
@@ -336,12 +337,12 @@ public sealed partial class MainWindow : Window
         var chrome = _chrome;
         if (!Motion.Enabled)
         {
-            FinishReveal(veil, frame, shell, chrome);
+            new StartupVeil { owner = this, veil = veil, frame = frame!, shell = shell!, chrome = chrome! }.Finish();
             return;
         }
         // Background priority lets the newly placed shell lay out before the reveal starts
         // animating it.
-        Dispatcher.UIThread.Post(() => StartReveal(veil, frame, shell, chrome), DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(new StartupVeil { owner = this, veil = veil, frame = frame!, shell = shell!, chrome = chrome! }.FadeOut, DispatcherPriority.Background);
     }
 
     private void ReleaseStartupFrame()
@@ -406,7 +407,7 @@ public sealed partial class MainWindow : Window
             var alternate = Ui.Button(L.T("Mit anderem Zugang anmelden", "Sign in with another account"), null, "glass", () =>
             {
                 _sessionStore.Clear();
-                LocalState.ClearSignedOut(_profileDirectory);
+                LocalState.ClearSignedOut(_profileDirectory, false);
                 ForgetStartupWall();
                 _restoringRememberedSession = false;
                 ShowLogin();

@@ -16,7 +16,6 @@ using BriroRa.Core;
 using LibVLCSharp.Shared;
 using System.Net.Http;
 using System.IO.Pipes;
-using ContentSourceMessage = global::BriroRa.Core.SourceMessage;
 
 namespace BriroRa.Desktop;
 
@@ -40,7 +39,7 @@ public sealed partial class MainWindow
             _catalog[kind] = values;
             // A later successful delivery for this kind clears its earlier failure, so only kinds
             // that never arrived count as failed.
-            failures.RemoveAll(e => ReferenceEquals(e.Data[Kind], kind));
+            failures.RemoveAll(e => Equals(e.Data[Kind], kind));
         }, ct), failures, kind);
         var liveLoad = Load(MediaKind.Live);
         var movieLoad = Load(MediaKind.Movie);
@@ -88,6 +87,22 @@ public sealed partial class MainWindow
         // already usable.
         if (failures.Count > 0) StartBackgroundCatalogLoad();
         await FinishStartupAsync(ct);
+    }
+
+    private const string Kind = "catalog-kind";
+
+    /// <summary>Runs one catalogue load off the UI thread; a failure is tagged with its kind and
+    /// collected instead of thrown, so the other loads go on.</summary>
+    private static async Task<int> Background(Func<Task<int>> load, List<Exception> failures, MediaKind kind)
+    {
+        try { return await Task.Run(load); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            ex.Data[Kind] = kind;
+            failures.Add(ex);
+            Diagnostics.Record("login-catalog", ex);
+            return 0;
+        }
     }
 
     private void EnsureGuideTimer()
@@ -261,7 +276,8 @@ public sealed partial class MainWindow
         var wallHost = new Canvas { IsHitTestVisible = false, Children = { plane } };
         _wallLayer = wallHost;
         _wallResting = false;
-        wallHost.SizeChanged += (_, _) => FitWallPlane(wallHost, plane);
+        var scope = new StartupWallScope { random = random, plane = plane, wallHost = wallHost, stage = stage, owner = this };
+        wallHost.SizeChanged += scope.CenterPlane;
         stage.Children.Add(wallHost);
         // The veils never take input away from the controls on the page.
         stage.Children.Add(_wallHaze = new Border
@@ -287,6 +303,7 @@ public sealed partial class MainWindow
         // The logo and the card sit where they will stay on the title page.
         var card = WallCard();
         _wallCard = card;
+        scope.logo = logo; scope.card = card;
         var fact = new StackPanel { Spacing = 44, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 70), Children = { logo, card } };
         stage.Children.Add(fact);
         Content = _wall;
@@ -317,12 +334,12 @@ public sealed partial class MainWindow
             ];
         }
         // The wall clock needs a rendered stage, so it starts only once the stage is attached.
-        if (stage.IsAttachedToVisualTree()) Dispatcher.UIThread.Post(StartWallClock, DispatcherPriority.Render);
-        else stage.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(StartWallClock, DispatcherPriority.Render);
+        if (stage.IsAttachedToVisualTree()) Dispatcher.UIThread.Post(scope.Reveal, DispatcherPriority.Render);
+        else stage.AttachedToVisualTree += scope.OnStageAttached;
         // Any earlier clock is stopped first so two timers never tick the wall at the same time.
         _startupClock?.Stop();
         // A tick every 16 ms is about 60 frames per second.
-        _startupClock = new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, (_, _) => TickStartupWall(stage));
+        _startupClock = new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, scope.OnStartupTick);
         _startupClock.Start();
     }
 }

@@ -313,12 +313,12 @@ public sealed partial class MainWindow : Window
         var sidebar = _sidebar;
         if (!Motion.Enabled)
         {
-            FinishReveal(wall, shell, chrome, sidebar);
+            new WallFinale { owner = this, wall = wall, shell = shell!, chrome = chrome!, sidebar = sidebar! }.Finish();
             return;
         }
         // Background priority lets pending layout and render finish before the reveal animations
         // measure and start.
-        Dispatcher.UIThread.Post(() => BeginReveal(wall, shell, chrome, sidebar), DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(new WallFinale { owner = this, wall = wall, shell = shell!, chrome = chrome!, sidebar = sidebar! }.Play, DispatcherPriority.Background);
     }
 
     private static void CompositeFade(Visual target, double from, double to, int delay, int duration, Easing easing)

@@ -401,6 +401,4 @@ public sealed partial class MainWindow : Window
         label.ClearValue(TextBlock.ForegroundProperty);
         return label;
     }
-
-    internal static TextBlock FieldLabel(string text) => Ui.Text(text, 12, Ui.TextSecondary, FontWeight.SemiBold);
 }

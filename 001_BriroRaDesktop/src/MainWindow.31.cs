@@ -147,6 +147,7 @@ public sealed partial class MainWindow
     /// </summary>
     bool NeedsCatalog(MediaKind kind) => !_catalog.ContainsKey(kind) || !_categories.ContainsKey(kind);
 
+    internal enum PinAction { Setup, Change, Remove, Unlock }
     private sealed record BillboardSlide(CatalogItem Item, string Eyebrow);
     private sealed record HomeIdentity(ProfileStore Profile, string Language, int CatalogGeneration, int MetadataGeneration, bool AdultAccessible, object? Movies, object? Series, object? Live, object? Trends, object? MovieCategories, object? SeriesCategories, object? LiveCategories);
     private sealed class LiveBrowseState

@@ -32,6 +32,87 @@ public sealed partial class MainWindow : Window
             : web.Concat(secure).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
+    /// <summary>The servers in their given order, with the pinned endpoint's address first.</summary>
+    private IReadOnlyList<string> LoginCandidates(IReadOnlyList<string> servers, string? pinned)
+    {
+        var first = ProviderEndpoints.FirstOrDefault(e => e.Id == pinned)?.Addresses.FirstOrDefault(servers.Contains);
+        return first is null ? servers : [first, .. servers.Where(s => s != first)];
+    }
+
+    /// <summary>The sign-in form's connection part: a summary line that opens the server choice
+    /// (automatic, each bundled endpoint, your own server), HTTPS or HTTP, the endpoint health
+    /// and the advice for a blocked network.</summary>
+    private LoginConnection BuildLoginConnection(TextBlock error)
+    {
+        var login = new Login
+        {
+            owner = this, error = error, cards = new(), useHttps = _connectionPreferences.UseHttps,
+            saved = _connectionPreferences.Endpoint ?? "auto", choices = Ui.Stack(6),
+        };
+        login.selected = IsCustomProvider ? "custom" : _defaultEndpoints.Any(login.IsSaved) ? login.saved : "auto";
+        login.refresh = login.OnEndpointHealthChanged;
+        login.AddChoice("auto", L.T("Automatisch", "Automatic"), L.T("Der erste erreichbare Server", "The first reachable server"), login.ChooseAuto);
+        foreach (var endpoint in _defaultEndpoints)
+            login.AddChoice(endpoint.Id, EndpointLabel(endpoint), endpoint.Host, () => login.Choose(endpoint.Id));
+        login.AddChoice("custom", L.T("Eigener Server", "Custom server"), L.T("Die Adresse deines Anbieters", "Your provider's address"), login.ChooseCustom);
+
+        login.provider = new TextBox { Name = "LoginServer", Watermark = "http://dns.anbieter.tv:8080", Text = IsCustomProvider ? _config.Server : "" };
+        AutomationProperties.SetName(login.provider, L.T("Serveradresse", "Server address"));
+        login.clear = Ui.IconButton("close", L.T("Adresse löschen", "Clear address"), login.ClearProvider);
+        login.clear.IsVisible = !string.IsNullOrWhiteSpace(login.provider.Text);
+        login.provider.InnerRightContent = login.clear;
+        login.provider.PropertyChanged += login.ProviderPropertyChanged;
+        login.provider.PropertyChanged += login.CustomAddressChanged;
+        login.providerSection = Ui.Stack(8, FieldLabel(L.T("Serveradresse", "Server address")), login.provider);
+
+        login.https = new ToggleButton { Name = "LoginHttps", Content = "HTTPS" };
+        login.http = new ToggleButton { Name = "LoginHttp", Content = "HTTP" };
+        login.https.Click += login.HttpsClicked;
+        login.http.Click += login.HttpClicked;
+        login.transport = new Border { Child = Ui.Row(6, login.https, login.http) };
+        login.transportHint = Ui.Text("", 12, Ui.TextSecondary);
+        login.transportHint.TextWrapping = TextWrapping.Wrap;
+
+        login.dot = new Avalonia.Controls.Shapes.Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
+        login.health = Ui.Text("", 12, Ui.TextSecondary);
+        login.adviceTitle = Ui.Text("", 13, Ui.TextPrimary, FontWeight.SemiBold);
+        login.adviceBody = Ui.Text("", 12, Ui.TextSecondary);
+        login.adviceBody.TextWrapping = TextWrapping.Wrap;
+        login.adviceAction = Ui.Button(L.T("HTTP verwenden", "Use HTTP"), null, "glass");
+        login.adviceAction.Click += login.AdviceActionClicked;
+        login.advice = new Border { Name = "LoginAdvice", Background = Ui.SurfaceRaised, CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 10),
+                                    IsVisible = false, Child = Ui.Stack(6, login.adviceTitle, login.adviceBody, login.adviceAction) };
+        login.check = Ui.Button(L.T("Verbindung prüfen", "Check connection"), "refresh", "glass");
+        login.check.Name = "LoginCheck";
+        login.check.Click += login.CheckClicked;
+        login.details = new Border
+        {
+            Name = "LoginConnectionDetails", IsVisible = false, Padding = new Thickness(0, 8, 0, 0),
+            Child = Ui.Stack(12, login.choices, login.providerSection, login.transport, login.transportHint,
+                             Ui.Row(8, login.dot, login.health), login.advice, login.check)
+        };
+
+        _loginConnectionStatus = Ui.Text("", 12, Ui.TextSecondary, FontWeight.SemiBold);
+        login.chevron = Ui.Icon("chevron-right", Ui.TextSecondary, 12);
+        login.summary = new Button
+        {
+            Name = "LoginConnection", Background = Brushes.Transparent, Padding = new Thickness(0, 4),
+            Content = Ui.Row(8, Ui.Text(L.T("Verbindung", "Connection"), 12, Ui.TextTertiary), _loginConnectionStatus, login.chevron)
+        };
+        AutomationProperties.SetName(login.summary, L.T("Verbindung einstellen", "Connection settings"));
+        login.summary.Click += login.ToggleDetails;
+
+        var view = Ui.Stack(4, login.summary, login.details);
+        view.AttachedToVisualTree += login.Attached;
+        view.DetachedFromVisualTree += login.Detached;
+        login.Render();
+        return new LoginConnection
+        {
+            View = view, Server = login.provider, Selected = login.SelectedPath, UseHttps = login.UsesHttps,
+            Expand = login.OpenDetails, SetEnabled = login.SetEnabled
+        };
+    }
+
     internal string EndpointLabel(ProviderEndpoint endpoint)
     {
         if (endpoint.Id is not "main")
@@ -207,7 +288,7 @@ public sealed partial class MainWindow : Window
         _xc.UseProvider(_connectionPreferences.UseHttps ? _config.SecureServer ?? _config.Server : _config.Server);
         _sessionStore = new SessionStore(Path.Combine(_profileDirectory, "session"), _config.Server);
         _usingHttpFallback = false;
-        CheckEndpointsAsync(quiet: true);
+        CheckEndpointsAsync(true);
     }
 
     private Control ConnectionSelector()
@@ -467,3 +548,6 @@ public sealed partial class MainWindow : Window
         return GlassFrame(dialog, body, ModalRadius);
     }
 }
+
+/// <summary>What the endpoint probes say about a network that reaches no server.</summary>
+internal enum ConnectionAdvice { None, DnsBlocked, BlockPage, Interrupted, HttpsIntercepted }

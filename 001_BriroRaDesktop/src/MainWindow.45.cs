@@ -21,16 +21,16 @@ public sealed partial class MainWindow : Window
             // The guide refresh waits for the live load and runs only if that load stored a live
             // catalog.
             await liveLoad;
-            if (deo._catalog.ContainsKey(MediaKind.Live))
-                await deo.RefreshGuideAsync(ct);
+            if (owner._catalog.ContainsKey(MediaKind.Live))
+                await owner.RefreshGuideAsync(ct);
         }
 
         internal async Task<int> LoadCatalogAsync(MediaKind kind)
         {
             try
             {
-                await Task.WhenAll(deo.CatalogAsync(kind, ct), deo.CategoriesAsync(kind, ct));
-                return deo._catalog[kind].Count;
+                await Task.WhenAll(owner.CatalogAsync(kind, ct), owner.CategoriesAsync(kind, ct));
+                return owner._catalog[kind].Count;
             }
             catch (Exception ex) when (signingIn && ex is not OperationCanceledException)
             {
@@ -396,6 +396,8 @@ public sealed partial class MainWindow : Window
             }
         }
     }
+
+    internal Task NavigateAsync(string route) => RunAsync(route);
 
     private async Task RunAsync(string route)
     {

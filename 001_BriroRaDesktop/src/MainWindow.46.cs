@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
             .DistinctBy(i => i.Key).Take(18).ToArray();
     }
 
-    private async Task ReloadProvidersAsync()
+    private async Task RefreshCatalogAsync()
     {
         // Only one reload runs at a time, and none while the connection changes, during shutdown
         // or without an account.
@@ -76,6 +76,8 @@ public sealed partial class MainWindow : Window
         try
         {
             await (_player?.ClosePlaybackAsync() ?? Task.CompletedTask);
+            // The client keeps provider answers for two minutes; a manual refresh must fetch anew.
+            await _xc.DisposeRequestCacheAsync();
             cancellation.ThrowIfCancellationRequested();
             _catalog.Clear();
             _categories.Clear();
@@ -137,7 +139,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ConnectAsync(string username, string password)
+    private async Task RememberLineAsync(string username, string password)
     {
         var builtIn = !IsCustomProvider;
         var host = builtIn ? "" : HostOf(_config.Server);

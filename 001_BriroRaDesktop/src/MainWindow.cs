@@ -78,6 +78,36 @@ public sealed partial class MainWindow : Window
         return (L.T("Aktiv bis ", "Active until ") + expiry.ToLocalTime().ToString(L.T("dd.MM.yyyy", "MMM d, yyyy"), L.Culture), Quiet.Good);
     }
 
+    /// <summary>The reminder banner under the header: shown once a day while access ends within
+    /// seven days, with renew and dismiss; hidden once access has ended.</summary>
+    private void RenderExpiryNotice()
+    {
+        if (_expiryNoticeBox is null) return;
+        var now = DateTimeOffset.UtcNow;
+        if (!_expiryWarningVisible || _xc.Account?.Expires is not { } expires || expires <= now)
+        {
+            _expiryNoticeBox.IsVisible = false;
+            _expiryNoticeBox.Child = null;
+            return;
+        }
+        var (status, brush) = LineStatus(expires, now);
+        var text = Ui.Text(status + L.T(" · Verlängere deinen Zugang, damit nichts unterbrochen wird.",
+                                        " · Renew your access so nothing is interrupted."), 13, Ui.TextPrimary, FontWeight.SemiBold);
+        text.TextWrapping = TextWrapping.Wrap;
+        text.VerticalAlignment = VerticalAlignment.Center;
+        var renew = Ui.Button(L.T("Jetzt verlängern", "Renew now"), "chevron-right", "primary", OpenRenewalPage);
+        renew.Name = "ExpiryRenew";
+        var dismiss = Ui.IconButton("close", L.T("Hinweis schließen", "Dismiss notification"), DismissExpiryWarning);
+        var actions = Ui.Row(8, renew, dismiss);
+        Grid.SetColumn(actions, 2);
+        var dot = new Avalonia.Controls.Shapes.Ellipse { Width = 8, Height = 8, Fill = brush, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(text, 1);
+        _expiryNoticeBox.Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12, Children = { dot, text, actions } };
+        _expiryNoticeBox.IsVisible = true;
+    }
+
+    private void OpenRenewalPage() => OpenUrl(AppConfig.RenewUrl);
+
     private bool Renewable(DateTimeOffset now)
     {
         return _xc.Account?.Expires is { } expires && expires - now <= TimeSpan.FromDays(7);
@@ -240,11 +270,11 @@ public sealed partial class MainWindow : Window
             var categories = categoriesTask.Result;
             // Only an unchanged kind is checked for equality; a kind seen for the first time, or
             // one cleared by a new session, is always stored and raises CatalogChanged.
-            var cached = _catalog.TryGetValue(kind, out var previousItems) && _categories.TryGetValue(kind, out var previousCategories);
+            var cached = _catalog.TryGetValue(kind, out var previousItems) & _categories.TryGetValue(kind, out var previousCategories);
             if (cached)
             {
                 cached = await Task.Run(
-                    () => CatalogSame(previousItems!, items) && CategoriesSame(previousCategories!, categories),
+                    new CatalogSnapshot { known = previousItems!, items = items, knownCategories = previousCategories!, categories = categories }.IsUnchanged,
                     ct);
             }
             ct.ThrowIfCancellationRequested();
