@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
     private ComboBox BufferSelector()
     {
         var choices = PlaybackPreferences.BufferChoices
-            .Select(ms => new Category(ms.ToString(CultureInfo.InvariantCulture), BufferOptionLabel(ms), false)).ToArray();
+            .Select(ms => new Category(ms.ToString(CultureInfo.InvariantCulture), DelayLabel(ms), false)).ToArray();
         var buffer = new ComboBox
         {
             Name = "PlaybackBuffer", Width = 252,
@@ -86,6 +86,13 @@ public sealed partial class MainWindow : Window
         _details.Clear();
         _guide.Clear();
         _trends = Array.Empty<TmdbTitle>();
+    }
+
+    /// <summary>Forgets the last search, so the search page starts empty.</summary>
+    private void ResetSearchState()
+    {
+        _lastSearchTerm = _lastSearchLanguage = "";
+        _lastSearchKind = _lastSearchSort = 0;
     }
 
     private static Control ShortcutList()

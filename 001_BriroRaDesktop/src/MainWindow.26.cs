@@ -174,22 +174,10 @@ public sealed partial class MainWindow : Window
         // Transitions fire only on a property change after the element is live. The final values
         // are therefore posted at Render priority: immediately if the stage is already attached,
         // otherwise once it attaches. Setting them synchronously here would skip the animation.
-        if (stage.IsAttachedToVisualTree()) Dispatcher.UIThread.Post(() =>
-        {
-            art.Opacity = 1;
-            art.RenderTransform = TransformOperations.Parse("scale(1)");
-            hud.Opacity = 1;
-            hud.RenderTransform = TransformOperations.Parse("translateY(0)");
-            line.Opacity = 1;
-        }, DispatcherPriority.Render);
-        else stage.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
-        {
-            art.Opacity = 1;
-            art.RenderTransform = TransformOperations.Parse("scale(1)");
-            hud.Opacity = 1;
-            hud.RenderTransform = TransformOperations.Parse("translateY(0)");
-            line.Opacity = 1;
-        }, DispatcherPriority.Render);
+        // The reveal also starts the slow zoom drift and lights the logo.
+        var reveal = new StartupStage { art = art, hud = hud, line = line, owner = this, stage = stage, scene = scene };
+        if (stage.IsAttachedToVisualTree()) Dispatcher.UIThread.Post(reveal.Reveal, DispatcherPriority.Render);
+        else stage.AttachedToVisualTree += reveal.OnStageAttached;
         // Any clock from an earlier build is stopped first, so two timers never drive the same
         // fields.
         _startupClock?.Stop();

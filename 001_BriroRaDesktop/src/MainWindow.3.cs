@@ -92,11 +92,11 @@ public sealed partial class MainWindow : Window
         _closePending = true;
         try
         {
-            var dialog = ModalWindow(L.T("RALDEZA Play beenden", "Quit RALDEZA Play"));
+            var dialog = ModalWindow(L.T("RALDEZA Play beenden", "Quit RALDEZA Play"), 480);
             ExitDialog = dialog;
-            var cancel = ModalButton(L.T("Abbrechen", "Cancel"), onClick: () => dialog.Close(false));
+            var cancel = ModalButton(L.T("Abbrechen", "Cancel"), null, "glass", () => dialog.Close(false));
             cancel.IsCancel = true; cancel.IsDefault = true;
-            var quit = ModalButton(L.T("Beenden", "Quit"), icon: "power", style: "primary", onClick: () => dialog.Close(true));
+            var quit = ModalButton(L.T("Beenden", "Quit"), "power", "primary", () => dialog.Close(true));
             var message = _player is null
                 ? L.T("Deine Listen, dein Verlauf und deine Anmeldung bleiben gespeichert.", "Your lists, history and sign-in stay saved.")
                 : L.T("Die laufende Wiedergabe wird beendet. Dein Fortschritt wird gespeichert.", "Your current playback will stop. Your progress is saved.");
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
     // rebuilt rather than holding stale folder structure.
     Task<PaletteEntry[]> PaletteIndex()
     {
-        MediaKind[] kinds = [MediaKind.Live, MediaKind.Vod, MediaKind.Series];
+        MediaKind[] kinds = [MediaKind.Live, MediaKind.Movie, MediaKind.Series];
         var source = new List<object>();
         // The null-forgiving operator only keeps the key array typed; a missing kind simply
         // contributes null to the key.
@@ -184,6 +184,20 @@ public sealed partial class MainWindow : Window
         ];
     }
 
+    /// <summary>The palette's matches, best section first, with adult titles only while they are unlocked.</summary>
+    PaletteEntry[] PaletteResults(IReadOnlyList<PaletteEntry> entries, string query) =>
+        PaletteSearch.Search(entries, query, _profile?.AdultContentAccessible == true).SelectMany(group => group.Hits).ToArray();
+
+    /// <summary>A text style for controls built in code: the named brush at the given size.</summary>
+    static ControlTheme ThemeText(string brush, double size) => new(typeof(TextBlock))
+    {
+        Setters =
+        {
+            new Setter(TextBlock.ForegroundProperty, brush == "SecondaryText" ? Ui.TextSecondary : Ui.TextPrimary),
+            new Setter(TextBlock.FontSizeProperty, size)
+        }
+    };
+
     void RunPaletteEntry(PaletteEntry entry)
     {
         _palette?.Close();
@@ -215,7 +229,7 @@ public sealed partial class MainWindow : Window
         // The dialog is centred horizontally and placed at 10% of the window height, clamped to
         // 56–110; the shadow is subtracted so the visible frame, not its padding, lands there. At
         // height 800 the offset is 80.
-        dialog.Position = PointToScreen(new Point(Math.Max(0.0, (Bounds.Width - LiveSidebarMaximum) / 2.0) - ModalShadow, Math.Clamp(Bounds.Height * 0.1, 56.0, 110.0) - ModalShadow));
+        dialog.Position = this.PointToScreen(new Point(Math.Max(0.0, (Bounds.Width - LiveSidebarMaximum) / 2.0) - ModalShadow, Math.Clamp(Bounds.Height * 0.1, 56.0, 110.0) - ModalShadow));
         _palette = dialog;
         var input = new TextBox { Name = "CommandPaletteInput", Watermark = L.T("Suchen oder Befehl eingeben …", "Search or type a command …"), FontSize = 17 };
         input.Classes.Add("search-input");
@@ -238,7 +252,7 @@ public sealed partial class MainWindow : Window
         var body = new Border
         {
             Name = "CommandPalette",
-            Child = Ui.Stack(0, inputRow, Ui.Rule(), scroller, Ui.Rule(), footer)
+            Child = Ui.Stack(0, inputRow, ServerLine(), scroller, ServerLine(), footer)
         };
         dialog.Content = GlassFrame(dialog, body, WallGap);
         var rows = new List<(Button Button, PaletteEntry Entry, int Key)>();
@@ -270,7 +284,7 @@ public sealed partial class MainWindow : Window
             }
             // Until the index finishes, only commands are filtered; content matches are added by
             // the continuation below.
-            var source = PaletteSearch.Filter(commands, query, everything.IsCompletedSuccessfully ? everything.Result : []);
+            var source = PaletteResults([.. commands, .. everything.IsCompletedSuccessfully ? everything.Result : []], query);
             if (source.Length == 0)
             {
                 note.Text = L.T("Keine Treffer", "No matches");
@@ -299,7 +313,7 @@ public sealed partial class MainWindow : Window
                                 // order, so an older filter cannot finish after a newer one.
                                 filtering = filtering.ContinueWith(previous => Dispatcher.UIThread.InvokeAsync(() =>
                                 {
-                                    var result = PaletteSearch.Filter(task.Result, normalized);
+                                    var result = PaletteResults([.. commands, .. task.Result], normalized);
                                     if (input.Text != query) return;
                                     Render(result);
                                 }).GetTask(), token, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default).Unwrap();
@@ -359,7 +373,7 @@ public sealed partial class MainWindow : Window
         _stage.Children.Add(dim);
         // Categories for all three kinds are loaded as the palette opens; each new catalog or tree
         // makes the next PaletteIndex call rebuild.
-        Run(async () => { foreach (var k in new[] { MediaKind.Live, MediaKind.Vod, MediaKind.Series }) await LoadCategoriesAsync(k); });
+        Run(async () => { foreach (var k in new[] { MediaKind.Live, MediaKind.Movie, MediaKind.Series }) await EnsureCatalogKindAsync(k); });
         dialog.Show(this);
         return true;
 
@@ -430,7 +444,7 @@ public sealed partial class MainWindow : Window
                 CornerRadius = new CornerRadius(5),
                 ClipToBounds = true,
                 Background = Ui.Hairline,
-                Child = live ? ChannelLogo(item, 48, 32, 5) : MediaPreview(item, item.Poster, 96, imageStretch: Stretch.UniformToFill)
+                Child = live ? ChannelLogo(item, 48, 32, 5) : MediaPreview(item, item.Poster, 96, Stretch.UniformToFill)
             };
             thumb = frame;
         }

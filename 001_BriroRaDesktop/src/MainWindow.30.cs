@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             try
             {
-                var urls = await _tmdb.WallPostersAsync(timeout.Token);
+                var urls = (await _tmdb.TrendsAsync(timeout.Token)).Select(title => title.Poster).Where(poster => poster.Length > 0).ToList();
                 // The fresh list is saved without being awaited and capped at 60 URLs. It is
                 // written only when non-empty, so a failed or empty response never wipes a good
                 // cached list.
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         if (_profile is null) return;
         // Up to 300 newest items per kind are taken, then items without a poster or flagged as
         // adult are dropped, and duplicate URLs are removed across movies and series.
-        var candidates = new[] { MediaKind.Vod, MediaKind.Series }.SelectMany(kind => (_catalog.GetValueOrDefault(kind) ?? [])
+        var candidates = new[] { MediaKind.Movie, MediaKind.Series }.SelectMany(kind => (_catalog.GetValueOrDefault(kind) ?? [])
             .OrderByDescending(item => item.Added).Take(300)).Where(item => item.Poster.Length > 0 && !IsAdultContent(item)).Select(item => item.Poster).Distinct().ToArray();
         // The path is read on the calling thread before the work moves to the thread pool.
         var path = StartupWallFile;
@@ -380,6 +380,9 @@ public sealed partial class MainWindow : Window
             ? L.T($"{minutes / 60} Std.", $"{minutes / 60} hr")
             : L.T($"{minutes} Min.", $"{minutes} min");
     }
+
+    /// <summary>The guide row being built: its track grid of programme columns.</summary>
+    private struct LivePagePieces { public Grid track; }
 
     /// <summary>Adds one star column sized by the span's minutes and places the content in it.</summary>
     private static void BindGuideTrack(DateTimeOffset from, DateTimeOffset to, Control? content, ref LivePagePieces pieces)

@@ -189,5 +189,10 @@ public sealed partial class MainWindow
         public string Category { get; } = category;
         public string SortName { get; } = sortName;
         private readonly string[] _words = words;
+        /// <summary>The language tags found in the title, or else in its category.</summary>
+        public string[] Languages => _words;
+        public bool Equals(SearchEntry other) => Item.Key == other.Item.Key;
+        public override bool Equals(object? obj) => obj is SearchEntry other && Equals(other);
+        public override int GetHashCode() => Item.Key.GetHashCode();
     }
 }

@@ -47,12 +47,10 @@ public sealed partial class MainWindow : Window
         // Cancellation is checked after the last await so a stale page does not receive results.
         ct.ThrowIfCancellationRequested();
         var started = profile.Data.Progress.Values.Select(p => p.Item.Key).ToHashSet(StringComparer.Ordinal);
-        // Titles already favourited, in any playback history sequence, or with saved progress are
-        // dropped, then duplicates by key are removed and at most 18 are kept.
+        // Titles already favourited or with saved progress are dropped, then duplicates by key
+        // are removed and at most 18 are kept.
         return recommended.Select(index.Match).OfType<CatalogItem>()
-            .Where(i => !profile.Data.Favorites.Contains(i.Key)
-                && !profile.Data.LastPlaybackItemHistory.Values.Any(hSequence => hSequence.Contains(i.Key))
-                && !started.Contains(i.Key))
+            .Where(i => !profile.IsFavorite(i) && !started.Contains(i.Key))
             .DistinctBy(i => i.Key).Take(18).ToArray();
     }
 

@@ -244,6 +244,10 @@ public sealed partial class MainWindow
         }
     }
 
+    /// <summary>Confirms a finished line switch by the line's name.</summary>
+    private void ShowLineToast(ProviderProfile line) =>
+        Notify(L.T("Verbunden mit „" + line.Name + "“.", "Connected to “" + line.Name + "”."));
+
     private static Border LineMark(double size, double radius, double font) => new Border
     {
         Width = size,

@@ -13,11 +13,108 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using System.Runtime.InteropServices;
 
 namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow
 {
+    /// <summary>The startup art and the light parts laid over its logo.</summary>
+    private sealed class StartupScene
+    {
+        public required Grid Root { get; init; }
+        public required Grid Art { get; init; }
+        public required Border Shade { get; init; }
+        public required Border ShadeEdge { get; init; }
+        public required Border IgnitionBand { get; init; }
+        public required Border Flare { get; init; }
+        public required Border Glow { get; init; }
+        public bool Ignited { get; set; }
+    }
+
+    /// <summary>The startup art as a cover over the page. The logo starts under a shade that the
+    /// ignition sweeps away, with a band of light, a flare and a glow that keeps breathing.</summary>
+    private StartupScene StartupArtwork()
+    {
+        var picture = Ui.StartupArt;
+        var size = picture?.Size ?? new Size(StartupLogo.Right, StartupLogo.Bottom);
+        var canvas = new Canvas { Width = size.Width, Height = size.Height };
+        canvas.Children.Add(new Image { Source = picture, Width = size.Width, Height = size.Height });
+        double width = StartupLogo.Width, height = StartupLogo.Height;
+        var edge = new Border
+        {
+            Width = 2 * width + 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-(width + 180), 0, 0, 0),
+            Background = Ui.Gradient(true, ("#0007080C", 0), ("#0007080C", (width + 90) / (2 * width + 180)), ("#F207080C", (width + 180) / (2 * width + 180)), ("#F207080C", 1))
+        };
+        var band = new Border
+        {
+            Width = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-270, 0, 0, 0),
+            Background = Ui.Gradient(true, ("#00FFFFFF", 0), ("#CCFFFFFF", 0.5), ("#00FFFFFF", 1))
+        };
+        var parts = new StartupSceneParts
+        {
+            canvas = canvas,
+            shade = new Border { Width = width, Height = height, ClipToBounds = true, IsVisible = false, Child = edge },
+            sweep = new Border { Width = width, Height = height, ClipToBounds = true, IsVisible = false, Child = band },
+        };
+        var glow = parts.Place(new Border { Width = width, Height = height, Opacity = 0, CornerRadius = new CornerRadius(height / 2),
+            BoxShadow = BoxShadows.Parse("0 0 90 10 #553FA9FF") }, StartupLogo.X, StartupLogo.Y);
+        parts.Place(parts.shade, StartupLogo.X, StartupLogo.Y);
+        parts.Place(parts.sweep, StartupLogo.X, StartupLogo.Y);
+        var flare = parts.Place(new Border { Width = 160, Height = 2, Opacity = 0, HorizontalAlignment = HorizontalAlignment.Center,
+            Background = Ui.Gradient(true, ("#007FD8FF", 0), ("#FFFFFFFF", 0.5), ("#007FD8FF", 1)) }, StartupLogo.X, StartupLogo.Center.Y);
+        var art = new Grid { ClipToBounds = true, RenderTransformOrigin = RelativePoint.Center };
+        var host = new Canvas { Children = { new Border { Child = canvas, RenderTransformOrigin = RelativePoint.TopLeft } } };
+        host.SizeChanged += new StartupArtFit { fit = (Border)host.Children[0] }.OnSizeChanged;
+        art.Children.Add(host);
+        var scene = new StartupScene { Root = new Grid { Children = { art } }, Art = art, Shade = parts.shade, ShadeEdge = edge, IgnitionBand = band, Flare = flare, Glow = glow };
+        parts.scene = scene;
+        // The shade waits for the logo's mask; without it the logo simply shows.
+        StartupLogoMask.Value.ContinueWith(parts.ApplyBandMask, TaskContinuationOptions.OnlyOnRanToCompletion);
+        return scene;
+    }
+
+    /// <summary>Cover placement of the startup art in the viewport: centred, scaled to fill.</summary>
+    private static (double X, double Y, double Scale) StartupArtPlacement(Size viewport)
+    {
+        var art = Ui.StartupArt?.Size ?? new Size(StartupLogo.Right, StartupLogo.Bottom);
+        var scale = Math.Max(viewport.Width / art.Width, viewport.Height / art.Height);
+        return ((viewport.Width - art.Width * scale) / 2, (viewport.Height - art.Height * scale) / 2, scale);
+    }
+
+    /// <summary>Lights the logo once the art has settled: the shade sweeps off, a flare crosses
+    /// it and its glow keeps breathing, each step only while the splash still shows.</summary>
+    private void AnimateStartupLogo(StartupScene scene, Func<bool> showing)
+    {
+        if (!Motion.Enabled) return;
+        var motion = new StartupLogoMotion { showing = showing, scene = scene, width = StartupLogo.Width };
+        motion.Later(250, motion.Ignite);
+        motion.Later(1300, motion.Flash);
+        motion.Later(2000, motion.LoopGlow);
+    }
+
+    /// <summary>The logo's shape out of the startup art: its brightness becomes the mask's opacity.</summary>
+    private static Bitmap LogoMask()
+    {
+        var art = Ui.StartupArt ?? throw new InvalidOperationException("Startup art missing.");
+        var (width, height) = (StartupLogo.Width, StartupLogo.Height);
+        var pixels = new byte[width * height * 4];
+        var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        try { art.CopyPixels(StartupLogo, pin.AddrOfPinnedObject(), pixels.Length, width * 4); }
+        finally { pin.Free(); }
+        for (var i = 0; i < pixels.Length; i += 4)
+        {
+            var light = Math.Max(pixels[i], Math.Max(pixels[i + 1], pixels[i + 2]));
+            pixels[i] = pixels[i + 1] = pixels[i + 2] = 255;
+            pixels[i + 3] = light;
+        }
+        var mask = new WriteableBitmap(new PixelSize(width, height), new Vector(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Unpremul);
+        using (var target = mask.Lock())
+            for (var row = 0; row < height; row++)
+                Marshal.Copy(pixels, row * width * 4, target.Address + row * target.RowBytes, width * 4);
+        return mask;
+    }
+
     private sealed class StartupSceneParts
     {
         public Canvas canvas;
