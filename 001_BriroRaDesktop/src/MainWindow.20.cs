@@ -48,6 +48,10 @@ public sealed partial class MainWindow : Window
         // Deferred work that runs once the modal has fully closed. It stays null when the dialog
         // closes any other way, and then nothing follows.
         Func<Task>? after = null;
+        // The verification panel and the form's buttons are refreshed by these once both exist;
+        // a pasted link's fields are guessed after a short pause.
+        Action UpdateCheck = null!, UpdateForm = null!;
+        IDisposable? guess = null;
 
         dialog.Styles.Add(new Style(s => s.OfType<TextBox>().Class("line-input"))
         {
@@ -94,8 +98,7 @@ public sealed partial class MainWindow : Window
                 "Add another IPTV line. You can switch at any time at the top right."), 14, Ui.TextSecondary);
         subtitle.LineHeight = 20;
         var close = Ui.IconButton("close", L.T("Dialog schließen", "Close dialog"),
-            () => { after = async () => _player.Log(edit ? $"Line edited: {LineSummary(line)}"
-                : $"Line added: {LineSummary(line)}"); dialog.Close(); });
+            () => dialog.Close());
         close.VerticalAlignment = VerticalAlignment.Top;
         close.Width = close.Height = ModalShadow;
         close.MinWidth = close.MinHeight = ModalShadow;
@@ -127,8 +130,8 @@ public sealed partial class MainWindow : Window
         scheme.Margin = new Thickness(7, 0, 4, 0);
         var hostNote = Ui.Text("", 12, Ui.TextTertiary);
         hostNote.IsVisible = false;
-        var http3 = SchemeItem(true);
-        var http = SchemeItem(false);
+        var http3 = SchemeButton(true);
+        var http = SchemeButton(false);
         var schemeMenu = Ui.Stack(2, http3, http);
         Quiet.Look(schemeMenu, s => s.OfType<Button>().Class("line-plain"), Brushes.Transparent, Quiet.Rest);
         var flyout = new Popup
@@ -359,20 +362,38 @@ public sealed partial class MainWindow : Window
             }
             // The profile is removed first. Reconnecting is deferred until the modal has closed,
             // so it does not run underneath the open dialog.
-            _lines.Remove(line); _player.ResetBannerDismissal(); after = async () => await Reconnect(null); dialog.Close();
+            Run(() => _lines.RemoveAsync(line.Id)); after = async () => await Reconnect(null); dialog.Close();
+        };
+
+        UpdateForm = () =>
+        {
+            normalizedHost = HostOf(host.Text?.Trim() ?? "");
+            PaintMark(mark, name.Text?.Trim() is { Length: > 0 } shown ? shown : normalizedHost.Length > 0 ? ProviderProfiles.DefaultName(normalizedHost) : "+", hue);
+            // Nothing runs twice while a test is open.
+            test.IsEnabled = save.IsEnabled = running is null;
+            @remove.IsEnabled = !isActive && running is null;
+            if (!confirmRemove && @remove.Content is TextBlock removeText) removeText.Text = L.T("Entfernen", "Remove");
+        };
+        UpdateCheck = () =>
+        {
+            check.IsVisible = verified is not null;
+            checkIcon.Background = verified == true ? ProviderProfiles.Mark(hue) : Quiet.Bad;
+            checkIcon.Child = Ui.Icon(verified == true ? "check" : "warning", Brushes.White, 16);
+            checkTitle.Text = verified == true ? L.T("Bereit zur Nutzung", "Ready to use") : L.T("Verbindung fehlgeschlagen", "Connection failed");
+            checkAction.Content = verified == false ? Ui.Button(L.T("Erneut testen", "Test again"), "refresh", "glass", RunTest) : null;
         };
 
         var serverHead = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 8 };
         var hostOptional = Ui.Text(L.T("inkl. Port, falls nötig", "include the port if needed"), 12, Ui.TextTertiary);
         Grid.SetColumn(hostOptional, 1);
-        serverHead.Children.Add(FieldCaption(L.T("Server-URL", "Server URL")));
+        serverHead.Children.Add(FieldLabel(L.T("Server-URL", "Server URL")));
         serverHead.Children.Add(hostOptional);
-        var identity = Ui.Stack(8, FieldCaption(L.T("Profilname", "Profile name")), nameCell.Item1, nameCell.Item2);
-        var accent = Ui.Stack(8, FieldCaption(L.T("Farbe", "Colour")), swatches);
+        var identity = Ui.Stack(8, FieldLabel(L.T("Profilname", "Profile name")), nameCell.Item1, nameCell.Item2);
+        var accent = Ui.Stack(8, FieldLabel(L.T("Farbe", "Colour")), swatches);
         Grid.SetColumn(accent, 1);
         var identityGrid = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 18, Children = { identity, accent } };
-        var credentials = Ui.Stack(8, FieldCaption(L.T("Benutzername", "Username")), userWell.Item1, userWell.Item2);
-        var passwordBlock = Ui.Stack(8, FieldCaption(L.T("Passwort", "Password")), passWell.Item1, passWell.Item2);
+        var credentials = Ui.Stack(8, FieldLabel(L.T("Benutzername", "Username")), userWell.Item1, userWell.Item2);
+        var passwordBlock = Ui.Stack(8, FieldLabel(L.T("Passwort", "Password")), passWell.Item1, passWell.Item2);
         Grid.SetColumn(passwordBlock, 1);
         var accounts = new Grid
         {
@@ -382,7 +403,7 @@ public sealed partial class MainWindow : Window
         };
         var body = Ui.Stack(18);
         // Quick setup and its separator appear only when adding a profile, never when editing.
-        if (!edit) body.Children.Add(Ui.Stack(8, FieldCaption(L.T("Schnell einrichten", "Quick setup")), quickRow, quickHint));
+        if (!edit) body.Children.Add(Ui.Stack(8, FieldLabel(L.T("Schnell einrichten", "Quick setup")), quickRow, quickHint));
         if (!edit) body.Children.Add(sep);
         body.Children.Add(identityGrid);
         body.Children.Add(Ui.Stack(8, serverHead, hostWell.Item1, hostWell.Item2, hostNote));
@@ -468,15 +489,14 @@ public sealed partial class MainWindow : Window
         frame.PointerPressed += (_, e) => { if (e.Source is not Button) name.Focus(); };
 
         dialog.Content = frame;
-        // Escape behaves like the close button. It logs the line as edited or added after the
-        // dialog closes.
-        dialog.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; after = async () => _player.Log(edit ? $"Line edited: {LineSummary(line)}" : $"Line added: {LineSummary(line)}"); dialog.Close(); } };
+        // Escape behaves like the close button.
+        dialog.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; dialog.Close(); } };
         http3.Click += (_, e) => { e.Handled = true; SetScheme(true); };
         http.Click += (_, e) => { e.Handled = true; SetScheme(false); };
         // The host field is filled only when editing. A new profile starts empty, using the copy's
         // scheme.
         SetHost(edit ? LineHostLabel(line) : "", useHttps);
-        clearQuickHint(); InvalidateLineGuess(); UpdateFlyout();
+        clearQuickHint(); InvalidateLineGuess(); UpdateFlyout(); UpdateSwatches(); UpdateForm();
         // Focus goes to the quick link field for a new profile and to the host field for an edit.
         dialog.Opened += (_, _) => { if (!edit) quick.Focus(); else host.Focus(); };
         LineForm = dialog;
@@ -491,5 +511,198 @@ public sealed partial class MainWindow : Window
         }
         // Deferred actions run only after the modal has returned and LineForm has been reset.
         if (after != null) await after();
+
+        // A field in its rounded well: an optional icon or chip before it, an optional button
+        // after it, and a note line below for what is wrong with it.
+        (Border Well, TextBlock Note) FieldWell(TextBox input, Control? leading, Control? trailing)
+        {
+            input.Classes.Add("line-input");
+            var row = new Grid { ColumnDefinitions = new("Auto,*,Auto") };
+            if (leading is not null)
+            {
+                leading.Margin = new Thickness(14, 0, 4, 0);
+                leading.VerticalAlignment = VerticalAlignment.Center;
+                row.Children.Add(leading);
+            }
+            Grid.SetColumn(input, 1);
+            row.Children.Add(input);
+            if (trailing is not null)
+            {
+                trailing.Margin = new Thickness(0, 0, 6, 0);
+                trailing.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(trailing, 2);
+                row.Children.Add(trailing);
+            }
+            var note = Ui.Text("", 12, Quiet.Error);
+            note.IsVisible = false;
+            return (new Border { CornerRadius = new CornerRadius(14), Background = chipRest, BorderThickness = new Thickness(1), BorderBrush = LineHairline, Child = row }, note);
+        }
+
+        // An address typed with its scheme decides the scheme; the chip and the menu follow.
+        void UpdateScheme()
+        {
+            var typed = host.Text?.Trim() ?? "";
+            if (typed.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) useHttps = true;
+            else if (typed.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) useHttps = false;
+            schemeIcon.Content = Ui.Icon(useHttps ? "lock" : "unlock", useHttps ? Ui.TextSecondary : Quiet.Warn, 12);
+            schemeLabel.Text = useHttps ? "https://" : "http://";
+            UpdateFlyout();
+        }
+
+        void UpdateFlyout()
+        {
+            http3.Classes.Set("selected", useHttps);
+            http.Classes.Set("selected", !useHttps);
+        }
+
+        void SetScheme(bool secure)
+        {
+            flyout.IsOpen = false;
+            schemeClosedAt = DateTimeOffset.UtcNow;
+            if (secure == useHttps) return;
+            useHttps = secure;
+            verified = null;
+            // A scheme typed into the address would take the choice back, so it is dropped.
+            SetHost(HostOf(host.Text?.Trim() ?? ""), secure);
+            UpdateCheck();
+            UpdateForm();
+        }
+
+        void SetHost(string value, bool secure)
+        {
+            syncing = true;
+            try { useHttps = secure; host.Text = value; }
+            finally { syncing = false; }
+            UpdateScheme();
+        }
+
+        void SetPasswordReveal(bool reveal)
+        {
+            password.PasswordChar = reveal ? '\0' : '●';
+            eye.Content = Ui.Icon(reveal ? "eye-off" : "eye", Ui.TextTertiary, 16);
+            AutomationProperties.SetName(eye, reveal ? L.T("Passwort verbergen", "Hide password") : L.T("Passwort anzeigen", "Show password"));
+        }
+
+        void UpdateSwatches()
+        {
+            foreach (var swatch in swatches.Children.OfType<Button>())
+                swatch.BorderBrush = swatch.Tag is int value && value == hue ? Ui.TextPrimary : Brushes.Transparent;
+        }
+
+        void clearQuickHint() => quickHint.IsVisible = false;
+
+        // A pasted M3U or Xtream link fills the server, scheme and credentials; a link without
+        // them says so under the field.
+        void ApplyQuickLink()
+        {
+            InvalidateLineGuess();
+            if (ProviderLink.Parse(quick.Text) is not { } link)
+            {
+                quickHint.Text = L.T("Der Link enthält keinen Server mit Benutzername und Passwort.", "The link holds no server with username and password.");
+                quickHint.IsVisible = !string.IsNullOrWhiteSpace(quick.Text);
+                return;
+            }
+            syncing = true;
+            try
+            {
+                user.Text = link.Username;
+                password.Text = link.Password;
+                if (string.IsNullOrWhiteSpace(name.Text)) name.Text = ProviderProfiles.DefaultName(link.Host);
+                quick.Text = "";
+            }
+            finally { syncing = false; }
+            SetHost(link.Host, link.UseHttps);
+            verified = null;
+            clearQuickHint();
+            UpdateCheck();
+            UpdateForm();
+        }
+
+        // Typing a link waits for a pause; only a complete link is applied without asking.
+        void ScheduleGuess()
+        {
+            InvalidateLineGuess();
+            clearQuickHint();
+            guess = DispatcherTimer.RunOnce(() => { if (ProviderLink.Parse(quick.Text) is not null) ApplyQuickLink(); }, TimeSpan.FromMilliseconds(600));
+        }
+
+        void InvalidateLineGuess()
+        {
+            guess?.Dispose();
+            guess = null;
+        }
+
+        // Host, username and password are all needed; the first one missing takes the focus.
+        bool FormReady()
+        {
+            TextBox? missing = normalizedHost.Length == 0 ? host : string.IsNullOrWhiteSpace(user.Text) ? user : string.IsNullOrEmpty(password.Text) ? password : null;
+            missing?.Focus();
+            return missing is null;
+        }
+
+        string FormServer() => (useHttps ? "https://" : "http://") + normalizedHost;
+
+        // Signs in once with the form's details on a throwaway client; the panel shows the result.
+        void RunTest() => Run(async () =>
+        {
+            UpdateForm();
+            if (running is not null || !FormReady()) return;
+            var key = FormServer() + "|" + user.Text?.Trim();
+            var probe = ProbeLineAsync(FormServer(), user.Text?.Trim() ?? "", password.Text ?? "", CancellationToken.None);
+            running = probe;
+            UpdateForm();
+            try
+            {
+                var account = await probe;
+                verified = true;
+                checkSub.Text = LineStatus(account.Expires, DateTimeOffset.UtcNow).Label;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                verified = false;
+                checkSub.Text = SignInFailureText(ex);
+            }
+            finally
+            {
+                verifiedFor = key;
+                running = null;
+                UpdateCheck();
+                UpdateForm();
+            }
+        });
+
+        // Stores the line; a new line is switched to once the dialog has closed, and an edited
+        // active line reconnects with its new details.
+        void Save() => Run(async () =>
+        {
+            UpdateForm();
+            if (running is not null || !FormReady()) return;
+            if (!AppConfig.TryNormalizeServer(FormServer(), out var server))
+            {
+                hostWell.Item2.Text = L.T("Bitte eine gültige Serveradresse eingeben, z. B. dns.anbieter.tv:8080.", "Please enter a valid server address, e.g. dns.provider.tv:8080.");
+                hostWell.Item2.IsVisible = true;
+                return;
+            }
+            hostWell.Item2.IsVisible = false;
+            line.Name = name.Text?.Trim() is { Length: > 0 } given ? given : ProviderProfiles.DefaultName(normalizedHost);
+            line.Hue = hue;
+            line.BuiltIn = IsBuiltInHost(normalizedHost);
+            line.Host = line.BuiltIn ? "" : HostOf(server);
+            line.UseHttps = useHttps;
+            line.Username = user.Text!.Trim();
+            line.Password = password.Text!;
+            await _lines.SaveAsync(line, false);
+            if (!edit || isActive) after = () => Reconnect(line);
+            dialog.Close(true);
+        });
+
+        // Switches to the given line; without one, a signed-out window redraws its sign-in page
+        // so the saved lines shown there are current.
+        Task Reconnect(ProviderProfile? target)
+        {
+            if (target is not null) return SwitchLineAsync(target, force: true);
+            if (_profile is null && !_switchingLine) ShowLogin();
+            return Task.CompletedTask;
+        }
     }
 }
