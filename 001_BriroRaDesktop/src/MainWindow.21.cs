@@ -32,7 +32,7 @@ var addRow=MenuItem("AddProfile",add,L.T("Neues Profil hinzufügen","Add a new p
 var menu=Ui.Stack(0);menu.Children.Add(title);menu.Children.Add(scroll);menu.Children.Add(sep());menu.Children.Add(addRow);menu.Children.Add(sep());
 bool custom=IsCustomProvider;
 // The renewal link is never offered for custom providers.
-if(Renewable(now)&&!custom)menu.Children.Add(MenuItem("ProfileRenew",Ui.Icon("clock",Quiet.Warn,17),L.T("Zugang jetzt verlängern","Renew access now"),Ui.TextSecondary,()=>OpenUrl("https://portal.example/dashboard")));
+if(Renewable(now)&&!custom)menu.Children.Add(MenuItem("ProfileRenew",Ui.Icon("clock",Quiet.Warn,17),L.T("Zugang jetzt verlängern","Renew access now"),Ui.TextSecondary,OpenRenewalPage));
 menu.Children.Add(MenuItem("ProfileSettings",Ui.Icon("settings",Ui.TextSecondary,17),L.T("Einstellungen","Settings"),Ui.TextSecondary,ShowSettings));
 // The sign-out label falls back to the pill's text, then to an empty name.
 string active=_lines.Active?.Name??_linePillName?.Text??"";

@@ -176,6 +176,21 @@ public sealed partial class MainWindow : Window
         });
     }
 
+    /// <summary>Windows only: the taskbar's jump list offers the titles to continue and the
+    /// recent channels, each opening in this window through its launch link.</summary>
+    private void PublishJumpList()
+    {
+        if (!OperatingSystem.IsWindows() || _profile is not { } profile) return;
+        var scope = new mr { daz = this, removedFile = Path.Combine(_profileDirectory, "jumplist-removed.txt") };
+        var recent = new mt { recent = profile.Data.RecentLiveChannelKeys.ToHashSet() };
+        var watching = profile.Data.Progress.Values.OrderByDescending(p => p.Updated).Select(p => p.Item).Where(scope.dba).Take(5);
+        var channels = (_catalog.GetValueOrDefault(MediaKind.Live) ?? []).Where(recent.dbc).Where(scope.dba).Take(5);
+        scope.content = new JumpListContent(watching.Concat(channels)
+            .Select(item => (item.DisplayName, new LaunchRequest(item.Kind, item.Id).Arguments)).ToArray());
+        // One publication at a time, in order; Closed waits for the last one.
+        _jumpListPublish = _jumpListPublish.ContinueWith(scope.dbb, TaskScheduler.Default).Unwrap();
+    }
+
     private void ShellReady()
     {
         ScheduleJumpListRefresh();
@@ -249,3 +264,6 @@ public sealed partial class MainWindow : Window
 
     private static Grid ExperimentalHeader() => new() { Name = "AppHeader", Height = 26 };
 }
+
+/// <summary>What the taskbar's jump list shows: each entry's title and the arguments that open it.</summary>
+internal sealed record JumpListContent(IReadOnlyList<(string Title, string Arguments)> Entries);
