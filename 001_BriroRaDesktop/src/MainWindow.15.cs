@@ -507,7 +507,7 @@ public sealed partial class MainWindow : Window
         };
         Avalonia.Automation.AutomationProperties.SetLiveSetting(_notice, Avalonia.Automation.AutomationLiveSetting.Polite);
 
-        Title = "RALDEZA PLAY";
+        Title = "RALDEZA Play";
         Width = WindowPlacement.Preferred.Width;
         Height = WindowPlacement.Preferred.Height;
         _body.PropertyChanged += OnBodyPropertyChanged;
