@@ -147,6 +147,7 @@ public sealed partial class MainWindow
     /// </summary>
     bool NeedsCatalog(MediaKind kind) => !_catalog.ContainsKey(kind) || !_categories.ContainsKey(kind);
 
+    internal enum PinAction { Setup, Change, Remove, Unlock }
     private sealed record BillboardSlide(CatalogItem Item, string Eyebrow);
     private sealed record HomeIdentity(ProfileStore Profile, string Language, int CatalogGeneration, int MetadataGeneration, bool AdultAccessible, object? Movies, object? Series, object? Live, object? Trends, object? MovieCategories, object? SeriesCategories, object? LiveCategories);
     private sealed class LiveBrowseState
@@ -188,5 +189,10 @@ public sealed partial class MainWindow
         public string Category { get; } = category;
         public string SortName { get; } = sortName;
         private readonly string[] _words = words;
+        /// <summary>The language tags found in the title, or else in its category.</summary>
+        public string[] Languages => _words;
+        public bool Equals(SearchEntry other) => Item.Key == other.Item.Key;
+        public override bool Equals(object? obj) => obj is SearchEntry other && Equals(other);
+        public override int GetHashCode() => Item.Key.GetHashCode();
     }
 }

@@ -47,16 +47,14 @@ public sealed partial class MainWindow : Window
         // Cancellation is checked after the last await so a stale page does not receive results.
         ct.ThrowIfCancellationRequested();
         var started = profile.Data.Progress.Values.Select(p => p.Item.Key).ToHashSet(StringComparer.Ordinal);
-        // Titles already favourited, in any playback history sequence, or with saved progress are
-        // dropped, then duplicates by key are removed and at most 18 are kept.
+        // Titles already favourited or with saved progress are dropped, then duplicates by key
+        // are removed and at most 18 are kept.
         return recommended.Select(index.Match).OfType<CatalogItem>()
-            .Where(i => !profile.Data.Favorites.Contains(i.Key)
-                && !profile.Data.LastPlaybackItemHistory.Values.Any(hSequence => hSequence.Contains(i.Key))
-                && !started.Contains(i.Key))
+            .Where(i => !profile.IsFavorite(i) && !started.Contains(i.Key))
             .DistinctBy(i => i.Key).Take(18).ToArray();
     }
 
-    private async Task ReloadProvidersAsync()
+    private async Task RefreshCatalogAsync()
     {
         // Only one reload runs at a time, and none while the connection changes, during shutdown
         // or without an account.
@@ -76,6 +74,8 @@ public sealed partial class MainWindow : Window
         try
         {
             await (_player?.ClosePlaybackAsync() ?? Task.CompletedTask);
+            // The client keeps provider answers for two minutes; a manual refresh must fetch anew.
+            await _xc.DisposeRequestCacheAsync();
             cancellation.ThrowIfCancellationRequested();
             _catalog.Clear();
             _categories.Clear();
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ConnectAsync(string username, string password)
+    private async Task RememberLineAsync(string username, string password)
     {
         var builtIn = !IsCustomProvider;
         var host = builtIn ? "" : HostOf(_config.Server);
