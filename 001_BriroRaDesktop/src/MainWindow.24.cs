@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
         var watching = profile.Data.Progress.Values.OrderByDescending(p => p.Updated).Select(p => p.Item).Where(scope.dba).Take(5);
         var channels = (_catalog.GetValueOrDefault(MediaKind.Live) ?? []).Where(recent.dbc).Where(scope.dba).Take(5);
         scope.content = new JumpListContent(watching.Concat(channels)
-            .Select(item => (item.DisplayName, new LaunchRequest(item.Kind, item.Id).Arguments)).ToArray());
+            .Select(item => (item.DisplayName, new LaunchRequest(item.Kind, item.Id))).ToArray());
         // One publication at a time, in order; Closed waits for the last one.
         _jumpListPublish = _jumpListPublish.ContinueWith(scope.dbb, TaskScheduler.Default).Unwrap();
     }
@@ -265,5 +265,3 @@ public sealed partial class MainWindow : Window
     private static Grid ExperimentalHeader() => new() { Name = "AppHeader", Height = 26 };
 }
 
-/// <summary>What the taskbar's jump list shows: each entry's title and the arguments that open it.</summary>
-internal sealed record JumpListContent(IReadOnlyList<(string Title, string Arguments)> Entries);

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class LiveScope
     {
-    private async Task Select(CatalogItem channel, bool play)
+    internal async Task Select(CatalogItem channel, bool play)
     {
         // Selection state and header update first so the pick is visible before any async work.
         this.state.Selection = channel.Key;

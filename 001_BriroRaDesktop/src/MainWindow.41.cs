@@ -189,7 +189,6 @@ public sealed partial class MainWindow : Window
         public string Title => Name;
         public string FullTitle => Category;
         public string Label => SortName;
-        public string[] Languages => _words;
     }
 
     private sealed class CatalogScope

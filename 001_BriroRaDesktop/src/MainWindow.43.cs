@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
             navigation.IsEnabled = false;
             try
             {
-                await NavigationPreferences.SetDockAsync(category.Id == "dock");
+                await NavigationPreferences.SetAsync(category.Id == "dock");
                 cyn.ShowShell();
                 cyn.ShowSettings();
             }
@@ -408,8 +408,8 @@ public sealed partial class MainWindow : Window
             // With no download manager the entry list is empty, so the text clears and the dot
             // hides.
             IReadOnlyList<DownloadEntry> entries = dbh._downloads?.Entries ?? [];
-            DownloadEntry entry = entries.FirstOrDefault((DownloadEntry e) => e.Status == DownloadStatus.Running);
-            bool pausedQueue = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Cancelled);
+            DownloadEntry entry = entries.FirstOrDefault((DownloadEntry e) => e.Status == DownloadStatus.Downloading);
+            bool pausedQueue = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Failed);
             bool pausedJob = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Paused);
             // Shows the first running download, e.g. a fraction of 0.426 becomes "43 %"; the text
             // is hidden when the sidebar is narrow.

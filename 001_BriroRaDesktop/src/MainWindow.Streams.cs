@@ -26,21 +26,21 @@ public sealed partial class MainWindow : Window
     private static Control EpisodeSkeleton()
     {
         var seasons = Ui.Row(8,
-            Skeleton(96, 34, 17),
-            Skeleton(96, 34, 17),
-            Skeleton(96, 34, 17),
-            Skeleton(96, 34, 17));
+            Block(96, 34, 17),
+            Block(96, 34, 17),
+            Block(96, 34, 17),
+            Block(96, 34, 17));
         var rows = Ui.Stack(14);
         for (var i = 0; i < 4; i++)
         {
             var copy = Ui.Stack(9,
-                Skeleton(260, 16, 4),
-                Skeleton(420, 12, 4),
-                Skeleton(360, 12, 4));
+                Block(260, 16, 4),
+                Block(420, 12, 4),
+                Block(360, 12, 4));
             copy.VerticalAlignment = VerticalAlignment.Center;
             rows.Children.Add(Ui.Row(16,
                 new Border { Width = 40 },
-                Skeleton(216, 122, 8),
+                Block(216, 122, 8),
                 copy));
         }
         var body = Ui.Stack(16, seasons, rows);

@@ -192,6 +192,8 @@ public sealed partial class PlayerView : UserControl
     }
 
     // The drawer's choice rows and its episode rows.
+    private static void Themed(StyledElement host, Func<Selector?, Selector> selector, IBrush? background, IBrush? border) =>
+        Accent.Skin(host, selector, null, background, border);
     private static Selector ChoiceSelector(Selector? s) => s.OfType<ToggleButton>().Class("panel-choice");
     private static Selector ControlSelector(Selector? s) => s.OfType<Button>().Class("episode-item");
 
