@@ -53,3 +53,18 @@ public class SessionStoreTests
         Assert.False(store.Exists);
     }
 }
+
+[Collection("window")]
+public class WindowStartTests
+{
+    [AvaloniaFact]
+    public void TheWindowOpensOnTheSignInScreen()
+    {
+        var window = StandIns.Window();
+        window.Show();
+        Assert.NotNull(FindNamed(window, "LoginPage"));
+    }
+
+    internal static Avalonia.Controls.Control? FindNamed(Avalonia.Visual root, string name) =>
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(root).OfType<Avalonia.Controls.Control>().FirstOrDefault(c => c.Name == name);
+}
