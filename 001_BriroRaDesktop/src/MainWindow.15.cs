@@ -402,7 +402,7 @@ public sealed partial class MainWindow : Window
     private PanelRegistration? _registration;
     private readonly SemaphoreSlim _presenceGate = new(1, 1);
     private readonly List<AppNotice> _personalMessages = new();
-    private IUpdateService? _updates;
+    private IUpdateService? _updates = new UnconfiguredUpdateService();
     private UpdateStatus? _updateStatus;
     private readonly SemaphoreSlim _updateGate = new(1, 1);
     private bool _checkingUpdates, _downloadingUpdate, _updateWindowCanClose;

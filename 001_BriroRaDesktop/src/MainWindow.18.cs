@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
                 });
                 // An injected UpdateDownloader replaces the real download. Either path is expected
                 // to return the location of a verified file.
-                var downloader = UpdateDownloader ?? ((selected, report, token) => UpdateDownload.DownloadAsync(selected, Path.Combine(_profileDirectory, "updates"), report, token));
+                var downloader = UpdateDownloader ?? new UpdateProgress { owner = this }.DownloadAsync;
                 var path = await downloader(release, progress, stop.Token);
                 if (!install)
                 {

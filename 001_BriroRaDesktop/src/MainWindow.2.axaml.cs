@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
         }
         internal Task<string> DownloadAsync(AppRelease r, IProgress<double> p, CancellationToken c)
         {
-            return UpdateDownload.DownloadAsync(r, Path.Combine(owner._profileDirectory, "updates"), p, c);
+            return UpdateDownload.DownloadAsync(r, Path.Combine(owner._profileDirectory, "updates"), p, c, null, OperatingSystem.IsMacOS() ? ".dmg" : ".exe");
         }
     }
     private sealed class AdultArtwork

@@ -178,6 +178,7 @@ public sealed partial class MainWindow : Window
                 // the shell and this page are rebuilt with the new strings.
                 ClearHomeCache();
                 BeginCatalogSession();
+                StartBackgroundCatalogLoad();
                 RelocalizeNavigation();
                 ShowSettings();
             }

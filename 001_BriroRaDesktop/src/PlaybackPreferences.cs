@@ -6,8 +6,8 @@ namespace BriroRa.Desktop;
 static class PlaybackPreferences
 {
     /// <summary>The offered buffers in milliseconds; LibVLC's network caching takes the chosen one.</summary>
-    public static readonly int[] BufferChoices = [1000, 3000, 5000, 10000];
-    const int DefaultBuffer = 3000;
+    public static readonly int[] BufferChoices = [1500, 3000, 5000, 10000];
+    const int DefaultBuffer = 1500;
     static readonly SemaphoreSlim WriteLock = new(1);
     static int? _bufferMs;
 

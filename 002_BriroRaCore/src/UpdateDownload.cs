@@ -9,7 +9,7 @@ public static partial class UpdateDownload
     /// Matches only names built by DownloadAsync: version, 32 hex digits from a GUID, and an
     /// optional .part suffix.
     /// </summary>
-    [GeneratedRegex("^RALDEZA-PLAY-Setup-(?<version>(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4}))-[0-9a-f]{32}\\.exe(?<part>\\.part)?$")]
+    [GeneratedRegex("^RALDEZA-PLAY-Setup-(?<version>(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4}))-[0-9a-f]{32}\\.(exe|dmg)(?<part>\\.part)?$")]
     private static partial Regex InstallerName();
 
     public static int RemoveStaleInstallers(string directory, string currentVersion, DateTimeOffset? now = null)
@@ -34,7 +34,7 @@ public static partial class UpdateDownload
         return removed;
     }
 
-    public static async Task<string> DownloadAsync(AppRelease release, string directory, IProgress<double>? progress = null, CancellationToken ct = default, HttpClient? client = null)
+    public static async Task<string> DownloadAsync(AppRelease release, string directory, IProgress<double>? progress = null, CancellationToken ct = default, HttpClient? client = null, string extension = ".exe")
     {
         _ = ReleaseVersions.Parse(release.Version);
         if (!ReleaseVersions.IsHttps(release.DownloadUrl) || !Regex.IsMatch(release.Sha256, "^[a-fA-F0-9]{64}$") || release.Size <= 0 || release.Size > 2_147_483_648L) throw new InvalidDataException("Invalid download.");
@@ -43,7 +43,7 @@ public static partial class UpdateDownload
         Directory.CreateDirectory(directory);
         // The random GUID suffix keeps concurrent or repeated downloads of one version from
         // colliding.
-        string file = Path.Combine(directory, "RALDEZA-PLAY-Setup-" + release.Version + "-" + Guid.NewGuid().ToString("N") + ".exe");
+        string file = Path.Combine(directory, "RALDEZA-PLAY-Setup-" + release.Version + "-" + Guid.NewGuid().ToString("N") + extension);
         try
         {
             string url = release.DownloadUrl;
