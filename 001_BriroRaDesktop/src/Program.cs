@@ -17,6 +17,8 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // On Linux a new user may have no ~/.local/share yet, and .NET then gives every data path as empty.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         // Records every unhandled exception, but only a terminating one shows the error and gets
         // up to CrashUploadBudget to upload before the process dies.
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
