@@ -72,17 +72,14 @@ internal static class Motion
     {
         if (!Enabled) return;
         animation.IterationCount = IterationCount.Infinite;
-        CancellationTokenSource? running = null;
-        void Start()
-        {
-            running?.Cancel();
-            running = new CancellationTokenSource();
-            _ = animation.RunAsync(target, running.Token);
-        }
-        target.AttachedToVisualTree += (_, _) => Start();
-        target.DetachedFromVisualTree += (_, _) => { running?.Cancel(); running = null; };
-        if (target.GetVisualRoot() is not null) Start();
+        // RunAsync refuses endless animations; a style's animation runs while its control is in a
+        // window, so the loop is a style that only this control matches.
+        var mark = "motion-loop-" + Interlocked.Increment(ref _loops);
+        target.Classes.Add(mark);
+        target.Styles.Add(new Avalonia.Styling.Style(x => Avalonia.Styling.Selectors.Class(x, mark)) { Animations = { animation } });
     }
+
+    static int _loops;
 
     static bool ClientAreaAnimation()
     {

@@ -17,6 +17,9 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // The stores and logs below all live under this folder; a new user may not have it yet
+        // (~/.local/share on Linux), and an absent one would resolve to "".
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         // Records every unhandled exception, but only a terminating one shows the error and gets
         // up to CrashUploadBudget to upload before the process dies.
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>

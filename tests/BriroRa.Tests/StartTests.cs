@@ -4,6 +4,7 @@ using BriroRa.Desktop;
 
 namespace BriroRa.Tests;
 
+[Collection("window")]
 public class StartTests
 {
     [AvaloniaFact]
