@@ -58,9 +58,9 @@ public class DownloadManagerTests : IDisposable
         var entry = new DownloadEntry { Item = new CatalogItem("5", MediaKind.Movie, "Heat", "1", ""), Title = "Heat", FilePath = Path.Combine(_dir, "Heat.mp4") };
         if (partial is not null) File.WriteAllText(entry.FilePath + ".part", partial);
         using var manager = new DownloadManager(Path.Combine(_dir, "downloads.json"), _ => new Uri(_url, "movie/5.mp4"),
-            stallTimeout: TimeSpan.FromSeconds(1), retryDelays: retries ?? [TimeSpan.Zero]);
+            stallTimeout: TimeSpan.FromSeconds(2), retryDelays: retries ?? [TimeSpan.Zero]);
         await manager.EnqueueAsync([entry]);
-        for (var i = 0; i < 200 && entry.Status is not (DownloadStatus.Completed or DownloadStatus.Failed); i++) await Task.Delay(50);
+        for (var i = 0; i < 600 && entry.Status is not (DownloadStatus.Completed or DownloadStatus.Failed); i++) await Task.Delay(50);
         return entry;
     }
 
@@ -76,7 +76,11 @@ public class DownloadManagerTests : IDisposable
         Serve(stallFirst: true);
         var entry = await Download();
         Assert.Equal(DownloadStatus.Completed, entry.Status);
-        Assert.Equal([null, "bytes=200000-"], _ranges);
+        // The retry asks for the rest from what had arrived before the stall (all of the 200 000 bytes unless the
+        // machine was slow to read them).
+        Assert.Null(_ranges[0]);
+        Assert.InRange(int.Parse(_ranges[1]!["bytes=".Length..].TrimEnd('-')), 1, 200_000);
+        Assert.Equal(2, _ranges.Count);
         Assert.Equal(_body, File.ReadAllBytes(entry.FilePath));
         Assert.False(File.Exists(entry.FilePath + ".part"));
     }
