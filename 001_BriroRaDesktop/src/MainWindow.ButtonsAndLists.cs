@@ -87,10 +87,7 @@ public sealed partial class MainWindow
         Quiet.Inputs(field, Ui.SurfaceRaised);
         dialog.Content = ModalFrame(dialog, "plus", Ui.TextPrimary, L.T("Neue Liste", "New list"), purpose, field, [cancel, save], () => dialog.Close());
         dialog.Opened += (_, _) => input.Focus();
-        int lists = profile.Data.Lists.Count;
         await ShowModalAsync<object>(dialog);
-        // A list made from the lists page shows there at once.
-        if (item == null && profile.Data.Lists.Count != lists) ShowLists();
     }
 
     private void ShowSaved(bool history)
