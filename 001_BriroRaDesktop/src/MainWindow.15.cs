@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window
         _connectionPreferences = new ConnectionPreferences(Path.Combine(_profileDirectory, "connection"), config.Server);
         _sessionStore = new SessionStore(Path.Combine(_profileDirectory, "session"), config.Server);
         _xc = new XcClient(_connectionPreferences.UseHttps ? config.SecureServer ?? config.Server : config.Server);
-        _tmdb = new TmdbClient(config.TmdbToken);
+        _tmdb = new TmdbClient(config.TmdbToken, null, config.TmdbApiUrl, config.TmdbImageUrl);
         _lines = new ProviderProfiles(_profileDirectory, true);
         // Nothing is remembered where it could not be stored protected.
         _rememberSession = SessionStore.Protected;

@@ -235,6 +235,7 @@ public sealed partial class MainWindow : Window {
         page.Margin = new(48, 28, 48, 50);
         page.AttachedToVisualTree += shelves.OnAttached;
         page.DetachedFromVisualTree += shelves.OnDetached;
+        page.Tag = new Action(shelves.Render);
         shelves.Render();
         _body.Content = Ui.Scroll(page);
     }

@@ -215,6 +215,8 @@ public sealed partial class MainWindow
         }
 
         menu.Opening += (_, _) => Build();
+        // Opening fires for a pointer's request only; the keyboard opens through OpenMediaMenu, which runs this builder.
+        _menuBuilders.AddOrUpdate(menu, Build);
         target.ContextMenu = menu;
         target.KeyDown += (_, e) =>
         {

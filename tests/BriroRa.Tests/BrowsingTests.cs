@@ -1,0 +1,204 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using BriroRa.Desktop;
+
+namespace BriroRa.Tests;
+
+/// <summary>Browsing as a signed-in user: home, catalogue, details, search, palette, refresh, the title menu and
+/// favourites.</summary>
+[Collection("window")]
+public class BrowsingTests
+{
+    static async Task<MainWindow> SignedIn(Func<MainWindow>? make = null)
+    {
+        // Each test starts as a new user, in a data folder of its own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("raldeza-tests").FullName);
+        var window = (make ?? StandIns.Window)();
+        window.Show();
+        await window.SignInAsync(StandIns.User, StandIns.Password, CancellationToken.None);
+        return window;
+    }
+
+    static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+    static bool Shows(ILogical root, string text) =>
+        All<TextBlock>(root).Any(t => t.Text == text) || All<ContentControl>(root).Any(c => c.Content as string == text);
+    static T Named<T>(ILogical root, string name) where T : Control => All<T>(root).First(c => c.Name == name);
+    static bool Has(ILogical root, string name) => All<Control>(root).Any(c => c.Name == name);
+
+    /// <summary>Runs the UI until <paramref name="done"/> holds (the pages load and lay out off the UI thread).</summary>
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 400 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    static void Click(Control control) =>
+        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    static void Press(Control control, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+        control.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+
+    /// <summary>Opens a card's title menu from the keyboard (Shift+F10) and runs the entry headed <paramref name="entry"/>.</summary>
+    static async Task MenuEntry(Control card, string entry)
+    {
+        Press(card, Key.F10, KeyModifiers.Shift);
+        MenuItem? item = null;
+        await Until(() => (item = card.ContextMenu!.Items.OfType<MenuItem>().FirstOrDefault(m => m.Header as string == entry)) != null);
+        Click(item!);
+        card.ContextMenu!.Close();
+    }
+
+    static Control? Card(ILogical root, string title) =>
+        All<Control>(root).FirstOrDefault(c => c.ContextMenu != null && Shows(c, title));
+
+    [AvaloniaFact]
+    public async Task HomeShowsTrendsAndRecentlyAddedRows()
+    {
+        var window = await SignedIn();
+        Assert.True(Shows(window, "Trending this week"));
+        Assert.True(Shows(window, "Recently added movies"));
+        Assert.True(Shows(window, "Recently added series"));
+    }
+
+    [AvaloniaFact]
+    public async Task MoviesFilterByCategoryAndSortByTitle()
+    {
+        var window = await SignedIn();
+        await window.NavigateAsync("Filme");
+        await Until(() => Has(window, "CatalogCategory"));
+        var category = Named<ComboBox>(window, "CatalogCategory");
+        category.SelectedItem = category.Items.OfType<Category>().First(c => c.Name == "Drama");
+        Named<ComboBox>(window, "CatalogSort").SelectedIndex = (int)CatalogSort.Title;
+        var cards = Named<Canvas>(window, "CatalogCards");
+        await Until(() => cards.Children.Count == 3);
+        var first = cards.Children.OrderBy(Canvas.GetTop).ThenBy(Canvas.GetLeft).First();
+        Assert.True(Shows(first, "Glass Garden"));
+        Assert.True(Shows(window, "3 titles"));
+    }
+
+    [AvaloniaFact]
+    public async Task PaletteOpensTitlesPagesAndRunsCommands()
+    {
+        var window = await SignedIn();
+        async Task Run(string query, Func<bool> done)
+        {
+            Press(window, Key.K, KeyModifiers.Control);
+            var palette = window.OwnedWindows.Single();
+            Named<TextBox>(palette, "CommandPaletteInput").Text = query;
+            await Until(() => Named<StackPanel>(palette, "CommandPaletteResults").Children.OfType<Button>().Any());
+            Press(palette, Key.Return);
+            await Until(done);
+        }
+        // The details: the provider's seasons and episodes, the cast and TMDB's trailer.
+        await Run("harbor precinct", () => Shows(window, "Trailer") && Shows(window, "Episodes"));
+        Assert.True(Shows(window, "Cast: Mara Lind, Ole Brandt"));
+        await Run("filme", () => Has(window, "CatalogSort"));
+        await Run("refresh channel", () => Shows(window, "Channel list refreshed."));
+    }
+
+    [AvaloniaFact]
+    public async Task HeaderSearchFindsChannelsAndKeepsRecentSearches()
+    {
+        var window = await SignedIn();
+        Press(window, Key.F, KeyModifiers.Control);
+        var header = Named<TextBox>(window, "HeaderSearch");
+        Assert.True(header.IsFocused);
+        header.Text = "sport";
+        Press(header, Key.Enter);
+        await Until(() => Shows(window, "2 results for “sport”") && Shows(window, "DE: Sport Arena"));
+        var field = Named<TextBox>(window, "GlobalSearch");
+        Press(field, Key.Enter);
+        // An empty search shows the start panel: recent searches and the sections to browse.
+        field.Text = "";
+        await Until(() => All<WrapPanel>(window).Any(p => p.Name == "RecentSearches" && Shows(p, "sport")));
+        Assert.True(Shows(window, "Browse"));
+    }
+
+    [AvaloniaFact]
+    public async Task TitleMenuAddsToWatchLaterAndRemovesFromTheList()
+    {
+        var window = await SignedIn();
+        await window.NavigateAsync("Filme");
+        await Until(() => Card(window, "Winter Signal") != null);
+        await MenuEntry(Card(window, "Winter Signal")!, "Add to Watch later");
+        await Until(() => Shows(window, "Saved to Watch later."));
+        await window.NavigateAsync("Meine Listen");
+        await Until(() => Card(window, "Winter Signal") != null);
+        await MenuEntry(Card(window, "Winter Signal")!, "Remove from this list");
+        await Until(() => Card(window, "Winter Signal") == null);
+    }
+
+    [AvaloniaFact]
+    public async Task RemovingAFavouriteCanBeUndone()
+    {
+        var window = await SignedIn();
+        await window.NavigateAsync("Filme");
+        await Until(() => Card(window, "Paper Planets") != null);
+        var card = Card(window, "Paper Planets")!;
+        await MenuEntry(card, "Add to favorites");
+        await MenuEntry(card, "Remove from favorites");
+        await Until(() => Shows(window, "“Paper Planets” removed from favorites."));
+        Click(Named<Button>(window, "NoticeUndo"));
+        await window.NavigateAsync("Meine Listen");
+        await Until(() => Card(window, "Paper Planets") != null);
+    }
+
+    /// <summary>A provider on 127.0.0.1 whose one movie can be renamed between requests.</summary>
+    sealed class Provider : IDisposable
+    {
+        readonly HttpListener _listener = new();
+        public string Server { get; }
+        public string Movie = "Old Title";
+
+        public Provider()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            Server = "http://127.0.0.1:" + ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            _listener.Prefixes.Add(Server + "/");
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    var body = Encoding.UTF8.GetBytes(context.Request.QueryString["action"] switch
+                    {
+                        null => """{"user_info":{"username":"demo","auth":1,"status":"Active","exp_date":"1900000000","max_connections":"1"},"server_info":{"timezone":"UTC"}}""",
+                        "get_vod_categories" => """[{"category_id":"1","category_name":"Drama"}]""",
+                        "get_vod_streams" => $$"""[{"stream_id":1,"name":"{{Movie}}","category_id":"1"}]""",
+                        _ => "[]",
+                    });
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RefreshShowsTheProvidersChangedCatalogue()
+    {
+        using var provider = new Provider();
+        var window = await SignedIn(() => new MainWindow(new AppConfig { Server = provider.Server, Mirrors = [] }));
+        await window.NavigateAsync("Filme");
+        await Until(() => Shows(window, "Old Title"));
+        provider.Movie = "New Title";
+        Click(Named<Button>(window, "RefreshChannels"));
+        await Until(() => Shows(window, "Channel list refreshed.") && Shows(window, "New Title"));
+    }
+}
