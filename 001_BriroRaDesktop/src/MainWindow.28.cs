@@ -83,9 +83,9 @@ public sealed partial class MainWindow
         ct.ThrowIfCancellationRequested();
         StartupProgress(L.T("Alles bereit", "Ready"), 100);
         EnsureGuideTimer();
-        // Kinds that failed during sign-in are retried in the background after the window is
-        // already usable.
-        if (failures.Count > 0) StartBackgroundCatalogLoad();
+        // Kinds that failed during sign-in are retried, and the categories (which the start does
+        // not load) come, in the background after the window is already usable.
+        StartBackgroundCatalogLoad();
         await FinishStartupAsync(ct);
     }
 

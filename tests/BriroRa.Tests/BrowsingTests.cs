@@ -88,6 +88,14 @@ public class BrowsingTests
     }
 
     [AvaloniaFact]
+    public async Task DetailsFromTheHomeHeroShowTmdbsCastAndTrailer()
+    {
+        var window = await SignedIn();
+        Click(All<Button>(window).First(b => Shows(b, "More info")));
+        await Until(() => Shows(window, "Trailer") && All<TextBlock>(window).Any(t => t.Text?.StartsWith("Cast: ") == true));
+    }
+
+    [AvaloniaFact]
     public async Task PaletteOpensTitlesPagesAndRunsCommands()
     {
         var window = await SignedIn();
@@ -100,9 +108,7 @@ public class BrowsingTests
             Press(palette, Key.Return);
             await Until(done);
         }
-        // The details: the provider's seasons and episodes, the cast and TMDB's trailer.
-        await Run("harbor precinct", () => Shows(window, "Trailer") && Shows(window, "Episodes"));
-        Assert.True(Shows(window, "Cast: Mara Lind, Ole Brandt"));
+        await Run("harbor precinct", () => Shows(window, "Episodes") && Shows(window, "Harbor Precinct - S01E01 - Ankunft"));
         await Run("filme", () => Has(window, "CatalogSort"));
         await Run("refresh channel", () => Shows(window, "Channel list refreshed."));
     }
