@@ -16,10 +16,12 @@ namespace BriroRa.Tests;
 [Collection("window")]
 public class BrowsingTests
 {
-    static async Task<MainWindow> SignedIn(Func<MainWindow>? make = null)
+    static async Task<MainWindow> SignedIn(Func<MainWindow>? make = null, Func<string, Task>? seed = null)
     {
         // Each test starts as a new user, in a data folder of its own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("raldeza-tests").FullName);
+        var data = Directory.CreateTempSubdirectory("raldeza-tests").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        if (seed is not null) await seed(Path.Combine(data, "RALDEZA PLAY", "profiles-v1"));
         var window = (make ?? StandIns.Window)();
         window.Show();
         await window.SignInAsync(StandIns.User, StandIns.Password, CancellationToken.None);
@@ -143,6 +145,24 @@ public class BrowsingTests
         await Until(() => Card(window, "Winter Signal") != null);
         await MenuEntry(Card(window, "Winter Signal")!, "Remove from this list");
         await Until(() => Card(window, "Winter Signal") == null);
+    }
+
+    [AvaloniaFact]
+    public async Task TitleMenuHidesATitleFromContinueWatching()
+    {
+        // The user stopped halfway through a movie.
+        var window = await SignedIn(seed: async profiles =>
+        {
+            using var provider = new XcClient(StandIns.Provider);
+            await provider.LoginAsync(StandIns.User, StandIns.Password);
+            var movie = (await provider.CatalogAsync(MediaKind.Movie)).First(m => m.Name == "Glass Garden");
+            await new ProfileStore(profiles, StandIns.Provider, StandIns.User)
+                .SaveProgressAsync(new PlaybackRequest(movie, new Uri(StandIns.Provider), movie.Name, movie.Key, true), 60_000, 120_000, 80);
+        });
+        Control? Row() => All<Control>(window).FirstOrDefault(c => Shows(c, "Continue watching") && Card(c, "Glass Garden") != null);
+        await Until(() => Row() != null);
+        await MenuEntry(Card(Row()!, "Glass Garden")!, "Hide from Continue watching");
+        await Until(() => Row() == null);
     }
 
     [AvaloniaFact]
