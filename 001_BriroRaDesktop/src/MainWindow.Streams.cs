@@ -404,6 +404,8 @@ public sealed partial class MainWindow : Window
                 return;
             }
             player.Live = live;
+            player.PreferredTracks = owner.PreferredTracks;
+            player.RememberTracks = owner.RememberTracksAsync;
             // Fullscreen stays the player's own action; the page hosting it follows along.
             if (fullscreen is not null) player.FullscreenChanged += fullscreen;
             player.PlaybackStarted += (_, started) =>

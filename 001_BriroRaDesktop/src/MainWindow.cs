@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<string, Task> _enrichments = new();
     private DetailsCache? _detailsCache;
     private readonly Dictionary<MediaKind, DateTimeOffset> _catalogLoadedAt = new();
-    private Task? _dueRefresh;
+    private Task _dueRefresh = Task.CompletedTask;
     private readonly Dictionary<string, DateTimeOffset> _detailsLoadedAt = new();
     private Task? _trendsLoad;
     private readonly ContentControl _catalogStatus = new();
