@@ -16,9 +16,9 @@ public sealed partial class MainWindow : Window
         if (_downloads is null) return;
         if (item.Kind == MediaKind.Series)
         {
-            // Series details are fetched only when the caller passed none; an empty episode list
-            // ends with a notice and no dialog.
-            var d = details ?? await DetailsAsync(item, _pageCts.Token);
+            // Series details are fetched when the caller passed none or the page still shows its
+            // first sketch without episodes; an empty episode list ends with a notice and no dialog.
+            var d = details is { Episodes.Count: > 0 } ? details : await DetailsAsync(item, _pageCts.Token);
             if (d.Episodes.Count == 0) { Notify(L.T("Für diese Serie sind noch keine Episoden verfügbar.", "No episodes are available for this series yet.")); return; }
             await ShowEpisodeDownloadDialogAsync(d);
             return;

@@ -198,7 +198,9 @@ public sealed partial class MainWindow : Window
             Item = item, Episode = episode, Title = EntryTitle(item, episode),
             FilePath = DownloadNaming.PathFor(folder, item, episode)
         }).ToArray();
-        await manager.EnqueueAsync(entries);
+        // On a one-connection line a running stream keeps the connection: the new entries wait
+        // for ResumeSuspended when playback ends.
+        await manager.EnqueueAsync(entries, hold: ConnectionLimited && (_player?.IsStreaming ?? false));
         NotifyUndo(count == 1 ? L.T("Download in deiner Voucher-Library.", "Download in your voucher library.")
                               : L.T($"{count} Downloads in deiner Voucher-Library.", $"{count} downloads in your voucher library."),
             async () => { foreach (var entry in entries) await manager.RemoveAsync(entry.Id, true); });
@@ -284,7 +286,7 @@ public sealed partial class MainWindow : Window
         };
     }
 
-    private async Task<string?> CommitDownloadFolderAsync(string folder)
+    internal async Task<string?> CommitDownloadFolderAsync(string folder)
     {
         // The writability probe touches the disk, so it runs off the UI thread. A non-null result
         // is the message to show, and null means success.
@@ -550,8 +552,8 @@ public sealed partial class MainWindow : Window
                 await manager.RemoveAsync(entry.Id, true);
                 NotifyUndo(L.T("Download-Anfrage entfernt.", "Download request removed."), () => manager.EnqueueAsync([entry]));
             }
-            else if (item.Kind == MediaKind.Movie) await ShowTitleDownloadDialogAsync(item, details);
-            else if (details is not null) await ShowEpisodeDownloadDialogAsync(details);
+            // A series whose details are still loading fetches them for the episode dialog.
+            else await ShowTitleDownloadDialogAsync(item, details);
         };
         TrackDownloads(button, SyncDownloadButton);
         SyncDownloadButton();
@@ -566,7 +568,7 @@ public sealed partial class MainWindow : Window
                 ? ButtonLabel("download",
                     $"{L.T("Download", "Download")} · {Math.Round(entry!.Fraction * 100).ToString(L.Culture)} %")
                 : done ? ButtonLabel("play",
-                        L.T("Film abspielen", "Play movie"), ("delete", L.T("Download entfernen", "Remove download")))
+                        L.T("Film abspielen", "Play movie"), ("remove", L.T("Download entfernen", "Remove download")))
                     : ButtonLabel(item.Kind == MediaKind.Movie ? "download" : "add-to-list",
                         item.Kind == MediaKind.Movie ? L.T("Film herunterladen", "Download movie")
                                                      : L.T("Episoden herunterladen", "Download episodes"));
@@ -605,7 +607,7 @@ public sealed partial class MainWindow : Window
             var entry = _downloads?.Find(key);
             // A delete icon means saved, a download icon means no entry, and a close icon means
             // any other entry, including failed ones.
-            var icon = entry?.Status == DownloadStatus.Completed ? "delete" : entry is null ? "download" : "close";
+            var icon = entry?.Status == DownloadStatus.Completed ? "remove" : entry is null ? "download" : "close";
             var busy = entry is { Status: DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused };
             button.Content = Ui.Icon(icon);
             ToolTip.SetTip(button, entry?.Status == DownloadStatus.Completed
