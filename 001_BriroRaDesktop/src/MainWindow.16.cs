@@ -86,12 +86,13 @@ public sealed partial class MainWindow : Window
         await Task.WhenAny(CheckEndpointsAsync(false), Task.Delay(TimeSpan.FromSeconds(2.5), ct));
         ct.ThrowIfCancellationRequested();
         var route = await _xc.LoginWithFailoverAsync(username, password, LoginCandidates(), ct,
-            status =>
+            // The client reports from its own thread, so the screen is updated on the UI thread.
+            status => Dispatcher.UIThread.Post(() =>
             {
                 string text = L.T("Server gestört · anderer Server wird versucht …", "Server disrupted · trying another server …");
                 if (_loginConnectionStatus is not null) _loginConnectionStatus.Text = text;
                 StartupProgress(text, 0);
-            });
+            }));
         _usingHttpFallback = route.Downgraded;
         ShowStartup(L.T("Zugang bestätigt …", "Account verified …"), 0);
         // A new account must never inherit the previous account's offline catalog,
