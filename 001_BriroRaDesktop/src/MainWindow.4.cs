@@ -319,40 +319,7 @@ public sealed partial class MainWindow : Window
         var feedback = Ui.Text(_usingHttpFallback ? L.T("HTTP-Ersatzverbindung · HTTPS beim nächsten Login", "HTTP fallback · HTTPS at next sign-in") : "", 12, Ui.TextSecondary);
         feedback.IsVisible = _usingHttpFallback;
         feedback.MaxWidth = 252;
-        var syncing = false;
-        var token = _pageCts.Token;
-        selector.SelectionChanged += async (_, _) =>
-        {
-            if (syncing || selector.SelectedItem is not Category chosen)
-            {
-                return;
-            }
-            var wanted = chosen.Id == "https";
-            // activeHttps is captured when the selector is built. Re-picking the scheme that was
-            // active then does nothing.
-            if (wanted == activeHttps)
-            {
-                return;
-            }
-            try
-            {
-                await ChangeConnectionAsync(wanted, token);
-                // The scheme word is the text before the "·" in the option name, for example
-                // "HTTPS" from "HTTPS · Encrypted".
-                Notify(L.T($"Verbindung per {chosen.Name.Split('·')[0].Trim()} eingerichtet.", $"Connected using {chosen.Name.Split('·')[0].Trim()}."));
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                // Service errors carry a message meant for users. Any other error gets a generic
-                // text.
-                feedback.Text = ex is ServiceException ? ex.Message : L.T("Verbindung konnte nicht geändert werden.", "Connection could not be changed.");
-                feedback.IsVisible = true;
-            }
-            finally
-            {
-                syncing = false;
-            }
-        };
+        BindConnectionSelector(selector, feedback, options, activeHttps, _pageCts.Token);
         var label = Ui.Text(L.T("Verbunden über: ", "Connected through: ") + EndpointLabel(endpoint) + (IsCustomProvider ? $" · {endpoint.Host}" : ""), 12, Ui.TextSecondary);
         label.Name = "ProviderEndpoint";
         label.MaxWidth = 252;

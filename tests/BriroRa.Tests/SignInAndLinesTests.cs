@@ -59,11 +59,18 @@ public class SignInAndLinesTests
     }
 
     [AvaloniaFact]
-    public async Task SignInFallsBackFromAnUnreachableHttpsAddressToHttp()
+    public async Task SignInFallsBackToHttpAndAFailedSwitchToHttpsInSettingsKeepsIt()
     {
         var window = NewUser(new AppConfig { Server = StandIns.Provider, HttpsServer = "https://127.0.0.1:18445", Mirrors = [] });
         await window.SignInAsync(StandIns.User, StandIns.Password, default);
-        Assert.NotNull(FindNamed(window, "ProfilePill"));
+        Click(window, "ProfilePill");
+        Click(window, "ProfileSettings");
+        await Until(() => FindNamed(window, "ProviderConnection") is not null);
+        var selector = (ComboBox)FindNamed(window, "ProviderConnection")!;
+        Assert.Equal("http", ((Category)selector.SelectedItem!).Id);
+        selector.SelectedIndex = 0;
+        await Until(() => selector.IsEnabled);
+        Assert.Equal("http", ((Category)selector.SelectedItem!).Id);
     }
 
     [AvaloniaFact]
