@@ -22,7 +22,7 @@ public class BrowsingTests
         var data = Directory.CreateTempSubdirectory("raldeza-tests").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         if (seed is not null) await seed(Path.Combine(data, "RALDEZA PLAY", "profiles-v1"));
-        var window = (make ?? StandIns.Window)();
+        var window = make is null ? StandIns.Window() : make();
         window.Show();
         await window.SignInAsync(StandIns.User, StandIns.Password, CancellationToken.None);
         return window;
@@ -220,7 +220,7 @@ public class BrowsingTests
     public async Task RefreshShowsTheProvidersChangedCatalogue()
     {
         using var provider = new Provider();
-        var window = await SignedIn(() => new MainWindow(new AppConfig { Server = provider.Server, Mirrors = [] }));
+        var window = await SignedIn(() => StandIns.Window(new AppConfig { Server = provider.Server, Mirrors = [] }));
         await window.NavigateAsync("Filme");
         await Until(() => Shows(window, "Old Title"));
         provider.Movie = "New Title";

@@ -19,7 +19,9 @@ public class DownloadsTests
 
     static async Task<MainWindow> SignedIn(string server = StandIns.Provider)
     {
-        var window = new MainWindow(new AppConfig { Server = server, Mirrors = [] });
+        // A new user each time: no line or connection another test kept leads elsewhere.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("raldeza-tests").FullName);
+        var window = StandIns.Window(new AppConfig { Server = server, Mirrors = [] });
         window.Show();
         await window.SignInAsync(StandIns.User, StandIns.Password, CancellationToken.None);
         Assert.Null(await window.CommitDownloadFolderAsync(Folder));

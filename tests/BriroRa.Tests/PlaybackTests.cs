@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
@@ -17,21 +15,6 @@ namespace BriroRa.Tests;
 public class PlaybackTests
 {
     static readonly CatalogItem Movie = new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", "");
-
-    [DllImport("libc")]
-    static extern int setenv(string name, string value, int overwrite);
-
-    /// <summary>Under the headless platform LibVLC opens a video window of its own, which needs an X display: without
-    /// one its video output crashes the process, so a display of the tests' own is started.</summary>
-    static PlaybackTests()
-    {
-        if (Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 }) return;
-        var number = 500 + Environment.ProcessId % 400;
-        var server = Process.Start("Xvfb", [$":{number}", "-screen", "0", "640x480x24", "-nolisten", "tcp"]);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-        for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); i++) Thread.Sleep(50);
-        setenv("DISPLAY", $":{number}", 1);
-    }
 
     static async Task<MainWindow> SignedIn()
     {

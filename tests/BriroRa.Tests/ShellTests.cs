@@ -23,6 +23,7 @@ public class ShellTests
     [AvaloniaFact]
     public void TheKeptPlacementIsRestoredAtTheNextStart()
     {
+        StandIns.QuitOpen();
         WindowPlacement.Save(new WindowPlacement.Saved(120, 60, 1200, 800, false));
         var window = StandIns.Window();
         Assert.Equal((new PixelPoint(120, 60), 1200d, 800d), (window.Position, window.Width, window.Height));

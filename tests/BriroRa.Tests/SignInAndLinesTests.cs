@@ -16,7 +16,7 @@ public class SignInAndLinesTests
     static MainWindow NewUser(AppConfig? config = null)
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("raldeza-tests").FullName);
-        var window = config is null ? StandIns.Window() : new MainWindow(config);
+        var window = StandIns.Window(config);
         window.Show();
         return window;
     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using BriroRa.Desktop;
 
 namespace BriroRa.Tests;
@@ -27,12 +28,27 @@ public sealed class StandIns : IDisposable
         }
     }
 
-    /// <summary>The window as the program makes it, pointed at the stand-ins.</summary>
-    public static MainWindow Window() => new(new AppConfig
+    static MainWindow? _open;
+
+    /// <summary>The window as the program makes it, pointed at the stand-ins (or at the given settings). The window of
+    /// an earlier test is quit first, as a restart would, so that its timers and loads stop.</summary>
+    public static MainWindow Window(AppConfig? config = null)
     {
-        Server = Provider, Mirrors = [], TmdbToken = "stub-tmdb-token",
-        TmdbApiUrl = "http://127.0.0.1:18081/3/", TmdbImageUrl = "http://127.0.0.1:18081/t/p/",
-    });
+        QuitOpen();
+        return _open = new MainWindow(config ?? new AppConfig
+        {
+            Server = Provider, Mirrors = [], TmdbToken = "stub-tmdb-token",
+            TmdbApiUrl = "http://127.0.0.1:18081/3/", TmdbImageUrl = "http://127.0.0.1:18081/t/p/",
+        });
+    }
+
+    /// <summary>Closes the open window as the system does when it shuts down, which the program lets through unasked.</summary>
+    public static void QuitOpen()
+    {
+        if (_open is not { PlatformImpl: { } impl } window) return;
+        ((Func<WindowCloseReason, bool>)typeof(Avalonia.Platform.IWindowImpl).GetProperty("Closing")!.GetValue(impl)!)(WindowCloseReason.OSShutdown);
+        window.Close();
+    }
 
     static bool Answers()
     {
