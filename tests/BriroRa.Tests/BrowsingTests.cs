@@ -105,8 +105,11 @@ public class BrowsingTests
         {
             Press(window, Key.K, KeyModifiers.Control);
             var palette = window.OwnedWindows.Single();
+            var results = Named<StackPanel>(palette, "CommandPaletteResults");
+            var opening = results.Children.FirstOrDefault();
             Named<TextBox>(palette, "CommandPaletteInput").Text = query;
-            await Until(() => Named<StackPanel>(palette, "CommandPaletteResults").Children.OfType<Button>().Any());
+            // Until the results are the query's, not the list the palette opened with.
+            await Until(() => results.Children.OfType<Button>().FirstOrDefault() is { } first && first != opening);
             Press(palette, Key.Return);
             await Until(done);
         }

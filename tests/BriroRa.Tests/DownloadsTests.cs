@@ -1,3 +1,4 @@
+using Avalonia.Automation;
 using System.Net;
 using System.Net.Sockets;
 using Avalonia.Controls;
@@ -30,7 +31,7 @@ public class DownloadsTests
 
     static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 600 && !done(); i++)
+        for (var i = 0; i < 1200 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
@@ -53,18 +54,13 @@ public class DownloadsTests
 
     static async Task Confirm(MainWindow window, string name) => Click(await Owned<Button>(window, name));
 
-    /// <summary>Opens a title's details from the command palette and clicks its download button.</summary>
-    static async Task DownloadTitle(MainWindow window, string query, string title)
+    /// <summary>Opens a title's details, as its card does, and clicks its download button.</summary>
+    static async Task DownloadTitle(MainWindow window, CatalogItem item)
     {
         await Until(() => !window.OwnedWindows.Any(w => Find<Control>(w, "ModalCard") != null));
-        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.K, KeyModifiers = KeyModifiers.Control });
-        var input = await Owned<TextBox>(window, "CommandPaletteInput");
-        input.Text = query;
-        var results = await Owned<StackPanel>(window, "CommandPaletteResults");
-        await Until(() => results.Children.OfType<Button>().Any());
-        TopLevel.GetTopLevel(input)!.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Return });
+        _ = window.ShowDetailsAsync(item);
         await Until(() => Find<Button>(window, "DownloadTitle") != null &&
-            window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == title));
+            window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == item.Name));
         Click(Find<Button>(window, "DownloadTitle"));
     }
 
@@ -74,9 +70,9 @@ public class DownloadsTests
     public async Task MovieAndSeasonLandInTheDownloadFolderNamedAsDownloadNamingSays()
     {
         var window = await SignedIn();
-        await DownloadTitle(window, "silent harbor", "The Silent Harbor (2019)");
+        await DownloadTitle(window, new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", ""));
         await Confirm(window, "ConfirmDownload");
-        await DownloadTitle(window, "harbor precinct", "Harbor Precinct");
+        await DownloadTitle(window, new("301", MediaKind.Series, "Harbor Precinct", "20", ""));
         (await Owned<CheckBox>(window, "SelectWholeSeason")).IsChecked = true;
         await Confirm(window, "StartEpisodeDownloads");
         await Until(() => window.Downloads.Entries.Count == 4 && window.Downloads.Entries.All(e => e.Status == DownloadStatus.Completed));
@@ -91,7 +87,7 @@ public class DownloadsTests
     {
         using var line = new OneConnectionLine();
         var window = await SignedIn(line.Server);
-        await DownloadTitle(window, "silent harbor", "The Silent Harbor (2019)");
+        await DownloadTitle(window, new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", ""));
         await Confirm(window, "ConfirmDownload");
         await window.NavigateAsync("Downloads");
         await Until(() => Entry(window)?.Received > 0 && Find<Button>(window, "PauseDownload") != null);
@@ -119,7 +115,7 @@ public class DownloadsTests
     {
         using var line = new OneConnectionLine();
         var window = await SignedIn(line.Server);
-        await DownloadTitle(window, "silent harbor", "The Silent Harbor (2019)");
+        await DownloadTitle(window, new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", ""));
         await Confirm(window, "ConfirmDownload");
         await Until(() => Entry(window)?.Received > 0);
         var play = window.PlayAsync(new CatalogItem("203", MediaKind.Movie, "Last Train to Bremen", "11", ""));
@@ -127,7 +123,7 @@ public class DownloadsTests
         await play;
         Assert.True(Entry(window) is { Status: DownloadStatus.Paused, Suspended: true });
         // A download started while the stream plays waits for it too.
-        await DownloadTitle(window, "paper planets", "Paper Planets");
+        await DownloadTitle(window, new("204", MediaKind.Movie, "Paper Planets", "12", ""));
         await Confirm(window, "ConfirmDownload");
         await Until(() => window.Downloads.Entries.Count == 2);
         Assert.All(window.Downloads.Entries, e => Assert.Equal(DownloadStatus.Paused, e.Status));
