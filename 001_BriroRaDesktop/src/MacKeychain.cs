@@ -32,9 +32,12 @@ static class MacKeychain
     static extern int SecKeychainItemFreeContent(IntPtr attributes, IntPtr data);
 
     /// <summary>(format=1) · 12-byte nonce · 16-byte tag · ciphertext, AES-256-GCM.</summary>
-    public static byte[] Transform(byte[] bytes, bool protect)
+    public static byte[] Transform(byte[] bytes, bool protect) => Transform(Key(), bytes, protect);
+
+    /// <summary>The same format under another key (SessionStore's key file where there is no Keychain).</summary>
+    internal static byte[] Transform(byte[] key, byte[] bytes, bool protect)
     {
-        using var gcm = new AesGcm(Key(), TagSize);
+        using var gcm = new AesGcm(key, TagSize);
         if (protect)
         {
             var result = new byte[1 + NonceSize + TagSize + bytes.Length];

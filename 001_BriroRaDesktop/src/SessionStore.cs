@@ -11,8 +11,7 @@ internal sealed class SessionStore
 {
     public sealed record Saved(string Username, string Password);
 
-    const byte Format = 1;
-    const int NonceSize = 12, TagSize = 16, KeySize = 32;
+    const int KeySize = 32;
     static readonly object Gate = new();
     static byte[]? _key;
     static readonly string KeyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALDEZA PLAY", "local-data.key");
@@ -86,25 +85,8 @@ internal sealed class SessionStore
 
     /// <summary>Encrypts (<paramref name="protect"/>) or decrypts local data: (format=1) · 12-byte nonce ·
     /// 16-byte tag · ciphertext, AES-256-GCM, as the macOS Keychain store writes it.</summary>
-    public static byte[] Transform(byte[] bytes, bool protect)
-    {
-        if (OperatingSystem.IsMacOS()) return MacKeychain.Transform(bytes, protect);
-        using var gcm = new AesGcm(Key(), TagSize);
-        if (protect)
-        {
-            var result = new byte[1 + NonceSize + TagSize + bytes.Length];
-            result[0] = Format;
-            var nonce = result.AsSpan(1, NonceSize);
-            RandomNumberGenerator.Fill(nonce);
-            gcm.Encrypt(nonce, bytes, result.AsSpan(1 + NonceSize + TagSize), result.AsSpan(1 + NonceSize, TagSize));
-            return result;
-        }
-        if (bytes.Length < 1 + NonceSize + TagSize || bytes[0] != Format)
-            throw new CryptographicException("Unknown protected data.");
-        var plain = new byte[bytes.Length - 1 - NonceSize - TagSize];
-        gcm.Decrypt(bytes.AsSpan(1, NonceSize), bytes.AsSpan(1 + NonceSize + TagSize), bytes.AsSpan(1 + NonceSize, TagSize), plain);
-        return plain;
-    }
+    public static byte[] Transform(byte[] bytes, bool protect) =>
+        OperatingSystem.IsMacOS() ? MacKeychain.Transform(bytes, protect) : MacKeychain.Transform(Key(), bytes, protect);
 
     static byte[] Key()
     {
