@@ -9,6 +9,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BriroRa.Desktop;
 
+using static BriroRa.Tests.Drive;
+
 namespace BriroRa.Tests;
 
 /// <summary>Browsing as a signed-in user: home, catalogue, details, search, palette, refresh, the title menu and
@@ -27,29 +29,6 @@ public class BrowsingTests
         await window.SignInAsync(StandIns.User, StandIns.Password, CancellationToken.None);
         return window;
     }
-
-    static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
-    static bool Shows(ILogical root, string text) =>
-        All<TextBlock>(root).Any(t => t.Text == text) || All<ContentControl>(root).Any(c => c.Content as string == text);
-    static T Named<T>(ILogical root, string name) where T : Control => All<T>(root).First(c => c.Name == name);
-    static bool Has(ILogical root, string name) => All<Control>(root).Any(c => c.Name == name);
-
-    /// <summary>Runs the UI until <paramref name="done"/> holds (the pages load and lay out off the UI thread).</summary>
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 400 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
-
-    static void Click(Control control) =>
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-
-    static void Press(Control control, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
-        control.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
 
     /// <summary>Opens a card's title menu from the keyboard (Shift+F10) and runs the entry headed <paramref name="entry"/>.</summary>
     static async Task MenuEntry(Control card, string entry)

@@ -9,6 +9,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BriroRa.Desktop;
 
+using static BriroRa.Tests.Drive;
+
 namespace BriroRa.Tests;
 
 /// <summary>Downloads as a signed-in user: a movie from its details and a season from the episode dialog, the
@@ -16,9 +18,10 @@ namespace BriroRa.Tests;
 [Collection("window")]
 public class DownloadsTests
 {
-    static readonly string Folder = Directory.CreateTempSubdirectory("raldeza-downloads").FullName;
+    // A folder of each test's own: a window quit by the next test may still be tidying its files.
+    readonly string Folder = Directory.CreateTempSubdirectory("raldeza-downloads").FullName;
 
-    static async Task<MainWindow> SignedIn(string server = StandIns.Provider)
+    async Task<MainWindow> SignedIn(string server = StandIns.Provider)
     {
         // A new user each time: no line or connection another test kept leads elsewhere.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("raldeza-tests").FullName);
@@ -29,20 +32,8 @@ public class DownloadsTests
         return window;
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 1200 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
-
     static T? Find<T>(ILogical root, string name) where T : Control =>
         root.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
-
-    static void Click(Control? button) => button!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>The named control of a window the main window has open (dialogs, the palette).</summary>
     static async Task<T> Owned<T>(MainWindow window, string name) where T : Control

@@ -7,6 +7,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BriroRa.Desktop;
 
+using static BriroRa.Tests.Drive;
+
 namespace BriroRa.Tests;
 
 /// <summary>The library as a signed-in user: personal lists, channel lists, history and the adult PIN (jobs 25-28).</summary>
@@ -35,22 +37,8 @@ public class LibraryTests
         return store;
     }
 
-    static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
-    static bool Shows(ILogical root, string text) =>
-        All<TextBlock>(root).Any(t => t.Text == text) || All<ContentControl>(root).Any(c => c.Content as string == text);
-    static T Named<T>(ILogical root, string name) where T : Control => All<T>(root).First(c => c.Name == name);
     static Button Labelled(ILogical root, string text) => All<Button>(root).First(b => Shows(b, text));
     static Window Dialog(MainWindow window) => window.OwnedWindows.Single();
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 400 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
 
     /// <summary>Waits until the saved profile shows <paramref name="done"/>.</summary>
     async Task Saved(Func<ProfileStore, bool> done)
@@ -59,8 +47,6 @@ public class LibraryTests
         Assert.True(done(await Store()));
     }
 
-    static void Click(Control control) =>
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     /// <summary>Opens a control's menu from the keyboard (Shift+F10) and runs the entry at <paramref name="path"/>.</summary>
     static async Task MenuEntry(Control target, params string[] path)

@@ -7,6 +7,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BriroRa.Desktop;
 
+using static BriroRa.Tests.Drive;
+
 namespace BriroRa.Tests;
 
 /// <summary>Playback against the stand-in provider: movies and episodes with resume, the player's keys and
@@ -27,29 +29,9 @@ public class PlaybackTests
         return window;
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
-
-    static T Named<T>(ILogical root, string name) where T : Control =>
-        root.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
-
-    static void Click(Control control) => control.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static void Press(Control control, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
-        control.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
-
     /// <summary>The player's controls, which its video view shows over the picture.</summary>
     static ILogical Controls(PlayerView player) =>
         (ILogical)player.GetLogicalDescendants().OfType<LibVLCSharp.Avalonia.VideoView>().Single().Content!;
-
-    static bool Has(ILogical root, string name) => root.GetLogicalDescendants().OfType<Control>().Any(c => c.Name == name);
 
     /// <summary>Does <paramref name="act"/> and returns the request the running player switches to.</summary>
     static async Task<PlaybackRequest> Started(PlayerView player, Action act)

@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using BriroRa.Desktop;
 
 namespace BriroRa.Tests;
@@ -61,3 +65,30 @@ public sealed class StandIns : IDisposable
 
 [CollectionDefinition("window")]
 public sealed class WindowCollection : ICollectionFixture<StandIns>;
+
+/// <summary>Drives the window as a user does, for the window's tests.</summary>
+public static class Drive
+{
+    public static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+    public static bool Shows(ILogical root, string text) =>
+        All<TextBlock>(root).Any(t => t.Text == text) || All<ContentControl>(root).Any(c => c.Content as string == text);
+    public static T Named<T>(ILogical root, string name) where T : Control => All<T>(root).First(c => c.Name == name);
+    public static bool Has(ILogical root, string name) => All<Control>(root).Any(c => c.Name == name);
+
+    /// <summary>Runs the UI until <paramref name="done"/> holds (pages load and lay out off the UI thread).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 1200 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    public static void Click(Control? control) =>
+        control!.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    public static void Press(Control control, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+        control.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+}
