@@ -27,21 +27,27 @@ internal static class AmbientColor
         {
             try
             {
-                // Copied unpremultiplied, as the picons are, so colours are not darkened by their
-                // alpha; FromPixels samples the copy on a coarse grid.
-                var size = bitmap.PixelSize;
-                using var writable = new WriteableBitmap(size, new Vector(96, 96), PixelFormats.Bgra8888, AlphaFormat.Unpremul);
-                using var dest = writable.Lock();
-                bitmap.CopyPixels(dest, AlphaFormat.Unpremul);
-                var pixels = new byte[dest.RowBytes * size.Height];
-                System.Runtime.InteropServices.Marshal.Copy(dest.Address, pixels, 0, pixels.Length);
-                return FromPixels(pixels, size.Width, size.Height, dest.RowBytes);
+                // FromPixels samples the copy on a coarse grid.
+                var (pixels, stride) = Unpremultiplied(bitmap);
+                return FromPixels(pixels, bitmap.PixelSize.Width, bitmap.PixelSize.Height, stride);
             }
             catch (Exception ex) when (ex is not OutOfMemoryException) { return Canvas; }
         });
         if (Known.Count >= CacheLimit) Known.Clear();
         Known[url] = color;
         return color;
+    }
+
+    /// <summary>The bitmap's BGRA pixels, copied unpremultiplied so colour values are not darkened by
+    /// their alpha, and the bytes between two rows.</summary>
+    public static (byte[] Pixels, int Stride) Unpremultiplied(Bitmap bitmap)
+    {
+        using var writable = new WriteableBitmap(bitmap.PixelSize, new Vector(96, 96), PixelFormats.Bgra8888, AlphaFormat.Unpremul);
+        using var dest = writable.Lock();
+        bitmap.CopyPixels(dest, AlphaFormat.Unpremul);
+        var pixels = new byte[dest.RowBytes * bitmap.PixelSize.Height];
+        System.Runtime.InteropServices.Marshal.Copy(dest.Address, pixels, 0, pixels.Length);
+        return (pixels, dest.RowBytes);
     }
 
     /// <summary>The colour of unpremultiplied BGRA pixels, rows <paramref name="stride"/> bytes apart.</summary>

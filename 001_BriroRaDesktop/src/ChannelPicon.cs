@@ -188,12 +188,8 @@ sealed class ChannelPicon : Border
             var size = bitmap.PixelSize;
             // Copies into an unpremultiplied buffer so colour values are not darkened by their
             // alpha before analysis.
-            using var writable = new WriteableBitmap(size, new Vector(96, 96), PixelFormats.Bgra8888, AlphaFormat.Unpremul);
-            using var dest = writable.Lock();
-            bitmap.CopyPixels(dest, AlphaFormat.Unpremul);
-            var pixels = new byte[dest.RowBytes * size.Height];
-            System.Runtime.InteropServices.Marshal.Copy(dest.Address, pixels, 0, pixels.Length);
-            return (PiconAnalysis.Analyze(pixels, size.Width, size.Height, dest.RowBytes), AmbientColor.FromPixels(pixels, size.Width, size.Height, dest.RowBytes));
+            var (pixels, stride) = AmbientColor.Unpremultiplied(bitmap);
+            return (PiconAnalysis.Analyze(pixels, size.Width, size.Height, stride), AmbientColor.FromPixels(pixels, size.Width, size.Height, stride));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

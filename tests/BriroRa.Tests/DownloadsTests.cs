@@ -1,15 +1,6 @@
 using Avalonia.Automation;
 using System.Net;
 using System.Net.Sockets;
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using Avalonia.Threading;
-using BriroRa.Desktop;
-
-using static BriroRa.Tests.Drive;
 
 namespace BriroRa.Tests;
 

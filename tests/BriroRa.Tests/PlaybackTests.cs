@@ -1,13 +1,4 @@
-using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Headless.XUnit;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using Avalonia.Threading;
-using BriroRa.Desktop;
-
-using static BriroRa.Tests.Drive;
 
 namespace BriroRa.Tests;
 

@@ -1,9 +1,5 @@
 using System.Text.Json;
-using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Headless.XUnit;
-using Avalonia.LogicalTree;
-using BriroRa.Desktop;
 
 namespace BriroRa.Tests;
 

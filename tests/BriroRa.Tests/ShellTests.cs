@@ -1,8 +1,5 @@
 using System.Reflection;
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
-using BriroRa.Desktop;
 
 namespace BriroRa.Tests;
 

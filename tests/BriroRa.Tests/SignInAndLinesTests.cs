@@ -1,10 +1,5 @@
-using Avalonia.Controls;
 using Avalonia.Headless;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
-using BriroRa.Desktop;
 using static BriroRa.Tests.WindowStartTests;
 
 namespace BriroRa.Tests;
