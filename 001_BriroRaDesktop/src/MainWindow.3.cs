@@ -283,9 +283,9 @@ public sealed partial class MainWindow : Window
                 return;
             }
             // Until the index finishes, only commands are filtered; content matches are added by
-            // the continuation below.
+            // the continuation below, which also says when the finished index has none.
             var source = PaletteResults([.. commands, .. everything.IsCompletedSuccessfully ? everything.Result : []], query);
-            if (source.Length == 0)
+            if (source.Length == 0 && everything.IsCompleted)
             {
                 note.Text = L.T("Keine Treffer", "No matches");
                 return;
@@ -315,7 +315,8 @@ public sealed partial class MainWindow : Window
                                 {
                                     var result = PaletteResults([.. commands, .. task.Result], normalized);
                                     if (input.Text != query) return;
-                                    Render(result);
+                                    if (result.Length == 0) note.Text = L.T("Keine Treffer", "No matches");
+                                    else Render(result);
                                 }).GetTask(), token, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default).Unwrap();
                             }, DispatcherPriority.Background);
                     }
@@ -330,7 +331,7 @@ public sealed partial class MainWindow : Window
             }
             // Matches available now are shown immediately, and the continuation replaces them
             // later.
-            Render(source);
+            if (source.Length > 0) Render(source);
         };
         dialog.AddHandler(KeyDownEvent, (_, e) =>
         {
