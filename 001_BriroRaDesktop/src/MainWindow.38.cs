@@ -278,7 +278,9 @@ public sealed partial class MainWindow : Window
             var row = new ChannelRowScope { owner = this, channel = channel };
             if (row.channel is null)
                 return null;
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
+            // The transparent background makes the whole row, gaps included, take the right-click
+            // that opens its menu; without one the click falls through to the list item.
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12, Background = Brushes.Transparent };
             grid.Children.Add(Ui.Row(0, LiveGrip(), owner.ChannelLogo(row.channel, 72, 44, 9)));
             var name = Ui.Text(row.channel.DisplayName, largeText ? 16 : 14, Ui.TextPrimary, FontWeight.SemiBold);
             name.LineHeight = largeText ? 20 : 18;

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 
 namespace BriroRa.Tests;
 
@@ -40,9 +42,25 @@ public class LibraryTests
 
 
     /// <summary>Opens a control's menu from the keyboard (Shift+F10) and runs the entry at <paramref name="path"/>.</summary>
-    static async Task MenuEntry(Control target, params string[] path)
+    static Task MenuEntry(Control target, params string[] path)
     {
         target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.F10, KeyModifiers = KeyModifiers.Shift });
+        return OpenedEntry(target, path);
+    }
+
+    /// <summary>Opens a control's menu with a right-button press and release over it in the window, as a user does.</summary>
+    static Task RightClickEntry(Window window, Control target, params string[] path)
+    {
+        var middle = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Right);
+        window.MouseUp(middle, MouseButton.Right);
+        return OpenedEntry(target, path);
+    }
+
+    /// <summary>Runs the entry at <paramref name="path"/> in the open menu of <paramref name="target"/>.</summary>
+    static async Task OpenedEntry(Control target, params string[] path)
+    {
+        await Until(() => target.ContextMenu!.IsOpen);
         IEnumerable<MenuItem> items = target.ContextMenu!.Items.OfType<MenuItem>();
         MenuItem? item = null;
         foreach (var header in path)
@@ -110,9 +128,14 @@ public class LibraryTests
         foreach (var channel in new[] { "DE: Sport Arena", "DE: Motor TV" })
         {
             await Until(() => Shows(window, channel));
-            await MenuEntry(Card(Named<ListBox>(window, "LiveChannelList"), channel), "Add to channel list", "Sport");
+            await RightClickEntry(window, Card(Named<ListBox>(window, "LiveChannelList"), channel), "Add to channel list", "Sport");
         }
         var list = (await Store()).Data.ChannelLists.Single();
+        // Each right-click started its channel. The headless platform hosts no native video, so it never closes a
+        // player's floating controls as a real window does; they are closed with the player here.
+        await Until(() => window.ActivePlayer is { IsActivelyPlaying: true, PlaybackTitle: "DE: Motor TV" });
+        await window.ActivePlayer!.ClosePlaybackAsync();
+        foreach (var controls in window.OwnedWindows.ToArray()) controls.Close();
         Click(Named<ToggleButton>(window, "LiveFilterFavorites"));
         var chip = All<Control>(window).First(c => c.Name == "LiveList_" + list.Id);
         Click(chip);
