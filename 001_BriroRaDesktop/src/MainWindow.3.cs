@@ -258,7 +258,12 @@ public sealed partial class MainWindow : Window
         var rows = new List<(Button Button, PaletteEntry Entry, int Key)>();
         var selected = 0;
         var commands = PaletteCommands();
-        var everything = PaletteIndex();
+        // Categories for all three kinds are loaded as the palette opens; the index waits for them (or their
+        // failure), so it knows every channel, movie and series that a first query may ask for. Each new catalog
+        // or tree makes the next PaletteIndex call rebuild.
+        var loading = LoadPaletteCatalogsAsync();
+        var everything = loading.IsCompleted ? PaletteIndex()
+            : loading.ContinueWith(_ => PaletteIndex(), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
         CancellationTokenSource? pending = null;
         var filtering = Task.CompletedTask;
         input.TextChanged += (_, _) =>
@@ -372,11 +377,14 @@ public sealed partial class MainWindow : Window
         dialog.Opened += (_, _) => input.Focus();
         AttachModalBackdrop(dialog);
         _stage.Children.Add(dim);
-        // Categories for all three kinds are loaded as the palette opens; each new catalog or tree
-        // makes the next PaletteIndex call rebuild.
-        Run(async () => { foreach (var k in new[] { MediaKind.Live, MediaKind.Movie, MediaKind.Series }) await EnsureCatalogKindAsync(k); });
+        Run(() => loading);
         dialog.Show(this);
         return true;
+
+        async Task LoadPaletteCatalogsAsync()
+        {
+            foreach (var k in new[] { MediaKind.Live, MediaKind.Movie, MediaKind.Series }) await EnsureCatalogKindAsync(k);
+        }
 
         void Highlight(int index, bool show, bool scroll = true)
         {
