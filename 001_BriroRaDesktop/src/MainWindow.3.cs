@@ -288,14 +288,16 @@ public sealed partial class MainWindow : Window
                 return;
             }
             // Until the index finishes, only commands are filtered; content matches are added by
-            // the continuation below, which also says when the finished index has none.
-            var source = PaletteResults([.. commands, .. everything.IsCompletedSuccessfully ? everything.Result : []], query);
-            if (source.Length == 0 && everything.IsCompleted)
+            // the continuation below, which also says when the finished index has none. Its state
+            // is read once, so an index that finishes meanwhile is still left to the continuation.
+            var built = everything.IsCompleted;
+            var source = PaletteResults([.. commands, .. built && everything.IsCompletedSuccessfully ? everything.Result : []], query);
+            if (source.Length == 0 && built)
             {
                 note.Text = L.T("Keine Treffer", "No matches");
                 return;
             }
-            if (!everything.IsCompletedSuccessfully)
+            if (!built)
             {
                 // The first query may arrive before every catalog has loaded. The background
                 // index still knows all channels, movies and series, so commands remain
