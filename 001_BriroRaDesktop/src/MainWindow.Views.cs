@@ -162,8 +162,10 @@ public sealed partial class MainWindow
         if (generation != _catalogGeneration || metadata != _metadataGeneration)
             throw new OperationCanceledException();
         // Use TMDB only when it is already here; otherwise it is applied
-        // later once it becomes available.
-        if (tmdbLoad.IsCompletedSuccessfully && tmdbLoad.Result is { } info)
+        // later once it becomes available. Its state is read once, so a lookup that finishes
+        // meanwhile is still enriched below.
+        var info = tmdbLoad.IsCompletedSuccessfully ? tmdbLoad.Result : null;
+        if (info is not null)
             details = TmdbClient.Apply(details, info);
 
         // Bounded at 256 entries: when full and the key is new, the first key in enumeration order
@@ -180,7 +182,7 @@ public sealed partial class MainWindow
         if (_detailsCache is { } detailCache) ObserveBackground(detailCache.SaveAsync(details));
         // Enrichment runs in the background whenever TMDB had no result yet; it is tracked in
         // _enrichments only while unfinished, so SettledDetailsAsync can wait on it.
-        if (!tmdbLoad.IsCompleted || tmdbLoad.Result is null)
+        if (info is null)
         {
             var enrichment = LateEnrichAsync(details, tmdbLoad, generation, metadata, ct);
             ObserveBackground(enrichment);
