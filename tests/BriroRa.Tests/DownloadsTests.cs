@@ -52,7 +52,8 @@ public class DownloadsTests
     public async Task MovieAndSeasonLandInTheDownloadFolderNamedAsDownloadNamingSays()
     {
         var window = await SignedIn();
-        await DownloadTitle(window, new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", ""));
+        // The film as the catalogue lists it: its year is the one the file name takes.
+        await DownloadTitle(window, new("201", MediaKind.Movie, "The Silent Harbor (2019)", "10", "", Year: "2019"));
         await Confirm(window, "ConfirmDownload");
         await DownloadTitle(window, new("301", MediaKind.Series, "Harbor Precinct", "20", ""));
         (await Owned<CheckBox>(window, "SelectWholeSeason")).IsChecked = true;
