@@ -118,7 +118,9 @@ public class PlaybackTests
     {
         var window = await SignedIn();
         var player = await LiveChannelPlaying(window);
-        Assert.Equal("102", (await Started(player, () => Press(player, Key.Down))).Item.Id);
+        // The zap lands once the keys pause, and the next channel plays; the first one's start may still be on its way.
+        Press(player, Key.Down);
+        await Until(() => player.PlaybackTitle == "DE: Info 24" && player.IsActivelyPlaying);
         var list = Named<ListBox>(window, "LiveChannelList");
         Click(Named<ToggleButton>(window, "LiveFilterRecent"));
         await Until(() => list.ItemCount == 2);
