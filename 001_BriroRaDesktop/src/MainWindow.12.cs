@@ -88,12 +88,12 @@ public sealed partial class MainWindow : Window
         splitter.PropertyChanged += (_, args) =>
         {
             if (args.Property != BoundsProperty) return;
-            var width = args.GetNewValue<Rect>().Width;
+            var bounds = args.GetNewValue<Rect>();
             grip.Measure(new Size(6, double.PositiveInfinity));
-            // The grip is laid out by hand inside a 6-wide slot, centred horizontally (offset 1).
-            // Example: a 200-high splitter with a 44-high grip gives an arranged height of (200 -
+            // The grip is laid out by hand, centred on the splitter that shares its column.
+            // Example: a 200-high splitter with a 44-high grip gives an arranged top of (200 -
             // 44) / 2 = 78.
-            grip.Arrange(new Rect((6 - 4.0) / 2, 0, 4, Math.Max(0, width - grip.DesiredSize.Height) / 2));
+            grip.Arrange(new Rect(bounds.X + (bounds.Width - 4) / 2, bounds.Y + Math.Max(0, bounds.Height - grip.DesiredSize.Height) / 2, 4, grip.DesiredSize.Height));
         };
         splitter.PointerEntered += (_, _) => grip.Background = GripHover;
         // While the splitter has keyboard focus, the hover colour stays after the pointer leaves.
