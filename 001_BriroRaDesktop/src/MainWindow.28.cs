@@ -64,7 +64,7 @@ public sealed partial class MainWindow
         // The first guide pass returns early while the live catalogue is still missing; once
         // channels exist, a second pass prunes against them. Guide errors are only recorded and
         // never block sign-in.
-        try { await guideLoad; if (!_catalog.ContainsKey(MediaKind.Live)) await RefreshGuideAsync(ct); }
+        try { await guideLoad; if (_catalog.ContainsKey(MediaKind.Live)) await RefreshGuideAsync(ct); }
         catch (Exception exception) when (exception is not OperationCanceledException) { Diagnostics.Record("login-guide", exception); }
         StartupProgress(L.T("Filminformationen und Trends werden geladen …",
                             "Loading movie information and trends …"), 85);
