@@ -164,7 +164,7 @@ public sealed partial class MainWindow
                                           HorizontalAlignment = HorizontalAlignment.Center,
                                           Children = { schemeLabel, schemeIcon } };
         var useHttps = line.UseHttps;
-        var host = new TextBox { Watermark = "panel.example.com:8080", Text = line.Host },
+        TextBox host = new TextBox { Watermark = "panel.example.com:8080", Text = line.Host },
                  user = new TextBox { Watermark = L.T("Benutzername", "Username"), Text = line.Username },
                  password = new TextBox { Watermark = L.T("Passwort", "Password"), Text = line.Password,
                                           PasswordChar = '●' },
