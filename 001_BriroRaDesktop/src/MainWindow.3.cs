@@ -310,9 +310,9 @@ public sealed partial class MainWindow : Window
                 {
                     try
                     {
-                        // The text is compared again at each hop because typing may have moved on
+                        // The text is compared again on the UI thread because typing may have moved on
                         // while the index was still building.
-                        if (task.IsCompletedSuccessfully && input.Text == query)
+                        if (task.IsCompletedSuccessfully)
                             Dispatcher.UIThread.InvokeAsync(() =>
                             {
                                 if (input.Text != query) return;
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
             else if (e.Key == Key.PageDown)
             { if (rows.Count > 0) { Highlight((selected + 8) % rows.Count, true); e.Handled = true; } }
             else if (e.Key == Key.PageUp)
-            { if (rows.Count > 0) { Highlight((selected + rows.Count - 8) % rows.Count, true); e.Handled = true; } }
+            { if (rows.Count > 0) { Highlight(((selected - 8) % rows.Count + rows.Count) % rows.Count, true); e.Handled = true; } }
             else if (e.Key == Key.Return)
             { if (rows.Count > 0) { RunPaletteEntry(rows[selected].Entry); e.Handled = true; } }
         }, RoutingStrategies.Tunnel);

@@ -86,6 +86,15 @@ public class BrowsingTests
         await Run("harbor precinct", () => Shows(window, "Episodes") && Shows(window, "Harbor Precinct - S01E01 - Ankunft"));
         await Run("filme", () => Has(window, "CatalogSort"));
         await Run("refresh channel", () => Shows(window, "Channel list refreshed."));
+        // Page Up over fewer rows than a page wraps round, as Up does.
+        Press(window, Key.K, KeyModifiers.Control);
+        var palette = window.OwnedWindows.Single();
+        Named<TextBox>(palette, "CommandPaletteInput").Text = "harbor";
+        IEnumerable<Button> Rows() => Named<StackPanel>(palette, "CommandPaletteResults").Children.OfType<Button>();
+        await Until(() => Rows().Count() == 2);
+        Press(palette, Key.Down);
+        Press(palette, Key.PageUp);
+        Assert.Contains(":selected", Rows().Last().Classes);
     }
 
     [AvaloniaFact]
