@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
             // With no stored programme memory, EPG data for the channel is prefetched in the
             // background under the same token.
             _programmeMemory = await ProgrammeMemory.LoadForLiveAsync(profile, item);
-            token.ThrowIfCancellationRequested();
+            if (token.IsCancellationRequested) return;
             if (ReferenceEquals(_programmeMemory, ProgrammeMemory.Empty))
                 Prefetch(Backend.EnsureEpgForAsync(item, token), token);
             guide.Content = _nowView = _snapshotChannel.BuildLocked(_profile, item, async (ch, data) =>
@@ -392,6 +392,7 @@ public sealed partial class MainWindow : Window
             // failure is dropped, leaving the guide without programmes rather than faulting the
             // handler.
             try { await SeekEpgForLiveAsync(item, offsetDays: 0, epgProfile: null, archivedOn: null, controls: null, token); }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
             catch (Exception) when (!token.IsCancellationRequested)
             { try { await SeekEpgForLiveAsync(item, offsetDays: 0, epgProfile: null, archivedOn: null, controls: null, token); } catch { } }
         };
