@@ -238,20 +238,20 @@ public sealed partial class MainWindow : Window
             // what lies beneath.
             PixelPoint origin() => root.PointToScreen(new Point(0, 0));
             EventHandler reposition = (_, _) => dialog.Position = new PixelPoint(
-                (int)(origin().X + (root.Bounds.Width - dialog.Width) / 2),
-                (int)(origin().Y + (root.Bounds.Height - dialog.Height) / 2));
+                (int)(origin().X + (root.Bounds.Width - dialog.Width) / 2 * scale),
+                (int)(origin().Y + (root.Bounds.Height - dialog.Height) / 2 * scale));
             dialog.Opened += reposition;
             dialog.PositionChanged += (_, _) =>
             {
                 // Keep the frozen backdrop lined up with the window beneath as the card moves.
-                backdrop.Margin = new Thickness(ModalShadow - dialog.Position.X + origin().X,
-                    ModalShadow - dialog.Position.Y + origin().Y);
+                backdrop.Margin = new Thickness(ModalShadow + (origin().X - dialog.Position.X) / scale,
+                    ModalShadow + (origin().Y - dialog.Position.Y) / scale);
             };
             // A frame resize re-centres the window over the root with the same arithmetic as on
             // open, so a card that grows stays centred.
             frame.SizeChanged += (_, _) => dialog.Position = new PixelPoint(
-                (int)(origin().X + (root.Bounds.Width - dialog.Width) / 2),
-                (int)(origin().Y + (root.Bounds.Height - dialog.Height) / 2));
+                (int)(origin().X + (root.Bounds.Width - dialog.Width) / 2 * scale),
+                (int)(origin().Y + (root.Bounds.Height - dialog.Height) / 2 * scale));
             dialog.Closed += (_, _) =>
             {
                 // The snapshot lives exactly as long as the dialog; disposing it while the window
