@@ -372,7 +372,11 @@ public sealed partial class MainWindow
 		var actions = Ui.Row();
 		var action = Ui.RoundAction(item.Kind switch { MediaKind.Live => "play", MediaKind.Series => "info", _ => Continuation.PrimaryIcon(Continuation.For(item)) },
 			item.Kind == MediaKind.Live ? L.T("Live ansehen", "Watch live") : item.Kind == MediaKind.Series ? L.T("Episoden anzeigen", "Show episodes") : Continuation.PrimaryLabel(Continuation.For(item)), true, 46);
-		action.Click += async (_, _) => await CloseThen(() => OpenAsync());
+		action.Click += async (_, _) =>
+		{
+			try { await CloseThen(() => OpenAsync()); }
+			catch (InvalidOperationException error) { Notify(error.Message); }
+		};
 		actions.Children.Add(action);
 		if (item.Kind != MediaKind.Live)
 		{
