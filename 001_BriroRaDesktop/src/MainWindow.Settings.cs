@@ -413,13 +413,14 @@ public sealed partial class MainWindow
         }
         // Paints the initial state before any change events arrive.
         Paint();
-        // While a change is still being handled, further toggles return straight away and run
-        // neither Paint nor the callback.
+        // While a change is still being handled, further toggles only repaint. The running
+        // handler then passes the latest state to the callback once its own call finishes.
         var busy = false;
         toggle.IsCheckedChanged += async (_, _) =>
         {
             if (busy)
             {
+                Paint();
                 return;
             }
             busy = true;
@@ -429,7 +430,12 @@ public sealed partial class MainWindow
                 // does not wait for the callback.
                 Paint();
                 // The callback gets false when IsChecked is null.
-                await changed(toggle.IsChecked ?? false);
+                bool sent;
+                do
+                {
+                    sent = toggle.IsChecked ?? false;
+                    await changed(sent);
+                } while (sent != (toggle.IsChecked ?? false));
             }
             catch (Exception failure) when (failure is not OperationCanceledException)
             {
