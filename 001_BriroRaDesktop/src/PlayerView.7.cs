@@ -309,6 +309,8 @@ public sealed partial class PlayerView : UserControl
             ? $"{(int)Bounds.Width}:{(int)Bounds.Height}" : null;
     }
 
+    private (PlaybackRequest Request, bool Automatic)? _pendingSwitch;
+
     [SuppressMessage("Reliability", "CA2000:Dispose objects before losing scope", Justification = "The replacement is assigned to and disposed as the player field.")]
     private async Task SwitchAsync(PlaybackRequest request, bool automatic = false)
     {
@@ -317,9 +319,10 @@ public sealed partial class PlayerView : UserControl
         _switchRestartNeeded = false;
         // Only one switch runs at a time. A call that arrives while one is running sets the
         // restart flag and returns. The running call then starts once more in its finally block,
-        // using its own request and automatic flag.
+        // using the latest request and automatic flag that arrived meanwhile.
         if (Interlocked.CompareExchange(ref _switchGate, 1, 0) != 0)
         {
+            _pendingSwitch = (request, automatic);
             _switchRestartNeeded = true;
             return;
         }
@@ -348,9 +351,11 @@ public sealed partial class PlayerView : UserControl
         finally
         {
             bool restartRequested = _switchRestartNeeded;
+            var pending = _pendingSwitch;
+            _pendingSwitch = null;
             _switchRestartNeeded = _switching = false;
             Interlocked.Exchange(ref _switchGate, 0);
-            if (restartRequested && !_disposed) _ = SwitchAsync(request, automatic);
+            if (restartRequested && !_disposed && pending is { } next) _ = SwitchAsync(next.Request, next.Automatic);
         }
     }
 
