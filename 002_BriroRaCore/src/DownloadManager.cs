@@ -30,6 +30,7 @@ public sealed class DownloadManager : IDisposable
     private Task? _worker;
     private DownloadEntry? _current;
     private CancellationTokenSource? _transfer;
+    private TaskCompletionSource? _transferDone;
     private bool _disposed;
 
     public DownloadManager(string stateFile, Func<DownloadEntry, Uri?> resolveUrl,
@@ -104,7 +105,11 @@ public sealed class DownloadManager : IDisposable
             return;
         }
         lock (_gate)
+        {
+            foreach (var e in (store ?? []).Where(e => e.Status == DownloadStatus.Downloading))
+                e.Status = DownloadStatus.Queued;
             _entries.AddRange((store ?? []).Where(e => e.Item is not null));
+        }
         EnsureWorker();
     }
 
@@ -283,11 +288,11 @@ public sealed class DownloadManager : IDisposable
             if (ReferenceEquals(entry, _current))
             {
                 _transfer?.Cancel();
-                worker = _worker;
+                worker = _transferDone?.Task;
             }
         }
-        // Waiting for the worker ensures the partial file is no longer open for writing before it
-        // is deleted.
+        // Waiting for the current transfer to end ensures the partial file is no longer open for
+        // writing before it is deleted.
         if (worker is not null)
         {
             try { await worker.ConfigureAwait(false); }
@@ -324,6 +329,7 @@ public sealed class DownloadManager : IDisposable
         {
             DownloadEntry entry;
             CancellationTokenSource transfer;
+            TaskCompletionSource done;
             lock (_gate)
             {
                 // Pause/Entfernen des letzten Eintrags dürfen den Arbeiter ohne Aufgabe lassen
@@ -337,6 +343,8 @@ public sealed class DownloadManager : IDisposable
                 entry.Error = "";
                 _current = entry;
                 _transfer = transfer = new CancellationTokenSource();
+                _transferDone = done =
+                    new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             }
             Raise();
             try
@@ -371,8 +379,10 @@ public sealed class DownloadManager : IDisposable
                     entry.BytesPerSecond = 0;
                     _current = null;
                     _transfer = null;
+                    _transferDone = null;
                 }
                 transfer.Dispose();
+                done.TrySetResult();
             }
             await SaveAsync().ConfigureAwait(false);
             Raise();

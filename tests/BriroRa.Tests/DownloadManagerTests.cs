@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace BriroRa.Tests;
 
@@ -53,13 +54,21 @@ public class DownloadManagerTests : IDisposable
         });
     }
 
-    async Task<DownloadEntry> Download(string? partial = null, TimeSpan[]? retries = null)
+    /// <summary>Enqueues the film, or with stored, finds it in the state file as an app that stopped mid-download left it.</summary>
+    async Task<DownloadEntry> Download(string? partial = null, TimeSpan[]? retries = null, bool stored = false)
     {
         var entry = new DownloadEntry { Item = new CatalogItem("5", MediaKind.Movie, "Heat", "1", ""), Title = "Heat", FilePath = Path.Combine(_dir, "Heat.mp4") };
         if (partial is not null) File.WriteAllText(entry.FilePath + ".part", partial);
-        using var manager = new DownloadManager(Path.Combine(_dir, "downloads.json"), _ => new Uri(_url, "movie/5.mp4"),
+        var state = Path.Combine(_dir, "downloads.json");
+        if (stored)
+        {
+            entry.Status = DownloadStatus.Downloading;
+            File.WriteAllText(state, JsonSerializer.Serialize(new[] { entry }));
+        }
+        using var manager = new DownloadManager(state, _ => new Uri(_url, "movie/5.mp4"),
             stallTimeout: TimeSpan.FromSeconds(2), retryDelays: retries ?? [TimeSpan.Zero]);
-        await manager.EnqueueAsync([entry]);
+        if (stored) { await manager.LoadAsync(); entry = manager.Entries.Single(); }
+        else await manager.EnqueueAsync([entry]);
         for (var i = 0; i < 600 && entry.Status is not (DownloadStatus.Completed or DownloadStatus.Failed); i++) await Task.Delay(50);
         return entry;
     }
@@ -83,6 +92,15 @@ public class DownloadManagerTests : IDisposable
         Assert.Equal(2, _ranges.Count);
         Assert.Equal(_body, File.ReadAllBytes(entry.FilePath));
         Assert.False(File.Exists(entry.FilePath + ".part"));
+    }
+
+    [Fact]
+    public async Task DownloadRunningWhenTheAppStoppedGoesOnAtTheNextStart()
+    {
+        Serve();
+        var entry = await Download(stored: true);
+        Assert.Equal(DownloadStatus.Completed, entry.Status);
+        Assert.Equal(_body, File.ReadAllBytes(entry.FilePath));
     }
 
     [Fact]
