@@ -11,6 +11,7 @@ public static partial class Redaction
     private const int MaxSecrets = 32;
     private static readonly object Gate = new();
     private static string[] _secrets = [];
+    private static string[] _newest = [];
     private static readonly Lazy<string> UserProfile = new(() =>
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 
@@ -35,9 +36,11 @@ public static partial class Redaction
             // Prepending then taking keeps the 32 newest secrets and drops the oldest. Sorting
             // longest first stops a shorter secret inside a longer one from masking only part of
             // it and leaving the rest visible.
-            _secrets = _secrets
+            _newest = _newest
                 .Prepend(secret)
                 .Take(MaxSecrets)
+                .ToArray();
+            _secrets = _newest
                 .OrderByDescending(s => s.Length)
                 .ToArray();
         }
