@@ -118,7 +118,7 @@ public sealed class XcClient : IDisposable
     }
 
     /// <summary>Drops the answers kept for reuse, so the next requests fetch anew.</summary>
-    public Task DisposeRequestCacheAsync()
+    public Task ClearRequestCacheAsync()
     {
         _cache.Clear();
         return Task.CompletedTask;

@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
                 // fetched for the previous language; keep that cache out of memory in
                 // case of a revert, but leave the files in place for a fast switch
                 // back rather than forcing another 100-000 row catalogue download.
-                await _xc.DisposeRequestCacheAsync();
+                await _xc.ClearRequestCacheAsync();
                 // Cached pages and catalogues hold text in the old language. They are cleared so
                 // the shell and this page are rebuilt with the new strings.
                 ClearHomeCache();

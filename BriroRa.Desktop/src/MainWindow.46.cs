@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         {
             await (_player?.ClosePlaybackAsync() ?? Task.CompletedTask);
             // The client keeps provider answers for two minutes; a manual refresh must fetch anew.
-            await _xc.DisposeRequestCacheAsync();
+            await _xc.ClearRequestCacheAsync();
             cancellation.ThrowIfCancellationRequested();
             _catalog.Clear();
             _categories.Clear();
