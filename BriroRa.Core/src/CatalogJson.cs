@@ -88,13 +88,13 @@ public static class CatalogJson
                     }
                 }
                 var id = f[(int)Field.Id];
-                var genre = f[(int)Field.Category];
+                var categoryId = f[(int)Field.Category];
                 // The checks short-circuit, so an entry without an id, or with a separator
                 // category, never takes an id in the seen set. For a duplicate id, the first entry
                 // wins.
-                if (id.Length == 0 || TextTools.IsSeparator(genre) || !seen.Add(id)) continue;
+                if (id.Length == 0 || TextTools.IsSeparator(categoryId) || !seen.Add(id)) continue;
                 var ext = f[(int)Field.Extension];
-                items.Add(new CatalogItem(id, kind, f[(int)Field.Name], genre, f[(int)Field.Poster],
+                items.Add(new CatalogItem(id, kind, f[(int)Field.Name], categoryId, f[(int)Field.Poster],
                     ext is { Length: > 0 } ? ext : "mp4", f[(int)Field.Tmdb] is { Length: > 0 } tmdb ? tmdb : f[(int)Field.TmdbId],
                     f[(int)Field.Plot], f[(int)Field.Backdrop], Ratings.Normalize(f[(int)Field.Rating], f[(int)Field.Rating5]),
                     TextTools.ReleaseYear(f[(int)Field.Year], f[(int)Field.ReleaseDate], f[(int)Field.Release_Date], f[(int)Field.Releasedate]),
