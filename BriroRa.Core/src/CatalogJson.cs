@@ -53,8 +53,8 @@ public static class CatalogJson
             // The pool is shared across all entries of one response, so each distinct short
             // category, extension or quality string is made once per parse.
             var pool = new Dictionary<string, string>(StringComparer.Ordinal);
-            var f = new string[FieldCount];
-            var n = new long[FieldCount];
+            var texts = new string[FieldCount];
+            var numbers = new long[FieldCount];
             while (reader.Read() && reader.TokenType != JsonTokenType.EndArray)
             {
                 // A non-object element of the array, such as a number or a nested array, is
@@ -62,7 +62,7 @@ public static class CatalogJson
                 if (reader.TokenType != JsonTokenType.StartObject) { reader.Skip(); continue; }
                 // Both arrays are reused for every entry, so they are reset first. Otherwise a
                 // field missing from this entry would keep the previous entry's value.
-                Array.Fill(f, ""); Array.Clear(n);
+                Array.Fill(texts, ""); Array.Clear(numbers);
                 while (reader.Read() && reader.TokenType == JsonTokenType.PropertyName)
                 {
                     // The name is matched before the reader moves on, because after the next Read
@@ -77,29 +77,29 @@ public static class CatalogJson
                         // is, and the next Read moves past it.
                         case Field.None: reader.Skip(); break;
                         case Field.Archive or Field.ArchiveDuration or Field.Added or Field.Adult:
-                            n[(int)field] = Number(ref reader); break;
+                            numbers[(int)field] = Number(ref reader); break;
                         case Field.Backdrop:
-                            f[(int)field] = FirstImage(ref reader);
+                            texts[(int)field] = FirstImage(ref reader);
                             break;
                         case Field.Category or Field.Extension or Field.Resolution or Field.Quality or Field.StreamQuality:
-                            f[(int)field] = Text(ref reader, pool);
+                            texts[(int)field] = Text(ref reader, pool);
                             break;
-                        default: f[(int)field] = Text(ref reader, null); break;
+                        default: texts[(int)field] = Text(ref reader, null); break;
                     }
                 }
-                var id = f[(int)Field.Id];
-                var categoryId = f[(int)Field.Category];
+                var id = texts[(int)Field.Id];
+                var categoryId = texts[(int)Field.Category];
                 // The checks short-circuit, so an entry without an id, or with a separator
                 // category, never takes an id in the seen set. For a duplicate id, the first entry
                 // wins.
                 if (id.Length == 0 || TextTools.IsSeparator(categoryId) || !seen.Add(id)) continue;
-                var ext = f[(int)Field.Extension];
-                items.Add(new CatalogItem(id, kind, f[(int)Field.Name], categoryId, f[(int)Field.Poster],
-                    ext is { Length: > 0 } ? ext : "mp4", f[(int)Field.Tmdb] is { Length: > 0 } tmdb ? tmdb : f[(int)Field.TmdbId],
-                    f[(int)Field.Plot], f[(int)Field.Backdrop], Ratings.Normalize(f[(int)Field.Rating], f[(int)Field.Rating5]),
-                    TextTools.ReleaseYear(f[(int)Field.Year], f[(int)Field.ReleaseDate], f[(int)Field.Release_Date], f[(int)Field.Releasedate]),
-                    n[(int)Field.Archive] == 1 ? (int)n[(int)Field.ArchiveDuration] : 0, n[(int)Field.Added], f[(int)Field.Epg],
-                    n[(int)Field.Adult] == 1, "", Resolution(f[(int)Field.Resolution], f[(int)Field.Quality], f[(int)Field.StreamQuality], pool)));
+                var ext = texts[(int)Field.Extension];
+                items.Add(new CatalogItem(id, kind, texts[(int)Field.Name], categoryId, texts[(int)Field.Poster],
+                    ext is { Length: > 0 } ? ext : "mp4", texts[(int)Field.Tmdb] is { Length: > 0 } tmdb ? tmdb : texts[(int)Field.TmdbId],
+                    texts[(int)Field.Plot], texts[(int)Field.Backdrop], Ratings.Normalize(texts[(int)Field.Rating], texts[(int)Field.Rating5]),
+                    TextTools.ReleaseYear(texts[(int)Field.Year], texts[(int)Field.ReleaseDate], texts[(int)Field.Release_Date], texts[(int)Field.Releasedate]),
+                    numbers[(int)Field.Archive] == 1 ? (int)numbers[(int)Field.ArchiveDuration] : 0, numbers[(int)Field.Added], texts[(int)Field.Epg],
+                    numbers[(int)Field.Adult] == 1, "", Resolution(texts[(int)Field.Resolution], texts[(int)Field.Quality], texts[(int)Field.StreamQuality], pool)));
             }
         }
         else reader.Skip();
