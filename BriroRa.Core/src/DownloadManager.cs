@@ -278,7 +278,7 @@ public sealed class DownloadManager : IDisposable
     /// <summary>Entfernt den Eintrag: eine laufende Übertragung wird vorher gestoppt, die Teil-Datei geht immer, die fertige Datei nur bei Bedarf.</summary>
     public async Task RemoveAsync(string id, bool deleteFile)
     {
-        Task? worker = null;
+        Task? transferDone = null;
         DownloadEntry? entry;
         lock (_gate)
         {
@@ -288,14 +288,14 @@ public sealed class DownloadManager : IDisposable
             if (ReferenceEquals(entry, _current))
             {
                 _transfer?.Cancel();
-                worker = _transferDone?.Task;
+                transferDone = _transferDone?.Task;
             }
         }
         // Waiting for the current transfer to end ensures the partial file is no longer open for
         // writing before it is deleted.
-        if (worker is not null)
+        if (transferDone is not null)
         {
-            try { await worker.ConfigureAwait(false); }
+            try { await transferDone.ConfigureAwait(false); }
             catch (Exception) { }
         }
         TryDelete(entry.FilePath + ".part");
