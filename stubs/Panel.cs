@@ -31,7 +31,7 @@ static class Panel
 
     public static WebApplication Build(string root, string cache, int port)
     {
-        var d = Stub.Load<PanelData>(root, "panel.json");
+        var data = Stub.Load<PanelData>(root, "panel.json");
         var revision = new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(root, "data", "panel.json"))).ToUnixTimeSeconds();
         var folder = Path.Combine(cache, "panel");
         Directory.CreateDirectory(Path.Combine(folder, "crashes"));
@@ -40,9 +40,9 @@ static class Panel
         if (File.Exists(keyFile)) key.ImportFromPem(File.ReadAllText(keyFile));
         else File.WriteAllText(keyFile, key.ExportPkcs8PrivateKeyPem());
         PublicKey = key.ExportSubjectPublicKeyInfoPem();
-        var installer = Path.Combine(folder, $"RALDEZA-PLAY-Setup-{d.Release.Version}.exe");
+        var installer = Path.Combine(folder, $"RALDEZA-PLAY-Setup-{data.Release.Version}.exe");
         if (!File.Exists(installer))
-            File.WriteAllBytes(installer, Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat($"RALDEZA PLAY {d.Release.Version} stand-in installer\n", 4096))));
+            File.WriteAllBytes(installer, Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat($"RALDEZA PLAY {data.Release.Version} stand-in installer\n", 4096))));
         var devicesFile = Path.Combine(folder, "devices.json");
         var devices = File.Exists(devicesFile) ? JsonSerializer.Deserialize<Dictionary<string, Device>>(File.ReadAllText(devicesFile))! : [];
         void Save() => File.WriteAllText(devicesFile, JsonSerializer.Serialize(devices, new JsonSerializerOptions { WriteIndented = true }));
@@ -79,9 +79,9 @@ static class Panel
                         (known.Version, known.Online, known.Seen) = (Text("version"), true, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                         known.Playing = body.TryGetProperty("playing", out var playing) && playing.ValueKind == JsonValueKind.True;
                         Save();
-                        return Results.Json(new { messages = d.Notices.Where(n => !known.Acknowledged.Contains(n.Id)).ToArray() });
+                        return Results.Json(new { messages = data.Notices.Where(n => !known.Acknowledged.Contains(n.Id)).ToArray() });
                     case "ack":
-                        if (d.Notices.All(n => n.Id != Text("id"))) return Results.NotFound();
+                        if (data.Notices.All(n => n.Id != Text("id"))) return Results.NotFound();
                         if (!known.Acknowledged.Contains(Text("id"))) known.Acknowledged.Add(Text("id"));
                         break;
                     case "offline": known.Online = false; break;
@@ -100,13 +100,13 @@ static class Panel
             var bytes = File.ReadAllBytes(installer);
             var payload = JsonSerializer.SerializeToUtf8Bytes(new
             {
-                revision, issuedAt = now, expiresAt = now + 6 * 3600, minimumVersion = d.MinimumVersion,
+                revision, issuedAt = now, expiresAt = now + 6 * 3600, minimumVersion = data.MinimumVersion,
                 release = new
                 {
-                    version = d.Release.Version, downloadUrl = $"https://{r.Host}/downloads/{Path.GetFileName(installer)}",
-                    sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), size = bytes.LongLength, notes = d.Release.Notes,
+                    version = data.Release.Version, downloadUrl = $"https://{r.Host}/downloads/{Path.GetFileName(installer)}",
+                    sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), size = bytes.LongLength, notes = data.Release.Notes,
                 },
-                announcements = d.Notices,
+                announcements = data.Notices,
             }, Stub.Json);
             return Results.Json(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) });
         });

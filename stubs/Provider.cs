@@ -23,25 +23,25 @@ static class Provider
 
     public static WebApplication Build(string root, string cache, int port)
     {
-        var d = Stub.Load<ProviderData>(root, "provider.json");
-        (Username, Password) = (d.Username, d.Password);
-        var zone = TimeZoneInfo.FindSystemTimeZoneById(d.Timezone);
-        var expires = new DateTimeOffset(DateTime.UtcNow.Date, TimeSpan.Zero).AddDays(d.DaysLeft);
-        var adult = d.Categories.Values.SelectMany(c => c).Where(c => c.Adult).Select(c => c.Id).ToHashSet();
-        var episodes = d.Series.SelectMany(s => s.Seasons.SelectMany((titles, k) => titles.Select((title, n) =>
+        var data = Stub.Load<ProviderData>(root, "provider.json");
+        (Username, Password) = (data.Username, data.Password);
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(data.Timezone);
+        var expires = new DateTimeOffset(DateTime.UtcNow.Date, TimeSpan.Zero).AddDays(data.DaysLeft);
+        var adult = data.Categories.Values.SelectMany(c => c).Where(c => c.Adult).Select(c => c.Id).ToHashSet();
+        var episodes = data.Series.SelectMany(s => s.Seasons.SelectMany((titles, k) => titles.Select((title, n) =>
             (Id: s.Id * 100 + (k + 1) * 10 + n + 1, Show: s, Season: k + 1, Number: n + 1, Title: title)))).ToDictionary(e => e.Id);
         var segments = Directory.GetFiles(Path.Combine(cache, "hls"), "*.ts").Length;
         var app = Stub.App(port);
 
-        bool Allowed(string? user, string? pass) => user == d.Username && pass == d.Password && expires > DateTimeOffset.UtcNow;
+        bool Allowed(string? user, string? pass) => user == data.Username && pass == data.Password && expires > DateTimeOffset.UtcNow;
         string Base(HttpRequest r) => $"{r.Scheme}://{r.Host}";
         string Image(HttpRequest r, string kind, int id) => $"{Base(r)}/images/{kind}-{id}.png";
         DateTimeOffset Local(long unix) => TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeSeconds(unix), zone);
-        long Added(int index) => expires.AddDays(-d.DaysLeft - index).ToUnixTimeSeconds();
+        long Added(int index) => expires.AddDays(-data.DaysLeft - index).ToUnixTimeSeconds();
         string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         string Rating5(string rating) => (double.Parse(rating, CultureInfo.InvariantCulture) / 2).ToString("0.0", CultureInfo.InvariantCulture);
         bool InCategory(HttpRequest r, string category) => r.Query["category_id"].ToString() is "" or "*" || r.Query["category_id"] == category;
-        Channel? FindChannel(string? id) => d.Channels.FirstOrDefault(c => c.Id.ToString() == id);
+        Channel? FindChannel(string? id) => data.Channels.FirstOrDefault(c => c.Id.ToString() == id);
 
         // The guide: programmes follow each other in the channel's slot length, from the shows of its data set.
         IEnumerable<(long Key, long Start, long Stop, string Title, string Text)> Programmes(Channel c, long from, long to)
@@ -71,48 +71,48 @@ static class Provider
             var q = r.Query;
             if (!Allowed(q["username"], q["password"])) return Results.Json(new { user_info = new { auth = 0 } });
             var now = DateTimeOffset.UtcNow;
-            object Categories(string kind) => d.Categories[kind].Select(c => new { category_id = c.Id, category_name = c.Name, parent_id = 0, is_adult = c.Adult ? 1 : 0 });
+            object Categories(string kind) => data.Categories[kind].Select(c => new { category_id = c.Id, category_name = c.Name, parent_id = 0, is_adult = c.Adult ? 1 : 0 });
             object? answer = q["action"].ToString() switch
             {
                 "" => new
                 {
                     user_info = new
                     {
-                        username = d.Username, password = d.Password, message = "RALDEZA stand-in provider", auth = 1, status = d.Status,
+                        username = data.Username, password = data.Password, message = "RALDEZA stand-in provider", auth = 1, status = data.Status,
                         exp_date = expires.ToUnixTimeSeconds().ToString(), is_trial = "0", active_cons = _active.ToString(),
-                        created_at = expires.AddYears(-1).ToUnixTimeSeconds().ToString(), max_connections = d.MaxConnections.ToString(),
+                        created_at = expires.AddYears(-1).ToUnixTimeSeconds().ToString(), max_connections = data.MaxConnections.ToString(),
                         allowed_output_formats = new[] { "m3u8", "ts" },
                     },
                     server_info = new
                     {
                         url = r.Host.Host, port = r.Host.Port?.ToString() ?? "80", https_port = "", server_protocol = r.Scheme, rtmp_port = "",
-                        timezone = d.Timezone, timestamp_now = now.ToUnixTimeSeconds(), time_now = TimeZoneInfo.ConvertTime(now, zone).ToString("yyyy-MM-dd HH:mm:ss"),
+                        timezone = data.Timezone, timestamp_now = now.ToUnixTimeSeconds(), time_now = TimeZoneInfo.ConvertTime(now, zone).ToString("yyyy-MM-dd HH:mm:ss"),
                     },
                 },
                 "get_live_categories" => Categories("live"),
                 "get_vod_categories" => Categories("vod"),
                 "get_series_categories" => Categories("series"),
-                "get_live_streams" => d.Channels.Select((c, i) => (c, i)).Where(x => InCategory(r, x.c.Category)).Select(x => new
+                "get_live_streams" => data.Channels.Select((c, i) => (c, i)).Where(x => InCategory(r, x.c.Category)).Select(x => new
                 {
                     num = x.i + 1, name = x.c.Name, stream_type = "live", stream_id = x.c.Id, stream_icon = Image(r, "live", x.c.Id),
                     epg_channel_id = x.c.Epg, added = Added(x.i).ToString(), category_id = x.c.Category, custom_sid = "",
                     tv_archive = x.c.Archive > 0 ? 1 : 0, direct_source = "", tv_archive_duration = x.c.Archive, is_adult = adult.Contains(x.c.Category) ? 1 : 0,
                 }),
-                "get_vod_streams" => d.Movies.Select((m, i) => (m, i)).Where(x => InCategory(r, x.m.Category)).Select(x => new
+                "get_vod_streams" => data.Movies.Select((m, i) => (m, i)).Where(x => InCategory(r, x.m.Category)).Select(x => new
                 {
                     num = x.i + 1, name = x.m.Name, stream_type = "movie", stream_id = x.m.Id, stream_icon = Image(r, "movie", x.m.Id),
                     rating = x.m.Rating, rating_5based = Rating5(x.m.Rating), added = Added(x.i).ToString(), category_id = x.m.Category,
                     container_extension = x.m.Ext, custom_sid = "", direct_source = "", tmdb = x.m.Tmdb, year = x.m.Year, plot = x.m.Plot,
                     is_adult = x.m.Adult || adult.Contains(x.m.Category) ? 1 : 0,
                 }),
-                "get_series" => d.Series.Select((s, i) => (s, i)).Where(x => InCategory(r, x.s.Category)).Select(x => new
+                "get_series" => data.Series.Select((s, i) => (s, i)).Where(x => InCategory(r, x.s.Category)).Select(x => new
                 {
                     num = x.i + 1, name = x.s.Name, series_id = x.s.Id, cover = Image(r, "series", x.s.Id), plot = x.s.Plot, cast = x.s.Cast,
                     director = x.s.Director, genre = x.s.Genre, releaseDate = $"{x.s.Year}-01-01", last_modified = Added(x.i).ToString(),
                     rating = x.s.Rating, rating_5based = Rating5(x.s.Rating), backdrop_path = new[] { Image(r, "backdrop", x.s.Id) },
                     youtube_trailer = "", episode_run_time = "45", category_id = x.s.Category, tmdb = x.s.Tmdb,
                 }),
-                "get_vod_info" => d.Movies.FirstOrDefault(m => m.Id.ToString() == q["vod_id"]) is { } m ? new
+                "get_vod_info" => data.Movies.FirstOrDefault(m => m.Id.ToString() == q["vod_id"]) is { } m ? new
                 {
                     info = new
                     {
@@ -121,9 +121,9 @@ static class Provider
                         description = m.Plot, plot = m.Plot, country = "DE", genre = m.Genre, backdrop_path = new[] { Image(r, "backdrop", m.Id) },
                         duration_secs = m.Minutes * 60, duration = TimeSpan.FromMinutes(m.Minutes).ToString(@"hh\:mm\:ss"), rating = m.Rating,
                     },
-                    movie_data = new { stream_id = m.Id, name = m.Name, added = Added(Array.IndexOf(d.Movies, m)).ToString(), category_id = m.Category, container_extension = m.Ext, custom_sid = "", direct_source = "" },
+                    movie_data = new { stream_id = m.Id, name = m.Name, added = Added(Array.IndexOf(data.Movies, m)).ToString(), category_id = m.Category, container_extension = m.Ext, custom_sid = "", direct_source = "" },
                 } : null,
-                "get_series_info" => d.Series.FirstOrDefault(s => s.Id.ToString() == q["series_id"]) is { } s ? new
+                "get_series_info" => data.Series.FirstOrDefault(s => s.Id.ToString() == q["series_id"]) is { } s ? new
                 {
                     seasons = s.Seasons.Select((e, k) => new { season_number = k + 1, name = $"Staffel {k + 1}", episode_count = e.Length, cover = Image(r, "series", s.Id), air_date = $"{int.Parse(s.Year) + k}-01-01" }),
                     info = new
@@ -153,7 +153,7 @@ static class Provider
             if (!Allowed(r.Query["username"], r.Query["password"])) return Results.Unauthorized();
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             string Time(long unix) { var t = Local(unix); return $"{t:yyyyMMddHHmmss} {(t.Offset < TimeSpan.Zero ? '-' : '+')}{t.Offset:hhmm}"; }
-            var guide = d.Channels.Where(c => c.Epg.Length > 0).ToArray();
+            var guide = data.Channels.Where(c => c.Epg.Length > 0).ToArray();
             var tv = new XElement("tv", new XAttribute("generator-info-name", "RALDEZA stand-in provider"),
                 guide.Select(c => new XElement("channel", new XAttribute("id", c.Epg), new XElement("display-name", c.Name), new XElement("icon", new XAttribute("src", Image(r, "live", c.Id))))),
                 guide.SelectMany(c => Programmes(c, now - Math.Max(1, c.Archive) * 86400L, now + 86400).Select(p => new XElement("programme",
@@ -166,10 +166,10 @@ static class Provider
         {
             (string, int, int)? picture = kind switch
             {
-                "live" => d.Channels.FirstOrDefault(c => c.Id == id) is { } c ? (c.Name, 256, 256) : null,
-                "movie" => d.Movies.FirstOrDefault(m => m.Id == id) is { } m ? (m.Name, 400, 600) : null,
-                "series" => d.Series.FirstOrDefault(s => s.Id == id) is { } s ? (s.Name, 400, 600) : null,
-                "backdrop" => d.Movies.Select(m => (m.Id, m.Name)).Concat(d.Series.Select(s => (s.Id, s.Name))).FirstOrDefault(t => t.Id == id) is { Name: not null } t ? (t.Name, 1280, 720) : null,
+                "live" => data.Channels.FirstOrDefault(c => c.Id == id) is { } c ? (c.Name, 256, 256) : null,
+                "movie" => data.Movies.FirstOrDefault(m => m.Id == id) is { } m ? (m.Name, 400, 600) : null,
+                "series" => data.Series.FirstOrDefault(s => s.Id == id) is { } s ? (s.Name, 400, 600) : null,
+                "backdrop" => data.Movies.Select(m => (m.Id, m.Name)).Concat(data.Series.Select(s => (s.Id, s.Name))).FirstOrDefault(t => t.Id == id) is { Name: not null } t ? (t.Name, 1280, 720) : null,
                 "episode" => episodes.TryGetValue(id, out var e) ? ($"S{e.Season:00}E{e.Number:00} {e.Title}", 640, 360) : null,
                 _ => null,
             };
@@ -216,7 +216,7 @@ static class Provider
             else await Pipe(ctx, ["-i", $"hls/{segment % segments}.ts", "-output_ts_offset", $"{segment / segments * segments * 2}"]);
         });
         app.MapGet("/movie/{user}/{pass}/{id:int}.{ext}", (string user, string pass, int id, string ext) =>
-            !Allowed(user, pass) ? Results.Unauthorized() : d.Movies.Any(m => m.Id == id && m.Ext == ext) ? Media($"vod.{ext}", ext) : Results.NotFound());
+            !Allowed(user, pass) ? Results.Unauthorized() : data.Movies.Any(m => m.Id == id && m.Ext == ext) ? Media($"vod.{ext}", ext) : Results.NotFound());
         app.MapGet("/series/{user}/{pass}/{id:int}.{ext}", (string user, string pass, int id, string ext) =>
             !Allowed(user, pass) ? Results.Unauthorized() : episodes.ContainsKey(id) && ext == "mp4" ? Media("vod.mp4", ext) : Results.NotFound());
 

@@ -12,12 +12,12 @@ static class Tmdb
 
     public static WebApplication Build(string root, string cache, int port)
     {
-        var d = Stub.Load<TmdbData>(root, "tmdb.json");
-        Token = d.Token;
+        var data = Stub.Load<TmdbData>(root, "tmdb.json");
+        Token = data.Token;
         var app = Stub.App(port);
         app.Use(async (ctx, next) =>
         {
-            if (ctx.Request.Path.StartsWithSegments("/3") && ctx.Request.Headers.Authorization != $"Bearer {d.Token}")
+            if (ctx.Request.Path.StartsWithSegments("/3") && ctx.Request.Headers.Authorization != $"Bearer {data.Token}")
                 await Results.Json(new { success = false, status_code = 7, status_message = "Invalid API key: You must be granted a valid key." }, statusCode: 401).ExecuteAsync(ctx);
             else await next();
         });
@@ -39,7 +39,7 @@ static class Tmdb
             return new { page = 1, results, total_pages = 1, total_results = results.Count };
         }
         IResult Missing() => Results.Json(new { success = false, status_code = 34, status_message = "The resource you requested could not be found." }, statusCode: 404);
-        IEnumerable<TmdbTitle> Kind(string type) => d.Titles.Where(t => type is "all" or "multi" || t.Type == type);
+        IEnumerable<TmdbTitle> Kind(string type) => data.Titles.Where(t => type is "all" or "multi" || t.Type == type);
 
         // What append_to_response or a sub-path names; the images keep to include_image_language when it is given.
         object? Part(TmdbTitle t, string part, HttpRequest r)
@@ -74,7 +74,7 @@ static class Tmdb
             if (type is not ("movie" or "tv")) return Missing();
             if (id is "popular" or "top_rated")
                 return Results.Json(Page(Kind(type).OrderByDescending(t => id == "popular" ? t.Popularity : t.Vote)));
-            if (d.Titles.FirstOrDefault(t => t.Type == type && t.Id.ToString() == id) is not { } title) return Missing();
+            if (data.Titles.FirstOrDefault(t => t.Type == type && t.Id.ToString() == id) is not { } title) return Missing();
             var details = Entry(title);
             details.Remove("media_type");
             details["genres"] = title.Genres.Select(name => new { id = Key(name).Length * 100 + name[0], name });
@@ -85,12 +85,12 @@ static class Tmdb
             return Results.Json(details);
         });
         app.MapGet("/3/{type}/{id:int}/{part}", (HttpRequest r, string type, int id, string part) =>
-            d.Titles.FirstOrDefault(t => t.Type == type && t.Id == id) is { } title && Part(title, part, r) is { } value ? Results.Json(value) : Missing());
+            data.Titles.FirstOrDefault(t => t.Type == type && t.Id == id) is { } title && Part(title, part, r) is { } value ? Results.Json(value) : Missing());
 
         // The pictures: p (poster, 2:3), b (backdrop, 16:9), l (logo, 4:1, transparent), as wide as the size asks.
         app.MapGet("/t/p/{size}/{file}", async (string size, string file) =>
         {
-            if (file.Length < 6 || !file.EndsWith(".png") || !int.TryParse(file[1..^4], out var id) || d.Titles.FirstOrDefault(t => t.Id == id) is not { } title)
+            if (file.Length < 6 || !file.EndsWith(".png") || !int.TryParse(file[1..^4], out var id) || data.Titles.FirstOrDefault(t => t.Id == id) is not { } title)
                 return Results.NotFound();
             var width = size.StartsWith('w') && int.TryParse(size[1..], out var w) ? Math.Min(w, 1280) : 780;
             int? height = file[0] switch { 'p' => width * 3 / 2, 'b' => width * 9 / 16, 'l' => width / 4, _ => null };
