@@ -203,11 +203,11 @@ public static class CatalogJson
                 // so the value falls back to the culture-invariant parse of its text.
                 if (Utf8Parser.TryParse(reader.ValueSpan, out long n, out var consumed) && consumed == reader.ValueSpan.Length) return n;
                 // The printed form when the token is not a plain whole number.
-                return Parse(Encoding.UTF8.GetString(reader.ValueSpan).AsSpan());
+                return Parse(Encoding.UTF8.GetString(reader.ValueSpan));
             case JsonTokenType.String:
                 // This matches the 64-char stack buffer below. Longer or escaped strings go
                 // through GetString instead.
-                if (reader.ValueIsEscaped || reader.ValueSpan.Length > MaxPooledLength) return Parse((reader.GetString() ?? "").AsSpan());
+                if (reader.ValueIsEscaped || reader.ValueSpan.Length > MaxPooledLength) return Parse(reader.GetString() ?? "");
                 Span<char> spelling = stackalloc char[MaxPooledLength];
                 var length = Encoding.UTF8.GetChars(reader.ValueSpan, spelling);
                 return Parse(spelling[..length]);

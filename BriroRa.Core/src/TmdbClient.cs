@@ -327,10 +327,9 @@ public sealed class TmdbClient : IDisposable
 
     private static string Rating(JsonElement value)
     {
-        double d;
         // A zero, negative or unparsable rating gives "", which counts as "no rating" in Apply.
         // For example, 7.456 gives "7.5".
-        return double.TryParse(JsonFields.Str(value), CultureInfo.InvariantCulture, out d) && d > 0
+        return double.TryParse(JsonFields.Str(value), CultureInfo.InvariantCulture, out var d) && d > 0
             ? d.ToString("0.0", CultureInfo.InvariantCulture) : "";
     }
 
