@@ -41,7 +41,7 @@ public static class CatalogJson
         // Skip a UTF-8 byte order mark.
         if (json.StartsWith("\uFEFF"u8)) json = json[3..];
         // Nesting deeper than 64 levels makes the reader throw.
-        var reader = new Utf8JsonReader(json, new JsonReaderOptions { MaxDepth = MaxPooledLength });
+        var reader = new Utf8JsonReader(json, new JsonReaderOptions { MaxDepth = 64 });
         // An empty or whitespace-only body is an error, not an empty catalog.
         if (!reader.Read()) throw new JsonException("The catalog is empty.");
         var items = new List<CatalogItem>();
