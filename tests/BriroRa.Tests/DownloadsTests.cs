@@ -80,7 +80,7 @@ public class DownloadsTests
         Click(Find<Button>(window, "ResumeDownload"));
         await Until(() => Find<Button>(window, "PlayDownload") != null);
         Assert.Equal($"bytes={offset}-", line.Ranges.Last());
-        Assert.Equal(await new HttpClient().GetByteArrayAsync($"{StandIns.Provider}/movie/demo/stub-2024/201.mp4"), File.ReadAllBytes(Entry(window)!.FilePath));
+        Assert.Equal(await new HttpClient().GetByteArrayAsync($"{StandIns.Provider}/movie/{StandIns.User}/{StandIns.Password}/201.mp4"), File.ReadAllBytes(Entry(window)!.FilePath));
 
         Click(Find<Button>(window, "PlayDownload"));
         await Until(() => window.ActivePlayer != null);
