@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace BriroRa.Tests;
 
 /// <summary>Downloads as a signed-in user: a movie from its details and a season from the episode dialog, the
-/// Downloads page, and downloads held for playback on a one-connection line (jobs 29-30).</summary>
+/// Downloads page, and downloads held for playback on a one-connection line.</summary>
 [Collection("window")]
 public class DownloadsTests
 {

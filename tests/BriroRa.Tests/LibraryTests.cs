@@ -4,7 +4,7 @@ using Avalonia.Headless;
 
 namespace BriroRa.Tests;
 
-/// <summary>The library as a signed-in user: personal lists, channel lists, history and the adult PIN (jobs 25-28).</summary>
+/// <summary>The library as a signed-in user: personal lists, channel lists, history and the adult PIN.</summary>
 [Collection("window")]
 public class LibraryTests
 {

@@ -3,7 +3,7 @@ using Avalonia.Controls.Primitives;
 namespace BriroRa.Tests;
 
 /// <summary>Playback against the stand-in provider: movies and episodes with resume, the player's keys and
-/// remembered tracks, live TV and the guide's catch-up (jobs 17-20).</summary>
+/// remembered tracks, live TV and the guide's catch-up.</summary>
 [Collection("window")]
 public class PlaybackTests
 {

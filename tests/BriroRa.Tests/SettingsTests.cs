@@ -3,7 +3,7 @@ using Avalonia.Controls.Primitives;
 
 namespace BriroRa.Tests;
 
-/// <summary>Settings, language, look and playback, updates, crash reports and the panel (jobs 5, 31-33, 35, 36).</summary>
+/// <summary>Settings, language, look and playback, updates, crash reports and the panel.</summary>
 [Collection("window")]
 public sealed class SettingsTests : IDisposable
 {
