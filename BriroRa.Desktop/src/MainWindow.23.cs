@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
         var sections = new List<(string Tag, Control Card)>();
         // The page's rows and sections are built by its helper, which also holds the page's
         // actions (PIN, website, renewal).
-        var settings = new mf { window = this, newDesign = newDesign, sections = sections, profile = profile! };
+        var settings = new SettingsPageScope { window = this, newDesign = newDesign, sections = sections, profile = profile! };
         Control Settings(string title, string description, Control action, Control? below, string? icon) =>
             settings.SettingRow(title, description, action, below, icon);
         void SettingsGroup(string tab, string title, params Control[] rows) => settings.AddSection(tab, title, rows);
@@ -402,7 +402,7 @@ public sealed partial class MainWindow : Window
         // offered instead, and each needs the existing PIN.
         if (!hasPin)
         {
-            var createPin = ActionButton(L.T("Adult-PIN festlegen", "Set adult PIN"), "lock", "primary", settings.czc);
+            var createPin = ActionButton(L.T("Adult-PIN festlegen", "Set adult PIN"), "lock", "primary", settings.SetUpPinAsync);
             createPin.Name = "SetAdultPin";
             createPin.MinWidth = 252;
             protectionChildren.Add(Settings(L.T("Optionale Adult-PIN", "Optional adult PIN"), L.T("Lege eine PIN mit 4 bis 8 Ziffern fest, um 18+-Inhalte vor anderen Personen an diesem PC zu schützen.", "Set a PIN with 4 to 8 digits to protect 18+ content from other people using this PC."), createPin, null, "lock"));
@@ -410,13 +410,13 @@ public sealed partial class MainWindow : Window
         else
         {
             var toggle = unlocked
-                ? ActionButton(L.T("Jetzt sperren", "Lock now"), "lock", "glass", settings.czd)
-                : ActionButton(L.T("Mit PIN freigeben", "Unlock with PIN"), "lock", "primary", settings.cze);
+                ? ActionButton(L.T("Jetzt sperren", "Lock now"), "lock", "glass", settings.LockAdultContentAsync)
+                : ActionButton(L.T("Mit PIN freigeben", "Unlock with PIN"), "lock", "primary", settings.UnlockWithPinAsync);
             toggle.Name = "ToggleAdultAccess";
             toggle.MinWidth = 252;
             protectionChildren.Add(Settings(L.T("Freigabe verwalten", "Manage access"), L.T("Beim Abmelden oder Beenden der App werden die Inhalte wieder gesperrt.", "Content locks again when you sign out or close the app."), toggle, null, unlocked ? "unlock" : "lock"));
-            var change = ActionButton(L.T("PIN ändern", "Change PIN"), null, "glass", settings.czf);
-            var remove = ActionButton(L.T("PIN entfernen", "Remove PIN"), null, "nav", settings.czg);
+            var change = ActionButton(L.T("PIN ändern", "Change PIN"), null, "glass", settings.ChangePinAsync);
+            var remove = ActionButton(L.T("PIN entfernen", "Remove PIN"), null, "nav", settings.RemovePinAsync);
             protectionChildren.Add(Settings(L.T("Deine PIN", "Your PIN"), L.T("Zum Ändern oder Entfernen wird die aktuelle PIN benötigt.", "Your current PIN is required to change or remove it."), Ui.Row(6, remove, change), null, "edit"));
         }
         var detectionNote = Ui.Text(L.T("Die Erkennung basiert auf Alterskennzeichnungen und Kategorien deines Anbieters.", "Detection uses the age labels and categories supplied by your provider."), 12, Ui.TextSecondary);
@@ -425,7 +425,7 @@ public sealed partial class MainWindow : Window
         protectionChildren.Add(detectionNote);
         SettingsGroup("protection", L.T("Jugendschutz", "Parental controls"), protectionChildren.ToArray());
 
-        var siteButton = Ui.Button(L.T("Webseite öffnen", "Open website"), null, "glass", settings.czh);
+        var siteButton = Ui.Button(L.T("Webseite öffnen", "Open website"), null, "glass", settings.OpenWebsite);
         siteButton.MinWidth = 252;
         var updateSettings = UpdateSettings();
         updateSettings.Margin = new Thickness(WallTilt, 18);
@@ -474,7 +474,7 @@ public sealed partial class MainWindow : Window
             Ui.TmdbLogo(),
             Ui.Text("This product uses the TMDB API but is not endorsed or certified by TMDB.", 12, Ui.TextSecondary),
             Ui.Button(L.T("The Movie Database öffnen", "Open The Movie Database"), null, "nav",
-                new Action(settings.czj)));
+                new Action(settings.OpenTmdbWebsite)));
         {
             // Clears the expander's themed backgrounds and borders so it blends into the
             // surrounding card. Only pointer-over gets a visible hover tint.

@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class mf
+    private sealed partial class SettingsPageScope
     {
         public bool newDesign;
         public List<(string, Control)> sections = null!;
@@ -419,12 +419,12 @@ public sealed partial class MainWindow : Window
             window.OpenUrl("https://portal.example/dashboard");
         }
 
-        internal void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        internal void OnLanguageChanged(object? sender, SelectionChangedEventArgs e)
         {
             window.Run(ApplyLanguageAsync);
         }
 
-        internal void OnOtherSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        internal void OnNavigationChanged(object? sender, SelectionChangedEventArgs e)
         {
             window.Run(ApplyNavigationAsync);
         }

@@ -21,9 +21,9 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class mf
+    private sealed partial class SettingsPageScope
     {
-        private MainWindow cyn => window;
+        private MainWindow Host => window;
 
         internal async Task ApplyLanguageAsync()
         {
@@ -43,10 +43,10 @@ public sealed partial class MainWindow : Window
                 L.SetLanguage(selected.Id);
                 // Metadata already loaded is in the old language, so loads are reset and trends
                 // refetched in the background before the shell and settings are rebuilt.
-                cyn.ResetMetadataLoads();
-                ObserveBackground(cyn.EnsureTrendsAsync());
-                cyn.ShowShell();
-                cyn.ShowSettings();
+                Host.ResetMetadataLoads();
+                ObserveBackground(Host.EnsureTrendsAsync());
+                Host.ShowShell();
+                Host.ShowSettings();
             }
             finally
             {
@@ -67,8 +67,8 @@ public sealed partial class MainWindow : Window
             try
             {
                 await NavigationPreferences.SetAsync(category.Id == "dock");
-                cyn.ShowShell();
-                cyn.ShowSettings();
+                Host.ShowShell();
+                Host.ShowSettings();
             }
             finally
             {
@@ -76,25 +76,25 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal async Task cyx(bool on)
+        internal async Task ApplyNewDesignAsync(bool on)
         {
             await NavigationPreferences.SetNewDesignAsync(on);
             // When the new design is switched on while the settings route is active, the view
             // moves to the start route after the shell is rebuilt; the settings screen is reopened
             // afterwards either way.
-            if (on && cyn._route == "Einstellungen")
+            if (on && Host._route == "Einstellungen")
             {
-                cyn.ShowShell();
-                await cyn.NavigateAsync("Start");
+                Host.ShowShell();
+                await Host.NavigateAsync("Start");
             }
             else
             {
-                cyn.ShowShell();
+                Host.ShowShell();
             }
-            cyn.ShowSettings();
+            Host.ShowSettings();
         }
 
-        internal void cyy(object sender, SelectionChangedEventArgs args)
+        internal void OnTextSizeChanged(object sender, SelectionChangedEventArgs args)
         {
             Category category;
             // The guard blocks re-entry while a change is being applied, including the selection
@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
                 bool enabled = category.Id == "large";
                 if (enabled != profile.Data.LargeProgramText)
                 {
-                    cyn.Run(async delegate
+                    Host.Run(async delegate
                     {
                         changingTextSize = true;
                         textSize.IsEnabled = false;
@@ -128,79 +128,79 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal async Task czb(PinAction action)
+        internal async Task RunPinActionAsync(PinAction action)
         {
-            if (await cyn.ShowPinDialogAsync(action))
+            if (await Host.ShowPinDialogAsync(action))
             {
                 // After a successful PIN action, playback is stopped if adult content is no longer
                 // unlocked (for example after removing the PIN), since the current stream may be
                 // adult content.
-                if (cyn._player != null && !profile.AdultContentUnlocked)
+                if (Host._player != null && !profile.AdultContentUnlocked)
                 {
-                    await cyn._player.ClosePlaybackAsync();
+                    await Host._player.ClosePlaybackAsync();
                 }
-                cyn.ShowSettings();
+                Host.ShowSettings();
             }
         }
 
-        internal Task cyz()
+        internal Task RevealDownloadFolderAsync()
         {
-            cyn.RevealFile(downloadFolder);
+            Host.RevealFile(downloadFolder);
             return Task.CompletedTask;
         }
 
-        internal Task cza()
+        internal Task OpenDownloadsAsync()
         {
-            return cyn.NavigateAsync("Downloads");
+            return Host.NavigateAsync("Downloads");
         }
 
-        internal Task czc()
+        internal Task SetUpPinAsync()
         {
-            return czb(PinAction.Setup);
+            return RunPinActionAsync(PinAction.Setup);
         }
 
-        internal async Task czd()
+        internal async Task LockAdultContentAsync()
         {
             // Locking always stops any open player, whatever is playing.
             profile.LockAdultContent();
-            if (cyn._player != null)
+            if (Host._player != null)
             {
-                await cyn._player.ClosePlaybackAsync();
+                await Host._player.ClosePlaybackAsync();
             }
-            cyn.ShowSettings();
+            Host.ShowSettings();
         }
 
-        internal Task cze()
+        internal Task UnlockWithPinAsync()
         {
-            return czb(PinAction.Unlock);
+            return RunPinActionAsync(PinAction.Unlock);
         }
 
-        internal Task czf()
+        internal Task ChangePinAsync()
         {
-            return czb(PinAction.Change);
+            return RunPinActionAsync(PinAction.Change);
         }
 
-        internal Task czg()
+        internal Task RemovePinAsync()
         {
-            return czb(PinAction.Remove);
+            return RunPinActionAsync(PinAction.Remove);
         }
 
-        internal void czh()
+        internal void OpenWebsite()
         {
-            cyn.OpenUrl("https://player-home.example");
+            Host.OpenUrl("https://player-home.example");
         }
 
-        internal void czi(object sender, SelectionChangedEventArgs args)
+        internal void OnCrashReportsChanged(object sender, SelectionChangedEventArgs args)
         {
             // Index 0 means "send"; a negative index (no selection) or a choice equal to the
             // stored value leaves the file untouched, so programmatic resets of the box don't
             // cause a write.
-            if (!(crashReports.SelectedIndex < 0 || crashReports.SelectedIndex == 0 == cyn._managementPrefs.SendCrashReports))
+            if (!(crashReports.SelectedIndex < 0 || crashReports.SelectedIndex == 0 == Host._managementPrefs.SendCrashReports))
             {
-                cyn._managementPrefs.SendCrashReports = crashReports.SelectedIndex == 0;
+                Host._managementPrefs.SendCrashReports = crashReports.SelectedIndex == 0;
                 try
                 {
-                    cyn._managementPrefs.Save(cyn.ManagementPreferencesPath);
+                    Host._managementPrefs.Save(Host.ManagementPreferencesPath);
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
@@ -209,9 +209,9 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void czj()
+        internal void OpenTmdbWebsite()
         {
-            cyn.OpenUrl("https://www.themoviedb.org/");
+            Host.OpenUrl("https://www.themoviedb.org/");
         }
     }
 
