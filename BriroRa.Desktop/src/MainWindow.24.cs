@@ -181,14 +181,14 @@ public sealed partial class MainWindow : Window
     private void PublishJumpList()
     {
         if (!OperatingSystem.IsWindows() || _profile is not { } profile) return;
-        var scope = new mr { daz = this, removedFile = Path.Combine(_profileDirectory, "jumplist-removed.txt") };
-        var recent = new mt { recent = profile.Data.RecentLiveChannelKeys.ToHashSet() };
-        var watching = profile.Data.Progress.Values.OrderByDescending(p => p.Updated).Select(p => p.Item).Where(scope.dba).Take(5);
-        var channels = (_catalog.GetValueOrDefault(MediaKind.Live) ?? []).Where(recent.dbc).Where(scope.dba).Take(5);
+        var scope = new JumpListScope { owner = this, removedFile = Path.Combine(_profileDirectory, "jumplist-removed.txt") };
+        var recent = new RecentChannelFilter { recent = profile.Data.RecentLiveChannelKeys.ToHashSet() };
+        var watching = profile.Data.Progress.Values.OrderByDescending(p => p.Updated).Select(p => p.Item).Where(scope.IsListable).Take(5);
+        var channels = (_catalog.GetValueOrDefault(MediaKind.Live) ?? []).Where(recent.IsRecent).Where(scope.IsListable).Take(5);
         scope.content = new JumpListContent(watching.Concat(channels)
             .Select(item => (item.DisplayName, new LaunchRequest(item.Kind, item.Id))).ToArray());
         // One publication at a time, in order; Closed waits for the last one.
-        _jumpListPublish = _jumpListPublish.ContinueWith(scope.dbb, TaskScheduler.Default).Unwrap();
+        _jumpListPublish = _jumpListPublish.ContinueWith(scope.PublishAfter, TaskScheduler.Default).Unwrap();
     }
 
     private void ShellReady()

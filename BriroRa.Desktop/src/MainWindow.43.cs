@@ -215,41 +215,41 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class mr
+    private sealed class JumpListScope
     {
-        public MainWindow daz;
+        public MainWindow owner;
         public JumpListContent content;
         public string removedFile;
 
-        public mr()
+        public JumpListScope()
         {
         }
 
-        internal bool dba(CatalogItem item)
+        internal bool IsListable(CatalogItem item)
         {
             // Keeps items whose kind has a known category and that are not adult content.
-            return daz._categories.ContainsKey(item.Kind) && !daz.IsAdultContent(item);
+            return owner._categories.ContainsKey(item.Kind) && !owner.IsAdultContent(item);
         }
 
         /// <summary>
         /// The antecedent task is ignored; this continuation only publishes the jump list once it
         /// completes.
         /// </summary>
-        internal Task dbb(Task a)
+        internal Task PublishAfter(Task a)
         {
             return TaskbarJumpList.PublishAsync(content, removedFile);
         }
     }
 
-    private sealed class mt
+    private sealed class RecentChannelFilter
     {
         public HashSet<string> recent;
 
-        public mt()
+        public RecentChannelFilter()
         {
         }
 
-        internal bool dbc(CatalogItem i)
+        internal bool IsRecent(CatalogItem i)
         {
             return recent.Contains(i.Key);
         }
