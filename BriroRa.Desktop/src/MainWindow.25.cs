@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
             },
         };
         // The sidebar's own state and handlers; the narrow layout reads the parts set below.
-        var side = new mw { dbh = this, bar = bar, labels = [], tips = [] };
+        var side = new SidebarState { owner = this, bar = bar, labels = [], tips = [] };
 
         var logo = Ui.Brand(WallGap);
         var markImage = Ui.Brand(26);
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         brand.Classes.Add("brand");
         AutomationProperties.SetName(brand, L.T("RALDEZA Play – Zur Startseite", "RALDEZA Play – Go to home"));
         ToolTip.SetTip(brand, L.T("Zur Startseite", "Go to home"));
-        brand.Click += side.dbm;
+        brand.Click += side.OnBrandClick;
         (side.logo, side.mark, side.brand) = ((Image)logo, mark, brand);
         var head = new Border
         {
@@ -101,10 +101,10 @@ public sealed partial class MainWindow : Window
 
         // The dock gets its search placement from here, so it must be set before the sidebar is
         // shown.
-        _dockSearch = side.dbq;
+        _dockSearch = side.OnDockSearch;
         var tools = Ui.Stack(2,
-            side.dbl("SidebarSearch", "search", L.T("Suchen", "Search"), side.dbo, "Suche", null),
-            side.dbl("RefreshChannels", "refresh", L.T("Aktualisieren", "Refresh"), side.dbr, null, null));
+            side.EntryButton("SidebarSearch", "search", L.T("Suchen", "Search"), side.OpenSearch, "Suche", null),
+            side.EntryButton("RefreshChannels", "refresh", L.T("Aktualisieren", "Refresh"), side.RefreshCatalog, null, null));
         side.tools = tools;
         var caption = new TextBlock
         {
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
             ("Serien", "series"), ("Meine Listen", "list"), ("Verlauf", "clock"),
         };
         foreach (var (route, icon) in routes)
-            nav.Children.Add(side.dbl("Side-" + route.Replace(' ', '-'), icon, Label(route), new RouteAction { route = route, sidebar = side }.Open, route, null));
+            nav.Children.Add(side.EntryButton("Side-" + route.Replace(' ', '-'), icon, Label(route), new RouteAction { route = route, sidebar = side }.Open, route, null));
 
         var transfer = new TextBlock
         {
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
             IsVisible = false,
         };
         transfer.Classes.Add("side-badge");
-        var downloads = side.dbl("SidebarDownloads", "download", L.T("Downloads", "Downloads"), side.dbs, "Downloads", transfer);
+        var downloads = side.EntryButton("SidebarDownloads", "download", L.T("Downloads", "Downloads"), side.OpenDownloads, "Downloads", transfer);
         var dot = new Avalonia.Controls.Shapes.Ellipse
         {
             Width = 8,
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         (side.transfer, side.dot) = (transfer, dot);
         // The badge text and the dot are updated from here. Both start hidden until TrackDownloads
         // reports something.
-        TrackDownloads(downloads, side.dbu);
+        TrackDownloads(downloads, side.UpdateDownloadBadge);
         nav.Children.Add(downloads);
 
         var scroll = new ScrollViewer
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
         };
 
-        var settings = side.dbl("SidebarSettings", "settings", L.T("Einstellungen", "Settings"), side.dbv, "Einstellungen", null);
+        var settings = side.EntryButton("SidebarSettings", "settings", L.T("Einstellungen", "Settings"), side.ToggleSettings, "Einstellungen", null);
         var profile = LinePill(false);
         // Only when the pill sits directly inside a Border is the card restyled. Otherwise the
         // pill keeps its original look, but the chevron and menu placement below still apply.
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
             _lineMenu.HorizontalOffset = -6;
             _lineMenu.VerticalOffset = 58;
         }
-        var toggle = side.dbl("SidebarToggle", "sidebar", L.T("Seitenleiste einklappen", "Collapse sidebar"), side.dbw, null, null);
+        var toggle = side.EntryButton("SidebarToggle", "sidebar", L.T("Seitenleiste einklappen", "Collapse sidebar"), side.ToggleCollapsed, null, null);
         (side.toggle, side.toggleLabel) = (toggle, (TextBlock)((Grid)toggle.Content!).Children[1]);
 
         var footerStack = Ui.Stack(2, settings, profile, toggle);
@@ -238,9 +238,9 @@ public sealed partial class MainWindow : Window
         Accent.Skin(bar, active, ":pointerover", Accent.Fill(), null, Accent.LitGlow(0.7, WallGap));
         Accent.Skin(bar, active, ":pressed", Accent.Fill(0.85), null, Accent.LitGlow(0.35, 12));
         Quiet.Look(bar, s => s.OfType<Button>().Class("profile-pill"), Brushes.Transparent, Quiet.Rest);
-        side.dby(s => s.OfType<Button>().Class("side-item"), Ui.TextSecondary, FontWeight.Medium);
-        side.dby(s => s.OfType<Button>().Class("side-item").Class(":pointerover"), Ui.TextPrimary, FontWeight.Medium);
-        side.dby(s => s.OfType<Button>().Class("side-item").Class("active"), Brushes.White, FontWeight.SemiBold);
+        side.StyleItemText(s => s.OfType<Button>().Class("side-item"), Ui.TextSecondary, FontWeight.Medium);
+        side.StyleItemText(s => s.OfType<Button>().Class("side-item").Class(":pointerover"), Ui.TextPrimary, FontWeight.Medium);
+        side.StyleItemText(s => s.OfType<Button>().Class("side-item").Class("active"), Brushes.White, FontWeight.SemiBold);
         bar.Styles.Add(new Style(s => s.OfType<Button>().Class("side-item").Class(":focus-visible").Template().OfType<ContentPresenter>())
         {
             Setters =

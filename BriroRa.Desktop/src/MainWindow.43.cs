@@ -255,10 +255,10 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class mw
+    private sealed partial class SidebarState
     {
         public List<Control> labels;
-        public MainWindow dbh;
+        public MainWindow owner;
         public List<(Button, string)> tips;
         public TextBlock transfer;
         public Ellipse dot;
@@ -274,9 +274,9 @@ public sealed partial class MainWindow : Window
         public Button toggle;
         public Func<Task> dbi;
         public Func<Task> dbj;
-        public Func<Task> dbk;
+        public Func<Task> toggleCollapsed;
 
-        public mw()
+        public SidebarState()
         {
         }
 
@@ -284,10 +284,10 @@ public sealed partial class MainWindow : Window
         /// Builds a sidebar entry; labels and the trailing control are collected so they can be
         /// hidden together when the sidebar narrows, and the text is kept for tooltips.
         /// </summary>
-        internal Button dbl(string name, string icon, string text, Action action, string route = null, Control trailing = null)
+        internal Button EntryButton(string name, string icon, string text, Action action, string route = null, Control trailing = null)
         {
             Control content = Ui.Icon(icon, null, 20.0);
-            // Clears the stroke set by the icon factory so the sidebar styles added by dby can
+            // Clears the stroke set by the icon factory so the sidebar styles added by StyleItemText can
             // colour the icon path.
             content.ClearValue(Shape.StrokeProperty);
             Panel iconHost = new Panel
@@ -339,29 +339,29 @@ public sealed partial class MainWindow : Window
             {
                 // Registering the route lets the navigation highlight the button for that route; a
                 // later button for the same route replaces the earlier one.
-                dbh._navigation[route] = button;
+                owner._navigation[route] = button;
             }
             tips.Add((button, text));
             return button;
         }
 
-        internal void dbm(object sender, RoutedEventArgs args)
+        internal void OnBrandClick(object sender, RoutedEventArgs args)
         {
-            dbh.Run(dbn);
+            owner.Run(GoHomeAsync);
         }
 
-        internal Task dbn()
+        internal Task GoHomeAsync()
         {
-            return dbh.NavigateAsync("Start");
+            return owner.NavigateAsync("Start");
         }
 
-        internal void dbo()
+        internal void OpenSearch()
         {
             // On the search route the visible search box is focused and its text selected instead
             // of starting a new search.
-            if (dbh._route == "Suche")
+            if (owner._route == "Suche")
             {
-                TextBox textBox = dbh._body.GetVisualDescendants().OfType<TextBox>().FirstOrDefault((TextBox t) => t.IsEffectivelyVisible);
+                TextBox textBox = owner._body.GetVisualDescendants().OfType<TextBox>().FirstOrDefault((TextBox t) => t.IsEffectivelyVisible);
                 if (textBox != null)
                 {
                     textBox.Focus();
@@ -369,77 +369,77 @@ public sealed partial class MainWindow : Window
                     return;
                 }
             }
-            dbh.Run(dbp);
+            owner.Run(StartSearchAsync);
         }
 
-        internal Task dbp()
+        internal Task StartSearchAsync()
         {
-            return dbh.SearchAsync("", false);
+            return owner.SearchAsync("", false);
         }
 
         /// <summary>
         /// Only the opening transition triggers search; closing does nothing.
         /// </summary>
-        internal void dbq(bool open)
+        internal void OnDockSearch(bool open)
         {
             if (open)
             {
-                dbo();
+                OpenSearch();
             }
         }
 
-        internal void dbr()
+        internal void RefreshCatalog()
         {
-            dbh.Run(dbh.RefreshCatalogAsync);
+            owner.Run(owner.RefreshCatalogAsync);
         }
 
-        internal void dbs()
+        internal void OpenDownloads()
         {
-            dbh.Run(dbt);
+            owner.Run(OpenDownloadsAsync);
         }
 
-        internal Task dbt()
+        internal Task OpenDownloadsAsync()
         {
-            return dbh.NavigateAsync("Downloads");
+            return owner.NavigateAsync("Downloads");
         }
 
-        internal void dbu()
+        internal void UpdateDownloadBadge()
         {
             // With no download manager the entry list is empty, so the text clears and the dot
             // hides.
-            IReadOnlyList<DownloadEntry> entries = dbh._downloads?.Entries ?? [];
+            IReadOnlyList<DownloadEntry> entries = owner._downloads?.Entries ?? [];
             DownloadEntry entry = entries.FirstOrDefault((DownloadEntry e) => e.Status == DownloadStatus.Downloading);
             bool pausedQueue = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Failed);
             bool pausedJob = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Paused);
             // Shows the first running download, e.g. a fraction of 0.426 becomes "43 %"; the text
             // is hidden when the sidebar is narrow.
             transfer.Text = ((entry != null) ? (Math.Round(entry.Fraction * 100.0).ToString(L.Culture) + " %") : "");
-            ((Visual)transfer).IsVisible = entry != null && !dbh.IsSidebarNarrow();
+            ((Visual)transfer).IsVisible = entry != null && !owner.IsSidebarNarrow();
             ((Visual)dot).IsVisible = entry != null || pausedQueue || pausedJob;
             ((Shape)dot).Fill = ((!pausedQueue) ? (pausedJob ? DownloadPaused : Ui.Action) : DownloadFailed);
         }
 
-        internal void dbv()
+        internal void ToggleSettings()
         {
             // The same button toggles: it closes an open settings overlay, otherwise opens
             // settings.
-            if (dbh._settingsOverlay != null)
+            if (owner._settingsOverlay != null)
             {
-                dbh.CloseSettingsOverlay();
+                owner.CloseSettingsOverlay();
             }
             else
             {
-                dbh.ShowSettings();
+                owner.ShowSettings();
             }
         }
 
-        internal void dbw()
+        internal void ToggleCollapsed()
         {
-            // The delegate is created once and cached in dbk.
-            dbh.Run(dbk ?? (dbk = dbx));
+            // The delegate is created once and cached in toggleCollapsed.
+            owner.Run(toggleCollapsed ?? (toggleCollapsed = ToggleCollapsedAsync));
         }
 
-        internal void dby(Func<Selector, Selector> selector, IBrush color, FontWeight weight)
+        internal void StyleItemText(Func<Selector, Selector> selector, IBrush color, FontWeight weight)
         {
             // Styles the text and icon strokes of every button matched by the given selector, e.g.
             // the active route.
@@ -457,12 +457,12 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        internal async Task dbx()
+        internal async Task ToggleCollapsedAsync()
         {
             await NavigationPreferences.SetSidebarCollapsedAsync(!NavigationPreferences.SidebarCollapsed);
             // The collapsed flag is flipped and saved first, so the layout callback reads the new
             // value.
-            dbh._applySidebar?.Invoke();
+            owner._applySidebar?.Invoke();
         }
     }
 }

@@ -18,7 +18,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class mw
+    private sealed partial class SidebarState
     {
         /// <summary>
         /// Recomputes every narrow-dependent property from one snapshot of IsSidebarNarrow, so
@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void Apply()
         {
-            narrow = dbh.IsSidebarNarrow();
+            narrow = owner.IsSidebarNarrow();
             bar.Width = narrow ? SidebarNarrow : SidebarWide;
             foreach (var c in labels)
                 c.IsVisible = !narrow && (c != transfer || transfer.Text?.Length > 0);
@@ -36,10 +36,10 @@ public sealed partial class MainWindow : Window
             mark.IsVisible = narrow;
             brand.HorizontalAlignment = narrow ? HorizontalAlignment.Center : HorizontalAlignment.Left;
             brand.Margin = new Thickness(narrow ? 0 : 6, 0, 0, 0);
-            if (dbh._accountExpiryStatus != null)
-                dbh._accountExpiryStatus.IsVisible = !narrow;
-            if (dbh._linePill != null)
-                dbh._linePill.Padding = new Thickness(9, 0, 10, 0);
+            if (owner._accountExpiryStatus != null)
+                owner._accountExpiryStatus.IsVisible = !narrow;
+            if (owner._linePill != null)
+                owner._linePill.Padding = new Thickness(9, 0, 10, 0);
             foreach (var (button, full) in tips)
                 ToolTip.SetTip(button, narrow ? full : null);
             ToolTip.SetTip(tools.Children[1], L.T("Senderliste aktualisieren", "Refresh channel list"));
@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
             // Below the auto-narrow width the sidebar is forced narrow, so the toggle could not
             // widen it; it stays enabled only if the user collapsed it, so it can still be
             // expanded.
-            toggle.IsEnabled = dbh.Bounds.Width >= SidebarAutoNarrowBelow
+            toggle.IsEnabled = owner.Bounds.Width >= SidebarAutoNarrowBelow
                 || NavigationPreferences.SidebarCollapsed;
         }
 
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
         {
             // Size changes fire constantly while resizing; the full Apply runs only when the
             // narrow state actually flips.
-            if (dbh.IsSidebarNarrow() != narrow)
+            if (owner.IsSidebarNarrow() != narrow)
                 Apply();
         }
 
@@ -72,23 +72,23 @@ public sealed partial class MainWindow : Window
             Apply();
             // Subscribed after the first Apply so the stored narrow value is current before the
             // first comparison in OnWindowSizeChanged.
-            dbh.SizeChanged += OnWindowSizeChanged;
+            owner.SizeChanged += OnWindowSizeChanged;
         }
 
         /// <summary>
         /// Unsubscribes on detach so the window does not keep this sidebar alive or update a
         /// control no longer shown.
         /// </summary>
-        internal void OnDetached(object sender, VisualTreeAttachmentEventArgs e) => dbh.SizeChanged -= OnWindowSizeChanged;
+        internal void OnDetached(object sender, VisualTreeAttachmentEventArgs e) => owner.SizeChanged -= OnWindowSizeChanged;
     }
 
     private sealed class RouteAction
     {
         public string route;
-        public mw sidebar;
+        public SidebarState sidebar;
 
-        internal void Open() => sidebar.dbh.Run(NavigateAsync);
+        internal void Open() => sidebar.owner.Run(NavigateAsync);
 
-        internal Task NavigateAsync() => sidebar.dbh.NavigateAsync(route);
+        internal Task NavigateAsync() => sidebar.owner.NavigateAsync(route);
     }
 }
