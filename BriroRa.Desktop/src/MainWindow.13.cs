@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
             var forward = !ev.KeyModifiers.HasFlag(KeyModifiers.Shift);
             // When no index is found, `at` stays -1 and NextTabStop decides where to start. A null
             // result leaves the key unhandled, so the default focus navigation runs.
-            var next = ActiveInteractionOwner.NextTabStop(order, at, forward, visibleBounds);
+            var next = TabOrder.NextTabStop(order, at, forward, visibleBounds);
             if (next is null) return;
             next.Focus();
             // The key is marked handled only after focus has moved. This is a tunnel handler, so
@@ -358,7 +358,7 @@ internal static class InteractionVisuals
     }
 }
 
-internal static class ActiveInteractionOwner
+internal static class TabOrder
 {
     /// <summary>The next stop from index at (-1: none yet) in the given direction, wrapping around
     /// and skipping controls outside the visible area; null when none qualifies.</summary>

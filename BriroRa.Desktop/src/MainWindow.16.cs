@@ -209,21 +209,21 @@ public sealed partial class MainWindow : Window
         _headerSearch = null;
         _applySidebar = null;
         _sidebar = null;
-        var experimental = NavigationPreferences.NewDesign;
-        var dock = !experimental && NavigationPreferences.Dock;
-        var header = experimental
-            ? ExperimentalHeader()
+        var newDesign = NavigationPreferences.NewDesign;
+        var dock = !newDesign && NavigationPreferences.Dock;
+        var header = newDesign
+            ? NewDesignHeader()
             : dock ? DockHeader() : ClassicHeader();
         // Remove the catalogue-loading indicator from an old header before
         // parenting it in the new chrome.
         if (_chrome is not null) _chrome.Children.Remove(_catalogStatus);
         if (_noticeBox.Parent is Panel noticeParent) noticeParent.Children.Remove(_noticeBox);
-        StyleNotice(experimental);
+        StyleNotice(newDesign);
         if (_body.Parent is Panel oldParent) oldParent.Children.Remove(_body);
         _headerScrim = new Border { Name = "AppHeaderScrim", IsHitTestVisible = false, Margin = new Thickness(0, 0, 0, -40),
                                     Background = Ui.Gradient(false, (Ui.Tone(Brushes.Black, 0.70), 0), (Ui.Tone(Brushes.Black, 0.35), 0.60), (Ui.Tone(Brushes.Black, 0), 1)) };
         _headerBackdrop = new Border { Name = "AppHeaderBackdrop", Background = Ui.Canvas, IsHitTestVisible = false };
-        if (dock || experimental)
+        if (dock || newDesign)
         {
             // Only Video Dock and the new design swap the classic header's solid
             // patch for an eased fade behind their overlaid text.
@@ -251,13 +251,13 @@ public sealed partial class MainWindow : Window
         _chrome = new StackPanel { Name = "AppChrome", VerticalAlignment = VerticalAlignment.Top, ZIndex = 1 };
         _chrome.Children.Add(headerLayer);
         // In the new design the notice floats over the shell instead of sitting in the chrome.
-        if (!experimental) _chrome.Children.Add(_noticeBox);
+        if (!newDesign) _chrome.Children.Add(_noticeBox);
         _announcementBox = new() { Name = "Announcements", Background = Ui.SurfaceRaised, Padding = new Thickness(32, 12), IsVisible = false };
         _chrome.Children.Add(_announcementBox);
         _expiryNoticeBox = new() { Name = "ExpiryReminder", Background = Ui.SurfaceRaised, Padding = new Thickness(32, 12), IsVisible = false };
         _chrome.Children.Add(_expiryNoticeBox);
         RenderExpiryNotice();
-        if (experimental) foreach (var msgBox in new[] { _announcementBox, _expiryNoticeBox })
+        if (newDesign) foreach (var msgBox in new[] { _announcementBox, _expiryNoticeBox })
         {
             msgBox.Margin = new Thickness(WallTilt, 8, WallTilt, 0);
             msgBox.CornerRadius = new CornerRadius(14);
@@ -273,9 +273,9 @@ public sealed partial class MainWindow : Window
         _chrome.PropertyChanged += (_, e) => { if (e.Property == Visual.IsVisibleProperty) UpdateChrome(); };
         shell.Children.Add(_chrome);
         shell.Children.Add(_body);
-        if (experimental) shell.Children.Add(_noticeBox);
+        if (newDesign) shell.Children.Add(_noticeBox);
         RefreshAnnouncements();
-        if (experimental)
+        if (newDesign)
         {
             var rail = Sidebar();
             _sidebar = rail;

@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window {
 	/// The crash sender reads the saved choice when it runs; once reports are allowed again, the
 	/// ones still waiting are sent now instead of at the next start.
 	/// </summary>
-	void Reconfigure() {
+	void SendPendingCrashReportsIfAllowed() {
 		if (_managementPrefs.SendCrashReports) ObserveBackground(CrashReports.SendPending());
 	}
 
@@ -146,10 +146,10 @@ public sealed partial class MainWindow : Window {
 		// Priority order: checking, then error, then available version, then up to date, then the
 		// service message, then the installed version.
 		var text = _checkingUpdates ? L.T("Updates werden gesucht …", "Checking for updates …") : _updateError ?? (status?.Available == true ? L.T("Version ", "Version ") + release!.Version + L.T(" ist verfügbar.", " is available.") : status?.Configured == true ? L.T("Du bist auf dem neuesten Stand.", "You’re up to date.") : status?.Message ?? L.T("Installierte Version: ", "Installed version: ") + AppVersion);
-		var status_text = Ui.Text(text, 13, _updateError is null ? Ui.TextSecondary : Quiet.Error);
-		status_text.Name = "UpdateCheckStatus";
-		AutomationProperties.SetLiveSetting(status_text, AutomationLiveSetting.Polite);
-		var details = Ui.Stack(8, Ui.Text(L.T("Updates", "Updates"), 15, Ui.TextPrimary, FontWeight.SemiBold), status_text);
+		var statusText = Ui.Text(text, 13, _updateError is null ? Ui.TextSecondary : Quiet.Error);
+		statusText.Name = "UpdateCheckStatus";
+		AutomationProperties.SetLiveSetting(statusText, AutomationLiveSetting.Polite);
+		var details = Ui.Stack(8, Ui.Text(L.T("Updates", "Updates"), 15, Ui.TextPrimary, FontWeight.SemiBold), statusText);
 		if (status?.FromCache == true) details.Children.Add(Ui.Text(status.Message, 12, Ui.TextSecondary));
 		if (status?.Available == true) {
 			// Release notes from the signed release.

@@ -130,9 +130,9 @@ public sealed partial class MainWindow : Window
         scheme.Margin = new Thickness(7, 0, 4, 0);
         var hostNote = Ui.Text("", 12, Ui.TextTertiary);
         hostNote.IsVisible = false;
-        var http3 = SchemeButton(true);
+        var https = SchemeButton(true);
         var http = SchemeButton(false);
-        var schemeMenu = Ui.Stack(2, http3, http);
+        var schemeMenu = Ui.Stack(2, https, http);
         Quiet.Look(schemeMenu, s => s.OfType<Button>().Class("line-plain"), Brushes.Transparent, Quiet.Rest);
         var flyout = new Popup
         {
@@ -491,7 +491,7 @@ public sealed partial class MainWindow : Window
         dialog.Content = frame;
         // Escape behaves like the close button.
         dialog.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; dialog.Close(); } };
-        http3.Click += (_, e) => { e.Handled = true; SetScheme(true); };
+        https.Click += (_, e) => { e.Handled = true; SetScheme(true); };
         http.Click += (_, e) => { e.Handled = true; SetScheme(false); };
         // The host field is filled only when editing. A new profile starts empty, using the copy's
         // scheme.
@@ -551,7 +551,7 @@ public sealed partial class MainWindow : Window
 
         void UpdateFlyout()
         {
-            http3.Classes.Set("selected", useHttps);
+            https.Classes.Set("selected", useHttps);
             http.Classes.Set("selected", !useHttps);
         }
 

@@ -24,7 +24,7 @@ public sealed partial class MainWindow:Window{
 /// </summary>
 Control BuildLineMenu(){Border sep(){var s=new Border();s.Height=1;s.Margin=new Thickness(8,6);s.Background=Ui.Hairline;return s;}
 // The time is captured once, so every row's status and the renewal check use the same instant.
-DateTimeOffset now=DateTimeOffset.UtcNow;var titleL=Ui.Text(L.T("IPTV-PROFILE · ","IPTV PROFILES · ")+_lines.All.Count,11,Ui.TextSecondary,FontWeight.SemiBold);titleL.LetterSpacing=1.5;var title=new Border{Child=titleL};title.Margin=new Thickness(12,10,12,8);
+DateTimeOffset now=DateTimeOffset.UtcNow;var titleLabel=Ui.Text(L.T("IPTV-PROFILE · ","IPTV PROFILES · ")+_lines.All.Count,11,Ui.TextSecondary,FontWeight.SemiBold);titleLabel.LetterSpacing=1.5;var title=new Border{Child=titleLabel};title.Margin=new Thickness(12,10,12,8);
 var list=Ui.Stack(2);for(int i=0;i<_lines.All.Count;i++)list.Children.Add(LineRow(_lines.All[i],i,now));
 var scroll=new ScrollViewer{Content=list,MaxHeight=380,HorizontalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled};
 var add=new Border{Width=HeaderSolidOffset,Height=HeaderSolidOffset,CornerRadius=new CornerRadius(12),BorderThickness=new Thickness(1),BorderBrush=LineHairline,Child=Ui.Icon("plus",Ui.TextPrimary,16)};add.Margin=new Thickness(-2,0,0,0);
@@ -73,8 +73,8 @@ var edit=new Button{Name="EditProfile-"+index,Content=Ui.Icon("edit",Ui.TextSeco
 edit.Click+=(_,e)=>{e.Handled=true;CloseLineMenu();Run(()=>ShowLineFormAsync(line));};
 // Only the first nine rows get an Alt 1 to Alt 9 keycap. Later rows get an empty border so the
 // actions column keeps the same children.
-Control lane=current?Ui.Icon("check",Signal,18):index<9?Ui.Keycap(L.T("Alt ","Alt ")+(index+1)):new Border();
-var actions=Ui.Row(8,edit,lane);actions.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(actions,2);
+Control shortcutMark=current?Ui.Icon("check",Signal,18):index<9?Ui.Keycap(L.T("Alt ","Alt ")+(index+1)):new Border();
+var actions=Ui.Row(8,edit,shortcutMark);actions.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(actions,2);
 var grid=new Grid{ColumnDefinitions=new ColumnDefinitions("40,*,Auto"),ColumnSpacing=12};grid.Children.Add(lead);grid.Children.Add(texts);grid.Children.Add(actions);
 var row=new Button{Name="Profile-"+index,Content=grid,Padding=new Thickness(12,10),CornerRadius=new CornerRadius(12),HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch};
 row.Classes.Add("line-item");row.Classes.Set("current",current);AutomationProperties.SetName(row,$"{line.Name}, {LineHostLabel(line)}, {label}"+(current?L.T(", aktiv",", active"):""));

@@ -451,8 +451,8 @@ public sealed partial class MainWindow : Window
                 return;
             _managementPrefs.SendCrashReports = selected;
             await SaveManagementPreferencesAsync();
-            // Reconfigure runs after the save, so it sees the new crash-report preference.
-            Reconfigure();
+            // SendPendingCrashReportsIfAllowed runs after the save, so it sees the new crash-report preference.
+            SendPendingCrashReportsIfAllowed();
         };
 
         if (newDesign)

@@ -262,6 +262,6 @@ public sealed partial class MainWindow : Window
         if (_mediaSession is { } session) player.BindMediaSession(session);
     }
 
-    private static Grid ExperimentalHeader() => new() { Name = "AppHeader", Height = 26 };
+    private static Grid NewDesignHeader() => new() { Name = "AppHeader", Height = 26 };
 }
 

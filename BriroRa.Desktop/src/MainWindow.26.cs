@@ -192,10 +192,10 @@ public sealed partial class MainWindow : Window
             _startupShown += (_startupValue > 100 ? 100 : _startupValue) - _startupShown <= .05
                 ? (_startupValue > 100 ? 100 : _startupValue) - _startupShown
                 : ((_startupValue > 100 ? 100 : _startupValue) - _startupShown) * .1;
-            double now = _startupValue > 100 ? 100 : _startupValue;
+            double target = _startupValue > 100 ? 100 : _startupValue;
             // Keeps the shown value from overshooting the capped target. If the target has fallen
             // below the shown value, this snaps it down to the target.
-            if (_startupShown >= now) _startupShown = now;
+            if (_startupShown >= target) _startupShown = target;
             // Repaints a second time only when the whole-number part changes. The percent text
             // counts in integers, so sub-unit moves need no extra paint.
             if (Math.Floor(from) != Math.Floor(_startupShown)) PaintStartupProgress();
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
         _startupMarks = new Canvas();
         // One tick for each step start except the first. The first step begins at 0, where a mark
         // would sit on the line's edge.
-        foreach (double rail in StartupStepStarts.Skip(1))
+        foreach (double start in StartupStepStarts.Skip(1))
         {
             var tick = new Border { Width = 1, Height = 6, Background = StartupTickRest };
             Canvas.SetBottom(tick, 2);
@@ -285,9 +285,9 @@ public sealed partial class MainWindow : Window
             // Tick i uses step start i + 1 because the first start was skipped when the ticks were
             // made. Starts are percentages of the line width: with a width of 1200 and a start of
             // 25, the tick sits at x = 300.
-            for (int rail = 0; rail < _startupTicks.Count; rail++)
-                Canvas.SetLeft(_startupTicks[rail],
-                    Math.Round(e.NewSize.Width * StartupStepStarts[rail + 1] / 100));
+            for (int i = 0; i < _startupTicks.Count; i++)
+                Canvas.SetLeft(_startupTicks[i],
+                    Math.Round(e.NewSize.Width * StartupStepStarts[i + 1] / 100));
             // The flash spans the whole line width. It is then re-painted, since the fill width
             // depends on the new size.
             _startupFlash.Width = e.NewSize.Width;

@@ -271,11 +271,11 @@ public sealed partial class MainWindow : Window
             await Task.Delay(280, ct);
             return;
         }
-        var preview = 0;
-        while (_startupShown < 100 && preview < CardPreviewWaitMs)
+        var elapsed = 0;
+        while (_startupShown < 100 && elapsed < CardPreviewWaitMs)
         {
             await Task.Delay(16, ct);
-            preview += 16;
+            elapsed += 16;
         }
         await Task.Delay(480, ct);
         // The page may have been replaced during the waits; fading parts of a page no longer shown

@@ -39,7 +39,7 @@ public sealed partial class MainWindow
             _catalog[kind] = values;
             // A later successful delivery for this kind clears its earlier failure, so only kinds
             // that never arrived count as failed.
-            failures.RemoveAll(e => Equals(e.Data[Kind], kind));
+            failures.RemoveAll(e => Equals(e.Data[FailedKindKey], kind));
         }, ct), failures, kind);
         var liveLoad = Load(MediaKind.Live);
         var movieLoad = Load(MediaKind.Movie);
@@ -89,7 +89,7 @@ public sealed partial class MainWindow
         await FinishStartupAsync(ct);
     }
 
-    private const string Kind = "catalog-kind";
+    private const string FailedKindKey = "catalog-kind";
 
     /// <summary>Runs one catalogue load off the UI thread; a failure is tagged with its kind and
     /// collected instead of thrown, so the other loads go on.</summary>
@@ -98,7 +98,7 @@ public sealed partial class MainWindow
         try { return await Task.Run(load); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            ex.Data[Kind] = kind;
+            ex.Data[FailedKindKey] = kind;
             failures.Add(ex);
             Diagnostics.Record("login-catalog", ex);
             return 0;

@@ -362,8 +362,8 @@ public sealed partial class MainWindow : Window
     private Task LoadWallPostersAsync(Grid stage)
     {
         var slots = new List<Image>();
-        foreach (var (_, _, cover) in _wallTiles)
-            slots.Add(cover);
+        foreach (var (_, _, image) in _wallTiles)
+            slots.Add(image);
         // Covers are loaded only while this stage is still the current wall. A replaced wall stops
         // receiving images.
         return LoadCoversAsync(slots, () => _wall == stage, _wallBitmaps);
