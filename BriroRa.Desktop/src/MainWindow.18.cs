@@ -106,9 +106,9 @@ public sealed partial class MainWindow : Window
         {
             // An installer that was already downloaded is reused only when it belongs to this
             // exact release and the file still exists. Otherwise it is downloaded again.
-            if (_readyUpdate is { } ready && ready.Item1 == release!.Version && File.Exists(ready.Item2))
+            if (_readyUpdate is { } ready && ready.Version == release!.Version && File.Exists(ready.Path))
             {
-                RenderReadyUpdate(release!, ready.Item2);
+                RenderReadyUpdate(release!, ready.Path);
                 return;
             }
             if (error is null)

@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             schemeWasOpen = flyout!.IsOpen;
         };
-        ((Grid)hostWell.Item1.Child!).Children.Add(flyout);
+        ((Grid)hostWell.Well.Child!).Children.Add(flyout);
         var user = new TextBox
         {
             Name = "ProfileUsername", Watermark = L.T("Benutzername", "Username"), Text = line.Username,
@@ -388,12 +388,12 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(hostOptional, 1);
         serverHead.Children.Add(FieldLabel(L.T("Server-URL", "Server URL")));
         serverHead.Children.Add(hostOptional);
-        var identity = Ui.Stack(8, FieldLabel(L.T("Profilname", "Profile name")), nameCell.Item1, nameCell.Item2);
+        var identity = Ui.Stack(8, FieldLabel(L.T("Profilname", "Profile name")), nameCell.Well, nameCell.Note);
         var accent = Ui.Stack(8, FieldLabel(L.T("Farbe", "Colour")), swatches);
         Grid.SetColumn(accent, 1);
         var identityGrid = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 18, Children = { identity, accent } };
-        var credentials = Ui.Stack(8, FieldLabel(L.T("Benutzername", "Username")), userWell.Item1, userWell.Item2);
-        var passwordBlock = Ui.Stack(8, FieldLabel(L.T("Passwort", "Password")), passWell.Item1, passWell.Item2);
+        var credentials = Ui.Stack(8, FieldLabel(L.T("Benutzername", "Username")), userWell.Well, userWell.Note);
+        var passwordBlock = Ui.Stack(8, FieldLabel(L.T("Passwort", "Password")), passWell.Well, passWell.Note);
         Grid.SetColumn(passwordBlock, 1);
         var accounts = new Grid
         {
@@ -406,7 +406,7 @@ public sealed partial class MainWindow : Window
         if (!edit) body.Children.Add(Ui.Stack(8, FieldLabel(L.T("Schnell einrichten", "Quick setup")), quickRow, quickHint));
         if (!edit) body.Children.Add(sep);
         body.Children.Add(identityGrid);
-        body.Children.Add(Ui.Stack(8, serverHead, hostWell.Item1, hostWell.Item2, hostNote));
+        body.Children.Add(Ui.Stack(8, serverHead, hostWell.Well, hostWell.Note, hostNote));
         body.Children.Add(accounts);
         body.Children.Add(check);
         body.Margin = new Thickness(ModalRadius, WallTilt, ModalRadius, WallTilt);
@@ -679,11 +679,11 @@ public sealed partial class MainWindow : Window
             if (running is not null || !FormReady()) return;
             if (!AppConfig.TryNormalizeServer(FormServer(), out var server))
             {
-                hostWell.Item2.Text = L.T("Bitte eine gültige Serveradresse eingeben, z. B. dns.anbieter.tv:8080.", "Please enter a valid server address, e.g. dns.provider.tv:8080.");
-                hostWell.Item2.IsVisible = true;
+                hostWell.Note.Text = L.T("Bitte eine gültige Serveradresse eingeben, z. B. dns.anbieter.tv:8080.", "Please enter a valid server address, e.g. dns.provider.tv:8080.");
+                hostWell.Note.IsVisible = true;
                 return;
             }
-            hostWell.Item2.IsVisible = false;
+            hostWell.Note.IsVisible = false;
             line.Name = name.Text?.Trim() is { Length: > 0 } given ? given : ProviderProfiles.DefaultName(normalizedHost);
             line.Hue = hue;
             line.BuiltIn = IsBuiltInHost(normalizedHost);

@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         // that order, which the flare picker relies on.
         while (_wallLit < lit && _wallLit < _wallOrder.Length)
         {
-            _wallTiles[_wallOrder[_wallLit]].Item2.Opacity = .36;
+            _wallTiles[_wallOrder[_wallLit]].Cover.Opacity = .36;
             _wallLit++;
         }
         if (done)
@@ -263,8 +263,8 @@ public sealed partial class MainWindow : Window
         // The list is walked backwards so RemoveAt does not skip the entry after a removed one.
         for (var i = _wallHot.Count - 1; i >= 0; i--)
         {
-            if (now < _wallHot[i].Item2) continue;
-            var tile = _wallHot[i].Item1;
+            if (now < _wallHot[i].Until) continue;
+            var tile = _wallHot[i].Tile;
             tile.RenderTransform = TransformOperations.Parse("none");
             tile.BorderBrush = Brush.Parse("#14FFFFFF");
             // This expects the tile's child panel to hold exactly two layers, with the shade
@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
             // _wallOrder.
             var (tile, shade, _) = _wallTiles[_wallOrder[Random.Shared.Next(_wallLit)]];
             // A tile that is already flaring is skipped, so its restore time is not doubled up.
-            if (!_wallHot.Any(h => h.Item1 == tile))
+            if (!_wallHot.Any(h => h.Tile == tile))
             {
                 shade.Opacity = 0;
                 tile.RenderTransform = TransformOperations.Parse("scale(1.05)");
