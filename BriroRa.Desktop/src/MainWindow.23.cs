@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input.Platform;
-using MediaPath = Avalonia.Media.Geometry;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
