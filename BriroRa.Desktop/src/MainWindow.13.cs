@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     /// <summary>Shows either the first-start form or the "who's watching?" profile wall on the artwork stage.</summary>
     void ShowLoginStage(Grid root, TextBox user, Control passwordField, TextBlock error, Button signIn, Control connection, string? failure, CancellationToken ct)
     {
-        (root.Classes as Avalonia.Collections.IAvaloniaList<string>)!.Add("wall-login");
+        root.Classes.Add("wall-login");
         Accent.Attach(root);
         var now = DateTimeOffset.UtcNow;
         // Profiles are ordered by last use, newest first, and capped at four. A line never used
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
             16, Brush.Parse("#A3A8B6"));
         intro.HorizontalAlignment = HorizontalAlignment.Center;
         // The failure pill is added to the profile wall only when one is returned.
-        var failureHost = (Control?)FailurePill(failure);
+        var failureHost = FailurePill(failure);
         // Logo above the heading.
         var logo = Ui.Brand(WallTilt);
         logo.HorizontalAlignment = HorizontalAlignment.Center;
@@ -206,8 +206,8 @@ public sealed partial class MainWindow : Window
         var hint = Ui.Row(8, Ui.Icon("sparkle", Accent.LightBrush, 13), Ui.Text(L.T("Nach der Anmeldung wird dein Zugang als Profil gespeichert – beim nächsten Mal genügt ein Klick.", "After signing in, your login is kept as a profile – next time one click is enough."), 12, Brush.Parse("#8D92A1")));
         ((TextBlock)hint.Children[1]).TextWrapping = TextWrapping.Wrap;
         ((TextBlock)hint.Children[1]).MaxWidth = 360;
-        ((Control)hint.Children[0]).VerticalAlignment = VerticalAlignment.Top;
-        ((Control)hint.Children[0]).Margin = new Thickness(0, 2, 0, 0);
+        hint.Children[0].VerticalAlignment = VerticalAlignment.Top;
+        hint.Children[0].Margin = new Thickness(0, 2, 0, 0);
 
         // A 54 px height with a 27 px radius gives the sign-in button fully rounded ends.
         signIn.MinHeight = 54; signIn.CornerRadius = new CornerRadius(27);

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using BriroRa.Core;
-using System.ComponentModel;
 using System.Net.Http;
 
 public sealed partial class MainWindow : Window {
@@ -189,7 +188,7 @@ public sealed partial class MainWindow : Window {
 		var window = GlassWindow("UpdateWindow", L.T("RALDEZA PLAY aktualisieren", "Update RALDEZA PLAY"), LiveSidebarMaximum, 620, _updatePanel, required ? () => { } : null, !required);
 		// Closing is cancelled while downloading or when the update is required, unless closing
 		// was explicitly allowed or the app is shutting down.
-		window.Closing += (_, e) => { if ((_downloadingUpdate || (_updateStatus?.Required ?? false)) && !_updateWindowCanClose && !_shuttingDown) ((CancelEventArgs)e).Cancel = true; };
+		window.Closing += (_, e) => { if ((_downloadingUpdate || (_updateStatus?.Required ?? false)) && !_updateWindowCanClose && !_shuttingDown) e.Cancel = true; };
 		window.Closed += (_, _) => { _updateWindow = null; _updatePanel = null; };
 		_updateWindow = window;
 		// Playback is closed when the update is required.
@@ -231,8 +230,7 @@ public sealed partial class MainWindow : Window {
 		if (eyebrow.Length > 0 && NavigationPreferences.NewDesign) {
 			// Near-grey eyebrow colours (channel spread under 24) fall back to the light accent so
 			// the pill keeps a visible tint; a non-solid brush would throw in the cast.
-			Color accentSource = eyebrowColor is ISolidColorBrush { Color: { } c } && Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) < 24 ? Accent.Light : ((ISolidColorBrush)eyebrowColor).Color;
-			var accentColor = accentSource;
+			Color accentColor = eyebrowColor is ISolidColorBrush { Color: { } c } && Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) < 24 ? Accent.Light : ((ISolidColorBrush)eyebrowColor).Color;
 			var pillLabel = Ui.Text(eyebrow.ToUpper(L.Culture), 11, new SolidColorBrush(accentColor), FontWeight.Bold);
 			pillLabel.LetterSpacing = 1.4;
 			var pillDot = new Ellipse { Width = 6, Height = 6, Fill = new SolidColorBrush(accentColor), VerticalAlignment = VerticalAlignment.Center };
@@ -266,11 +264,10 @@ public sealed partial class MainWindow : Window {
 			contentScroll.OpacityMask = Ui.Gradient(false, (Colors.Black, 0.0), (Colors.Black, 0.90), (Colors.Transparent, 1.0));
 		}
 		if (actions.Count > 0 || footnote is not null) {
-			var tilt = WallTilt;
 			// Only Button controls among the actions and footnote get the rounded corners and 46
 			// minimum height.
 			foreach (var btn in actions.Concat(footnote is null ? [] : [footnote]).OfType<Button>()) {
-				btn.CornerRadius = new CornerRadius(tilt);
+				btn.CornerRadius = new CornerRadius(WallTilt);
 				btn.MinHeight = Math.Max(btn.MinHeight, 46);
 			}
 			var actionBar = new Grid { ColumnDefinitions = new("Auto,*,Auto") };

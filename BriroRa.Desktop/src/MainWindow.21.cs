@@ -43,7 +43,7 @@ Quiet.Look(card,s=>s.OfType<Button>().Class("line-item").Class("current"),Ui.Sur
 // The new design replaces the card's background, rim, corners and shadow, and re-tints the current
 // row. The glow colour is written as invariant eight-digit ARGB hex so the shadow string parses
 // the same in every culture.
-if(NavigationPreferences.NewDesign){var newPaper=Ui.Gradient(false,new(string,double)[]{("#F71D1D25",0),("#F7121217",1)});card.Background=newPaper;card.BorderBrush=Accent.Rim(1.3);card.CornerRadius=new CornerRadius(20);card.BoxShadow=BoxShadows.Parse("0 24 56 -12 #A6000000, "+FormattableString.Invariant($"0 0 40 -8 #{Accent.With(Accent.Main,0.25).ToUInt32():X8}"));Quiet.Look(card,s=>s.OfType<Button>().Class("line-item").Class("current"),Accent.Tint(0.18),Accent.Tint(0.24));}
+if(NavigationPreferences.NewDesign){card.Background=Ui.Gradient(false,new(string,double)[]{("#F71D1D25",0),("#F7121217",1)});card.BorderBrush=Accent.Rim(1.3);card.CornerRadius=new CornerRadius(20);card.BoxShadow=BoxShadows.Parse("0 24 56 -12 #A6000000, "+FormattableString.Invariant($"0 0 40 -8 #{Accent.With(Accent.Main,0.25).ToUInt32():X8}"));Quiet.Look(card,s=>s.OfType<Button>().Class("line-item").Class("current"),Accent.Tint(0.18),Accent.Tint(0.24));}
 // Escape closes the menu and returns focus to the pill that opened it.
 card.KeyDown+=(_,e)=>{if(e.Key==Key.Escape){e.Handled=true;CloseLineMenu();_linePill?.Focus();}};
 // The card starts hidden and offset. The target values are posted at render priority after the
@@ -57,7 +57,6 @@ Button LineRow(ProviderProfile line,int index,DateTimeOffset now){
 // Otherwise the active profile shows as an ordinary row, and clicking it switches to it again.
 bool current=line.Id==_lines.ActiveId&&_xc.Account!=null;
 var mark=LineMark(HeaderSolidOffset,12,14);PaintMark(mark,line.Name,line.Hue);
-Control lead=mark;
 var name=Ui.Text(line.Name,14,Ui.TextPrimary,FontWeight.SemiBold);
 var host=new TextBlock{Text=LineHostLabel(line),FontFamily=Ui.Mono,FontSize=11.5,Foreground=Ui.TextTertiary};
 string label;IBrush hue;
@@ -75,7 +74,7 @@ edit.Click+=(_,e)=>{e.Handled=true;CloseLineMenu();Run(()=>ShowLineFormAsync(lin
 // actions column keeps the same children.
 Control shortcutMark=current?Ui.Icon("check",Signal,18):index<9?Ui.Keycap(L.T("Alt ","Alt ")+(index+1)):new Border();
 var actions=Ui.Row(8,edit,shortcutMark);actions.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(actions,2);
-var grid=new Grid{ColumnDefinitions=new ColumnDefinitions("40,*,Auto"),ColumnSpacing=12};grid.Children.Add(lead);grid.Children.Add(texts);grid.Children.Add(actions);
+var grid=new Grid{ColumnDefinitions=new ColumnDefinitions("40,*,Auto"),ColumnSpacing=12};grid.Children.Add(mark);grid.Children.Add(texts);grid.Children.Add(actions);
 var row=new Button{Name="Profile-"+index,Content=grid,Padding=new Thickness(12,10),CornerRadius=new CornerRadius(12),HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch};
 row.Classes.Add("line-item");row.Classes.Set("current",current);AutomationProperties.SetName(row,$"{line.Name}, {LineHostLabel(line)}, {label}"+(current?L.T(", aktiv",", active"):""));
 // The edit button stays fully opaque while either the pointer or keyboard focus is inside the row.

@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             Background = AvatarFill,
             Child = Ui.Text(initials.Length > 0 ? initials : "6", 22, Ui.TextPrimary, FontWeight.Bold),
         };
-        ((TextBlock)avatar.Child!).HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+        avatar.Child!.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
 
         var account = Ui.Stack(8,
             Ui.Text(accountInfo.Username, 20, Ui.TextPrimary, FontWeight.SemiBold),
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
         if (Renewable(now))
         {
             var renew = Ui.Button(L.T("Jetzt verlängern", "Renew now"), "chevron-right", "primary",
-                new Action(settings.OpenDashboard));
+                settings.OpenDashboard);
             renew.Name = "SettingsRenewAccess";
             accountActions = Ui.Row(8, renew, signOut);
         }
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         else
             stack.Children.Add(accountCard);
 
-        var languageBox = new ComboBox
+        var language = new ComboBox
         {
             Name = "InterfaceLanguage", Width = 252,
             ItemsSource = new[]
@@ -155,7 +155,6 @@ public sealed partial class MainWindow : Window
             },
             SelectedIndex = LanguagePreferences.Preference switch { "de" => 1, "en" => 2, _ => 0 },
         };
-        var language = languageBox;
         AutomationProperties.SetName(language, L.T("Sprache der App", "App language"));
         language.SelectionChanged += async (_, _) =>
         {
@@ -190,7 +189,7 @@ public sealed partial class MainWindow : Window
             }
         };
 
-        var navBox = new ComboBox
+        var navigation = new ComboBox
         {
             Name = "NavigationStyle", Width = 252,
             ItemsSource = new[]
@@ -200,7 +199,6 @@ public sealed partial class MainWindow : Window
             },
             SelectedIndex = NavigationPreferences.Dock ? 0 : 1,
         };
-        var navigation = navBox;
         AutomationProperties.SetName(navigation, L.T("Darstellung der Navigation", "Navigation style"));
         navigation.SelectionChanged += async (_, _) =>
         {
@@ -229,9 +227,8 @@ public sealed partial class MainWindow : Window
         refreshChannels.MinWidth = 252;
         var newDesignSwitch = SettingSwitch("NewDesign",
             L.T("Neues Design", "New design"), newDesign,
-            async on =>
+            async next =>
             {
-                var next = on;
                 // The previous value is captured after this check. Both read the same preference,
                 // so the comparison and the rollback value agree.
                 if (next == NavigationPreferences.NewDesign)
@@ -284,13 +281,12 @@ public sealed partial class MainWindow : Window
             new Category("standard", L.T("Standard", "Standard"), false),
             new Category("large", L.T("Größer", "Larger"), false),
         };
-        var sizeBox = new ComboBox
+        var textSize = new ComboBox
         {
             Name = "ProgramTextSize", Width = 252,
             ItemsSource = textSizes,
             SelectedIndex = profile.Data.LargeProgramText ? 1 : 0,
         };
-        var textSize = sizeBox;
         AutomationProperties.SetName(textSize, L.T("Schriftgröße für Sender und Programm", "Channel and programme text size"));
         var textPreview = Ui.Text(L.T("20:15  Dein Abendprogramm", "20:15  Your evening programme"), profile.Data.LargeProgramText ? 18 : 14, Ui.TextPrimary, FontWeight.Medium);
         textPreview.Name = "ProgramTextPreview";
@@ -351,10 +347,9 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                var path = downloadFolder;
                 // Shell execution hands the folder path to the OS, which opens it in the file
                 // browser. Failures, such as a missing folder, are shown as a message.
-                _ = Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+                _ = Process.Start(new System.Diagnostics.ProcessStartInfo(downloadFolder) { UseShellExecute = true });
                 await Task.CompletedTask;
             }
             catch (Exception ex)
@@ -473,7 +468,7 @@ public sealed partial class MainWindow : Window
             Ui.TmdbLogo(),
             Ui.Text("This product uses the TMDB API but is not endorsed or certified by TMDB.", 12, Ui.TextSecondary),
             Ui.Button(L.T("The Movie Database öffnen", "Open The Movie Database"), null, "nav",
-                new Action(settings.OpenTmdbWebsite)));
+                settings.OpenTmdbWebsite));
         {
             // Clears the expander's themed backgrounds and borders so it blends into the
             // surrounding card. Only pointer-over gets a visible hover tint.

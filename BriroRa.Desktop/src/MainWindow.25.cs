@@ -313,10 +313,8 @@ public sealed partial class MainWindow : Window
         // same pill would insert a second avatar and refresh the initials twice per change.
         _linePillName.PropertyChanged += OnLinePillNamePropertyChanged;
         _accountExpiryDot.PropertyChanged += OnDotPropertyChanged;
-        var panelChildren = inner.Children;
         // Index 0 puts the avatar ahead of every existing child, so it always precedes the name.
-        var insertIndex = 0;
-        panelChildren.Insert(insertIndex, new Avalonia.Controls.Panel
+        inner.Children.Insert(0, new Avalonia.Controls.Panel
         {
             Name = "SidebarAvatar",
             Width = 38, Height = 38,

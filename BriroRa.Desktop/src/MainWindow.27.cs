@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
             // Each word starts 55 ms after the previous one, so the words cascade in.
             var delay = TimeSpan.FromMilliseconds(i * 55);
             const double duration = 750;
-            var ease = (Easing)StartupOut;
+            var ease = StartupOut;
             word.Opacity = 0;
             word.RenderTransform = TransformOperations.Parse("translateY(7px)");
             word.Effect = new BlurEffect { Radius = 6 };
