@@ -226,10 +226,10 @@ public sealed partial class MainWindow
         _wallHot.Clear();
         // The plane's size matches the grid of 13 columns by 9 rows; each cell step is the 180
         // wide tile plus the 22 gap, 202, and the 270 tall tile plus the gap, 292.
-        var plane = new Canvas { Width = 13 * 202, Height = 9 * 292, RenderTransformOrigin = RelativePoint.Center };
+        var plane = new Canvas { Width = WallColumns * 202, Height = 9 * 292, RenderTransformOrigin = RelativePoint.Center };
         // A fixed thirteen columns; logos cover the silhouette before any poster has arrived.
-        const int columns = 13;
-        const double tileHeight = 270, gap = 22, tilt = 24;
+        const int columns = WallColumns;
+        const double tileHeight = WallTileHeight, gap = WallGap, tilt = WallTilt;
         for (var row = 0; row < 9; row++)
         {
         for (var column = 0; column < columns; column++)
