@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         root.DetachedFromVisualTree += wall.Detached;
 
         // Row of profile tiles shown on the artwork wall.
-        var stage = new StackPanel { Orientation = Orientation.Horizontal, Spacing = HeaderSolidOffset, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 34, 0, 0) };
+        var stage = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 40, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 34, 0, 0) };
 
         // Each recent line becomes a photo-less profile card: initials on the line's own color.
         var profileTile = 0;
@@ -149,14 +149,14 @@ public sealed partial class MainWindow : Window
                 BoxShadow = BoxShadows.Parse("inset 0 2 0 0 #40FFFFFF"),
                 Child = new TextBlock { Text = ProviderProfiles.Initials(line.Name), FontSize = 34, FontWeight = FontWeight.ExtraBold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, LetterSpacing = 0.5 }
             };
-            var dot = new Ellipse { Width = WallGap, Height = WallGap, Fill = accent, Stroke = Brush.Parse("#FF0B0C11"), StrokeThickness = 4, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 6, 6) };
+            var dot = new Ellipse { Width = 22, Height = 22, Fill = accent, Stroke = Brush.Parse("#FF0B0C11"), StrokeThickness = 4, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 6, 6) };
             // Tile names are numbered 0 to 3 in the same order as quickLines.
             var tile = WhoTile($"LoginProfile-{profileTile++}", mark, dot, line.Name, status);
             AutomationProperties.SetName(tile, L.T($"Als {line.Name} anmelden", $"Sign in as {line.Name}"));
             tile.Click += new LineTile { tile = tile, choice = new LineChoice { line = line, scope = scope } }.OnClick;
             stage.Children.Add(tile);
         }
-        var plus = new Path { Data = Geometry.Parse("M12 5 L12 19 M5 12 L19 12"), Stroke = Brush.Parse("#C9CCD6"), StrokeThickness = 1.6, StrokeLineCap = PenLineCap.Round, Width = HeaderSolidOffset, Height = HeaderSolidOffset, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var plus = new Path { Data = Geometry.Parse("M12 5 L12 19 M5 12 L19 12"), Stroke = Brush.Parse("#C9CCD6"), StrokeThickness = 1.6, StrokeLineCap = PenLineCap.Round, Width = 40, Height = 40, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         _addTile = WhoTile("LoginNewAccount", plus, null, L.T("Neuer Zugang", "New login"),
             L.T("Mit Benutzername\nund Passwort", "With username\nand password"), dashed: true);
         stage.Children.Add(_addTile);
@@ -164,16 +164,16 @@ public sealed partial class MainWindow : Window
         var heading = Ui.Text(L.T("Wer schaut heute?", "Who's watching?"), 44, Ui.TextPrimary, FontWeight.Bold);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         heading.LetterSpacing = -0.5;
-        heading.Margin = new Thickness(0, WallGap, 0, 0);
+        heading.Margin = new Thickness(0, 22, 0, 0);
         var intro = Ui.Text(L.T("Wähle dein Profil – ohne Passwort, mit einem Klick.", "Choose your profile – no password, just one click."),
             16, Brush.Parse("#A3A8B6"));
         intro.HorizontalAlignment = HorizontalAlignment.Center;
         // The failure pill is added to the profile wall only when one is returned.
         var failureHost = FailurePill(failure);
         // Logo above the heading.
-        var logo = Ui.Brand(WallTilt);
+        var logo = Ui.Brand(24);
         logo.HorizontalAlignment = HorizontalAlignment.Center;
-        var who = new StackPanel { Name = "LoginWho", Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, HeaderSolidOffset) };
+        var who = new StackPanel { Name = "LoginWho", Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 40) };
         who.Children.Add(logo); who.Children.Add(heading); who.Children.Add(intro);
         if (failureHost is not null) who.Children.Add(failureHost);
         who.Children.Add(stage);
@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
         var accessHeading = Ui.Text(
             firstStart ? L.T("Anmelden", "Sign in")
                 : L.T("Neuen Zugang anmelden", "Sign in with a new login"),
-            WallTilt, Ui.TextPrimary, FontWeight.Bold);
+            24, Ui.TextPrimary, FontWeight.Bold);
         var headingRow = new StackPanel { Spacing = 10 };
         Button? backButton = null;
         if (!firstStart)
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
         cardContent.Children.Add(error); cardContent.Children.Add(signIn); cardContent.Children.Add(connection); cardContent.Children.Add(hint);
         var card = new Border
         {
-            Name = "LoginCard", Width = 460, Padding = new Thickness(ModalShadow, 32), CornerRadius = new CornerRadius(30),
+            Name = "LoginCard", Width = 460, Padding = new Thickness(36, 32), CornerRadius = new CornerRadius(30),
             BorderThickness = new Thickness(1), BorderBrush = Accent.Rim(1.3),
             Background = Ui.Gradient(false, ("#E61C1E28", 0), ("#EE0E0F15", 1)),
             BoxShadow = BoxShadows.Parse("0 40 100 0 #CC000000, inset 0 1 0 0 #26FFFFFF"),
@@ -242,13 +242,13 @@ public sealed partial class MainWindow : Window
         if (firstStart)
         {
             // First-start frame: a welcome line and subtitle above the card.
-            var welcome = Ui.Text(L.T("Willkommen bei RALDEZA Play", "Welcome to RALDEZA Play"), HeaderSolidOffset, Ui.TextPrimary, FontWeight.Bold);
+            var welcome = Ui.Text(L.T("Willkommen bei RALDEZA Play", "Welcome to RALDEZA Play"), 40, Ui.TextPrimary, FontWeight.Bold);
             welcome.LetterSpacing = -0.5;
             welcome.HorizontalAlignment = HorizontalAlignment.Center;
             welcome.TextAlignment = TextAlignment.Center;
             var subtitle = Ui.Text(L.T("Live-TV, Filme und Serien – melde dich mit deinem Zugang an.", "Live TV, movies and series – sign in with your login."), 16, Brush.Parse("#A3A8B6"));
             subtitle.HorizontalAlignment = HorizontalAlignment.Center;
-            var logoMark = Ui.Brand(WallTilt); logoMark.HorizontalAlignment = HorizontalAlignment.Center;
+            var logoMark = Ui.Brand(24); logoMark.HorizontalAlignment = HorizontalAlignment.Center;
             card.HorizontalAlignment = HorizontalAlignment.Center; card.Margin = new Thickness(0, 26, 0, 0);
             welcome.Margin = new Thickness(0, 18, 0, 0);
             welcome.Name = "LoginWelcome";
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
         }
         // The same side margins go on both views, so switching between them keeps the content's
         // horizontal inset.
-        accessArea.Margin = new Thickness(WallTilt, 30); who.Margin = new Thickness(WallTilt, 30, WallTilt, 70);
+        accessArea.Margin = new Thickness(24, 30); who.Margin = new Thickness(24, 30, 24, 70);
         // DownOnly lets a small window shrink the form while a large one never enlarges it.
         // Exactly one of the two views is visible at the start.
         _formHost = new Viewbox { Name = "LoginFormView", Child = accessArea, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, IsVisible = firstStart };

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         if (!NavigationPreferences.NewDesign)
             root.Children.Add(new LoginShowcase(_tmdb));
         var grid = new Grid { ColumnDefinitions = new("Auto,*") };
-        var bar = new Grid { RowDefinitions = new("Auto,*,Auto"), Margin = new(60, HeaderSolidOffset, 12, 32) };
+        var bar = new Grid { RowDefinitions = new("Auto,*,Auto"), Margin = new(60, 40, 12, 32) };
         var brand = Ui.Brand(34);
         brand.HorizontalAlignment = HorizontalAlignment.Left;
         bar.Children.Add(brand);
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
         heading.LineHeight = 52;
         var sub = Ui.Text(L.T("Dein nächster Lieblingsmoment wartet.\nMelde dich mit deinem Zugang an.",
                               "Your next favourite moment awaits.\nSign in with your account."), 15, Ui.TextSecondary);
-        sub.LineHeight = WallGap;
+        sub.LineHeight = 22;
         var text = Ui.Stack(14, eyebrow, heading, sub);
 
         var form = Ui.Stack(18,
@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Window
             // Shows at most four saved profiles, newest LastUsed first.
             foreach (var line in _lines.All.OrderByDescending(l => l.LastUsed).Take(4))
             {
-                var mark = LineMark(ModalShadow, 11, 13);
+                var mark = LineMark(36, 11, 13);
                 PaintMark(mark, line.Name, line.Hue);
                 var name = Ui.Text(line.Name, 14, Ui.TextPrimary, FontWeight.SemiBold);
                 var host = new TextBlock
@@ -190,12 +190,12 @@ public sealed partial class MainWindow : Window
         {
             Name = "LoginCard",
             Background = Ui.Surface, CornerRadius = new(20),
-            Padding = new(ModalRadius, WallTilt), Child = stack
+            Padding = new(28, 24), Child = stack
         };
         Quiet.Inputs(card, Ui.SurfaceRaised);
         Quiet.Look(card, s => s.OfType<Button>().Class("saved-line"), Quiet.Rest, Quiet.Hover);
 
-        var formCol = Ui.Stack(WallGap, text, card);
+        var formCol = Ui.Stack(22, text, card);
         formCol.Width = 424;
         formCol.HorizontalAlignment = HorizontalAlignment.Left;
         formCol.VerticalAlignment = VerticalAlignment.Center;

@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
         RenderExpiryNotice();
         if (newDesign) foreach (var msgBox in new[] { _announcementBox, _expiryNoticeBox })
         {
-            msgBox.Margin = new Thickness(WallTilt, 8, WallTilt, 0);
+            msgBox.Margin = new Thickness(24, 8, 24, 0);
             msgBox.CornerRadius = new CornerRadius(14);
             msgBox.Padding = new Thickness(20, 12);
             msgBox.Background = Ui.Gradient(false, ("#F21C1C24", 0), ("#F2131318", 1));
@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
         };
         var brand = new Button
         {
-            Content = Ui.Brand(WallTilt),
+            Content = Ui.Brand(24),
             Padding = new Thickness(0),
             Background = Brushes.Transparent,
             Margin = new Thickness(0, 0, 18, 0)

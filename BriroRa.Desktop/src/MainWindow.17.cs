@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window {
 			var installUpdate = ActionButton(L.T("Herunterladen & installieren", "Download & install"), null, "primary", async () => { ShowUpdateWindow(); await InstallUpdateAsync(release, true); });
 			installUpdate.Name = "InstallUpdateInline"; actions.Children.Add(installUpdate);
 		}
-		details.Margin = new Thickness(0, 0, ModalShadow, 0);
+		details.Margin = new Thickness(0, 0, 36, 0);
 		var trailing = new Grid { ColumnDefinitions = new("*,Auto") };
 		trailing.Children.Add(details); Grid.SetColumn(actions, 1); trailing.Children.Add(actions);
 		_updateSettings.Child = trailing;
@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window {
 		// Do not allow background playback to continue underneath a required update.
 		var required = _updateStatus?.Required ?? false;
 		// A required update gets a no-op close action and no dismiss option.
-		var window = GlassWindow("UpdateWindow", L.T("RALDEZA PLAY aktualisieren", "Update RALDEZA PLAY"), LiveSidebarMaximum, 620, _updatePanel, required ? () => { } : null, !required);
+		var window = GlassWindow("UpdateWindow", L.T("RALDEZA PLAY aktualisieren", "Update RALDEZA PLAY"), 640, 620, _updatePanel, required ? () => { } : null, !required);
 		// Closing is cancelled while downloading or when the update is required, unless closing
 		// was explicitly allowed or the app is shutting down.
 		window.Closing += (_, e) => { if ((_downloadingUpdate || (_updateStatus?.Required ?? false)) && !_updateWindowCanClose && !_shuttingDown) e.Cancel = true; };
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window {
 		headerGrid.Children.Add(brandButton);
 
 		var content = Ui.Stack(14);
-		content.Margin = new Thickness(ModalShadow, 4, ModalShadow, 20);
+		content.Margin = new Thickness(36, 4, 36, 20);
 		if (eyebrow.Length > 0 && NavigationPreferences.NewDesign) {
 			// Near-grey eyebrow colours (channel spread under 24) fall back to the light accent so
 			// the pill keeps a visible tint; a non-solid brush would throw in the cast.
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window {
 			tagLabel.LetterSpacing = 1.6;
 			content.Children.Add(tagLabel);
 		}
-		content.Children.Add(Ui.Text(title, ModalRadius, Ui.TextPrimary, FontWeight.Bold));
+		content.Children.Add(Ui.Text(title, 28, Ui.TextPrimary, FontWeight.Bold));
 		if (text.Length > 0) {
 			var message = Ui.Text(text, 15, Ui.TextSecondary);
 			message.LineHeight = 23;
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window {
 			// Only Button controls among the actions and footnote get the rounded corners and 46
 			// minimum height.
 			foreach (var btn in actions.Concat(footnote is null ? [] : [footnote]).OfType<Button>()) {
-				btn.CornerRadius = new CornerRadius(WallTilt);
+				btn.CornerRadius = new CornerRadius(24);
 				btn.MinHeight = Math.Max(btn.MinHeight, 46);
 			}
 			var actionBar = new Grid { ColumnDefinitions = new("Auto,*,Auto") };
@@ -277,10 +277,10 @@ public sealed partial class MainWindow : Window {
 				Grid.SetColumn(footnote, 2);
 				actionBar.Children.Add(footnote);
 		}
-			var barBorder = new Border { Child = actionBar, Padding = new Thickness(ModalShadow, 18, ModalShadow, WallTilt), BorderBrush = Ui.Hairline, BorderThickness = new Thickness(0, 1, 0, 0) };
+			var barBorder = new Border { Child = actionBar, Padding = new Thickness(36, 18, 36, 24), BorderBrush = Ui.Hairline, BorderThickness = new Thickness(0, 1, 0, 0) };
 			if (NavigationPreferences.NewDesign) {
 				barBorder.BorderBrush = Ui.Gradient(true, (Color.Parse("#00FFFFFF"), 0.0), (Accent.With(Accent.Main, .45), 0.5), (Color.Parse("#00FFFFFF"), 1.0));
-				barBorder.Padding = new Thickness(ModalShadow, 16, ModalShadow, 26);
+				barBorder.Padding = new Thickness(36, 16, 36, 26);
 			}
 			Grid.SetRow(barBorder, 2);
 			contentGrid.Children.Add(barBorder);

@@ -65,9 +65,8 @@ public sealed partial class MainWindow : Window
                 + FormattableString.Invariant($"0 0 24 0 #{Accent.With(Accent.Main, 0.18).ToUInt32():X8}"));
             _noticeBox.HorizontalAlignment = HorizontalAlignment.Center;
             _noticeBox.VerticalAlignment = VerticalAlignment.Bottom;
-            // The bottom margin uses ModalRadius, which lifts the floating toast above the window
-            // edge.
-            _noticeBox.Margin = new Thickness(24, 0, 24, ModalRadius);
+            // The 28 px bottom margin lifts the floating toast above the window edge.
+            _noticeBox.Margin = new Thickness(24, 0, 24, 28);
             _noticeBox.MinWidth = 360;
             _noticeBox.MaxWidth = 720;
             _noticeBox.ZIndex = 5;

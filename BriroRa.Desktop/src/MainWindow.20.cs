@@ -85,14 +85,14 @@ public sealed partial class MainWindow : Window
         var chipRest = Brush.Parse("#14FFFFFF");
 
         // ---- header ----
-        var mark = LineMark(HeaderSolidOffset, 12, 14);
+        var mark = LineMark(40, 12, 14);
         mark.VerticalAlignment = VerticalAlignment.Top;
         var name = new TextBox
         {
             Name = "ProfileName", Watermark = L.T("z. B. Zuhause, Ferienhaus", "e.g. Home, Holiday flat"),
-            Text = line.Name, FontSize = 14, MaxLength = WallPosterSlots
+            Text = line.Name, FontSize = 14, MaxLength = 40
         };
-        var heading = Ui.Text(title, WallTilt, Ui.TextPrimary, FontWeight.SemiBold);
+        var heading = Ui.Text(title, 24, Ui.TextPrimary, FontWeight.SemiBold);
         var subtitle = Ui.Text(edit ? L.T("Änderungen gelten sofort für dieses Profil.", "Changes apply to this profile right away.")
             : L.T("Füge eine weitere IPTV-Line hinzu. Du kannst jederzeit oben rechts wechseln.",
                 "Add another IPTV line. You can switch at any time at the top right."), 14, Ui.TextSecondary);
@@ -100,8 +100,8 @@ public sealed partial class MainWindow : Window
         var close = Ui.IconButton("close", L.T("Dialog schließen", "Close dialog"),
             () => dialog.Close());
         close.VerticalAlignment = VerticalAlignment.Top;
-        close.Width = close.Height = ModalShadow;
-        close.MinWidth = close.MinHeight = ModalShadow;
+        close.Width = close.Height = 36;
+        close.MinWidth = close.MinHeight = 36;
         close.Padding = new Thickness(10);
         var titles = Ui.Stack(6, heading, subtitle);
         Grid.SetColumn(titles, 1);
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
         var header = new Grid
         {
             ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 16,
-            Margin = new Thickness(ModalRadius, ModalRadius, WallGap, 0),
+            Margin = new Thickness(28, 28, 22, 0),
             Children = { mark, titles, close }
         };
 
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetName(quick, L.T("M3U- oder Xtream-Link", "M3U or Xtream link"));
         var apply = Ui.Button(L.T("Übernehmen", "Apply"), null, "primary");
         apply.Name = "ProfileQuickApply";
-        apply.MinHeight = ModalShadow; apply.Padding = new Thickness(14, 0);
+        apply.MinHeight = 36; apply.Padding = new Thickness(14, 0);
         apply.CornerRadius = new CornerRadius(10); apply.Margin = new Thickness(0, 6, 6, 6);
         var quickIcon = Ui.Icon("link", Signal, 18);
         quickIcon.Margin = new Thickness(14, 0, 6, 0);
@@ -409,7 +409,7 @@ public sealed partial class MainWindow : Window
         body.Children.Add(Ui.Stack(8, serverHead, hostWell.Well, hostWell.Note, hostNote));
         body.Children.Add(accounts);
         body.Children.Add(check);
-        body.Margin = new Thickness(ModalRadius, WallTilt, ModalRadius, WallTilt);
+        body.Margin = new Thickness(28, 24, 28, 24);
 
         var secure = Ui.Text(L.T("Nur lokal, verschlüsselt", "Stored locally, encrypted"), 12, Ui.TextTertiary);
         secure.TextWrapping = TextWrapping.NoWrap;
@@ -438,14 +438,14 @@ public sealed partial class MainWindow : Window
         {
             Background = Ui.Canvas,
             BorderThickness = new Thickness(0, 1, 0, 0), BorderBrush = Ui.Hairline,
-            Padding = new Thickness(ModalRadius, 18),
+            Padding = new Thickness(28, 18),
             Child = actions
         };
 
         var content = new Grid { RowDefinitions = new("Auto,*,Auto") };
         var scroll = Ui.Scroll(body);
         // Only the body scrolls. The header and footer rows stay fixed.
-        scroll.MaxHeight = LiveSidebarMaximum;
+        scroll.MaxHeight = 640;
         Grid.SetRow(scroll, 1);
         Grid.SetRow(footer, 2);
         content.Children.Add(header);
@@ -454,14 +454,14 @@ public sealed partial class MainWindow : Window
 
         var panel = new Border
         {
-            Name = "ProfileFormCard", CornerRadius = new CornerRadius(WallTilt),
+            Name = "ProfileFormCard", CornerRadius = new CornerRadius(24),
             Background = Ui.Surface,
             ClipToBounds = true, Child = content
         };
-        var stroke = new Border { CornerRadius = new CornerRadius(WallTilt), BorderThickness = new Thickness(1), BorderBrush = LineHairline, IsHitTestVisible = false };
+        var stroke = new Border { CornerRadius = new CornerRadius(24), BorderThickness = new Thickness(1), BorderBrush = LineHairline, IsHitTestVisible = false };
         var shadow = new Border
         {
-            CornerRadius = new CornerRadius(WallTilt), Background = Brush.Parse("#01000000"),
+            CornerRadius = new CornerRadius(24), Background = Brush.Parse("#01000000"),
             BoxShadow = BoxShadows.Parse("0 28 70 0 #A6000000, 0 4 14 0 #59000000"), IsHitTestVisible = false
         };
         var frame = new Grid

@@ -27,7 +27,7 @@ Control BuildLineMenu(){Border sep(){var s=new Border();s.Height=1;s.Margin=new 
 DateTimeOffset now=DateTimeOffset.UtcNow;var titleLabel=Ui.Text(L.T("IPTV-PROFILE · ","IPTV PROFILES · ")+_lines.All.Count,11,Ui.TextSecondary,FontWeight.SemiBold);titleLabel.LetterSpacing=1.5;var title=new Border{Child=titleLabel};title.Margin=new Thickness(12,10,12,8);
 var list=Ui.Stack(2);for(int i=0;i<_lines.All.Count;i++)list.Children.Add(LineRow(_lines.All[i],i,now));
 var scroll=new ScrollViewer{Content=list,MaxHeight=380,HorizontalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled};
-var add=new Border{Width=HeaderSolidOffset,Height=HeaderSolidOffset,CornerRadius=new CornerRadius(12),BorderThickness=new Thickness(1),BorderBrush=LineHairline,Child=Ui.Icon("plus",Ui.TextPrimary,16)};add.Margin=new Thickness(-2,0,0,0);
+var add=new Border{Width=40,Height=40,CornerRadius=new CornerRadius(12),BorderThickness=new Thickness(1),BorderBrush=LineHairline,Child=Ui.Icon("plus",Ui.TextPrimary,16)};add.Margin=new Thickness(-2,0,0,0);
 var addRow=MenuItem("AddProfile",add,L.T("Neues Profil hinzufügen","Add a new profile"),Ui.TextPrimary,()=>Run(()=>ShowLineFormAsync(null)));addRow.MinHeight=56;
 var menu=Ui.Stack(0);menu.Children.Add(title);menu.Children.Add(scroll);menu.Children.Add(sep());menu.Children.Add(addRow);menu.Children.Add(sep());
 bool custom=IsCustomProvider;
@@ -56,7 +56,7 @@ Button LineRow(ProviderProfile line,int index,DateTimeOffset now){
 // A row counts as current only when it is the active profile and an account is connected.
 // Otherwise the active profile shows as an ordinary row, and clicking it switches to it again.
 bool current=line.Id==_lines.ActiveId&&_xc.Account!=null;
-var mark=LineMark(HeaderSolidOffset,12,14);PaintMark(mark,line.Name,line.Hue);
+var mark=LineMark(40,12,14);PaintMark(mark,line.Name,line.Hue);
 var name=Ui.Text(line.Name,14,Ui.TextPrimary,FontWeight.SemiBold);
 var host=new TextBlock{Text=LineHostLabel(line),FontFamily=Ui.Mono,FontSize=11.5,Foreground=Ui.TextTertiary};
 string label;IBrush hue;

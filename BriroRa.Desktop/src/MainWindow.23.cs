@@ -415,14 +415,14 @@ public sealed partial class MainWindow : Window
         }
         var detectionNote = Ui.Text(L.T("Die Erkennung basiert auf Alterskennzeichnungen und Kategorien deines Anbieters.", "Detection uses the age labels and categories supplied by your provider."), 12, Ui.TextSecondary);
         // The note is indented to line up with the setting rows of the active design.
-        detectionNote.Margin = newDesign ? new Thickness(20, 14) : new Thickness(WallTilt, 14);
+        detectionNote.Margin = newDesign ? new Thickness(20, 14) : new Thickness(24, 14);
         protectionChildren.Add(detectionNote);
         SettingsGroup("protection", L.T("Jugendschutz", "Parental controls"), protectionChildren.ToArray());
 
         var siteButton = Ui.Button(L.T("Webseite öffnen", "Open website"), null, "glass", settings.OpenWebsite);
         siteButton.MinWidth = 252;
         var updateSettings = UpdateSettings();
-        updateSettings.Margin = new Thickness(WallTilt, 18);
+        updateSettings.Margin = new Thickness(24, 18);
         var installedVersion = Ui.Text($"v{AppVersion}", 15, Ui.TextPrimary, FontWeight.SemiBold);
         installedVersion.Name = "InstalledVersion";
         var crashReports = new ComboBox

@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         // The sidebar's own state and handlers; the narrow layout reads the parts set below.
         var side = new SidebarState { owner = this, bar = bar, labels = [], tips = [] };
 
-        var logo = Ui.Brand(WallGap);
+        var logo = Ui.Brand(22);
         var markImage = Ui.Brand(26);
         markImage.HorizontalAlignment = HorizontalAlignment.Left;
         var mark = new Border
@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
         Quiet.Look(bar, s => s.OfType<Button>().Class("side-item"), Brushes.Transparent, Quiet.Rest);
         Func<Selector?, Selector> active = s => s.OfType<Button>().Class("side-item").Class("active");
         Accent.Skin(bar, active, null, Accent.Fill(), null, Accent.LitGlow(0.5, 18));
-        Accent.Skin(bar, active, ":pointerover", Accent.Fill(), null, Accent.LitGlow(0.7, WallGap));
+        Accent.Skin(bar, active, ":pointerover", Accent.Fill(), null, Accent.LitGlow(0.7, 22));
         Accent.Skin(bar, active, ":pressed", Accent.Fill(0.85), null, Accent.LitGlow(0.35, 12));
         Quiet.Look(bar, s => s.OfType<Button>().Class("profile-pill"), Brushes.Transparent, Quiet.Rest);
         side.StyleItemText(s => s.OfType<Button>().Class("side-item"), Ui.TextSecondary, FontWeight.Medium);

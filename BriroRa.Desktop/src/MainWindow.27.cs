@@ -262,8 +262,8 @@ public sealed partial class MainWindow : Window
         {
             var waited = 0;
             // Waits in 16 ms polls, about one frame, for the bar to nearly finish, bounded by
-            // CardPreviewWaitMs so a stalled bar cannot block the reveal.
-            while (_startupShown < 98.5 && waited < CardPreviewWaitMs)
+            // 1100 ms so a stalled bar cannot block the reveal.
+            while (_startupShown < 98.5 && waited < 1100)
             {
                 await Task.Delay(16, ct);
                 waited += 16;
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         var elapsed = 0;
-        while (_startupShown < 100 && elapsed < CardPreviewWaitMs)
+        while (_startupShown < 100 && elapsed < 1100)
         {
             await Task.Delay(16, ct);
             elapsed += 16;

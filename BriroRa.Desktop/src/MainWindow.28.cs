@@ -322,9 +322,9 @@ public sealed partial class MainWindow
         wallHost.Opacity = 0;
         wallHost.Transitions = [new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(1400), Easing = new CubicEaseOut() }];
         }
-        // The logo rises after 100 ms and the card after DetailHoldMs, so they enter one after the
+        // The logo rises after 100 ms and the card after 300 ms, so they enter one after the
         // other.
-        foreach (var (item, delay) in new[] { ((Control)logo, 100), (card, DetailHoldMs) })
+        foreach (var (item, delay) in new[] { ((Control)logo, 100), (card, 300) })
         {
             item.Opacity = 0; item.RenderTransform = TransformOperations.Parse("translateY(16px) scale(0.97)");
             item.Transitions =
