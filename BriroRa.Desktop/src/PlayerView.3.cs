@@ -175,7 +175,7 @@ public sealed partial class PlayerView : UserControl
             return;
         }
         control.Opacity = 0;
-        rise.Y = VolumeRiseThumb;
+        rise.Y = 14;
         var half = TimeSpan.FromMilliseconds(220);
         var outline = new SplineEasing(0.23, 1, 0.32, 1);
         control.Transitions = new Transitions

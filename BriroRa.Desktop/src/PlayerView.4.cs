@@ -64,7 +64,7 @@ public sealed partial class PlayerView
             Background = Ui.SurfaceRaised,
             VerticalAlignment = VerticalAlignment.Center
         };
-        var title = Ui.Text(episode.Title, VolumeRiseThumb, Ui.TextPrimary,
+        var title = Ui.Text(episode.Title, 14, Ui.TextPrimary,
             FontWeight.SemiBold);
         title.MaxLines = 2;
         title.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
@@ -81,7 +81,7 @@ public sealed partial class PlayerView
             : Ui.Text(L.T("Folge ", "Episode ") + episode.Number + duration, 12, Ui.TextSecondary);
         var meta = Ui.Stack(5, title, status);
         meta.VerticalAlignment = VerticalAlignment.Center;
-        var columns = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = VolumeRiseThumb };
+        var columns = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 14 };
         columns.Children.Add(mediaFrame);
         Grid.SetColumn(meta, 1);
         columns.Children.Add(meta);

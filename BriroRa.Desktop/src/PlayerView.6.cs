@@ -25,7 +25,7 @@ public sealed partial class PlayerView : UserControl
     private readonly TextBlock _subtitle = Ui.Text("", 13, Ui.TextSecondary);
     private readonly TextBlock _time = Ui.Text("", 12);
     private readonly TextBlock _remaining = Ui.Text("", 12, Ui.TextSecondary);
-    private readonly TextBlock _message = Ui.Text(L.T("Wiedergabe startet …", "Starting playback …"), VolumeRiseThumb, Ui.TextSecondary);
+    private readonly TextBlock _message = Ui.Text(L.T("Wiedergabe startet …", "Starting playback …"), 14, Ui.TextSecondary);
     private readonly PlaybackSpinner _spinner = new();
     private readonly Border _spinnerHost = new();
     private readonly StackPanel _feedbackContent = new();
@@ -69,9 +69,9 @@ public sealed partial class PlayerView : UserControl
     private readonly SemaphoreSlim _saveGate = new(1);
     private readonly SemaphoreSlim _changeGate = new(1);
     private readonly Border _upNext = Glass(new Border { Name = "PlayerUpNext", IsVisible = false, Width = 380,
-        Padding = new Avalonia.Thickness(VolumeRiseThumb), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom });
+        Padding = new Avalonia.Thickness(14), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom });
     private readonly Border _upNextPill = Glass(new Border { Name = "PlayerUpNextCompact", IsVisible = false,
-        Padding = new Avalonia.Thickness(VolumeRiseThumb, 4, 4, 4), Margin = new Avalonia.Thickness(12),
+        Padding = new Avalonia.Thickness(14, 4, 4, 4), Margin = new Avalonia.Thickness(12),
         HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom });
     private readonly Border _upNextArt = new() { Width = 128, Height = 72, CornerRadius = new CornerRadius(8), ClipToBounds = true,
         Background = Ui.SurfaceRaised, VerticalAlignment = VerticalAlignment.Top };
