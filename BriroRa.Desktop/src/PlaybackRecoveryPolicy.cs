@@ -26,7 +26,7 @@ internal sealed class PlaybackRecoveryPolicy
     public bool IsCurrent(long generation) => generation == Generation;
 
     /// <summary>Starts a new generation; a switch by the viewer also starts counting attempts afresh.</summary>
-    public long BeginManual(bool automatic)
+    public long BeginGeneration(bool automatic)
     {
         Scheduled = Cancelled = false;
         if (!automatic) Attempts = 0;

@@ -333,7 +333,7 @@ public sealed partial class PlayerView : UserControl
         _operationCts.Dispose();
         _operationCts = new();
         var token = _operationCts.Token;
-        long generation = _recovery.BeginManual(automatic);
+        long generation = _recovery.BeginGeneration(automatic);
         // Only a user switch cancels recovery. An automatic reconnect keeps its attempt count.
         if (!automatic) _recovery.Cancel();
         _switching = true;

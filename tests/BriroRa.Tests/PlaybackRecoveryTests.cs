@@ -10,7 +10,7 @@ public class PlaybackRecoveryTests
     public void ReconnectsThreeTimesLaterEachTimeAndOnlyForTheCurrentSwitch()
     {
         var policy = new PlaybackRecoveryPolicy();
-        var generation = policy.BeginManual(false);
+        var generation = policy.BeginGeneration(false);
         var delays = new List<TimeSpan>();
         while (policy.TrySchedule(generation, out var delay))
         {
@@ -22,11 +22,11 @@ public class PlaybackRecoveryTests
         policy.Cancel();
         Assert.True(policy.Cancelled);
         // A new switch by the viewer starts afresh; a reconnect booked by an older one is dropped.
-        var next = policy.BeginManual(false);
+        var next = policy.BeginGeneration(false);
         Assert.False(policy.Cancelled);
         Assert.False(policy.TrySchedule(generation, out _));
         Assert.True(policy.TrySchedule(next, out _));
-        policy.BeginManual(false);
+        policy.BeginGeneration(false);
         Assert.False(policy.Begin(next, out _));
     }
 
@@ -34,7 +34,7 @@ public class PlaybackRecoveryTests
     public void StallIsSeenAfterFifteenSecondsWithoutProgressWhilePlaying()
     {
         var policy = new PlaybackRecoveryPolicy();
-        var generation = policy.BeginManual(false);
+        var generation = policy.BeginGeneration(false);
         var now = DateTimeOffset.UtcNow;
         Assert.False(policy.Observe(generation, now, true, false, false, 5_000));
         Assert.False(policy.Observe(generation, now.AddSeconds(14), true, false, false, 5_000));
