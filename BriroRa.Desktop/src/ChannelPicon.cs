@@ -162,12 +162,12 @@ sealed class ChannelPicon : Border
             // The logo fills its own frame: the panel it was analysed against is exactly what it sits on.
             _ => new SolidColorBrush(layout.Fill),
         };
-        bool whole_ = layout.Plate == PiconPlate.Bleed;
+        bool bleeds = layout.Plate == PiconPlate.Bleed;
         // Only a logo filling its own frame drops the padding and sits flush to the tile.
-        _logo.Padding = whole_ ? default : _padding;
+        _logo.Padding = bleeds ? default : _padding;
 
         // A logo filling its frame in close to the tile's shape covers the tile edge to edge.
-        _image.Stretch = whole_ && Math.Abs(Math.Log(px.Width / (double)px.Height / (Width / Height))) < 0.3
+        _image.Stretch = bleeds && Math.Abs(Math.Log(px.Width / (double)px.Height / (Width / Height))) < 0.3
             ? Stretch.UniformToFill
             : Stretch.Uniform;
         _initials.IsVisible = false;
