@@ -16,9 +16,9 @@ namespace BriroRa.Desktop;
 /// </summary>
 internal sealed class CardTitleMetrics
 {
-    private double Size;
-    private double WidthValue;
-    private double ReservedValue;
+    private double _fontSize;
+    private double _width;
+    private double _reserved;
     // Each title's extra height, measured once.
     private readonly Dictionary<string, double> _extra = new(StringComparer.Ordinal);
     private readonly Dictionary<int, double> _heights = [];
@@ -34,7 +34,7 @@ internal sealed class CardTitleMetrics
     public CardTitleMetrics(FontFamily fontFamily, double fontSize, FontWeight weight,
                             double width, double reserved)
     {
-        (Size, WidthValue, ReservedValue) = (fontSize, width, reserved);
+        (_fontSize, _width, _reserved) = (fontSize, width, reserved);
         _typeface = new Typeface(fontFamily, FontStyle.Normal, weight, FontStretch.Normal);
         // Advances for the first 1280 UTF-16 code units are cached; -1 marks a slot not yet
         // measured.
@@ -57,7 +57,7 @@ internal sealed class CardTitleMetrics
             ? Height(need)
             : Exact(text);
         // Never negative: a title shorter than the reserved height needs nothing extra.
-        return _extra[text] = Math.Max(0, height - ReservedValue);
+        return _extra[text] = Math.Max(0, height - _reserved);
     }
 
     /// <summary>The block's exact height, from a wrapped layout at the title width.</summary>
@@ -65,9 +65,9 @@ internal sealed class CardTitleMetrics
 
     private double Measure(string text, TextWrapping wrapping)
     {
-        using var layout = new TextLayout(text, _typeface, Size, null,
+        using var layout = new TextLayout(text, _typeface, _fontSize, null,
             TextAlignment.Start, wrapping, null, null, FlowDirection.LeftToRight,
-            WidthValue, double.PositiveInfinity, double.NaN, 0, 0, null);
+            _width, double.PositiveInfinity, double.NaN, 0, 0, null);
         return Math.Ceiling(layout.Height);
     }
     /// <summary>The height of a block of exactly that many lines, cached per line
@@ -97,7 +97,7 @@ internal sealed class CardTitleMetrics
         var glyphs = _glyphs;
         if (glyphs is null || glyphs.Metrics.DesignEmHeight <= 0) return null;
         // Design units to pixels: at 14 pt with a 2048-unit em, an advance of 1024 is 7 pixels.
-        var scale = Size / glyphs.Metrics.DesignEmHeight;
+        var scale = _fontSize / glyphs.Metrics.DesignEmHeight;
         double Advance(ReadOnlySpan<char> part)
         {
             double advance = 0;
@@ -130,7 +130,7 @@ internal sealed class CardTitleMetrics
 
         // The first walk is conservative, at 6 pixels under the width, so its count is never below
         // the real one.
-        var width0 = WidthValue - Margin;
+        var width0 = _width - Margin;
         var count1 = 1;
         double x = 0;
         var previous = "";
@@ -146,7 +146,7 @@ internal sealed class CardTitleMetrics
         }
         // The second walk is generous, at 6 pixels over the width with more break points, giving a
         // lower bound.
-        var width1 = WidthValue + Margin;
+        var width1 = _width + Margin;
         var count2 = 1;
         x = 0;
         foreach (var part in parts)
