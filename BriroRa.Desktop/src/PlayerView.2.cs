@@ -174,8 +174,8 @@ public sealed partial class PlayerView : UserControl
         // panel from 100 to 400 in an 800-wide area with inset 8 may move between -92 and 392; a
         // panel wider than the area gets 0 as an upper bound, so it can only move back toward its
         // start.
-        double X(double value, double start, double end, double size, double a) => Math.Clamp(value, Math.Min(0, a - start), Math.Max(0, size - a - end));
-        return new(X(offset.X, panel.X, panel.Right, area.Width, inset), X(offset.Y, panel.Y, panel.Bottom, area.Height, inset));
+        double ClampAxis(double value, double start, double end, double size, double margin) => Math.Clamp(value, Math.Min(0, margin - start), Math.Max(0, size - margin - end));
+        return new(ClampAxis(offset.X, panel.X, panel.Right, area.Width, inset), ClampAxis(offset.Y, panel.Y, panel.Bottom, area.Height, inset));
     }
 
     // A translucent graded scrim, so the video stays visible behind a panel.
