@@ -195,7 +195,7 @@ public sealed partial class PlayerView : UserControl
     private static void Themed(StyledElement host, Func<Selector?, Selector> selector, IBrush? background, IBrush? border) =>
         Accent.Skin(host, selector, null, background, border);
     private static Selector ChoiceSelector(Selector? s) => s.OfType<ToggleButton>().Class("panel-choice");
-    private static Selector ControlSelector(Selector? s) => s.OfType<Button>().Class("episode-item");
+    private static Selector EpisodeItemSelector(Selector? s) => s.OfType<Button>().Class("episode-item");
 
     private void InitializePanels(Grid overlay)
     {
@@ -206,15 +206,15 @@ public sealed partial class PlayerView : UserControl
         Themed(overlay, s => s.OfType<Button>().Class("player-control").Class("active"), Ui.GlassFill, Ui.Action);
         Themed(overlay, s => s.OfType<Button>().Class("player-control").Class("active").Class(":pointerover"),
             Brush.Parse("#40FFFFFF"), null);
-        var control = Brush.Parse("#2A2A34");
+        var hoverFill = Brush.Parse("#2A2A34");
         Themed(_drawer, ChoiceSelector, Brushes.Transparent, Brushes.Transparent);
         Themed(_drawer, s => ChoiceSelector(s).Class(":pointerover"), Brush.Parse("#17FFFFFF"), null);
         Themed(_drawer, s => ChoiceSelector(s).Class(":pressed"), Brush.Parse("#0DFFFFFF"), null);
         Themed(_drawer, s => ChoiceSelector(s).Class(":checked"), Ui.SurfaceRaised, Brushes.Transparent);
-        Themed(_drawer, s => ChoiceSelector(s).Class(":checked").Class(":pointerover"), control, null);
+        Themed(_drawer, s => ChoiceSelector(s).Class(":checked").Class(":pointerover"), hoverFill, null);
         Themed(_drawer, s => ChoiceSelector(s).Class(":focus-visible"), null, Ui.Action);
-        Themed(_drawer, ControlSelector, Ui.SurfaceRaised, Brushes.Transparent);
-        Themed(_drawer, s => ControlSelector(s).Class(":pointerover"), control, null);
+        Themed(_drawer, EpisodeItemSelector, Ui.SurfaceRaised, Brushes.Transparent);
+        Themed(_drawer, s => EpisodeItemSelector(s).Class(":pointerover"), hoverFill, null);
         // With system animations turned off, the background transitions on choices and episode
         // rows are never added.
         if (!Motion.SystemAnimations) return;
