@@ -176,19 +176,19 @@ public sealed partial class PlayerView : UserControl
         }
         control.Opacity = 0;
         rise.Y = 14;
-        var half = TimeSpan.FromMilliseconds(220);
-        var outline = new SplineEasing(0.23, 1, 0.32, 1);
+        var duration = TimeSpan.FromMilliseconds(220);
+        var easing = new SplineEasing(0.23, 1, 0.32, 1);
         control.Transitions = new Transitions
         {
-            new DoubleTransition { Property = Visual.OpacityProperty, Duration = half, Easing = outline }
+            new DoubleTransition { Property = Visual.OpacityProperty, Duration = duration, Easing = easing }
         };
         rise.Transitions = new Transitions
         {
             new DoubleTransition
             {
                 Property = TranslateTransform.YProperty,
-                Duration = half,
-                Easing = outline
+                Duration = duration,
+                Easing = easing
             }
         };
         // Final values are set on a later render pass, after the start values have been applied,
