@@ -214,25 +214,25 @@ internal sealed partial class CrashReports
 
     private static CrashReportEntry? Entry(Log log)
     {
-        string? tail;
-        try { tail = File.ReadAllText(log.Path); }
+        string? text;
+        try { text = File.ReadAllText(log.Path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
         // Control characters are stripped before masking and trimming; a log that becomes empty is
         // treated like an unreadable one.
-        tail = Redaction.Mask(Controls().Replace(tail, "")).Trim();
-        if (tail.Length == 0) return null;
-        if (tail.Length > MaxText)
+        text = Redaction.Mask(Controls().Replace(text, "")).Trim();
+        if (text.Length == 0) return null;
+        if (text.Length > MaxText)
         {
             // The cut leaves room for the marker so the result is exactly MaxText chars, e.g. 8000
             // - 14 = 7986 kept characters plus the 14-char marker.
             int cut = MaxText - Truncated.Length;
             // Do not ship an isolated high surrogate (half an emoji or rare glyph).
-            if (char.IsHighSurrogate(tail[cut - 1])) cut--;
-            tail = tail[..cut] + Truncated;
+            if (char.IsHighSurrogate(text[cut - 1])) cut--;
+            text = text[..cut] + Truncated;
         }
         // An area outside the allowed pattern is sent as "unknown" rather than rejected.
         return new CrashReportEntry(log.Name, AreaPattern().IsMatch(log.Area) ? log.Area : "unknown",
-            log.At.ToUnixTimeSeconds(), tail);
+            log.At.ToUnixTimeSeconds(), text);
     }
 
     private List<Log> Logs()
