@@ -70,20 +70,20 @@ static class CatalogRefresh
             archive[key] = Math.Max(channel.ArchiveDays, archive.GetValueOrDefault(key));
         }
 
-        var home = now.ToLocalTime().Date.AddDays(-1);
+        var yesterday = now.ToLocalTime().Date.AddDays(-1);
         // The start of yesterday in local time, with the offset that applies on that date rather
         // than today's, so a daylight-saving change between them does not shift the cut by an
         // hour.
-        var homeEpoch = new DateTimeOffset(home, TimeZoneInfo.Local.GetUtcOffset(home));
+        var yesterdayStart = new DateTimeOffset(yesterday, TimeZoneInfo.Local.GetUtcOffset(yesterday));
 
         var pruned = new Dictionary<string, IReadOnlyList<EpgEntry>>(guide.Count, StringComparer.OrdinalIgnoreCase);
         foreach (var (channel, programmes) in guide)
         {
             // A channel's archive depth only widens the window: reach is whichever is earlier of
             // now minus its days and the start of yesterday.
-            var reach = archive.TryGetValue(channel, out var days) && now.AddDays(-days) is var back && back < homeEpoch
+            var reach = archive.TryGetValue(channel, out var days) && now.AddDays(-days) is var back && back < yesterdayStart
                 ? back
-                : homeEpoch;
+                : yesterdayStart;
             var cut = 0;
             while (cut < programmes.Count && programmes[cut].End <= reach) cut++;
             // Channels whose programmes have all ended before the reach are dropped entirely; an
