@@ -13,7 +13,6 @@ using BriroRa.Core;
 using LibVLCSharp.Shared;
 using SkiaSharp;
 using System.Globalization;
-using AvPixelFormat = Avalonia.Platform.PixelFormat;
 
 namespace BriroRa.Desktop;
 
