@@ -113,7 +113,7 @@ internal sealed class CardTitleMetrics
                 // A surrogate pair is read as one code point and its low half skipped; only code
                 // points below the table length are cached.
                 var ch = char.IsHighSurrogate(c) && i + 1 < part.Length
-                    ? char.ConvertToUtf32(c, part[++i]) : (int)c;
+                    ? char.ConvertToUtf32(c, part[++i]) : c;
                 var glyph = glyphs.GetGlyph((uint)ch);
                 // A character the face does not cover cannot be estimated.
                 if (glyph == 0) return double.PositiveInfinity;

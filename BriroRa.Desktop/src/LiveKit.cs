@@ -104,7 +104,7 @@ internal static class LiveKit
             int next = index + (e.Key == Key.Right ? 1 : -1);
             // At either end the key is left unhandled rather than wrapping.
             if (index < 0 || next < 0 || next >= shown.Count) return;
-            ((InputElement)shown[next]).Focus(NavigationMethod.Directional);
+            shown[next].Focus(NavigationMethod.Directional);
             shown[next].BringIntoView();
             e.Handled = true;
         };

@@ -306,7 +306,7 @@ public sealed partial class PlayerView : UserControl
         var preferred = _panel switch { PlayerPanel.Tracks => width >= 570 ? 540 : 360, PlayerPanel.Settings => 660, _ => 500 };
         // The width stays at least 160 even when the window minus its side margins is narrower.
         // Example: an 800-wide player with tracks open gets min(540, 800 - 24) = 540.
-        _drawer.Width = Math.Max(160, Math.Min(preferred, (double)width - 2 * side));
+        _drawer.Width = Math.Max(160, Math.Min(preferred, width - 2 * side));
         // The height leaves room for the bottom controls and margins, but never drops below 80.
         _drawer.MaxHeight = dock ? double.PositiveInfinity : Math.Max(80, Bounds.Height - controls - 24);
         var columns = _panelColumns;

@@ -482,7 +482,7 @@ public sealed partial class PlayerView : UserControl
         if (_request.Archive is not null)
             for (int i = 0; i < 2; i++)
             {
-                var skipButton = (Button)_skipControls.Children[i];
+                var skipButton = _skipControls.Children[i];
                 var skipText = i == 0 ? L.T($"{60} Sekunden zurück", $"Back {60} seconds") : L.T($"{60} Sekunden vor", $"Forward {60} seconds");
                 ToolTip.SetTip(skipButton, skipText);
                 AutomationProperties.SetName(skipButton, skipText);

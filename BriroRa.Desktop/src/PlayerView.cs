@@ -386,7 +386,7 @@ public sealed partial class PlayerView : UserControl
             {
                 // The container exists only after ScrollIntoView has laid it out, hence the second
                 // post; without it the list itself takes focus.
-                if (IsDockOpen) (_dockList.ContainerFromItem(target) ?? (Control)_dockList).Focus(NavigationMethod.Pointer);
+                if (IsDockOpen) (_dockList.ContainerFromItem(target) ?? _dockList).Focus(NavigationMethod.Pointer);
             }, DispatcherPriority.Loaded);
         }, DispatcherPriority.Loaded);
     }

@@ -375,7 +375,7 @@ internal static class Ui
         // for, so the caps stay subordinate and plain text keeps its contrast.
         IBrush quiet = TextTertiary, ambient = TextSecondary;
         var leading = submit is null
-            ? (Control)Icon("search", quiet, 16)
+            ? Icon("search", quiet, 16)
             : IconButton("search", L.T("Suche öffnen", "Open search"), submit);
         if (submit is not null)
         {
