@@ -24,7 +24,7 @@ internal sealed class DownloadPreferences
                 var preference = JsonSerializer.Deserialize<Preference>(File.ReadAllText(_path));
                 if (preference?.Folder is { Length: > 0 } folder)
                 {
-                    Folder = preference.Folder;
+                    Folder = folder;
                     Chosen = preference.Chosen;
                 }
             }
