@@ -360,8 +360,8 @@ public sealed partial class PlayerView : UserControl
     }
 
     private string RecoveryMessage() => L.T(
-        $"Verbindung wird wiederhergestellt – Versuch {_recovery.Attempts}/3 …",
-        $"Reconnecting – attempt {_recovery.Attempts}/3 …");
+        $"Verbindung wird wiederhergestellt – Versuch {_recovery.Attempts}/{PlaybackRecoveryPolicy.MaxAttempts} …",
+        $"Reconnecting – attempt {_recovery.Attempts}/{PlaybackRecoveryPolicy.MaxAttempts} …");
 
     private void Recover(long generation)
     {
