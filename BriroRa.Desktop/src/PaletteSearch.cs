@@ -146,7 +146,7 @@ internal static class PaletteSearch
                     .Take(Limit((PaletteSection)section)).ToArray()))
             .Where(group => group.Hits.Length != 0)
             .OrderByDescending(group => group.Hits[0].Score)
-            .ThenBy(group => (int)group.Section < 3)
+            .ThenBy(group => group.Section < PaletteSection.Navigation)
             .ThenBy(group => group.Section)
             .Select(group => (group.Section, Hits: group.Hits.Select(h => h.Entry).ToArray()))
             .ToArray();
