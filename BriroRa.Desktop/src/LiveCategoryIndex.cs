@@ -37,7 +37,7 @@ internal static class LiveCategoryIndex
         }
         var rows = new List<LiveCategoryEntry>
         {
-            new(LiveCategoryRow.Item, "", L.T("Alle Kategorien", "All categories"),
+            new(LiveCategoryRow.Item, All, L.T("Alle Kategorien", "All categories"),
                 visible.Sum(c => counts[c.Id]), false),
         };
         // Pinned or recent ids that are no longer visible are skipped rather than throwing on
