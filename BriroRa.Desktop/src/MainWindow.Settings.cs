@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Styling;
 using Avalonia.Input;
-using CoreUi = BriroRa.Core.Localization;
 
 namespace BriroRa.Desktop;
 
@@ -27,10 +26,10 @@ public sealed partial class MainWindow
     {
         var tabs = new (string Id, string Label, string Glyph)[]
         {
-            ("general", CoreUi.T("Allgemein", "General"), "settings"),
-            ("playback", CoreUi.T("Wiedergabe & Downloads", "Playback & downloads"), "play"),
-            ("protection", CoreUi.T("Jugendschutz", "Parental controls"), "shield"),
-            ("account", CoreUi.T("Konto & Info", "Account & about"), "user")
+            ("general", L.T("Allgemein", "General"), "settings"),
+            ("playback", L.T("Wiedergabe & Downloads", "Playback & downloads"), "play"),
+            ("protection", L.T("Jugendschutz", "Parental controls"), "shield"),
+            ("account", L.T("Konto & Info", "Account & about"), "user")
         };
         // A saved tab id that is not in the list falls back to "general", so the page never opens
         // with no tab selected.
@@ -39,7 +38,7 @@ public sealed partial class MainWindow
             _settingsTab = "general";
         }
 
-        var heading = Ui.Text(CoreUi.T("APP-EINSTELLUNGEN", "APP SETTINGS"), 13,
+        var heading = Ui.Text(L.T("APP-EINSTELLUNGEN", "APP SETTINGS"), 13,
             Ui.TextSecondary, FontWeight.SemiBold);
         heading.LetterSpacing = 1.8;
         var tabBar = new WrapPanel
@@ -312,7 +311,7 @@ public sealed partial class MainWindow
                 MinHeight = 0, MinWidth = 0, CornerRadius = new CornerRadius(18),
                 Background = Brushes.Transparent
             };
-            AutomationProperties.SetName(button, CoreUi.T("Akzentfarbe ", "Accent colour ") + palette.Name);
+            AutomationProperties.SetName(button, L.T("Akzentfarbe ", "Accent colour ") + palette.Name);
             ToolTip.SetTip(button, palette.Name);
             button.Click += (_, _) => Run(async () =>
             {
