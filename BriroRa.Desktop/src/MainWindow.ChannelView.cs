@@ -105,7 +105,7 @@ public sealed partial class MainWindow
     {
         var stage = new Grid { Name = "LiveStage", MinHeight = 232 };
         var atmosphere = new Ambience();
-        var p = new LiveNowPanel { can = this, channel = channel, ambience = atmosphere };
+        var panel = new LiveNowPanel { can = this, channel = channel, ambience = atmosphere };
         var canvas = ((ISolidColorBrush)Ui.Surface).Color;
         // The neutral canvas tint yields a transparent layer, so no glow is drawn until a real
         // logo colour arrives.
@@ -122,13 +122,13 @@ public sealed partial class MainWindow
                     new GradientStop(Glow(tint, 0), 1)
                 }
             });
-        p.backdrop = new HeroBackdrop("", atmosphere);
-        p.art = new Grid { ColumnDefinitions = new ColumnDefinitions("40*,60*"),
+        panel.backdrop = new HeroBackdrop("", atmosphere);
+        panel.art = new Grid { ColumnDefinitions = new ColumnDefinitions("40*,60*"),
             IsHitTestVisible = false, Opacity = 0 };
         var artScrim = new Border();
         artScrim.Background = Ambience.Gradient(canvas, true,
             (byte.MaxValue, 0), (byte.MaxValue - 50, .3), (byte.MaxValue - 165, .65), (0, 1));
-        var artLayers = new Panel { Children = { p.backdrop, artScrim } };
+        var artLayers = new Panel { Children = { panel.backdrop, artScrim } };
         bool newDesign = NavigationPreferences.NewDesign;
         // The new design fades the art with an opacity mask instead of the scrim, so the scrim is
         // removed; the mask stops match the scrim's alpha steps mirrored.
@@ -141,13 +141,13 @@ public sealed partial class MainWindow
                 (Color.FromArgb(255, 0, 0, 0), 1));
         }
         Grid.SetColumn(artLayers, 1);
-        p.art.Children.Add(artLayers);
+        panel.art.Children.Add(artLayers);
         // Opacity starts at 0, so the art fades in over 500 ms only when motion is enabled and
         // appears at once otherwise.
-        if (Motion.Enabled) p.art.Transitions = new Transitions { new DoubleTransition
+        if (Motion.Enabled) panel.art.Transitions = new Transitions { new DoubleTransition
             { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(500) } };
         var visual = new Grid();
-        visual.Children.Add(p.art);
+        visual.Children.Add(panel.art);
         visual.Children.Add(backdropLayer);
 
         Control heroSurface = !newDesign
@@ -175,41 +175,41 @@ public sealed partial class MainWindow
         channelName.MaxLines = 1;
         channelName.TextTrimming = TextTrimming.CharacterEllipsis;
         channelName.TextWrapping = TextWrapping.NoWrap;
-        p.title = Ui.Text("", ModalRadius, Ui.TextPrimary, FontWeight.Bold);
-        p.title.MaxLines = 2;
-        p.title.TextTrimming = TextTrimming.CharacterEllipsis;
-        p.title.LineHeight = 34;
-        p.start = Ui.Text("", 13, Ui.TextPrimary, (FontWeight)600);
-        p.end = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
-        p.progress = new LiveProgress(220)
+        panel.title = Ui.Text("", ModalRadius, Ui.TextPrimary, FontWeight.Bold);
+        panel.title.MaxLines = 2;
+        panel.title.TextTrimming = TextTrimming.CharacterEllipsis;
+        panel.title.LineHeight = 34;
+        panel.start = Ui.Text("", 13, Ui.TextPrimary, (FontWeight)600);
+        panel.end = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        panel.progress = new LiveProgress(220)
         {
             Height = 4,
             CornerRadius = new CornerRadius(2)
         };
-        p.remaining = Ui.Text("", 13, Ui.TextSecondary, null);
+        panel.remaining = Ui.Text("", 13, Ui.TextSecondary, null);
         var separator = Ui.Text("·", 13, Ui.TextTertiary, null);
-        p.timing = Ui.Row(10, p.start, p.progress, p.end, separator, p.remaining);
-        p.note = Ui.Text(L.T("Für diesen Sender liegen gerade keine Programmdaten vor.",
+        panel.timing = Ui.Row(10, panel.start, panel.progress, panel.end, separator, panel.remaining);
+        panel.note = Ui.Text(L.T("Für diesen Sender liegen gerade keine Programmdaten vor.",
             "No schedule is available for this channel right now."), 13,
             Ui.TextSecondary, null);
         var nextLabel = Ui.Text(L.T("DANACH", "UP NEXT"), 11, Ui.TextTertiary,
             (FontWeight)700);
         nextLabel.LetterSpacing = 0.8;
-        p.nextTime = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
-        p.nextTitle = Ui.Text("", 13, Ui.TextSecondary, null);
-        p.nextTitle.MaxLines = 1;
-        p.nextTitle.TextTrimming = TextTrimming.CharacterEllipsis;
-        p.nextTitle.TextWrapping = TextWrapping.NoWrap;
-        p.next = new Grid
+        panel.nextTime = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        panel.nextTitle = Ui.Text("", 13, Ui.TextSecondary, null);
+        panel.nextTitle.MaxLines = 1;
+        panel.nextTitle.TextTrimming = TextTrimming.CharacterEllipsis;
+        panel.nextTitle.TextWrapping = TextWrapping.NoWrap;
+        panel.next = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"),
             ColumnSpacing = 8
         };
-        p.next.Children.Add(nextLabel);
-        Grid.SetColumn(p.nextTime, 1);
-        p.next.Children.Add(p.nextTime);
-        Grid.SetColumn(p.nextTitle, 2);
-        p.next.Children.Add(p.nextTitle);
+        panel.next.Children.Add(nextLabel);
+        Grid.SetColumn(panel.nextTime, 1);
+        panel.next.Children.Add(panel.nextTime);
+        Grid.SetColumn(panel.nextTitle, 2);
+        panel.next.Children.Add(panel.nextTitle);
 
         var watchButton = ActionButton(L.T("Ansehen", "Watch"), "play", "primary", watch);
         watchButton.Name = "LiveStageWatch";
@@ -226,28 +226,28 @@ public sealed partial class MainWindow
         liveBadge.Children.Add(LiveKit.Badge("LIVE"));
         Grid.SetColumn(channelName, 1);
         liveBadge.Children.Add(channelName);
-        var copy = Ui.Stack(0, liveBadge, p.title, p.timing, p.note, p.next, actions);
+        var copy = Ui.Stack(0, liveBadge, panel.title, panel.timing, panel.note, panel.next, actions);
         copy.VerticalAlignment = VerticalAlignment.Center;
-        p.title.Margin = new Thickness(0, 10, 0, 12);
-        p.next.Margin = new Thickness(0, 10, 0, 0);
+        panel.title.Margin = new Thickness(0, 10, 0, 12);
+        panel.next.Margin = new Thickness(0, 10, 0, 0);
         var meta = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             ColumnSpacing = ModalRadius,
             Margin = new Thickness(ModalRadius, WallTilt)
         };
-        p.logoTint = AmbientColor.Canvas;
+        panel.logoTint = AmbientColor.Canvas;
         meta.Children.Add(ChannelLogo(channel, 128, SidebarNarrow,
             // The logo colour can arrive later; it tints the ambience while no artwork shows.
-            12, p.SetTint));
+            12, panel.SetTint));
         Grid.SetColumn(copy, 1);
         meta.Children.Add(copy);
         stage.Children.Add(meta);
         // The 30-second refresh runs only while the stage is attached; attaching fills it at once.
-        p.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-        p.timer.Tick += p.OnTimerTick;
-        stage.AttachedToVisualTree += p.OnAttached;
-        stage.DetachedFromVisualTree += p.OnDetached;
+        panel.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        panel.timer.Tick += panel.OnTimerTick;
+        stage.AttachedToVisualTree += panel.OnAttached;
+        stage.DetachedFromVisualTree += panel.OnDetached;
         return stage;
     }
 
