@@ -422,9 +422,9 @@ public sealed partial class MainWindow : Window
             // Records which channel's guide was opened last.
             can._liveGuideChosen = channel.Key;
             var now = DateTimeOffset.Now;
-            // Recent means the selected entry is airing now. With no selection, the page treats
+            // onAir means the selected entry is airing now. With no selection, the page treats
             // the channel as live.
-            var recent = selected?.IsOnAir(now) ?? false;
+            var onAir = selected?.IsOnAir(now) ?? false;
             var programme = Ui.Text(selected?.Title ?? channel.DisplayName, WallTilt,
                 Ui.TextPrimary, FontWeight.Bold);
             programme.MaxLines = 1;
@@ -433,11 +433,11 @@ public sealed partial class MainWindow : Window
             // The remaining time is appended only while the selection is on air.
             var schedule = selected is not null
                 ? $"{selected.Start.ToLocalTime():HH:mm}–{selected.End.ToLocalTime():HH:mm}" +
-                  (recent ? " · " + Remaining(selected, now) : "")
+                  (onAir ? " · " + Remaining(selected, now) : "")
                 : L.T("Keine Programmdaten", "No schedule");
             var secondLine = Ui.Row(10, Ui.Text(channel.DisplayName + " · " + schedule, 13, Ui.TextSecondary,
                 FontWeight.SemiBold));
-            if (recent)
+            if (onAir)
             {
                 secondLine.Children.Insert(0, LiveKit.Badge("LIVE"));
             }
@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window
             var actions = Ui.Row(10);
             // A null or on-air selection offers live viewing. A past, archived selection offers
             // replay. Otherwise a start time or a not-in-archive note is shown.
-            if (selected is null || recent)
+            if (selected is null || onAir)
             {
                 var watch = can.ActionButton(L.T("Live ansehen", "Watch live"), "play", "primary", () => open(channel, null));
                 watch.Name = "GuideWatchLive";
@@ -477,7 +477,7 @@ public sealed partial class MainWindow : Window
             }
             // For any selection that is not on air, this extra button switches to the channel's
             // live stream.
-            if (selected is not null && !recent)
+            if (selected is not null && !onAir)
             {
                 actions.Children.Add(can.ActionButton(L.T("Sender einschalten", "Watch channel"), "tv",
                     "glass", () => open(channel, null)));
