@@ -322,8 +322,8 @@ public sealed partial class MainWindow : Window
 
     private async Task PlayItemAsync(CatalogItem item)
     {
-        var owner = _profile;
-        if (owner is null) return;
+        var profile = _profile;
+        if (profile is null) return;
         // The page token is captured up front, so navigating away cancels every later step of this
         // launch.
         var pageToken = _pageCts.Token;
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
         pageToken.ThrowIfCancellationRequested();
         // After each await, the profile must still be the one that started the launch and the item
         // must still be authorized; a profile switch in between aborts silently.
-        if (!ReferenceEquals(_profile, owner) || !IsPlaybackAuthorized(item)) return;
+        if (!ReferenceEquals(_profile, profile) || !IsPlaybackAuthorized(item)) return;
         if (item.Kind == MediaKind.Live)
         {
             await PlayAsync(item, null);
@@ -344,9 +344,9 @@ public sealed partial class MainWindow : Window
         // The resolved details item passes the same content gate.
         if (!await EnsureContentAccessAsync(details.Item)) return;
         pageToken.ThrowIfCancellationRequested();
-        if (!ReferenceEquals(_profile, owner)
+        if (!ReferenceEquals(_profile, profile)
             || !IsPlaybackAuthorized(item) || !IsPlaybackAuthorized(details.Item)) return;
-        var recent = owner.Data.Progress.Values
+        var recent = profile.Data.Progress.Values
             .Where(p => p.Item.Key == item.Key && !p.Finished)
             .OrderByDescending(p => p.Updated)
             .FirstOrDefault();
@@ -371,8 +371,8 @@ public sealed partial class MainWindow : Window
         PlaybackRequest? request = null, Avalonia.Controls.ContentControl? embeddedHost = null,
         CancellationToken playbackToken = default, Action<bool>? fullscreen = null, LiveControls? live = null)
     {
-        var owner = _profile;
-        if (owner is null) return;
+        var profile = _profile;
+        if (profile is null) return;
         // Every entry point — a running preview tile included — lands here,
         // so this is the one gate between an adult interest and a stream.
         // Downloaded files replay content already decided on stream out.
@@ -382,7 +382,7 @@ public sealed partial class MainWindow : Window
         {
             // Episode progress keys take the form "itemKey:episodeId", as LocalPlayback and the
             // provider client build them.
-            long Resume(Episode? e) => owner.Resume(e is null ? item.Key : item.Key + ":" + e.Id);
+            long Resume(Episode? e) => profile.Resume(e is null ? item.Key : item.Key + ":" + e.Id);
             PlaybackRequest Request(Episode? e) =>
                 LocalPlayback(item, e, Resume(e)) ?? _xc.Playback(item, e, Resume(e), _liveFormat);
             request ??= Request(episode);
@@ -390,28 +390,28 @@ public sealed partial class MainWindow : Window
             if (request.Url.IsFile is false && !await FreeConnectionForPlaybackAsync()) return;
             playbackToken.ThrowIfCancellationRequested();
             if (_player is { } previous) await previous.ClosePlaybackAsync();
-            var player = await PlayerView.CreateAsync(request, details?.Episodes ?? [], owner.Data.Volume, e => Request(e),
+            var player = await PlayerView.CreateAsync(request, details?.Episodes ?? [], profile.Data.Volume, e => Request(e),
                 async (r, position, duration, volume) =>
                 {
-                    await owner.SaveProgressAsync(r, position, duration, volume);
+                    await profile.SaveProgressAsync(r, position, duration, volume);
                     Dispatcher.UIThread.Post(RefreshWatchState);
                 });
             // A launch superseded or a profile switched while the engine started closes the
             // half-built player unshown.
-            if (playbackToken.IsCancellationRequested || !ReferenceEquals(_profile, owner))
+            if (playbackToken.IsCancellationRequested || !ReferenceEquals(_profile, profile))
             {
                 await player.ClosePlaybackAsync();
                 return;
             }
             player.Live = live;
-            player.PreferredTracks = owner.PreferredTracks;
-            player.RememberTracks = owner.RememberTracksAsync;
+            player.PreferredTracks = profile.PreferredTracks;
+            player.RememberTracks = profile.RememberTracksAsync;
             // Fullscreen stays the player's own action; the page hosting it follows along.
             if (fullscreen is not null) player.FullscreenChanged += fullscreen;
             player.PlaybackStarted += (_, started) =>
             {
                 if (started.Item.Kind == MediaKind.Live && started.Archive is null)
-                    Run(() => owner.RecordLiveChannelAsync(started.Item));
+                    Run(() => profile.RecordLiveChannelAsync(started.Item));
             };
             player.PlaybackClosed += (_, _) =>
             {
