@@ -15,7 +15,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow
 {
-    private async Task<PaletteEntry[]> LiveTeaserSourceAsync() =>
+    private async Task<PaletteEntry[]> PaletteSourceAsync() =>
         PaletteCommands().Concat(await PaletteIndex()).ToArray();
 
     /// <summary>Unreachable servers go last, the pinned endpoint first, then by health and original order.</summary>
