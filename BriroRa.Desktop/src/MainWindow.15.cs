@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
     private const double HeaderSolidOffset = 40, ModalShadow = 36, ModalRadius = 28;
     private const double LiveSidebarMinimum = 320, LiveSidebarDefault = 380, LiveSidebarMaximum = 640;
     private const double SidebarNarrow = 72, SidebarWide = 240, SidebarAutoNarrowBelow = 1100;
-    private const double CardTitleWidth = 154, CardTitleLines = 32, WideCardWidth = 320, WideCardHeight = 180;
+    private const double CardTitleWidth = 154, CardTitleHeight = 32, WideCardWidth = 320, WideCardHeight = 180;
     private const double HeroCopyWidth = 560, FirstRowPeek = 180, GuideSpanMinutes = 228;
     private const int CardPreviewIntentMs = 500, CardPreviewWaitMs = 1100, CardFocusWarmMs = 400, DetailHoldMs = 300;
     private const string GuideChannelColumn = "240,*";

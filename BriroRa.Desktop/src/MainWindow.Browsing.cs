@@ -55,7 +55,7 @@ public sealed partial class MainWindow
 		// for them.
 		if (name.Length <= 16) return 0;
 		// Metrics are created on first use and then reused for every card.
-		_cardTitles ??= new CardTitleMetrics(FontFamily, 13, FontWeight.Medium, CardTitleWidth, CardTitleLines);
+		_cardTitles ??= new CardTitleMetrics(FontFamily, 13, FontWeight.Medium, CardTitleWidth, CardTitleHeight);
 		return _cardTitles.Extra(name);
 	}
 
@@ -90,7 +90,7 @@ public sealed partial class MainWindow
 		}
 		var facts = MediaFacts(item);
 		var titleText = CardTitle(item.DisplayName);
-		titleText.MinHeight = CardTitleLines;
+		titleText.MinHeight = CardTitleHeight;
 		var body = Ui.Stack(8, Ui.Poster(cover, 8), facts, titleText);
 		body.Width = CardTitleWidth;
 		if (showCategory)
