@@ -62,7 +62,6 @@ public sealed partial class MainWindow
 
     private async Task CreateListDialogAsync(CatalogItem? item = null)
     {
-        MainWindow window = this;
         ProfileStore profile = _profile;
         Window dialog = ModalWindow(L.T("Neue Liste", "New list"), 480);
         TextBox input = new()
@@ -77,7 +76,7 @@ public sealed partial class MainWindow
         error.IsVisible = false;
         Button save = ModalButton(item == null ? L.T("Liste erstellen", "Create list") : L.T("Erstellen & hinzufügen", "Create & add"), "plus", "primary", () => { });
         // Saving, Enter and Escape are ListCreation's.
-        ListCreation creation = new() { input = input, error = error, save = save, profile = profile, item = item!, dialog = dialog, owner = window };
+        ListCreation creation = new() { input = input, error = error, save = save, profile = profile, item = item!, dialog = dialog, owner = this };
         save.Click += creation.SaveClicked;
         input.KeyDown += creation.InputEnter;
         dialog.KeyDown += creation.InputEscape;
@@ -212,7 +211,7 @@ public sealed partial class MainWindow
         {
             // Header rows are disabled and not focusable, so they can be neither clicked nor
             // reached with the keyboard.
-            bool header = (e.Container as Control)?.DataContext is LiveCategoryEntry { Row: LiveCategoryRow.Header } entry;
+            bool header = e.Container.DataContext is LiveCategoryEntry { Row: LiveCategoryRow.Header };
             e.Container.IsEnabled = !header;
             e.Container.Focusable = !header;
         };
@@ -243,7 +242,7 @@ public sealed partial class MainWindow
     {
         ProfileStore profile = _profile;
         string title = rename == null ? L.T("Neue Senderliste", "New channel list") : L.T("Senderliste umbenennen", "Rename channel list");
-        Window dialog = ModalWindow(title, 480); ChannelList? result = null;
+        Window dialog = ModalWindow(title, 480);
         TextBox input = new() { Name = "ChannelListName", Text = rename?.Name ?? "", Watermark = L.T("Zum Beispiel: Sport", "For example: Sports"), MaxLength = 40, FontSize = 16, MinHeight = 50 };
         AutomationProperties.SetName(input, L.T("Name der Senderliste", "Channel list name"));
         TextBlock error = Ui.Text("", 13, Quiet.Error); error.IsVisible = false;
@@ -265,7 +264,7 @@ public sealed partial class MainWindow
         dialog.Content = ModalFrame(dialog, rename == null ? "list" : "edit", Ui.TextPrimary, title, purpose, field, [cancel, save], () => dialog.Close());
         dialog.Opened += (_, _) => input.Focus();
         await ShowModalAsync<object>(dialog);
-        result = form.Result;
+        ChannelList? result = form.Result;
         // The refresh and notice run only when a list was created or renamed and the same profile
         // is still active after the dialog closes.
         if (result != null && ReferenceEquals(profile, _profile))
