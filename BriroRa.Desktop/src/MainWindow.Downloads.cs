@@ -353,8 +353,8 @@ public sealed partial class MainWindow
         // Zero-sized layouts are skipped, because there would be nothing to render.
         if (column is null || column.Bounds.Width < 1 || column.Bounds.Height < 1) return;
         // Ladeplatzhalter und die Einstellungsseite selbst taugen nicht als Hintergrund.
-        if ((_body.Content as Control) is { Name: "LoadingSkeleton" }
-            || ((_body.Content as ScrollViewer)?.Content as Control) is { Name: "SettingsPage" })
+        if (_body.Content is Control { Name: "LoadingSkeleton" }
+            || _body.Content is ScrollViewer { Content: Control { Name: "SettingsPage" } })
             return;
         try
         {
