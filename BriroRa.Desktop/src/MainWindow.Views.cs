@@ -49,7 +49,7 @@ public sealed partial class MainWindow
     {
         // Only one due refresh runs at a time; a call while one is still in progress is ignored.
         if (!_dueRefresh.IsCompleted || _shuttingDown || _profile is null) return;
-        _dueRefresh = RefreshDueAsync(_catalogGeneration, _catalogSessionCts!.Token);
+        _dueRefresh = RefreshDueAsync(_catalogGeneration, _catalogSessionCts.Token);
         ObserveBackground(_dueRefresh);
     }
     private async Task RefreshDueAsync(int generation, CancellationToken ct)
@@ -128,7 +128,7 @@ public sealed partial class MainWindow
         // most once per _trendsLoad value, including when that load was dropped as stale.
         if (_trendsLoad is not null) return _trendsLoad;
 
-        _trendsLoad = LoadTrendsAsync(_catalogGeneration, _metadataGeneration, _catalogSessionCts!.Token);
+        _trendsLoad = LoadTrendsAsync(_catalogGeneration, _metadataGeneration, _catalogSessionCts.Token);
         return _trendsLoad;
     }
     private async Task LoadTrendsAsync(int generation, int metadataGeneration, CancellationToken ct)
@@ -151,7 +151,7 @@ public sealed partial class MainWindow
     }
     private async Task<TitleDetails> LoadDetailsAsync(CatalogItem item)
     {
-        var ct = _catalogSessionCts!.Token;
+        var ct = _catalogSessionCts.Token;
         var generation = _catalogGeneration;
         var metadata = _metadataGeneration;
         var tmdbLoad = TmdbInfoAsync(item);
@@ -210,7 +210,7 @@ public sealed partial class MainWindow
         // null result is reused.
         if (_tmdbLoads.TryGetValue(item.Key, out var active) &&
             !active.IsFaulted && !active.IsCanceled) return active;
-        var ct = _catalogSessionCts!.Token;
+        var ct = _catalogSessionCts.Token;
         var load = Task.Run(async () => { try { return await _tmdb.InfoAsync(item, item.Year, ct); } catch (ServiceException) { return null; } }, ct);
         // Capped at 512 entries; the first key in enumeration order is dropped, even when the key
         // being stored is already present.
