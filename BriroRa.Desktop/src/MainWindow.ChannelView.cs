@@ -55,7 +55,7 @@ public sealed partial class MainWindow
 
         var title = Ui.Text(L.T("Programm", "Schedule"), 20, Ui.TextPrimary, FontWeight.Bold);
         var scope = Ui.Text(channel.DisplayName, 15, Ui.TextSecondary,
-            (FontWeight)500);
+            FontWeight.Medium);
         scope.MaxLines = 1;
         scope.TextTrimming = TextTrimming.CharacterEllipsis;
         scope.Margin = new Thickness(0, 2, 0, 0);
@@ -170,7 +170,7 @@ public sealed partial class MainWindow
             };
         stage.Children.Add(heroSurface);
 
-        var channelName = Ui.Text(channel.DisplayName.ToUpper(L.Culture), 12, Ui.TextSecondary, (FontWeight)600);
+        var channelName = Ui.Text(channel.DisplayName.ToUpper(L.Culture), 12, Ui.TextSecondary, FontWeight.SemiBold);
         channelName.LetterSpacing = 0.6;
         channelName.MaxLines = 1;
         channelName.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -179,8 +179,8 @@ public sealed partial class MainWindow
         panel.title.MaxLines = 2;
         panel.title.TextTrimming = TextTrimming.CharacterEllipsis;
         panel.title.LineHeight = 34;
-        panel.start = Ui.Text("", 13, Ui.TextPrimary, (FontWeight)600);
-        panel.end = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        panel.start = Ui.Text("", 13, Ui.TextPrimary, FontWeight.SemiBold);
+        panel.end = Ui.Text("", 13, Ui.TextSecondary, FontWeight.SemiBold);
         panel.progress = new LiveProgress(220)
         {
             Height = 4,
@@ -193,9 +193,9 @@ public sealed partial class MainWindow
             "No schedule is available for this channel right now."), 13,
             Ui.TextSecondary, null);
         var nextLabel = Ui.Text(L.T("DANACH", "UP NEXT"), 11, Ui.TextTertiary,
-            (FontWeight)700);
+            FontWeight.Bold);
         nextLabel.LetterSpacing = 0.8;
-        panel.nextTime = Ui.Text("", 13, Ui.TextSecondary, (FontWeight)600);
+        panel.nextTime = Ui.Text("", 13, Ui.TextSecondary, FontWeight.SemiBold);
         panel.nextTitle = Ui.Text("", 13, Ui.TextSecondary, null);
         panel.nextTitle.MaxLines = 1;
         panel.nextTitle.TextTrimming = TextTrimming.CharacterEllipsis;
