@@ -21,7 +21,7 @@ public sealed partial class MainWindow
 {
 	Control MediaFacts(CatalogItem item)
 	{
-		var row = new Grid { ColumnDefinitions = new("*,Auto"), MinHeight = WallGap };
+		var row = new Grid { ColumnDefinitions = new("*,Auto"), MinHeight = 22 };
 		var meta = Ui.Row(6, Ui.Text(item.Kind == MediaKind.Series ? L.T("Serie", "Series") : item.Kind == MediaKind.Live ? "Live TV" : L.T("Film", "Movie"), 12, Ui.TextSecondary));
 		if (item.Is4K) meta.Children.Add(CardStyle.Tag("4K", 10));
 		var languages = ItemLanguages(item);
@@ -307,7 +307,7 @@ public sealed partial class MainWindow
 		var count = Ui.Text("", 13, Ui.TextSecondary);
 		var cards = new CatalogCardGrid("Catalog", item => MediaCard(item, false, null, true), state, 392, CardTitleExtra);
 		var controls = new WrapPanel { Orientation = Orientation.Horizontal };
-		foreach (var control in new Control[] { category, Ui.SearchField(search, LiveSidebarMinimum), sort })
+		foreach (var control in new Control[] { category, Ui.SearchField(search, 320), sort })
 		{
 			control.Margin = new(0, 0, 14, 10);
 			controls.Children.Add(control);
@@ -348,7 +348,7 @@ public sealed partial class MainWindow
 		Ui.Debounce(search, content, () => ScheduleCatalogRender(cards));
 		// The first render is forced so the grid fills before any input arrives.
 		ScheduleCatalogRender(cards, true);
-		_body.Content = new Border { Background = Ui.Canvas, Padding = new(HeaderSolidOffset, ModalRadius, HeaderSolidOffset, 0), Child = content };
+		_body.Content = new Border { Background = Ui.Canvas, Padding = new(40, 28, 40, 0), Child = content };
 	}
 
 	// The title page is OpenDetailAsync (MainWindow.47.cs); the modal detail sheet below is another

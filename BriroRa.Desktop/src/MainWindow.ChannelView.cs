@@ -175,7 +175,7 @@ public sealed partial class MainWindow
         channelName.MaxLines = 1;
         channelName.TextTrimming = TextTrimming.CharacterEllipsis;
         channelName.TextWrapping = TextWrapping.NoWrap;
-        panel.title = Ui.Text("", ModalRadius, Ui.TextPrimary, FontWeight.Bold);
+        panel.title = Ui.Text("", 28, Ui.TextPrimary, FontWeight.Bold);
         panel.title.MaxLines = 2;
         panel.title.TextTrimming = TextTrimming.CharacterEllipsis;
         panel.title.LineHeight = 34;
@@ -233,11 +233,11 @@ public sealed partial class MainWindow
         var meta = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-            ColumnSpacing = ModalRadius,
-            Margin = new Thickness(ModalRadius, WallTilt)
+            ColumnSpacing = 28,
+            Margin = new Thickness(28, 24)
         };
         panel.logoTint = AmbientColor.Canvas;
-        meta.Children.Add(ChannelLogo(channel, 128, SidebarNarrow,
+        meta.Children.Add(ChannelLogo(channel, 128, 72,
             // The logo colour can arrive later; it tints the ambience while no artwork shows.
             12, panel.SetTint));
         Grid.SetColumn(copy, 1);

@@ -49,8 +49,7 @@ public sealed partial class MainWindow
             LineSpacing = 8
         };
 
-        // Section spacing reuses ModalRadius, so it changes together with that value.
-        var content = new StackPanel { Name = "SettingsTabContent", Spacing = ModalRadius };
+        var content = new StackPanel { Name = "SettingsTabContent", Spacing = 28 };
         _settingsSections = sections;
         foreach (var (title, body) in sections)
         {
@@ -92,9 +91,7 @@ public sealed partial class MainWindow
             Background = Ui.Gradient(true, (Accent.With(Accent.Main, 0.5), 0), (Color.Parse("#1AFFFFFF"), 0.35), (Color.Parse("#00FFFFFF"), 1))
         };
         var column = Ui.Stack(26, heading, tabBar, divider, content);
-        // The horizontal margins reuse HeaderSolidOffset, which keeps the column lined up with the
-        // header.
-        column.Margin = new Thickness(HeaderSolidOffset, 44, HeaderSolidOffset, 56);
+        column.Margin = new Thickness(40, 44, 40, 56);
         column.MaxWidth = 860;
         column.HorizontalAlignment = HorizontalAlignment.Left;
 
@@ -301,7 +298,7 @@ public sealed partial class MainWindow
             };
             var ring = new Border
             {
-                Width = ModalShadow, Height = ModalShadow, CornerRadius = new CornerRadius(18), BorderThickness = new Thickness(2),
+                Width = 36, Height = 36, CornerRadius = new CornerRadius(18), BorderThickness = new Thickness(2),
                 BorderBrush = chosen ? Brushes.White : Brushes.Transparent,
                 Child = swatch
             };

@@ -304,7 +304,7 @@ public sealed partial class MainWindow
         {
             row.TextWrapping = TextWrapping.NoWrap;
             row.TextTrimming = TextTrimming.CharacterEllipsis;
-            row.MaxWidth = FirstRowPeek;
+            row.MaxWidth = 180;
         }
         var expiryRow = Ui.Row(5, _accountExpiryDot, _accountExpiryLabel, _accountExpiryDate);
         _accountExpiryStatus = new Border

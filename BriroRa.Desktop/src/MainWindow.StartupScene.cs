@@ -154,8 +154,8 @@ public sealed partial class MainWindow
                     sparkle
                 }
             };
-            Canvas.SetLeft(container, x - WallTilt);
-            Canvas.SetTop(container, y - WallTilt);
+            Canvas.SetLeft(container, x - 24);
+            Canvas.SetTop(container, y - 24);
             canvas.Children.Add(container);
             return container;
         }

@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
             13, Ui.TextSecondary);
         hint.Name = "EpisodesLoadingHint";
         hint.IsVisible = false;
-        hint.MaxWidth = LiveSidebarMaximum;
+        hint.MaxWidth = 640;
         hint.HorizontalAlignment = HorizontalAlignment.Left;
         var section = Ui.Stack(12,
             Ui.Text(L.T("Episoden", "Episodes"), 20, Ui.TextPrimary, FontWeight.SemiBold),

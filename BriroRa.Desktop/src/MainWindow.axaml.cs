@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
                 past ? Ui.TextSecondary : Ui.TextPrimary, FontWeight.SemiBold));
             if (!string.IsNullOrWhiteSpace(entry.Description))
             {
-                var desc = GuideText(entry.Description, largeText ? 16 : WallColumns, Ui.TextSecondary);
+                var desc = GuideText(entry.Description, largeText ? 16 : 13, Ui.TextSecondary);
                 desc.LineHeight = largeText ? 23 : 19;
                 texts.Children.Add(desc);
             }
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
             else if (past && channel.ArchiveDays > 0)
             {
                 texts.Children.Add(Ui.Text(L.T("Nicht im Archiv", "Not available for replay"),
-                    largeText ? WallColumns : 11, Ui.TextTertiary));
+                    largeText ? 13 : 11, Ui.TextTertiary));
             }
             return content;
         }
@@ -425,7 +425,7 @@ public sealed partial class MainWindow : Window
             // onAir means the selected entry is airing now. With no selection, the page treats
             // the channel as live.
             var onAir = selected?.IsOnAir(now) ?? false;
-            var programme = Ui.Text(selected?.Title ?? channel.DisplayName, WallTilt,
+            var programme = Ui.Text(selected?.Title ?? channel.DisplayName, 24,
                 Ui.TextPrimary, FontWeight.Bold);
             programme.MaxLines = 1;
             programme.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -485,7 +485,7 @@ public sealed partial class MainWindow : Window
             actions.Margin = new(0, 6, 0, 0);
             context.Children.Add(actions);
 
-            var header = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = WallGap };
+            var header = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 22 };
             var mark = can.ChannelLogo(channel, 96, 60, 10, null);
             mark.VerticalAlignment = VerticalAlignment.Top;
             header.Children.Add(mark);
@@ -494,7 +494,7 @@ public sealed partial class MainWindow : Window
 
             detail.Content = new Border
             {
-                Child = header, Padding = new(WallGap, 18),
+                Child = header, Padding = new(22, 18),
                 CornerRadius = new(14),
                 Background = NavigationPreferences.NewDesign
                     ? Ui.Gradient(false, ("#17FFFFFF", 0), ("#08FFFFFF", 1))
