@@ -117,7 +117,7 @@ public sealed partial class MainWindow
 		{
 			var progress = ResumeProgress(item);
 			// The rail width is the card width scaled by watch progress, rounded to whole pixels;
-			// a fraction of .5 on a 160 wide card gives 80.
+			// a fraction of .5 on a 154 wide card gives 77.
 			rail.Width = Math.Round(CardTitleWidth * (progress?.Fraction ?? 0));
 			// Outside history the caption shows only while the text is visible, which keeps hidden
 			// cards from holding stale text.
