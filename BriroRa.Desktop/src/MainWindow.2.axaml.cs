@@ -35,7 +35,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class jg
+    private sealed partial class LoginStage
     {
         public MainWindow cla;
         public Grid root;
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
     private sealed class LineChoice
     {
         public ProviderProfile line;
-        public jg scope;
+        public LoginStage scope;
         public Func<Task> switchLine;
         internal Task SwitchAsync()
         {
