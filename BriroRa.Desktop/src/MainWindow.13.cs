@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         // Profiles are ordered by last use, newest first, and capped at four. A line never used
         // has the default LastUsed and sorts last. No lines at all means first start.
         var quickLines = _lines.All.OrderByDescending(l => l.LastUsed).Take(4).ToArray();
-        var scope = new LoginStage { cla = this, root = root, user = user, signIn = signIn };
+        var scope = new LoginStage { owner = this, root = root, user = user, signIn = signIn };
 
         // Caption above each form field.
         static TextBlock Label(string text) => Ui.Text(text, 13, Brush.Parse("#A9ADBA"), FontWeight.SemiBold);

@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class LoginStage
     {
-        public MainWindow cla;
+        public MainWindow owner;
         public Grid root;
         public Canvas wallHost;
         public Viewbox formHost, whoHost;
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
         public Func<Task> switchLine;
         internal Task SwitchAsync()
         {
-            return scope.cla.SwitchLineAsync(line);
+            return scope.owner.SwitchLineAsync(line);
         }
     }
     private sealed class LineTile
@@ -140,12 +140,12 @@ public sealed partial class MainWindow : Window
         {
             // Ignored while a sign-in is running or another line switch is in progress, so two
             // switches never overlap.
-            if (!choice.scope.signIn.IsEnabled || choice.scope.cla._switchingLine)
+            if (!choice.scope.signIn.IsEnabled || choice.scope.owner._switchingLine)
                 return;
             Busy(tile);
             // The delegate is created once and cached on the choice, so repeated clicks reuse the
             // same Func.
-            choice.scope.cla.Run(choice.switchLine ??= choice.SwitchAsync);
+            choice.scope.owner.Run(choice.switchLine ??= choice.SwitchAsync);
         }
     }
     internal sealed class SpinnerArc
