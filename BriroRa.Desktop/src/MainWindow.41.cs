@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private sealed partial class StartShelves
     {
-        public MainWindow cuz = null!;
+        public MainWindow owner = null!;
         public ProfileStore profile = null!;
         public Dictionary<string, (string, CatalogItem[], Control)> shelves = new();
         public int generation;
@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         internal void Render()
         {
             // The handler can fire after the profile it was produced for has closed.
-            if (!ReferenceEquals(profile, cuz._profile)) return;
+            if (!ReferenceEquals(profile, owner._profile)) return;
             var groups = new List<(string Key, string Title, CatalogItem[] Items, string? ListId)>
             {
                 ("favorites", L.T("Favoriten", "Favorites"), profile.Data.Favorites.DistinctBy(i => i.Key).ToArray(), null)
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
             foreach (var group in groups)
             {
                 // A rebuild reuses the exact controls for identical rows.
-                if (shelves.TryGetValue(group.Key, out var shelf) && generation == cuz._catalogGeneration
+                if (shelves.TryGetValue(group.Key, out var shelf) && generation == owner._catalogGeneration
                     && shelf.Item1 == group.Title && shelf.Item2.SequenceEqual(group.Items))
                 {
                     views.Add(shelf.Item3);
@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
                 if (group.Items.Length != 0)
                 {
                     // Non-empty rows get a fresh shelf of cards each time they are not reused.
-                    view = cuz.Shelf(group.Title, group.Items.Select(item => cuz.MediaCard(item, false, group.ListId, false)));
+                    view = owner.Shelf(group.Title, group.Items.Select(item => owner.MediaCard(item, false, group.ListId, false)));
                     // Preserve the bar's scroll when it lands back in place.
                     var offset = shelf.Item3?.GetLogicalDescendants().OfType<ScrollViewer>().FirstOrDefault()?.Offset ?? default;
                     // A fresh shelf has no layout yet, so an offset set now would be clamped to
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
                 // Favorites and watch-later get no list menu, so only the user's own lists can be
                 // managed from their row.
                 if (group.ListId is { } listId && listId != later?.Id)
-                    cuz.AttachListMenu(view, profile, listId, group.Title);
+                    owner.AttachListMenu(view, profile, listId, group.Title);
                 // The cache is keyed by group key and holds title, items and control for the reuse
                 // check on the next render.
                 shelves[group.Key] = (group.Title, group.Items, view);
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
             // groups.
             foreach (var stale in shelves.Keys.Except(groups.Select(g => g.Key)).ToArray())
                 shelves.Remove(stale); // a list deleted since
-            generation = cuz._catalogGeneration;
+            generation = owner._catalogGeneration;
             // Reorders the row controls in place so that reused rows stay in the tree and keep
             // their state. Only positions that differ from the wanted order are touched.
             for (var i = 0; i < views.Count; i++)
@@ -128,14 +128,14 @@ public sealed partial class MainWindow : Window
             // in place, taken from the cache filled above.
             overview.Children.Clear();
             foreach (var group in groups)
-                overview.Children.Add(cuz.ListTile(group.Key, later?.Id, group.Title, group.Items, shelves[group.Key].Item3));
-            overview.Children.Add(cuz.NewListTile());
+                overview.Children.Add(owner.ListTile(group.Key, later?.Id, group.Title, group.Items, shelves[group.Key].Item3));
+            overview.Children.Add(owner.NewListTile());
         }
 
         // The catalogue signals are followed for exactly as long as the page hangs in the visual tree.
-        internal void OnAttached(object? sender, VisualTreeAttachmentEventArgs e) => cuz.CatalogChanged += Render;
+        internal void OnAttached(object? sender, VisualTreeAttachmentEventArgs e) => owner.CatalogChanged += Render;
 
-        internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => cuz.CatalogChanged -= Render;
+        internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => owner.CatalogChanged -= Render;
     }
 
     /// <summary>The menu of one of the user's own list rows: delete the list, with undo.</summary>

@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window {
     // kept current by StartShelves while the page is shown.
     private void ShowLists() {
         var shelves = new StartShelves {
-            cuz = this, profile = _profile!, shelves = new(), generation = _catalogGeneration,
+            owner = this, profile = _profile!, shelves = new(), generation = _catalogGeneration,
             rows = Ui.Stack(36), overview = new WrapPanel()
         };
         var header = Ui.Stack(10, Ui.Text(L.T("Meine Listen", "My lists"), 36, Ui.TextPrimary, FontWeight.Bold),
