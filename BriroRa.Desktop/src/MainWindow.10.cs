@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
         var detail = new ContentControl { Name = "LiveGuideDetail" };
         var scope = new GuideScope
         {
-            can = this, open = open, detail = detail, windowStart = windowStart, windowEnd = windowEnd,
+            owner = this, open = open, detail = detail, windowStart = windowStart, windowEnd = windowEnd,
             nowFraction = nowFraction, navigate = navigate,
             minute = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) }
         };

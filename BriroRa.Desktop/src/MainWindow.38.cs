@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
             name.LineHeight = 16;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             Grid.SetColumn(name, 1);
-            chips.Children.Add(can.ChannelLogo(channel, 64, HeaderSolidOffset, 8));
+            chips.Children.Add(owner.ChannelLogo(channel, 64, HeaderSolidOffset, 8));
             chips.Children.Add(name);
             grid.Children.Add(chips);
 
@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
             }
 
             var cursor = windowStart;
-            var programmes = can.GuideEntries(channel)
+            var programmes = owner.GuideEntries(channel)
                 .Where(InGuide)
                 .ToArray();
             foreach (var entry in programmes)
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
 
         internal void Later() => navigate(60);
 
-        internal bool IsChosen(BriroRa.Core.CatalogItem c) => c.Key == can._liveGuideChosen;
+        internal bool IsChosen(BriroRa.Core.CatalogItem c) => c.Key == owner._liveGuideChosen;
 
         /// <summary>
         /// A null offset asks navigate to rebuild at the current position without moving in time; 0
@@ -191,13 +191,13 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            can.GuideChanged += Refresh;
+            owner.GuideChanged += Refresh;
             minute.Start();
         }
 
         internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            can.GuideChanged -= Refresh;
+            owner.GuideChanged -= Refresh;
             minute.Stop();
         }
     }

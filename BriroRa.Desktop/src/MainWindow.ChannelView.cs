@@ -26,7 +26,7 @@ public sealed partial class MainWindow
         // first at index 0, which SelectedIndex selects.
         var days = entries.Where(e => e.End <= DateTimeOffset.Now).Select(e => e.Start.ToLocalTime().Date)
             .Distinct().OrderDescending().ToArray();
-        var schedule = new GuideTabs { can = this, channel = channel, entries = entries, largeText = largeText, start = start };
+        var schedule = new GuideTabs { owner = this, channel = channel, entries = entries, largeText = largeText, start = start };
         schedule.picker = new ComboBox
         {
             ItemsSource = new[] { new Category("all", L.T("Alle Tage", "All days"), false) }
@@ -105,7 +105,7 @@ public sealed partial class MainWindow
     {
         var stage = new Grid { Name = "LiveStage", MinHeight = 232 };
         var atmosphere = new Ambience();
-        var panel = new LiveNowPanel { can = this, channel = channel, ambience = atmosphere };
+        var panel = new LiveNowPanel { owner = this, channel = channel, ambience = atmosphere };
         var canvas = ((ISolidColorBrush)Ui.Surface).Color;
         // The neutral canvas tint yields a transparent layer, so no glow is drawn until a real
         // logo colour arrives.

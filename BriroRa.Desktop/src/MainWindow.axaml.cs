@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
     /// <summary>Previous- or upcoming-programmes list for one live channel.</summary>
     private sealed partial class GuideTabs
     {
-        public MainWindow can;
+        public MainWindow owner;
         public CatalogItem channel;
         public IReadOnlyList<EpgEntry> entries;
         public bool largeText, history;
@@ -69,8 +69,8 @@ public sealed partial class MainWindow : Window
             // Start over replays the programme on air from its beginning out of the archive.
             if (entry.CanStartOver(channel, now))
             {
-                var over = can.ActionButton(L.T("Von vorne", "Start over"), "rewind", "glass",
-                    () => start(can._xc.StartOver(channel, entry, DateTimeOffset.UtcNow)));
+                var over = owner.ActionButton(L.T("Von vorne", "Start over"), "rewind", "glass",
+                    () => start(owner._xc.StartOver(channel, entry, DateTimeOffset.UtcNow)));
                 over.Margin = new(18 + timeColumn, 10, 18, 0);
                 over.HorizontalAlignment = HorizontalAlignment.Left;
                 card.Children.Add(over);
@@ -105,8 +105,8 @@ public sealed partial class MainWindow : Window
             content.Children.Add(texts);
             if (entry.CanReplay(channel, now))
             {
-                var replay = can.ActionButton(L.T("Nachholen", "Watch replay"), "rewind", "glass",
-                    () => start(can._xc.Catchup(channel, entry, DateTimeOffset.UtcNow)));
+                var replay = owner.ActionButton(L.T("Nachholen", "Watch replay"), "rewind", "glass",
+                    () => start(owner._xc.Catchup(channel, entry, DateTimeOffset.UtcNow)));
                 replay.VerticalAlignment = VerticalAlignment.Center;
                 replay.Margin = new(14, 0, 0, 0);
                 Grid.SetColumn(replay, 2);
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
         public Ambience ambience;
         public string? shown;
         public CancellationTokenSource? lookup;
-        public MainWindow can;
+        public MainWindow owner;
         public CatalogItem channel;
         public HeroBackdrop backdrop;
         public TextBlock title;
@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
             ambience.Set(logoTint);
             // With no current programme, artwork lookup disabled, or adult content whose artwork
             // is hidden, the panel keeps only the logo tint.
-            if (programme is null || !can._tmdb.Enabled || can.IsAdultContent(channel) && !can.AdultArtworkVisible)
+            if (programme is null || !owner._tmdb.Enabled || owner.IsAdultContent(channel) && !owner.AdultArtworkVisible)
             {
                 return;
             }
@@ -338,7 +338,7 @@ public sealed partial class MainWindow : Window
                 // The hold delay means quick programme changes cancel the lookup before any
                 // backdrop request is made.
                 await Task.Delay(DetailHoldMs, current.Token);
-                var path = await can.LiveBackdropAsync(programme, channel, current.Token);
+                var path = await owner.LiveBackdropAsync(programme, channel, current.Token);
                 if (path.Length > 0 && await backdrop.ShowAsync(path, true) && !current.IsCancellationRequested)
                 {
                     art.Opacity = 1;
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
         internal void Refresh()
         {
             var now = DateTimeOffset.Now;
-            var entries = can.GuideEntries(channel);
+            var entries = owner.GuideEntries(channel);
             var current = entries.FirstOrDefault(entry => entry.IsOnAir(now));
             // Next-up is the first entry starting at or after the current programme's end. When
             // nothing is on air, it is the first entry starting from now.
@@ -388,14 +388,14 @@ public sealed partial class MainWindow : Window
         {
             // Subscribing on attach and unsubscribing on detach keeps the window's event from
             // holding a detached panel.
-            can.GuideChanged += Refresh;
+            owner.GuideChanged += Refresh;
             timer.Start();
             Refresh();
         }
 
         internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            can.GuideChanged -= Refresh;
+            owner.GuideChanged -= Refresh;
             timer.Stop();
             // Detaching cancels any pending lookup. Clearing shown forces the next attach to look
             // the backdrop up again.
@@ -407,7 +407,7 @@ public sealed partial class MainWindow : Window
     /// <summary>Full-width live guide detail opened from a channel tile.</summary>
     private sealed partial class GuideScope
     {
-        public MainWindow can;
+        public MainWindow owner;
         public Func<CatalogItem, EpgEntry?, Task> open;
         public ContentControl detail;
         public DateTimeOffset windowStart;
@@ -420,7 +420,7 @@ public sealed partial class MainWindow : Window
         internal void Open(CatalogItem channel, EpgEntry? selected)
         {
             // Records which channel's guide was opened last.
-            can._liveGuideChosen = channel.Key;
+            owner._liveGuideChosen = channel.Key;
             var now = DateTimeOffset.Now;
             // onAir means the selected entry is airing now. With no selection, the page treats
             // the channel as live.
@@ -457,13 +457,13 @@ public sealed partial class MainWindow : Window
             // replay. Otherwise a start time or a not-in-archive note is shown.
             if (selected is null || onAir)
             {
-                var watch = can.ActionButton(L.T("Live ansehen", "Watch live"), "play", "primary", () => open(channel, null));
+                var watch = owner.ActionButton(L.T("Live ansehen", "Watch live"), "play", "primary", () => open(channel, null));
                 watch.Name = "GuideWatchLive";
                 actions.Children.Add(watch);
             }
             else if (selected.CanReplay(channel, now))
             {
-                var replay = can.ActionButton(L.T("Nachholen", "Watch replay"), "rewind", "primary",
+                var replay = owner.ActionButton(L.T("Nachholen", "Watch replay"), "rewind", "primary",
                     () => open(channel, selected));
                 replay.Name = "GuideReplay";
                 actions.Children.Add(replay);
@@ -479,14 +479,14 @@ public sealed partial class MainWindow : Window
             // live stream.
             if (selected is not null && !onAir)
             {
-                actions.Children.Add(can.ActionButton(L.T("Sender einschalten", "Watch channel"), "tv",
+                actions.Children.Add(owner.ActionButton(L.T("Sender einschalten", "Watch channel"), "tv",
                     "glass", () => open(channel, null)));
             }
             actions.Margin = new(0, 6, 0, 0);
             context.Children.Add(actions);
 
             var header = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 22 };
-            var mark = can.ChannelLogo(channel, 96, 60, 10, null);
+            var mark = owner.ChannelLogo(channel, 96, 60, 10, null);
             mark.VerticalAlignment = VerticalAlignment.Top;
             header.Children.Add(mark);
             Grid.SetColumn(context, 1);
