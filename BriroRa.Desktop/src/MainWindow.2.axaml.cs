@@ -87,17 +87,17 @@ public sealed partial class MainWindow : Window
             else
                 addTile.Focus();
         }
-        internal void OnAddProfile(object a, RoutedEventArgs b)
+        internal void OnAddProfile(object sender, RoutedEventArgs e)
         {
             ShowPanel(true);
         }
-        internal void OnShowProfiles(object a, RoutedEventArgs b)
+        internal void OnShowProfiles(object sender, RoutedEventArgs e)
         {
             ShowPanel(false);
         }
         // Back leaves the sign-in form for the profile selector, so the
         // remaining profiles are still reachable after starting "Add profile".
-        internal void OnKeyDown(object a, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Back && formHost.IsVisible && !firstStart && signIn.IsEnabled)
             {
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
     {
         public Button tile;
         public LineChoice choice;
-        internal void OnClick(object a, RoutedEventArgs b)
+        internal void OnClick(object sender, RoutedEventArgs e)
         {
             // Ignored while a sign-in is running or another line switch is in progress, so two
             // switches never overlap.
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
             spin.IterationBehavior = Avalonia.Rendering.Composition.Animations.AnimationIterationBehavior.Forever;
             visual.StartAnimation("RotationAngle", spin);
         }
-        internal void OnArcAttached(object a, VisualTreeAttachmentEventArgs b)
+        internal void OnArcAttached(object sender, VisualTreeAttachmentEventArgs e)
         {
             StartSpin();
         }
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
         public MainWindow owner;
         public CancellationToken ct;
         public Grid root;
-        internal void ToggleReveal(object a, RoutedEventArgs b)
+        internal void ToggleReveal(object sender, RoutedEventArgs e)
         {
             // '\0' means no masking, so this flips between shown and masked text and updates the
             // accessible name and tooltip to describe the next action.
@@ -301,11 +301,11 @@ public sealed partial class MainWindow : Window
                 });
             }
         }
-        internal async void OnSignInClick(object a, RoutedEventArgs b)
+        internal async void OnSignInClick(object sender, RoutedEventArgs e)
         {
             await SubmitAsync();
         }
-        internal void OnUserKeyDown(object a, KeyEventArgs e)
+        internal void OnUserKeyDown(object sender, KeyEventArgs e)
         {
             // From username, Enter moves to the password rather than submitting
             // while the password is still empty.
@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             password.Focus();
         }
-        internal async void OnPasswordKeyDown(object a, KeyEventArgs e)
+        internal async void OnPasswordKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Enter) return;
             e.Handled = true;
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
         public ProviderProfile line;
         public SignInForm form;
         public Func<Task> switchLine;
-        internal void OnClick(object a, RoutedEventArgs b)
+        internal void OnClick(object sender, RoutedEventArgs e)
         {
             // Switching is blocked while the sign-in form is busy, the same gate the form uses for
             // its own submit.
@@ -353,18 +353,18 @@ public sealed partial class MainWindow : Window
     {
         public MainWindow owner;
         public LayoutTransformControl scaledHeader;
-        internal void OnHeaderSizeChanged(object a, SizeChangedEventArgs b)
+        internal void OnHeaderSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // The scaled header's measured height feeds the chrome layout, so it is stored before
             // UpdateChrome runs.
             owner._headerHeight = scaledHeader.Bounds.Height;
             owner.UpdateChrome();
         }
-        internal void OnSizeChanged(object a, SizeChangedEventArgs b)
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             owner.UpdateChrome();
         }
-        internal void OnHeaderPropertyChanged(object a, AvaloniaPropertyChangedEventArgs e)
+        internal void OnHeaderPropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)
         {
             if (e.Property == Visual.IsVisibleProperty)
                 owner.UpdateChrome();
@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
             // fill is 120px. It is resized again when the track changes size.
             fill.Width = Math.Max(0, track.Bounds.Width * fraction);
         }
-        internal void OnTrackSizeChanged(object a, SizeChangedEventArgs b)
+        internal void OnTrackSizeChanged(object sender, SizeChangedEventArgs e)
         {
             SizeFill();
         }
@@ -433,14 +433,14 @@ public sealed partial class MainWindow : Window
             if (owner.AdultArtworkVisible && host.Child == preview)
                 host.Child = CreateArtwork();
         }
-        internal void OnAttached(object a, VisualTreeAttachmentEventArgs b)
+        internal void OnAttached(object sender, VisualTreeAttachmentEventArgs e)
         {
             // Subscribed only while attached and removed on detach, so detached artwork is not
             // kept alive by the owner's event.
             owner.AdultAccessGranted += RevealIfAllowed;
             RevealIfAllowed();
         }
-        internal void OnDetached(object a, VisualTreeAttachmentEventArgs b)
+        internal void OnDetached(object sender, VisualTreeAttachmentEventArgs e)
         {
             owner.AdultAccessGranted -= RevealIfAllowed;
         }
@@ -458,7 +458,7 @@ public sealed partial class MainWindow : Window
         public ProfileStore profile;
         public TextBox current;
         public MainWindow owner;
-        internal void OnErrorPropertyChanged(object a, AvaloniaPropertyChangedEventArgs e)
+        internal void OnErrorPropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)
         {
             if (e.Property == Visual.IsVisibleProperty)
                 errorRow.IsVisible = error.IsVisible;
@@ -519,11 +519,11 @@ public sealed partial class MainWindow : Window
                 save.IsEnabled = true;
             }
         }
-        internal void OnSaveClick(object a, RoutedEventArgs b)
+        internal void OnSaveClick(object sender, RoutedEventArgs e)
         {
             owner.Run(SaveAsync);
         }
-        internal void OnKeyDown(object a, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
@@ -537,7 +537,7 @@ public sealed partial class MainWindow : Window
                 dialog.Close(false);
             }
         }
-        internal void OnClosing(object a, WindowClosingEventArgs e)
+        internal void OnClosing(object sender, WindowClosingEventArgs e)
         {
             // Never abandon a running save: its write may still land after the
             // dialog is gone.
@@ -548,7 +548,7 @@ public sealed partial class MainWindow : Window
             if (!busy)
                 dialog.Close(false);
         }
-        internal void OnOpened(object a, EventArgs b)
+        internal void OnOpened(object sender, EventArgs e)
         {
             (action == MainWindow.PinAction.Setup ? next : current).Focus();
         }
