@@ -408,9 +408,9 @@ public sealed partial class MainWindow : Window
             // "20.0 of 80 MB"; with no size only the generic text is shown.
             detail.Text = megabytes > 0 ? (fraction * megabytes).ToString("0.0", L.Culture) + L.T(" von ", " of ") + megabytes.ToString("0.0", L.Culture) + " MB" : L.T("Wird heruntergeladen …", "Downloading …");
         }
-        internal Task<string> DownloadAsync(AppRelease r, IProgress<double> p, CancellationToken c)
+        internal Task<string> DownloadAsync(AppRelease release, IProgress<double> progress, CancellationToken ct)
         {
-            return UpdateDownload.DownloadAsync(r, Path.Combine(owner._profileDirectory, "updates"), p, c, null, OperatingSystem.IsMacOS() ? ".dmg" : ".exe");
+            return UpdateDownload.DownloadAsync(release, Path.Combine(owner._profileDirectory, "updates"), progress, ct, null, OperatingSystem.IsMacOS() ? ".dmg" : ".exe");
         }
     }
     private sealed class AdultArtwork
