@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
         if (_downloads is not { } manager || details.Episodes.Count == 0) return;
         var item = details.Item;
         var dialog = ModalWindow(L.T("Episoden herunterladen", "Download episodes"), 640);
-        var seasons = details.Episodes.Select(erg => erg.Season).Distinct().Order().ToArray();
+        var seasons = details.Episodes.Select(e => e.Season).Distinct().Order().ToArray();
         // The selection persists across season switches, holding keys from any season. Only the
         // visible season's rows are rebuilt.
         var selected = new HashSet<string>();
@@ -400,7 +400,7 @@ public sealed partial class MainWindow : Window
             // Rows are rebuilt from the selection every time, so their checks and backgrounds
             // always reflect the current selection set.
             list.Children.Clear();
-            foreach (var episode in details.Episodes.Where(erg => erg.Season == season).OrderBy(erg => erg.Number))
+            foreach (var episode in details.Episodes.Where(e => e.Season == season).OrderBy(e => e.Number))
             {
                 var key = item.Key + ":" + episode.Id;
                 var check = new CheckBox { IsChecked = selected.Contains(key), MinWidth = 0 };
@@ -441,10 +441,10 @@ public sealed partial class MainWindow : Window
                 };
                 list.Children.Add(row);
             }
-            var all = details.Episodes.Where(erg => erg.Season == season).ToArray();
+            var all = details.Episodes.Where(e => e.Season == season).ToArray();
             // "Whole season" is ticked only when the season has episodes and every one of them is
             // selected.
-            everything.IsChecked = all.Length > 0 && all.All(erg => selected.Contains(item.Key + ":" + erg.Id));
+            everything.IsChecked = all.Length > 0 && all.All(e => selected.Contains(item.Key + ":" + e.Id));
             summary.Text = selected.Count == 0
                 ? L.T("Wähle mindestens eine Episode aus.", "Choose at least one episode.")
                 : L.T($"{selected.Count} Episoden ausgewählt", $"{selected.Count} episodes selected");
@@ -462,10 +462,10 @@ public sealed partial class MainWindow : Window
         everything.IsCheckedChanged += (_, _) =>
         {
             if (updating) return;
-            foreach (var erg in details.Episodes)
-                if (erg.Season == season)
-                    if (everything.IsChecked == true) selected.Add(item.Key + ":" + erg.Id);
-                    else selected.Remove(item.Key + ":" + erg.Id);
+            foreach (var episode in details.Episodes)
+                if (episode.Season == season)
+                    if (everything.IsChecked == true) selected.Add(item.Key + ":" + episode.Id);
+                    else selected.Remove(item.Key + ":" + episode.Id);
             UpdateEpisodeDownload();
         };
         start.Click += async (_, _) =>
@@ -507,8 +507,8 @@ public sealed partial class MainWindow : Window
         // non-empty selection.
         if (!await ShowModalAsync<bool>(dialog) || selected.Count == 0) return;
         var chosen = details.Episodes
-            .Where(erg => selected.Contains(item.Key + ":" + erg.Id))
-            .OrderBy(erg => erg.Season).ThenBy(erg => erg.Number).ToArray();
+            .Where(e => selected.Contains(item.Key + ":" + e.Id))
+            .OrderBy(e => e.Season).ThenBy(e => e.Number).ToArray();
         await StartDownloadsAsync(item, chosen, confirmed: true);
     }
 
