@@ -154,11 +154,11 @@ public sealed partial class MainWindow : Window
             return _paletteIndex;
         // The snapshot is captured on the UI thread so the background build never reads the
         // dictionaries while they change.
-        var snapshot = kinds.Select(k => (k, _catalog.GetValueOrDefault(k) ?? [],
-            _categories.GetValueOrDefault(k))).ToArray();
+        var snapshot = kinds.Select(k => (Kind: k, Items: _catalog.GetValueOrDefault(k) ?? [],
+            Categories: _categories.GetValueOrDefault(k))).ToArray();
         _paletteSource = key;
         return _paletteIndex = Task.Run(() => snapshot.SelectMany(s =>
-            PaletteSearch.Index(s.k, s.Item2, s.Item3)).ToArray());
+            PaletteSearch.Index(s.Kind, s.Items, s.Categories)).ToArray());
     }
 
     PaletteEntry[] PaletteCommands()
