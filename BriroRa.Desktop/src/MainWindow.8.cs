@@ -124,10 +124,10 @@ public sealed partial class MainWindow : Window
         // with an empty kicker. It ensures a non-empty catalog always yields a slide.
         if (slides.Count == 0)
         {
-            var anyPoster = (movies.FirstOrDefault() ?? series.FirstOrDefault());
-            if (anyPoster is not null)
+            var firstTitle = (movies.FirstOrDefault() ?? series.FirstOrDefault());
+            if (firstTitle is not null)
             {
-                slides.Add(new BillboardSlide(anyPoster, ""));
+                slides.Add(new BillboardSlide(firstTitle, ""));
             }
         }
 
