@@ -154,8 +154,8 @@ public sealed partial class MainWindow : Window
     {
         var now = DateTimeOffset.UtcNow;
         EpgEntry? current = null;
-        var upcoming = GuideEntries(channel);
-        foreach (var programme in upcoming)
+        var entries = GuideEntries(channel);
+        foreach (var programme in entries)
         {
             if (programme.IsOnAir(now)) { current = programme; continue; }
             if (programme.Start >= now) return (current, programme);
