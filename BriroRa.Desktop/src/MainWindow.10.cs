@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
-using CatalogEntity = BriroRa.Core.CatalogItem;
 using AvaloniaApp = Avalonia.Application;
 
 namespace BriroRa.Desktop;
@@ -22,10 +21,10 @@ public sealed partial class MainWindow : Window
     /// current time, navigate(±60) steps an hour and navigate(null) redraws in place.
     /// </summary>
     private Control LiveGuide(
-        IReadOnlyList<CatalogEntity> channels,
+        IReadOnlyList<CatalogItem> channels,
         int shiftMinutes,
         Action<int?> navigate,
-        Func<CatalogEntity, EpgEntry?, Task> open)
+        Func<CatalogItem, EpgEntry?, Task> open)
     {
         var now = DateTimeOffset.Now;
         var windowStart = GuideWindowStart(now, shiftMinutes);
@@ -72,7 +71,7 @@ public sealed partial class MainWindow : Window
             ItemsSource = channels,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            ItemTemplate = new FuncDataTemplate<CatalogEntity>(scope.Channel, false)
+            ItemTemplate = new FuncDataTemplate<CatalogItem>(scope.Channel, false)
         };
         rows.Classes.Add("guide-rows");
 
@@ -155,7 +154,7 @@ public sealed partial class MainWindow : Window
         return timeline;
     }
 
-    private async Task ShowLiveChannelAsync(CatalogEntity item)
+    private async Task ShowLiveChannelAsync(CatalogItem item)
     {
         // NextPage supplies the token for this page load, so the loading state and the live page
         // both belong to this navigation.
