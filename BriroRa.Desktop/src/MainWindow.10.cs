@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
-using AvaloniaApp = Avalonia.Application;
 
 namespace BriroRa.Desktop;
 

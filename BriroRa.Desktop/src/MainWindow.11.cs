@@ -29,7 +29,6 @@ using BriroRa.Core;
 using LibVLCSharp.Shared;
 using LibVLC = LibVLCSharp.Shared.LibVLC;
 using LibVLCMedia = LibVLCSharp.Shared.Media;
-using AvaloniaApp = Avalonia.Application;
 using LibVLCSharp.Avalonia;
 using AvaloniaPoint = Avalonia.Point;
 using AvaloniaVector = Avalonia.Vector;
