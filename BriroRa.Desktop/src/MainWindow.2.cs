@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
 {
     // Preview state key: resolved art plus the facts and plot the panel shows.
     private string PreviewSignature(CatalogItem item, TitleDetails? details) =>
-        string.Join((char)10, PreviewArtwork(item, details), TitleLogo(item, details),
+        string.Join('\n', PreviewArtwork(item, details), TitleLogo(item, details),
             string.Join('|', TitleFacts(item, details)), details?.Plot ?? item.Plot);
 
     /// Hover preview card: art with the title mark, an action row, then facts
@@ -404,7 +404,7 @@ public sealed partial class MainWindow : Window
         // Prefetch is given a hover check, so it can tell whether the play button is under the
         // pointer.
         PrefetchResume(item, () => play.IsPointerOver);
-        ((Button)play).Tag = (Action)(() => Refit());
+        play.Tag = (Action)(() => Refit());
         var actions = Ui.Row(10, play, FavoriteButton(item, !detail));
         actions.Margin = new Thickness(0, 6, 0, 0);
         if (!detail)
