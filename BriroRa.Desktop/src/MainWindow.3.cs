@@ -448,7 +448,7 @@ public sealed partial class MainWindow : Window
         if (entry.Item is { } item)
         {
             var live = item.Kind == MediaKind.Live;
-            var frame = new Border
+            thumb = new Border
             {
                 Width = live ? 48 : 28,
                 Height = live ? 32 : 40,
@@ -457,16 +457,14 @@ public sealed partial class MainWindow : Window
                 Background = Ui.Hairline,
                 Child = live ? ChannelLogo(item, 48, 32, 5) : MediaPreview(item, item.Poster, 96, Stretch.UniformToFill)
             };
-            thumb = frame;
         }
         else
         {
-            var icon = new Border
+            thumb = new Border
             {
                 Width = 32, Height = 32, CornerRadius = new CornerRadius(8), Background = Ui.GlassFill,
                 Child = Ui.Icon(entry.Icon, Ui.TextPrimary, 16)
             };
-            thumb = icon;
         }
         thumb.HorizontalAlignment = HorizontalAlignment.Center;
         var title = Ui.Text(entry.Title, 14, weight: FontWeight.SemiBold);
