@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
         {
             // The frame is drawn at its own pixel size from the top-left, so it lines up with the
             // window it was captured from.
-            var mapped = new Image
+            backdrop = new Image
             {
                 Source = frame,
                 Stretch = Stretch.Fill,
@@ -48,7 +48,6 @@ public sealed partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Top,
                 Effect = new BlurEffect { Radius = 30 },
             };
-            backdrop = mapped;
         }
         else
         {
