@@ -121,16 +121,15 @@ public sealed partial class MainWindow : Window
             // The route key stays the untranslated name because Go and the navigation map are
             // keyed by it; only the visible label is localised. Routes without a case, such as
             // "Live TV", show the key itself.
-            var key = route;
-            var label = new TextBlock { Text = key switch { "Start" => L.T("Start", "Home"), "Filme" => L.T("Filme", "Movies"), "Serien" => L.T("Serien", "Series"), "Meine Listen" => L.T("Meine Listen", "My lists"), "Verlauf" => L.T("Verlauf", "History"), _ => key }, FontSize = 14, FontWeight = FontWeight.Medium, VerticalAlignment = VerticalAlignment.Center };
+            var label = new TextBlock { Text = route switch { "Start" => L.T("Start", "Home"), "Filme" => L.T("Filme", "Movies"), "Serien" => L.T("Serien", "Series"), "Meine Listen" => L.T("Meine Listen", "My lists"), "Verlauf" => L.T("Verlauf", "History"), _ => route }, FontSize = 14, FontWeight = FontWeight.Medium, VerticalAlignment = VerticalAlignment.Center };
             if (Motion.Enabled) label.Transitions = new Transitions { new BrushTransition { Property = TextBlock.ForegroundProperty, Duration = TimeSpan.FromMilliseconds(260) } };
             var button = new Button { Content = label, Height = 38, MinHeight = 38, Padding = new Thickness(18, 0), CornerRadius = new CornerRadius(19), VerticalContentAlignment = VerticalAlignment.Center };
             button.Classes.Add("dock-item");
             AutomationProperties.SetName(button, label.Text);
-            button.Click += (_, _) => Go(key);
+            button.Click += (_, _) => Go(route);
             // A second header build overwrites earlier entries for the same key instead of adding
             // duplicates.
-            _navigation[key] = button;
+            _navigation[route] = button;
             items.Children.Add(button);
         }
         var indicator = new Border
