@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
     private Control CardPreviewContent(CatalogItem item, TitleDetails? details, Func<CardPreview?> preview,
         Task settled)
     {
-        var art = new Grid { Height = 180, Background = Ui.Surface, ClipToBounds = true };
+        var art = new Grid { Height = CardPreview.ArtHeight, Background = Ui.Surface, ClipToBounds = true };
         art.Children.Add(MediaPreview(item, PreviewArtwork(item, details), 640, Stretch.UniformToFill));
 
         // Scrim keeps the title card's text legible whatever the poster art.
