@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window
         var dialog = new Window
         {
             Title = title,
-            Width = width + 72,
+            Width = width + ModalShadow * 2,
             SizeToContent = SizeToContent.Height,
             CanResize = false,
             ShowInTaskbar = false,
