@@ -224,12 +224,12 @@ public sealed partial class MainWindow : Window
         Control Hint(string key, string label) => Ui.Row(7, KeyCap(key), Ui.Text(label, 12, Ui.TextSecondary));
 
         // The Esc cap sits beside the field, where macOS search fields put their close button.
-        var dialog = ModalWindow(L.T("Schnellzugriff", "Quick access"), LiveSidebarMaximum);
+        var dialog = ModalWindow(L.T("Schnellzugriff", "Quick access"), 640);
         dialog.WindowStartupLocation = WindowStartupLocation.Manual;
         // The dialog is centred horizontally and placed at 10% of the window height, clamped to
         // 56–110; the shadow is subtracted so the visible frame, not its padding, lands there. At
         // height 800 the offset is 80.
-        dialog.Position = this.PointToScreen(new Point(Math.Max(0.0, (Bounds.Width - LiveSidebarMaximum) / 2.0) - ModalShadow, Math.Clamp(Bounds.Height * 0.1, 56.0, 110.0) - ModalShadow));
+        dialog.Position = this.PointToScreen(new Point(Math.Max(0.0, (Bounds.Width - 640) / 2.0) - ModalShadow, Math.Clamp(Bounds.Height * 0.1, 56.0, 110.0) - ModalShadow));
         _palette = dialog;
         var input = new TextBox { Name = "CommandPaletteInput", Watermark = L.T("Suchen oder Befehl eingeben …", "Search or type a command …"), FontSize = 17 };
         input.Classes.Add("search-input");
@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window
             Name = "CommandPalette",
             Child = Ui.Stack(0, inputRow, ServerLine(), scroller, ServerLine(), footer)
         };
-        dialog.Content = GlassFrame(dialog, body, WallGap);
+        dialog.Content = GlassFrame(dialog, body, 22);
         var rows = new List<(Button Button, PaletteEntry Entry, int Key)>();
         var selected = 0;
         var commands = PaletteCommands();
