@@ -452,7 +452,7 @@ public sealed partial class MainWindow : Window
             {
                 Width = alert ? 26 : 22,
                 Height = alert ? 26 : 22,
-                Child = Ui.Icon(icon, tint, WallGap),
+                Child = Ui.Icon(icon, tint, 22),
             },
         };
         var close = Ui.IconButton("close", L.T("Dialog schließen", "Close dialog"), dismiss);
@@ -508,10 +508,10 @@ public sealed partial class MainWindow : Window
             row.Margin = new Thickness(0, 4, 0, 0);
             body.Children.Add(row);
         }
-        // The left inset is ModalRadius, while the other sides use WallGap or WallTilt, so the
+        // The left inset is ModalRadius, while the other sides use 22 or 24, so the
         // padding is uneven on purpose.
-        body.Margin = alert ? new Thickness(ModalRadius, WallGap, WallGap, 26)
-            : new Thickness(ModalRadius, WallTilt, WallTilt, WallTilt);
+        body.Margin = alert ? new Thickness(ModalRadius, 22, 22, 26)
+            : new Thickness(ModalRadius, 24, 24, 24);
         return GlassFrame(dialog, body, ModalRadius);
     }
 }
