@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         // brand mark, leads back to the start page
         var brand = new Button
         {
-            Content = Ui.Brand(WallTilt),
+            Content = Ui.Brand(24),
             Padding = new Thickness(0),
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Left,
