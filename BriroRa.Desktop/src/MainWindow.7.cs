@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
             // the start button commits the folder after the writability check.
             chosen(folder);
         };
-        var iconHolder = new Border { Width = HeaderSolidOffset, Height = HeaderSolidOffset, CornerRadius = new CornerRadius(11), Background = Ui.GlassFill, Child = Ui.Icon("folder", Ui.TextPrimary, 18) };
+        var iconHolder = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(11), Background = Ui.GlassFill, Child = Ui.Icon("folder", Ui.TextPrimary, 18) };
         var box = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
         box.Children.Add(iconHolder);
         var label = Ui.Stack(2,
