@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             }
 
             var layered = new Panel { Children = { wall } };
-            layered.Effect = new BlurEffect { Radius = ModalRadius };
+            layered.Effect = new BlurEffect { Radius = 28 };
             backdrop = layered;
         }
 
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
             if (Motion.Enabled)
                 bar.Transitions = [new DoubleTransition { Property = Layoutable.WidthProperty, Duration = BillboardTick }];
             billboard.fills.Add(bar);
-            var track = new Border { Height = 3, Width = WallGap, CornerRadius = new CornerRadius(1.5), ClipToBounds = true, Child = bar };
+            var track = new Border { Height = 3, Width = 22, CornerRadius = new CornerRadius(1.5), ClipToBounds = true, Child = bar };
             if (Motion.Enabled)
                 track.Transitions = [new DoubleTransition { Property = Layoutable.WidthProperty, Duration = TimeSpan.FromMilliseconds(260), Easing = new SplineEasing(0.23, 1, 0.32, 1) }];
             var button = new Button { Content = track, Classes = { "billboard-dot" } };
