@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window {
         // The play glyph marks what will play rather than advertising that anything can: shown on
         // hover alone, so resting cards carry no tinted ring.
         var glyph = new Border {
-            Width = 48, Height = 48, CornerRadius = new(WallTilt),
+            Width = 48, Height = 48, CornerRadius = new(24),
             Background = new SolidColorBrush(CardStyle.ColorOf(Ui.Canvas), 0.6), Opacity = 0, IsHitTestVisible = false,
             Child = Ui.Icon("play", Ui.TextPrimary, 18),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window {
             root.Children.Add(new Border {
                 Margin = new(48, HeaderInset + HeaderSolidOffset, 48, ModalShadow),
                 Child = Ui.Stack(18,
-                    Ui.Text(L.T("Aktuell sind keine Filme oder Serien verfügbar.", "No movies or series are currently available."), ModalRadius, Ui.TextPrimary),
+                    Ui.Text(L.T("Aktuell sind keine Filme oder Serien verfügbar.", "No movies or series are currently available."), 28, Ui.TextPrimary),
                     ActionButton("Live TV", "play", "primary", () => NavigateAsync("Live TV")))
             });
         }
@@ -263,12 +263,12 @@ public sealed partial class MainWindow : Window {
         // Channels keep their square logo (a 2:3 crop of a wide logo would be nonsense); titles wear
         // their poster, the native proportion this surface everywhere else uses.
         Control art = item.Kind == MediaKind.Live
-            ? ChannelLogo(item, 56, HeaderSolidOffset, 6)
+            ? ChannelLogo(item, 56, 40, 6)
             : MediaPreview(item, item.Poster, 120, Stretch.UniformToFill, true);
         // Channels get a 56-wide logo box, while titles get a 60-high poster box. Both boxes use
-        // WallPosterSlots for the other dimension.
+        // 40 for the other dimension.
         var thumb = new Border {
-            Width = item.Kind == MediaKind.Live ? 56 : WallPosterSlots, Height = item.Kind == MediaKind.Live ? WallPosterSlots : 60,
+            Width = item.Kind == MediaKind.Live ? 56 : 40, Height = item.Kind == MediaKind.Live ? 40 : 60,
             CornerRadius = new(6), ClipToBounds = true, Background = Ui.SurfaceRaised, Child = art,
             VerticalAlignment = VerticalAlignment.Center
         };
