@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
         var headerGrid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions(GuideChannelColumn),
-            Height = ModalShadow
+            Height = 36
         };
         var headerCell = Ui.Text(L.T("SENDER", "CHANNELS"), 11, Ui.TextSecondary, FontWeight.Bold);
         headerCell.LetterSpacing = 1;
