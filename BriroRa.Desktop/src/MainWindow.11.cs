@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(viewing, 2);
         columns.Children.Add(viewing);
 
-        var page = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), Margin = new Thickness(32, 20, 32, WallTilt) };
+        var page = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), Margin = new Thickness(32, 20, 32, 24) };
         LiveKit.Attach(page);
         var viewList = new ToggleButton { Name = "LiveViewList", Content = L.T("Liste", "List") };
         var viewGuide = new ToggleButton { Name = "LiveViewGuide", Content = L.T("Guide", "Guide") };
