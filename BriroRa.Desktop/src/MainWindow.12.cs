@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
     private Control DetailSkeleton()
     {
         var content = Ui.Stack(14, Block(360, 44, 8), Block(260, 14, 4), Block(520, 14, 4), Block(470, 14, 4),
-            Ui.Row(10, Block(FirstRowPeek, 48, 8), Block(120, 48, 8)));
+            Ui.Row(10, Block(180, 48, 8), Block(120, 48, 8)));
         content.Margin = new(48, 0, 0, 44);
         content.VerticalAlignment = VerticalAlignment.Bottom;
         // The backdrop takes the hero height, so the detail placeholder lines up with the real
