@@ -63,19 +63,19 @@ public sealed partial class MainWindow : Window
 
     private sealed partial class DownloadsScope
     {
-        public MainWindow bkr;
+        public MainWindow owner;
         public string folder;
         public string layout;
         public Dictionary<string, Action<DownloadEntry>> progress;
         public ContentControl body;
         internal Task RevealFolder()
         {
-            bkr.RevealFile(folder);
+            owner.RevealFile(folder);
             return Task.CompletedTask;
         }
         internal void Render()
         {
-            var entries = bkr._downloads?.Entries ?? Array.Empty<DownloadEntry>();
+            var entries = owner._downloads?.Entries ?? Array.Empty<DownloadEntry>();
             // The layout key joins each entry's id, status, suspended flag and, for failed entries
             // only, the error text; progress changes alone leave it unchanged, so a key match
             // means only fraction updates are needed.
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
             // the rows are rebuilt and register again.
             progress.Clear();
             var root = Ui.Stack(ModalRadius);
-            if (bkr.ConnectionLimited)
+            if (owner.ConnectionLimited)
             {
                 // The single-connection notice is shown only while some entry is not yet done.
                 if (entries.Any(e => e.Status != DownloadStatus.Completed))
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                 // The toggle pauses everything if any active entry is still pending and otherwise
                 // resumes all; the choice is captured when the page is built.
                 bool anyPending = active.Any(e => e.IsPending);
-                var toggle = bkr.ActionButton(anyPending ? L.T("Alle pausieren", "Pause all") : L.T("Alle fortsetzen", "Resume all"), anyPending ? "pause" : "play", null,
+                var toggle = owner.ActionButton(anyPending ? L.T("Alle pausieren", "Pause all") : L.T("Alle fortsetzen", "Resume all"), anyPending ? "pause" : "play", null,
                     new DownloadsToggleScope { anyPending = anyPending, downloads = this }.ToggleAllAsync);
                 toggle.Name = "ToggleAllDownloads";
                 root.Children.Add(DownloadSection(L.T("Wird geladen", "Downloading"), toggle, active.Select(BuildRow)));

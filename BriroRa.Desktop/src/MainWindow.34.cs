@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
             Grid grid2 = grid;
             string? image = row.entry.Episode?.Image;
             // The episode image is used only when the title has no poster of its own.
-            grid2.Children.Add(this.bkr.MediaPreview(row.entry.Item, (image != null && image.Length > 0 && row.entry.Item.Poster.Length == 0) ? image : row.entry.Item.Poster, 120, Stretch.UniformToFill, true));
+            grid2.Children.Add(this.owner.MediaPreview(row.entry.Item, (image != null && image.Length > 0 && row.entry.Item.Poster.Length == 0) ? image : row.entry.Item.Poster, 120, Stretch.UniformToFill, true));
             Border border = new Border();
             border.Child = grid2;
             border.CornerRadius = new CornerRadius(8.0);
@@ -127,10 +127,10 @@ public sealed partial class MainWindow : Window
         {
             if (this.anyPending)
             {
-                this.downloads.bkr._downloads?.PauseAll();
+                this.downloads.owner._downloads?.PauseAll();
                 return Task.CompletedTask;
             }
-            return this.downloads.bkr.ResumeDownloadsAsync();
+            return this.downloads.owner.ResumeDownloadsAsync();
         }
     }
 
@@ -162,22 +162,22 @@ public sealed partial class MainWindow : Window
 
         internal void Play()
         {
-            this.downloads.bkr.Run(() => this.downloads.bkr.PlayAsync(this.entry.Item, null, this.entry.Episode, this.downloads.bkr.LocalPlayback(this.entry.Item, this.entry.Episode, this.downloads.bkr._profile?.Resume(this.entry.Key) ?? 0L)));
+            this.downloads.owner.Run(() => this.downloads.owner.PlayAsync(this.entry.Item, null, this.entry.Episode, this.downloads.owner.LocalPlayback(this.entry.Item, this.entry.Episode, this.downloads.owner._profile?.Resume(this.entry.Key) ?? 0L)));
         }
 
         internal void Reveal()
         {
-            this.downloads.bkr.RevealFile(this.entry.FilePath);
+            this.downloads.owner.RevealFile(this.entry.FilePath);
         }
 
         internal void Delete()
         {
-            this.downloads.bkr.Run(() => this.downloads.bkr.DeleteDownloadAsync(this.entry));
+            this.downloads.owner.Run(() => this.downloads.owner.DeleteDownloadAsync(this.entry));
         }
 
         internal void Pause()
         {
-            this.downloads.bkr._downloads?.Pause(this.id);
+            this.downloads.owner._downloads?.Pause(this.id);
         }
 
         /// <summary>
@@ -189,9 +189,9 @@ public sealed partial class MainWindow : Window
             Func<Task> func;
             if ((func = this.cancelTask) == null)
             {
-                func = (this.cancelTask = (() => this.downloads.bkr._downloads?.RemoveAsync(this.id, true) ?? Task.CompletedTask));
+                func = (this.cancelTask = (() => this.downloads.owner._downloads?.RemoveAsync(this.id, true) ?? Task.CompletedTask));
             }
-            this.downloads.bkr.Run(func);
+            this.downloads.owner.Run(func);
         }
 
         /// <summary>
@@ -200,12 +200,12 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void Resume()
         {
-            if (this.downloads.bkr.ConnectionLimited && (this.downloads.bkr._player?.IsStreaming).GetValueOrDefault())
+            if (this.downloads.owner.ConnectionLimited && (this.downloads.owner._player?.IsStreaming).GetValueOrDefault())
             {
-                this.downloads.bkr.Notify(L.T("Der Download startet, sobald die Wiedergabe endet.", "The download starts once playback ends."));
+                this.downloads.owner.Notify(L.T("Der Download startet, sobald die Wiedergabe endet.", "The download starts once playback ends."));
                 return;
             }
-            this.downloads.bkr._downloads?.Resume(this.id);
+            this.downloads.owner._downloads?.Resume(this.id);
         }
 
         internal void Abort()
@@ -213,9 +213,9 @@ public sealed partial class MainWindow : Window
             Func<Task> func;
             if ((func = this.abortTask) == null)
             {
-                func = (this.abortTask = (() => this.downloads.bkr._downloads?.RemoveAsync(this.id, true) ?? Task.CompletedTask));
+                func = (this.abortTask = (() => this.downloads.owner._downloads?.RemoveAsync(this.id, true) ?? Task.CompletedTask));
             }
-            this.downloads.bkr.Run(func);
+            this.downloads.owner.Run(func);
         }
     }
 

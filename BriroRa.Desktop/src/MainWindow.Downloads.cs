@@ -295,7 +295,7 @@ public sealed partial class MainWindow
     /// </summary>
     private void FillDownloads(ContentControl body, Dictionary<string, Action<DownloadEntry>> progress, ref string? layout)
     {
-        var view = new DownloadsScope { bkr = this, body = body, progress = progress, layout = layout!, folder = DownloadSettings.Folder };
+        var view = new DownloadsScope { owner = this, body = body, progress = progress, layout = layout!, folder = DownloadSettings.Folder };
         view.Render();
         layout = view.layout;
     }
