@@ -26,24 +26,24 @@ namespace BriroRa.Desktop
     {
         sealed partial class fd
         {
-            internal MainWindow brd;
+            internal MainWindow owner;
             internal CatalogItem item;
             internal string listId;
 
             // Ajoute un film ou une série à "Später ansehen" (À voir plus tard).
             internal async Task SaveForLaterAsync()
             {
-                MediaList list = await brd._profile.CreateListAsync("Später ansehen");
-                await brd._profile.AddToListAsync(list.Id, item);
-                brd.RefreshWatchState();
-                brd.Notify(L.T("In „Später ansehen“ gespeichert.", "Saved to Watch later."));
+                MediaList list = await owner._profile.CreateListAsync("Später ansehen");
+                await owner._profile.AddToListAsync(list.Id, item);
+                owner.RefreshWatchState();
+                owner.Notify(L.T("In „Später ansehen“ gespeichert.", "Saved to Watch later."));
             }
 
             //pour supprimer un catalogue dans une liste personnelle
             internal async Task RemoveAsync()
             {
-                await brd._profile.RemoveFromListAsync(listId, item);
-                brd.RefreshWatchState();
+                await owner._profile.RemoveFromListAsync(listId, item);
+                owner.RefreshWatchState();
             }
         }
 
@@ -55,9 +55,9 @@ namespace BriroRa.Desktop
 
             internal async Task AddAsync()
             {
-                await context.brd._profile.AddToListAsync(list.Id, context.item);
-                context.brd.RefreshWatchState();
-                context.brd.Notify(L.T($"Zu „{ListName(list)}“ hinzugefügt.",
+                await context.owner._profile.AddToListAsync(list.Id, context.item);
+                context.owner.RefreshWatchState();
+                context.owner.Notify(L.T($"Zu „{ListName(list)}“ hinzugefügt.",
                     $"Added to “{ListName(list)}”."));
             }
         }
@@ -72,10 +72,10 @@ namespace BriroRa.Desktop
             {
                 // The refresh and the notification happen only when the store reports that the
                 // channel was added.
-                if (await context.brd._profile.AddToChannelListAsync(list.Id, context.item))
+                if (await context.owner._profile.AddToChannelListAsync(list.Id, context.item))
                 {
-                    context.brd.RefreshWatchState();
-                    context.brd.Notify(L.T($"Zu „{list.Name}“ hinzugefügt.", $"Added to “{list.Name}”."));
+                    context.owner.RefreshWatchState();
+                    context.owner.Notify(L.T($"Zu „{list.Name}“ hinzugefügt.", $"Added to “{list.Name}”."));
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace BriroRa.Desktop
             {
                 // This passes the opposite of the current state, so each call toggles the item's
                 // visibility in continue watching.
-                return context.brd.SetContinueHiddenAsync(context.item, !hidden);
+                return context.owner.SetContinueHiddenAsync(context.item, !hidden);
             }
         }
 
