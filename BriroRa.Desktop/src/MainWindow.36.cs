@@ -24,7 +24,7 @@ namespace BriroRa.Desktop
 {
     public sealed partial class MainWindow : Window
     {
-        sealed partial class fd
+        sealed partial class MediaMenuContext
         {
             internal MainWindow owner;
             internal CatalogItem item;
@@ -51,7 +51,7 @@ namespace BriroRa.Desktop
         sealed class MediaListEntry
         {
             internal MediaList list;
-            internal fd context;
+            internal MediaMenuContext context;
 
             internal async Task AddAsync()
             {
@@ -66,7 +66,7 @@ namespace BriroRa.Desktop
         sealed class ChannelListEntry
         {
             internal ChannelList list;
-            internal fd context;
+            internal MediaMenuContext context;
 
             internal async Task AddAsync()
             {
@@ -83,7 +83,7 @@ namespace BriroRa.Desktop
         sealed class ContinueVisibility
         {
             internal bool hidden;
-            internal fd context;
+            internal MediaMenuContext context;
 
             internal Task ToggleAsync()
             {

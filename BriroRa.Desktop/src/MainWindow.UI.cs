@@ -121,7 +121,7 @@ public sealed partial class MainWindow
     private void AttachMediaMenu(Control target, CatalogItem item, bool history = false, string? listId = null, Func<IReadOnlyList<MenuItem>>? extra = null)
     {
         var menu = new ContextMenu();
-        var context = new fd { owner = this, item = item, listId = listId };
+        var context = new MediaMenuContext { owner = this, item = item, listId = listId };
 
         MenuItem Entry(string label, Func<Task> action, string icon = "plus", bool danger = false) =>
             MenuAction(label, action, icon, danger);
