@@ -14,7 +14,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class nt
+    private sealed partial class CatalogPreloadScope
     {
         internal async Task RefreshGuideAfterLiveAsync()
         {

@@ -9,7 +9,7 @@ namespace BriroRa.Desktop;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class nt
+    private sealed partial class CatalogPreloadScope
     {
         public MainWindow owner;
         public CancellationToken ct;
