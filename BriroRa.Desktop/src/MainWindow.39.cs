@@ -221,8 +221,8 @@ public sealed partial class MainWindow : Window
 
         internal IReadOnlyList<MenuItem> ChannelMenu(CatalogItem channel)
         {
-            it a = new it();
-            a.cih = this;
+            ChannelMoveScope a = new ChannelMoveScope();
+            a.page = this;
             a.channel = channel;
             List<MenuItem> list2 = new List<MenuItem>();
             if (state.Filter != "favorites")
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
             a.shown = this.ShownChannels();
             // Returns no items when the channel is not in the shown list, since move targets are
             // computed from its index there.
-            a.index = Array.FindIndex(a.shown, new Predicate<CatalogItem>(a.cii));
+            a.index = Array.FindIndex(a.shown, new Predicate<CatalogItem>(a.IsChannel));
             if (a.index < 0)
             {
                 return list2;
@@ -245,14 +245,14 @@ public sealed partial class MainWindow : Window
                 // last entries each get only two moves.
                 if (a.index > 0)
                 {
-                    list2.Add(owner.MenuAction(L.T("An den Anfang", "Move to top"), () => a.cij(), "to-top", false));
-                    list2.Add(owner.MenuAction(L.T("Nach oben", "Move up"), () => a.cik(), "arrow-up", false));
+                    list2.Add(owner.MenuAction(L.T("An den Anfang", "Move to top"), () => a.MoveToTopAsync(), "to-top", false));
+                    list2.Add(owner.MenuAction(L.T("Nach oben", "Move up"), () => a.MoveUpAsync(), "arrow-up", false));
                 }
 
                 if (a.index < a.shown.Length - 1)
                 {
-                    list2.Add(owner.MenuAction(L.T("Nach unten", "Move down"), () => a.cil(), "arrow-down", false));
-                    list2.Add(owner.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.cim(), "to-bottom", false));
+                    list2.Add(owner.MenuAction(L.T("Nach unten", "Move down"), () => a.MoveDownAsync(), "arrow-down", false));
+                    list2.Add(owner.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.MoveToBottomAsync(), "to-bottom", false));
                 }
             }
 
@@ -561,34 +561,34 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>The moves and the removal offered by a saved channel's menu.</summary>
-    private sealed class it
+    private sealed class ChannelMoveScope
     {
-        public LiveScope cih;
+        public LiveScope page;
         public CatalogItem channel;
         public CatalogItem[] shown;
         public int index;
         public string listId;
 
-        internal bool cii(CatalogItem c) => c.Key == channel.Key;
+        internal bool IsChannel(CatalogItem c) => c.Key == channel.Key;
 
-        internal Task cij() => cih.MoveAsync(channel, shown[0]);
+        internal Task MoveToTopAsync() => page.MoveAsync(channel, shown[0]);
 
-        internal Task cik() => cih.MoveAsync(channel, shown[index - 1]);
+        internal Task MoveUpAsync() => page.MoveAsync(channel, shown[index - 1]);
 
         // Moving down one place puts the channel before the entry two below it, or at the end.
-        internal Task cil() => cih.MoveAsync(channel, index + 2 < shown.Length ? shown[index + 2] : null);
+        internal Task MoveDownAsync() => page.MoveAsync(channel, index + 2 < shown.Length ? shown[index + 2] : null);
 
-        internal Task cim() => cih.MoveAsync(channel, null);
+        internal Task MoveToBottomAsync() => page.MoveAsync(channel, null);
     }
 
     private sealed class iu
     {
-        public it cin;
+        public ChannelMoveScope cin;
         public string name;
 
         internal async Task cio()
         {
-            LiveScope page = cin.cih;
+            LiveScope page = cin.page;
             ProfileStore profile = page.profile;
             ListEntryRemoval? removal = await profile.RemoveFromChannelListAsync(cin.listId, cin.channel.Key);
             if (removal is null || profile != page.owner._profile) return;
