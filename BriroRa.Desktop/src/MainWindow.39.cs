@@ -260,10 +260,10 @@ public sealed partial class MainWindow : Window
             // Favorites are removed with the star, so only custom lists get a remove entry.
             if (a.listId != "favorites")
             {
-                iu c = new iu();
-                c.cin = a;
-                c.name = MainWindow.ChannelListTitle(profile, c.cin.listId);
-                MenuItem item3 = owner.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.cio(), "remove", true);
+                ChannelListRemovalScope c = new ChannelListRemovalScope();
+                c.moves = a;
+                c.name = MainWindow.ChannelListTitle(profile, c.moves.listId);
+                MenuItem item3 = owner.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.RemoveChannelAsync(), "remove", true);
                 list2.Add(item3);
             }
 
@@ -581,16 +581,16 @@ public sealed partial class MainWindow : Window
         internal Task MoveToBottomAsync() => page.MoveAsync(channel, null);
     }
 
-    private sealed class iu
+    private sealed class ChannelListRemovalScope
     {
-        public ChannelMoveScope cin;
+        public ChannelMoveScope moves;
         public string name;
 
-        internal async Task cio()
+        internal async Task RemoveChannelAsync()
         {
-            LiveScope page = cin.page;
+            LiveScope page = moves.page;
             ProfileStore profile = page.profile;
-            ListEntryRemoval? removal = await profile.RemoveFromChannelListAsync(cin.listId, cin.channel.Key);
+            ListEntryRemoval? removal = await profile.RemoveFromChannelListAsync(moves.listId, moves.channel.Key);
             if (removal is null || profile != page.owner._profile) return;
             page.RefreshChannels(resetScroll: false);
             page.owner.NotifyUndo(L.T($"Aus „{name}“ entfernt.", $"Removed from “{name}”."), async () =>
