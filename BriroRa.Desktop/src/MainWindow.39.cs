@@ -295,15 +295,15 @@ public sealed partial class MainWindow : Window
             ((InputElement)clearRecent).IsEnabled = false;
             try
             {
-                ib undo = new ib();
-                undo.cgl = this;
+                RecentChannelsUndo undo = new RecentChannelsUndo();
+                undo.page = this;
                 // The removed keys are captured before the refresh so the undo action can restore
                 // them.
                 undo.removed = await profile.ClearRecentLiveChannelsAsync();
                 if (profile == owner._profile)
                 {
                     RefreshChannels();
-                    owner.NotifyUndo(L.T("Zuletzt gesehene Sender geleert.", "Recently watched channels cleared."), () => undo.cgm(), null);
+                    owner.NotifyUndo(L.T("Zuletzt gesehene Sender geleert.", "Recently watched channels cleared."), () => undo.RestoreAsync(), null);
                 }
             }
             finally
@@ -601,15 +601,15 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class ib
+    private sealed class RecentChannelsUndo
     {
-        public LiveScope cgl;
+        public LiveScope page;
         public IReadOnlyList<string> removed;
 
-        internal async Task cgm()
+        internal async Task RestoreAsync()
         {
-            await cgl.profile.RestoreRecentLiveChannelsAsync(removed);
-            if (cgl.profile == cgl.owner._profile) cgl.RefreshChannels();
+            await page.profile.RestoreRecentLiveChannelsAsync(removed);
+            if (page.profile == page.owner._profile) page.RefreshChannels();
         }
     }
 }
