@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
     private sealed partial class LiveScope
     {
         // Handlers made once per page and reused on every click.
-        public Func<Task>? cdb, cdc, cdd;
+        public Func<Task>? showMissingHandler, clearRecentHandler, showGuideHandler;
 
         internal void RefreshChannels(bool resetScroll = true)
         {
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnMissingClick(object a, RoutedEventArgs b)
         {
-            owner.Run(cdb ?? (cdb = () => ShowMissingChannelsAsync()));
+            owner.Run(showMissingHandler ?? (showMissingHandler = () => ShowMissingChannelsAsync()));
         }
 
         internal Task ShowMissingChannelsAsync()
@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnClearRecentClick(object a, RoutedEventArgs b)
         {
-            owner.Run(cdc ?? (cdc = () => ClearRecentAsync()));
+            owner.Run(clearRecentHandler ?? (clearRecentHandler = () => ClearRecentAsync()));
         }
 
         internal async Task ClearRecentAsync()
@@ -492,7 +492,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnGuideViewClick(object a, RoutedEventArgs b)
         {
-            owner.Run(cdd ?? (cdd = () => ShowGuideAsync()));
+            owner.Run(showGuideHandler ?? (showGuideHandler = () => ShowGuideAsync()));
         }
 
         internal async Task ShowGuideAsync()
