@@ -409,14 +409,14 @@ public sealed partial class MainWindow : Window
             // hides.
             IReadOnlyList<DownloadEntry> entries = owner._downloads?.Entries ?? [];
             DownloadEntry entry = entries.FirstOrDefault((DownloadEntry e) => e.Status == DownloadStatus.Downloading);
-            bool pausedQueue = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Failed);
-            bool pausedJob = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Paused);
+            bool anyFailed = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Failed);
+            bool anyPaused = entries.Any((DownloadEntry e) => e.Status == DownloadStatus.Paused);
             // Shows the first running download, e.g. a fraction of 0.426 becomes "43 %"; the text
             // is hidden when the sidebar is narrow.
             transfer.Text = ((entry != null) ? (Math.Round(entry.Fraction * 100.0).ToString(L.Culture) + " %") : "");
             ((Visual)transfer).IsVisible = entry != null && !owner.IsSidebarNarrow();
-            ((Visual)dot).IsVisible = entry != null || pausedQueue || pausedJob;
-            ((Shape)dot).Fill = ((!pausedQueue) ? (pausedJob ? DownloadPaused : Ui.Action) : DownloadFailed);
+            ((Visual)dot).IsVisible = entry != null || anyFailed || anyPaused;
+            ((Shape)dot).Fill = ((!anyFailed) ? (anyPaused ? DownloadPaused : Ui.Action) : DownloadFailed);
         }
 
         internal void ToggleSettings()
