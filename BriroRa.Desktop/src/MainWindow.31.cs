@@ -182,15 +182,15 @@ public sealed partial class MainWindow
         public bool Moves { get; set; }
         public double PointerY { get; set; }
     }
-    private readonly partial struct SearchEntry(CatalogItem item, string name, string category, string sortName, string[] words) : IEquatable<SearchEntry>
+    private readonly partial struct SearchEntry(CatalogItem item, string title, string fullTitle, string label, string[] languages) : IEquatable<SearchEntry>
     {
         public CatalogItem Item { get; } = item;
-        public string Name { get; } = name;
-        public string Category { get; } = category;
-        public string SortName { get; } = sortName;
-        private readonly string[] _words = words;
+        public string Title { get; } = title;
+        public string FullTitle { get; } = fullTitle;
+        public string Label { get; } = label;
+        private readonly string[] _languages = languages;
         /// <summary>The language tags found in the title, or else in its category.</summary>
-        public string[] Languages => _words;
+        public string[] Languages => _languages;
         public bool Equals(SearchEntry other) => Item.Key == other.Item.Key;
         public override bool Equals(object? obj) => obj is SearchEntry other && Equals(other);
         public override int GetHashCode() => Item.Key.GetHashCode();

@@ -183,14 +183,6 @@ public sealed partial class MainWindow : Window
 
     private static string KindFilterText(string label, int count) => label + "  " + count.ToString("N0", L.Culture);
 
-    /// <summary>The search keys in the order the search view builds them.</summary>
-    private readonly partial struct SearchEntry
-    {
-        public string Title => Name;
-        public string FullTitle => Category;
-        public string Label => SortName;
-    }
-
     private sealed class CatalogScope
     {
         public MainWindow owner = null!;
