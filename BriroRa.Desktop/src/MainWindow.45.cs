@@ -397,9 +397,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    internal Task NavigateAsync(string route) => RunAsync(route);
+    internal Task NavigateAsync(string route) => ShowRouteAsync(route);
 
-    private async Task RunAsync(string route)
+    private async Task ShowRouteAsync(string route)
     {
         // With the new design, settings open without cancelling or replacing the current page.
         if (route == "Einstellungen" && NavigationPreferences.NewDesign)
@@ -458,7 +458,7 @@ public sealed partial class MainWindow : Window
         catch (Exception exception) when (exception is ServiceException or HttpRequestException)
         {
             // The error page's retry action runs this same route again from the start.
-            if (!ct.IsCancellationRequested) ErrorPage(exception is ServiceException ? exception.Message : L.T("Verbindung nicht möglich.", "Unable to connect."), async () => await RunAsync(route));
+            if (!ct.IsCancellationRequested) ErrorPage(exception is ServiceException ? exception.Message : L.T("Verbindung nicht möglich.", "Unable to connect."), async () => await ShowRouteAsync(route));
         }
     }
 }
