@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
             // EPG bar for this channel.
             var track = new Grid();
 
-            void EpgRow(DateTimeOffset from, DateTimeOffset to, Control? content)
+            void AddTrackColumn(DateTimeOffset from, DateTimeOffset to, Control? content)
             {
                 // Column widths are star-weighted by duration in minutes, so a 30-minute block
                 // gets half the width of a 60-minute one and all columns together span the guide
@@ -114,8 +114,8 @@ public sealed partial class MainWindow : Window
                 // A gap between the previous block and this programme becomes an empty column.
                 // This keeps later blocks at their true time position.
                 if (start > cursor)
-                    EpgRow(cursor, start, null);
-                EpgRow(start, end,
+                    AddTrackColumn(cursor, start, null);
+                AddTrackColumn(start, end,
                     Block(channel, entry, entry.Title,
                           entry.Start.ToLocalTime().ToString("HH:mm")));
                 cursor = end;
@@ -124,11 +124,11 @@ public sealed partial class MainWindow : Window
             // block, so it can be opened live. Otherwise any time left after the last programme is
             // padded with an empty column.
             if (programmes.Length == 0)
-                EpgRow(windowStart, windowEnd,
+                AddTrackColumn(windowStart, windowEnd,
                     Block(channel, null, L.T("Keine Programmdaten", "No schedule"),
                           L.T("Live verfügbar", "Live available")));
             else if (cursor < windowEnd)
-                EpgRow(cursor, windowEnd, null);
+                AddTrackColumn(cursor, windowEnd, null);
             Grid.SetColumn(track, 1);
             grid.Children.Add(track);
             // The marker is drawn only while now lies strictly inside the window. It is a separate
