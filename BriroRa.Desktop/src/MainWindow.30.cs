@@ -382,10 +382,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>The guide row being built: its track grid of programme columns.</summary>
-    private struct LivePagePieces { public Grid track; }
+    private struct GuideRowPieces { public Grid track; }
 
     /// <summary>Adds one star column sized by the span's minutes and places the content in it.</summary>
-    private static void BindGuideTrack(DateTimeOffset from, DateTimeOffset to, Control? content, ref LivePagePieces pieces)
+    private static void BindGuideTrack(DateTimeOffset from, DateTimeOffset to, Control? content, ref GuideRowPieces pieces)
     {
         // The weight is clamped to 0.01, so a zero-length or reversed span still adds a column,
         // which keeps later columns aligned with their indices.
