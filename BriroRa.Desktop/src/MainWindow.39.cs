@@ -38,15 +38,15 @@ public sealed partial class MainWindow : Window
                 state.List = "favorites";
             }
 
-            bool b = state.Filter == "favorites";
-            IReadOnlyList<CatalogItem> a;
-            IEnumerable<CatalogItem> d;
-            CatalogItem[] e;
-            Vector f;
-            int g;
-            string h;
+            bool savedList = state.Filter == "favorites";
+            IReadOnlyList<CatalogItem> saved;
+            IEnumerable<CatalogItem> matching;
+            CatalogItem[] shown;
+            Vector offset;
+            int missing;
+            string listTitle;
             IReadOnlyList<CatalogItem> t;
-            if (!b)
+            if (!savedList)
             {
                 IReadOnlyList<CatalogItem> i = Array.Empty<CatalogItem>();
                 t = i;
@@ -56,21 +56,21 @@ public sealed partial class MainWindow : Window
                 t = profile.ChannelsOf(state.List);
             }
 
-            a = t;
+            saved = t;
             // First position wins for duplicate keys, so the recent order follows the earliest
             // occurrence in RecentLiveChannelKeys; Distinct runs first because ToDictionary throws
             // on a repeated key.
             Dictionary<string, int> recent = profile.Data.RecentLiveChannelKeys.Distinct(StringComparer.Ordinal).Select<string, (string, int)>((string key, int index) => (key, index)).ToDictionary(((string Key, int Index) x) => x.Key, ((string Key, int Index) x) => x.Index);
             // The search term is trimmed for matching but stored untrimmed in state.Search; an
             // empty category matches every category, and an empty trimmed term matches every name.
-            d = channels.Where((CatalogItem c) => (category.Length == 0 || c.CategoryId == category) && c.Name.Contains(term.Trim(), StringComparison.CurrentCultureIgnoreCase));
-            if (b)
+            matching = channels.Where((CatalogItem c) => (category.Length == 0 || c.CategoryId == category) && c.Name.Contains(term.Trim(), StringComparison.CurrentCultureIgnoreCase));
+            if (savedList)
             {
                 // Maps each key to its position in the saved list so the filtered channels keep
                 // the user's own order. A key repeated in the saved list would make ToDictionary
                 // throw.
-                Dictionary<string, int> order = a.Select<CatalogItem, (string, int)>((CatalogItem c, int index) => (c.Key, index)).ToDictionary(((string Key, int Index) x) => x.Key, ((string Key, int Index) x) => x.Index, StringComparer.Ordinal);
-                d = from c in d
+                Dictionary<string, int> order = saved.Select<CatalogItem, (string, int)>((CatalogItem c, int index) => (c.Key, index)).ToDictionary(((string Key, int Index) x) => x.Key, ((string Key, int Index) x) => x.Index, StringComparer.Ordinal);
+                matching = from c in matching
                     where order.ContainsKey(c.Key)
                     orderby order[c.Key]
                     select c;
@@ -78,13 +78,13 @@ public sealed partial class MainWindow : Window
 
             if (state.Filter == "recent")
             {
-                d = from c in d
+                matching = from c in matching
                     where recent.ContainsKey(c.Key)
                     orderby recent[c.Key]
                     select c;
             }
 
-            e = d.ToArray();
+            shown = matching.ToArray();
             Vector vector2;
             // When the scroll position is kept, the live viewer offset is preferred; the stored
             // offset covers the time before the ScrollViewer is found.
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
                 vector2 = vector;
             }
 
-            f = vector2;
+            offset = vector2;
             // Selection events raised while the source and selection are replaced must not open a
             // channel; the finally block clears the flag even if assignment throws.
             suppressSelection = true;
@@ -114,12 +114,12 @@ public sealed partial class MainWindow : Window
             {
                 // Reassigning ItemsSource only when the sequence differs keeps the list's
                 // containers and scroll position when a refresh yields the same channels.
-                if (((ItemsControl)list).ItemsSource is not IEnumerable<CatalogItem> source || !source.SequenceEqual(e))
+                if (((ItemsControl)list).ItemsSource is not IEnumerable<CatalogItem> source || !source.SequenceEqual(shown))
                 {
-                    ((ItemsControl)list).ItemsSource = e;
+                    ((ItemsControl)list).ItemsSource = shown;
                 }
 
-                ((SelectingItemsControl)list).SelectedItem = e.FirstOrDefault((CatalogItem c) => c.Key == state.Selection);
+                ((SelectingItemsControl)list).SelectedItem = shown.FirstOrDefault((CatalogItem c) => c.Key == state.Selection);
             }
             finally
             {
@@ -129,10 +129,10 @@ public sealed partial class MainWindow : Window
             // Reordering is offered only on an unfiltered custom or favorites list with at least
             // two entries, because moves are applied against the full saved order and a filtered
             // view would hide neighbours.
-            canReorder = b && category.Length == 0 && term.Trim().Length == 0 && e.Length > 1;
+            canReorder = savedList && category.Length == 0 && term.Trim().Length == 0 && shown.Length > 1;
             ((StyledElement)list).Classes.Set("reorderable", canReorder);
-            ((Visual)listRail).IsVisible = b;
-            if (b)
+            ((Visual)listRail).IsVisible = savedList;
+            if (savedList)
             {
                 owner.ScheduleJumpListRefresh();
             }
@@ -140,29 +140,29 @@ public sealed partial class MainWindow : Window
             // Counts saved entries whose key is absent from the current catalog. It stays zero
             // while the catalog is empty so an unloaded catalog does not report every channel as
             // missing.
-            g = b && channels.Length != 0 ? a.Count((CatalogItem c) => !channelKeys.Contains(c.Key)) : 0;
-            ((Visual)missingBar).IsVisible = g > 0;
-            missingText.Text = g == 1 ? L.T("1 Sender ist nicht mehr verfügbar", "1 channel is no longer available") : L.T($"{g} Sender sind nicht mehr verfügbar", $"{g} channels are no longer available");
+            missing = savedList && channels.Length != 0 ? saved.Count((CatalogItem c) => !channelKeys.Contains(c.Key)) : 0;
+            ((Visual)missingBar).IsVisible = missing > 0;
+            missingText.Text = missing == 1 ? L.T("1 Sender ist nicht mehr verfügbar", "1 channel is no longer available") : L.T($"{missing} Sender sind nicht mehr verfügbar", $"{missing} channels are no longer available");
             AutomationProperties.SetName((StyledElement)missingBar, missingText.Text + ". " + L.T("Prüfen", "Review"));
-            ((Visual)sortHint).IsVisible = b && !canReorder && e.Length > 1;
-            ((Visual)noChannels).IsVisible = e.Length == 0;
+            ((Visual)sortHint).IsVisible = savedList && !canReorder && shown.Length > 1;
+            ((Visual)noChannels).IsVisible = shown.Length == 0;
             ((Visual)recentBar).IsVisible = state.Filter == "recent" && profile.Data.RecentLiveChannelKeys.Count > 0;
-            h = ChannelListTitle(profile, state.List);
+            listTitle = ChannelListTitle(profile, state.List);
             // Empty-list wording depends on why the list is empty: an empty saved list, the recent
             // view with no filters, or filters that match nothing.
-            noChannels.Text = ((!b || a.Count != 0) ? ((state.Filter == "recent" && category.Length == 0 && term.Length == 0) ? L.T("Hier erscheinen Sender, die du live angesehen hast.", "Channels you have watched live appear here.") : L.T("Keine Sender gefunden. Ändere die Suche, Kategorie oder Ansicht.", "No channels found. Try another search, category or view.")) : ((state.List == "favorites") ? L.T("Noch keine Favoriten. Markiere Sender mit dem Stern.", "No favorites yet. Use a channel’s star to save it.") : L.T("„" + h + "“ ist noch leer. Füge Sender per Rechtsklick hinzu: „Zu Senderliste hinzufügen“.", "“" + h + "” is empty. Add channels with a right-click: “Add to channel list”.")));
-            for (int p = 0; p < filters.Length; p++)
+            noChannels.Text = ((!savedList || saved.Count != 0) ? ((state.Filter == "recent" && category.Length == 0 && term.Length == 0) ? L.T("Hier erscheinen Sender, die du live angesehen hast.", "Channels you have watched live appear here.") : L.T("Keine Sender gefunden. Ändere die Suche, Kategorie oder Ansicht.", "No channels found. Try another search, category or view.")) : ((state.List == "favorites") ? L.T("Noch keine Favoriten. Markiere Sender mit dem Stern.", "No favorites yet. Use a channel’s star to save it.") : L.T("„" + listTitle + "“ ist noch leer. Füge Sender per Rechtsklick hinzu: „Zu Senderliste hinzufügen“.", "“" + listTitle + "” is empty. Add channels with a right-click: “Add to channel list”.")));
+            for (int i = 0; i < filters.Length; i++)
             {
-                filters[p].IsChecked = state.Filter == filterKeys[p];
+                filters[i].IsChecked = state.Filter == filterKeys[i];
             }
 
             categories.Refresh();
             // The offset is stored even without a viewer so RestoreScroll can apply it once the
             // template exists.
-            state.Offset = f;
+            state.Offset = offset;
             if ((object)channelScroll != null)
             {
-                channelScroll.Offset = f;
+                channelScroll.Offset = offset;
             }
         }
 
