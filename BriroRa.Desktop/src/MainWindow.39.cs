@@ -221,53 +221,53 @@ public sealed partial class MainWindow : Window
 
         internal IReadOnlyList<MenuItem> ChannelMenu(CatalogItem channel)
         {
-            ChannelMoveScope a = new ChannelMoveScope();
-            a.page = this;
-            a.channel = channel;
-            List<MenuItem> list2 = new List<MenuItem>();
+            ChannelMoveScope moves = new ChannelMoveScope();
+            moves.page = this;
+            moves.channel = channel;
+            List<MenuItem> items = new List<MenuItem>();
             if (state.Filter != "favorites")
             {
-                return list2;
+                return items;
             }
 
-            a.shown = this.ShownChannels();
+            moves.shown = this.ShownChannels();
             // Returns no items when the channel is not in the shown list, since move targets are
             // computed from its index there.
-            a.index = Array.FindIndex(a.shown, new Predicate<CatalogItem>(a.IsChannel));
-            if (a.index < 0)
+            moves.index = Array.FindIndex(moves.shown, new Predicate<CatalogItem>(moves.IsChannel));
+            if (moves.index < 0)
             {
-                return list2;
+                return items;
             }
 
             if (canReorder)
             {
                 // Top and up need a predecessor, down and bottom a successor, so the first and
                 // last entries each get only two moves.
-                if (a.index > 0)
+                if (moves.index > 0)
                 {
-                    list2.Add(owner.MenuAction(L.T("An den Anfang", "Move to top"), () => a.MoveToTopAsync(), "to-top", false));
-                    list2.Add(owner.MenuAction(L.T("Nach oben", "Move up"), () => a.MoveUpAsync(), "arrow-up", false));
+                    items.Add(owner.MenuAction(L.T("An den Anfang", "Move to top"), () => moves.MoveToTopAsync(), "to-top", false));
+                    items.Add(owner.MenuAction(L.T("Nach oben", "Move up"), () => moves.MoveUpAsync(), "arrow-up", false));
                 }
 
-                if (a.index < a.shown.Length - 1)
+                if (moves.index < moves.shown.Length - 1)
                 {
-                    list2.Add(owner.MenuAction(L.T("Nach unten", "Move down"), () => a.MoveDownAsync(), "arrow-down", false));
-                    list2.Add(owner.MenuAction(L.T("Ans Ende", "Move to bottom"), () => a.MoveToBottomAsync(), "to-bottom", false));
+                    items.Add(owner.MenuAction(L.T("Nach unten", "Move down"), () => moves.MoveDownAsync(), "arrow-down", false));
+                    items.Add(owner.MenuAction(L.T("Ans Ende", "Move to bottom"), () => moves.MoveToBottomAsync(), "to-bottom", false));
                 }
             }
 
-            a.listId = state.List;
+            moves.listId = state.List;
             // Favorites are removed with the star, so only custom lists get a remove entry.
-            if (a.listId != "favorites")
+            if (moves.listId != "favorites")
             {
-                ChannelListRemovalScope c = new ChannelListRemovalScope();
-                c.moves = a;
-                c.name = MainWindow.ChannelListTitle(profile, c.moves.listId);
-                MenuItem item3 = owner.MenuAction(L.T("Aus „" + c.name + "“ entfernen", "Remove from “" + c.name + "”"), () => c.RemoveChannelAsync(), "remove", true);
-                list2.Add(item3);
+                ChannelListRemovalScope removal = new ChannelListRemovalScope();
+                removal.moves = moves;
+                removal.name = MainWindow.ChannelListTitle(profile, removal.moves.listId);
+                MenuItem item3 = owner.MenuAction(L.T("Aus „" + removal.name + "“ entfernen", "Remove from “" + removal.name + "”"), () => removal.RemoveChannelAsync(), "remove", true);
+                items.Add(item3);
             }
 
-            return list2;
+            return items;
         }
 
         internal void RefreshInPlace()
