@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
             return canReorder;
         }
 
-        internal void OnMissingClick(object a, RoutedEventArgs b)
+        internal void OnMissingClick(object sender, RoutedEventArgs e)
         {
             owner.Run(showMissingHandler ?? (showMissingHandler = () => ShowMissingChannelsAsync()));
         }
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window
             RefreshChannels(true);
         }
 
-        internal void OnClearRecentClick(object a, RoutedEventArgs b)
+        internal void OnClearRecentClick(object sender, RoutedEventArgs e)
         {
             owner.Run(clearRecentHandler ?? (clearRecentHandler = () => ClearRecentAsync()));
         }
@@ -328,17 +328,17 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void OnMpegTsClick(object a, RoutedEventArgs b)
+        internal void OnMpegTsClick(object sender, RoutedEventArgs e)
         {
             SetLiveFormat(LiveStreamFormat.MpegTs);
         }
 
-        internal void OnHlsClick(object a, RoutedEventArgs b)
+        internal void OnHlsClick(object sender, RoutedEventArgs e)
         {
             SetLiveFormat(LiveStreamFormat.Hls);
         }
 
-        internal void OnSelectionChanged(object a, SelectionChangedEventArgs b)
+        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             CatalogItem channel;
             if (!suppressSelection)
@@ -352,12 +352,12 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void OnPointerPressed(object a, PointerPressedEventArgs b)
+        internal void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
             pressedSelection = ((SelectingItemsControl)list).SelectedItem as CatalogItem;
         }
 
-        internal void OnPointerReleased(object? a, PointerReleasedEventArgs e)
+        internal void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
         {
             CatalogItem channel;
             // A click opens the channel only when the selection did not change between press and
@@ -376,7 +376,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void OnKeyDown(object a, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             CatalogItem channel;
             // Return on a button is left to the button so its own action runs instead of opening
@@ -484,13 +484,13 @@ public sealed partial class MainWindow : Window
             timelineHost.Content = null;
         }
 
-        internal void OnListViewClick(object a, RoutedEventArgs b)
+        internal void OnListViewClick(object sender, RoutedEventArgs e)
         {
             state.Guide = false;
             ApplyViewMode();
         }
 
-        internal void OnGuideViewClick(object a, RoutedEventArgs b)
+        internal void OnGuideViewClick(object sender, RoutedEventArgs e)
         {
             owner.Run(showGuideHandler ?? (showGuideHandler = () => ShowGuideAsync()));
         }
