@@ -317,11 +317,11 @@ public sealed partial class MainWindow : Window
             CatalogItem channel;
             // Playback restarts only when the format actually changes and a channel is active; the
             // restart reuses the channel's token or falls back to the window token.
-            bool flag = owner._liveFormat != format;
+            bool changed = owner._liveFormat != format;
             owner._liveFormat = format;
             mpegTs.IsChecked = format == LiveStreamFormat.MpegTs;
             hls.IsChecked = format == LiveStreamFormat.Hls;
-            if (flag && activeChannel != null)
+            if (changed && activeChannel != null)
             {
                 channel = activeChannel;
                 owner.Run(() => PlaySelected(channel, channelCts?.Token ?? ct));
