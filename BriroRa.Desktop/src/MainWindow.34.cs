@@ -53,11 +53,11 @@ public sealed partial class MainWindow : Window
             border.CornerRadius = new CornerRadius(8.0);
             border.ClipToBounds = true;
             Border border2 = border;
-            TextBlock textBlock = Ui.Text(row.entry.Item.DisplayName, 16.0, Ui.TextPrimary, FontWeight.SemiBold);
+            TextBlock title = Ui.Text(row.entry.Item.DisplayName, 16.0, Ui.TextPrimary, FontWeight.SemiBold);
             Episode? episode = row.entry.Episode;
-            TextBlock textBlock2 = Ui.Text((episode != null) ? (MainWindow.EpisodeCode(episode) + " · " + episode.Title) : (row.entry.Item.KindLabel + ((row.entry.Item.Year.Length > 0) ? " · " + row.entry.Item.Year : "")), 13.0, Ui.TextSecondary, null);
-            textBlock2.MaxLines = 1;
-            textBlock2.TextTrimming = TextTrimming.CharacterEllipsis;
+            TextBlock subtitle = Ui.Text((episode != null) ? (MainWindow.EpisodeCode(episode) + " · " + episode.Title) : (row.entry.Item.KindLabel + ((row.entry.Item.Year.Length > 0) ? " · " + row.entry.Item.Year : "")), 13.0, Ui.TextSecondary, null);
+            subtitle.MaxLines = 1;
+            subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
             // Failed downloads show their status in the failure colour.
             row.status = Ui.Text(MainWindow.TransferText(row.entry), 12.0, (row.entry.Status == DownloadStatus.Failed) ? MainWindow.DownloadFailed : Ui.TextSecondary, null);
             // A paused bar is drawn in the tertiary colour. Completed rows hide the bar
@@ -68,40 +68,40 @@ public sealed partial class MainWindow : Window
             // Progress callbacks are keyed by download id. Rebuilding a row replaces its earlier
             // callback instead of adding a second one.
             progress[row.entry.Id] = new Action<DownloadEntry>(row.UpdateProgress);
-            StackPanel stackPanel = Ui.Stack(6.0, textBlock, textBlock2, row.bar, row.status);
-            stackPanel.VerticalAlignment = VerticalAlignment.Center;
-            StackPanel stackPanel2 = Ui.Row(6.0);
-            stackPanel2.VerticalAlignment = VerticalAlignment.Center;
+            StackPanel text = Ui.Stack(6.0, title, subtitle, row.bar, row.status);
+            text.VerticalAlignment = VerticalAlignment.Center;
+            StackPanel actions = Ui.Row(6.0);
+            actions.VerticalAlignment = VerticalAlignment.Center;
             row.id = row.entry.Id;
             switch (row.entry.Status)
             {
                 case DownloadStatus.Completed:
-                    stackPanel2.Children.Add(MainWindow.RowAction("play", L.T("Abspielen", "Play"), "primary", new Action(row.Play), "PlayDownload"));
-                    stackPanel2.Children.Add(MainWindow.RowAction("folder", L.T("Im Ordner zeigen", "Show in folder"), null, new Action(row.Reveal), "RevealDownload"));
-                    stackPanel2.Children.Add(MainWindow.RowAction("remove", L.T("Download löschen", "Delete download"), null, new Action(row.Delete), "DeleteDownload"));
+                    actions.Children.Add(MainWindow.RowAction("play", L.T("Abspielen", "Play"), "primary", new Action(row.Play), "PlayDownload"));
+                    actions.Children.Add(MainWindow.RowAction("folder", L.T("Im Ordner zeigen", "Show in folder"), null, new Action(row.Reveal), "RevealDownload"));
+                    actions.Children.Add(MainWindow.RowAction("remove", L.T("Download löschen", "Delete download"), null, new Action(row.Delete), "DeleteDownload"));
                     break;
                 case DownloadStatus.Queued:
                 case DownloadStatus.Downloading:
-                    stackPanel2.Children.Add(MainWindow.RowAction("pause", L.T("Pausieren", "Pause"), null, new Action(row.Pause), "PauseDownload"));
-                    stackPanel2.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Cancel), "CancelDownload"));
+                    actions.Children.Add(MainWindow.RowAction("pause", L.T("Pausieren", "Pause"), null, new Action(row.Pause), "PauseDownload"));
+                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Cancel), "CancelDownload"));
                     break;
                 // This covers Paused and Failed. Failed offers Retry with a refresh icon, and
                 // everything else offers Resume. Both call Resume.
                 default:
-                    stackPanel2.Children.Add(MainWindow.RowAction((row.entry.Status == DownloadStatus.Failed) ? "refresh" : "play", (row.entry.Status == DownloadStatus.Failed) ? L.T("Erneut versuchen", "Retry") : L.T("Fortsetzen", "Resume"), null, new Action(row.Resume), "ResumeDownload"));
-                    stackPanel2.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Abort), "CancelDownload"));
+                    actions.Children.Add(MainWindow.RowAction((row.entry.Status == DownloadStatus.Failed) ? "refresh" : "play", (row.entry.Status == DownloadStatus.Failed) ? L.T("Erneut versuchen", "Retry") : L.T("Fortsetzen", "Resume"), null, new Action(row.Resume), "ResumeDownload"));
+                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Abort), "CancelDownload"));
                     break;
             }
-            Grid grid5 = new Grid();
-            grid5.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
-            grid5.ColumnSpacing = 18.0;
-            grid5.Children.Add(border2);
-            Grid.SetColumn(stackPanel, 1);
-            grid5.Children.Add(stackPanel);
-            Grid.SetColumn(stackPanel2, 2);
-            grid5.Children.Add(stackPanel2);
+            Grid layout = new Grid();
+            layout.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
+            layout.ColumnSpacing = 18.0;
+            layout.Children.Add(border2);
+            Grid.SetColumn(text, 1);
+            layout.Children.Add(text);
+            Grid.SetColumn(actions, 2);
+            layout.Children.Add(actions);
             Border border3 = new Border();
-            border3.Child = grid5;
+            border3.Child = layout;
             border3.Padding = new Thickness(12.0);
             border3.CornerRadius = new CornerRadius(14.0);
             border3.Background = Ui.Surface;
@@ -282,8 +282,8 @@ public sealed partial class MainWindow : Window
             // 1000 wide root gives 620, raised to 660. A 600 wide root gives 600, so the panel
             // fills the root. A 2000 wide root gives 1240, capped at 900. The edge must match the
             // panel width.
-            double num = (this.panel.Width = Math.Clamp(this.root.Bounds.Width * 0.62, Math.Min(660.0, this.root.Bounds.Width), 900.0));
-            this.edge.Width = num;
+            double width = (this.panel.Width = Math.Clamp(this.root.Bounds.Width * 0.62, Math.Min(660.0, this.root.Bounds.Width), 900.0));
+            this.edge.Width = width;
         }
 
         internal Selector HoverSelector(Selector s)
@@ -332,11 +332,11 @@ public sealed partial class MainWindow : Window
 
         internal void Render()
         {
-            bool flag = this.toggle.IsChecked.GetValueOrDefault();
-            this.track.Background = flag ? Accent.Fill(1.0) : Brush.Parse("#2EFFFFFF");
-            this.track.BorderBrush = flag ? new SolidColorBrush(Accent.With(Accent.Light, 0.5), 1.0) : Brush.Parse("#1FFFFFFF");
-            this.track.BoxShadow = flag ? Accent.Glow(0.55, 14.0, 2.0) : default(BoxShadows);
-            this.knob.RenderTransform = TransformOperations.Parse(flag ? "translateX(20px)" : "none");
+            bool on = this.toggle.IsChecked.GetValueOrDefault();
+            this.track.Background = on ? Accent.Fill(1.0) : Brush.Parse("#2EFFFFFF");
+            this.track.BorderBrush = on ? new SolidColorBrush(Accent.With(Accent.Light, 0.5), 1.0) : Brush.Parse("#1FFFFFFF");
+            this.track.BoxShadow = on ? Accent.Glow(0.55, 14.0, 2.0) : default(BoxShadows);
+            this.knob.RenderTransform = TransformOperations.Parse(on ? "translateX(20px)" : "none");
         }
 
         /// <summary>
@@ -462,10 +462,10 @@ public sealed partial class MainWindow : Window
 
         internal void RenderCopy(bool animate)
         {
-            MainWindow.BillboardSlide billboardSlide = this.slides[this.index];
-            this.rendered = this.window._details.GetValueOrDefault(billboardSlide.Item.Key);
-            this.renderedLogo = this.window.TitleLogo(billboardSlide.Item, this.rendered);
-            Control control = this.window.HeroCopy(this.rendered?.Item ?? billboardSlide.Item, this.rendered, false, billboardSlide.Eyebrow);
+            MainWindow.BillboardSlide slide = this.slides[this.index];
+            this.rendered = this.window._details.GetValueOrDefault(slide.Item.Key);
+            this.renderedLogo = this.window.TitleLogo(slide.Item, this.rendered);
+            Control control = this.window.HeroCopy(this.rendered?.Item ?? slide.Item, this.rendered, false, slide.Eyebrow);
             // Opacity starts at 0. The change to 1 is posted at Render priority, after the control
             // is placed in the host, so the transition animates instead of jumping straight to 1.
             if (animate && Motion.Enabled)
@@ -499,10 +499,10 @@ public sealed partial class MainWindow : Window
             {
                 return;
             }
-            TitleDetails valueOrDefault = this.window._details.GetValueOrDefault(this.slides[this.index].Item.Key);
+            TitleDetails details = this.window._details.GetValueOrDefault(this.slides[this.index].Item.Key);
             // The copy is rebuilt only when the details object or the resolved logo changed.
             // Unchanged data causes no flicker.
-            if (!ReferenceEquals(valueOrDefault, this.rendered) || this.window.TitleLogo(this.slides[this.index].Item, valueOrDefault) != this.renderedLogo)
+            if (!ReferenceEquals(details, this.rendered) || this.window.TitleLogo(this.slides[this.index].Item, details) != this.renderedLogo)
             {
                 this.RenderCopy(false);
             }
@@ -523,10 +523,10 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void UpdateFills()
         {
-            double num = ((this.slides.Length < 2) ? 1.0 : Math.Clamp(this.elapsed / MainWindow.BillboardInterval, 0.0, 1.0));
+            double fraction = ((this.slides.Length < 2) ? 1.0 : Math.Clamp(this.elapsed / MainWindow.BillboardInterval, 0.0, 1.0));
             for (int i = 0; i < this.fills.Count; i++)
             {
-                this.fills[i].Width = ((i == this.index) ? (44.0 * num) : 0.0);
+                this.fills[i].Width = ((i == this.index) ? (44.0 * fraction) : 0.0);
             }
         }
 
@@ -561,13 +561,13 @@ public sealed partial class MainWindow : Window
             try
             {
                 MainWindow.BillboardSlide next = this.slides[(this.index + 1) % this.slides.Length];
-                string text = await this.LoadArtworkAsync(next);
-                string text2 = await this.LoadLogoAsync(next);
-                foreach (string text3 in new string[] { text, text2 })
+                string artwork = await this.LoadArtworkAsync(next);
+                string logo = await this.LoadLogoAsync(next);
+                foreach (string url in new string[] { artwork, logo })
                 {
-                    if (text3.Length != 0)
+                    if (url.Length != 0)
                     {
-                        await RemoteImage.PrefetchAsync(text3, this.lifetime.Token);
+                        await RemoteImage.PrefetchAsync(url, this.lifetime.Token);
                     }
                 }
             }
