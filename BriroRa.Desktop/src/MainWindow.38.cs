@@ -34,12 +34,12 @@ public sealed partial class MainWindow : Window
             title.TextWrapping = TextWrapping.NoWrap;
             // The prefix marks replayable past programmes first; a programme that is on air shows
             // the "On now" prefix instead.
-            var time2 = Ui.Text((canReplay ? "↺ " : live ? L.T("Läuft · ", "On now · ") : "") + time, 11, Ui.TextSecondary);
-            time2.MaxLines = 1;
-            time2.TextWrapping = TextWrapping.NoWrap;
+            var timeText = Ui.Text((canReplay ? "↺ " : live ? L.T("Läuft · ", "On now · ") : "") + time, 11, Ui.TextSecondary);
+            timeText.MaxLines = 1;
+            timeText.TextWrapping = TextWrapping.NoWrap;
             var block = new Button
             {
-                Content = Ui.Stack(2, title, time2),
+                Content = Ui.Stack(2, title, timeText),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left,

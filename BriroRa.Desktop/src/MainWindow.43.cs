@@ -305,7 +305,7 @@ public sealed partial class MainWindow : Window
                 Margin = new Thickness(14.0, 0.0, 0.0, 0.0)
             };
             labels.Add(label);
-            Grid content2 = new Grid
+            Grid layout = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
                 Children = { iconHost, label }
@@ -314,13 +314,13 @@ public sealed partial class MainWindow : Window
             if (trailing != null)
             {
                 Grid.SetColumn(trailing, 2);
-                content2.Children.Add(trailing);
+                layout.Children.Add(trailing);
                 labels.Add(trailing);
             }
             Button button = new Button
             {
                 Name = name,
-                Content = content2,
+                Content = layout,
                 Height = 44.0,
                 MinHeight = 44.0,
                 Padding = new Thickness(17.0, 0.0, 14.0, 0.0),

@@ -211,13 +211,13 @@ public sealed partial class MainWindow : Window
 
         internal void Assign(Bitmap bitmap)
         {
-            int num = images.Count;
+            int first = images.Count;
             images.Add(bitmap);
             owned.Add(bitmap);
             // Tiles are filled in strides of WallPosterSlots starting at the new image's index,
             // and scattered with i * 7 % arts.Count, so one poster repeats across the wall without
             // filling a contiguous block.
-            for (int i = num; i < arts.Count; i += WallPosterSlots)
+            for (int i = first; i < arts.Count; i += WallPosterSlots)
             {
                 arts[i * 7 % arts.Count].Source = bitmap;
             }
@@ -382,8 +382,8 @@ public sealed partial class MainWindow : Window
 
         internal void UpdateSaveButton()
         {
-            bool flag = owner._profile?.IsFavorite(item) ?? false;
-            CardStyle.SetRoundIcon(save, flag ? "check" : "plus", flag ? L.T("Aus Favoriten entfernen", "Remove from favorites") : L.T("Zu Favoriten hinzufügen", "Add to favorites"));
+            bool saved = owner._profile?.IsFavorite(item) ?? false;
+            CardStyle.SetRoundIcon(save, saved ? "check" : "plus", saved ? L.T("Aus Favoriten entfernen", "Remove from favorites") : L.T("Zu Favoriten hinzufügen", "Add to favorites"));
         }
 
         internal void OnTapped(object? sender, TappedEventArgs e)
