@@ -16,8 +16,6 @@ using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using System.Collections.Concurrent;
 using BriroRa.Core;
-using AvaControl = Avalonia.Controls.Control;
-using AvaBinding = Avalonia.Data.Binding;
 using MediaList = BriroRa.Core.MediaList;
 
 namespace BriroRa.Desktop

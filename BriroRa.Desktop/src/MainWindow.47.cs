@@ -16,9 +16,6 @@ using Avalonia.Interactivity;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using BriroRa.Core;
-using MediaControl = Avalonia.Controls.Image;
-using VlcLibrary = global::LibVLCSharp.Shared.LibVLC;
-using WindowsContextMenu = Avalonia.Controls.ContextMenu;
 using AvaloniaPoint = Avalonia.Point;
 
 namespace BriroRa.Desktop;
