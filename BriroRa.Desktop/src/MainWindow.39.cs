@@ -114,12 +114,12 @@ public sealed partial class MainWindow : Window
             {
                 // Reassigning ItemsSource only when the sequence differs keeps the list's
                 // containers and scroll position when a refresh yields the same channels.
-                if (((ItemsControl)list).ItemsSource is not IEnumerable<CatalogItem> source || !source.SequenceEqual(shown))
+                if (list.ItemsSource is not IEnumerable<CatalogItem> source || !source.SequenceEqual(shown))
                 {
-                    ((ItemsControl)list).ItemsSource = shown;
+                    list.ItemsSource = shown;
                 }
 
-                ((SelectingItemsControl)list).SelectedItem = shown.FirstOrDefault((CatalogItem c) => c.Key == state.Selection);
+                list.SelectedItem = shown.FirstOrDefault((CatalogItem c) => c.Key == state.Selection);
             }
             finally
             {
@@ -130,8 +130,8 @@ public sealed partial class MainWindow : Window
             // two entries, because moves are applied against the full saved order and a filtered
             // view would hide neighbours.
             canReorder = savedList && category.Length == 0 && term.Trim().Length == 0 && shown.Length > 1;
-            ((StyledElement)list).Classes.Set("reorderable", canReorder);
-            ((Visual)listRail).IsVisible = savedList;
+            list.Classes.Set("reorderable", canReorder);
+            listRail.IsVisible = savedList;
             if (savedList)
             {
                 owner.ScheduleJumpListRefresh();
@@ -141,12 +141,12 @@ public sealed partial class MainWindow : Window
             // while the catalog is empty so an unloaded catalog does not report every channel as
             // missing.
             missing = savedList && channels.Length != 0 ? saved.Count((CatalogItem c) => !channelKeys.Contains(c.Key)) : 0;
-            ((Visual)missingBar).IsVisible = missing > 0;
+            missingBar.IsVisible = missing > 0;
             missingText.Text = missing == 1 ? L.T("1 Sender ist nicht mehr verfügbar", "1 channel is no longer available") : L.T($"{missing} Sender sind nicht mehr verfügbar", $"{missing} channels are no longer available");
-            AutomationProperties.SetName((StyledElement)missingBar, missingText.Text + ". " + L.T("Prüfen", "Review"));
-            ((Visual)sortHint).IsVisible = savedList && !canReorder && shown.Length > 1;
-            ((Visual)noChannels).IsVisible = shown.Length == 0;
-            ((Visual)recentBar).IsVisible = state.Filter == "recent" && profile.Data.RecentLiveChannelKeys.Count > 0;
+            AutomationProperties.SetName(missingBar, missingText.Text + ". " + L.T("Prüfen", "Review"));
+            sortHint.IsVisible = savedList && !canReorder && shown.Length > 1;
+            noChannels.IsVisible = shown.Length == 0;
+            recentBar.IsVisible = state.Filter == "recent" && profile.Data.RecentLiveChannelKeys.Count > 0;
             listTitle = ChannelListTitle(profile, state.List);
             // Empty-list wording depends on why the list is empty: an empty saved list, the recent
             // view with no filters, or filters that match nothing.
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
             // The offset is stored even without a viewer so RestoreScroll can apply it once the
             // template exists.
             state.Offset = offset;
-            if ((object)channelScroll != null)
+            if (channelScroll != null)
             {
                 channelScroll.Offset = offset;
             }
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
             moves.shown = this.ShownChannels();
             // Returns no items when the channel is not in the shown list, since move targets are
             // computed from its index there.
-            moves.index = Array.FindIndex(moves.shown, new Predicate<CatalogItem>(moves.IsChannel));
+            moves.index = Array.FindIndex(moves.shown, moves.IsChannel);
             if (moves.index < 0)
             {
                 return items;
@@ -263,8 +263,7 @@ public sealed partial class MainWindow : Window
                 ChannelListRemovalScope removal = new ChannelListRemovalScope();
                 removal.moves = moves;
                 removal.name = MainWindow.ChannelListTitle(profile, removal.moves.listId);
-                MenuItem item3 = owner.MenuAction(L.T("Aus „" + removal.name + "“ entfernen", "Remove from “" + removal.name + "”"), () => removal.RemoveChannelAsync(), "remove", true);
-                items.Add(item3);
+                items.Add(owner.MenuAction(L.T("Aus „" + removal.name + "“ entfernen", "Remove from “" + removal.name + "”"), () => removal.RemoveChannelAsync(), "remove", true));
             }
 
             return items;
@@ -292,7 +291,7 @@ public sealed partial class MainWindow : Window
 
         internal async Task ClearRecentAsync()
         {
-            ((InputElement)clearRecent).IsEnabled = false;
+            clearRecent.IsEnabled = false;
             try
             {
                 RecentChannelsUndo undo = new RecentChannelsUndo();
@@ -308,7 +307,7 @@ public sealed partial class MainWindow : Window
             }
             finally
             {
-                ((InputElement)clearRecent).IsEnabled = true;
+                clearRecent.IsEnabled = true;
             }
         }
 
@@ -343,8 +342,7 @@ public sealed partial class MainWindow : Window
             CatalogItem channel;
             if (!suppressSelection)
             {
-                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
-                channel = selectedItem as CatalogItem;
+                channel = list.SelectedItem as CatalogItem;
                 if (channel != null)
                 {
                     owner.Run(() => Select(channel, true));
@@ -354,7 +352,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
-            pressedSelection = ((SelectingItemsControl)list).SelectedItem as CatalogItem;
+            pressedSelection = list.SelectedItem as CatalogItem;
         }
 
         internal void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
@@ -362,14 +360,13 @@ public sealed partial class MainWindow : Window
             CatalogItem channel;
             // A click opens the channel only when the selection did not change between press and
             // release, since a changed selection already opened it through OnSelectionChanged.
-            if (e.InitialPressMouseButton == MouseButton.Left && (object)pressedSelection == ((SelectingItemsControl)list).SelectedItem)
+            if (e.InitialPressMouseButton == MouseButton.Left && (object)pressedSelection == list.SelectedItem)
             {
-                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
-                channel = selectedItem as CatalogItem;
+                channel = list.SelectedItem as CatalogItem;
                 // Clicks on buttons, on a live-grip drag handle, outside a list item, or on the
                 // channel already playing do not start playback.
-                if (channel != null && (owner._player == null || owner._player.PlaybackTitle != channel.DisplayName) && ((RoutedEventArgs)e).Source is Visual visual && visual is not Button && !visual.GetVisualAncestors().OfType<Button>().Any()
-                    && !visual.GetSelfAndVisualAncestors().OfType<Border>().Any((Border b) => ((AvaloniaList<string>)((StyledElement)b).Classes).Contains("live-grip")) && (visual is ListBoxItem || visual.GetVisualAncestors().OfType<ListBoxItem>().Any()))
+                if (channel != null && (owner._player == null || owner._player.PlaybackTitle != channel.DisplayName) && e.Source is Visual visual && visual is not Button && !visual.GetVisualAncestors().OfType<Button>().Any()
+                    && !visual.GetSelfAndVisualAncestors().OfType<Border>().Any((Border b) => b.Classes.Contains("live-grip")) && (visual is ListBoxItem || visual.GetVisualAncestors().OfType<ListBoxItem>().Any()))
                 {
                     owner.Run(() => Select(channel, true));
                 }
@@ -381,13 +378,12 @@ public sealed partial class MainWindow : Window
             CatalogItem channel;
             // Return on a button is left to the button so its own action runs instead of opening
             // the channel.
-            if (e.Key == Key.Return && !(((RoutedEventArgs)e).Source is Button))
+            if (e.Key == Key.Return && e.Source is not Button)
             {
-                object selectedItem = ((SelectingItemsControl)list).SelectedItem;
-                channel = selectedItem as CatalogItem;
+                channel = list.SelectedItem as CatalogItem;
                 if (channel != null)
                 {
-                    ((RoutedEventArgs)e).Handled = true;
+                    e.Handled = true;
                     owner.Run(() => Select(channel, true));
                 }
             }
@@ -443,7 +439,7 @@ public sealed partial class MainWindow : Window
             state.Selection = channel.Key;
             ApplyViewMode();
             RefreshChannels(resetScroll: false);
-            CatalogItem selected = ((SelectingItemsControl)list).SelectedItem as CatalogItem;
+            CatalogItem selected = list.SelectedItem as CatalogItem;
             // If the channel is hidden by the current filter, search or category, the view is
             // reset to all channels so it can be selected and scrolled into view.
             if (selected == null || selected.Key != channel.Key)
@@ -454,7 +450,7 @@ public sealed partial class MainWindow : Window
                 RefreshChannels();
             }
 
-            ((ItemsControl)list).ScrollIntoView(channel);
+            list.ScrollIntoView(channel);
             if (entry != null)
             {
                 // A guide entry means catch-up: the channel is opened without live playback and
@@ -473,8 +469,8 @@ public sealed partial class MainWindow : Window
         {
             viewList.IsChecked = !state.Guide;
             viewGuide.IsChecked = state.Guide;
-            ((Visual)columns).IsVisible = !state.Guide;
-            ((Visual)timelineHost).IsVisible = state.Guide;
+            columns.IsVisible = !state.Guide;
+            timelineHost.IsVisible = state.Guide;
             if (state.Guide)
             {
                 RenderGuide();
@@ -500,7 +496,7 @@ public sealed partial class MainWindow : Window
             PlayerView? player = owner._player;
             // Playback shown inline is closed before switching to the guide, which takes its
             // place; picture-in-picture keeps playing.
-            if (player != null && !player.IsPictureInPicture && (object?)playerHost.Content == player)
+            if (player != null && !player.IsPictureInPicture && playerHost.Content == player)
             {
                 await player.ClosePlaybackAsync();
             }
@@ -521,7 +517,7 @@ public sealed partial class MainWindow : Window
             if (!ct.IsCancellationRequested)
             {
                 channelScroll = list.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
-                if ((object)channelScroll != null)
+                if (channelScroll != null)
                 {
                     channelScroll.Offset = state.Offset;
                 }
