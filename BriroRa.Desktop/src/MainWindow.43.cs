@@ -414,9 +414,9 @@ public sealed partial class MainWindow : Window
             // Shows the first running download, e.g. a fraction of 0.426 becomes "43 %"; the text
             // is hidden when the sidebar is narrow.
             transfer.Text = ((entry != null) ? (Math.Round(entry.Fraction * 100.0).ToString(L.Culture) + " %") : "");
-            ((Visual)transfer).IsVisible = entry != null && !owner.IsSidebarNarrow();
-            ((Visual)dot).IsVisible = entry != null || anyFailed || anyPaused;
-            ((Shape)dot).Fill = ((!anyFailed) ? (anyPaused ? DownloadPaused : Ui.Action) : DownloadFailed);
+            transfer.IsVisible = entry != null && !owner.IsSidebarNarrow();
+            dot.IsVisible = entry != null || anyFailed || anyPaused;
+            dot.Fill = ((!anyFailed) ? (anyPaused ? DownloadPaused : Ui.Action) : DownloadFailed);
         }
 
         internal void ToggleSettings()
