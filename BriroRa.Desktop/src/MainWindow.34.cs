@@ -44,15 +44,13 @@ public sealed partial class MainWindow : Window
             grid.Height = SidebarNarrow;
             grid.ClipToBounds = true;
             grid.Background = Ui.SurfaceRaised;
-            Grid grid2 = grid;
             string? image = row.entry.Episode?.Image;
             // The episode image is used only when the title has no poster of its own.
-            grid2.Children.Add(this.owner.MediaPreview(row.entry.Item, (image != null && image.Length > 0 && row.entry.Item.Poster.Length == 0) ? image : row.entry.Item.Poster, 120, Stretch.UniformToFill, true));
+            grid.Children.Add(this.owner.MediaPreview(row.entry.Item, (image != null && image.Length > 0 && row.entry.Item.Poster.Length == 0) ? image : row.entry.Item.Poster, 120, Stretch.UniformToFill, true));
             Border border = new Border();
-            border.Child = grid2;
+            border.Child = grid;
             border.CornerRadius = new CornerRadius(8.0);
             border.ClipToBounds = true;
-            Border border2 = border;
             TextBlock title = Ui.Text(row.entry.Item.DisplayName, 16.0, Ui.TextPrimary, FontWeight.SemiBold);
             Episode? episode = row.entry.Episode;
             TextBlock subtitle = Ui.Text((episode != null) ? (MainWindow.EpisodeCode(episode) + " · " + episode.Title) : (row.entry.Item.KindLabel + ((row.entry.Item.Year.Length > 0) ? " · " + row.entry.Item.Year : "")), 13.0, Ui.TextSecondary, null);
@@ -67,7 +65,7 @@ public sealed partial class MainWindow : Window
             row.UpdateProgress(row.entry);
             // Progress callbacks are keyed by download id. Rebuilding a row replaces its earlier
             // callback instead of adding a second one.
-            progress[row.entry.Id] = new Action<DownloadEntry>(row.UpdateProgress);
+            progress[row.entry.Id] = row.UpdateProgress;
             StackPanel text = Ui.Stack(6.0, title, subtitle, row.bar, row.status);
             text.VerticalAlignment = VerticalAlignment.Center;
             StackPanel actions = Ui.Row(6.0);
@@ -76,26 +74,26 @@ public sealed partial class MainWindow : Window
             switch (row.entry.Status)
             {
                 case DownloadStatus.Completed:
-                    actions.Children.Add(MainWindow.RowAction("play", L.T("Abspielen", "Play"), "primary", new Action(row.Play), "PlayDownload"));
-                    actions.Children.Add(MainWindow.RowAction("folder", L.T("Im Ordner zeigen", "Show in folder"), null, new Action(row.Reveal), "RevealDownload"));
-                    actions.Children.Add(MainWindow.RowAction("remove", L.T("Download löschen", "Delete download"), null, new Action(row.Delete), "DeleteDownload"));
+                    actions.Children.Add(MainWindow.RowAction("play", L.T("Abspielen", "Play"), "primary", row.Play, "PlayDownload"));
+                    actions.Children.Add(MainWindow.RowAction("folder", L.T("Im Ordner zeigen", "Show in folder"), null, row.Reveal, "RevealDownload"));
+                    actions.Children.Add(MainWindow.RowAction("remove", L.T("Download löschen", "Delete download"), null, row.Delete, "DeleteDownload"));
                     break;
                 case DownloadStatus.Queued:
                 case DownloadStatus.Downloading:
-                    actions.Children.Add(MainWindow.RowAction("pause", L.T("Pausieren", "Pause"), null, new Action(row.Pause), "PauseDownload"));
-                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Cancel), "CancelDownload"));
+                    actions.Children.Add(MainWindow.RowAction("pause", L.T("Pausieren", "Pause"), null, row.Pause, "PauseDownload"));
+                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, row.Cancel, "CancelDownload"));
                     break;
                 // This covers Paused and Failed. Failed offers Retry with a refresh icon, and
                 // everything else offers Resume. Both call Resume.
                 default:
-                    actions.Children.Add(MainWindow.RowAction((row.entry.Status == DownloadStatus.Failed) ? "refresh" : "play", (row.entry.Status == DownloadStatus.Failed) ? L.T("Erneut versuchen", "Retry") : L.T("Fortsetzen", "Resume"), null, new Action(row.Resume), "ResumeDownload"));
-                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, new Action(row.Abort), "CancelDownload"));
+                    actions.Children.Add(MainWindow.RowAction((row.entry.Status == DownloadStatus.Failed) ? "refresh" : "play", (row.entry.Status == DownloadStatus.Failed) ? L.T("Erneut versuchen", "Retry") : L.T("Fortsetzen", "Resume"), null, row.Resume, "ResumeDownload"));
+                    actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, row.Abort, "CancelDownload"));
                     break;
             }
             Grid layout = new Grid();
             layout.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
             layout.ColumnSpacing = 18.0;
-            layout.Children.Add(border2);
+            layout.Children.Add(border);
             Grid.SetColumn(text, 1);
             layout.Children.Add(text);
             Grid.SetColumn(actions, 2);
@@ -105,10 +103,9 @@ public sealed partial class MainWindow : Window
             border3.Padding = new Thickness(12.0);
             border3.CornerRadius = new CornerRadius(14.0);
             border3.Background = Ui.Surface;
-            Border border4 = border3;
-            border4.Classes.Add("download-row");
+            border3.Classes.Add("download-row");
             // The name carries the status, so each state of the row gets a distinct name.
-            border4.Name = "Download_" + row.entry.Status;
+            border3.Name = "Download_" + row.entry.Status;
             return border3;
         }
     }
@@ -200,7 +197,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void Resume()
         {
-            if (this.downloads.owner.ConnectionLimited && (this.downloads.owner._player?.IsStreaming).GetValueOrDefault())
+            if (this.downloads.owner.ConnectionLimited && this.downloads.owner._player?.IsStreaming == true)
             {
                 this.downloads.owner.Notify(L.T("Der Download startet, sobald die Wiedergabe endet.", "The download starts once playback ends."));
                 return;
@@ -241,7 +238,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsCurrentTab((string id, string title, string detail) t)
         {
-            return t.Item1 == this.window._settingsTab;
+            return t.id == this.window._settingsTab;
         }
 
         /// <summary>
@@ -332,7 +329,7 @@ public sealed partial class MainWindow : Window
 
         internal void Render()
         {
-            bool on = this.toggle.IsChecked.GetValueOrDefault();
+            bool on = this.toggle.IsChecked == true;
             this.track.Background = on ? Accent.Fill(1.0) : Brush.Parse("#2EFFFFFF");
             this.track.BorderBrush = on ? new SolidColorBrush(Accent.With(Accent.Light, 0.5), 1.0) : Brush.Parse("#1FFFFFFF");
             this.track.BoxShadow = on ? Accent.Glow(0.55, 14.0, 2.0) : default(BoxShadows);
@@ -353,8 +350,8 @@ public sealed partial class MainWindow : Window
             }
             MainWindow.SwitchChangeScope change = new MainWindow.SwitchChangeScope();
             change.owner = this;
-            change.value = this.toggle.IsChecked.GetValueOrDefault();
-            this.window.Run(new Func<Task>(change.ApplyAsync));
+            change.value = this.toggle.IsChecked == true;
+            this.window.Run(change.ApplyAsync);
         }
     }
 
@@ -742,7 +739,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnFocusChanged(object? sender, RoutedEventArgs e)
         {
-            Dispatcher.UIThread.Post(new Action(this.RefreshCopy), DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(this.RefreshCopy, DispatcherPriority.Background);
         }
 
         internal void OnDetailsUpdated(TitleDetails details)
@@ -762,7 +759,7 @@ public sealed partial class MainWindow : Window
         {
             this.attached = true;
             this.lifetime = new CancellationTokenSource();
-            this.window.DetailsUpdated += new Action<TitleDetails>(this.OnDetailsUpdated);
+            this.window.DetailsUpdated += this.OnDetailsUpdated;
             this.RefreshCopy();
             this.UpdateDots();
             this.UpdateFills();
@@ -784,7 +781,7 @@ public sealed partial class MainWindow : Window
             this.lifetime.Dispose();
             // Removal works with a new delegate because delegates compare equal by target and
             // method.
-            this.window.DetailsUpdated -= new Action<TitleDetails>(this.OnDetailsUpdated);
+            this.window.DetailsUpdated -= this.OnDetailsUpdated;
         }
     }
 }
