@@ -330,8 +330,8 @@ public sealed partial class MainWindow : Window
         {
             Name = name,
             Content = Ui.Icon(icon, style == "primary" ? Ui.OnAction : Ui.TextPrimary, 16),
-            Width = HeaderSolidOffset,
-            Height = HeaderSolidOffset,
+            Width = 40,
+            Height = 40,
             MinHeight = 0,
             Padding = new AvaThickness(0),
             CornerRadius = new AvaCornerRadius(20),

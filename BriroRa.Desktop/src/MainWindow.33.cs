@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
             var active = entries.FirstOrDefault(e => e.Status == DownloadStatus.Downloading);
             var panel = new Grid { Width = 26, Height = 26 };
             if (active is not null) panel.Children.Add(ProgressRing(active.Fraction, 26));
-            panel.Children.Add(Ui.Icon("download", Brushes.White, active is null ? 20 : WallColumns));
+            panel.Children.Add(Ui.Icon("download", Brushes.White, active is null ? 20 : 13));
             bool hasError = entries.Any(e => e.Status == DownloadStatus.Failed), paused = entries.Any(e => e.Status == DownloadStatus.Paused);
             // The warning dot is shown only when nothing is downloading; a failure takes
             // precedence over a paused entry in both the dot colour and the tooltip.
@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             // Callbacks belong to the controls about to be discarded, so they are cleared before
             // the rows are rebuilt and register again.
             progress.Clear();
-            var root = Ui.Stack(ModalRadius);
+            var root = Ui.Stack(28);
             if (owner.ConnectionLimited)
             {
                 // The single-connection notice is shown only while some entry is not yet done.
@@ -110,9 +110,9 @@ public sealed partial class MainWindow : Window
             {
                 var icon = new Border { Width = 104, Height = 104, CornerRadius = new(52), Background = Ui.Surface, Child = Ui.Icon("download", Ui.TextSecondary, 42) };
                 var empty = Ui.Stack(16, icon,
-                    Ui.Text(L.T("Noch keine Downloads", "No downloads yet"), WallTilt, Ui.TextPrimary, FontWeight.Bold),
+                    Ui.Text(L.T("Noch keine Downloads", "No downloads yet"), 24, Ui.TextPrimary, FontWeight.Bold),
                     Ui.Text(L.T("Lade Filme und Serien-Episoden über ihre Detailseite herunter. Sie werden als Originaldatei mit allen Tonspuren gespeichert und lassen sich ohne Stream ansehen.", "Download movies and series episodes from their detail page. They are saved as the original file with every audio track and play without a stream."), 15, Ui.TextSecondary));
-                empty.MaxWidth = 560; empty.HorizontalAlignment = HorizontalAlignment.Left; empty.Margin = new(0, WallTilt, 0, 0); empty.Name = "DownloadsEmpty";
+                empty.MaxWidth = 560; empty.HorizontalAlignment = HorizontalAlignment.Left; empty.Margin = new(0, 24, 0, 0); empty.Name = "DownloadsEmpty";
                 root.Children.Add(empty);
             }
             if (active.Length > 0)

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
             row.entry = entry;
             Grid grid = new Grid();
             grid.Width = 54.0;
-            grid.Height = SidebarNarrow;
+            grid.Height = 72.0;
             grid.ClipToBounds = true;
             grid.Background = Ui.SurfaceRaised;
             string? image = row.entry.Episode?.Image;
@@ -540,7 +540,7 @@ public sealed partial class MainWindow : Window
                 Button button = (Button)this.dots.Children[i];
                 button.Classes.Set("active", i == this.index);
                 Border border = (Border)button.Content!;
-                border.Width = ((i == this.index) ? 44.0 : MainWindow.WallGap);
+                border.Width = ((i == this.index) ? 44.0 : 22.0);
                 border.Background = this.DotBrush(i, button.IsPointerOver);
             }
         }

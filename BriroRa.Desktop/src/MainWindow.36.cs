@@ -232,7 +232,7 @@ namespace BriroRa.Desktop
                     foreach (CatalogItem item in visible)
                     {
                         Control card = owner.MediaCard(item, true, null, false);
-                        card.Margin = new Thickness(0, 0, 18, WallTilt);
+                        card.Margin = new Thickness(0, 0, 18, 24);
                         cards.Children.Add(card);
                     }
                     // The empty state is shown only once loading is done, so a half-loaded catalog

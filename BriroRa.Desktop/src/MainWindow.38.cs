@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
             name.LineHeight = 16;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             Grid.SetColumn(name, 1);
-            chips.Children.Add(owner.ChannelLogo(channel, 64, HeaderSolidOffset, 8));
+            chips.Children.Add(owner.ChannelLogo(channel, 64, 40, 8));
             chips.Children.Add(name);
             grid.Children.Add(chips);
 
@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
             columns.ColumnDefinitions[1].Width = new GridLength(full ? 0 : 22);
             splitter.IsVisible = !full;
             UpdatePlayerLayout();
-            page.Margin = full ? new Thickness(0) : new Thickness(32, 20, 32, WallTilt);
+            page.Margin = full ? new Thickness(0) : new Thickness(32, 20, 32, 24);
             if (owner._shell is not null)
                 owner.HideChrome(full);
             // The expiry notice is hidden in fullscreen and rendered and checked again when

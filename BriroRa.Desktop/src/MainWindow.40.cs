@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         // opens. The chosen channel's schedule must not wait behind that
         // side effect; EPG is the reliable, immediately useful loading work.
         this.guide.Content = Ui.Stack(10,
-            Ui.Text(channel.DisplayName, WallGap, Ui.TextPrimary, FontWeight.SemiBold),
+            Ui.Text(channel.DisplayName, 22, Ui.TextPrimary, FontWeight.SemiBold),
             Ui.Text(L.T("Programm wird geladen …", "Loading schedule …"), 14, Ui.TextSecondary));
         if (play) this.owner.Run(() => this.PlaySelected(channel, channelToken));
         try
@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
             if (entries.Count == 0)
             {
                 this.guide.Content = Ui.Stack(12,
-                    Ui.Text(channel.DisplayName, WallGap, Ui.TextPrimary, FontWeight.SemiBold),
+                    Ui.Text(channel.DisplayName, 22, Ui.TextPrimary, FontWeight.SemiBold),
                     Ui.Text(L.T("Für diesen Sender sind keine Programmdaten vorhanden. Du kannst ihn trotzdem live ansehen.",
                         "No schedule is available for this channel. You can still watch it live."),
                         15, Ui.TextSecondary),

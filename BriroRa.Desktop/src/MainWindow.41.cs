@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
                     {
                         Background = Ui.Surface,
                         CornerRadius = new CornerRadius(14),
-                        Padding = new Thickness(WallGap, 20),
+                        Padding = new Thickness(22, 20),
                         Child = Ui.Row(16,
                             Quiet.Glyph(ListIcon(group.Key, later?.Id), 48, Ui.SurfaceRaised),
                             Ui.Stack(4,

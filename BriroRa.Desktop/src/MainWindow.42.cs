@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
 
         internal Control BuildStartPanel()
         {
-            var panel = Ui.Stack(ModalRadius, []);
+            var panel = Ui.Stack(28, []);
             panel.MaxWidth = 980;
             panel.HorizontalAlignment = HorizontalAlignment.Left;
             panel.Margin = new Thickness(0, 6, 0, 0);
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
             var row = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
-                Margin = newDesign ? new Thickness(20, 16) : new Thickness(WallTilt, 18)
+                Margin = newDesign ? new Thickness(20, 16) : new Thickness(24, 18)
             };
             var text = Ui.Stack(5,
             [
@@ -364,7 +364,7 @@ public sealed partial class MainWindow : Window
                 below.Margin = new Thickness(0, 8, 0, 0);
                 text.Children.Add(below);
             }
-            text.Margin = new Thickness(0, 0, HeaderSolidOffset, 0);
+            text.Margin = new Thickness(0, 0, 40, 0);
             text.VerticalAlignment = VerticalAlignment.Center;
             action.VerticalAlignment = VerticalAlignment.Center;
             action.HorizontalAlignment = HorizontalAlignment.Right;
@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
                     {
                         Height = 1,
                         Background = Ui.Hairline,
-                        Margin = newDesign ? new Thickness(20, 0) : new Thickness(WallTilt, 0)
+                        Margin = newDesign ? new Thickness(20, 0) : new Thickness(24, 0)
                     });
                 }
                 list.Children.Add(rows[i]);
@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window
             }
             var heading = Ui.Text(title.ToUpper(L.Culture), 12, Ui.TextSecondary, FontWeight.SemiBold);
             heading.LetterSpacing = 1.2;
-            heading.Margin = new Thickness(WallTilt, 0, 0, 0);
+            heading.Margin = new Thickness(24, 0, 0, 0);
             // ClipToBounds keeps the rows inside the 14-pixel rounded corners.
             var card = new Border { Background = Ui.Surface, CornerRadius = new CornerRadius(14), Child = list, ClipToBounds = true };
             sections.Add((tab, Ui.Stack(10, [heading, card])));

@@ -292,8 +292,8 @@ public sealed partial class MainWindow : Window
             content.ClearValue(Shape.StrokeProperty);
             Panel iconHost = new Panel
             {
-                Width = WallGap,
-                Height = WallGap,
+                Width = 22,
+                Height = 22,
                 Children = { content }
             };
             TextBlock label = new TextBlock

@@ -142,12 +142,12 @@ public sealed partial class MainWindow : Window
             owner._wallFinaleAt = Environment.TickCount64;
             foreach (var (_, border, _) in owner._wallTiles) border.Opacity = 0.2;
             SplineEasing easing = new SplineEasing(0.45, 0.0, 0.2, 1.0);
-            MainWindow.CompositeScale(wall, 1.0, 1.16, 0, CardPreviewWaitMs, new SplineEasing(0.5, 0.0, 0.15, 1.0));
+            MainWindow.CompositeScale(wall, 1.0, 1.16, 0, 1100, new SplineEasing(0.5, 0.0, 0.15, 1.0));
             MainWindow.CompositeFade(wall, 1.0, 0.0, 240, 960, easing);
             if (owner._wallCard is Border wallCard)
             {
-                MainWindow.CompositeFade(wallCard, 1.0, 0.0, 0, MainWindow.CardFocusWarmMs, new CubicEaseIn());
-                MainWindow.CompositeScale(wallCard, 1.0, 0.96, 0, MainWindow.CardFocusWarmMs, new CubicEaseIn());
+                MainWindow.CompositeFade(wallCard, 1.0, 0.0, 0, 400, new CubicEaseIn());
+                MainWindow.CompositeScale(wallCard, 1.0, 0.96, 0, 400, new CubicEaseIn());
             }
             if (owner._wallLogo is Control logo)
             {
