@@ -90,16 +90,16 @@ public sealed partial class MainWindow : Window
                     actions.Children.Add(MainWindow.RowAction("close", L.T("Download abbrechen", "Cancel download"), null, row.Abort, "CancelDownload"));
                     break;
             }
-            Grid layout = new Grid();
-            layout.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
-            layout.ColumnSpacing = 18.0;
-            layout.Children.Add(border);
+            Grid columns = new Grid();
+            columns.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
+            columns.ColumnSpacing = 18.0;
+            columns.Children.Add(border);
             Grid.SetColumn(text, 1);
-            layout.Children.Add(text);
+            columns.Children.Add(text);
             Grid.SetColumn(actions, 2);
-            layout.Children.Add(actions);
+            columns.Children.Add(actions);
             Border border3 = new Border();
-            border3.Child = layout;
+            border3.Child = columns;
             border3.Padding = new Thickness(12.0);
             border3.CornerRadius = new CornerRadius(14.0);
             border3.Background = Ui.Surface;
