@@ -29,6 +29,7 @@ using BriroRa.Core;
 using LibVLCSharp.Shared;
 using LibVLC = LibVLCSharp.Shared.LibVLC;
 using LibVLCMedia = LibVLCSharp.Shared.Media;
+using Vlc = LibVLCSharp.Shared;
 using LibVLCSharp.Avalonia;
 using AvaloniaPoint = Avalonia.Point;
 using AvaloniaVector = Avalonia.Vector;
