@@ -351,7 +351,7 @@ public sealed partial class MainWindow
 		_body.Content = new Border { Background = Ui.Canvas, Padding = new(40, 28, 40, 0), Child = content };
 	}
 
-	// The title page is OpenDetailAsync (MainWindow.47.cs); the modal detail sheet below is another
+	// The title page is OpenDetailAsync (MainWindow.DetailPage.cs); the modal detail sheet below is another
 	// version's and stays out of the build.
 	public Task ShowDetailsAsync(CatalogItem item, Control origin = null) => OpenDetailAsync(item, origin);
 
