@@ -49,7 +49,8 @@ public sealed partial class MainWindow
             LineSpacing = 8
         };
 
-        var content = new StackPanel { Name = "SettingsTabContent", Spacing = 28 };
+        // Section spacing reuses ModalRadius, so it changes together with that value.
+        var content = new StackPanel { Name = "SettingsTabContent", Spacing = ModalRadius };
         _settingsSections = sections;
         foreach (var (title, body) in sections)
         {
@@ -91,7 +92,9 @@ public sealed partial class MainWindow
             Background = Ui.Gradient(true, (Accent.With(Accent.Main, 0.5), 0), (Color.Parse("#1AFFFFFF"), 0.35), (Color.Parse("#00FFFFFF"), 1))
         };
         var column = Ui.Stack(26, heading, tabBar, divider, content);
-        column.Margin = new Thickness(40, 44, 40, 56);
+        // The horizontal margins reuse HeaderSolidOffset, which keeps the column lined up with the
+        // header.
+        column.Margin = new Thickness(HeaderSolidOffset, 44, HeaderSolidOffset, 56);
         column.MaxWidth = 860;
         column.HorizontalAlignment = HorizontalAlignment.Left;
 
