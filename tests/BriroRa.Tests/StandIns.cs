@@ -32,7 +32,7 @@ public sealed class StandIns : IDisposable
         }
     }
 
-    static MainWindow? _open;
+    internal static MainWindow? _open;
 
     /// <summary>The window as the program makes it, pointed at the stand-ins (or at the given settings). The window of
     /// an earlier test is quit first, as a restart would, so that its timers and loads stop.</summary>
@@ -83,7 +83,8 @@ public static class Drive
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
         }
-        Assert.True(done());
+        // A wait that runs out says what the open window shows, so that a failure can be told apart from a slow run.
+        Assert.True(done(), "Not reached. The window shows: " + string.Join(" | ", StandIns._open is { } window ? All<TextBlock>(window).Select(t => t.Text) : []));
     }
 
     public static void Click(Control? control) =>
